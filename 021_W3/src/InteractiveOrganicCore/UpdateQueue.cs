@@ -38,7 +38,7 @@ namespace InteractiveOrganicCore
 
     /// <summary>Queues a new center for the node, keeping its z-coordinate.</summary>
     public void xgHm(Node node, double x, double y) {
-      Enqueue(s => { var info = s.Egvf(node); info.wyAU(x, y, info.syEN()); });
+      Enqueue(s => { var info = s.Egvf(node); info.wyAU(x, y, info.GetCenterZ()); });
     }
 
     /// <summary>Queues a new 3D center for the node.</summary>
@@ -48,12 +48,12 @@ namespace InteractiveOrganicCore
 
     /// <summary>Queues a new stress value for the node.</summary>
     public void jgHg(Node node, double stress) {
-      Enqueue(s => s.Egvf(node).AyE1(stress));
+      Enqueue(s => s.Egvf(node).SetCharge(stress));
     }
 
     /// <summary>Queues a new inertia for the node.</summary>
     public void KgH7(Node node, double inertia) {
-      Enqueue(s => s.Egvf(node).NyE8(inertia));
+      Enqueue(s => s.Egvf(node).SetSpeed(inertia));
     }
 
     /// <summary>Queues a new radius for the node.</summary>

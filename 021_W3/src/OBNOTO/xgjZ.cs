@@ -11,14 +11,14 @@ namespace OBNOTO
 
 		protected override IList<WeightedCalculator> ENjN(OrganicLayoutState.OrganicNodeInfo nodeState, OrganicLayoutContext context)
 		{
-			LayoutGraph graph = context.aNDC().YgUY();
+			LayoutGraph graph = context.aNDC().GetLayoutGraph();
 			IMapper<Node, List<WeightedCalculator>> mapper = GNjL(graph);
 			if (mapper == null)
 			{
 				// A missing map or missing entry yields the shared empty list rather than null.
 				return YList<WeightedCalculator>.EmptyList;
 			}
-			List<WeightedCalculator> list = mapper[nodeState.yyEe()];
+			List<WeightedCalculator> list = mapper[nodeState.GetNode()];
 			if (list == null)
 			{
 				return YList<WeightedCalculator>.EmptyList;

@@ -353,9 +353,9 @@ namespace W3
 							PointD? portLocation = null;
 							if (candidates != null)
 							{
-								for (int k = 0; k < candidates.S3H(); k++)
+								for (int k = 0; k < candidates.Size(); k++)
 								{
-									PortCandidateInfo info = candidates.G39(k);
+									PortCandidateInfo info = candidates.Get(k);
 									if (info.GetCell() == targetCell)
 									{
 										portLocation = new PointD?(this.context.CurrentRequest.GetPortCandidateInfo().vWqr(info.GetCandidate(), false));
@@ -677,13 +677,13 @@ namespace W3
 		private double GetDistanceToTarget(CellEntrance entrance)
 		{
 			double result = 0.0D;
-			if (!this.targetIntervals.q3k())
+			if (!this.targetIntervals.IsEmpty())
 			{
 				result = double.MaxValue;
 				OrthogonalInterval enterInterval = entrance.EnterInterval;
-				for (int i = 0; i < this.targetIntervals.S3H(); i++)
+				for (int i = 0; i < this.targetIntervals.Size(); i++)
 				{
-					OrthogonalInterval targetInterval = this.targetIntervals.G39(i);
+					OrthogonalInterval targetInterval = this.targetIntervals.Get(i);
 					double distance = enterInterval.ManhattanDistanceTo(targetInterval);
 					if (distance < result)
 					{
@@ -713,9 +713,9 @@ namespace W3
 				this.cellPairUsage = zaldaNia.Utils.Mappers.CreateMapper<string, double>();
 			}
 			entrances = result.GetEntrances();
-			for (int i = 0; i < entrances.S3H(); i++)
+			for (int i = 0; i < entrances.Size(); i++)
 			{
-				CellEntrance entrance = entrances.G39(i);
+				CellEntrance entrance = entrances.Get(i);
 				if (entrance.PreviousEntrance != null)
 				{
 					string key = GetKey(entrance.PreviousEntrance, entrance.Cell);
@@ -733,7 +733,7 @@ namespace W3
 		{
 			Edge currentEdge = context.CurrentEdge;
 			PathSearchResult pathSearchResult = context.GetPathSearchResults().nWt1(currentEdge);
-			EdgeCellRoute edgeLayout = context.GetPathSearchResults().WWtA(currentEdge);
+			EdgeCellRoute edgeLayout = context.GetPathSearchResults().GetPath(currentEdge);
 			CellEntrance entrance = pathSearchResult.GetEntrance(atSource ? 0 : (pathSearchResult.CellEntranceCount - 1));
 			PartitionCell cell;
 			if (atSource)
@@ -748,9 +748,9 @@ namespace W3
 			if (candidates != null)
 			{
 				PartitionCell portCell = entrance.Cell;
-				for (int i = 0; i < candidates.S3H(); i++)
+				for (int i = 0; i < candidates.Size(); i++)
 				{
-					PortCandidateInfo info = candidates.G39(i);
+					PortCandidateInfo info = candidates.Get(i);
 					if (info.GetCell() == portCell)
 					{
 						PointD location = pcInfo.vWqr(info.GetCandidate(), atSource);
@@ -818,9 +818,9 @@ namespace W3
 					PointD? portLocation = null;
 					if (candidates != null)
 					{
-						for (int k = 0; k < candidates.S3H(); k++)
+						for (int k = 0; k < candidates.Size(); k++)
 						{
-							PortCandidateInfo info = candidates.G39(k);
+							PortCandidateInfo info = candidates.Get(k);
 							if (info.GetCell() == sourceCell)
 							{
 								portLocation = new PointD?(currentRequest.GetPortCandidateInfo().vWqr(info.GetCandidate(), true));
@@ -976,7 +976,7 @@ namespace W3
 					PartitionCell neighbor = neighbors[j];
 					if (!result.Contains(neighbor) && !this.context.IsTargetCell(neighbor) && this.CheckPortCandidates(targetCell, neighbor, false))
 					{
-						allNeighbors.K3x(neighbor);
+						allNeighbors.Append(neighbor);
 						this.targetCellOfNeighbor[neighbor] = targetCell;
 						if (!this.IsCrossingCell(neighbor))
 						{
@@ -986,11 +986,11 @@ namespace W3
 					}
 				}
 			}
-			if (W3.CollectionUtil.IsNullOrEmpty<PartitionCell>(result) && !allNeighbors.q3k())
+			if (W3.CollectionUtil.IsNullOrEmpty<PartitionCell>(result) && !allNeighbors.IsEmpty())
 			{
-				for (int k = 0; k < allNeighbors.S3H(); k++)
+				for (int k = 0; k < allNeighbors.Size(); k++)
 				{
-					PartitionCell neighbor = allNeighbors.G39(k);
+					PartitionCell neighbor = allNeighbors.Get(k);
 					result.Add(neighbor);
 					directions.Add(PathSearchEngine.GetDirection(neighbor, this.targetCellOfNeighbor[neighbor]));
 				}
@@ -1039,7 +1039,7 @@ namespace W3
 								fixedCandidates = new ArrayList<LayoutPortCandidate>(4);
 							}
 							result = true;
-							fixedCandidates.K3x(candidate);
+							fixedCandidates.Append(candidate);
 						}
 					}
 					else
@@ -1053,9 +1053,9 @@ namespace W3
 					// taken, whatever the start value.
 					double minCost = double.Epsilon;
 					LayoutPortCandidate bestCandidate = null;
-					for (int j = 0; j < fixedCandidates.S3H(); j++)
+					for (int j = 0; j < fixedCandidates.Size(); j++)
 					{
-						LayoutPortCandidate candidate = fixedCandidates.G39(j);
+						LayoutPortCandidate candidate = fixedCandidates.Get(j);
 						if (candidate.Cost < minCost || bestCandidate == null)
 						{
 							bestCandidate = candidate;
@@ -1069,7 +1069,7 @@ namespace W3
 						infos = new ArrayList<PortCandidateInfo>();
 						candidateMap[neighbor] = infos;
 					}
-					infos.K3x(new PortCandidateInfo(bestCandidate, cell));
+					infos.Append(new PortCandidateInfo(bestCandidate, cell));
 				}
 			}
 			return result;

@@ -43,7 +43,7 @@ namespace W3
             double maxChildBaselineDist = 0;
             if (HasAlignment())
             {
-                foreach (zaldaNia.Layout.Graph.Node child in localRoot.nX3k)
+                foreach (zaldaNia.Layout.Graph.Node child in localRoot.Successors)
                 {
                     D0e childShape = new D0e(j01, subtreeShapeProvider[child]);
                     zaldaNia.Layout.Tree.TreeLayout.SubtreeShape.CoreBox bounds = childShape.C0o();
@@ -220,7 +220,7 @@ namespace W3
         void AdjustParentConnector(zaldaNia.Layout.Graph.Node node, zaldaNia.Layout.Tree.ParentConnectorDirection direction, D0e shape)
         {
             // The root has no incoming edge, so there is no parent connector to adjust.
-            if (node.YX3r == null)
+            if (node.FirstInEdge == null)
             {
                 return;
             }

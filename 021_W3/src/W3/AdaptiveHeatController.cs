@@ -44,19 +44,19 @@ internal sealed class AdaptiveHeatController
     /// </summary>
     public double ComputeHeat(OrganicLayoutState.OrganicNodeInfo node, OrganicLayoutContext context)
     {
-        if (node.SyEx() == 1.0)
+        if (node.GetSpeed() == 1.0)
         {
             return 0.0;
         }
         double change = ComputeHeatChange(node);
-        double heat = node.WyEY() + change;
+        double heat = node.GetCharge() + change;
         return Math.Max(0.0, Math.Min(heat, 1.0));
     }
 
     internal double ComputeHeatChange(OrganicLayoutState.OrganicNodeInfo node)
     {
         MovementHistory history = GetHistory(node);
-        history.Update(node.oyEu());
+        history.Update(node.GetForce());
         double cosine = history.GetCurrentCosine();
         // The signs of the last two cosines agree, or one of them is zero, so the motion counts as
         // consistent.

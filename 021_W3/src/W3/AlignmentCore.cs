@@ -326,12 +326,12 @@ namespace W3
 
 		protected void ProcessVerticalBusGroups(ArrayList<LaneAssigner.Lane> groups, bool horizontal)
 		{
-			for (int i = 0; i < groups.S3H(); i++)
+			for (int i = 0; i < groups.Size(); i++)
 			{
-				LaneAssigner.Lane group = groups.G39(i);
-				for (int j = 0; j < group.members.S3H(); j++)
+				LaneAssigner.Lane group = groups.Get(i);
+				for (int j = 0; j < group.members.Size(); j++)
 				{
-					LaneAssigner.Item helper = (LaneAssigner.Item)group.members.G39(j);
+					LaneAssigner.Item helper = (LaneAssigner.Item)group.members.Get(j);
 					if (helper.GetOwner() is NodeConstraint)
 					{
 						NodeConstraint t = ((NodeConstraint)helper.GetOwner());
@@ -421,12 +421,12 @@ namespace W3
 				retval = new LaneAssigner.Result(new ArrayList<LaneAssigner.Lane>(), lines.xLanes, new ArrayList<LaneAssigner.Item>());
 			}
 			ArrayList<LaneAssigner.Item> cs = lines.items;
-			for (int i = 0; i < cs.S3H(); i++)
+			for (int i = 0; i < cs.Size(); i++)
 			{
-				LaneAssigner.Item c = cs.G39(i);
+				LaneAssigner.Item c = cs.Get(i);
 				if (c.CanSnap(horizontal))
 				{
-					retval.items.K3x(c);
+					retval.items.Append(c);
 				}
 			}
 			return retval;
@@ -463,12 +463,12 @@ namespace W3
 		internal ArrayList<LaneAssigner.Item> GenerateSourceTargetLines(ArrayList<NodeConstraint> nodes)
 		{
 			ArrayList<LaneAssigner.Item> retval = new ArrayList<LaneAssigner.Item>();
-			for (int i = 0; i < nodes.S3H(); i++)
+			for (int i = 0; i < nodes.Size(); i++)
 			{
-				NodeConstraint hc = nodes.G39(i);
+				NodeConstraint hc = nodes.Get(i);
 				// Rectangle spans the node's extents around the center, insets included.
 				Geometry.RectD r = new Geometry.RectD(hc.GetCenterX() - hc.GetLeftExtent(), hc.GetCenterY() - hc.GetTopExtent(), hc.GetLeftExtent() + hc.GetRightExtent(), hc.GetTopExtent() + hc.GetBottomExtent());
-				retval.K3x(new NodeLine(r, hc, cellInfo));
+				retval.Append(new NodeLine(r, hc, cellInfo));
 			}
 			return retval;
 		}
@@ -484,7 +484,7 @@ namespace W3
 				for (int i = 0; i < rowConstraints.Length; i++)
 				{
 					rowConstraints[i] = new GridLineConstraint(zaldaNia.Layout.ConstraintOrientation.Horizontal, i);
-					retval.K3x(rowConstraints[i]);
+					retval.Append(rowConstraints[i]);
 				}
 			}
 			if (gridType == zaldaNia.Layout.AlignmentPolicy.SnapXY || gridType == zaldaNia.Layout.AlignmentPolicy.SnapX)
@@ -493,7 +493,7 @@ namespace W3
 				for (int i = 0; i < columnConstraints.Length; i++)
 				{
 					columnConstraints[i] = new GridLineConstraint(zaldaNia.Layout.ConstraintOrientation.Vertical, i);
-					retval.K3x(columnConstraints[i]);
+					retval.Append(columnConstraints[i]);
 				}
 			}
 			return retval;
@@ -514,12 +514,12 @@ namespace W3
 			ArrayList<LaneAssigner.Lane> lines = horizontalOnly ? horizontal : vertical;
 			LaneAssigner.ComputeOverlaps(lines, horizontalOnly);
 
-			for (int i = 0; i < lines.S3H(); i++)
+			for (int i = 0; i < lines.Size(); i++)
 			{
-				ArrayList<object> helperList = lines.G39(i).members;
-				for (int j = 0; j < helperList.S3H(); j++)
+				ArrayList<object> helperList = lines.Get(i).members;
+				for (int j = 0; j < helperList.Size(); j++)
 				{
-					LaneAssigner.Item line = (LaneAssigner.Item)helperList.G39(j);
+					LaneAssigner.Item line = (LaneAssigner.Item)helperList.Get(j);
 
 					IConstraintLayoutNode constraintPartner = line.GetOwner();
 					CreateIntraConstraints(layouter, orientation, line, constraintPartner);
@@ -581,17 +581,17 @@ namespace W3
 				// Kind 2 marks a grid boundary and kind 1 a line group. Boundary k sorts before
 				// every group in cell k, so the groups of cell k fall between boundaries k and
 				// k+1. Example with 2 columns: B0, cell-0 groups, B1, cell-1 groups, B2.
-				mergeList.K3x(new MergeEntry(constraint.Index, 2, constraint, null));
+				mergeList.Append(new MergeEntry(constraint.Index, 2, constraint, null));
 			}
-			for (int i = 0; i < lines.S3H(); i++)
+			for (int i = 0; i < lines.Size(); i++)
 			{
-				LaneAssigner.Lane line = lines.G39(i);
+				LaneAssigner.Lane line = lines.Get(i);
 				zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor cell = cellData[i];
 
 				int index = horizontal ? cell.Column.Index : cell.Row.Index;
-				mergeList.K3x(new MergeEntry(index, 1, line, cell));
+				mergeList.Append(new MergeEntry(index, 1, line, cell));
 			}
-			mergeList.C3T(
+			mergeList.StableSort(
 				delegate (MergeEntry line1, MergeEntry line2)
 				{
 					if (line1.Index == line2.Index)
@@ -623,16 +623,16 @@ namespace W3
 			}
 			zaldaNia.Layout.ConstraintOrientation orientation = horizontal ? zaldaNia.Layout.ConstraintOrientation.Horizontal : zaldaNia.Layout.ConstraintOrientation.Vertical;
 			ArrayList<MergeEntry> mergeList = MergeBasedOnRowOrColumnIndices(constraints, lines, horizontal, cellData);
-			for (int i = 0; i < mergeList.S3H(); i++)
+			for (int i = 0; i < mergeList.Size(); i++)
 			{
-				MergeEntry l = mergeList.G39(i);
+				MergeEntry l = mergeList.Get(i);
 				if (l.Kind == 2)
 				{
 					GridLineConstraint constraint = (GridLineConstraint)l.Item;
 					// look down
 					for (int j = i - 1; j >= 0; j--)
 					{
-						MergeEntry l2 = mergeList.G39(j);
+						MergeEntry l2 = mergeList.Get(j);
 						if (l2.Kind != 1)
 						{
 							break;
@@ -651,9 +651,9 @@ namespace W3
 						}
 					}
 					// look up
-					for (int j = i + 1; j < mergeList.S3H(); j++)
+					for (int j = i + 1; j < mergeList.Size(); j++)
 					{
-						MergeEntry l2 = mergeList.G39(j);
+						MergeEntry l2 = mergeList.Get(j);
 						if (l2.Kind != 1)
 						{
 							break;
@@ -675,12 +675,12 @@ namespace W3
 
 		internal zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor[] GetCellDataPerLine(ArrayList<LaneAssigner.Lane> lines)
 		{
-			zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor[] cellData = new zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor[lines.S3H()];
+			zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor[] cellData = new zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor[lines.Size()];
 			zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor lastValidCellDescriptor = null;
 			zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor firstValidCellDescriptor = null;
-			for (int i = 0; i < lines.S3H(); i++)
+			for (int i = 0; i < lines.Size(); i++)
 			{
-				LaneAssigner.Lane line = lines.G39(i);
+				LaneAssigner.Lane line = lines.Get(i);
 				zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor descriptor = GetCellLocation(line);
 				if (firstValidCellDescriptor == null)
 				{
@@ -704,7 +704,7 @@ namespace W3
 				return null;
 			}
 			// there was cellinfo at least at one line but not at the first one (at least). let's fill the holes
-			for (int i = 0; i < lines.S3H(); i++)
+			for (int i = 0; i < lines.Size(); i++)
 			{
 				// Fills leading holes up to the first filled entry.
 				if (cellData[i] != null) break; // we've reached the first line with cell info.
@@ -741,7 +741,7 @@ namespace W3
 		protected static ArrayList<IConstraintLayoutNode> AsList(IConstraintLayoutNode c)
 		{
 			ArrayList<IConstraintLayoutNode> retval = new ArrayList<IConstraintLayoutNode>();
-			retval.K3x(c);
+			retval.Append(c);
 			return retval;
 		}
 
@@ -750,47 +750,47 @@ namespace W3
 			ArrayList<IConstraintLayoutNode> last = null;
 			// Consecutive qualifying groups are chained, each kept at least minimumNodeDistance
 			// apart. Non-qualifying groups are skipped without breaking the chain.
-			for (int i = 0; i < vertical.S3H(); i++)
+			for (int i = 0; i < vertical.Size(); i++)
 			{
-				LaneAssigner.Lane c = vertical.G39(i);
+				LaneAssigner.Lane c = vertical.Get(i);
 				if (IsHorizontalAlignmentCompGroup(c))
 				{
 					ArrayList<IConstraintLayoutNode> constraintPartners = new ArrayList<IConstraintLayoutNode>();
-					for (int j = 0; j < c.members.S3H(); j++)
+					for (int j = 0; j < c.members.Size(); j++)
 					{
-						LaneAssigner.Item hc = (LaneAssigner.Item)c.members.G39(j);
-						constraintPartners.K3x(hc.GetOwner());
+						LaneAssigner.Item hc = (LaneAssigner.Item)c.members.Get(j);
+						constraintPartners.Append(hc.GetOwner());
 					}
 					ArrayList<IConstraintLayoutNode> end = new ArrayList<IConstraintLayoutNode>();
-					end.K3x(c.nearMost.GetOwner());
+					end.Append(c.nearMost.GetOwner());
 					if (last != null)
 					{
 						layouter.AddSeparationConstraint(last, end, zaldaNia.Layout.ConstraintOrientation.Horizontal, minimumNodeDistance);
 					}
 					last = new ArrayList<IConstraintLayoutNode>();
-					last.K3x(c.farMost.GetOwner());
+					last.Append(c.farMost.GetOwner());
 				}
 			}
 			ArrayList<IConstraintLayoutNode> last2 = null;
-			for (int i = 0; i < horizontal.S3H(); i++)
+			for (int i = 0; i < horizontal.Size(); i++)
 			{
-				LaneAssigner.Lane c = horizontal.G39(i);
+				LaneAssigner.Lane c = horizontal.Get(i);
 				if (IsHorizontalAlignmentCompGroup(c))
 				{
 					ArrayList<IConstraintLayoutNode> constraintPartners = new ArrayList<IConstraintLayoutNode>();
-					for (int j = 0; j < c.members.S3H(); j++)
+					for (int j = 0; j < c.members.Size(); j++)
 					{
-						LaneAssigner.Item hc = (LaneAssigner.Item)c.members.G39(j);
-						constraintPartners.K3x(hc.GetOwner());
+						LaneAssigner.Item hc = (LaneAssigner.Item)c.members.Get(j);
+						constraintPartners.Append(hc.GetOwner());
 					}
 					ArrayList<IConstraintLayoutNode> end = new ArrayList<IConstraintLayoutNode>();
-					end.K3x(c.nearMost.GetOwner());
+					end.Append(c.nearMost.GetOwner());
 					if (last2 != null)
 					{
 						layouter.AddSeparationConstraint(last2, end, zaldaNia.Layout.ConstraintOrientation.Vertical, minimumNodeDistance);
 					}
 					last2 = new ArrayList<IConstraintLayoutNode>();
-					last2.K3x(c.farMost.GetOwner());
+					last2.Append(c.farMost.GetOwner());
 				}
 			}
 		}
@@ -804,14 +804,14 @@ namespace W3
 		{
 			double pos;
 			// apply edge distance constraints for vertical bus-lines
-			for (int i = 1; i < v.S3H(); i++)
+			for (int i = 1; i < v.Size(); i++)
 			{
-				LaneAssigner.Lane group1 = v.G39(i - 1);
-				LaneAssigner.Lane group2 = v.G39(i);
+				LaneAssigner.Lane group1 = v.Get(i - 1);
+				LaneAssigner.Lane group2 = v.Get(i);
 				if (IsHorizontalAlignmentCompGroup(group1) && IsHorizontalAlignmentCompGroup(group2))
 				{
-					LaneAssigner.Item line1 = (LaneAssigner.Item)group1.members.G39(0);
-					LaneAssigner.Item line2 = (LaneAssigner.Item)group2.members.G39(0);
+					LaneAssigner.Item line1 = (LaneAssigner.Item)group1.members.Get(0);
+					LaneAssigner.Item line2 = (LaneAssigner.Item)group2.members.Get(0);
 					NodeConstraint c1 = (NodeConstraint)line1.GetOwner();
 					NodeConstraint c2 = (NodeConstraint)line2.GetOwner();
 					pos = 0.01;
@@ -823,14 +823,14 @@ namespace W3
 				}
 			}
 			// apply edge distance constraints for horizontal bus-lines
-			for (int i = 1; i < h.S3H(); i++)
+			for (int i = 1; i < h.Size(); i++)
 			{
-				LaneAssigner.Lane group1 = h.G39(i - 1);
-				LaneAssigner.Lane group2 = h.G39(i);
+				LaneAssigner.Lane group1 = h.Get(i - 1);
+				LaneAssigner.Lane group2 = h.Get(i);
 				if (IsHorizontalAlignmentCompGroup(group1) && IsHorizontalAlignmentCompGroup(group2))
 				{
-					LaneAssigner.Item line1 = (LaneAssigner.Item)group1.members.G39(0);
-					LaneAssigner.Item line2 = (LaneAssigner.Item)group2.members.G39(0);
+					LaneAssigner.Item line1 = (LaneAssigner.Item)group1.members.Get(0);
+					LaneAssigner.Item line2 = (LaneAssigner.Item)group2.members.Get(0);
 					NodeConstraint c1 = (NodeConstraint)line1.GetOwner();
 					NodeConstraint c2 = (NodeConstraint)line2.GetOwner();
 					pos = 0.01;
@@ -846,30 +846,30 @@ namespace W3
 		protected void FixBacklines(ConstraintLayouter layouter, ArrayList<LaneAssigner.Lane> vertical, ArrayList<LaneAssigner.Lane> horizontal)
 		{
 			// Each qualifying group has its members held on one line by jXRg.
-			for (int i = 0; i < vertical.S3H(); i++)
+			for (int i = 0; i < vertical.Size(); i++)
 			{
-				LaneAssigner.Lane gc = vertical.G39(i);
+				LaneAssigner.Lane gc = vertical.Get(i);
 				if (IsHorizontalAlignmentCompGroup(gc))
 				{
 					ArrayList<IConstraintLayoutNode> constraintPartners = new ArrayList<IConstraintLayoutNode>();
-					for (int j = 0; j < gc.members.S3H(); j++)
+					for (int j = 0; j < gc.members.Size(); j++)
 					{
-						LaneAssigner.Item hc = (LaneAssigner.Item)gc.members.G39(j);
-						constraintPartners.K3x(hc.GetOwner());
+						LaneAssigner.Item hc = (LaneAssigner.Item)gc.members.Get(j);
+						constraintPartners.Append(hc.GetOwner());
 					}
 					layouter.jXRg(constraintPartners, zaldaNia.Layout.ConstraintOrientation.Vertical);
 				}
 			}
-			for (int i = 0; i < horizontal.S3H(); i++)
+			for (int i = 0; i < horizontal.Size(); i++)
 			{
-				LaneAssigner.Lane gc = horizontal.G39(i);
+				LaneAssigner.Lane gc = horizontal.Get(i);
 				if (IsHorizontalAlignmentCompGroup(gc))
 				{
 					ArrayList<IConstraintLayoutNode> constraintPartners = new ArrayList<IConstraintLayoutNode>();
-					for (int j = 0; j < gc.members.S3H(); j++)
+					for (int j = 0; j < gc.members.Size(); j++)
 					{
-						LaneAssigner.Item hc = (LaneAssigner.Item)gc.members.G39(j);
-						constraintPartners.K3x(hc.GetOwner());
+						LaneAssigner.Item hc = (LaneAssigner.Item)gc.members.Get(j);
+						constraintPartners.Append(hc.GetOwner());
 					}
 					layouter.jXRg(constraintPartners, zaldaNia.Layout.ConstraintOrientation.Horizontal);
 				}

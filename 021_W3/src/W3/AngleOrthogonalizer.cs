@@ -179,7 +179,7 @@ namespace W3
 					}
 					// Edge direction as a quarter-turn count times pi/2 gives its angle in
 					// radians; e.g. a count of 3 gives 3*pi/2.
-					double num3 = representation.GetFirstDirection(edge).D2qn(2).M2qc() * 3.1415926535897931 / 2.0;
+					double num3 = representation.GetFirstDirection(edge).TurnClockwise(2).M2qc() * 3.1415926535897931 / 2.0;
 					double num4 = b[edge];
 					// Edges ignored while the angles were computed keep NaN and add nothing to the
 					// total.
@@ -248,7 +248,7 @@ namespace W3
 				if (num2 >= 2)
 				{
 					int p;
-					ICursor<Edge> cursor = node.QXE6(null);
+					ICursor<Edge> cursor = node.GetOutEdgeCursor(null);
 					// Starts the cyclic walk at the first non-ignored edge so that every recorded
 					// angle begins on a measured edge.
 					while (c[cursor.Current])
@@ -476,7 +476,7 @@ namespace W3
 		private bool fixedCorner;
 
 		public Corner(SegmentPath a, SegmentPath b, int c, OrthogonalDirection d, int e)
-			: this(a, b, c, d, e, a.A2bx())
+			: this(a, b, c, d, e, a.GetLength())
 		{
 		}
 
@@ -626,7 +626,7 @@ namespace W3
 			EdgeRankComparer comparer = new EdgeRankComparer();
 			comparer.Ranks = b;
 			Node source = a.Source;
-			ICursor<Edge> cursor = source.QXE6(a);
+			ICursor<Edge> cursor = source.GetOutEdgeCursor(a);
 			// Ranks the given edge 1, its successor 0 and the next one 2, so sorting swaps the
 			// first two of these three in the cyclic order.
 			comparer.Ranks[cursor.Current] = 1.0;
@@ -689,7 +689,7 @@ namespace W3
 				// Each direction character is replaced by its reversal, which keeps the string
 				// length unchanged.
 				OrthogonalDirection direction = OrthogonalDirection.FromCharacter(array[i]);
-				stringBuilder.Append(direction.Opposite().I2qt());
+				stringBuilder.Append(direction.Opposite().ToCharacter());
 			}
 			return stringBuilder.ToString();
 		}
@@ -701,24 +701,24 @@ namespace W3
 			{
 				return null;
 			}
-			Edge firstEdge = a.aX3P;
+			Edge firstEdge = a.FirstOutEdge;
 			OrthogonalDirection firstDirection = b.GetFirstDirection(firstEdge);
 			Edge secondEdge = firstEdge.Next;
 			OrthogonalDirection secondDirection = b.GetFirstDirection(secondEdge);
 			Edge thirdEdge = secondEdge.Next;
 			OrthogonalDirection thirdDirection = b.GetFirstDirection(thirdEdge);
 			// Any two of the first three edges sharing a direction rules the node out.
-			if (firstDirection.N2qb(secondDirection) || firstDirection.N2qb(thirdDirection) || secondDirection.N2qb(thirdDirection))
+			if (firstDirection.IsSameAs(secondDirection) || firstDirection.IsSameAs(thirdDirection) || secondDirection.IsSameAs(thirdDirection))
 			{
 				return null;
 			}
 			Edge edge;
 			// Picks the edge that is not opposite another of the three.
-			if (firstDirection.N2qb(secondDirection.Opposite()))
+			if (firstDirection.IsSameAs(secondDirection.Opposite()))
 			{
 				edge = thirdEdge;
 			}
-			else if (firstDirection.N2qb(thirdDirection.Opposite()))
+			else if (firstDirection.IsSameAs(thirdDirection.Opposite()))
 			{
 				edge = secondEdge;
 			}

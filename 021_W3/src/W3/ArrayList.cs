@@ -21,35 +21,35 @@ namespace W3
     }
 
     /// <summary>Gets the element at the index.</summary>
-    public T G39(int index) => this[index];
+    public T Get(int index) => this[index];
 
     /// <summary>Gets the number of elements.</summary>
-    public int S3H() => Count;
+    public int Size() => Count;
 
     /// <summary>Appends the element.</summary>
-    public bool K3x(T item)
+    public bool Append(T item)
     {
       Add(item);
       return true;
     }
 
     /// <summary>Whether the list is empty.</summary>
-    public bool q3k() => Count == 0;
+    public bool IsEmpty() => Count == 0;
 
     /// <summary>Removes all elements.</summary>
-    public void k3i() => Clear();
+    public void ClearAll() => Clear();
 
     /// <summary>An enumerator over the elements.</summary>
     public Enumerator L3U() => GetEnumerator();
 
     /// <summary>Removes the element.</summary>
-    public bool z3r(T item) => Remove(item);
+    public bool RemoveItem(T item) => Remove(item);
 
     /// <summary>Inserts the element at the index; its callers remove an element and put others in its place.</summary>
     public void v3w(int index, T item) => Insert(index, item);
 
     /// <summary>Appends all elements of the sequence.</summary>
-    public bool w3P(IEnumerable<T> items)
+    public bool AppendAll(IEnumerable<T> items)
     {
       int count = Count;
       AddRange(items);
@@ -57,7 +57,7 @@ namespace W3
     }
 
     /// <summary>Sorts the elements stably with the comparison.</summary>
-    public void C3T(Comparison<T> comparison)
+    public void StableSort(Comparison<T> comparison)
     {
       // List.Sort is not stable; ties keep their order through the original index.
       var indexed = new List<KeyValuePair<int, T>>(Count);
@@ -77,7 +77,7 @@ namespace W3
     }
 
     /// <summary>Sorts the elements stably with the comparer.</summary>
-    public void C3T(IComparer<T> comparer) => C3T(comparer.Compare);
+    public void StableSort(IComparer<T> comparer) => StableSort(comparer.Compare);
 
     public int f3b() => Count;
 
@@ -91,7 +91,7 @@ namespace W3
     public void P3c(int index, T item) => this[index] = item;
 
     /// <summary>Removes the element at the index and returns it.</summary>
-    public T d3O(int index)
+    public T TakeAt(int index)
     {
       T old = this[index];
       RemoveAt(index);

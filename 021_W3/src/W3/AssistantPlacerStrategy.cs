@@ -27,7 +27,7 @@ namespace W3 {
 
       foreach (Node child in children) {
         if (!assistantMap[child]) {
-          edges.Add(localRoot.cXEz(child));
+          edges.Add(localRoot.GetEdgeTo(child));
         }
       }
 
@@ -47,10 +47,10 @@ namespace W3 {
       assistantMap = layoutContext.GetLayoutGraph().Context.GetItemData<bool>(AssistantSubtreePlacer.AssistantNodeDataKey);
       // Children are collected after redirection, so the list holds the assistants and the dummy
       // node.
-      if (RedirectNonAssistantChildren(root.nX3k)) {
+      if (RedirectNonAssistantChildren(root.Successors)) {
         Node[] children = new Node[root.OutDegree];
         int count = 0;
-        foreach (Node child in root.nX3k) {
+        foreach (Node child in root.Successors) {
           children[count] = child;
           count++;
         }
@@ -112,7 +112,7 @@ namespace W3 {
       layoutContext.SetAlternativeNodeSize(node, new SizeD(width, height));
       if (placement == 3) {
         IMapper<Node, int> childMap = layoutContext.GetSubtreeMapping(width, node);
-        foreach (Node child in node.nX3k) {
+        foreach (Node child in node.Successors) {
           layoutContext.SetDistance(child, childMap[child]);
         }
       }
@@ -124,8 +124,8 @@ namespace W3 {
 
     private int LookupDummyChildHeight(int index) {
       int height = 0;
-      if (dummyNode.pXE4().Ok) {
-        Node child = dummyNode.TX3G;
+      if (dummyNode.GetSuccessorCursor().Ok) {
+        Node child = dummyNode.FirstSuccessor;
         height = context.GetA(child).Get(index);
       }
 
@@ -151,7 +151,7 @@ namespace W3 {
         context.GetLayoutGraph().ChangeEdge(edge, localRoot, edge.Target, null, RelativePosition.After, null, RelativePosition.After);
       }
 
-      Edge dummyEdge = localRoot.VX3d(dummyNode);
+      Edge dummyEdge = localRoot.GetConnectingEdge(dummyNode);
       context.GetLayoutGraph().Remove(dummyEdge);
       context.GetLayoutGraph().Remove(dummyNode);
     }
@@ -161,8 +161,8 @@ namespace W3 {
     /// </summary>
     private int FindMinimumDummyChildWidth() {
       int minimum = int.MaxValue;
-      if (dummyNode.pXE4().Ok) {
-        Node child = dummyNode.TX3G;
+      if (dummyNode.GetSuccessorCursor().Ok) {
+        Node child = dummyNode.FirstSuccessor;
         ExtentTable table = context.Leftwards(child);
         for (int i = 0; i < table.Count(); i++) {
           minimum = System.Math.Min(minimum, table.Get(i));
@@ -175,8 +175,8 @@ namespace W3 {
     }
 
     private int LookupDummyChildWidth(int height) {
-      if (dummyNode.pXE4().Ok) {
-        Node child = dummyNode.TX3G;
+      if (dummyNode.GetSuccessorCursor().Ok) {
+        Node child = dummyNode.FirstSuccessor;
         return context.Leftwards(child).Get(height);
       }
 

@@ -114,12 +114,12 @@ namespace W3
 		/// Set by the compaction, and compared by the sweep line to order the active bounds.
 		/// </summary>
 		private int coordinate;
-		public int a2CE()
+		public int GetCoordinate()
 		{
 			return coordinate;
 		}
 		[System.Runtime.CompilerServices.SpecialName]
-		public void P2C3(int value)
+		public void SetCoordinate(int value)
 		{
 			coordinate = value;
 		}

@@ -50,7 +50,7 @@ namespace W3
 		}
 
 		/// <summary>
-		/// Releases the per-graph map and the structure graph. After this, W26N and c26O can no
+		/// Releases the per-graph map and the structure graph. After this, W26N and GetSegments can no
 		/// longer be used.
 		/// </summary>
 		public void r26y()
@@ -61,7 +61,7 @@ namespace W3
 			segmentsById = null;
 		}
 
-		internal IEnumerable<AxisSegment> c26O()
+		internal IEnumerable<AxisSegment> GetSegments()
 		{
 			return segments;
 		}
@@ -98,7 +98,7 @@ namespace W3
 
 		public double l26E(Node source, Node target)
 		{
-			Edge edge = source.cXEz(target);
+			Edge edge = source.GetEdgeTo(target);
 			if (edge == null)
 			{
 				// A missing constraint edge is reported as int.MaxValue, meaning no separation is
@@ -113,7 +113,7 @@ namespace W3
 			throw new Exception("getMinDist not permitted in nonmatrix mode");
 		}
 
-		public AxisSegment t26Y(Node node)
+		public AxisSegment GetSegment(Node node)
 		{
 			return segmentOfStructureNode[node];
 		}
@@ -131,7 +131,7 @@ namespace W3
 			Node source = first.h2Bf();
 			Node target = second.h2Bf();
 			distance += first.i2CR() + second.u2C1();
-			Edge edge = source.cXEz(target);
+			Edge edge = source.GetEdgeTo(target);
 			// A new edge starts with weight 0. Repeated calls keep only the largest distance, so
 			// duplicates never loosen a constraint.
 			if (edge == null)
@@ -277,13 +277,13 @@ namespace W3
 				{
 					AxisSegment first = null;
 					AxisSegment second = null;
-					if (data.GetFirstDirection(edge).N2qb(forward))
+					if (data.GetFirstDirection(edge).IsSameAs(forward))
 					{
 						first = W26N(edge.Source);
 						second = W26N(edge.Target);
 					}
 					// If an edge matches both directions, the backward orientation wins.
-					if (data.GetFirstDirection(edge).N2qb(backward))
+					if (data.GetFirstDirection(edge).IsSameAs(backward))
 					{
 						first = W26N(edge.Target);
 						second = W26N(edge.Source);
@@ -304,16 +304,16 @@ namespace W3
 			{
 				// Type-2 constraints are handled only as pairs in CreatePairedConstraints. Type-1
 				// constraints are handled only as distances here.
-				if (constraint.y2k3() != 2)
+				if (constraint.GetKind() != 2)
 				{
 					AxisSegment first = null;
 					AxisSegment second = null;
-					if (constraint.v2kl().N2qb(forward))
+					if (constraint.GetDirection().IsSameAs(forward))
 					{
 						first = W26N(constraint.O2kN());
 						second = W26N(constraint.V2km());
 					}
-					if (constraint.v2kl().N2qb(backward))
+					if (constraint.GetDirection().IsSameAs(backward))
 					{
 						first = W26N(constraint.V2km());
 						second = W26N(constraint.O2kN());
@@ -346,16 +346,16 @@ namespace W3
 			}
 			foreach (CompactionConstraint constraint in data.Items())
 			{
-				if (constraint.y2k3() != 1)
+				if (constraint.GetKind() != 1)
 				{
 					AxisSegment first = null;
 					AxisSegment second = null;
-					if (constraint.v2kl().N2qb(forward))
+					if (constraint.GetDirection().IsSameAs(forward))
 					{
 						first = W26N(constraint.O2kN());
 						second = W26N(constraint.V2km());
 					}
-					if (constraint.v2kl().N2qb(backward))
+					if (constraint.GetDirection().IsSameAs(backward))
 					{
 						first = W26N(constraint.V2km());
 						second = W26N(constraint.O2kN());
@@ -378,7 +378,7 @@ namespace W3
 			// chain edge per direction.
 			foreach (Edge edge in node.OutEdges)
 			{
-				if (data.GetFirstDirection(edge).N2qb(direction))
+				if (data.GetFirstDirection(edge).IsSameAs(direction))
 				{
 					return edge;
 				}

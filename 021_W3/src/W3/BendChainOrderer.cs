@@ -22,7 +22,7 @@ namespace W3
           {
             continue;
           }
-          zaldaNia.Layout.Graph.Edge inEdge = node.YX3r;
+          zaldaNia.Layout.Graph.Edge inEdge = node.FirstInEdge;
           zaldaNia.Layout.Graph.Edge outEdge = chains.ChainLastEdges[node.Index];
           // ChainLastEdges holds the edge leaving the chain, so its source is the last bend node
           // of this chain.
@@ -36,8 +36,8 @@ namespace W3
             MarkChain(node, chainEnd, visited);
             continue;
           }
-          int inValue = values[inCounterpart.aX3P];
-          int outValue = values[outCounterpart.aX3P];
+          int inValue = values[inCounterpart.FirstOutEdge];
+          int outValue = values[outCounterpart.FirstOutEdge];
           int maxValue = System.Math.Max(inValue, outValue);
           // Positive balance means the chain's source side is the tighter one; negative means its
           // target side is; zero leaves both sides as they are unless their values tie.
@@ -64,18 +64,18 @@ namespace W3
           // and out 5 gives 6, so it now strictly outranks the other end.
           if (balance > 0)
           {
-            values[inCounterpart.aX3P] = maxValue + 1;
-            values[inCounterpart.lX39] = maxValue + 1;
+            values[inCounterpart.FirstOutEdge] = maxValue + 1;
+            values[inCounterpart.LastOutEdge] = maxValue + 1;
           }
           else if (balance < 0)
           {
-            values[outCounterpart.aX3P] = maxValue + 1;
-            values[outCounterpart.lX39] = maxValue + 1;
+            values[outCounterpart.FirstOutEdge] = maxValue + 1;
+            values[outCounterpart.LastOutEdge] = maxValue + 1;
           }
           else if (inValue == outValue)
           {
-            values[inCounterpart.aX3P] = inValue + 1;
-            values[inCounterpart.lX39] = inValue + 1;
+            values[inCounterpart.FirstOutEdge] = inValue + 1;
+            values[inCounterpart.LastOutEdge] = inValue + 1;
           }
           // The shift runs from the end that was not raised, so the offsets grow away from the
           // favoured end.
@@ -89,7 +89,7 @@ namespace W3
     {
       // Walks the out edges from start to end; end must be reachable this way or the walk runs off
       // the chain.
-      for (zaldaNia.Layout.Graph.Node current = start; (object)current != (object)end; current = current.aX3P.Target)
+      for (zaldaNia.Layout.Graph.Node current = start; (object)current != (object)end; current = current.FirstOutEdge.Target)
       {
         visited[current.Index] = true;
       }
@@ -108,8 +108,8 @@ namespace W3
       {
         return 0;
       }
-      zaldaNia.Layout.Graph.Edge firstIn = first.YX3r;
-      zaldaNia.Layout.Graph.Edge secondIn = second.YX3r;
+      zaldaNia.Layout.Graph.Edge firstIn = first.FirstInEdge;
+      zaldaNia.Layout.Graph.Edge secondIn = second.FirstInEdge;
       zaldaNia.Utils.ListCell<zaldaNia.Layout.Graph.Node> firstSourceCell = chains.NodeCells[firstIn.Source.Index];
       zaldaNia.Utils.ListCell<zaldaNia.Layout.Graph.Node> secondSourceCell = chains.NodeCells[secondIn.Source.Index];
       int? sourceDistance = EndDistance(firstIn, secondIn, firstSourceCell, secondSourceCell, nodeCounterparts, edgeCounterparts, weights, grouping);
@@ -117,8 +117,8 @@ namespace W3
       {
         return 0;
       }
-      zaldaNia.Layout.Graph.Edge firstOut = firstEnd.aX3P;
-      zaldaNia.Layout.Graph.Edge secondOut = secondEnd.aX3P;
+      zaldaNia.Layout.Graph.Edge firstOut = firstEnd.FirstOutEdge;
+      zaldaNia.Layout.Graph.Edge secondOut = secondEnd.FirstOutEdge;
       zaldaNia.Utils.ListCell<zaldaNia.Layout.Graph.Node> firstTargetCell = chains.NodeCells[firstOut.Target.Index];
       zaldaNia.Utils.ListCell<zaldaNia.Layout.Graph.Node> secondTargetCell = chains.NodeCells[secondOut.Target.Index];
       int? targetDistance = EndDistance(firstOut, secondOut, firstTargetCell, secondTargetCell, nodeCounterparts, edgeCounterparts, weights, grouping);
@@ -222,7 +222,7 @@ namespace W3
           return null;
         }
         zaldaNia.Layout.Graph.Node nextNode = nodeCounterparts[nextCell.Info.Index];
-        zaldaNia.Layout.Graph.Edge edge = current.cXEz(nextNode);
+        zaldaNia.Layout.Graph.Edge edge = current.GetEdgeTo(nextNode);
         if (edge == null)
         {
           return null;
@@ -240,9 +240,9 @@ namespace W3
     /// </summary>
     private static int Orientation(zaldaNia.Layout.Graph.Node auxNode, zaldaNia.Layout.Graph.Node reference, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> weights)
     {
-      int outValue = weights[auxNode.aX3P];
-      int lastValue = weights[auxNode.lX39];
-      if ((object)auxNode.aX3P.Target != (object)reference)
+      int outValue = weights[auxNode.FirstOutEdge];
+      int lastValue = weights[auxNode.LastOutEdge];
+      if ((object)auxNode.FirstOutEdge.Target != (object)reference)
       {
         return lastValue - outValue;
       }
@@ -261,13 +261,13 @@ namespace W3
       if (forward)
       {
         offset = 0;
-        for (node = start; (object)node != (object)end; node = node.aX3P.Target)
+        for (node = start; (object)node != (object)end; node = node.FirstOutEdge.Target)
         {
-          aux = edgeCounterparts[node.aX3P.Index];
+          aux = edgeCounterparts[node.FirstOutEdge.Index];
           if (aux != null)
           {
-            values[aux.aX3P] += offset;
-            values[aux.lX39] += offset;
+            values[aux.FirstOutEdge] += offset;
+            values[aux.LastOutEdge] += offset;
           }
           offset++;
         }
@@ -276,13 +276,13 @@ namespace W3
       int backOffset = 0;
       // This walks the in edges, so the edge leaving end is never shifted while the one entering
       // start is not reached either.
-      for (zaldaNia.Layout.Graph.Node current = end; (object)current != (object)start; current = current.YX3r.Source)
+      for (zaldaNia.Layout.Graph.Node current = end; (object)current != (object)start; current = current.FirstInEdge.Source)
       {
-        zaldaNia.Layout.Graph.Node currentAux = edgeCounterparts[current.YX3r.Index];
+        zaldaNia.Layout.Graph.Node currentAux = edgeCounterparts[current.FirstInEdge.Index];
         if (currentAux != null)
         {
-          values[currentAux.aX3P] += backOffset;
-          values[currentAux.lX39] += backOffset;
+          values[currentAux.FirstOutEdge] += backOffset;
+          values[currentAux.LastOutEdge] += backOffset;
         }
         backOffset++;
       }
@@ -310,7 +310,7 @@ namespace W3
       public bool IsChainStart(zaldaNia.Layout.Graph.Node node)
       {
         // The start is the node whose own in edge is the chain's first edge.
-        return IsInChain(node) && (object)ChainFirstEdges[node.Index] == (object)node.YX3r;
+        return IsInChain(node) && (object)ChainFirstEdges[node.Index] == (object)node.FirstInEdge;
       }
 
       public zaldaNia.Utils.ListCell<zaldaNia.Layout.Graph.Node> NextCell(zaldaNia.Utils.ListCell<zaldaNia.Layout.Graph.Node> cell)
@@ -320,7 +320,7 @@ namespace W3
 
       public zaldaNia.Layout.Graph.Node Successor(zaldaNia.Layout.Graph.Node node)
       {
-        return node.aX3P.Target;
+        return node.FirstOutEdge.Target;
       }
 
       public static BendChainOrderer.ChainInfo Create(zaldaNia.Layout.Graph.LayoutGraph graph, System.Collections.Generic.IReadOnlyList<zaldaNia.Layout.Hierarchical.HierarchicalLayoutLayer> layers, zaldaNia.Layout.Hierarchical.HierarchicalLayoutContext context)
@@ -340,16 +340,16 @@ namespace W3
             {
               continue;
             }
-            zaldaNia.Layout.Graph.Edge first = node.YX3r;
-            zaldaNia.Layout.Graph.Edge last = node.aX3P;
+            zaldaNia.Layout.Graph.Edge first = node.FirstInEdge;
+            zaldaNia.Layout.Graph.Edge last = node.FirstOutEdge;
             // Extends the chain across bend nodes along the out edges; last ends up as the edge
             // leaving the final bend node.
-            for (; IsBendNode(last.Target, context); last = last.Target.aX3P)
+            for (; IsBendNode(last.Target, context); last = last.Target.FirstOutEdge)
             {
             }
             // Only the nodes from this one onward get the entry; bend nodes that come before it in
             // the chain are not filled here.
-            for (zaldaNia.Layout.Graph.Node current = node; (object)current != (object)last.Target; current = current.aX3P.Target)
+            for (zaldaNia.Layout.Graph.Node current = node; (object)current != (object)last.Target; current = current.FirstOutEdge.Target)
             {
               firstEdges[current.Index] = first;
               lastEdges[current.Index] = last;

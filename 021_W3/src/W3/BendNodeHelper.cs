@@ -42,12 +42,12 @@ namespace W3
 				// because after Reinsert the edge is contained again.
 				if ((nodeCtx.Type == HierarchicalLayoutNodeType.Bend) && !graph.Contains(nodeCtx.AssociatedEdge)) {
 					// find source
-					Node sourceDummy = n.YX3r.Source;
+					Node sourceDummy = n.FirstInEdge.Source;
 					// Walks upward through the in-edges of the chain to find the first bend after
 					// the real source node. That bend is where path collection starts.
 					while (layoutContext.GetNodeContext(sourceDummy).Type == HierarchicalLayoutNodeType.Bend) {
 						n = sourceDummy;
-						sourceDummy = n.YX3r.Source;
+						sourceDummy = n.FirstInEdge.Source;
 					}
 
 					// reinsert dummy edge
@@ -68,11 +68,11 @@ namespace W3
 						}
 					}
 					// create path
-					Edge currentEdge = n.YX3r;
+					Edge currentEdge = n.FirstInEdge;
 					YList<PointD> path = new YList<PointD>();
 					while (layoutContext.GetNodeContext(currentEdge.Target).Type == HierarchicalLayoutNodeType.Bend) {
 						AddPathPoints(originalEdge, currentEdge, path, layerAssignerContext);
-						currentEdge = currentEdge.Target.aX3P;
+						currentEdge = currentEdge.Target.FirstOutEdge;
 					}
 					// The last segment, which ends at a non-bend node, is added after the loop, so
 					// every segment of the chain contributes its points.
@@ -123,8 +123,8 @@ namespace W3
 		}
 
 		public void RemoveBendNode(LayoutGraph graph, Node dummy) {
-			Edge inEdge = dummy.YX3r;
-			Edge outEdge = dummy.aX3P;
+			Edge inEdge = dummy.FirstInEdge;
+			Edge outEdge = dummy.FirstOutEdge;
 			PointD location = inEdge.TargetPortLocation;
 			// The bend's location is appended first, then the out-edge's own source port if it
 			// differs, then its bends. This keeps the merged edge's route identical to the route
@@ -245,7 +245,7 @@ namespace W3
 				return null;
 			}
 
-			RecursiveEdgeSupport expandedState = RecursiveEdgeSupport.s7Hp(graph);
+			RecursiveEdgeSupport expandedState = RecursiveEdgeSupport.GetInstance(graph);
 			Edge associatedEdge = layoutContext.GetEdgeContext(edge).AssociatedEdge;
 			// A column from a recursive-edge bend takes precedence. Otherwise, and when there is
 			// no such column, the port-based target column is used.

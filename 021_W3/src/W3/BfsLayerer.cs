@@ -94,17 +94,17 @@ namespace W3
 					{
 						case TraversalDirection.Successor:
 							{
-								nodes = node.nX3k;
+								nodes = node.Successors;
 								break;
 							}
 						case TraversalDirection.Predecessor:
 							{
-								nodes = node.UX3p;
+								nodes = node.Predecessors;
 								break;
 							}
 						default:
 							{
-								nodes = node.FX3f;
+								nodes = node.Neighbors;
 								break;
 							}
 					}

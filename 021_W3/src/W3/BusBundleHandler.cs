@@ -1669,9 +1669,9 @@ internal sealed class BusBundleHandler
 
   private bool isLayerExcludedByConstraints(BusBundle bundle, int layer)
   {
-    GroupTreeNode descriptor = stateStorage_.GetGroupData(bundle.BusNode).P719;
+    GroupTreeNode descriptor = stateStorage_.GetGroupData(bundle.BusNode).parentTreeNode;
     // Missing range data means no restriction.
-    if (descriptor == null || descriptor.P71q == null || descriptor.u71k == null
+    if (descriptor == null || descriptor.fromLayer == null || descriptor.toLayer == null
         || isLayerInDescriptorRange(layer, descriptor))
     {
       return false;
@@ -1683,7 +1683,7 @@ internal sealed class BusBundleHandler
   private static bool isLayerInDescriptorRange(int layer, GroupTreeNode descriptor)
   {
     // The range is inclusive at both ends.
-    return layer >= descriptor.P71q.Index && !(layer > descriptor.u71k.Index);
+    return layer >= descriptor.fromLayer.Index && !(layer > descriptor.toLayer.Index);
   }
 
   private void assignElementsToLayers(BusBundle bundle)
@@ -1989,7 +1989,7 @@ internal sealed class BusBundleHandler
         for (int i = 1; i < capsule.Size; i++)
         {
           Node pathNode = capsule.BusPathNodes[i];
-          Edge incomingEdge = pathNode.YX3r;
+          Edge incomingEdge = pathNode.FirstInEdge;
           if (incomingEdge != null)
           {
             double criticalPriority = layoutContext.GetEdgeContext(incomingEdge).CriticalEdgePriority;
@@ -1998,7 +1998,7 @@ internal sealed class BusBundleHandler
             itemFactory.SetCriticalEdgePriority(incomingEdge, System.Math.Max(100, criticalPriority));
           }
 
-          Edge outgoingEdge = pathNode.aX3P;
+          Edge outgoingEdge = pathNode.FirstOutEdge;
           if (outgoingEdge != null)
           {
             double criticalPriority = layoutContext.GetEdgeContext(outgoingEdge).CriticalEdgePriority;
@@ -2086,7 +2086,7 @@ internal sealed class BusBundleHandler
           var helper = bundle.BusPathNodes[i];
           if (bundle.IsDirected)
           {
-            YList<PointD> points = GraphPathHelpers.GetPathList(helper.YX3r);
+            YList<PointD> points = GraphPathHelpers.GetPathList(helper.FirstInEdge);
             // The last point of the incoming bus segment is the helper itself, so it is dropped
             // before the segment is prepended.
             points.PopLast();
@@ -2106,7 +2106,7 @@ internal sealed class BusBundleHandler
           }
           else
           {
-            YList<PointD> points = GraphPathHelpers.GetPathList(helper.aX3P);
+            YList<PointD> points = GraphPathHelpers.GetPathList(helper.FirstOutEdge);
             points.Pop();
             foreach (Edge edge in LinkedItemEnumerableExtensions.ToYList(helper.InEdges))
             {

@@ -592,7 +592,7 @@ namespace W3
 				   // Each id string is read from its first character, so every edge must have a
 				   // non-empty direction string.
 				   OrthogonalDirection direction = OrthogonalDirection.FromCharacter(str[0]);
-				if (lastDirection != null && !lastDirection.N2qb(direction))
+				if (lastDirection != null && !lastDirection.IsSameAs(direction))
 				{
 					// a turn in the path
 					length++;
@@ -798,11 +798,11 @@ namespace W3
 				// The in and out edges exchange direction ids and orders with the edge found on
 				// the adjacent node. The pairing depends on which of them shares the in edge's
 				// target.
-				Edge inEdge = node.aX3P;
+				Edge inEdge = node.FirstOutEdge;
 				string inEdgeIDs = this.representation.GetShape(inEdge);
 				int inEdgeOrder = this.representation.GetAngle(this.representation.GetReverseEdge(inEdge));
 
-				Edge outEdge = node.lX39;
+				Edge outEdge = node.LastOutEdge;
 				string outEdgeIDs = this.representation.GetShape(outEdge);
 				int outEdgeOrder = this.representation.GetAngle(this.representation.GetReverseEdge(outEdge));
 

@@ -13,7 +13,7 @@ namespace W3 {
 	internal sealed class BusSubtreePlacerDelegate : FramedSubtreePlacerBase {
 		internal double spacing = 20;
 
-		public BusSubtreePlacerDelegate([CanBeNull] FramedSubtreePlacerBase.PlacerMatrix modificationMatrix = null) : base(modificationMatrix ?? FramedSubtreePlacerBase.PlacerMatrix.X5lC) {
+		public BusSubtreePlacerDelegate([CanBeNull] FramedSubtreePlacerBase.PlacerMatrix modificationMatrix = null) : base(modificationMatrix ?? FramedSubtreePlacerBase.PlacerMatrix.Identity) {
 		}
 
 		/// <summary>
@@ -35,7 +35,7 @@ namespace W3 {
 			S0Y = localRoot.Graph;
 			try {
 				var cnt = 0;
-				var e = localRoot.aX3P;
+				var e = localRoot.FirstOutEdge;
 				while (e != null) {
 					{
 						var target = e.Target;
@@ -241,7 +241,7 @@ namespace W3 {
 			result.n0n();
 			// The root of the whole tree has no incoming edge, so there is no parent connector to
 			// route.
-			if (localRoot.YX3r == null) {
+			if (localRoot.FirstInEdge == null) {
 				return;
 			}
 			var cp = z0X(localRoot);

@@ -107,9 +107,9 @@ namespace W3
 				neighbors = new ArrayList<object>[4];
 				var area = new RectD(cell.MinX - minimumDistance, cell.MinY - minimumDistance, cell.Width + 2.0*minimumDistance, cell.Height + 2.0*minimumDistance);
 				ArrayList<PartitionCell> cells = FindCells(area);
-				for (int i = 0; i < cells.S3H(); i++)
+				for (int i = 0; i < cells.Size(); i++)
 				{
-					PartitionCell other = cells.G39(i);
+					PartitionCell other = cells.Get(i);
 					if (cell != other)
 					{
 						if (cell.MinX >= other.MaxX)
@@ -150,7 +150,7 @@ namespace W3
 			{
 				neighbors[side] = sideNeighbors = new ArrayList<object>();
 			}
-			sideNeighbors.K3x(neighbor);
+			sideNeighbors.Append(neighbor);
 		}
 
 		private double GetBound(PartitionCell partitionCell, int side)
@@ -225,9 +225,9 @@ namespace W3
 			bool vertical = intervals[0].Vertical;
 			YList<SegmentEntry> segments = vertical ? verticalSegments : horizontalSegments;
 			var segmentsCopy = segments != null ? new YList<SegmentEntry>(segments) : new YList<SegmentEntry>();
-			for (int i = 0; i < additional.S3H(); i++)
+			for (int i = 0; i < additional.Size(); i++)
 			{
-				OrthogonalInterval interval = additional.G39(i);
+				OrthogonalInterval interval = additional.Get(i);
 
 				if (interval.Vertical == vertical)
 				{
@@ -328,9 +328,9 @@ namespace W3
 				ArrayList<object> sideNeighbors = GetNeighbors()[side];
 				if (sideNeighbors != null)
 				{
-					for (int i = 0; i < sideNeighbors.S3H(); i++)
+					for (int i = 0; i < sideNeighbors.Size(); i++)
 					{
-						double extent = ((PartitionCell) sideNeighbors.G39(i)).GetAttachedData().extents[side];
+						double extent = ((PartitionCell) sideNeighbors.Get(i)).GetAttachedData().extents[side];
 						if (IsMinSide(side))
 						{
 							bound = Math.Max(bound, extent);
@@ -378,7 +378,7 @@ namespace W3
 				map[key] = list;
 			}
 			list.Add(registration);
-			GetRegistrations().K3x(registration);
+			GetRegistrations().Append(registration);
 		}
 
 		/// <summary>
@@ -463,9 +463,9 @@ namespace W3
 			ArrayList<object> oppositeNeighbors = GetNeighbors()[Opposite(side)];
 			if (oppositeNeighbors != null)
 			{
-				for (int i = 0; i < oppositeNeighbors.S3H(); i++)
+				for (int i = 0; i < oppositeNeighbors.Size(); i++)
 				{
-					((PartitionCell) oppositeNeighbors.G39(i)).GetAttachedData().boundDirty[side] = true;
+					((PartitionCell) oppositeNeighbors.Get(i)).GetAttachedData().boundDirty[side] = true;
 				}
 			}
 		}
@@ -571,11 +571,11 @@ namespace W3
 			var descending = new ArrayList<SegmentEntry>(segments.Count);
 			for (ListCell<SegmentEntry> listCell = segments.FirstCell; listCell != null; listCell = listCell.Next)
 			{
-				ascending.K3x(listCell.Info);
-				descending.K3x(listCell.Info);
+				ascending.Append(listCell.Info);
+				descending.Append(listCell.Info);
 			}
 			double position = range.Minimum;
-			while (ascending.S3H() > 0)
+			while (ascending.Size() > 0)
 			{
 				SegmentEntry lowest = RemoveLowest(ascending, position);
 				double low = Math.Max(position, lowest.Range.Minimum);
@@ -584,7 +584,7 @@ namespace W3
 				position = SnapUp(low + minimumDistance, horizontal, grid);
 			}
 			position = range.Maximum;
-			while (descending.S3H() > 0)
+			while (descending.Size() > 0)
 			{
 				SegmentEntry highest = RemoveHighest(descending, position);
 				double high = Math.Min(position, highest.Range.Maximum);
@@ -602,9 +602,9 @@ namespace W3
 		{
 			double lowest = double.MaxValue;
 			int index = 0;
-			for (int i = 0; i < candidates.S3H(); i++)
+			for (int i = 0; i < candidates.Size(); i++)
 			{
-				SegmentEntry candidate = candidates.G39(i);
+				SegmentEntry candidate = candidates.Get(i);
 				if (candidate.Range.Minimum >= lowest)
 				{
 					continue;
@@ -616,16 +616,16 @@ namespace W3
 					break;
 				}
 			}
-			return candidates.d3O(index);
+			return candidates.TakeAt(index);
 		}
 
 		private SegmentEntry RemoveHighest(ArrayList<SegmentEntry> candidates, double limit)
 		{
 			var highest = double.MinValue;
 			int index = 0;
-			for (int i = candidates.S3H() - 1; i >= 0; i--)
+			for (int i = candidates.Size() - 1; i >= 0; i--)
 			{
-				SegmentEntry candidate = candidates.G39(i);
+				SegmentEntry candidate = candidates.Get(i);
 				if (candidate.Range.Maximum <= highest)
 				{
 					continue;
@@ -637,7 +637,7 @@ namespace W3
 					break;
 				}
 			}
-			return candidates.d3O(index);
+			return candidates.TakeAt(index);
 		}
 
 		/// <summary>
@@ -775,7 +775,7 @@ namespace W3
 						if (entry.Group == group)
 						{
 							entry.Count++;
-							segmentCells.K3x(listCell);
+							segmentCells.Append(listCell);
 							return;
 						}
 					}
@@ -783,7 +783,7 @@ namespace W3
 				var newEntry = new SegmentEntry(segment, owner.grid);
 				newEntry.Group = group;
 				ListCell<SegmentEntry> inserted = owner.InsertSorted(newEntry, list);
-				segmentCells.K3x(inserted);
+				segmentCells.Append(inserted);
 			}
 
 			public EdgeCellInfo GetEdgeCellInfo()
@@ -806,7 +806,7 @@ namespace W3
 					for (int i = 0; i < segments.Length; i++)
 					{
 						EdgeCellSegment segment = segments[i];
-						ListCell<SegmentEntry> listCell = segmentCells.G39(i);
+						ListCell<SegmentEntry> listCell = segmentCells.Get(i);
 						SegmentEntry entry = listCell.Info;
 						entry.Count--;
 						if (entry.Count == 0)

@@ -104,28 +104,28 @@ namespace W3
     private void CalculateCellOrders(Channel cell, CellSegmentComparer.EdgeOrderGraph orderGraph)
     {
       ArrayList<EdgeSegmentCell> segments = cell.GetSegments();
-      CellSegmentComparer.NeighborInfo[] neighbors = new CellSegmentComparer.NeighborInfo[segments.S3H()];
+      CellSegmentComparer.NeighborInfo[] neighbors = new CellSegmentComparer.NeighborInfo[segments.Size()];
       CellSegmentComparer.EdgeCellInfo[] cellInfos = CreateEdgeCellInfos(cell);
 
-      for (int index = 0; index < segments.S3H(); index++)
+      for (int index = 0; index < segments.Size(); index++)
       {
-        neighbors[index] = CreateNeighborInfo(segments.G39(index));
+        neighbors[index] = CreateNeighborInfo(segments.Get(index));
       }
 
       var fixedPairs = new List<CellSegmentComparer.SegmentPair>();
 
-      for (int i = 0; i < segments.S3H(); i++)
+      for (int i = 0; i < segments.Size(); i++)
       {
-        EdgeSegmentCell segment = segments.G39(i);
+        EdgeSegmentCell segment = segments.Get(i);
         CellSegmentComparer.NeighborInfo segmentNeighbors = neighbors[i];
         Edge edge = segment.GetEdge();
         zaldaNia.Layout.Router.Interval interval = segment.GetLocationRange();
         CellSegmentComparer.EdgeCellInfo info = cellInfos[i];
 
-        for (int j = i + 1; j < segments.S3H(); j++)
+        for (int j = i + 1; j < segments.Size(); j++)
         {
           var order = 0;
-          EdgeSegmentCell other = segments.G39(j);
+          EdgeSegmentCell other = segments.Get(j);
 
           if (segment.GetAdjustmentInfo() != null && (object)segment.GetAdjustmentInfo() == (object)other.GetAdjustmentInfo())
           {
@@ -305,8 +305,8 @@ namespace W3
               // The order is passed on to the segments that follow the representatives in their
               // routes, with its sign taken from the kWlk representative's direction (negative for
               // right or down).
-              EdgeSegmentCell nextSegment = edgeRoutes.WWtA(edge).TW8X(info.Representative);
-              EdgeSegmentCell otherNextSegment = edgeRoutes.WWtA(otherEdge).TW8X(otherInfo.Representative);
+              EdgeSegmentCell nextSegment = edgeRoutes.GetPath(edge).GetNextSegmentCell(info.Representative);
+              EdgeSegmentCell otherNextSegment = edgeRoutes.GetPath(otherEdge).GetNextSegmentCell(otherInfo.Representative);
 
               if (info.Type == uWlc.kWlk)
               {
@@ -397,7 +397,7 @@ namespace W3
       LayoutGraph graph = LayoutGraph.CreateStructureGraph();
       IMapper<Edge, int> weights = graph.CreateEdgeDataMap<int>();
       var orderedSegments = new ArrayList<EdgeSegmentCell>();
-      HashSet<EdgeSegmentCell> handled = ListHelpers.y7y<EdgeSegmentCell>(segments.S3H());
+      HashSet<EdgeSegmentCell> handled = ListHelpers.CreateHashSet<EdgeSegmentCell>(segments.Size());
       IMapper<Node, EdgeSegmentCell> nodeToSegment = graph.CreateNodeDataMap<EdgeSegmentCell>();
       var segmentToNode = new Myk<EdgeSegmentCell, Node>();
       Node[] nodes;
@@ -419,7 +419,7 @@ namespace W3
           segmentToNode[first] = firstNode;
 
           nodeToSegment[firstNode] = first;
-          orderedSegments.K3x(first);
+          orderedSegments.Append(first);
         }
 
         EdgeSegmentCell second = pair.Second;
@@ -430,7 +430,7 @@ namespace W3
           segmentToNode[second] = secondNode;
 
           nodeToSegment[secondNode] = second;
-          orderedSegments.K3x(second);
+          orderedSegments.Append(second);
         }
 
         source = segmentToNode[first];
@@ -450,13 +450,13 @@ namespace W3
 
       // The list is sorted by descending value, because CalculateNodeOrder returns negated
       // positions.
-      orderedSegments.C3T((segment1, segment2) => segmentOrder[segment2] - segmentOrder[segment1]);
+      orderedSegments.StableSort((segment1, segment2) => segmentOrder[segment2] - segmentOrder[segment1]);
 
-      result = new ArrayList<EdgeSegmentCell>(orderedSegments.S3H());
+      result = new ArrayList<EdgeSegmentCell>(orderedSegments.Size());
 
-      for (int y = 0; y < orderedSegments.S3H(); y++)
+      for (int y = 0; y < orderedSegments.Size(); y++)
       {
-        EdgeSegmentCell segment = orderedSegments.G39(y);
+        EdgeSegmentCell segment = orderedSegments.Get(y);
 
         // A grouped segment is replaced by all its group members, kept together in the group's
         // order.
@@ -465,20 +465,20 @@ namespace W3
           foreach (EdgeSegmentCell member in segment.GetAdjustmentInfo().GetMembers())
           {
             handled.Add(member);
-            result.K3x(member);
+            result.Append(member);
           }
         }
         else
         {
-          result.K3x(segment);
+          result.Append(segment);
         }
       }
 
       // Segments that no fixed pair touched go back in at their old index, in increasing order, so
       // they keep their places among the others.
-      for (int index = 0; index < segments.S3H(); index++)
+      for (int index = 0; index < segments.Size(); index++)
       {
-        EdgeSegmentCell segment = segments.G39(index);
+        EdgeSegmentCell segment = segments.Get(index);
 
         if (handled.Add(segment))
         {
@@ -487,8 +487,8 @@ namespace W3
       }
 
       // The list is cleared and refilled in place, because the cell owns it.
-      segments.k3i();
-      segments.w3P(result);
+      segments.ClearAll();
+      segments.AppendAll(result);
     }
 
     /// <summary>
@@ -498,13 +498,13 @@ namespace W3
     private CellSegmentComparer.EdgeCellInfo[] CreateEdgeCellInfos(Channel cell)
     {
       ArrayList<EdgeSegmentCell> segments = cell.GetSegments();
-      CellSegmentComparer.EdgeCellInfo[] result = new CellSegmentComparer.EdgeCellInfo[segments.S3H()];
+      CellSegmentComparer.EdgeCellInfo[] result = new CellSegmentComparer.EdgeCellInfo[segments.Size()];
 
       IDictionary<Edge, CellSegmentComparer.EdgeCellInfo> infos = new Dictionary<Edge, CellSegmentComparer.EdgeCellInfo>();
 
-      for (int index = 0; index < segments.S3H(); index++)
+      for (int index = 0; index < segments.Size(); index++)
       {
-        EdgeSegmentCell segment = segments.G39(index);
+        EdgeSegmentCell segment = segments.Get(index);
         Edge edge = segment.GetEdge();
         CellSegmentComparer.EdgeCellInfo info;
 
@@ -529,9 +529,9 @@ namespace W3
 
     private CellSegmentComparer.NeighborInfo CreateNeighborInfo(EdgeSegmentCell segment)
     {
-      EdgeCellRoute route = edgeRoutes.WWtA(segment.GetEdge());
-      EdgeSegmentCell previous = route.aW87(segment);
-      EdgeSegmentCell next = route.TW8X(segment);
+      EdgeCellRoute route = edgeRoutes.GetPath(segment.GetEdge());
+      EdgeSegmentCell previous = route.GetPreviousSegmentCell(segment);
+      EdgeSegmentCell next = route.GetNextSegmentCell(segment);
       return new CellSegmentComparer.NeighborInfo(previous, segment, next);
     }
 
@@ -686,7 +686,7 @@ namespace W3
 
         //decrease the in-degree of all targets of the current node
         //add a target to the queue, when its in-degree reaches zero
-        for (Edge edge = current.aX3P; edge != null; edge = edge.Next)
+        for (Edge edge = current.FirstOutEdge; edge != null; edge = edge.Next)
         {
           Node target = edge.Target;
           int degree = inDegrees[target.Index];
@@ -758,7 +758,7 @@ namespace W3
         // in the other half.
         int mirrorSource = source >= half ? source - half : source + half;
         int mirrorTarget = target >= half ? target - half : target + half;
-        Edge mirror = nodes[mirrorTarget].cXEz(nodes[mirrorSource]);
+        Edge mirror = nodes[mirrorTarget].GetEdgeTo(nodes[mirrorSource]);
 
         if (mirror != null && graph.Contains(mirror))
         {
@@ -819,7 +819,7 @@ namespace W3
           int target = edge.Target.Index;
           int mirrorSource = source >= half ? source - half : source + half;
           int mirrorTarget = target >= half ? target - half : target + half;
-          Edge mirror = nodes[mirrorTarget].cXEz(nodes[mirrorSource]);
+          Edge mirror = nodes[mirrorTarget].GetEdgeTo(nodes[mirrorSource]);
           // The smallest weight on the cycle is taken off every edge, so at least one edge reaches
           // 0 and is removed with its mirror.
           int weight = remaining[edge] - minWeight;
@@ -897,7 +897,7 @@ namespace W3
         Node current = nodeQueue.BgR();
         ++visited;
 
-        for (Edge edge = current.aX3P; edge != null; edge = edge.Next)
+        for (Edge edge = current.FirstOutEdge; edge != null; edge = edge.Next)
         {
           ref int counter = ref inDegreeCounters[edge.Target.Index];
           degree = counter - 1;

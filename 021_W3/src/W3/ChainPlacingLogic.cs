@@ -26,7 +26,7 @@ namespace W3 {
 			layout = commonLayout;
 			// The children are copied into an array because they are indexed by position below,
 			// and childNodes[0] serves as the sample child.
-			var children = LinkedItemEnumerableExtensions.ToArray<zaldaNia.Layout.Graph.Node>(localRoot.nX3k);
+			var children = LinkedItemEnumerableExtensions.ToArray<zaldaNia.Layout.Graph.Node>(localRoot.Successors);
 			CalculateChainLayouts(children, nodeShape, combinedSubtreeShape, childrenSubtreeShapes);
 			commonLayout.SetDeleteSingleNode(true);
 		}
@@ -101,14 +101,14 @@ namespace W3 {
 		public override void YNoI(zaldaNia.Layout.Graph.Node localRoot, SizeD originalNodeShape, Utc commonLayout) {
 			var childrenShapes = commonLayout.GetAL(localRoot);
 			var resultShape = commonLayout.GetA(localRoot);
-			var layoutSize = commonLayout.GetMultiINode(localRoot.GX3D);
+			var layoutSize = commonLayout.GetMultiINode(localRoot.FirstPredecessor);
 			// The node's own size is the lower bound, so the reported width never falls below the
 			// original node shape.
 			int halfW = (int)Math.Max(originalNodeShape.Width, layoutSize.Width);
 			int offset = childrenShapes[C9T].Get(halfW);
 			if (offset == 3) {
 				var locations = commonLayout.GetSubtreeMapping(halfW, localRoot);
-				foreach (var child in localRoot.nX3k) {
+				foreach (var child in localRoot.Successors) {
 					commonLayout.SetDistance(child, locations[child]);
 				}
 			}

@@ -39,7 +39,7 @@ namespace W3{
                     : "horizontal!"));
             }
 
-            segments.K3x(segment);
+            segments.Append(segment);
             maxSegmentWeight = Math.Max(maxSegmentWeight, segment.GetWeight());
             // Width and length intervals are always set together, so a null width interval means
             // no segment has been added yet and the first segment seeds both.
@@ -69,7 +69,7 @@ namespace W3{
         }
 
         public int SegmentCount(){
-            return segments.S3H();
+            return segments.Size();
         }
 
         public bool IsVertical(){
@@ -81,19 +81,19 @@ namespace W3{
         }
 
         public EdgeSegmentCell GetSegment(int index){
-            return segments.G39(index);
+            return segments.Get(index);
         }
 
         public int EntryCount(){
-            return entries.S3H();
+            return entries.Size();
         }
 
         public void AddEntry(SegmentBundle entry){
-            entries.K3x(entry);
+            entries.Append(entry);
         }
 
         public SegmentBundle GetEntry(int index){
-            return entries.G39(index);
+            return entries.Get(index);
         }
 
         internal bool IsVisited(){
@@ -141,7 +141,7 @@ namespace W3{
                 throw new InvalidOperationException("cannot splice channels!");
             }
 
-            segments.w3P(other.segments);
+            segments.AppendAll(other.segments);
             maxSegmentWeight = Math.Max(maxSegmentWeight, other.maxSegmentWeight);
             SetWidthInterval(zaldaNia.Layout.Router.Interval.CalculateUnion(GetWidthInterval()!, other.GetWidthInterval()!));
             SetLengthInterval(zaldaNia.Layout.Router.Interval.CalculateUnion(GetLengthInterval()!, other.GetLengthInterval()!));
@@ -149,8 +149,8 @@ namespace W3{
 
         public override string ToString(){
             var stringBuilder = new StringBuilder();
-            for (var i = 0; i < segments.S3H(); i++){
-                var value = segments.G39(i);
+            for (var i = 0; i < segments.Size(); i++){
+                var value = segments.Get(i);
                 stringBuilder.Append('\n');
                 stringBuilder.Append('\t');
                 stringBuilder.Append(value);

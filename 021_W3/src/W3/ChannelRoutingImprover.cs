@@ -124,7 +124,7 @@ namespace W3
             // step 4: reassign the bends to all edges
             foreach (Edge edge in edges)
             {
-                EdgeCellRoute edgeRouterEdge = channels.WWtA(edge);
+                EdgeCellRoute edgeRouterEdge = channels.GetPath(edge);
                 GraphPathHelpers.SetPath(edge, edgeRouterEdge.YW8m());
             }
             // Passes whether segments were split in this call, so the channel structure can
@@ -141,9 +141,9 @@ namespace W3
             for (ListCell<Channel> es = slots.FirstCell; es != null; es = es.Next)
             {
                 ArrayList<EdgeSegmentCell> segments = es.Info.GetSegments();
-                for (var s = 0; s < segments.S3H(); s++)
+                for (var s = 0; s < segments.Size(); s++)
                 {
-                    EdgeSegmentCell edgeRouterSegment = segments.G39(s);
+                    EdgeSegmentCell edgeRouterSegment = segments.Get(s);
                     edgeRouterSegment.SetBundle(null);
                 }
             }
@@ -169,8 +169,8 @@ namespace W3
         {
             // A missing edge structure counts as not turning back, so the check passes and only
             // the later extent test can reject the segment.
-            EdgeSegmentCell previous = edgeRouterEdge == null ? null : edgeRouterEdge.TW8X(segment);
-            EdgeSegmentCell next = edgeRouterEdge == null ? null : edgeRouterEdge.aW87(segment);
+            EdgeSegmentCell previous = edgeRouterEdge == null ? null : edgeRouterEdge.GetNextSegmentCell(segment);
+            EdgeSegmentCell next = edgeRouterEdge == null ? null : edgeRouterEdge.GetPreviousSegmentCell(segment);
             if (previous != null && next != null)
             {
                 // Previous and next pointing in opposite directions form a U-turn; splitting such
@@ -197,9 +197,9 @@ namespace W3
             var changed = false;
             ArrayList<EdgeSegmentCell> segments = slot.GetSegments();
             EdgeSegmentCell previous = null;
-            for (var s = 0; s < segments.S3H(); s++)
+            for (var s = 0; s < segments.Size(); s++)
             {
-                EdgeSegmentCell current = segments.G39(s);
+                EdgeSegmentCell current = segments.Get(s);
                 // Only adjacent pairs in slot order are compared; previous always advances, so
                 // each segment is tested against its direct predecessor only.
                 if (previous != null && previous.GetEdge() != null && current.GetEdge() != null
@@ -254,7 +254,7 @@ namespace W3
                                         ? moved.GetSegmentIndex() - 1
                                         : moved.GetSegmentIndex() + 1;
                                     zaldaNia.Layout.Router.Interval freeInterval = moveFirst ? firstFree : secondFree;
-                                    EdgeSegmentCell neighbor = movedEdge.QW8g(neighborIndex);
+                                    EdgeSegmentCell neighbor = movedEdge.GetSegmentCell(neighborIndex);
                                     bool neighborForward = IsForward(neighbor);
                                     // keepIndex decides whether the shifted segment takes the
                                     // moved segment's index or goes two positions after it; it
@@ -338,7 +338,7 @@ namespace W3
             {
                 // Single edge: insert one connector and one shifted segment and collapse the bend
                 // ranges of moved and neighbour to a single point.
-                EdgeCellRoute edgeRouterEdge = channels.WWtA(moved.GetEdge());
+                EdgeCellRoute edgeRouterEdge = channels.GetPath(moved.GetEdge());
                 connector = CreateConnectorSegment(moved, neighbor, atMinimum, freeInterval);
                 shifted = CreateShiftedSegment(moved, neighbor, keepIndex, freeInterval, overlap);
                 range = moved.GetMinExtension();
@@ -373,9 +373,9 @@ namespace W3
             foreach (EdgeSegmentCell member in group.GetMembers())
             {
                 Edge edge = member.GetEdge();
-                EdgeCellRoute edgeRouterEdge = channels.WWtA(edge);
-                EdgeSegmentCell movedMember = edgeRouterEdge.QW8g(movedIndex);
-                EdgeSegmentCell neighborMember = edgeRouterEdge.QW8g(neighborIndex);
+                EdgeCellRoute edgeRouterEdge = channels.GetPath(edge);
+                EdgeSegmentCell movedMember = edgeRouterEdge.GetSegmentCell(movedIndex);
+                EdgeSegmentCell neighborMember = edgeRouterEdge.GetSegmentCell(neighborIndex);
                 // Members whose path is too short to hold both indices are skipped and not split.
                 if (movedMember != null && neighborMember != null)
                 {
@@ -459,12 +459,12 @@ namespace W3
             }
             foreach (EdgeSegmentCell member in segment.GetAdjustmentInfo().GetMembers())
             {
-                EdgeCellRoute edgeRouterEdge = channels.WWtA(member.GetEdge());
+                EdgeCellRoute edgeRouterEdge = channels.GetPath(member.GetEdge());
                 if (edgeRouterEdge.gW85() <= neighborIndex)
                 {
                     return false;
                 }
-                Direction memberDirection = edgeRouterEdge.QW8g(neighborIndex).GetDirection();
+                Direction memberDirection = edgeRouterEdge.GetSegmentCell(neighborIndex).GetDirection();
                 if (!direction.HasValue)
                 {
                     direction = memberDirection;
@@ -487,7 +487,7 @@ namespace W3
                 EdgeSegmentCell member = segment.GetAdjustmentInfo().GetMembers()[0];
                 return GetEdgeRouterEdge(member, channels);
             }
-            return channels.WWtA(segment.GetEdge());
+            return channels.GetPath(segment.GetEdge());
         }
 
         /// Checks whether the segment points to the right or downwards.
@@ -516,7 +516,7 @@ namespace W3
             }
             else
             {
-                EdgeSegmentCell previous = edgeRouterEdge.QW8g(index - 1);
+                EdgeSegmentCell previous = edgeRouterEdge.GetSegmentCell(index - 1);
                 // Neighbours absorbed into a merged or group segment are looked up by their lead,
                 // because only leads are mapped to slots.
                 if (previous.GetBundle() != null)
@@ -550,7 +550,7 @@ namespace W3
             }
             else
             {
-                EdgeSegmentCell next = edgeRouterEdge.QW8g(index + 1);
+                EdgeSegmentCell next = edgeRouterEdge.GetSegmentCell(index + 1);
                 if (next.GetBundle() != null)
                 {
                     next = next.GetBundle().GetRepresentative();
@@ -577,12 +577,12 @@ namespace W3
         {
             foreach (Edge e in Graph.Edges)
             {
-                EdgeCellRoute channel = rawChannels.WWtA(e);
+                EdgeCellRoute channel = rawChannels.GetPath(e);
                 if (channel != null)
                 {
                     for (var i = 0; i < channel.gW85(); i++)
                     {
-                        EdgeSegmentCell es = channel.QW8g(i);
+                        EdgeSegmentCell es = channel.GetSegmentCell(i);
                         EdgeRouterEdgeDescriptor edgeDescriptor = Configuration.EdgeRouter.GetEdgeDescriptor(es.GetEdge());
                         // Each segment starts with its edge's minimum distance;
                         // MakePrimarySegments later raises group leads to the largest member
@@ -611,9 +611,9 @@ namespace W3
         private static bool IsCloseToSlot(Channel slot, EdgeSegmentCell es)
         {
             ArrayList<EdgeSegmentCell> edgeRouterSegments = slot.GetSegments();
-            for (var i = 0; i < edgeRouterSegments.S3H(); i++)
+            for (var i = 0; i < edgeRouterSegments.Size(); i++)
             {
-                EdgeSegmentCell segment = edgeRouterSegments.G39(i);
+                EdgeSegmentCell segment = edgeRouterSegments.Get(i);
                 if (AreClose(es, segment))
                 {
                     return true;
@@ -731,9 +731,9 @@ namespace W3
             {
                 var occupied = true;
                 ArrayList<EdgeSegmentCell> segments = s.GetSegments();
-                for (var i = 0; i < segments.S3H(); ++i)
+                for (var i = 0; i < segments.Size(); ++i)
                 {
-                    EdgeSegmentCell segment = segments.G39(i);
+                    EdgeSegmentCell segment = segments.Get(i);
                     channelToSlotMap[segment] = s;
                     if (!segment.IsMarked())
                     {
@@ -758,12 +758,12 @@ namespace W3
             List<EdgeSegmentCell> verticalSorting = new List<EdgeSegmentCell>();
             foreach (Edge e in Graph.Edges)
             {
-                EdgeCellRoute channel = channels.WWtA(e);
+                EdgeCellRoute channel = channels.GetPath(e);
                 if (channel != null)
                 {
                     for (var i = 0; i < channel.gW85(); i++)
                     {
-                        EdgeSegmentCell es = channel.QW8g(i);
+                        EdgeSegmentCell es = channel.GetSegmentCell(i);
                         if (es.IsVertical())
                         {
                             verticalSorting.Add(es);
@@ -880,10 +880,10 @@ namespace W3
                     }
                 }
             }
-            segments.k3i();
+            segments.ClearAll();
             for (ListCell<EdgeSegmentCell> c = sortedList.FirstCell; c != null; c = c.Next)
             {
-                segments.K3x(c.Info);
+                segments.Append(c.Info);
             }
         }
 
@@ -909,9 +909,9 @@ namespace W3
             Myk<SegmentBundle, SegmentBundle> groupMap = new Myk<SegmentBundle, SegmentBundle>();
             EdgeSegmentCell lastFixed = null;
             List<EdgeSegmentCell> fixedSegments = new List<EdgeSegmentCell>();
-            for (var s = 0; s < segments.S3H(); s++)
+            for (var s = 0; s < segments.Size(); s++)
             {
-                EdgeSegmentCell segment = segments.G39(s);
+                EdgeSegmentCell segment = segments.Get(s);
                 SegmentBundle group = segment.GetAdjustmentInfo();
                 if (group != null && !groupMap.ContainsKey(group))
                 {
@@ -962,7 +962,7 @@ namespace W3
                 segments.v3w(index, lead);
                 foreach (EdgeSegmentCell member in members)
                 {
-                    segments.z3r(member);
+                    segments.RemoveItem(member);
                 }
                 slot.AddEntry(group);
             }
@@ -1101,9 +1101,9 @@ namespace W3
         private void RedistributeBends(Channel slot)
         {
             ArrayList<EdgeSegmentCell> segments = slot.GetSegments();
-            for (var s = 0; s < segments.S3H(); s++)
+            for (var s = 0; s < segments.Size(); s++)
             {
-                EdgeSegmentCell segment = segments.G39(s);
+                EdgeSegmentCell segment = segments.Get(s);
                 // Fixed segments keep their coordinate; only the others take the slot's offset.
                 if (!segment.IsFixed())
                 {
@@ -1129,7 +1129,7 @@ namespace W3
                 {
                     // The lead is replaced in place by its members, each taking the lead's
                     // coordinate unless fixed.
-                    segments.d3O(index);
+                    segments.TakeAt(index);
                     foreach (EdgeSegmentCell segment in edgeRouterSegmentGroup.GetMembers())
                     {
                         if (!segment.IsFixed())

@@ -68,8 +68,8 @@ namespace W3
 			AssignComponents(graph, clearAreaLayout.ComponentAssignmentStrategy, ClearAreaLayout.ComponentIdDataKey, componentMap);
 			// The router state is reset and bound to this graph before any routing data is
 			// requested from it.
-			clearAreaLayout.aWCD().SetAdditionalModelMargin(0.0d);
-			clearAreaLayout.aWCD().MakeGroupPortsFree(graph);
+			clearAreaLayout.GetRouter().SetAdditionalModelMargin(0.0d);
+			clearAreaLayout.GetRouter().MakeGroupPortsFree(graph);
 			// Marks the nodes that existed before any helper node is added. Helper nodes later get
 			// the default false, which keeps them out of movement cost and lets isolated helpers
 			// be hidden during routing.
@@ -88,7 +88,7 @@ namespace W3
 			EdgeLabelProxy[] edgeLabelProxies = clearAreaLayout.xWCV() && !(clearAreaLayout.ClearAreaStrategy == ClearAreaStrategy.Global) ? CreateEdgeLabelProxies(graph) : null;
 			SplitEdge[] splitEdges = null;
 			LayoutGraphHider hider = new LayoutGraphHider(graph);
-			RoutingStyle routingStyle = clearAreaLayout.aWCD().GetRoutingConfiguration().j2dd();
+			RoutingStyle routingStyle = clearAreaLayout.GetRouter().GetRoutingConfiguration().j2dd();
 			// With straight-line routing, edges that do not lie inside a single component are
 			// hidden. This stops them from acting as obstacles or linking neighbours; their paths
 			// are reset later if their end points moved apart.
@@ -519,7 +519,7 @@ namespace W3
 			YList<Edge> crossings = useHorizontal ? horizontalCrossings : verticalCrossings;
 			if (crossings != null && crossings.tRP != 0)
 			{
-				PartialEdgeRerouter router = clearAreaLayout.aWCD();
+				PartialEdgeRerouter router = clearAreaLayout.GetRouter();
 				List<EdgeEndRoutingData> routingData = new List<EdgeEndRoutingData>(crossings.Count);
 				foreach (Edge edge in crossings)
 				{
@@ -660,7 +660,7 @@ namespace W3
 		{
 			if (nodes.Count == 1)
 			{
-				return nodes.First.FX3f;
+				return nodes.First.Neighbors;
 			}
 			YList<Node> neighbors = new YList<Node>();
 			// The group's own members are seeded into the set, so only outside neighbours are
@@ -668,7 +668,7 @@ namespace W3
 			HashSet<Node> seen = new HashSet<Node>(nodes);
 			foreach (Node node in nodes)
 			{
-				foreach (Node neighbor in node.FX3f)
+				foreach (Node neighbor in node.Neighbors)
 				{
 					if (seen.Add(neighbor))
 					{
@@ -1242,7 +1242,7 @@ namespace W3
 			RectD area = GetAreaBounds(0.1d);
 			List<EdgeEndRoutingData> pending = clearAreaLayout.tWC1();
 			List<EdgeEndRoutingData> routingData = pending ?? new List<EdgeEndRoutingData>();
-			PartialEdgeRerouter router = clearAreaLayout.aWCD();
+			PartialEdgeRerouter router = clearAreaLayout.GetRouter();
 			foreach (Edge edge in graph.Edges)
 			{
 				if (IntersectsArea(edge, area))
@@ -1282,7 +1282,7 @@ namespace W3
 		
 		private void RouteEdges(List<EdgeEndRoutingData> routingData)
 		{
-			clearAreaLayout.aWCD().RouteEdges(routingData, clearAreaLayout, GetAreaBounds(0.1d), GetMonotonicRestriction());
+			clearAreaLayout.GetRouter().RouteEdges(routingData, clearAreaLayout, GetAreaBounds(0.1d), GetMonotonicRestriction());
 		}
 		
 		private MonotonicPathRestrictions GetMonotonicRestriction()
@@ -1315,7 +1315,7 @@ namespace W3
 			}
 			// Obstacles nearest the center on the first direction's axis are handled first.
 			obstacles.Sort(new ObstacleComparer(center, KPz.YOg(directions[0])));
-			bool straightLine = clearAreaLayout.aWCD().GetRoutingConfiguration().j2dd() == RoutingStyle.StraightLine;
+			bool straightLine = clearAreaLayout.GetRouter().GetRoutingConfiguration().j2dd() == RoutingStyle.StraightLine;
 			IMapper<Node, PointD> nodeLocations = graph.CreateNodeDataMap<PointD>();
 			IMapper<Edge, YList<PointD>> edgePaths = graph.CreateEdgeDataMap<YList<PointD>>();
 			StoreLayout(graph, nodeLocations, edgePaths, straightLine);
@@ -1943,7 +1943,7 @@ namespace W3
 						RectD bounds = new RectD(upper.Layout.X, top, DummySize, bottom - top);
 						Node node = CreateProxyNode(graph, bounds);
 						result.Add(node);
-						SplitGridEdge(upper.VX3d(lower), node, insets, graph);
+						SplitGridEdge(upper.GetConnectingEdge(lower), node, insets, graph);
 					}
 				}
 			}
@@ -1968,7 +1968,7 @@ namespace W3
 						RectD bounds = new RectD(left, leftNode.Layout.Y, right - left, DummySize);
 						Node node = CreateProxyNode(graph, bounds);
 						result.Add(node);
-						SplitGridEdge(leftNode.VX3d(rightNode), node, insets, graph);
+						SplitGridEdge(leftNode.GetConnectingEdge(rightNode), node, insets, graph);
 					}
 				}
 			}
@@ -3393,11 +3393,11 @@ namespace W3
 				points.Add(new PointD(sourceCenter.X + sourceOffset.X, sourceCenter.Y + sourceOffset.Y));
 				if (bendNodes.tRP != 0)
 				{
-					points.AddRange(bendNodes.First.YX3r.Bends.Select(bend => bend.Location));
+					points.AddRange(bendNodes.First.FirstInEdge.Bends.Select(bend => bend.Location));
 					foreach (Node node in bendNodes)
 					{
 						points.Add(node.Layout.Center);
-						points.AddRange(node.aX3P.Bends.Select(bend => bend.Location));
+						points.AddRange(node.FirstOutEdge.Bends.Select(bend => bend.Location));
 					}
 				}
 				PointD targetCenter = OriginalEdge.Target.Layout.Center;

@@ -58,7 +58,7 @@ namespace W3
     }
 
     /// <summary>Removes the element at <paramref name="index"/> and returns it.</summary>
-    internal static T A7Q<T>(IList<T> list, int index)
+    internal static T TakeAt<T>(IList<T> list, int index)
     {
       T item = list[index];
       list.RemoveAt(index);
@@ -86,7 +86,7 @@ namespace W3
     }
 
     /// <summary>Removes the last element of the list and returns it.</summary>
-    internal static T d7S<T>(zaldaNia.Utils.YList<T> list)
+    internal static T TakeLast<T>(zaldaNia.Utils.YList<T> list)
     {
       return list.PopLast();
     }
@@ -101,7 +101,7 @@ namespace W3
     }
 
     /// <summary>Removes the last element of the list and returns it.</summary>
-    internal static T d7S<T>(IList<T> list)
+    internal static T TakeLast<T>(IList<T> list)
     {
       T last = list[list.Count - 1];
       list.RemoveAt(list.Count - 1);

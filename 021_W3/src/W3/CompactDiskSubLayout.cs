@@ -43,7 +43,7 @@ namespace W3
       compactDiskLayout.ApplyLayoutCore(layoutGraph);
       // The component is recorded only after ApplyLayoutCore, because ComponentInfo reads its
       // partitions and node count from the finished layout.
-      this.components.K3x(new ComponentInfo(this, compactDiskLayout));
+      this.components.Append(new ComponentInfo(this, compactDiskLayout));
 
       // Disconnected nodes are restored before the outer ring is measured, so the radius is
       // computed with them back in the graph.
@@ -82,7 +82,7 @@ namespace W3
         // For ray-like labels every inner ring is ordered as well; the loop stops before the last
         // partition because the outer ring was already handled.
         order = new PositionAwareHorizontalLabelCalculator(graph, distance, center, this.nodeSizes, false);
-        for (int i = 0; i < partitions.S3H() - 1; ++i)
+        for (int i = 0; i < partitions.Size() - 1; ++i)
         {
           YList<Node> componentNodes = component.GetPartition(i);
           order.ApplyForLayer(componentNodes);
@@ -92,9 +92,9 @@ namespace W3
 
     internal void ArrangeComponents(double distance)
     {
-      for (int i = 0; i < this.components.S3H(); ++i)
+      for (int i = 0; i < this.components.Size(); ++i)
       {
-        ComponentInfo component = this.components.G39(i);
+        ComponentInfo component = this.components.Get(i);
 
         this.ArrangeComponent(component, distance);
       }
@@ -212,7 +212,7 @@ namespace W3
 
       internal YList<Node> GetPartition(int index)
       {
-        return this.partitions.G39(index);
+        return this.partitions.Get(index);
       }
 
       public ArrayList<YList<Node>> Partitions
@@ -228,9 +228,9 @@ namespace W3
 
       public PointD? CalculateCenter()
       {
-        if (this.partitions != null && this.partitions.S3H() > 0)
+        if (this.partitions != null && this.partitions.Size() > 0)
         {
-          YList<Node> nodes = this.partitions.G39(0);
+          YList<Node> nodes = this.partitions.Get(0);
           double sumX = 0;
           double sumY = 0;
           // If the first partition is empty, the center falls back to the origin (0, 0).
@@ -255,9 +255,9 @@ namespace W3
       {
         get
         {
-          if (this.partitions != null && this.partitions.S3H() > 0)
+          if (this.partitions != null && this.partitions.Size() > 0)
           {
-            return this.partitions.G39(this.partitions.S3H() - 1);
+            return this.partitions.Get(this.partitions.Size() - 1);
           }
           return null;
         }

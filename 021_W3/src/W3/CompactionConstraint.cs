@@ -33,8 +33,8 @@ namespace W3
 
     internal Node V2km() => target;
 
-    internal int y2k3() => kind;
+    internal int GetKind() => kind;
 
-    internal OrthogonalDirection v2kl() => direction;
+    internal OrthogonalDirection GetDirection() => direction;
   }
 }

@@ -20,13 +20,13 @@ namespace W3
 			this.manager = manager;
 			for (var i = 0; i < nodes.Length; i++)
 			{
-				components.K3x(Block.Create(nodes[i], components.S3H(), manager));
+				components.Append(Block.Create(nodes[i], components.Size(), manager));
 			}
 		}
 		
 		private Block GetComponent(int index)
 		{
-			return components.G39(index);
+			return components.Get(index);
 		}
 		
 		internal void SplitComponents(OXMW splitEdges, double threshold)
@@ -37,10 +37,10 @@ namespace W3
 			var parts = new ArrayList<Block>(2);
 			// The bound is re-read on every pass because splitting appends two components and
 			// removes one, so the count grows by one per split.
-			for (var i = 0; i < components.S3H(); i++)
+			for (var i = 0; i < components.Size(); i++)
 			{
 				// set instance variables to current components
-				var edge = components.G39(i).FindMinLagrangeMultiplier();
+				var edge = components.Get(i).FindMinLagrangeMultiplier();
 				if (edge != null && edge.GetLagrangeMultiplier() < threshold)
 				{
 					// The component is read before splitting so that the old component can still
@@ -49,16 +49,16 @@ namespace W3
 					// split on edge
 					Block.Split(edge, parts, manager);
 					// add new components to list
-					AddComponent(parts.G39(0));
+					AddComponent(parts.Get(0));
 					// Both parts are added before the old component is removed, because removal
 					// moves the last entry into the freed slot and the new parts must already be
 					// in the list.
-					AddComponent(parts.G39(1));
+					AddComponent(parts.Get(1));
 					RemoveComponent(component);
 					splitEdges.Add(edge);
 					// The parts list is cleared so that the next split fills indices 0 and 1
 					// again.
-					parts.k3i();
+					parts.ClearAll();
 				}
 			}
 		}
@@ -73,7 +73,7 @@ namespace W3
 			// source side passes it negated because the direction is reversed.
 			var offset = target.GetOffset() - source.GetOffset() - edge.GetGap();
 			// On equal sizes the target component is merged into the source component.
-			if (sourceComponent.GetVariables().S3H() < targetComponent.GetVariables().S3H())
+			if (sourceComponent.GetVariables().Size() < targetComponent.GetVariables().Size())
 			{
 				// merge the smaller component into the bigger one
 				targetComponent.Merge(sourceComponent, edge, offset);
@@ -91,15 +91,15 @@ namespace W3
 		{
 			// The stored index must equal the list position, because removal uses it to find the
 			// slot to fill.
-			component.SetId(components.S3H());
-			components.K3x(component);
+			component.SetId(components.Size());
+			components.Append(component);
 		}
 
 		// remove a component from the list of all components and the manager
 		internal void RemoveComponent(Block component)
 		{
 			// get last element in list
-			var last = GetComponent(components.S3H() - 1);
+			var last = GetComponent(components.Size() - 1);
 			// move last component to the given index to fill gap in list
 			ListOps.RemoveLast<Block>(components);
 			// When the removed component was already last, dropping the tail is enough; otherwise
@@ -117,9 +117,9 @@ namespace W3
 		// delete all the virtual bends in all components
 		private void DeleteVirtualBends()
 		{
-			for (var i = 0; i < components.S3H(); i++)
+			for (var i = 0; i < components.Size(); i++)
 			{
-				components.G39(i).RecomputePosition();
+				components.Get(i).RecomputePosition();
 			}
 		}
 		
@@ -128,7 +128,7 @@ namespace W3
 		{
 			// The result is a double although it counts bends.
 			double total = 0;
-			for (var i = 0; i < components.S3H(); i++)
+			for (var i = 0; i < components.Size(); i++)
 			{
 				total += GetComponent(i).Cost();
 			}

@@ -755,7 +755,7 @@ namespace W3
                 // they never get conflicts or intersection flags.
                 if (labelCandidate.Layout.Width > 0.0 && labelCandidate.Layout.Height > 0.0)
                 {
-                    EdgeLabelVariable edgeLabelItem = labelCandidate.wg01() as EdgeLabelVariable;
+                    EdgeLabelVariable edgeLabelItem = labelCandidate.GetOwner() as EdgeLabelVariable;
                     if (edgeLabelItem != null)
                     {
                         Edge edge2 = edgeLabelItem.Edge;
@@ -775,7 +775,7 @@ namespace W3
                     }
                     else
                     {
-                        NodeLabelVariable nodeLabelItem = labelCandidate.wg01() as NodeLabelVariable;
+                        NodeLabelVariable nodeLabelItem = labelCandidate.GetOwner() as NodeLabelVariable;
                         if (nodeLabelItem != null)
                         {
                             Node node3 = nodeLabelItem.Node;
@@ -868,7 +868,7 @@ namespace W3
                 return;
             }
 
-            double weight = LabelOverlapMeasures.ggBc(candidate1.Layout, candidate2.Layout);
+            double weight = LabelOverlapMeasures.GetBoxOverlapArea(candidate1.Layout, candidate2.Layout);
             Ag6G[edge] = weight;
         }
 
@@ -902,7 +902,7 @@ namespace W3
                 SgIq.AddNodeOverlap(labelCandidate, node, nodeBox);
             }
             else
-            if (labelCandidate.wg01() is EdgeLabelVariable edgeLabelItem)
+            if (labelCandidate.GetOwner() is EdgeLabelVariable edgeLabelItem)
             {
                 Edge edge = edgeLabelItem.Edge;
                 // The box is shrunk by 0.001 so that an edge path merely touching the group border
@@ -936,7 +936,7 @@ namespace W3
                 SgIq.AddLabelOverlap(labelCandidate, orientedBounds, nodeBox);
             }
             else
-            if (labelCandidate.wg01() is EdgeLabelVariable edgeLabelItem)
+            if (labelCandidate.GetOwner() is EdgeLabelVariable edgeLabelItem)
             {
                 Edge edge = edgeLabelItem.Edge;
                 if (!IntersectsPath(Enlarge(nodeBox, -0.001), edge))
@@ -972,7 +972,7 @@ namespace W3
         /// <param name="edge">The potentially overlapping edge.</param>
         internal void Ig6x([NotNull] LabelCandidate labelCandidate, object _, [NotNull] Edge edge, [NotNull] LineSegment eSegment)
         {
-            if (labelCandidate.wg01() is EdgeLabelVariable edgeLabelItem)
+            if (labelCandidate.GetOwner() is EdgeLabelVariable edgeLabelItem)
             {
                 Edge ownerEdge = edgeLabelItem.Edge;
                 if (ownerEdge == edge)
@@ -1136,7 +1136,7 @@ namespace W3
                 return planeObject;
             }
 
-            public OverlapFeatureKind py81()
+            public OverlapFeatureKind GetFeature()
             {
                 return feature;
             }
@@ -1193,12 +1193,12 @@ namespace W3
                 OverlapCandidate secondItem = (OverlapCandidate)second;
                 OverlapCandidate labelItem = null;
                 OverlapCandidate otherItem = null;
-                if (firstItem.py81() == OverlapFeatureKind.rgZH)
+                if (firstItem.GetFeature() == OverlapFeatureKind.rgZH)
                 {
                     labelItem = firstItem;
                     otherItem = secondItem;
                 }
-                else if (secondItem.py81() == OverlapFeatureKind.rgZH)
+                else if (secondItem.GetFeature() == OverlapFeatureKind.rgZH)
                 {
                     labelItem = secondItem;
                     otherItem = firstItem;
@@ -1207,7 +1207,7 @@ namespace W3
                 if (labelItem != null)
                 {
                     LabelCandidate labelCandidate = labelItem.wy8u();
-                    if (otherItem.py81() == OverlapFeatureKind.mgZU)
+                    if (otherItem.GetFeature() == OverlapFeatureKind.mgZU)
                     {
                         // A node that owns the label counts only as an owner intersection. Only
                         // foreign nodes are registered as conflicts or as near-overlaps through
@@ -1234,7 +1234,7 @@ namespace W3
                             }
                         }
                     }
-                    else if (otherItem.py81() == OverlapFeatureKind.qgZK)
+                    else if (otherItem.GetFeature() == OverlapFeatureKind.qgZK)
                     {
                         if (labelItem.hy8A() != null && labelItem.hy8A() != otherItem.hy8A())
                         {
@@ -1243,7 +1243,7 @@ namespace W3
                     }
                     else
                     {
-                        if (otherItem.py81() == OverlapFeatureKind.rgZH)
+                        if (otherItem.GetFeature() == OverlapFeatureKind.rgZH)
                         {
                             LabelCandidate labelCandidate2 = otherItem.wy8u();
                             Node node = algorithm.tg6J[labelCandidate];
@@ -1264,7 +1264,7 @@ namespace W3
                         }
                         else
                         {
-                            if (otherItem.py81() == OverlapFeatureKind.TgZb)
+                            if (otherItem.GetFeature() == OverlapFeatureKind.TgZb)
                             {
                                 LineSegment eSegment = (LineSegment)otherItem.uy83();
                                 if (RectangleOps.IntersectsSegment(labelCandidate.Layout, eSegment, 0.001))
@@ -1274,7 +1274,7 @@ namespace W3
                             }
                             else
                             {
-                                if (otherItem.py81() == OverlapFeatureKind.igZa)
+                                if (otherItem.GetFeature() == OverlapFeatureKind.igZa)
                                 {
                                     RectD bounds2 = otherItem.uy83().Bounds;
                                     if (bounds2.Intersects(labelCandidate.Layout, 0.001))
@@ -1284,7 +1284,7 @@ namespace W3
                                 }
                                 else
                                 {
-                                    if (otherItem.py81() == OverlapFeatureKind.DgZ9)
+                                    if (otherItem.GetFeature() == OverlapFeatureKind.DgZ9)
                                     {
                                         RectD bounds3 = otherItem.uy83().Bounds;
                                         if (bounds3.Intersects(labelCandidate.Layout, 0.001))

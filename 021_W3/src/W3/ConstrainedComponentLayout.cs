@@ -50,7 +50,7 @@ namespace W3
 			// the reference for the shift.
 			for (int i = 0; i < componentCount; i++) _components[i].UpdateBounds();
 			var comps = new ArrayList<IConstraintLayoutNode>(_components.Length);
-			for (int i = 0; i < _components.Length; i++) comps.K3x(_components[i]);
+			for (int i = 0; i < _components.Length; i++) comps.Append(_components[i]);
 			_egsolver = new ConstraintLayouter().QXuP<IConstraintLayoutNode>(comps);
 			// The constraint data is read only if at least one constraint was added; otherwise the
 			// solver runs with components only.
@@ -89,11 +89,11 @@ namespace W3
 		{
 			IMapper<Node, IComparable> nodesByComponent = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, IComparable>();
 			var nodes = _unionFind.GetDisjointSets();
-			for (var i = 0; i < nodes.S3H(); i++)
+			for (var i = 0; i < nodes.Size(); i++)
 			{
-				var comp = nodes.G39(i);
-				for (var j = 0; j < comp.S3H(); j++)
-					foreach (zaldaNia.Layout.Graph.Node node in comp.G39(j).Nodes)
+				var comp = nodes.Get(i);
+				for (var j = 0; j < comp.Size(); j++)
+					foreach (zaldaNia.Layout.Graph.Node node in comp.Get(j).Nodes)
 						nodesByComponent[node] = i;
 			}
 			return nodesByComponent;
@@ -106,7 +106,7 @@ namespace W3
 		/// </summary>
 		private void divideComponents()
 		{
-			if (_constraints.S3H() <= 0) return;
+			if (_constraints.Size() <= 0) return;
 			// Once area constraints exist, the final plain ComponentLayout pass is skipped so it
 			// does not move components out of their areas.
 			isSpreadComponents = false;
@@ -116,14 +116,14 @@ namespace W3
 			{
 				int largestLayer = -1;
 				int largestConstraint = -1;
-				for (int cons = 0; cons < _constraints.S3H(); cons++)
+				for (int cons = 0; cons < _constraints.Size(); cons++)
 				{
-					AreaConstraint constraint = _constraints.G39(cons);
+					AreaConstraint constraint = _constraints.Get(cons);
 					int support = constraint.GetNodeCount(dim);
 					if (support > largestLayer)
 					{
 						if (largestConstraint >= 0)
-							_constraints.G39(largestConstraint).SetNodeCount(dim, 0);
+							_constraints.Get(largestConstraint).SetNodeCount(dim, 0);
 						largestLayer = support;
 						largestConstraint = cons;
 					}
@@ -135,9 +135,9 @@ namespace W3
 			}
 			// Apply runs only after all counts are reduced, so each component is bound to at most
 			// one area.
-			for (int i = 0; i < _constraints.S3H(); i++)
+			for (int i = 0; i < _constraints.Size(); i++)
 			{
-				_constraints.G39(i).Apply();
+				_constraints.Get(i).Apply();
 			}
 		}
 		private void copyNodeLayouts()
@@ -161,7 +161,7 @@ namespace W3
 		{
 			public void lNDP(YList<zaldaNia.Layout.Graph.Node> nodes, double x, double y, double width, double height)
 			{
-				_layout._constraints.K3x(new AreaConstraint(_layout, nodes, x, y, width, height));
+				_layout._constraints.Append(new AreaConstraint(_layout, nodes, x, y, width, height));
 			}
 			/// <summary>
 			/// Each component gets a net score: minus one per node in nodes1, plus one per node in
@@ -184,8 +184,8 @@ namespace W3
 				ComponentItem prevComp = null;
 				for (int comp = 0; comp < sups.Length; comp++)
 				{
-					if (sups[comp] < 0) left.K3x(_layout._components[comp]);
-					else if (sups[comp] > 0) right.K3x(_layout._components[comp]);
+					if (sups[comp] < 0) left.Append(_layout._components[comp]);
+					else if (sups[comp] > 0) right.Append(_layout._components[comp]);
 					// Every component with a nonzero score is chained to the previous one, so all
 					// of them end up in one union-find set.
 					if (sups[comp] != 0)
@@ -196,7 +196,7 @@ namespace W3
 					}
 				}
 				// An order is posted only when both sides are non-empty.
-				if (left.S3H() > 0 && right.S3H() > 0) _layout._egsolver.AddSeparationConstraint<IConstraintLayoutNode, IConstraintLayoutNode>(left, right, orientation, distance);
+				if (left.Size() > 0 && right.Size() > 0) _layout._egsolver.AddSeparationConstraint<IConstraintLayoutNode, IConstraintLayoutNode>(left, right, orientation, distance);
 			}
 			/// <summary>
 			/// The remaining constraint kinds concern single nodes and are ignored when whole
@@ -361,7 +361,7 @@ namespace W3
 					if (_nodeCounts[i] > 0)
 					{
 						ArrayList<IConstraintLayoutNode> items = new ArrayList<IConstraintLayoutNode>();
-						items.K3x(_layout._components[i]);
+						items.Append(_layout._components[i]);
 						ConstrainInside(items);
 						// All components placed in the same area are merged into one set.
 						if (previousComponent != null)
@@ -380,7 +380,7 @@ namespace W3
 			private ArrayList<IConstraintLayoutNode> ToList(IConstraintLayoutNode item)
 			{
 				ArrayList<IConstraintLayoutNode> items = new ArrayList<IConstraintLayoutNode>();
-				items.K3x(item);
+				items.Append(item);
 				return items;
 			}
 			public void SetNodeCount(int component, int count)
@@ -449,14 +449,14 @@ namespace W3
 					{
 						set[si] = new ArrayList<ComponentItem>();
 					}
-					set[si].K3x(_layout._components[i]);
+					set[si].Append(_layout._components[i]);
 				}
 				ArrayList<ArrayList<ComponentItem>> ret = new ArrayList<ArrayList<ComponentItem>>();
 				for (int i = 0; i < _size; i++)
 				{
 					if (set[i] != null)
 					{
-						ret.K3x(set[i]);
+						ret.Append(set[i]);
 					}
 				}
 				return ret;

@@ -21,16 +21,16 @@ namespace W3
 		/// Constraints in the order they were registered; pXl3 hands them to the arrangement in
 		/// this same order.
 		/// </summary>
-		protected ArrayList<IArrangementConstraint> RXlD;
+		protected ArrayList<IArrangementConstraint> registeredConstraints;
 		/// <summary>
 		/// Maps each graph node to its wrapper. It is filled by FXlA, so cXlM and eXle only work
 		/// for nodes whose wrapper was added before.
 		/// </summary>
 		private readonly DefaultingHashMap<Node, ConstraintLayoutNodeBase> wrappers;
 		private readonly IMapper<Node, bool> groupFlags;
-		protected ArrayList<ConstraintLayoutNodeBase> qXlJ;
+		protected ArrayList<ConstraintLayoutNodeBase> addedWrappers;
 		protected IMapper<Node, PointD> gXlU;
-		protected LayoutGraph wXln;
+		protected LayoutGraph layoutGraph;
 		private double inLayerDistance;
 		private double betweenLayersDistance;
 		private ConstraintLayouter.IGridCellFilter layoutOption;
@@ -48,11 +48,11 @@ namespace W3
 		/// <param name="groupFlags">the flag that is passed on for each group node, may be <c>null</c>.</param>
 		protected ConstraintCollectingStageBase(LayoutGraph graph, IMapper<Node, PointD> centers, IMapper<Node, bool> groupFlags)
 		{
-			RXlD = new ArrayList<IArrangementConstraint>();
+			registeredConstraints = new ArrayList<IArrangementConstraint>();
 			wrappers = new DefaultingHashMap<Node, ConstraintLayoutNodeBase>();
-			qXlJ = new ArrayList<ConstraintLayoutNodeBase>();
+			addedWrappers = new ArrayList<ConstraintLayoutNodeBase>();
 			gXlU = centers;
-			wXln = graph;
+			layoutGraph = graph;
 			this.groupFlags = groupFlags;
 		}
 
@@ -65,7 +65,7 @@ namespace W3
 			// nothing.
 			if (graph != null)
 			{
-				graph.nX1H(wXln, this);
+				graph.nX1H(layoutGraph, this);
 			}
 		}
 
@@ -157,7 +157,7 @@ namespace W3
 		[SpecialName]
 		public void LNwA(YList<Node> nodes)
 		{
-			RXlD.K3x(new SameLayerConstraint(this, nodes));
+			registeredConstraints.Append(new SameLayerConstraint(this, nodes));
 		}
 
 		/// <summary>
@@ -169,7 +169,7 @@ namespace W3
 		/// </summary>
 		public void xNwE(Node o1, Node o2, double minDistance, ConstraintOrientation orient)
 		{
-			RXlD.K3x(new SequenceConstraint(this, o1, o2, minDistance, orient));
+			registeredConstraints.Append(new SequenceConstraint(this, o1, o2, minDistance, orient));
 		}
 
 		/// <summary>
@@ -177,7 +177,7 @@ namespace W3
 		/// </summary>
 		public virtual void GNDO()
 		{
-			RXlD.K3x(new GridConstraint(wXln));
+			registeredConstraints.Append(new GridConstraint(layoutGraph));
 		}
 
 		/// <summary>
@@ -193,7 +193,7 @@ namespace W3
 		/// </summary>
 		public virtual void lNDP(YList<Node> nodes, double x, double y)
 		{
-			RXlD.K3x(new PositionConstraint(this, nodes, x, y));
+			registeredConstraints.Append(new PositionConstraint(this, nodes, x, y));
 		}
 
 		/// <summary>
@@ -203,7 +203,7 @@ namespace W3
 		{
 			// The area arguments are passed y first, matching the parameter order of
 			// AreaConstraint and of the call it makes.
-			RXlD.K3x(new AreaConstraint(this, nodes, y, x, width, height));
+			registeredConstraints.Append(new AreaConstraint(this, nodes, y, x, width, height));
 		}
 
 		/// <summary>
@@ -212,7 +212,7 @@ namespace W3
 		/// </summary>
 		public void TNwY(YList<Node> f, YList<Node> t, ConstraintOrientation o, double m)
 		{
-			RXlD.K3x(new SeparationConstraint(this, f, t, o, m));
+			registeredConstraints.Append(new SeparationConstraint(this, f, t, o, m));
 		}
 
 		/// <summary>
@@ -220,7 +220,7 @@ namespace W3
 		/// </summary>
 		public virtual void IND8(YList<Node> graphNodes, ConstraintOrientation o)
 		{
-			RXlD.K3x(new OrderConstraint(this, graphNodes, o));
+			registeredConstraints.Append(new OrderConstraint(this, graphNodes, o));
 		}
 
 		/// <summary>
@@ -229,7 +229,7 @@ namespace W3
 		/// </summary>
 		public void IND8(YList<Node> graphNodes, ConstraintOrientation o, double minDist)
 		{
-			RXlD.K3x(new DistanceOrderConstraint(this, graphNodes, o, minDist));
+			registeredConstraints.Append(new DistanceOrderConstraint(this, graphNodes, o, minDist));
 		}
 
 		/// <summary>
@@ -237,7 +237,7 @@ namespace W3
 		/// </summary>
 		public void SNw1(YList<Node> nodes, ConstraintOrientation o)
 		{
-			RXlD.K3x(new EqualDistanceConstraint(this, nodes, o));
+			registeredConstraints.Append(new EqualDistanceConstraint(this, nodes, o));
 		}
 
 		/// <summary>
@@ -245,7 +245,7 @@ namespace W3
 		/// </summary>
 		public void GNwl(YList<Node> graphNodes, ConstraintOrientation o)
 		{
-			RXlD.K3x(new RelativePositionConstraint(this, graphNodes, o));
+			registeredConstraints.Append(new RelativePositionConstraint(this, graphNodes, o));
 		}
 
 		/// <summary>
@@ -257,7 +257,7 @@ namespace W3
 		/// </summary>
 		public void lNwu(YList<Edge> edges, IMapper<Edge, Nullable<double>> preferredOrientations)
 		{
-			RXlD.K3x(new EdgeDirectionConstraint(this, edges, preferredOrientations));
+			registeredConstraints.Append(new EdgeDirectionConstraint(this, edges, preferredOrientations));
 		}
 
 		/// <summary>
@@ -265,7 +265,7 @@ namespace W3
 		/// </summary>
 		public virtual void xNDx(YList<Node> graphNodes, ConstraintOrientation o)
 		{
-			RXlD.K3x(new AlignmentConstraint(this, graphNodes, o));
+			registeredConstraints.Append(new AlignmentConstraint(this, graphNodes, o));
 		}
 
 		/// <summary>
@@ -274,7 +274,7 @@ namespace W3
 		/// </summary>
 		public virtual void xNDx(YList<Node> graphNodes, ConstraintOrientation orient, double offset)
 		{
-			RXlD.K3x(new OffsetAlignmentConstraint(this, graphNodes, orient, offset));
+			registeredConstraints.Append(new OffsetAlignmentConstraint(this, graphNodes, orient, offset));
 		}
 
 		/// <summary>
@@ -282,7 +282,7 @@ namespace W3
 		/// </summary>
 		protected void FXlA(ConstraintLayoutNodeBase layout)
 		{
-			qXlJ.K3x(layout);
+			addedWrappers.Append(layout);
 			// Only wrappers that report a node are added to the lookup; the others are still
 			// arranged but cannot be reached through cXlM.
 			if (layout.JNww() != null)
@@ -299,18 +299,18 @@ namespace W3
 			int i;
 			// All wrappers must be registered before the grouping pass below, because WNDu and
 			// ConfigureWrappers look them up by node.
-			for (i = 0; i < nodeLayouts.S3H(); i++)
+			for (i = 0; i < nodeLayouts.Size(); i++)
 			{
-				ConstraintLayoutNodeBase layout = (ConstraintLayoutNodeBase)(object)nodeLayouts.G39(i);
+				ConstraintLayoutNodeBase layout = (ConstraintLayoutNodeBase)(object)nodeLayouts.Get(i);
 				FXlA(layout);
 			}
 
-			LayoutGraphGrouping grouping = LayoutGraphGrouping.CreateReadOnlyView(wXln);
+			LayoutGraphGrouping grouping = LayoutGraphGrouping.CreateReadOnlyView(layoutGraph);
 			if (JXlv)
 			{
 				// The nested wrapper structure is built before ConfigureWrappers, which reads it
-				// through DNw9 and tNwv.
-				WNDu(grouping, wXln);
+				// through DNw9 and GetChildren.
+				WNDu(grouping, layoutGraph);
 			}
 
 			ConfigureWrappers(grouping);
@@ -344,20 +344,20 @@ namespace W3
 		{
 			// Every wrapper is prepared with rNwr before the arrangement instance is built from
 			// the wrapper list.
-			for (int i = 0; i < qXlJ.S3H(); i++)
+			for (int i = 0; i < addedWrappers.Size(); i++)
 			{
-				qXlJ.G39(i).rNwr();
+				addedWrappers.Get(i).rNwr();
 			}
 
-			ConstraintLayouter layout = new ConstraintLayouter(wXln.Context.LayoutAbortController).QXuP(qXlJ);
+			ConstraintLayouter layout = new ConstraintLayouter(layoutGraph.Context.LayoutAbortController).QXuP(addedWrappers);
 
 			layout.vXRT(AXlQ());
 
 			// Constraints are handed over one by one through ENDR, so subclasses can intercept or
 			// replace each one.
-			for (int i = 0; i < RXlD.S3H(); i++)
+			for (int i = 0; i < registeredConstraints.Size(); i++)
 			{
-				IArrangementConstraint constraint = RXlD.G39(i);
+				IArrangementConstraint constraint = registeredConstraints.Get(i);
 				ENDR(layout, constraint);
 			}
 
@@ -376,7 +376,7 @@ namespace W3
 		/// </summary>
 		private void ConfigureWrappers(LayoutGraphGrouping grouping)
 		{
-			foreach (Node node in wXln.Nodes)
+			foreach (Node node in layoutGraph.Nodes)
 			{
 				// Only top-level nodes start a descent; ConfigureWrapper recurses into children,
 				// so each node is configured exactly once.
@@ -437,13 +437,13 @@ namespace W3
 		/// </summary>
 		private void ConstrainChildren(GraphNodeLayoutNodeBase group)
 		{
-			ArrayList<IConstraintLayoutNode> children = group.tNwv();
+			ArrayList<IConstraintLayoutNode> children = group.GetChildren();
 			YList<Node> alignMyNodes = new YList<Node>();
 
 			int i;
-			for (i = 0; i < children.S3H(); i++)
+			for (i = 0; i < children.Size(); i++)
 			{
-				IConstraintLayoutNode renderNode = children.G39(i);
+				IConstraintLayoutNode renderNode = children.Get(i);
 
 				// Only children that are themselves GraphNodeLayoutNodeBase wrappers take part; their descendants are
 				// constrained first, and each one contributes the node it wraps.
@@ -535,7 +535,7 @@ namespace W3
 			// constraints depend on.
 			foreach (Node node in nodes)
 			{
-				result.K3x(wrappers[node]);
+				result.Append(wrappers[node]);
 			}
 
 			return result;
@@ -564,9 +564,9 @@ namespace W3
 			double miny = double.MaxValue;
 			double maxy = double.MinValue;
 
-			for (int i = 0; i < nodes.S3H(); i++)
+			for (int i = 0; i < nodes.Size(); i++)
 			{
-				ConstraintLayoutNodeBase n = (ConstraintLayoutNodeBase)(object)nodes.G39(i);
+				ConstraintLayoutNodeBase n = (ConstraintLayoutNodeBase)(object)nodes.Get(i);
 
 				RectD rec = n.CNwD();
 				// Each side is pushed outwards by the wrapper's border value, so group borders

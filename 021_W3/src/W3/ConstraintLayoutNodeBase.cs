@@ -37,22 +37,22 @@ namespace W3
 			return 1.0;
 		}
 
-		public virtual InsetsD zNwM()
+		public virtual InsetsD GetInsets()
 		{
 			return new InsetsD(0.0, 0.0, 0.0, 0.0);
 		}
 
-		public virtual SizeD TNwx()
+		public virtual SizeD GetMinimumSize()
 		{
 			return SizeD.Zero;
 		}
 
-		public ArrayList<IConstraintLayoutNode> tNwv()
+		public ArrayList<IConstraintLayoutNode> GetChildren()
 		{
 			return oXu3;
 		}
 
-		public IConstraintLayoutNode cNwn()
+		public IConstraintLayoutNode GetParent()
 		{
 			return kXuY;
 		}
@@ -134,10 +134,10 @@ namespace W3
 		{
 			if (kXuY != null)
 			{
-				kXuY.oXu3.z3r(this);
+				kXuY.oXu3.RemoveItem(this);
 			}
 			kXuY = parent;
-			parent.oXu3.K3x(this);
+			parent.oXu3.Append(this);
 		}
 	}
 }

@@ -96,9 +96,9 @@ namespace W3
 
         internal ConstraintLayouter QXuP<TNode>(ArrayList<TNode> nodes) where TNode : IConstraintLayoutNode
         {
-            for (int i = 0; i < nodes.S3H(); i++)
+            for (int i = 0; i < nodes.Size(); i++)
             {
-                YXur((IConstraintLayoutNode)nodes.G39(i));
+                YXur((IConstraintLayoutNode)nodes.Get(i));
             }
 
             return this;
@@ -114,9 +114,9 @@ namespace W3
             // A fixed seed makes the random axis choice in tXuK reproducible from run to run.
             random = new SeededRandom(32342L);
 
-            for (int i = 0; i < nodeInfos.S3H(); i++)
+            for (int i = 0; i < nodeInfos.Size(); i++)
             {
-                nodeInfos.G39(i).Initialize(root);
+                nodeInfos.Get(i).Initialize(root);
             }
 
             if (!allowOverlaps)
@@ -137,9 +137,9 @@ namespace W3
         {
             ArrayList<IConstraintLayoutNode[]> overlappingGroups = FindOverlappingGroups();
 
-            for (int i = 0; i < overlappingGroups.S3H(); i++)
+            for (int i = 0; i < overlappingGroups.Size(); i++)
             {
-                var pair = overlappingGroups.G39(i);
+                var pair = overlappingGroups.Get(i);
                 var firstGroup = pair[0];
                 var secondGroup = pair[1];
                 var extremeNodes = new IConstraintLayoutNode[4];
@@ -150,31 +150,31 @@ namespace W3
                 extremeValues[3] = double.MinValue;
                 // The extreme values are shared across both calls, so the four extremes are taken
                 // over the fixed nodes of both groups together.
-                var firstFreeNodes = SplitFixedNodes(firstGroup.tNwv(), extremeNodes, extremeValues);
-                var secondFreeNodes = SplitFixedNodes(secondGroup.tNwv(), extremeNodes, extremeValues);
+                var firstFreeNodes = SplitFixedNodes(firstGroup.GetChildren(), extremeNodes, extremeValues);
+                var secondFreeNodes = SplitFixedNodes(secondGroup.GetChildren(), extremeNodes, extremeValues);
 
                 // If the leftmost and rightmost fixed nodes belong to different groups, the groups
                 // are kept apart horizontally. Otherwise a vertical split is tried. When the same
                 // group holds both extremes on both axes, no constraint is added.
-                if (!ReferenceEquals(extremeNodes[0].cNwn(), extremeNodes[2].cNwn()))
+                if (!ReferenceEquals(extremeNodes[0].GetParent(), extremeNodes[2].GetParent()))
                 {
-                    var leftFreeNodes = ReferenceEquals(extremeNodes[0].cNwn(), firstGroup) ? firstFreeNodes : secondFreeNodes;
-                    var rightFreeNodes = ReferenceEquals(extremeNodes[0].cNwn(), firstGroup) ? secondFreeNodes : firstFreeNodes;
+                    var leftFreeNodes = ReferenceEquals(extremeNodes[0].GetParent(), firstGroup) ? firstFreeNodes : secondFreeNodes;
+                    var rightFreeNodes = ReferenceEquals(extremeNodes[0].GetParent(), firstGroup) ? secondFreeNodes : firstFreeNodes;
                     var leftmost = new ArrayList<IConstraintLayoutNode>();
-                    leftmost.K3x(extremeNodes[0]);
+                    leftmost.Append(extremeNodes[0]);
                     var rightmost = new ArrayList<IConstraintLayoutNode>();
-                    rightmost.K3x(extremeNodes[2]);
+                    rightmost.Append(extremeNodes[2]);
                     this.AddSeparationConstraint(leftFreeNodes, leftmost, ConstraintOrientation.Horizontal, 0d, ConstraintPriority.OPE);
                     this.AddSeparationConstraint(rightmost, rightFreeNodes, ConstraintOrientation.Horizontal, 0d, ConstraintPriority.OPE);
                 }
-                else if (!ReferenceEquals(extremeNodes[1].cNwn(), extremeNodes[3].cNwn()))
+                else if (!ReferenceEquals(extremeNodes[1].GetParent(), extremeNodes[3].GetParent()))
                 {
-                    var topFreeNodes = ReferenceEquals(extremeNodes[1].cNwn(), firstGroup) ? firstFreeNodes : secondFreeNodes;
-                    var bottomFreeNodes = ReferenceEquals(extremeNodes[1].cNwn(), firstGroup) ? secondFreeNodes : firstFreeNodes;
+                    var topFreeNodes = ReferenceEquals(extremeNodes[1].GetParent(), firstGroup) ? firstFreeNodes : secondFreeNodes;
+                    var bottomFreeNodes = ReferenceEquals(extremeNodes[1].GetParent(), firstGroup) ? secondFreeNodes : firstFreeNodes;
                     var topmost = new ArrayList<IConstraintLayoutNode>();
-                    topmost.K3x(extremeNodes[1]);
+                    topmost.Append(extremeNodes[1]);
                     var bottommost = new ArrayList<IConstraintLayoutNode>();
-                    bottommost.K3x(extremeNodes[3]);
+                    bottommost.Append(extremeNodes[3]);
                     this.AddSeparationConstraint(topFreeNodes, topmost, ConstraintOrientation.Vertical, 0d, ConstraintPriority.OPE);
                     this.AddSeparationConstraint(bottommost, bottomFreeNodes, ConstraintOrientation.Vertical, 0d, ConstraintPriority.OPE);
                 }
@@ -186,12 +186,12 @@ namespace W3
             var boxes = new YList<IPlaneObject>();
             MarkGroupOverlaps(root);
 
-            for (int i = 0; i < nodeInfos.S3H(); i++)
+            for (int i = 0; i < nodeInfos.Size(); i++)
             {
-                var info = nodeInfos.G39(i);
+                var info = nodeInfos.Get(i);
 
                 // Only groups that have fixed children get a content box for the overlap search.
-                if (info.children.S3H() > 0 && info.hasFixedChildren)
+                if (info.children.Size() > 0 && info.hasFixedChildren)
                 {
                     boxes.Add(GroupContentBox.CreateForGroup(info, spacingX, spacingY, distanceFactor));
                 }
@@ -206,11 +206,11 @@ namespace W3
         private void MarkGroupOverlaps(IConstraintLayoutNode group)
         {
             var groupInfo = GetInfo(group);
-            var children = group.tNwv();
+            var children = group.GetChildren();
 
-            for (int i = 0; i < children.S3H(); i++)
+            for (int i = 0; i < children.Size(); i++)
             {
-                var child = children.G39(i);
+                var child = children.Get(i);
                 MarkGroupOverlaps(child);
 
                 if (!ReferenceEquals(group, root))
@@ -230,9 +230,9 @@ namespace W3
         private ArrayList<IConstraintLayoutNode> SplitFixedNodes(ArrayList<IConstraintLayoutNode> nodes, IConstraintLayoutNode[] extremeNodes, double[] extremeValues)
         {
             var freeNodes = new ArrayList<IConstraintLayoutNode>();
-            for (int i = 0; i < nodes.S3H(); i++)
+            for (int i = 0; i < nodes.Size(); i++)
             {
-                var node = nodes.G39(i);
+                var node = nodes.Get(i);
 
                 if (node.pNwK())
                 {
@@ -268,7 +268,7 @@ namespace W3
                 }
                 else
                 {
-                    freeNodes.K3x(node);
+                    freeNodes.Append(node);
                 }
             }
 
@@ -277,16 +277,16 @@ namespace W3
 
         private void LayoutGroup(IConstraintLayoutNode group, BlockManager variableBlockManager = null)
         {
-            var children = group.tNwv();
+            var children = group.GetChildren();
 
             // Children are laid out before their group, so group sizes are known when the parent's
             // constraints are built. Once the abort controller fires, no further groups are
             // solved.
-            if (children.S3H() > 0 && (abortController == null || !abortController.Check()))
+            if (children.Size() > 0 && (abortController == null || !abortController.Check()))
             {
-                for (int i = 0; i < children.S3H(); i++)
+                for (int i = 0; i < children.Size(); i++)
                 {
-                    var child = children.G39(i);
+                    var child = children.Get(i);
                     LayoutGroup(child, variableBlockManager);
                 }
 
@@ -294,18 +294,18 @@ namespace W3
                 // after it. This way the arranger sees and changes the current solved positions.
                 if (LXRU() != null)
                 {
-                    for (int i = 0; i < children.S3H(); i++)
+                    for (int i = 0; i < children.Size(); i++)
                     {
-                        var child = children.G39(i);
+                        var child = children.Get(i);
                         var info = GetInfo(child);
                         child.CNwj(new RectD(info.centerX - info.width / 2.0, info.centerY - info.height / 2.0, info.width, info.height));
                     }
 
                     LXRU().Run(children);
 
-                    for (int i = 0; i < children.S3H(); i++)
+                    for (int i = 0; i < children.Size(); i++)
                     {
-                        var child = children.G39(i);
+                        var child = children.Get(i);
                         var info = GetInfo(child);
                         var bounds = child.CNwD();
                         info.centerX = bounds.X + bounds.Width / 2.0;
@@ -318,13 +318,13 @@ namespace W3
                 AddGridConstraints(constraints, children, group);
                 var groupConstraints = CollectConstraints(children, group);
 
-                for (int i = 0; i < groupConstraints.S3H(); i++)
+                for (int i = 0; i < groupConstraints.Size(); i++)
                 {
-                    constraints.w3P(groupConstraints.G39(i).ENDR());
+                    constraints.AppendAll(groupConstraints.Get(i).ENDR());
                 }
 
                 var fixedPositionConstraints = fixedPositionConstraint.ENDR();
-                constraints.w3P(fixedPositionConstraints);
+                constraints.AppendAll(fixedPositionConstraints);
                 var variables = CollectVariables(constraints, children);
                 SortByPriority(constraints);
                 var solver = new Solver(variables, constraints, abortController, 5, variableBlockManager);
@@ -335,12 +335,12 @@ namespace W3
                 // shifted back by the origin's solved value. Example: if originX ends at 3 and a
                 // fixed node's x at 103, the node's center becomes 100, its requested position.
                 // With no fixed children the offset is 0.
-                var offsetX = !fixedPositionConstraints.q3k() ? -fixedPositionConstraint.originX.GetPosition() : 0.0;
-                var offsetY = !fixedPositionConstraints.q3k() ? -fixedPositionConstraint.originY.GetPosition() : 0.0;
+                var offsetX = !fixedPositionConstraints.IsEmpty() ? -fixedPositionConstraint.originX.GetPosition() : 0.0;
+                var offsetY = !fixedPositionConstraints.IsEmpty() ? -fixedPositionConstraint.originY.GetPosition() : 0.0;
 
-                for (int i = 0; i < children.S3H(); i++)
+                for (int i = 0; i < children.Size(); i++)
                 {
-                    var child = children.G39(i);
+                    var child = children.Get(i);
                     var info = GetInfo(child);
                     info.centerX = info.xVariable.GetPosition() + offsetX;
                     info.centerY = info.yVariable.GetPosition() + offsetY;
@@ -351,7 +351,7 @@ namespace W3
                     ResizeGroup(group, children);
                 }
             }
-            else if (children.S3H() > 0 && !ReferenceEquals(group, root) && adjustGroupBounds)
+            else if (children.Size() > 0 && !ReferenceEquals(group, root) && adjustGroupBounds)
             {
                 ResizeGroup(group, children);
             }
@@ -365,12 +365,12 @@ namespace W3
         private FixedPositionConstraint CreateFixedPositionConstraint(IConstraintLayoutNode group)
         {
             var fixedNodes = new ArrayList<IConstraintLayoutNode>();
-            var children = group.tNwv();
+            var children = group.GetChildren();
             var groupInfo = GetInfo(group);
 
-            for (int i = 0; i < children.S3H(); i++)
+            for (int i = 0; i < children.Size(); i++)
             {
-                var child = children.G39(i);
+                var child = children.Get(i);
                 var childInfo = GetInfo(child);
 
                 if (!child.MNw8() && childInfo.isFixed)
@@ -381,7 +381,7 @@ namespace W3
                         groupInfo.hasFixedChildren = true;
                     }
 
-                    fixedNodes.K3x(child);
+                    fixedNodes.Append(child);
                 }
             }
 
@@ -395,19 +395,19 @@ namespace W3
                 return;
             }
 
-            for (int i = 0; i < nodes.S3H(); i++)
+            for (int i = 0; i < nodes.Size(); i++)
             {
-                var node = nodes.G39(i);
+                var node = nodes.Get(i);
                 CheckCellAssignment(node, gridConstraint.cellMapper);
             }
 
             gridConstraint.nodes = nodes;
-            constraints.w3P(gridConstraint.ENDR());
+            constraints.AppendAll(gridConstraint.ENDR());
         }
 
         private void CheckCellAssignment(IConstraintLayoutNode node, IMapper<IConstraintLayoutNode, LayoutGrid.CellDescriptor> cellMapper)
         {
-            if (node.tNwv().S3H() <= 0)
+            if (node.GetChildren().Size() <= 0)
             {
                 return;
             }
@@ -420,7 +420,7 @@ namespace W3
                 throw new ArgumentException("A group node may not span multiple cells.");
             }
 
-            if (node.cNwn() == null)
+            if (node.GetParent() == null)
             {
                 return;
             }
@@ -445,21 +445,21 @@ namespace W3
             var seen = new FYu<LayouterConstraint>();
             var result = new ArrayList<LayouterConstraint>();
 
-            for (int i = 0; i < nodes.S3H(); i++)
+            for (int i = 0; i < nodes.Size(); i++)
             {
-                var node = nodes.G39(i);
+                var node = nodes.Get(i);
                 var nodeConstraints = GetInfo(node).constraints;
 
-                for (int j = 0; j < nodeConstraints.S3H(); j++)
+                for (int j = 0; j < nodeConstraints.Size(); j++)
                 {
-                    var constraint = nodeConstraints.G39(j);
+                    var constraint = nodeConstraints.Get(j);
 
                     // Each constraint is taken once even when several children share it. For
                     // groups where DNw9 is true, only relative-position constraints are kept.
                     if (!seen.JYr(constraint) && (!group.DNw9() || constraint is RelativePositionConstraint))
                     {
                         seen.hYP(constraint);
-                        result.K3x(constraint);
+                        result.Append(constraint);
                     }
                 }
             }
@@ -472,34 +472,34 @@ namespace W3
             var seen = new HashSet<Variable>();
             var variables = new ArrayList<Variable>();
 
-            for (int i = 0; i < constraints.S3H(); i++)
+            for (int i = 0; i < constraints.Size(); i++)
             {
-                var constraint = constraints.G39(i);
+                var constraint = constraints.Get(i);
 
                 if (seen.Add(constraint.GetLeft()))
                 {
-                    variables.K3x(constraint.GetLeft());
+                    variables.Append(constraint.GetLeft());
                 }
 
                 if (seen.Add(constraint.GetRight()))
                 {
-                    variables.K3x(constraint.GetRight());
+                    variables.Append(constraint.GetRight());
                 }
             }
 
-            for (int j = 0; j < nodes.S3H(); j++)
+            for (int j = 0; j < nodes.Size(); j++)
             {
-                var node = nodes.G39(j);
+                var node = nodes.Get(j);
                 var info = GetInfo(node);
 
                 if (seen.Add(info.xVariable))
                 {
-                    variables.K3x(info.xVariable);
+                    variables.Append(info.xVariable);
                 }
 
                 if (seen.Add(info.yVariable))
                 {
-                    variables.K3x(info.yVariable);
+                    variables.Append(info.yVariable);
                 }
             }
 
@@ -514,53 +514,53 @@ namespace W3
             var overlaps = new ArrayList<Constraint>();
             var separations = new ArrayList<Constraint>();
 
-            for (int i = 0; i < constraints.S3H(); i++)
+            for (int i = 0; i < constraints.Size(); i++)
             {
-                var constraint = constraints.G39(i);
+                var constraint = constraints.Get(i);
 
                 switch (constraint.GetPriority())
                 {
                     case ConstraintPriority.PPN:
-                        fixedPositions.K3x(constraint);
+                        fixedPositions.Append(constraint);
 
                         continue;
 
                     case ConstraintPriority.uPL:
-                        bounds.K3x(constraint);
+                        bounds.Append(constraint);
 
                         continue;
 
                     case ConstraintPriority.JPA:
-                        overlaps.K3x(constraint);
+                        overlaps.Append(constraint);
 
                         continue;
 
                     case ConstraintPriority.OPE:
-                        separations.K3x(constraint);
+                        separations.Append(constraint);
 
                         continue;
                 }
 
-                others.K3x(constraint);
+                others.Append(constraint);
             }
 
             // The list is cleared and refilled in place, because the caller passes this same list
             // object on to the solver.
-            constraints.k3i();
-            constraints.w3P(fixedPositions);
-            constraints.w3P(bounds);
-            constraints.w3P(others);
-            constraints.w3P(overlaps);
-            constraints.w3P(separations);
+            constraints.ClearAll();
+            constraints.AppendAll(fixedPositions);
+            constraints.AppendAll(bounds);
+            constraints.AppendAll(others);
+            constraints.AppendAll(overlaps);
+            constraints.AppendAll(separations);
         }
 
         internal ArrayList<IConstraintLayoutNode[]> SXuH(ArrayList<IConstraintLayoutNode> nodes)
         {
             var boxes = new YList<IPlaneObject>();
 
-            for (int i = 0; i < nodes.S3H(); i++)
+            for (int i = 0; i < nodes.Size(); i++)
             {
-                var node = nodes.G39(i);
+                var node = nodes.Get(i);
                 var info = GetInfo(node);
 
                 if (info.checkOverlaps)
@@ -582,10 +582,10 @@ namespace W3
         {
             var constraints = new ArrayList<Constraint>();
 
-            for (int i = 0; i < pairs.S3H(); i++)
+            for (int i = 0; i < pairs.Size(); i++)
             {
-                var firstNode = pairs.G39(i)[0];
-                var secondNode = pairs.G39(i)[1];
+                var firstNode = pairs.Get(i)[0];
+                var secondNode = pairs.Get(i)[1];
                 var first = nodeInfoMap[firstNode];
                 var second = nodeInfoMap[secondNode];
                 var firstTop = first.yVariable.GetPosition() - first.TopExtent();
@@ -685,9 +685,9 @@ namespace W3
             var secondVariable = horizontal ? second.xVariable : second.yVariable;
             var outgoing = firstVariable.GetInConstraints();
 
-            for (int i = 0; i < outgoing.S3H(); i++)
+            for (int i = 0; i < outgoing.Size(); i++)
             {
-                var existing = outgoing.G39(i);
+                var existing = outgoing.Get(i);
 
                 // Both directions are checked. An existing edge first→second or second→first of
                 // type cPY counts as already separating the pair.
@@ -699,9 +699,9 @@ namespace W3
 
             var incoming = firstVariable.GetOutConstraints();
 
-            for (int j = 0; j < incoming.S3H(); j++)
+            for (int j = 0; j < incoming.Size(); j++)
             {
-                var existing = incoming.G39(j);
+                var existing = incoming.Get(j);
 
                 if (existing.GetData() == LayouterConstraintKind.cPY && ReferenceEquals(existing.GetRight(), secondVariable))
                 {
@@ -709,7 +709,7 @@ namespace W3
                 }
             }
 
-            constraints.K3x(pending.Create());
+            constraints.Append(pending.Create());
 
             return true;
         }
@@ -718,7 +718,7 @@ namespace W3
         {
             var info = GetInfo(group);
 
-            if (children.q3k())
+            if (children.IsEmpty())
             {
                 info.boundsWidth = info.width;
                 info.boundsHeight = info.height;
@@ -730,7 +730,7 @@ namespace W3
                 // Value is read without a check because the children list is not empty on this
                 // branch.
                 var contentBounds = GetGroupBounds(children).Value;
-                var bounds = ExpandByInsets(group.zNwM(), contentBounds);
+                var bounds = ExpandByInsets(group.GetInsets(), contentBounds);
                 info.boundsWidth = bounds.Width;
                 info.boundsHeight = bounds.Height;
                 info.boundsCenterX = bounds.X + bounds.Width / 2.0;
@@ -742,25 +742,25 @@ namespace W3
         {
             var info = GetInfo(group);
             var contentBounds = GetBounds(children);
-            var minimumSize = group.TNwx();
+            var minimumSize = group.GetMinimumSize();
 
             if (!info.hasFixedChildren && !group.MNwa())
             {
-                var bounds = ExpandByInsets(group.zNwM(), contentBounds.Value);
+                var bounds = ExpandByInsets(group.GetInsets(), contentBounds.Value);
                 info.width = Math.Max(bounds.Width, minimumSize.Width);
                 info.height = Math.Max(bounds.Height, minimumSize.Height);
             }
             else if (!group.MNwa())
             {
-                var insets = group.zNwM();
+                var insets = group.GetInsets();
                 var width = info.width;
                 var height = info.height;
                 var centerX = info.centerX;
                 var centerY = info.centerY;
 
-                for (int i = 0; i < children.S3H(); i++)
+                for (int i = 0; i < children.Size(); i++)
                 {
-                    var child = children.G39(i);
+                    var child = children.Get(i);
 
                     if (!child.MNw8())
                     {
@@ -792,22 +792,22 @@ namespace W3
 
         private void ApplyLayout(IConstraintLayoutNode group)
         {
-            var children = group.tNwv();
+            var children = group.GetChildren();
 
             if (!ReferenceEquals(group, root))
             {
                 var info = GetInfo(group);
                 var bounds = new RectD(info.centerX - info.width / 2.0, info.centerY - info.height / 2.0, info.width, info.height);
-                var innerBounds = ShrinkByInsets(group.zNwM(), bounds);
+                var innerBounds = ShrinkByInsets(group.GetInsets(), bounds);
 
                 // A group without children always receives its bounds, even when group bounds are
                 // not adjusted.
-                if (adjustGroupBounds || info.children.q3k())
+                if (adjustGroupBounds || info.children.IsEmpty())
                 {
                     group.CNwj(bounds);
                 }
 
-                if (!info.hasFixedChildren && adjustGroupBounds && !group.MNwa() && !children.q3k())
+                if (!info.hasFixedChildren && adjustGroupBounds && !group.MNwa() && !children.IsEmpty())
                 {
                     var contentBounds = GetBounds(children).Value;
                     var contentCenterX = contentBounds.X + contentBounds.Width / 2.0;
@@ -820,9 +820,9 @@ namespace W3
                     // No shift is made when the offset is exactly zero.
                     if (offset.GetX() != 0d || offset.GetY() != 0d)
                     {
-                        for (int i = 0; i < children.S3H(); i++)
+                        for (int i = 0; i < children.Size(); i++)
                         {
-                            var child = children.G39(i);
+                            var child = children.Get(i);
                             var childInfo = GetInfo(child);
                             childInfo.centerX += offset.GetX();
                             childInfo.centerY += offset.GetY();
@@ -831,9 +831,9 @@ namespace W3
                 }
             }
 
-            for (int j = 0; j < children.S3H(); j++)
+            for (int j = 0; j < children.Size(); j++)
             {
-                var child = children.G39(j);
+                var child = children.Get(j);
                 ApplyLayout(child);
             }
         }
@@ -886,9 +886,9 @@ namespace W3
             double maxY = double.MinValue;
             bool found = false;
 
-            for (int i = 0; i < nodes.S3H(); i++)
+            for (int i = 0; i < nodes.Size(); i++)
             {
-                var node = nodes.G39(i);
+                var node = nodes.Get(i);
                 var info = GetInfo(node);
 
                 if (node.MNw8() || (!includeFixedNodes && info.isFixed))
@@ -922,9 +922,9 @@ namespace W3
             double maxY = double.MinValue;
             bool found = false;
 
-            for (int i = 0; i < nodes.S3H(); i++)
+            for (int i = 0; i < nodes.Size(); i++)
             {
-                var node = nodes.G39(i);
+                var node = nodes.Get(i);
                 var info = GetInfo(node);
 
                 if (node.MNw8())
@@ -974,7 +974,7 @@ namespace W3
             CheckAxis(orientation);
             var knownNodes = FilterKnown(nodes);
 
-            for (var info = GetInfo(reference); info == null && !knownNodes.q3k(); info = GetInfo(reference))
+            for (var info = GetInfo(reference); info == null && !knownNodes.IsEmpty(); info = GetInfo(reference))
             {
                 reference = CollectionOps.RemoveLast(knownNodes);
             }
@@ -1149,12 +1149,12 @@ namespace W3
 
             // The user-supplied delimiter nodes must match the grid: one more delimiter than rows
             // or columns. If either list is empty, no grid constraint is set.
-            if (rowDelimiters.S3H() != grid.GetRows().Count + 1)
+            if (rowDelimiters.Size() != grid.GetRows().Count + 1)
             {
                 throw new ArgumentException("The number of row delimiters must be equal to the number of rows in the grid + 1");
             }
 
-            if (columnDelimiters.S3H() != grid.GetColumns().Count + 1)
+            if (columnDelimiters.Size() != grid.GetColumns().Count + 1)
             {
                 throw new ArgumentException("The number of column delimiters must be equal to the number of columns in the grid + 1");
             }
@@ -1192,14 +1192,14 @@ namespace W3
         {
             nodes = this.FilterKnown(nodes);
 
-            for (int i = 0; i < nodeInfos.S3H(); i++)
+            for (int i = 0; i < nodeInfos.Size(); i++)
             {
                 // All nodes are first reset to allow overlaps, so a later call replaces the
                 // earlier selection. An empty selection turns overlap removal off.
-                nodeInfos.G39(i).overlapAllowed = true;
+                nodeInfos.Get(i).overlapAllowed = true;
             }
 
-            if (nodes.S3H() == 0)
+            if (nodes.Size() == 0)
             {
                 allowOverlaps = true;
                 return;
@@ -1207,9 +1207,9 @@ namespace W3
 
             allowOverlaps = false;
 
-            for (int j = 0; j < nodes.S3H(); j++)
+            for (int j = 0; j < nodes.Size(); j++)
             {
-                var info = GetInfo(nodes.G39(j));
+                var info = GetInfo(nodes.Get(j));
                 info.overlapAllowed = false;
             }
         }
@@ -1217,7 +1217,7 @@ namespace W3
         private void AddNode(IConstraintLayoutNode node)
         {
             var info = new NodeInfo(node);
-            nodeInfos.K3x(info);
+            nodeInfos.Append(info);
             nodeInfoMap[node] = info;
         }
 
@@ -1230,13 +1230,13 @@ namespace W3
         {
             var result = new ArrayList<IConstraintLayoutNode>();
 
-            for (int i = 0; i < nodes.S3H(); i++)
+            for (int i = 0; i < nodes.Size(); i++)
             {
-                var node = (IConstraintLayoutNode)nodes.G39(i);
+                var node = (IConstraintLayoutNode)nodes.Get(i);
 
                 if (!IsUnknown(node))
                 {
-                    result.K3x(node);
+                    result.Append(node);
                 }
             }
 
@@ -1257,7 +1257,7 @@ namespace W3
 
         private bool IsEmpty(ArrayList<IConstraintLayoutNode> nodes)
         {
-            return nodes == null || nodes.S3H() == 0;
+            return nodes == null || nodes.Size() == 0;
         }
 
         private void RegisterGroup(LayouterConstraint constraint, ArrayList<IConstraintLayoutNode> nodes)
@@ -1269,7 +1269,7 @@ namespace W3
 
             // The constraint's parent is taken from the first node. Lyzx then accepts the nodes
             // only if all of them share that parent; otherwise nothing is registered.
-            constraint.gyzP(nodes.G39(0));
+            constraint.gyzP(nodes.Get(0));
 
             if (!constraint.Lyzx(nodes))
             {
@@ -1345,7 +1345,7 @@ namespace W3
                 return;
             }
 
-            constraint.gyzP(firstNodes.G39(0));
+            constraint.gyzP(firstNodes.Get(0));
 
             if (!constraint.Lyzx(firstNodes) || !constraint.Lyzx(secondNodes))
             {
@@ -1438,12 +1438,12 @@ namespace W3
 
             public void Initialize(RootNode root)
             {
-                if (node.cNwn() == null)
+                if (node.GetParent() == null)
                 {
                     root.AddChild(node);
                 }
 
-                children = node.tNwv();
+                children = node.GetChildren();
                 var bounds = node.CNwD();
                 centerX = bounds.X + bounds.Width / 2d;
                 centerY = bounds.Y + bounds.Height / 2d;
@@ -1452,7 +1452,7 @@ namespace W3
                 height = bounds.Height;
                 boundsWidth = bounds.Width;
                 boundsHeight = bounds.Height;
-                parent = node.cNwn();
+                parent = node.GetParent();
                 xVariable = new Variable(weight, centerX);
                 yVariable = new Variable(weight, centerY);
                 isFixed = node.pNwK();
@@ -1516,9 +1516,9 @@ namespace W3
                 var result = new ArrayList<Constraint>();
                 var referenceInfo = owner.GetInfo(reference);
 
-                for (int i = 0; i < targets.S3H(); i++)
+                for (int i = 0; i < targets.Size(); i++)
                 {
-                    var target = targets.G39(i);
+                    var target = targets.Get(i);
                     var targetInfo = owner.GetInfo(target);
                     var horizontal = axis == ConstraintOrientation.Horizontal;
                     var referenceVariable = axis == ConstraintOrientation.Horizontal ? referenceInfo.xVariable : referenceInfo.yVariable;
@@ -1530,11 +1530,11 @@ namespace W3
                     // index, so offsets must hold at least as many entries as targets.
                     if (offset >= 0d)
                     {
-                        result.K3x(Constraint.Create(referenceVariable, offset, targetVariable, true));
+                        result.Append(Constraint.Create(referenceVariable, offset, targetVariable, true));
                     }
                     else
                     {
-                        result.K3x(Constraint.Create(targetVariable, -offset, referenceVariable, true));
+                        result.Append(Constraint.Create(targetVariable, -offset, referenceVariable, true));
                     }
                 }
 
@@ -1575,22 +1575,22 @@ namespace W3
                 var result = new ArrayList<Constraint>();
                 // The nodes are sorted in place by their trailing edge, so the stored list itself
                 // is reordered before neighbouring pairs are chained.
-                nodes.C3T(new Comparison<IConstraintLayoutNode>(CompareByEnd));
+                nodes.StableSort(new Comparison<IConstraintLayoutNode>(CompareByEnd));
                 var gap = Math.Max(GetMaximumInsetSum(), minimumGap);
 
                 // The count check guards GetAverageGap against dividing by zero when only one node
                 // is in the list.
-                if (minimumGap < 0d && nodes.S3H() > 1)
+                if (minimumGap < 0d && nodes.Size() > 1)
                 {
                     gap = Math.Max(GetAverageGap(), gap);
                 }
 
-                for (int i = 1; i < nodes.S3H(); i++)
+                for (int i = 1; i < nodes.Size(); i++)
                 {
-                    var previous = nodes.G39(i - 1);
+                    var previous = nodes.Get(i - 1);
                     var previousInfo = owner.GetInfo(previous);
                     var previousVariable = orientation == ConstraintOrientation.Horizontal ? previousInfo.xVariable : previousInfo.yVariable;
-                    var current = nodes.G39(i);
+                    var current = nodes.Get(i);
                     var currentInfo = owner.GetInfo(current);
                     var currentVariable = orientation == ConstraintOrientation.Horizontal ? currentInfo.xVariable : currentInfo.yVariable;
                     var distance = gap;
@@ -1616,17 +1616,17 @@ namespace W3
                     if (owner.distanceFactor == 1d)
                     {
                         var helper = new Variable(0d, 0d);
-                        result.K3x(Constraint.Create(previousVariable, distance, helper, true));
-                        result.K3x(Constraint.Create(currentVariable, 0d, helper));
+                        result.Append(Constraint.Create(previousVariable, distance, helper, true));
+                        result.Append(Constraint.Create(currentVariable, 0d, helper));
                     }
 
                     var separation = Constraint.Create(previousVariable, distance, currentVariable);
                     separation.SetPriority(ConstraintPriority.OPE);
-                    result.K3x(separation);
+                    result.Append(separation);
                 }
 
                 var alignment = new AlignmentConstraint(owner, nodes, orientation);
-                result.w3P(alignment.ENDR());
+                result.AppendAll(alignment.ENDR());
 
                 return result;
             }
@@ -1635,10 +1635,10 @@ namespace W3
             {
                 var maximum = 0d;
 
-                for (int i = 1; i < nodes.S3H(); i++)
+                for (int i = 1; i < nodes.Size(); i++)
                 {
-                    var previous = nodes.G39(i - 1);
-                    var current = nodes.G39(i);
+                    var previous = nodes.Get(i - 1);
+                    var current = nodes.Get(i);
 
                     if (orientation == ConstraintOrientation.Horizontal)
                     {
@@ -1659,9 +1659,9 @@ namespace W3
                 var minimum = double.MaxValue;
                 var maximum = double.MinValue;
 
-                for (int i = 0; i < nodes.S3H(); i++)
+                for (int i = 0; i < nodes.Size(); i++)
                 {
-                    var bounds = nodes.G39(i).CNwD();
+                    var bounds = nodes.Get(i).CNwD();
                     var size = 0d;
 
                     if (orientation == ConstraintOrientation.Horizontal)
@@ -1681,7 +1681,7 @@ namespace W3
                 // The free space along the axis is averaged over the n-1 gaps and clamped at 0
                 // when the nodes overlap. Example: widths 10, 20 and 30 spanning 0..100 give (100
                 // - 0 - 60) / 2 = 20.
-                return Math.Max((maximum - minimum - totalSize) / (nodes.S3H() - 1), 0d);
+                return Math.Max((maximum - minimum - totalSize) / (nodes.Size() - 1), 0d);
             }
 
             public override void mNTa() {}
@@ -1727,10 +1727,10 @@ namespace W3
                 var result = new ArrayList<Constraint>();
                 // The middle node's center must lie at least half its size beyond the first node
                 // and before the second node, on both axes.
-                result.K3x(Constraint.Create(firstInfo.xVariable, middleInfo.width / 2d, middleInfo.xVariable, strict));
-                result.K3x(Constraint.Create(firstInfo.yVariable, middleInfo.height / 2d, middleInfo.yVariable, strict));
-                result.K3x(Constraint.Create(middleInfo.xVariable, middleInfo.width / 2d, secondInfo.xVariable, strict));
-                result.K3x(Constraint.Create(middleInfo.yVariable, middleInfo.height / 2d, secondInfo.yVariable, strict));
+                result.Append(Constraint.Create(firstInfo.xVariable, middleInfo.width / 2d, middleInfo.xVariable, strict));
+                result.Append(Constraint.Create(firstInfo.yVariable, middleInfo.height / 2d, middleInfo.yVariable, strict));
+                result.Append(Constraint.Create(middleInfo.xVariable, middleInfo.width / 2d, secondInfo.xVariable, strict));
+                result.Append(Constraint.Create(middleInfo.yVariable, middleInfo.height / 2d, secondInfo.yVariable, strict));
 
                 return result;
             }
@@ -1768,35 +1768,35 @@ namespace W3
             {
                 var result = new ArrayList<Constraint>();
 
-                if (firstNodes.S3H() == 1 || secondNodes.S3H() == 1)
+                if (firstNodes.Size() == 1 || secondNodes.Size() == 1)
                 {
-                    var singleFirst = firstNodes.S3H() == 1;
-                    var single = singleFirst ? firstNodes.G39(0) : secondNodes.G39(0);
+                    var singleFirst = firstNodes.Size() == 1;
+                    var single = singleFirst ? firstNodes.Get(0) : secondNodes.Get(0);
                     var singleInfo = owner.GetInfo(single);
                     var singleVariable = orientation == ConstraintOrientation.Horizontal ? singleInfo.xVariable : singleInfo.yVariable;
                     var singleExtent = GetExtent(singleInfo, singleFirst);
                     var others = singleFirst ? secondNodes : firstNodes;
 
-                    for (int i = 0; i < others.S3H(); i++)
+                    for (int i = 0; i < others.Size(); i++)
                     {
-                        var other = others.G39(i);
-                        result.K3x(CreateSingleConstraint(singleVariable, singleExtent, other, singleFirst));
+                        var other = others.Get(i);
+                        result.Append(CreateSingleConstraint(singleVariable, singleExtent, other, singleFirst));
                     }
                 }
                 else
                 {
                     var midline = new Variable(0d, 0d);
 
-                    for (int j = 0; j < firstNodes.S3H(); j++)
+                    for (int j = 0; j < firstNodes.Size(); j++)
                     {
-                        var node = firstNodes.G39(j);
-                        result.K3x(CreateMidlineConstraint(midline, node, true));
+                        var node = firstNodes.Get(j);
+                        result.Append(CreateMidlineConstraint(midline, node, true));
                     }
 
-                    for (int k = 0; k < secondNodes.S3H(); k++)
+                    for (int k = 0; k < secondNodes.Size(); k++)
                     {
-                        var node = secondNodes.G39(k);
-                        result.K3x(CreateMidlineConstraint(midline, node, false));
+                        var node = secondNodes.Get(k);
+                        result.Append(CreateMidlineConstraint(midline, node, false));
                     }
                 }
 
@@ -1930,7 +1930,7 @@ namespace W3
                 // The gap between the two sibling ancestors is adjusted so the distance holds
                 // between the original nodes. Example: the source 15 right of its ancestor's
                 // content center and the target 5 left of its own give 15 + distance + 5.
-                result.K3x(Constraint.Create(sourceVariable, sourceOffset + distance + targetOffset, targetVariable));
+                result.Append(Constraint.Create(sourceVariable, sourceOffset + distance + targetOffset, targetVariable));
 
                 return result;
             }
@@ -1939,11 +1939,11 @@ namespace W3
             {
                 var minimum = double.MaxValue;
                 var maximum = double.MinValue;
-                var children = group.tNwv();
+                var children = group.GetChildren();
 
-                for (int i = 0; i < children.S3H(); i++)
+                for (int i = 0; i < children.Size(); i++)
                 {
-                    var info = owner.GetInfo(children.G39(i));
+                    var info = owner.GetInfo(children.Get(i));
                     minimum = Math.Min(minimum, horizontal ? info.boundsCenterX - info.boundsWidth * 0.5 : info.boundsCenterY - info.boundsHeight * 0.5);
                     maximum = Math.Max(maximum, horizontal ? info.boundsCenterX + info.boundsWidth * 0.5 : info.boundsCenterY + info.boundsHeight * 0.5);
                 }
@@ -1963,7 +1963,7 @@ namespace W3
             {
                 // If the two nodes are the same or already siblings, they are their own ancestors
                 // and no offset is needed.
-                if (ReferenceEquals(source, target) || ReferenceEquals(source.cNwn(), target.cNwn()))
+                if (ReferenceEquals(source, target) || ReferenceEquals(source.GetParent(), target.GetParent()))
                 {
                     sourceAncestor = source;
                     targetAncestor = target;
@@ -1974,7 +1974,7 @@ namespace W3
                 var sourceAncestors = new ArrayList<IConstraintLayoutNode>();
                 var ancestorSet = new HashSet<IConstraintLayoutNode>();
 
-                if (source.cNwn() == null)
+                if (source.GetParent() == null)
                 {
                     sourceAncestor = source;
                 }
@@ -1982,9 +1982,9 @@ namespace W3
                 {
                     var ancestor = source;
 
-                    while (ancestor.cNwn() != null)
+                    while (ancestor.GetParent() != null)
                     {
-                        ancestor = ancestor.cNwn();
+                        ancestor = ancestor.GetParent();
 
                         if (ReferenceEquals(ancestor, target))
                         {
@@ -1992,19 +1992,19 @@ namespace W3
                         }
 
                         ancestorSet.Add(ancestor);
-                        sourceAncestors.K3x(ancestor);
+                        sourceAncestors.Append(ancestor);
                     }
                 }
 
                 // The null entry stands for the level above the topmost ancestor. Because of it, a
                 // common parent of null, meaning both chains end at top level, is still found in
                 // the loop below.
-                sourceAncestors.K3x(null);
+                sourceAncestors.Append(null);
                 var current = target;
 
-                for (; current.cNwn() != null; )
+                for (; current.GetParent() != null; )
                 {
-                    var parent = current.cNwn();
+                    var parent = current.GetParent();
 
                     if (ReferenceEquals(parent, source))
                     {
@@ -2022,18 +2022,18 @@ namespace W3
                 }
 
                 targetAncestor = current;
-                var commonAncestor = targetAncestor.cNwn();
+                var commonAncestor = targetAncestor.GetParent();
 
-                for (int i = 0; i < sourceAncestors.S3H(); i++)
+                for (int i = 0; i < sourceAncestors.Size(); i++)
                 {
-                    if (!ReferenceEquals(sourceAncestors.G39(i), commonAncestor))
+                    if (!ReferenceEquals(sourceAncestors.Get(i), commonAncestor))
                     {
                         continue;
                     }
 
                     // The source-side sibling is the entry just before the common ancestor in the
                     // chain. Index 0 means the source itself is a direct child of it.
-                    sourceAncestor = i == 0 ? source : sourceAncestors.G39(i - 1);
+                    sourceAncestor = i == 0 ? source : sourceAncestors.Get(i - 1);
                 }
 
                 return true;
@@ -2083,19 +2083,19 @@ namespace W3
             {
                 var result = new ArrayList<Constraint>();
 
-                if (nodes.q3k())
+                if (nodes.IsEmpty())
                 {
                     return result;
                 }
 
-                var first = nodes.G39(0);
+                var first = nodes.Get(0);
 
                 // Every node is aligned against the first one, so n nodes yield n-1 constraints.
                 // An empty list yields none.
-                for (int i = 1; i < nodes.S3H(); i++)
+                for (int i = 1; i < nodes.Size(); i++)
                 {
-                    var node = nodes.G39(i);
-                    result.K3x(Align(first, node));
+                    var node = nodes.Get(i);
+                    result.Append(Align(first, node));
                 }
 
                 return result;
@@ -2105,14 +2105,14 @@ namespace W3
             {
                 var result = new ArrayList<Constraint>();
 
-                if (nodes.q3k())
+                if (nodes.IsEmpty())
                 {
                     return result;
                 }
 
                 var lower = new Variable(0d, 0d);
                 var upper = new Variable(0d, 0d);
-                var first = nodes.G39(0);
+                var first = nodes.Get(0);
 
                 // A horizontal alignment puts nodes on one row, so it works on y; a vertical
                 // alignment works on x.
@@ -2121,14 +2121,14 @@ namespace W3
                 // The window borders lie half the range on each side of the first node. The other
                 // nodes are kept between the two borders. Example: range 40 with the first node at
                 // y = 100 gives lower ≤ 80 and upper ≥ 120.
-                result.K3x(Constraint.Create(lower, range / 2d, firstVariable, true));
-                result.K3x(Constraint.Create(firstVariable, range / 2d, upper, true));
+                result.Append(Constraint.Create(lower, range / 2d, firstVariable, true));
+                result.Append(Constraint.Create(firstVariable, range / 2d, upper, true));
 
-                for (int i = 1; i < nodes.S3H(); i++)
+                for (int i = 1; i < nodes.Size(); i++)
                 {
-                    var node = nodes.G39(i);
-                    result.K3x(Bound(node, true, lower, upper));
-                    result.K3x(Bound(node, false, lower, upper));
+                    var node = nodes.Get(i);
+                    result.Append(Bound(node, true, lower, upper));
+                    result.Append(Bound(node, false, lower, upper));
                 }
 
                 return result;
@@ -2204,11 +2204,11 @@ namespace W3
                 var end = new Variable(fixedPosition ? 1000000d : 0d, position);
                 // Together with the border constraints, the node bounds lie within start..end, and
                 // the band spans size from start to end.
-                result.K3x(Constraint.Create(start, size, end, true));
+                result.Append(Constraint.Create(start, size, end, true));
 
-                for (int i = 0; i < nodes.S3H(); i++)
+                for (int i = 0; i < nodes.Size(); i++)
                 {
-                    var node = nodes.G39(i);
+                    var node = nodes.Get(i);
                     var info = owner.GetInfo(node);
                     // A horizontal band is a horizontal strip, so it limits the y coordinates. Its
                     // leading and trailing sides use the top and bottom extents.
@@ -2216,11 +2216,11 @@ namespace W3
                     var leadingExtent = orientation == ConstraintOrientation.Horizontal ? info.TopExtent() : info.LeftExtent();
                     var leading = Constraint.Create(start, leadingExtent, variable);
                     leading.SetPriority(priority);
-                    result.K3x(leading);
+                    result.Append(leading);
                     var trailingExtent = orientation == ConstraintOrientation.Horizontal ? info.BottomExtent() : info.RightExtent();
                     var trailing = Constraint.Create(variable, trailingExtent, end);
                     trailing.SetPriority(priority);
-                    result.K3x(trailing);
+                    result.Append(trailing);
                 }
 
                 return result;
@@ -2251,11 +2251,11 @@ namespace W3
             {
                 var result = new ArrayList<Constraint>();
 
-                for (int i = 0; i < nodes.S3H() - 1; i++)
+                for (int i = 0; i < nodes.Size() - 1; i++)
                 {
-                    var node = nodes.G39(i);
-                    var next = nodes.G39(i + 1);
-                    result.K3x(CreateOrder(node, next));
+                    var node = nodes.Get(i);
+                    var next = nodes.Get(i + 1);
+                    result.Append(CreateOrder(node, next));
                 }
 
                 return result;
@@ -2306,9 +2306,9 @@ namespace W3
             {
                 var result = new ArrayList<Constraint>();
 
-                for (int i = 0; i < nodes.S3H(); i++)
+                for (int i = 0; i < nodes.Size(); i++)
                 {
-                    var node = nodes.G39(i);
+                    var node = nodes.Get(i);
                     var info = owner.GetInfo(node);
 
                     // The gap passed to Constraint.Create is kept non-negative by swapping the operand order
@@ -2324,8 +2324,8 @@ namespace W3
 
                     horizontal.SetPriority(ConstraintPriority.PPN);
                     vertical.SetPriority(ConstraintPriority.PPN);
-                    result.K3x(horizontal);
-                    result.K3x(vertical);
+                    result.Append(horizontal);
+                    result.Append(vertical);
                 }
 
                 return result;
@@ -2401,18 +2401,18 @@ namespace W3
                     return GetConstraints();
                 }
 
-                rowVariables = new Variable[rowDelimiters.S3H()];
+                rowVariables = new Variable[rowDelimiters.Size()];
 
-                for (int j = 0; j < rowDelimiters.S3H(); j++)
+                for (int j = 0; j < rowDelimiters.Size(); j++)
                 {
-                    rowVariables[j] = owner.GetInfo(rowDelimiters.G39(j)).yVariable;
+                    rowVariables[j] = owner.GetInfo(rowDelimiters.Get(j)).yVariable;
                 }
 
-                columnVariables = new Variable[columnDelimiters.S3H()];
+                columnVariables = new Variable[columnDelimiters.Size()];
 
-                for (int k = 0; k < columnDelimiters.S3H(); k++)
+                for (int k = 0; k < columnDelimiters.Size(); k++)
                 {
-                    columnVariables[k] = owner.GetInfo(columnDelimiters.G39(k)).xVariable;
+                    columnVariables[k] = owner.GetInfo(columnDelimiters.Get(k)).xVariable;
                 }
 
                 AddRowConstraints(grid);
@@ -2452,7 +2452,7 @@ namespace W3
 
                     var constraint = Constraint.Create(rowVariables[index], height, rowVariables[index + 1]);
                     constraint.SetPriority(ConstraintPriority.uPL);
-                    GetConstraints().K3x(constraint);
+                    GetConstraints().Append(constraint);
                 }
 
                 return total;
@@ -2484,7 +2484,7 @@ namespace W3
 
                     var constraint = Constraint.Create(columnVariables[index], width, columnVariables[index + 1]);
                     constraint.SetPriority(ConstraintPriority.uPL);
-                    GetConstraints().K3x(constraint);
+                    GetConstraints().Append(constraint);
                 }
 
                 return total;
@@ -2562,13 +2562,13 @@ namespace W3
 
             private void AddNodeConstraints(ArrayList<IConstraintLayoutNode> gridNodes, IMapper<IConstraintLayoutNode, LayoutGrid.CellDescriptor> mapper)
             {
-                for (int i = 0; i < gridNodes.S3H(); i++)
+                for (int i = 0; i < gridNodes.Size(); i++)
                 {
-                    var node = gridNodes.G39(i);
+                    var node = gridNodes.Get(i);
 
                     // Only nodes without a parent are tied to grid cells here. Nested nodes follow
                     // their group, and CheckCellAssignment requires them to share its cell.
-                    if (!ReferenceEquals(node.cNwn(), null))
+                    if (!ReferenceEquals(node.GetParent(), null))
                     {
                         continue;
                     }
@@ -2589,15 +2589,15 @@ namespace W3
                     // added to the node's own extents.
                     var top = rowVariables[firstRow.Index];
                     var bottom = rowVariables[lastRow.Index + 1];
-                    GetConstraints().K3x(Constraint.Create(top, firstRow.TopPadding + info.TopExtent(), info.yVariable));
-                    GetConstraints().K3x(Constraint.Create(info.yVariable, lastRow.BottomPadding + info.BottomExtent(), bottom));
+                    GetConstraints().Append(Constraint.Create(top, firstRow.TopPadding + info.TopExtent(), info.yVariable));
+                    GetConstraints().Append(Constraint.Create(info.yVariable, lastRow.BottomPadding + info.BottomExtent(), bottom));
                     var columnRange = GetColumnRange(descriptor);
                     var firstColumn = columnRange[0];
                     var lastColumn = columnRange[1];
                     var left = columnVariables[firstColumn.Index];
                     var right = columnVariables[lastColumn.Index + 1];
-                    GetConstraints().K3x(Constraint.Create(left, firstColumn.LeftPadding + info.LeftExtent(), info.xVariable));
-                    GetConstraints().K3x(Constraint.Create(info.xVariable, lastColumn.RightPadding + info.RightExtent(), right));
+                    GetConstraints().Append(Constraint.Create(left, firstColumn.LeftPadding + info.LeftExtent(), info.xVariable));
+                    GetConstraints().Append(Constraint.Create(info.xVariable, lastColumn.RightPadding + info.RightExtent(), right));
                 }
             }
 
@@ -2613,8 +2613,8 @@ namespace W3
                 upper.SetPriority(ConstraintPriority.uPL);
                 var lower = Constraint.Create(rowCenter, halfHeight, rowVariables[rowVariables.Length - 1]);
                 lower.SetPriority(ConstraintPriority.uPL);
-                GetConstraints().K3x(upper);
-                GetConstraints().K3x(lower);
+                GetConstraints().Append(upper);
+                GetConstraints().Append(lower);
             }
 
             private void CenterColumns(double halfWidth)
@@ -2627,8 +2627,8 @@ namespace W3
                 leftHalf.SetPriority(ConstraintPriority.uPL);
                 var rightHalf = Constraint.Create(columnCenter, halfWidth, columnVariables[columnVariables.Length - 1]);
                 rightHalf.SetPriority(ConstraintPriority.uPL);
-                GetConstraints().K3x(leftHalf);
-                GetConstraints().K3x(rightHalf);
+                GetConstraints().Append(leftHalf);
+                GetConstraints().Append(rightHalf);
             }
 
             internal ArrayList<Constraint> GetConstraints()
@@ -2714,16 +2714,16 @@ namespace W3
                                : nodeInfo.TopExtent()
                                + otherInfo.BottomExtent()) + distance;
 
-                result.K3x(Constraint.Create(start, leadingDistance, nodeVariable, true));
+                result.Append(Constraint.Create(start, leadingDistance, nodeVariable, true));
 
                 var trailingDistance = (orientation == ConstraintOrientation.Horizontal
                                 ? nodeInfo.RightExtent() + otherInfo.LeftExtent()
                                 : nodeInfo.BottomExtent()
                                 + otherInfo.TopExtent()) + distance;
 
-                result.K3x(Constraint.Create(nodeVariable, trailingDistance, end, true));
-                result.K3x(Constraint.Create(start, 0d, otherVariable));
-                result.K3x(Constraint.Create(otherVariable, 0d, end));
+                result.Append(Constraint.Create(nodeVariable, trailingDistance, end, true));
+                result.Append(Constraint.Create(start, 0d, otherVariable));
+                result.Append(Constraint.Create(otherVariable, 0d, end));
 
                 return result;
             }
@@ -2808,7 +2808,7 @@ namespace W3
                     return;
                 }
 
-                GetPairs().K3x(new[]
+                GetPairs().Append(new[]
                            {
                                    firstNode,
                                    secondNode
@@ -2911,17 +2911,17 @@ namespace W3
 
             internal static RectD ComputeContentBounds(NodeInfo info, double marginX, double marginY, double factor)
             {
-                var children = info.node.tNwv();
-                var first = children.G39(0);
+                var children = info.node.GetChildren();
+                var first = children.Get(0);
                 var bounds = first.CNwD();
                 var left = bounds.X - first.qNwG();
                 var right = bounds.X + bounds.Width + first.HNwo();
                 var top = bounds.Y - first.FNwi();
                 var bottom = bounds.Y + bounds.Height + first.ENwQ();
 
-                for (int i = 1; i < children.S3H(); i++)
+                for (int i = 1; i < children.Size(); i++)
                 {
-                    bounds = children.G39(i).CNwD();
+                    bounds = children.Get(i).CNwD();
                     // The insets of the first child are used for the bounds of every child.
                     left = Math.Min(left, bounds.X - first.qNwG());
                     top = Math.Min(top, bounds.Y - first.FNwi());
@@ -2950,9 +2950,9 @@ namespace W3
 
             internal bool Lyzx(ArrayList<IConstraintLayoutNode> nodes)
             {
-                for (int i = 0; i < nodes.S3H(); i++)
+                for (int i = 0; i < nodes.Size(); i++)
                 {
-                    var node = nodes.G39(i);
+                    var node = nodes.Get(i);
 
                     if (!ayz8(node))
                     {
@@ -2965,7 +2965,7 @@ namespace W3
 
             internal bool ayz8(IConstraintLayoutNode node)
             {
-                if (!ReferenceEquals(node.cNwn(), jyzo))
+                if (!ReferenceEquals(node.GetParent(), jyzo))
                 {
                     return false;
                 }
@@ -2975,19 +2975,19 @@ namespace W3
 
             public void gyzP(IConstraintLayoutNode node)
             {
-                jyzo = node.cNwn();
+                jyzo = node.GetParent();
             }
 
             internal void PyzO(IConstraintLayoutNode node)
             {
-                owner.GetInfo(node).constraints.K3x(this);
+                owner.GetInfo(node).constraints.Append(this);
             }
 
             internal void Byzr(ArrayList<IConstraintLayoutNode> nodes)
             {
-                for (int i = 0; i < nodes.S3H(); i++)
+                for (int i = 0; i < nodes.Size(); i++)
                 {
-                    PyzO(nodes.G39(i));
+                    PyzO(nodes.Get(i));
                 }
             }
 
@@ -3003,7 +3003,7 @@ namespace W3
 
             public void AddChild(IConstraintLayoutNode child)
             {
-                children.K3x(child);
+                children.Append(child);
             }
 
             public RectD CNwD()
@@ -3013,12 +3013,12 @@ namespace W3
                 return new RectD(0d, 0d, 8.988465674311579E+307, 8.988465674311579E+307);
             }
 
-            public InsetsD zNwM()
+            public InsetsD GetInsets()
             {
                 return new InsetsD(0d, 0d, 0d, 0d);
             }
 
-            public SizeD TNwx()
+            public SizeD GetMinimumSize()
             {
                 return SizeD.Zero;
             }
@@ -3050,12 +3050,12 @@ namespace W3
                 return 0d;
             }
 
-            public IConstraintLayoutNode cNwn()
+            public IConstraintLayoutNode GetParent()
             {
                 return null;
             }
 
-            public ArrayList<IConstraintLayoutNode> tNwv()
+            public ArrayList<IConstraintLayoutNode> GetChildren()
             {
                 return children;
             }
@@ -3130,9 +3130,9 @@ namespace W3
                     solver.AddConstraints(owner.tXuK(pairs));
                 }
 
-                for (int i = 0; i < constraints.S3H(); i++)
+                for (int i = 0; i < constraints.Size(); i++)
                 {
-                    constraints.G39(i).mNTa();
+                    constraints.Get(i).mNTa();
                 }
 
                 solver.ResetUnsatisfiableConstraints();

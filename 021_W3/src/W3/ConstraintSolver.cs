@@ -40,24 +40,24 @@ namespace W3
 		internal static Constraint Create(Variable left, double gap, Variable right, LayouterConstraintKind data)
 		{
 			Constraint constraint = new Constraint(left, gap, right, data);
-			left.GetOutConstraints().K3x(constraint);
-			right.GetInConstraints().K3x(constraint);
+			left.GetOutConstraints().Append(constraint);
+			right.GetInConstraints().Append(constraint);
 			return constraint;
 		}
 
 		internal static Constraint Create(Variable left, double gap, Variable right)
 		{
 			Constraint constraint = new Constraint(left, gap, right);
-			left.GetOutConstraints().K3x(constraint);
-			right.GetInConstraints().K3x(constraint);
+			left.GetOutConstraints().Append(constraint);
+			right.GetInConstraints().Append(constraint);
 			return constraint;
 		}
 
 		internal static Constraint Create(Variable left, double gap, Variable right, bool equality)
 		{
 			Constraint constraint = new Constraint(left, gap, right, equality);
-			left.GetOutConstraints().K3x(constraint);
-			right.GetInConstraints().K3x(constraint);
+			left.GetOutConstraints().Append(constraint);
+			right.GetInConstraints().Append(constraint);
 			return constraint;
 		}
 
@@ -292,16 +292,16 @@ namespace W3
 		{
 			blockManager = variableBlockManager;
 			this.abortController = abortController;
-			this.variables = new Variable[variables.S3H()];
-			this.constraints = new Constraint[constraints.S3H()];
+			this.variables = new Variable[variables.Size()];
+			this.constraints = new Constraint[constraints.Size()];
 			unsatisfiableConstraints = new ArrayList<Constraint>();
-			for (int i = 0; i < variables.S3H(); i++)
+			for (int i = 0; i < variables.Size(); i++)
 			{
-				this.variables[i] = variables.G39(i);
+				this.variables[i] = variables.Get(i);
 			}
-			for (int j = 0; j < constraints.S3H(); j++)
+			for (int j = 0; j < constraints.Size(); j++)
 			{
-				Constraint constraint = constraints.G39(j);
+				Constraint constraint = constraints.Get(j);
 				this.constraints[j] = constraint;
 			}
 			this.maxIterations = maxIterations;
@@ -340,7 +340,7 @@ namespace W3
 		internal void InitializeQueue()
 		{
 			queue = new ConstraintQueues.PriorityConstraintQueue();
-			unsatisfiableConstraints.k3i();
+			unsatisfiableConstraints.ClearAll();
 			for (int i = 0; i < constraints.Length; i++)
 			{
 				Constraint constraint = constraints[i];
@@ -383,7 +383,7 @@ namespace W3
 					if (leftBlock.CanReach(constraint.GetRight(), constraint.GetLeft()))
 					{
 						constraint.SetUnsatisfiable(true);
-						unsatisfiableConstraints.K3x(constraint);
+						unsatisfiableConstraints.Append(constraint);
 						constraint = GetNextConstraint();
 						continue;
 					}
@@ -392,18 +392,18 @@ namespace W3
 					Constraint splitConstraint = leftBlock.SplitBetween(constraint, splitBlocks, blockManager);
 					if (splitConstraint != null)
 					{
-						blocks.AddComponent(splitBlocks.G39(0));
-						blocks.AddComponent(splitBlocks.G39(1));
+						blocks.AddComponent(splitBlocks.Get(0));
+						blocks.AddComponent(splitBlocks.Get(1));
 						blocks.RemoveComponent(leftBlock);
 						// The constraint split off becomes inactive, so it goes back into the
 						// queue to be checked again later.
 						queue.Add(splitConstraint);
-						splitBlocks.k3i();
+						splitBlocks.ClearAll();
 					}
 					else
 					{
 						constraint.SetUnsatisfiable(true);
-						unsatisfiableConstraints.K3x(constraint);
+						unsatisfiableConstraints.Append(constraint);
 						constraint = GetNextConstraint();
 						continue;
 					}
@@ -425,13 +425,13 @@ namespace W3
 
 		internal void ResetUnsatisfiableConstraints()
 		{
-			for (int i = 0; i < unsatisfiableConstraints.S3H(); i++)
+			for (int i = 0; i < unsatisfiableConstraints.Size(); i++)
 			{
-				Constraint constraint = unsatisfiableConstraints.G39(i);
+				Constraint constraint = unsatisfiableConstraints.Get(i);
 				constraint.SetUnsatisfiable(false);
 				queue.Add(constraint);
 			}
-			unsatisfiableConstraints.k3i();
+			unsatisfiableConstraints.ClearAll();
 		}
 
 		internal Constraint GetNextConstraint()
@@ -441,13 +441,13 @@ namespace W3
 
 		internal void AddConstraints(ArrayList<Constraint> newConstraints)
 		{
-			if (newConstraints.S3H() == 0)
+			if (newConstraints.Size() == 0)
 			{
 				return;
 			}
-			for (int i = 0; i < newConstraints.S3H(); i++)
+			for (int i = 0; i < newConstraints.Size(); i++)
 			{
-				Constraint constraint = newConstraints.G39(i);
+				Constraint constraint = newConstraints.Get(i);
 				// A variable gets a block only once Solve has built the blocks, so constraints can
 				// be added only after that.
 				if (constraint.left.block == null || constraint.right.block == null)
@@ -554,8 +554,8 @@ namespace W3
 		{
 			// The item starts at key MaxValue as the last leaf, and DecreaseKey then sifts it up
 			// to its real key.
-			HeapItem item = new HeapItem(this, double.MaxValue, value, items.S3H());
-			items.K3x(item);
+			HeapItem item = new HeapItem(this, double.MaxValue, value, items.Size());
+			items.Append(item);
 			DecreaseKey(item, key);
 			return item;
 		}
@@ -628,7 +628,7 @@ namespace W3
 			HeapItem min = GetMin();
 			// Swaps the root with the last item, drops the new tail, then sifts down the item now
 			// at the root.
-			HeapItem last = items.G39(items.S3H() - 1);
+			HeapItem last = items.Get(items.Size() - 1);
 			Swap(min, last);
 			CollectionOps.RemoveLast(items);
 			SiftDown(last);
@@ -637,27 +637,27 @@ namespace W3
 
 		public HeapItem GetRightChild(HeapItem item)
 		{
-			if (RightChildIndex(item.GetIndex()) >= items.S3H())
+			if (RightChildIndex(item.GetIndex()) >= items.Size())
 			{
 				return null;
 			}
-			return items.G39(RightChildIndex(item.GetIndex()));
+			return items.Get(RightChildIndex(item.GetIndex()));
 		}
 
 		public HeapItem GetLeftChild(HeapItem item)
 		{
-			if (LeftChildIndex(item.GetIndex()) >= items.S3H())
+			if (LeftChildIndex(item.GetIndex()) >= items.Size())
 			{
 				return null;
 			}
-			return items.G39(LeftChildIndex(item.GetIndex()));
+			return items.Get(LeftChildIndex(item.GetIndex()));
 		}
 
 		public HeapItem GetRoot()
 		{
-			if (!items.q3k())
+			if (!items.IsEmpty())
 			{
-				return items.G39(0);
+				return items.Get(0);
 			}
 			return null;
 		}
@@ -668,7 +668,7 @@ namespace W3
 			{
 				return null;
 			}
-			return items.G39(ParentIndex(item.GetIndex()));
+			return items.Get(ParentIndex(item.GetIndex()));
 		}
 
 		private int LeftChildIndex(int index)
@@ -733,12 +733,12 @@ namespace W3
 
 		public int Size()
 		{
-			return items.S3H();
+			return items.Size();
 		}
 
 		public HeapItem GetItem(int index)
 		{
-			return items.G39(index);
+			return items.Get(index);
 		}
 
 		public Heap()
@@ -833,28 +833,28 @@ namespace W3
 
 		internal void VisitNeighbors(Variable exclude, IConstraintVisitor visitor)
 		{
-			for (int i = 0; i < inConstraints.S3H(); i++)
+			for (int i = 0; i < inConstraints.Size(); i++)
 			{
-				Constraint constraint = inConstraints.G39(i);
+				Constraint constraint = inConstraints.Get(i);
 				VisitIfActive(exclude, visitor, constraint, constraint.GetLeft());
 			}
-			for (int j = 0; j < outConstraints.S3H(); j++)
+			for (int j = 0; j < outConstraints.Size(); j++)
 			{
-				Constraint constraint = outConstraints.G39(j);
+				Constraint constraint = outConstraints.Get(j);
 				VisitIfActive(exclude, visitor, constraint, constraint.GetRight());
 			}
 		}
 
 		internal void VisitNeighborsReversed(Variable exclude, IConstraintVisitor visitor)
 		{
-			for (int i = outConstraints.S3H() - 1; i >= 0; i--)
+			for (int i = outConstraints.Size() - 1; i >= 0; i--)
 			{
-				Constraint constraint = outConstraints.G39(i);
+				Constraint constraint = outConstraints.Get(i);
 				VisitIfActive(exclude, visitor, constraint, constraint.GetRight());
 			}
-			for (int j = inConstraints.S3H() - 1; j >= 0; j--)
+			for (int j = inConstraints.Size() - 1; j >= 0; j--)
 			{
-				Constraint constraint = inConstraints.G39(j);
+				Constraint constraint = inConstraints.Get(j);
 				VisitIfActive(exclude, visitor, constraint, constraint.GetLeft());
 			}
 		}
@@ -914,7 +914,7 @@ namespace W3
 		internal void AddVariable(Variable variable)
 		{
 			variable.SetBlock(this);
-			variables.K3x(variable);
+			variables.Append(variable);
 			accumulator.Add(variable);
 			position = accumulator.ComputePosition();
 		}
@@ -926,20 +926,20 @@ namespace W3
 
 		private void UpdateHeapKeys()
 		{
-			for (int i = 0; i < variables.S3H(); i++)
+			for (int i = 0; i < variables.Size(); i++)
 			{
-				Variable variable = variables.G39(i);
-				for (int j = 0; j < variable.outConstraints.S3H(); j++)
+				Variable variable = variables.Get(i);
+				for (int j = 0; j < variable.outConstraints.Size(); j++)
 				{
-					Constraint constraint = variable.outConstraints.G39(j);
+					Constraint constraint = variable.outConstraints.Get(j);
 					if (constraint.heapItem != null)
 					{
 						constraint.heapItem.UpdateKey(constraint.Slack());
 					}
 				}
-				for (int k = 0; k < variable.inConstraints.S3H(); k++)
+				for (int k = 0; k < variable.inConstraints.Size(); k++)
 				{
-					Constraint constraint = variable.inConstraints.G39(k);
+					Constraint constraint = variable.inConstraints.Get(k);
 					if (constraint.heapItem != null)
 					{
 						constraint.heapItem.UpdateKey(constraint.Slack());
@@ -956,9 +956,9 @@ namespace W3
 		internal void Merge(Block other, Constraint constraint, double distance)
 		{
 			constraint.SetActive(true);
-			for (int i = 0; i < other.variables.S3H(); i++)
+			for (int i = 0; i < other.variables.Size(); i++)
 			{
-				Variable variable = other.variables.G39(i);
+				Variable variable = other.variables.Get(i);
 				variable.SetOffset(variable.GetOffset() + distance);
 				AddVariable(variable);
 			}
@@ -971,8 +971,8 @@ namespace W3
 			constraint.SetActive(false);
 			Block leftBlock = BuildBlock(constraint.GetLeft(), manager);
 			Block rightBlock = BuildBlock(constraint.GetRight(), manager);
-			result.K3x(leftBlock);
-			result.K3x(rightBlock);
+			result.Append(leftBlock);
+			result.Append(rightBlock);
 			leftBlock.UpdateHeapKeys();
 			rightBlock.UpdateHeapKeys();
 		}
@@ -993,8 +993,8 @@ namespace W3
 		private void Populate(Variable root)
 		{
 			TreeFrame rootFrame = new TreeFrame(null, null, root, null);
-			pending.K3x(rootFrame);
-			while (!pending.q3k())
+			pending.Append(rootFrame);
+			while (!pending.IsEmpty())
 			{
 				TreeFrame frame = CollectionOps.RemoveLast(pending);
 				if (frame != rootFrame)
@@ -1021,18 +1021,18 @@ namespace W3
 		private void ComputeLagrangeMultipliers(Variable root, Variable.IConstraintVisitor postVisitor)
 		{
 			TreeFrame rootFrame = new TreeFrame(null, null, root, null);
-			pending.K3x(rootFrame);
-			while (!pending.q3k())
+			pending.Append(rootFrame);
+			while (!pending.IsEmpty())
 			{
 				TreeFrame frame = CollectionOps.RemoveLast(pending);
 				if (frame != rootFrame)
 				{
-					postOrder.K3x(frame);
+					postOrder.Append(frame);
 				}
 				treeVisitor.current = frame;
 				frame.variable.VisitNeighbors(frame.parentVariable, treeVisitor);
 			}
-			while (!postOrder.q3k())
+			while (!postOrder.IsEmpty())
 			{
 				TreeFrame frame = CollectionOps.RemoveLast(postOrder);
 				TreeFrame parent = frame.parent;
@@ -1058,7 +1058,7 @@ namespace W3
 		internal Constraint FindMinLagrangeMultiplier()
 		{
 			minMultiplierVisitor.result = null;
-			ComputeLagrangeMultipliers(variables.G39(0), minMultiplierVisitor);
+			ComputeLagrangeMultipliers(variables.Get(0), minMultiplierVisitor);
 			return minMultiplierVisitor.result;
 		}
 
@@ -1073,20 +1073,20 @@ namespace W3
 		private void VisitPath(Variable from, Variable to, Variable.IConstraintVisitor visitor)
 		{
 			TreeFrame rootFrame = new TreeFrame(null, null, from, null);
-			pending.K3x(rootFrame);
+			pending.Append(rootFrame);
 			pathSearchVisitor.found = null;
 			// Stops expanding frames once the target is found. Leftover pending frames are then
 			// cleared so the shared list starts empty next time.
-			while (!pending.q3k() && pathSearchVisitor.found == null)
+			while (!pending.IsEmpty() && pathSearchVisitor.found == null)
 			{
 				TreeFrame frame = CollectionOps.RemoveLast(pending);
 				pathSearchVisitor.current = frame;
 				pathSearchVisitor.target = to;
 				frame.variable.VisitNeighbors(frame.parentVariable, pathSearchVisitor);
 			}
-			if (!pending.q3k())
+			if (!pending.IsEmpty())
 			{
-				pending.k3i();
+				pending.ClearAll();
 			}
 			if (pathSearchVisitor.found != null)
 			{
@@ -1108,9 +1108,9 @@ namespace W3
 			{
 				return true;
 			}
-			for (int i = 0; i < from.GetOutConstraints().S3H(); i++)
+			for (int i = 0; i < from.GetOutConstraints().Size(); i++)
 			{
-				Constraint constraint = from.GetOutConstraints().G39(i);
+				Constraint constraint = from.GetOutConstraints().Get(i);
 				if (constraint.IsActive() && CanReach(constraint.GetRight(), to))
 				{
 					return true;
@@ -1122,9 +1122,9 @@ namespace W3
 		internal double Cost()
 		{
 			double cost = 0d;
-			for (int i = 0; i < variables.S3H(); i++)
+			for (int i = 0; i < variables.Size(); i++)
 			{
-				Variable variable = variables.G39(i);
+				Variable variable = variables.Get(i);
 				double deviation = variable.GetPosition() - variable.GetDesiredPosition();
 				cost += deviation * deviation * variable.GetWeight();
 			}
@@ -1135,9 +1135,9 @@ namespace W3
 		{
 			// All sums are cleared first, because Add only accumulates.
 			accumulator.weightedOffsetSum = (accumulator.weightedDesiredSum = (accumulator.totalWeight = 0d));
-			for (int i = 0; i < variables.S3H(); i++)
+			for (int i = 0; i < variables.Size(); i++)
 			{
-				accumulator.Add(variables.G39(i));
+				accumulator.Add(variables.Get(i));
 			}
 			position = accumulator.ComputePosition();
 			UpdateHeapKeys();
@@ -1158,12 +1158,12 @@ namespace W3
 
 		internal void Reset()
 		{
-			variables.k3i();
+			variables.ClearAll();
 			id = -1;
 			position = 0d;
 			accumulator.Reset();
-			postOrder.k3i();
-			pending.k3i();
+			postOrder.ClearAll();
+			pending.ClearAll();
 			offsetVisitor.Reset();
 			treeVisitor.Reset();
 			minMultiplierVisitor.Reset();
@@ -1183,7 +1183,7 @@ namespace W3
 			public void Visit(Constraint constraint, Variable neighbor)
 			{
 				TreeFrame frame = new TreeFrame(current, current.variable, neighbor, constraint);
-				block.pending.K3x(frame);
+				block.pending.Append(frame);
 				bool isRight = constraint.GetRight().Equals(neighbor);
 				double gap = constraint.GetGap();
 				neighbor.SetOffset(current.variable.GetOffset() + (isRight ? gap : (-gap)));
@@ -1228,7 +1228,7 @@ namespace W3
 
 			public void Visit(Constraint constraint, Variable neighbor)
 			{
-				block.pending.K3x(new TreeFrame(current, current.variable, neighbor, constraint));
+				block.pending.Append(new TreeFrame(current, current.variable, neighbor, constraint));
 			}
 
 			public void Reset()
@@ -1292,7 +1292,7 @@ namespace W3
 				if (found == null)
 				{
 					TreeFrame frame = new TreeFrame(current, current.variable, neighbor, constraint);
-					block.pending.K3x(frame);
+					block.pending.Append(frame);
 					if (neighbor == target)
 					{
 						found = frame;

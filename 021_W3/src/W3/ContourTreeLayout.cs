@@ -171,7 +171,7 @@ namespace W3
                         // 60 and 3 children give offsets -20, 0 and 20.
                         double delta = node2.Layout.Width / node2.OutDegree;
                         double xoffset = -node2.Layout.Width / 2 + delta / 2;
-                        for (Edge edge = node2.aX3P; edge != null; edge = edge.Next) {
+                        for (Edge edge = node2.FirstOutEdge; edge != null; edge = edge.Next) {
                             edge.SourcePortOffset = new zaldaNia.Geometry.PointD(xoffset, node2.Layout.Height / 2);
                             edge.TargetPortOffset = new zaldaNia.Geometry.PointD(0, -edge.Target.Layout.Height / 2);
                             xoffset += delta;
@@ -229,7 +229,7 @@ namespace W3
                     maxLevel = l;
                 }
 
-                foreach (Node child in level.nX3k) {
+                foreach (Node child in level.Successors) {
                     int childLevel = l + 1;
                     levelMap[child] = childLevel;
                     nodesPerLevel[childLevel].AddLast(child);
@@ -252,7 +252,7 @@ namespace W3
 
             while (todo.tRP != 0) {
                 Node parent = (Node)todo.Pop();
-                foreach (Node child in parent.nX3k) {
+                foreach (Node child in parent.Successors) {
                     NodeOffset offset = offsets[child];
                     child.Layout.SetCenter(parent.Layout.CenterX + offset.Distance, child.Layout.CenterY);
                     todo.Push(child);
@@ -279,7 +279,7 @@ namespace W3
                     if (rootedTree.BsT(treeNode)) {
                         offsets[treeNode] = new NodeOffset(treeNode);
                     } else {
-                        var children = new YList<Node>(treeNode.pXE4());
+                        var children = new YList<Node>(treeNode.GetSuccessorCursor());
                         NodeOffset offset = offsets[children.First];
                         var newOffset = new NodeOffset(offset.Left, offset.Right, 0);
                         if (children.Count == 1) {
@@ -363,7 +363,7 @@ namespace W3
                     }
                 } else {
                     Node currentNode = todo.First;
-                    foreach (Node aktChild in currentNode.nX3k) {
+                    foreach (Node aktChild in currentNode.Successors) {
                         todo.Push(aktChild);
                     }
 

@@ -51,7 +51,7 @@ namespace W3
 
 		private void LinkSegmentEnds(AxisSegments segments, AxisSegments crossSegments)
 		{
-			foreach (AxisSegment segment in segments.c26O())
+			foreach (AxisSegment segment in segments.GetSegments())
 			{
 				// A segment is assumed to contain at least one node, because the cursor's current
 				// node is read right away.
@@ -72,17 +72,17 @@ namespace W3
 			int total = 0;
 			foreach (Edge edge in data.GetGraph().Edges)
 			{
-				if (data.GetFirstDirection(edge).N2qb(OrthogonalDirection.Right))
+				if (data.GetFirstDirection(edge).IsSameAs(OrthogonalDirection.Right))
 				{
 					AxisSegment source = horizontal.W26N(edge.Source);
 					AxisSegment target = horizontal.W26N(edge.Target);
-					total += target.a2CE() - source.a2CE();
+					total += target.GetCoordinate() - source.GetCoordinate();
 				}
-				if (data.GetFirstDirection(edge).N2qb(OrthogonalDirection.Down))
+				if (data.GetFirstDirection(edge).IsSameAs(OrthogonalDirection.Down))
 				{
 					AxisSegment source = vertical.W26N(edge.Source);
 					AxisSegment target = vertical.W26N(edge.Target);
-					total += target.a2CE() - source.a2CE();
+					total += target.GetCoordinate() - source.GetCoordinate();
 				}
 			}
 			return total;

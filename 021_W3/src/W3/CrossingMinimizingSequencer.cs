@@ -166,7 +166,7 @@ namespace W3
                             // Neighbour lists must be refreshed for the current order before swaps
                             // are evaluated, otherwise the crossing deltas would use stale
                             // positions.
-                            HierarchicalLayoutUtil.e7tg(layer, layoutData, layoutData.TargetPortComparison, layoutData.SourcePortComparison);
+                            HierarchicalLayoutUtil.SortIncidentEdges(layer, layoutData, layoutData.TargetPortComparison, layoutData.SourcePortComparison);
                             TransposeResult layerResult = TransposeLayer(i, layer, true, true);
                             // Only the last transposed layer decides whether another pass runs. An
                             // earlier layer that changed does not by itself force a repeat.
@@ -189,7 +189,7 @@ namespace W3
                     if (incrementalNodes[j] != null)
                     {
                         YList<Node> layer2 = layoutData.Layers[j];
-                        HierarchicalLayoutUtil.e7tg(layer2, layoutData, layoutData.TargetPortComparison, layoutData.SourcePortComparison);
+                        HierarchicalLayoutUtil.SortIncidentEdges(layer2, layoutData, layoutData.TargetPortComparison, layoutData.SourcePortComparison);
                         TransposeResult layerResult2 = TransposeLayer(j, layer2, true, true);
                         changed2 = (layerResult2 & TransposeResult.F7tu) != 0;
                         result |= layerResult2;
@@ -462,7 +462,7 @@ namespace W3
             groupingSupport = graph.Context.GetData<GroupingSupport>(HierarchicalLayoutCore.GroupingSupportDataKey);
             sequenceConstraints = graph.Context.GetData<IHierarchicalConstraintSupport>(W3.LayoutDataKeys.CoreConstraintSupportDataKey);
             swapFilter = i7fV.Get(graph);
-            layerListener = RecursiveEdgeSupport.s7Hp(graph);
+            layerListener = RecursiveEdgeSupport.GetInstance(graph);
             blockHandler = BusBundleHandler.getFrom(graph);
             currentContext = context;
             IMapper<Node, bool> incrementalMapper = graph.Context.GetItemData<bool>(HierarchicalLayoutCore.IncrementalNodesDataKey);
@@ -488,7 +488,7 @@ namespace W3
             // The budget is the smaller of the abort controller's remaining time and the
             // configured maximum.
             availableMilliseconds = ((remainingTime < maximumDuration) ? remainingTime.TotalMilliseconds : maximumDuration.TotalMilliseconds);
-            layoutData = HierarchicalLayoutUtil.a7cZ(graph, context, w7Vf(), false);
+            layoutData = HierarchicalLayoutUtil.CreateSequencingData(graph, context, w7Vf(), false);
             crossingCounter = new LayerCrossingCounter(layoutData, GetEdgePairWeight);
             if (sequenceConstraints != null)
             {
@@ -968,11 +968,11 @@ namespace W3
 
             if (fromAbove)
             {
-                HierarchicalLayoutUtil.e7tg(layer, layoutData, layoutData.TargetPortComparison, null);
+                HierarchicalLayoutUtil.SortIncidentEdges(layer, layoutData, layoutData.TargetPortComparison, null);
             }
             else
             {
-                HierarchicalLayoutUtil.e7tg(layer, layoutData, null, layoutData.SourcePortComparison);
+                HierarchicalLayoutUtil.SortIncidentEdges(layer, layoutData, null, layoutData.SourcePortComparison);
             }
 
             Node[] nodes = incrementalNodes[layerIndex];
@@ -987,7 +987,7 @@ namespace W3
                 float preferred;
                 if (fromAbove)
                 {
-                    for (Edge edge = node.YX3r; edge != null; edge = edge.NextLinked)
+                    for (Edge edge = node.FirstInEdge; edge != null; edge = edge.NextLinked)
                     {
                         sum += GetSourcePosition(edge, layoutData.SequenceIndices, layerSize, scale);
                         degree++;
@@ -998,7 +998,7 @@ namespace W3
                 else
                 {
                     float outSum = 0f;
-                    for (Edge edge2 = node.aX3P; edge2 != null; edge2 = edge2.Next)
+                    for (Edge edge2 = node.FirstOutEdge; edge2 != null; edge2 = edge2.Next)
                     {
                         outSum += GetTargetPosition(edge2, layoutData.SequenceIndices, layerSize, scale);
                         degree++;
@@ -1157,7 +1157,7 @@ namespace W3
             }
 
             LayerSweepDirection direction = (fromAbove ? LayerSweepDirection.TopDown : LayerSweepDirection.BottomUp);
-            sameLayerCrossings.S7jT(layerIndex, direction, true);
+            sameLayerCrossings.RecountLayer(layerIndex, direction, true);
             layerListener?.c7HF(layer, layoutData.SequenceIndices, context);
             blockHandler?.PrepareGroupOrdering(layer, layoutData.SequenceIndices, layerIndex);
             swapFilter?.SortLayers(layoutData.Layers, layoutData.SequenceIndices);
@@ -1316,7 +1316,7 @@ namespace W3
             swapFilter?.SortLayer(layer, layoutData.SequenceIndices, layerIndex);
             if (j7Vh())
             {
-                HierarchicalLayoutUtil.e7tg(layer, layoutData, layoutData.TargetPortComparison, null);
+                HierarchicalLayoutUtil.SortIncidentEdges(layer, layoutData, layoutData.TargetPortComparison, null);
                 TransposeLayer(layerIndex, layer, true, false);
             }
         }
@@ -1390,7 +1390,7 @@ namespace W3
             swapFilter?.SortLayer(layer, layoutData.SequenceIndices, layerIndex);
             if (j7Vh())
             {
-                HierarchicalLayoutUtil.e7tg(layer, layoutData, null, layoutData.SourceEdgeComparison);
+                HierarchicalLayoutUtil.SortIncidentEdges(layer, layoutData, null, layoutData.SourceEdgeComparison);
                 TransposeLayer(layerIndex, layer, false, true);
             }
         }
@@ -1402,11 +1402,11 @@ namespace W3
         /// </summary>
         private float GetSourcePosition(Edge edge, int[] positions, int layerSize, int targetSize)
         {
-            int sourceIndex = edge.Source.iX30();
+            int sourceIndex = edge.Source.GetRawIndex();
             if (layoutData.LayerIndices[sourceIndex] < 0)
             {
                 Edge other = edge.Next ?? edge.Previous;
-                return (float)((targetSize - 1) * positions[other.Target.iX30()]) / (float)(layerSize - 1) - GetTargetSideOffset(other) - GetTargetShift(other) - GetTargetGroupShift(other);
+                return (float)((targetSize - 1) * positions[other.Target.GetRawIndex()]) / (float)(layerSize - 1) - GetTargetSideOffset(other) - GetTargetShift(other) - GetTargetGroupShift(other);
             }
 
             return positions[sourceIndex] + GetSourceSideOffset(edge) + GetSourceShift(edge) + GetSourceGroupShift(edge);
@@ -1414,11 +1414,11 @@ namespace W3
 
         private float GetTargetPosition(Edge edge, int[] positions, int layerSize, int targetSize)
         {
-            int targetIndex = edge.Target.iX30();
+            int targetIndex = edge.Target.GetRawIndex();
             if (layoutData.LayerIndices[targetIndex] < 0)
             {
                 Edge other = edge.NextLinked ?? edge.PreviousLinked;
-                return (float)((targetSize - 1) * positions[other.Source.iX30()]) / (float)(layerSize - 1) - GetSourceSideOffset(other) - GetSourceShift(other) - GetSourceGroupShift(edge);
+                return (float)((targetSize - 1) * positions[other.Source.GetRawIndex()]) / (float)(layerSize - 1) - GetSourceSideOffset(other) - GetSourceShift(other) - GetSourceGroupShift(edge);
             }
 
             return positions[targetIndex] + GetTargetSideOffset(edge) + GetTargetShift(edge) + GetTargetGroupShift(edge);
@@ -1493,7 +1493,7 @@ namespace W3
             int count = 0;
             if (useOutEdges)
             {
-                for (Edge edge = node.aX3P; edge != null; edge = edge.Next)
+                for (Edge edge = node.FirstOutEdge; edge != null; edge = edge.Next)
                 {
                     layoutData.DegreeBuffer[count] = GetTargetPosition(edge, positions, layerSize, targetSize);
                     count++;
@@ -1501,7 +1501,7 @@ namespace W3
             }
             else
             {
-                for (Edge edge2 = node.YX3r; edge2 != null; edge2 = edge2.NextLinked)
+                for (Edge edge2 = node.FirstInEdge; edge2 != null; edge2 = edge2.NextLinked)
                 {
                     layoutData.DegreeBuffer[count] = GetSourcePosition(edge2, positions, layerSize, targetSize);
                     count++;
@@ -1527,7 +1527,7 @@ namespace W3
                 return (float)((targetSize - 1) * positions[node.Index]) / (float)(layerSize - 1);
             }
 
-            return HierarchicalLayoutUtil.x7tL(layoutData.DegreeBuffer, count);
+            return HierarchicalLayoutUtil.Median(layoutData.DegreeBuffer, count);
         }
 
         private void UpdateMemberMedians(Node node, int layerSize, bool useOutEdges, int targetSize, int[] positions)
@@ -1547,13 +1547,13 @@ namespace W3
         {
             if ((useOutEdges ? member.OutDegree : member.InDegree) == 0)
             {
-                return (float)((targetSize - 1) * positions[node.iX30()]) / (float)(layerSize - 1);
+                return (float)((targetSize - 1) * positions[node.GetRawIndex()]) / (float)(layerSize - 1);
             }
 
             int count = 0;
             if (useOutEdges)
             {
-                for (Edge edge = member.aX3P; edge != null; edge = edge.Next)
+                for (Edge edge = member.FirstOutEdge; edge != null; edge = edge.Next)
                 {
                     Edge mappedEdge = layoutData.GroupInfo.GetOriginalEdge(edge);
                     layoutData.DegreeBuffer[count++] = GetTargetPosition(mappedEdge, positions, layerSize, targetSize);
@@ -1561,14 +1561,14 @@ namespace W3
             }
             else
             {
-                for (Edge edge2 = member.YX3r; edge2 != null; edge2 = edge2.NextLinked)
+                for (Edge edge2 = member.FirstInEdge; edge2 != null; edge2 = edge2.NextLinked)
                 {
                     Edge mappedEdge2 = layoutData.GroupInfo.GetOriginalEdge(edge2);
                     layoutData.DegreeBuffer[count++] = GetSourcePosition(mappedEdge2, positions, layerSize, targetSize);
                 }
             }
 
-            return HierarchicalLayoutUtil.x7tL(layoutData.DegreeBuffer, count);
+            return HierarchicalLayoutUtil.Median(layoutData.DegreeBuffer, count);
         }
 
         /// <summary>
@@ -1582,7 +1582,7 @@ namespace W3
             int degree = (useOutEdges ? node.OutDegree : node.InDegree);
             if (degree == 0)
             {
-                int position = positions[node.iX30()];
+                int position = positions[node.GetRawIndex()];
                 if (position == 0)
                 {
                     return -1f;
@@ -1593,7 +1593,7 @@ namespace W3
                     return targetSize;
                 }
 
-                return (float)((targetSize - 1) * positions[node.iX30()]) / (float)(layerSize - 1);
+                return (float)((targetSize - 1) * positions[node.GetRawIndex()]) / (float)(layerSize - 1);
             }
 
             if (!layoutData.GroupInfo.HasSplits)
@@ -1607,7 +1607,7 @@ namespace W3
             {
                 float weight = GetMemberBarycenter(node, member, layerSize, useOutEdges, targetSize, positions);
                 int memberDegree = (useOutEdges ? member.OutDegree : member.InDegree);
-                layoutData.GroupNodeWeights[member.iX30()] = weight;
+                layoutData.GroupNodeWeights[member.GetRawIndex()] = weight;
                 sum += (float)memberDegree * weight;
             }
 
@@ -1619,13 +1619,13 @@ namespace W3
             int degree = (useOutEdges ? member.OutDegree : member.InDegree);
             if (degree == 0)
             {
-                return (float)((targetSize - 1) * positions[node.iX30()]) / (float)(layerSize - 1);
+                return (float)((targetSize - 1) * positions[node.GetRawIndex()]) / (float)(layerSize - 1);
             }
 
             float sum = 0f;
             if (useOutEdges)
             {
-                for (Edge edge = member.aX3P; edge != null; edge = edge.Next)
+                for (Edge edge = member.FirstOutEdge; edge != null; edge = edge.Next)
                 {
                     Edge mappedEdge = layoutData.GroupInfo.GetOriginalEdge(edge);
                     sum += GetTargetPosition(mappedEdge, positions, layerSize, targetSize);
@@ -1633,7 +1633,7 @@ namespace W3
             }
             else
             {
-                for (Edge edge2 = member.YX3r; edge2 != null; edge2 = edge2.NextLinked)
+                for (Edge edge2 = member.FirstInEdge; edge2 != null; edge2 = edge2.NextLinked)
                 {
                     Edge mappedEdge2 = layoutData.GroupInfo.GetOriginalEdge(edge2);
                     sum += GetSourcePosition(mappedEdge2, positions, layerSize, targetSize);

@@ -115,7 +115,7 @@ namespace W3
                         // back to the previous node is skipped. Every node has degree 2, so the
                         // walk comes back to the start.
                         zaldaNia.Layout.Graph.Node first = graph.Nodes.First;
-                        zaldaNia.Layout.Graph.Edge firstEdge = first.eX3H;
+                        zaldaNia.Layout.Graph.Edge firstEdge = first.FirstEdge;
                         cycleNodes.Add(first);
                         cycleEdges.Add(firstEdge);
                         bool firstIsSource = (object)firstEdge.Source == (object)first;
@@ -124,7 +124,7 @@ namespace W3
                         while ((object)current != (object)first)
                         {
                             cycleNodes.Add(current);
-                            zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = current.SXEZ();
+                            zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = current.GetEdgeCursor();
                             zaldaNia.Layout.Graph.Edge edge = cursor.Current;
                             if ((object)edge.Opposite(current) == (object)previous)
                             {
@@ -166,7 +166,7 @@ namespace W3
                             while ((undirected && currentNode.Degree == 2) || (!undirected && currentNode.InDegree == 1 && currentNode.OutDegree == 1))
                             {
                                 pathNodes.Add(currentNode);
-                                zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = currentNode.SXEZ();
+                                zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = currentNode.GetEdgeCursor();
                                 zaldaNia.Layout.Graph.Edge edge = cursor.Current;
                                 if ((object)edge == (object)previousEdge)
                                 {

@@ -4,7 +4,7 @@ namespace W3
     using System.Collections.Generic;
 
     /// <summary>
-    /// AVL tree whose nodes keep parent links. V16 is each node's balance, right subtree height
+    /// AVL tree whose nodes keep parent links. Balance is each node's balance, right subtree height
     /// minus left, and must stay in -1..1.
     /// </summary>
     internal sealed class AvlTree<T>:SortedTree<T>where T:class
@@ -39,13 +39,13 @@ namespace W3
                 return;
             }
 
-            if(!g2w(node.R1s))
+            if(!g2w(node.Item))
             {
-                throw new Exception("Internal error: containment trouble"+node.R1s);
+                throw new Exception("Internal error: containment trouble"+node.Item);
             }
 
-            vWf(node.C1I);
-            vWf(node.d1Z);
+            vWf(node.LeftChild);
+            vWf(node.RightChild);
         }
 
         internal void QW0(SortedTreeNode<T> node)
@@ -57,33 +57,33 @@ namespace W3
 
             // The left child must compare strictly less and the right child strictly greater.
             // Equal items are never kept twice, because Insert overwrites them.
-            if(node.C1I!=null&&B2n(node.C1I.R1s,node.R1s)>=0||
-               node.d1Z!=null&&B2n(node.d1Z.R1s,node.R1s)<=0)
+            if(node.LeftChild!=null&&B2n(node.LeftChild.Item,node.Item)>=0||
+               node.RightChild!=null&&B2n(node.RightChild.Item,node.Item)<=0)
             {
                 throw new InvalidOperationException("Internal error: compare values trouble");
             }
 
-            QW0(node.C1I);
-            QW0(node.d1Z);
+            QW0(node.LeftChild);
+            QW0(node.RightChild);
         }
 
         internal void MWI(SortedTreeNode<T> node)
         {
-            if(node.p10==null)
+            if(node.Parent==null)
             {
                 return;
             }
 
-            if(node.p10.C1I==node)
+            if(node.Parent.LeftChild==node)
             {
-                Console.WriteLine("left up "+node.p10);
+                Console.WriteLine("left up "+node.Parent);
             }
             else
             {
-                Console.WriteLine("right up "+node.p10);
+                Console.WriteLine("right up "+node.Parent);
             }
 
-            MWI(node.p10);
+            MWI(node.Parent);
         }
 
         /// <summary>
@@ -96,15 +96,15 @@ namespace W3
             {
                 if(node!=i2Z)
                 {
-                    Console.WriteLine(indent+(node.p10.C1I==node?"[l] ":"[r] ")+node);
+                    Console.WriteLine(indent+(node.Parent.LeftChild==node?"[l] ":"[r] ")+node);
                 }
                 else
                 {
                     Console.WriteLine(indent+node);
                 }
 
-                RWZ(node.C1I,indent+" ");
-                RWZ(node.d1Z,indent+" ");
+                RWZ(node.LeftChild,indent+" ");
+                RWZ(node.RightChild,indent+" ");
             }
         }
 
@@ -117,29 +117,29 @@ namespace W3
         {
             var leftHeight=0;
             var rightHeight=0;
-            if(node.C1I==null&&node.d1Z==null)
+            if(node.LeftChild==null&&node.RightChild==null)
             {
-                if(node.V16!=0)
+                if(node.Balance!=0)
                 {
                     throw new Exception("Internal error: balance trouble");
                 }
 
                 return 1;
             }
-            else if(node.d1Z==null)
+            else if(node.RightChild==null)
             {
-                leftHeight=OWs(node.C1I);
-                if(leftHeight>1 || node.V16!=-1)
+                leftHeight=OWs(node.LeftChild);
+                if(leftHeight>1 || node.Balance!=-1)
                 {
                     throw new Exception("Internal error: balance trouble");
                 }
 
                 return leftHeight+1;
             }
-            else if(node.C1I==null)
+            else if(node.LeftChild==null)
             {
-                rightHeight=OWs(node.d1Z);
-                if(rightHeight>1 || node.V16!=1)
+                rightHeight=OWs(node.RightChild);
+                if(rightHeight>1 || node.Balance!=1)
                 {
                     throw new Exception("Internal error: balance trouble");
                 }
@@ -148,9 +148,9 @@ namespace W3
             }
             else
             {
-                leftHeight=OWs(node.C1I);
-                rightHeight=OWs(node.d1Z);
-                if(rightHeight-leftHeight!=node.V16)
+                leftHeight=OWs(node.LeftChild);
+                rightHeight=OWs(node.RightChild);
+                if(rightHeight-leftHeight!=node.Balance)
                 {
                     throw new Exception("Internal error: balance trouble "+leftHeight.ToString()+" "+rightHeight.ToString());
                 }
@@ -176,17 +176,17 @@ namespace W3
                 while(current!=null)
                 {
                     parent=current;
-                    if(B2n(item,current.R1s)<0)
+                    if(B2n(item,current.Item)<0)
                     {
-                        current=current.C1I;
+                        current=current.LeftChild;
                     }
-                    else if(B2n(item,current.R1s)>0)
+                    else if(B2n(item,current.Item)>0)
                     {
-                        current=current.d1Z;
+                        current=current.RightChild;
                     }
                     else
                     {
-                        current.R1s=item;
+                        current.Item=item;
                         return;
                     }
                 }
@@ -194,16 +194,16 @@ namespace W3
                 // The new leaf gives parent one more level on one side. If parent had been leaning
                 // the other way, its height stays the same and no rebalancing is needed.
                 current=new SortedTreeNode<T>(item);
-                if(B2n(item,parent.R1s)<0)
+                if(B2n(item,parent.Item)<0)
                 {
-                    parent.J1F(current);
-                    if(parent.V16==1)
+                    parent.SetLeft(current);
+                    if(parent.Balance==1)
                     {
-                        parent.V16=0;
+                        parent.Balance=0;
                     }
                     else
                     {
-                        parent.V16=-1;
+                        parent.Balance=-1;
                         // Parent now leans toward the new leaf and its height grew, so oWB passes
                         // the growth further up.
                         oWB(parent);
@@ -211,14 +211,14 @@ namespace W3
                 }
                 else
                 {
-                    parent.r1f(current);
-                    if(parent.V16==-1)
+                    parent.SetRight(current);
+                    if(parent.Balance==-1)
                     {
-                        parent.V16=0;
+                        parent.Balance=0;
                     }
                     else
                     {
-                        parent.V16=1;
+                        parent.Balance=1;
                         oWB(parent);
                     }
                 }
@@ -235,57 +235,57 @@ namespace W3
         {
             int leftGrandChildBalance;
             int rightGrandChildBalance;
-            if(node.p10==null)
+            if(node.Parent==null)
             {
                 return;
             }
 
-            var parent=node.p10;
-            if(parent.C1I==node)
+            var parent=node.Parent;
+            if(parent.LeftChild==node)
             {
                 // Node is the left child. A parent leaning right becomes even and stops the walk.
                 // An even parent now leans left and grew, so the walk goes on. A parent already
                 // leaning left needs a rotation.
-                switch(parent.V16)
+                switch(parent.Balance)
                 {
                     case 1:
-                        parent.V16=0;
+                        parent.Balance=0;
                         break;
                     case 0:
-                        parent.V16=-1;
+                        parent.Balance=-1;
                         oWB(parent);
                         break;
                     case-1:
-                        switch(node.V16)
+                        switch(node.Balance)
                         {
                             // Left-left case: one right rotation. Because rotations swap values
                             // rather than relinking the top node, parent still sits on top
                             // afterwards.
                             case-1:
                                 Y2W(parent);
-                                parent.V16=0;
-                                parent.d1Z.V16=0;
+                                parent.Balance=0;
+                                parent.RightChild.Balance=0;
                                 break;
                             case 1:
                                 // Left-right case. The grandchild's balance must be read before
                                 // a2g moves it, because it decides the balances of the two new
                                 // children.
-                                leftGrandChildBalance=parent.C1I.d1Z.V16;
+                                leftGrandChildBalance=parent.LeftChild.RightChild.Balance;
                                 a2g(parent);
-                                parent.V16=0;
+                                parent.Balance=0;
                                 switch(leftGrandChildBalance)
                                 {
                                     case 0:
-                                        parent.C1I.V16=0;
-                                        parent.d1Z.V16=0;
+                                        parent.LeftChild.Balance=0;
+                                        parent.RightChild.Balance=0;
                                         break;
                                     case 1:
-                                        parent.C1I.V16=-1;
-                                        parent.d1Z.V16=0;
+                                        parent.LeftChild.Balance=-1;
+                                        parent.RightChild.Balance=0;
                                         break;
                                     case-1:
-                                        parent.C1I.V16=0;
-                                        parent.d1Z.V16=1;
+                                        parent.LeftChild.Balance=0;
+                                        parent.RightChild.Balance=1;
                                         break;
                                 }
 
@@ -298,50 +298,50 @@ namespace W3
                 return;
             }
 
-            if(parent.d1Z!=node)
+            if(parent.RightChild!=node)
             {
                 return;
             }
 
-            switch(parent.V16)
+            switch(parent.Balance)
             {
                 case-1:
-                    parent.V16=0;
+                    parent.Balance=0;
                     break;
                 case 0:
-                    parent.V16=1;
+                    parent.Balance=1;
                     oWB(parent);
                     break;
                 case 1:
                     // Mirror of the left side: right-right uses one left rotation and right-left
                     // uses the double rotation G22.
-                    switch(node.V16)
+                    switch(node.Balance)
                     {
                         case-1:
-                            rightGrandChildBalance=parent.d1Z.C1I.V16;
+                            rightGrandChildBalance=parent.RightChild.LeftChild.Balance;
                             G22(parent);
-                            parent.V16=0;
+                            parent.Balance=0;
                             switch(rightGrandChildBalance)
                             {
                                 case 0:
-                                    parent.d1Z.V16=0;
-                                    parent.C1I.V16=0;
+                                    parent.RightChild.Balance=0;
+                                    parent.LeftChild.Balance=0;
                                     break;
                                 case-1:
-                                    parent.d1Z.V16=1;
-                                    parent.C1I.V16=0;
+                                    parent.RightChild.Balance=1;
+                                    parent.LeftChild.Balance=0;
                                     break;
                                 case 1:
-                                    parent.d1Z.V16=0;
-                                    parent.C1I.V16=-1;
+                                    parent.RightChild.Balance=0;
+                                    parent.LeftChild.Balance=-1;
                                     break;
                             }
 
                             break;
                         case 1:
                             v2d(parent);
-                            parent.V16=0;
-                            parent.C1I.V16=0;
+                            parent.Balance=0;
+                            parent.LeftChild.Balance=0;
                             break;
                     }
 
@@ -369,49 +369,49 @@ namespace W3
         /// </summary>
         internal void PW4(SortedTreeNode<T> node)
         {
-            if(node.C1I==null&&node.d1Z==null)
+            if(node.LeftChild==null&&node.RightChild==null)
             {
-                if(node.p10==null)
+                if(node.Parent==null)
                 {
                     i2Z=null;
                 }
                 else
                 {
-                    // kWz reads node.p10 and which side node sits on, so it has to run before node
+                    // kWz reads node.Parent and which side node sits on, so it has to run before node
                     // is unlinked.
                     kWz(node);
-                    if(node.p10.C1I==node)
+                    if(node.Parent.LeftChild==node)
                     {
-                        node.p10.C1I=null;
+                        node.Parent.LeftChild=null;
                     }
                     else
                     {
-                        node.p10.d1Z=null;
+                        node.Parent.RightChild=null;
                     }
                 }
             }
-            else if(node.C1I==null||node.d1Z==null)
+            else if(node.LeftChild==null||node.RightChild==null)
             {
                 // With the balance rule, a single child is always a leaf. Copying its value up and
                 // dropping both links removes exactly one level.
-                if(node.C1I!=null)
+                if(node.LeftChild!=null)
                 {
-                    node.R1s=node.C1I.R1s;
+                    node.Item=node.LeftChild.Item;
                 }
                 else
                 {
-                    node.R1s=node.d1Z.R1s;
+                    node.Item=node.RightChild.Item;
                 }
 
-                node.C1I=node.d1Z=null;
-                node.V16=0;
+                node.LeftChild=node.RightChild=null;
+                node.Balance=0;
                 kWz(node);
             }
             else
             {
                 // The successor is the leftmost node of the right subtree, so it has no left child
                 // and falls into one of the two simpler cases.
-                var successor=f2c(node.d1Z);
+                var successor=GetLeftmost(node.RightChild);
                 J29(node,successor);
                 PW4(successor);
             }
@@ -425,57 +425,57 @@ namespace W3
         {
             sbyte siblingBalance;
             int grandChildBalance;
-            if(node.p10==null)
+            if(node.Parent==null)
             {
                 return;
             }
 
-            var parent=node.p10;
-            if(parent.C1I==node)
+            var parent=node.Parent;
+            if(parent.LeftChild==node)
             {
-                switch(parent.V16)
+                switch(parent.Balance)
                 {
                     // Parent leaned toward the shrunken side and is now even, so its own height
                     // dropped too.
                     case-1:
-                        parent.V16=0;
+                        parent.Balance=0;
                         kWz(parent);
                         break;
                     // Parent was even, so it now leans right with the same height, and the walk
                     // stops.
                     case 0:
-                        parent.V16=1;
+                        parent.Balance=1;
                         break;
                     case 1:
-                        siblingBalance=parent.d1Z.V16;
+                        siblingBalance=parent.RightChild.Balance;
                         switch(siblingBalance)
                         {
                             // The sibling is even, so a single rotation leaves the subtree height
                             // unchanged and the walk stops without recursing.
                             case 0:
                                 v2d(parent);
-                                parent.V16=-1;
-                                parent.C1I.V16=1;
+                                parent.Balance=-1;
+                                parent.LeftChild.Balance=1;
                                 break;
                             case-1:
                                 // Right-left case. The grandchild's balance must be saved before
                                 // G22 moves it. This rotation lowers the subtree, so the walk
                                 // continues.
-                                grandChildBalance=parent.d1Z.C1I.V16;
+                                grandChildBalance=parent.RightChild.LeftChild.Balance;
                                 G22(parent);
-                                parent.V16=0;
+                                parent.Balance=0;
                                 switch(grandChildBalance)
                                 {
                                     case-1:
-                                        parent.C1I.V16=0;
-                                        parent.d1Z.V16=1;
+                                        parent.LeftChild.Balance=0;
+                                        parent.RightChild.Balance=1;
                                         break;
                                     case 0:
-                                        parent.d1Z.V16=0;
+                                        parent.RightChild.Balance=0;
                                         break;
                                     case 1:
-                                        parent.C1I.V16=-1;
-                                        parent.d1Z.V16=0;
+                                        parent.LeftChild.Balance=-1;
+                                        parent.RightChild.Balance=0;
                                         break;
                                 }
 
@@ -483,8 +483,8 @@ namespace W3
                                 break;
                             case 1:
                                 v2d(parent);
-                                parent.V16=0;
-                                parent.C1I.V16=0;
+                                parent.Balance=0;
+                                parent.LeftChild.Balance=0;
                                 kWz(parent);
                                 break;
                         }
@@ -492,19 +492,19 @@ namespace W3
                         break;
                 }
             }
-            else if(parent.d1Z==node)
+            else if(parent.RightChild==node)
             {
-                switch(parent.V16)
+                switch(parent.Balance)
                 {
                     case 1:
-                        parent.V16=0;
+                        parent.Balance=0;
                         kWz(parent);
                         break;
                     case 0:
-                        parent.V16=-1;
+                        parent.Balance=-1;
                         break;
                     case-1:
-                        siblingBalance=parent.C1I.V16;
+                        siblingBalance=parent.LeftChild.Balance;
                         switch(siblingBalance)
                         {
                             // Mirror cases for a shrunken right subtree: a single rotation when
@@ -512,25 +512,25 @@ namespace W3
                             // continue it.
                             case 0:
                                 Y2W(parent);
-                                parent.V16=1;
-                                parent.d1Z.V16=-1;
+                                parent.Balance=1;
+                                parent.RightChild.Balance=-1;
                                 break;
                             case 1:
-                                grandChildBalance=parent.C1I.d1Z.V16;
+                                grandChildBalance=parent.LeftChild.RightChild.Balance;
                                 a2g(parent);
-                                parent.V16=0;
+                                parent.Balance=0;
                                 switch(grandChildBalance)
                                 {
                                     case 1:
-                                        parent.d1Z.V16=0;
-                                        parent.C1I.V16=-1;
+                                        parent.RightChild.Balance=0;
+                                        parent.LeftChild.Balance=-1;
                                         break;
                                     case 0:
-                                        parent.C1I.V16=0;
+                                        parent.LeftChild.Balance=0;
                                         break;
                                     case-1:
-                                        parent.d1Z.V16=1;
-                                        parent.C1I.V16=0;
+                                        parent.RightChild.Balance=1;
+                                        parent.LeftChild.Balance=0;
                                         break;
                                 }
 
@@ -538,8 +538,8 @@ namespace W3
                                 break;
                             case-1:
                                 Y2W(parent);
-                                parent.V16=0;
-                                parent.d1Z.V16=0;
+                                parent.Balance=0;
+                                parent.RightChild.Balance=0;
                                 kWz(parent);
                                 break;
                         }
@@ -556,11 +556,11 @@ namespace W3
         /// </summary>
         internal void v2d(SortedTreeNode<T> node)
         {
-            var pivot=node.d1Z;
-            node.r1f(pivot.d1Z);
-            pivot.r1f(pivot.C1I);
-            pivot.J1F(node.C1I);
-            node.J1F(pivot);
+            var pivot=node.RightChild;
+            node.SetRight(pivot.RightChild);
+            pivot.SetRight(pivot.LeftChild);
+            pivot.SetLeft(node.LeftChild);
+            node.SetLeft(pivot);
             J29(node,pivot);
         }
 
@@ -570,11 +570,11 @@ namespace W3
         /// </summary>
         internal void Y2W(SortedTreeNode<T> node)
         {
-            var pivot=node.C1I;
-            node.J1F(pivot.C1I);
-            pivot.J1F(pivot.d1Z);
-            pivot.r1f(node.d1Z);
-            node.r1f(pivot);
+            var pivot=node.LeftChild;
+            node.SetLeft(pivot.LeftChild);
+            pivot.SetLeft(pivot.RightChild);
+            pivot.SetRight(node.RightChild);
+            node.SetRight(pivot);
             J29(node,pivot);
         }
 
@@ -584,12 +584,12 @@ namespace W3
         /// </summary>
         internal void G22(SortedTreeNode<T> node)
         {
-            var child=node.d1Z;
-            var pivot=child.C1I;
-            child.J1F(pivot.d1Z);
-            pivot.r1f(pivot.C1I);
-            pivot.J1F(node.C1I);
-            node.J1F(pivot);
+            var child=node.RightChild;
+            var pivot=child.LeftChild;
+            child.SetLeft(pivot.RightChild);
+            pivot.SetRight(pivot.LeftChild);
+            pivot.SetLeft(node.LeftChild);
+            node.SetLeft(pivot);
             J29(node,pivot);
         }
 
@@ -598,12 +598,12 @@ namespace W3
         /// </summary>
         internal void a2g(SortedTreeNode<T> node)
         {
-            var child=node.C1I;
-            var pivot=child.d1Z;
-            child.r1f(pivot.C1I);
-            pivot.J1F(pivot.d1Z);
-            pivot.r1f(node.d1Z);
-            node.r1f(pivot);
+            var child=node.LeftChild;
+            var pivot=child.RightChild;
+            child.SetRight(pivot.LeftChild);
+            pivot.SetLeft(pivot.RightChild);
+            pivot.SetRight(node.RightChild);
+            node.SetRight(pivot);
             J29(node,pivot);
         }
     }
@@ -761,7 +761,7 @@ namespace W3
                 return default(T);
             }
 
-            return f2c(i2Z).R1s;
+            return GetLeftmost(i2Z).Item;
         }
 
         /// <summary>
@@ -774,7 +774,7 @@ namespace W3
                 return default(T);
             }
 
-            var smallest=f2c(i2Z).R1s;
+            var smallest=GetLeftmost(i2Z).Item;
             INrO(smallest);
             return smallest;
         }
@@ -802,13 +802,13 @@ namespace W3
             var node=i2Z;
             while(node!=null)
             {
-                if(B2n(item,node.R1s)<0)
+                if(B2n(item,node.Item)<0)
                 {
-                    node=node.C1I;
+                    node=node.LeftChild;
                 }
-                else if(B2n(item,node.R1s)>0)
+                else if(B2n(item,node.Item)>0)
                 {
-                    node=node.d1Z;
+                    node=node.RightChild;
                 }
                 else
                 {
@@ -825,16 +825,16 @@ namespace W3
         /// </summary>
         protected static void J29(SortedTreeNode<T> first,SortedTreeNode<T> second)
         {
-            var value=first.R1s;
-            first.R1s=second.R1s;
-            second.R1s=value;
+            var value=first.Item;
+            first.Item=second.Item;
+            second.Item=value;
         }
 
-        protected SortedTreeNode<T> f2c(SortedTreeNode<T> node)
+        protected SortedTreeNode<T> GetLeftmost(SortedTreeNode<T> node)
         {
-            while(node.C1I!=null)
+            while(node.LeftChild!=null)
             {
-                node=node.C1I;
+                node=node.LeftChild;
             }
 
             return node;
@@ -846,16 +846,16 @@ namespace W3
         /// </summary>
         protected SortedTreeNode<T> I2t(SortedTreeNode<T> node)
         {
-            if(node.d1Z!=null)
+            if(node.RightChild!=null)
             {
-                return f2c(node.d1Z);
+                return GetLeftmost(node.RightChild);
             }
 
-            var parent=node.p10;
-            while(parent!=null&&node==parent.d1Z)
+            var parent=node.Parent;
+            while(parent!=null&&node==parent.RightChild)
             {
                 node=parent;
-                parent=parent.p10;
+                parent=parent.Parent;
             }
 
             return parent;
@@ -888,7 +888,7 @@ namespace W3
                 AddInOrder(node.Left(),list);
             }
 
-            list.Add(node.R1s);
+            list.Add(node.Item);
             if(node.Right()!=null)
             {
                 AddInOrder(node.Right(),list);

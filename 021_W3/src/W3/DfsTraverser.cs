@@ -128,12 +128,12 @@ namespace W3
                     if (directed)
                     {
                         state[0] = 1;
-                        return node.aX3P;
+                        return node.FirstOutEdge;
                     }
-                    layout::Edge edge = node.aX3P;
+                    layout::Edge edge = node.FirstOutEdge;
                     if (edge == null)
                     {
-                        edge = node.YX3r;
+                        edge = node.FirstInEdge;
                         state[0] = 3;
                         return edge;
                     }
@@ -145,7 +145,7 @@ namespace W3
                     layout::Edge edge2 = currentEdge.Next;
                     if (edge2 == null)
                     {
-                        edge2 = node.YX3r;
+                        edge2 = node.FirstInEdge;
                         state[0] = 3;
                     }
                     return edge2;

@@ -62,7 +62,7 @@ namespace W3
 						// position is at least the first reachable position of chain i from v. A
 						// chain is a path, so reaching one of its nodes also reaches every later
 						// node in that chain. Existing edges and self loops are skipped.
-						if (firstReachable[i][v_id] <= nodeIndexToTopo[u.Index] && !ReferenceEquals(v, u) && v.cXEz(u) == null)
+						if (firstReachable[i][v_id] <= nodeIndexToTopo[u.Index] && !ReferenceEquals(v, u) && v.GetEdgeTo(u) == null)
 						{
 							// Appending with RelativePosition.After leaves the existing edge order
 							// in place. The new edges are not re-sorted.
@@ -120,7 +120,7 @@ namespace W3
 					// head of current node, by definition, in topological pos i
 					headNode = topo[i];
 					// for all nodes v with (u, v) in E do
-					for(Edge e=headNode.aX3P; e!=null; e=e.Next)
+					for(Edge e=headNode.FirstOutEdge; e!=null; e=e.Next)
 					{
 						// look at all adjacent nodes
 						targetNode=e.Target;
@@ -155,7 +155,7 @@ namespace W3
 									// edges from head to target are all caught.
 									if (targetNode.InDegree < headNode.OutDegree)
 									{
-										for(Edge inEdge=targetNode.YX3r; inEdge!=null; inEdge=inEdge.NextLinked)
+										for(Edge inEdge=targetNode.FirstInEdge; inEdge!=null; inEdge=inEdge.NextLinked)
 										{
 											// An edge is recorded only once even if several
 											// intermediate positions k prove it transitive.
@@ -168,7 +168,7 @@ namespace W3
 									}
 									else
 									{
-										for(Edge outEdge=headNode.aX3P; outEdge!=null; outEdge=outEdge.Next)
+										for(Edge outEdge=headNode.FirstOutEdge; outEdge!=null; outEdge=outEdge.Next)
 										{
 											if (ReferenceEquals(outEdge.Target, targetNode) && !(markedTransitiveEdges[outEdge.Index]))
 											{
@@ -185,7 +185,7 @@ namespace W3
 									// => remove edge (i, j)
 									if (targetNode.InDegree < headNode.OutDegree)
 									{
-										for(Edge inEdge = targetNode.YX3r; inEdge!=null; inEdge=inEdge.NextLinked)
+										for(Edge inEdge = targetNode.FirstInEdge; inEdge!=null; inEdge=inEdge.NextLinked)
 										{
 											if (ReferenceEquals(inEdge.Source, headNode))
 											{
@@ -199,7 +199,7 @@ namespace W3
 									}
 									else
 									{
-										for(Edge outEdge=headNode.aX3P; outEdge!=null; outEdge=outEdge.Next)
+										for(Edge outEdge=headNode.FirstOutEdge; outEdge!=null; outEdge=outEdge.Next)
 										{
 											if (ReferenceEquals(outEdge.Target, targetNode))
 											{
@@ -339,7 +339,7 @@ namespace W3
 					next = nCell.Next;
 					u = nCell.Info;
 					// is there an edge from v to u?
-					if (v.cXEz(u) != null)
+					if (v.GetEdgeTo(u) != null)
 					{
 						// remove u from visit order
 						topo.RemoveCell(nCell);
@@ -433,7 +433,7 @@ namespace W3
 		{
 			public ILinkedItemEnumerable<Node> GetNeighbors(Node n)
 			{
-				return n.FX3f;
+				return n.Neighbors;
 			}
 		}
 
@@ -441,7 +441,7 @@ namespace W3
 		{
 			public ILinkedItemEnumerable<Node> GetNeighbors(Node n)
 			{
-				return n.UX3p;
+				return n.Predecessors;
 			}
 		}
 
@@ -449,7 +449,7 @@ namespace W3
 		{
 			public ILinkedItemEnumerable<Node> GetNeighbors(Node n)
 			{
-				return n.nX3k;
+				return n.Successors;
 			}
 		}
 

@@ -36,18 +36,18 @@ namespace W3
             }
             foreach (Node node2 in nodes)
             {
-                for (Edge edge = node2.YX3r; edge != null; edge = edge.NextLinked)
+                for (Edge edge = node2.FirstInEdge; edge != null; edge = edge.NextLinked)
                 {
                     if (parent[edge.Source])
                     {
-                        values[edge] = random.yEI();
+                        values[edge] = random.NextDouble();
                     }
                 }
-                for (Edge edge2 = node2.aX3P; edge2 != null; edge2 = edge2.Next)
+                for (Edge edge2 = node2.FirstOutEdge; edge2 != null; edge2 = edge2.Next)
                 {
                     if (parent[edge2.Target])
                     {
-                        values[edge2] = random.yEI();
+                        values[edge2] = random.NextDouble();
                     }
                 }
             }
@@ -272,14 +272,14 @@ namespace W3
             {
                 if (IsIncluded(node))
                 {
-                    for (Edge edge = node.aX3P; edge != null; edge = edge.Next)
+                    for (Edge edge = node.FirstOutEdge; edge != null; edge = edge.Next)
                     {
                         if (IsIncluded(edge.Opposite(node)))
                         {
                             b[edge] = doubleA;
                         }
                     }
-                    for (Edge edge2 = node.YX3r; edge2 != null; edge2 = edge2.NextLinked)
+                    for (Edge edge2 = node.FirstInEdge; edge2 != null; edge2 = edge2.NextLinked)
                     {
                         if (IsIncluded(edge2.Opposite(node)))
                         {

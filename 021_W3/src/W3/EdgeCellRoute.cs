@@ -229,7 +229,7 @@ namespace W3
         {
           EdgeCellInfo info = new EdgeCellInfo(requests, cell, null, prevSpareEnterInterval, null, cellEntrance?.EnterDirection, 0)
           {
-            fWMD = entrance.Reached
+            reachedEntrance = entrance.Reached
           };
           infos[i] = info;
           if (cellInfoMap != null)
@@ -252,7 +252,7 @@ namespace W3
             }
             EdgeCellInfo info = new EdgeCellInfo(requests, cell, enterInterval, prevSpareEnterInterval, enterDirection, previousEnterDirection, 0)
             {
-              fWMD = entrance.Reached
+              reachedEntrance = entrance.Reached
             };
             infos[i] = info;
             if (cellInfoMap != null)
@@ -285,7 +285,7 @@ namespace W3
             }
             EdgeCellInfo info = new EdgeCellInfo(requests, cell, enterInterval, null, entrance.EnterDirection, null, 0)
             {
-              fWMD = entrance.Reached
+              reachedEntrance = entrance.Reached
             };
             infos[i] = info;
             if (cellInfoMap != null)
@@ -317,7 +317,7 @@ namespace W3
         foreach (EdgeCellSegment segmentInfo in cellInfo.GetSegments())
         {
           list.Add(segmentInfo);
-          segmentInfo.Marked = cellInfo.fWMD;
+          segmentInfo.Marked = cellInfo.reachedEntrance;
         }
         segmentIndex = cellInfo.ExitSegmentIndex;
       }
@@ -456,7 +456,7 @@ namespace W3
       return value;
     }
 
-    public EdgeSegmentCell QW8g(int index)
+    public EdgeSegmentCell GetSegmentCell(int index)
     {
       if (index >= pathSegments.Length)
       {
@@ -465,18 +465,18 @@ namespace W3
       return pathSegments[index];
     }
 
-    public EdgeSegmentCell aW87(EdgeSegmentCell segment)
+    public EdgeSegmentCell GetPreviousSegmentCell(EdgeSegmentCell segment)
     {
       if (segment.GetSegmentIndex() <= 0)
       {
         return null;
       }
-      return QW8g(segment.GetSegmentIndex() - 1);
+      return GetSegmentCell(segment.GetSegmentIndex() - 1);
     }
 
-    public EdgeSegmentCell TW8X(EdgeSegmentCell segment)
+    public EdgeSegmentCell GetNextSegmentCell(EdgeSegmentCell segment)
     {
-      return QW8g(segment.GetSegmentIndex() + 1);
+      return GetSegmentCell(segment.GetSegmentIndex() + 1);
     }
 
     public int gW85()

@@ -148,7 +148,7 @@ sealed class EdgeCrossingCostExtension : PathSearchExtension, CWS4
 
           if (crossingType.m5QX())
           {
-            crossings.K3x(crossingType.m5Qm());
+            crossings.Append(crossingType.m5Qm());
           }
 
           // Crossed items are remembered only for the new lane, and only when ignoreItems is
@@ -159,7 +159,7 @@ sealed class EdgeCrossingCostExtension : PathSearchExtension, CWS4
           }
         }
 
-        if (isNewLane && !crossings.q3k())
+        if (isNewLane && !crossings.IsEmpty())
         {
           // Crossings are stored on the new lane only when there are some, so an earlier value is
           // not replaced by an empty one.
@@ -265,11 +265,11 @@ sealed class EdgeCrossingCostExtension : PathSearchExtension, CWS4
     private LaneCrossingChecker.RequestCrossing FindEdgeCrossing(CellEntrance ended, PathSearchRequest request, object crossedItem)
     {
       var edgeCrossings = ended.Items;
-      if (edgeCrossings != null && !edgeCrossings.q3k())
+      if (edgeCrossings != null && !edgeCrossings.IsEmpty())
       {
-        for (int i = 0; i < edgeCrossings.S3H(); i++)
+        for (int i = 0; i < edgeCrossings.Size(); i++)
         {
-          var edgeCrossing = edgeCrossings.G39(i);
+          var edgeCrossing = edgeCrossings.Get(i);
           if (edgeCrossing.H5G6() == request && edgeCrossing.u5GZ() == crossedItem)
           {
             return edgeCrossing;

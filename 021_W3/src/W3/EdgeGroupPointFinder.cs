@@ -310,9 +310,9 @@ namespace W3 {
 				return new List<PartitionCell>(0);
 			}
 			var cellEntrances = pathSearchResult.GetEntrances();
-			var list = new List<PartitionCell>(cellEntrances.S3H());
-			for (var i = 0; i < cellEntrances.S3H(); i++) {
-				var cellEntrance = cellEntrances.G39(i);
+			var list = new List<PartitionCell>(cellEntrances.Size());
+			for (var i = 0; i < cellEntrances.Size(); i++) {
+				var cellEntrance = cellEntrances.Get(i);
 				list.Add(cellEntrance.Cell);
 			}
 			return list;

@@ -361,7 +361,7 @@ namespace W3
             // generate centered position
             if (bOnEdge)
             {
-                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.TgV1, false );
+                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.Centered, false );
             }
 
             // This is always false, so only the !bSegRightOrHoriz branches of the conditions below
@@ -376,8 +376,8 @@ namespace W3
             {
                 // Side placements are added twice. The distance rules later give the pair
                 // different distances, one on the line and one at the preferred distance.
-                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.egV3, true );
-                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.egV3, true );
+                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.Left, true );
+                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.Left, true );
             }
             else if (bRightOfEdge &&
                      ((bSegRightOrHoriz && bSegMovingUp) ||
@@ -387,8 +387,8 @@ namespace W3
                         (bSegMovingRight && bSegHoriz && bLeftInNorth) ||
                         (bSegMovingLeft && bSegHoriz && bRightInNorth)))))
             {
-                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.egV3, false );
-                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.egV3, false );
+                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.Left, false );
+                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.Left, false );
             }
 
             if ( bLeftOfEdge &&
@@ -399,8 +399,8 @@ namespace W3
                        ( bSegMovingRight && bSegHoriz && bLeftInNorth ) ||
                        ( bSegMovingLeft && bSegHoriz && bRightInNorth ) ) ) ) )
             {
-                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.TgVl, false );
-                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.TgVl, false );
+                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.Right, false );
+                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.Right, false );
             }
             else if ( bRightOfEdge &&
                       ( ( bSegRightOrHoriz && ( bSegMovingDown || bSegHoriz ) ) ||
@@ -409,19 +409,19 @@ namespace W3
                             ( bSegMovingRight && bSegHoriz && bRightInNorth ) ||
                             ( bSegMovingLeft && bSegHoriz && bLeftInNorth ) ) ) ) )
             {
-                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.TgVl, true );
-                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.TgVl, true );
+                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.Right, true );
+                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.Right, true );
             }
 
             // With no side or centre preference matched, all five positions are used: centre, then
             // two per side.
             if ( idx == 0 )
             {
-                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.TgV1, false );
-                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.egV3, false );
-                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.egV3, false );
-                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.TgVl, false );
-                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.TgVl, false );
+                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.Centered, false );
+                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.Left, false );
+                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.Left, false );
+                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.Right, false );
+                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.Right, false );
             }
             else if ( idx < 5 )
             {
@@ -552,7 +552,7 @@ namespace W3
                 return 1;
             }
             double cVal;
-            if ( posDesc.Placement == EdgeLabelSegmentSide.TgV1 && labelConstraint.AllowsOnEdge() )
+            if ( posDesc.Placement == EdgeLabelSegmentSide.Centered && labelConstraint.AllowsOnEdge() )
             {
                 cVal = 0;
             }
@@ -602,9 +602,9 @@ namespace W3
             edgeL.Normalize();
 
             EdgeLabelSegmentSide rot = posDesc.Placement;
-            // The centre placement, an unmirrored egV3 and a mirrored TgVl all use the plain
+            // The centre placement, an unmirrored Left and a mirrored Right all use the plain
             // angle. The other sides use the right-side rotation rule.
-            if ( rot == EdgeLabelSegmentSide.TgV1 || (rot == EdgeLabelSegmentSide.egV3 && !posDesc.Mirrored) || (rot == EdgeLabelSegmentSide.TgVl && posDesc.Mirrored))
+            if ( rot == EdgeLabelSegmentSide.Centered || (rot == EdgeLabelSegmentSide.Left && !posDesc.Mirrored) || (rot == EdgeLabelSegmentSide.Right && posDesc.Mirrored))
             {
                 // label must be aligned
                 MutableVector2D labelDir2 = null;
@@ -666,16 +666,16 @@ namespace W3
         /// </summary>
         private static void PlaceLabel( OrientedRectangle orientedLayout, LineSegment edgeSegment, PointD pointVal, PositionDescriptor posDesc )
         {
-            if ( posDesc.Placement == EdgeLabelSegmentSide.TgV1 )
+            if ( posDesc.Placement == EdgeLabelSegmentSide.Centered )
             {
                 orientedLayout.SetCenter( pointVal.X, pointVal.Y );
             }
             else
             {
-                // UnitNormal derives the side direction from the segment direction. egV3 negates it to
+                // UnitNormal derives the side direction from the segment direction. Left negates it to
                 // go to the opposite side.
                 MutableVector2D horzDir = MutableVector2D.UnitNormal(edgeSegment.GetPointVector());
-                if ( posDesc.Placement == EdgeLabelSegmentSide.egV3 )
+                if ( posDesc.Placement == EdgeLabelSegmentSide.Left )
                 {
                     horzDir = new MutableVector2D( -horzDir.GetX(), -horzDir.GetY() );
                 }

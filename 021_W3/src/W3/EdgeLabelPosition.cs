@@ -35,13 +35,13 @@ namespace W3
     }
 
     /// <summary>An absolute position at the rectangle's anchor with its up vector.</summary>
-    internal static EdgeLabelPosition SX5I(IOrientedRectangle rectangle)
+    internal static EdgeLabelPosition CreateAbsolute(IOrientedRectangle rectangle)
     {
       return new EdgeLabelPosition(true, rectangle.AnchorX, rectangle.AnchorY, 0, 0, 0, rectangle.UpX, rectangle.UpY);
     }
 
     /// <summary>A position relative to the edge's path that puts the label where the rectangle is now.</summary>
-    internal static EdgeLabelPosition xX5k(Edge edge, IOrientedRectangle rectangle)
+    internal static EdgeLabelPosition FromRectangle(Edge edge, IOrientedRectangle rectangle)
     {
       PointD center = rectangle.GetCenter();
       List<PointD> path = GetPath(edge);
@@ -71,23 +71,23 @@ namespace W3
     }
 
     /// <summary>The default position: centered on the middle of the edge's path, upright.</summary>
-    internal static EdgeLabelPosition pX50() => new EdgeLabelPosition(false, 0, 0, 0.5, 0, 0, 0, -1);
+    internal static EdgeLabelPosition CreateDefault() => new EdgeLabelPosition(false, 0, 0, 0.5, 0, 0, 0, -1);
 
     /// <summary>A copy of this position.</summary>
     internal EdgeLabelPosition WX5C() => new EdgeLabelPosition(absolute, anchorX, anchorY, ratio, offsetX, offsetY, upX, upY);
 
     /// <summary>This relative position turned absolute where it puts a label of the given size on the edge now.</summary>
-    internal EdgeLabelPosition CXyN(Edge edge, ISize size) => absolute ? this : SX5I(DXyd(edge, size));
+    internal EdgeLabelPosition CXyN(Edge edge, ISize size) => absolute ? this : CreateAbsolute(GetLabelBox(edge, size));
 
     /// <summary>This absolute position turned relative to the edge's current path.</summary>
-    internal EdgeLabelPosition LXyL(Edge edge, ISize size) => absolute ? xX5k(edge, vX5z(size.Width, size.Height)) : this;
+    internal EdgeLabelPosition ToRelative(Edge edge, ISize size) => absolute ? FromRectangle(edge, GetLabelBox(size.Width, size.Height)) : this;
 
     /// <summary>The label's box of the given size at this position on the edge's current path.</summary>
-    internal IOrientedRectangle DXyd(Edge edge, ISize size)
+    internal IOrientedRectangle GetLabelBox(Edge edge, ISize size)
     {
       if (absolute)
       {
-        return vX5z(size.Width, size.Height);
+        return GetLabelBox(size.Width, size.Height);
       }
       List<PointD> path = GetPath(edge);
       double target = ratio * GetLength(path);
@@ -110,7 +110,7 @@ namespace W3
     }
 
     /// <summary>The label's box of the given size at this absolute position.</summary>
-    internal IOrientedRectangle vX5z(double width, double height)
+    internal IOrientedRectangle GetLabelBox(double width, double height)
     {
       return new OrientedRectangle(anchorX, anchorY, width, height, upX, upY);
     }

@@ -6,12 +6,12 @@ namespace W3
   internal enum EdgeLabelSegmentSide
   {
     /// <summary>On the segment, centered.</summary>
-    TgV1,
+    Centered,
 
     /// <summary>On the left side of the segment.</summary>
-    egV3,
+    Left,
 
     /// <summary>On the right side of the segment.</summary>
-    TgVl
+    Right
   }
 }

@@ -53,7 +53,7 @@ namespace W3
 			zaldaNia.Layout.Router.PathSearchRequest currentRequest = context.CurrentRequest;
 			// The list is refilled for each request, so segments from the previous request never
 			// remain.
-			targetSegments.k3i();
+			targetSegments.ClearAll();
 			EdgePortCandidateAssignment scpc = currentRequest.GetPortCandidateInfo();
 			IList<LayoutPortCandidate> portCandidates = scpc == null ? null : scpc.TWqx(false);
 			if (portCandidates != null && !CollectionUtil.IsNullOrEmpty<LayoutPortCandidate>(portCandidates))
@@ -64,7 +64,7 @@ namespace W3
 					// cleared and all four sides are used below.
 					if (portCandidate.Side == PortSides.Any)
 					{
-						targetSegments.k3i();
+						targetSegments.ClearAll();
 						break;
 					}
 
@@ -75,27 +75,27 @@ namespace W3
 					{
 						zaldaNia.Geometry.PointD actualLocation = scpc.vWqr(portCandidate, false);
 						double value2 = segment.Vertical ? actualLocation.Y : actualLocation.X;
-						targetSegments.K3x(new zaldaNia.Layout.Router.OrthogonalInterval(value2, value2, segment.Location, segment.Vertical));
+						targetSegments.Append(new zaldaNia.Layout.Router.OrthogonalInterval(value2, value2, segment.Location, segment.Vertical));
 					}
 					else
 					{
-						targetSegments.K3x(ApplyCornerMargin(segment, useNavigationCornerMargin, navigationCornerMargin));
+						targetSegments.Append(ApplyCornerMargin(segment, useNavigationCornerMargin, navigationCornerMargin));
 					}
 				}
 			}
 
 			// The list is also empty when no port candidates exist, and then every side of the
 			// target cell is a possible goal.
-			if (targetSegments.q3k()) // could be empty if all port candidate sides==Any and were cleared
+			if (targetSegments.IsEmpty()) // could be empty if all port candidate sides==Any and were cleared
 			{
 				zaldaNia.Layout.Router.OrthogonalInterval leftSegment = targetCell.GetSideInterval(zaldaNia.Layout.Router.PartitionCell.CellSide.Right);
 				zaldaNia.Layout.Router.OrthogonalInterval rightSegment = targetCell.GetSideInterval(zaldaNia.Layout.Router.PartitionCell.CellSide.Left);
 				zaldaNia.Layout.Router.OrthogonalInterval topSegment = targetCell.GetSideInterval(zaldaNia.Layout.Router.PartitionCell.CellSide.Top);
 				zaldaNia.Layout.Router.OrthogonalInterval bottomSegment = targetCell.GetSideInterval(zaldaNia.Layout.Router.PartitionCell.CellSide.Bottom);
-				targetSegments.K3x(ApplyCornerMargin(topSegment, useNavigationCornerMargin, navigationCornerMargin));
-				targetSegments.K3x(ApplyCornerMargin(bottomSegment, useNavigationCornerMargin, navigationCornerMargin));
-				targetSegments.K3x(ApplyCornerMargin(rightSegment, useNavigationCornerMargin, navigationCornerMargin));
-				targetSegments.K3x(ApplyCornerMargin(leftSegment, useNavigationCornerMargin, navigationCornerMargin));
+				targetSegments.Append(ApplyCornerMargin(topSegment, useNavigationCornerMargin, navigationCornerMargin));
+				targetSegments.Append(ApplyCornerMargin(bottomSegment, useNavigationCornerMargin, navigationCornerMargin));
+				targetSegments.Append(ApplyCornerMargin(rightSegment, useNavigationCornerMargin, navigationCornerMargin));
+				targetSegments.Append(ApplyCornerMargin(leftSegment, useNavigationCornerMargin, navigationCornerMargin));
 			}
 		}
 	
@@ -249,13 +249,13 @@ namespace W3
 
 			// The estimate is the shortest Manhattan distance to any target segment, scaled like
 			// CalculateCosts, so both costs use the same units.
-			if (!targetSegments.q3k())
+			if (!targetSegments.IsEmpty())
 			{
 				minDistance = double.MaxValue;
 				zaldaNia.Layout.Router.OrthogonalInterval entranceSegment = GetPreviousSegment(entrance);
-				for (int i = 0; i < targetSegments.S3H(); i++)
+				for (int i = 0; i < targetSegments.Size(); i++)
 				{
-					zaldaNia.Layout.Router.OrthogonalInterval target = targetSegments.G39(i);
+					zaldaNia.Layout.Router.OrthogonalInterval target = targetSegments.Get(i);
 					double manhatten = entranceSegment.ManhattanDistanceTo(target);
 					if (manhatten < minDistance)
 					{

@@ -41,7 +41,7 @@ internal sealed class EdgeRepulsionForce : INodeForce
 
     public rgKi NNDI(OrganicLayoutState.OrganicNodeInfo node, OrganicLayoutContext context, rgKi force)
     {
-        zaldaNia.Layout.Graph.Node current = node.yyEe();
+        zaldaNia.Layout.Graph.Node current = node.GetNode();
         OrganicLayoutState state = context.aNDC();
         rgKi position = node.qyA6();
         double x = position.OgKH();
@@ -56,11 +56,11 @@ internal sealed class EdgeRepulsionForce : INodeForce
         double forceX = 0.0;
         double forceY = 0.0;
         double forceZ = 0.0;
-        foreach (zaldaNia.Layout.Graph.Node other in state.YgUY().Nodes)
+        foreach (zaldaNia.Layout.Graph.Node other in state.GetLayoutGraph().Nodes)
         {
             // Only nodes with outgoing edges act as sources; each edge is visited once, from its
             // source.
-            if (other == current || other.aX3P == null)
+            if (other == current || other.FirstOutEdge == null)
             {
                 continue;
             }
@@ -75,7 +75,7 @@ internal sealed class EdgeRepulsionForce : INodeForce
             // zero.
             double sourceDistance = Math.Max(Math.Sqrt(dx * dx + dy * dy + dz * dz), 0.001);
             double inverseSourceDistance = 1.0 / sourceDistance;
-            for (zaldaNia.Layout.Graph.Edge edge = other.aX3P; edge != null; edge = edge.Next)
+            for (zaldaNia.Layout.Graph.Edge edge = other.FirstOutEdge; edge != null; edge = edge.Next)
             {
                 // Edges that end at the node itself are skipped.
                 if (current == edge.Target)

@@ -321,8 +321,8 @@ namespace W3 {
 		/// Fills the interval stores with the nodes and the paths of the edges that are not routed.
 		/// </summary>
 		private void CreateObstacleStores(LayoutGraph graph) {
-			hLineStore.k3i();
-			vLineStore.k3i();
+			hLineStore.ClearAll();
+			vLineStore.ClearAll();
 			foreach(var node in graph.Nodes) {
 				var layout = node.Layout;
 				var x = layout.X;
@@ -332,14 +332,14 @@ namespace W3 {
 				// include as fixed obstacles depend on it.
 				var height = layout.Height;
 				var nodeObject = new NodeObject(node, x, y, width, height);
-				vLineStore.K3x(new Event(true, x, y, y+height, nodeObject));
-				vLineStore.K3x(new Event(false, x+width, y, y+height, nodeObject));
+				vLineStore.Append(new Event(true, x, y, y+height, nodeObject));
+				vLineStore.Append(new Event(false, x+width, y, y+height, nodeObject));
 				// hLineStore holds geometry mirrored on the diagonal: x and y, width and height
 				// are swapped. Horizontal segments can then be queried with the same sweep code as
 				// vertical ones.
 				var rotatedNodeObject = new NodeObject(node, y, x, height, width);
-				hLineStore.K3x(new Event(true, y, x, x+width, rotatedNodeObject));
-				hLineStore.K3x(new Event(false, y+height, x, x+width, rotatedNodeObject));
+				hLineStore.Append(new Event(true, y, x, x+width, rotatedNodeObject));
+				hLineStore.Append(new Event(false, y+height, x, x+width, rotatedNodeObject));
 				foreach(var edge in node.OutEdges) {
 					if(routeEdges!=null && !routeEdges[edge]) {
 						PointD? old = null;
@@ -1698,7 +1698,7 @@ namespace W3 {
 			// Get index of the last event before the coordinate
 			var startIndex = GetStartInterval(coord, intervalStore)-1;
 			if(startIndex >= 0) {
-				var next = intervalStore.G39(startIndex);
+				var next = intervalStore.Get(startIndex);
 				var state = next.OpenEventCount;
 				while(state!=0 && next!=null) {
 					if(!next.Opening) {
@@ -1709,25 +1709,25 @@ namespace W3 {
 						sum += next.GraphicalObject.GetIntersectionCost(edge, coord, e1, e2, this);
 						--state;
 					}
-					next = startIndex<=0 ? null : intervalStore.G39(--startIndex);
+					next = startIndex<=0 ? null : intervalStore.Get(--startIndex);
 				}
 			}
 			return sum;
 		}
 
 		private int GetStartInterval(double searchvalue, ArrayList<Event> intervalStore) {
-			if(intervalStore.q3k()) {
+			if(intervalStore.IsEmpty()) {
 				return 0;
 			}
-			if(intervalStore.G39(0).X>searchvalue) {
+			if(intervalStore.Get(0).X>searchvalue) {
 				return 0;
 			}
 			var min = 0;
-			var max = intervalStore.S3H();
+			var max = intervalStore.Size();
 			do {
 				// Split in half
 				var mid = (min+max)/2;
-				var midEvent = intervalStore.G39(mid);
+				var midEvent = intervalStore.Get(mid);
 				if(midEvent.X<searchvalue) {
 					min = mid;
 				} else if(midEvent.X>searchvalue) {
@@ -1742,23 +1742,23 @@ namespace W3 {
 		}
 
 		private int GetStartIndex(Event searchevent, ArrayList<Event> intervalStore) {
-			if(intervalStore.q3k()) {
+			if(intervalStore.IsEmpty()) {
 				return 0;
 			}
-			if(intervalStore.G39(0).CompareTo(searchevent)>0) {
+			if(intervalStore.Get(0).CompareTo(searchevent)>0) {
 				return 0;
 			}
-			if(intervalStore.G39(intervalStore.S3H()-1).CompareTo(searchevent)<0) {
-				return intervalStore.S3H();
+			if(intervalStore.Get(intervalStore.Size()-1).CompareTo(searchevent)<0) {
+				return intervalStore.Size();
 			}
 			var min = 0;
-			var max = intervalStore.S3H();
+			var max = intervalStore.Size();
 			do {
 				// Split in half
 				var mid = (min+max)/2;
 				// Equal events move min, so the result is placed after all equal events and
 				// insertion order is kept.
-				if(intervalStore.G39(mid).CompareTo(searchevent)<=0) {
+				if(intervalStore.Get(mid).CompareTo(searchevent)<=0) {
 					min = mid;
 				} else {
 					max = mid;
@@ -1776,8 +1776,8 @@ namespace W3 {
 			EventSource line = new LineObject(x1, y1, x2, y2);
 			var yMin = Math.Min(y1, y2);
 			var yMax = Math.Max(y1, y2);
-			store.K3x(new Event(true, x1, yMin, yMax, line));
-			store.K3x(new Event(false, x2, yMin, yMax, line));
+			store.Append(new Event(true, x1, yMin, yMax, line));
+			store.Append(new Event(false, x2, yMin, yMax, line));
 		}
 
 		/// <summary>
@@ -1785,13 +1785,13 @@ namespace W3 {
 		/// for too long, they are closed and reopened to shorten the backward search.
 		/// </summary>
 		private void PrepareStore(ArrayList<Event> store) {
-			store.C3T((e1, e2) => e1.CompareTo(e2));
+			store.StableSort((e1, e2) => e1.CompareTo(e2));
 			var openObjects = new InsertionOrderedSet<EventSource>();
 			var openCount = 0;
 			var load = 0;
 			var lastX = double.MinValue;
-			for(var i = 0; i<store.S3H(); i++) {
-				var current = store.G39(i);
+			for(var i = 0; i<store.Size(); i++) {
+				var current = store.Get(i);
 				// Once the running load passes 50, objects open more than 20 events are closed and
 				// reopened at the current x. This keeps backward scans short. Each reopened object
 				// gets a fresh EventCount index.
@@ -1872,15 +1872,15 @@ namespace W3 {
 			// higher index, so openingIndex stays valid.
 			var closingIndex = GetStartIndex(closing, store);
 			var openingIndex = GetStartIndex(opening, store);
-			closing.OpenEventCount = store.S3H()>closingIndex-1 && closingIndex>0
-				? store.G39(closingIndex-1).OpenEventCount
+			closing.OpenEventCount = store.Size()>closingIndex-1 && closingIndex>0
+				? store.Get(closingIndex-1).OpenEventCount
 				: 0;
 			// Every event between the new opening and closing now has one more object open.
 			for(var i = openingIndex; i<closingIndex; i++) {
-				store.G39(i).OpenEventCount++;
+				store.Get(i).OpenEventCount++;
 			}
-			var openBefore = store.S3H()>openingIndex-1 && openingIndex>0
-				? store.G39(openingIndex-1).OpenEventCount
+			var openBefore = store.Size()>openingIndex-1 && openingIndex>0
+				? store.Get(openingIndex-1).OpenEventCount
 				: 0;
 			opening.OpenEventCount = openBefore+1;
 			store.v3w(closingIndex, closing);

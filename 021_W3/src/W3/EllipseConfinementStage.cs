@@ -28,12 +28,12 @@ internal sealed class EllipseConfinementStage : IOrganicStage
 
     public void Apply(OrganicLayoutContext context, OrganicLayoutState state)
     {
-        zaldaNia.Layout.Graph.LayoutGraph layoutGraph = state.YgUY();
+        zaldaNia.Layout.Graph.LayoutGraph layoutGraph = state.GetLayoutGraph();
         LayoutGraphHider layoutGraphHider = new LayoutGraphHider(layoutGraph);
         YList<zaldaNia.Layout.Graph.Node> fixedNodes = new YList<zaldaNia.Layout.Graph.Node>();
         foreach (zaldaNia.Layout.Graph.Node node in layoutGraph.Nodes)
         {
-            if (state.Egvf(node).SyEx() == 1.0)
+            if (state.Egvf(node).GetSpeed() == 1.0)
             {
                 fixedNodes.Add(node);
             }
@@ -52,14 +52,14 @@ internal sealed class EllipseConfinementStage : IOrganicStage
     private void ScaleIntoEllipse(OrganicLayoutState state)
     {
         double factor = 1.0;
-        zaldaNia.Layout.Graph.LayoutGraph layoutGraph = state.YgUY();
+        zaldaNia.Layout.Graph.LayoutGraph layoutGraph = state.GetLayoutGraph();
         foreach (zaldaNia.Layout.Graph.Node node in layoutGraph.Nodes)
         {
             OrganicLayoutState.OrganicNodeInfo nodeState = state.Egvf(node);
             double halfWidth = nodeState.Width * 0.5;
-            double x = nodeState.eyE7();
+            double x = nodeState.GetCenterX();
             double halfHeight = nodeState.Height * 0.5;
-            double y = nodeState.EyE5();
+            double y = nodeState.GetCenterY();
             factor = Math.Min(factor, ComputeScaleFactor(centerX, centerY, radiusX, radiusY, x, y, halfWidth, halfHeight));
             factor = Math.Min(factor, ComputeScaleFactor(centerX, centerY, radiusX, radiusY, x, y, 0.0 - halfWidth, halfHeight));
             factor = Math.Min(factor, ComputeScaleFactor(centerX, centerY, radiusX, radiusY, x, y, halfWidth, 0.0 - halfHeight));
@@ -75,12 +75,12 @@ internal sealed class EllipseConfinementStage : IOrganicStage
             foreach (zaldaNia.Layout.Graph.Node node in layoutGraph.Nodes)
             {
                 OrganicLayoutState.OrganicNodeInfo nodeState = state.Egvf(node);
-                double x = nodeState.eyE7();
-                double y = nodeState.EyE5();
+                double x = nodeState.GetCenterX();
+                double y = nodeState.GetCenterY();
                 double newX = centerX + (x - centerX) * factor;
                 double newY = centerY + (y - centerY) * factor;
-                nodeState.LyA4(newX);
-                nodeState.fyEd(newY);
+                nodeState.SetCenterX(newX);
+                nodeState.SetCenterY(newY);
             }
         }
     }

@@ -18,48 +18,48 @@ namespace W3
     private ExactGeometryKernel()
     {
       XNSy = Comparer<ExactPoint>.Create((p, q) => CompareX(p, q) != 0 ? CompareX(p, q) : CompareY(p, q));
-      WNSN = Comparer<ExactPoint>.Create(CompareY);
-      mNSL = Comparer<ExactPoint>.Create(CompareX);
+      YComparer = Comparer<ExactPoint>.Create(CompareY);
+      XComparer = Comparer<ExactPoint>.Create(CompareX);
       // Segments run from their smaller to their greater end under XNSy, so a steeper segment
       // has the greater slope and a vertical one the greatest.
-      wNS5 = Comparer<ExactSegment>.Create((s, t) => s.z2xU.NNif(t.F2xT).sNiF(t.z2xU.NNif(s.F2xT)).MNi0());
+      SlopeComparer = Comparer<ExactSegment>.Create((s, t) => s.DeltaSecond.Multiply(t.DeltaFirst).Subtract(t.DeltaSecond.Multiply(s.DeltaFirst)).GetSign());
     }
 
     /// <summary>The x coordinate.</summary>
-    public double pNS7(ExactPoint p) => p.X.eNis() / p.W.eNis();
+    public double pNS7(ExactPoint p) => p.X.ToDouble() / p.W.ToDouble();
 
     /// <summary>The y coordinate.</summary>
-    public double UNSX(ExactPoint p) => p.Y.eNis() / p.W.eNis();
+    public double UNSX(ExactPoint p) => p.Y.ToDouble() / p.W.ToDouble();
 
     public PointD vNSl(ExactPoint p) => new PointD(pNS7(p), UNSX(p));
 
-    public ExactPoint vNSE(double x, double y)
+    public ExactPoint ToExactPoint(double x, double y)
     {
       return new ExactPoint(new ExactInteger((long) Math.Round(x * Scale)), new ExactInteger((long) Math.Round(y * Scale)), new ExactInteger(Scale));
     }
 
-    public ExactPoint vNSE(PointD p) => vNSE(p.X, p.Y);
+    public ExactPoint ToExactPoint(PointD p) => ToExactPoint(p.X, p.Y);
 
     /// <summary>Points by x, then by y.</summary>
     public IComparer<ExactPoint> XNSy { get; }
 
     /// <summary>Points by y alone.</summary>
-    public IComparer<ExactPoint> WNSN { get; }
+    public IComparer<ExactPoint> YComparer { get; }
 
     /// <summary>Points by x alone.</summary>
-    public IComparer<ExactPoint> mNSL { get; }
+    public IComparer<ExactPoint> XComparer { get; }
 
     /// <summary>Segments by slope.</summary>
-    public IComparer<ExactSegment> wNS5 { get; }
+    public IComparer<ExactSegment> SlopeComparer { get; }
 
     /// <summary>1 when r lies left of the line from p to q (a left turn), -1 when right, 0 when the three are collinear.</summary>
     public int gNSm(ExactPoint p, ExactPoint q, ExactPoint r)
     {
-      IExactNumber a = q.Y.NNif(r.W).sNiF(r.Y.NNif(q.W));
-      IExactNumber b = q.X.NNif(r.W).sNiF(r.X.NNif(q.W));
-      IExactNumber c = q.X.NNif(r.Y).sNiF(r.X.NNif(q.Y));
-      int determinant = p.X.NNif(a).sNiF(p.Y.NNif(b).sNiF(p.W.NNif(c))).MNi0();
-      return determinant * p.W.MNi0() * q.W.MNi0() * r.W.MNi0();
+      IExactNumber a = q.Y.Multiply(r.W).Subtract(r.Y.Multiply(q.W));
+      IExactNumber b = q.X.Multiply(r.W).Subtract(r.X.Multiply(q.W));
+      IExactNumber c = q.X.Multiply(r.Y).Subtract(r.X.Multiply(q.Y));
+      int determinant = p.X.Multiply(a).Subtract(p.Y.Multiply(b).Subtract(p.W.Multiply(c))).GetSign();
+      return determinant * p.W.GetSign() * q.W.GetSign() * r.W.GetSign();
     }
 
     public int gNSm(ExactSegment s, ExactPoint p) => gNSm(s.t2xD, s.L2xw, p);
@@ -80,12 +80,12 @@ namespace W3
 
     private static int CompareX(ExactPoint p, ExactPoint q)
     {
-      return p.X.NNif(q.W).sNiF(q.X.NNif(p.W)).MNi0() * p.W.MNi0() * q.W.MNi0();
+      return p.X.Multiply(q.W).Subtract(q.X.Multiply(p.W)).GetSign() * p.W.GetSign() * q.W.GetSign();
     }
 
     private static int CompareY(ExactPoint p, ExactPoint q)
     {
-      return p.Y.NNif(q.W).sNiF(q.Y.NNif(p.W)).MNi0() * p.W.MNi0() * q.W.MNi0();
+      return p.Y.Multiply(q.W).Subtract(q.Y.Multiply(p.W)).GetSign() * p.W.GetSign() * q.W.GetSign();
     }
   }
 }

@@ -8,34 +8,34 @@ using zaldaNia.Annotations;
 
 namespace W3 {
     /// <summary>
-    /// An integer kept as a long while it fits and switched to the big-number value otherwise. m2RL
+    /// An integer kept as a long while it fits and switched to the big-number value otherwise. isLong
     /// marks the long form.
     /// </summary>
     class ExactInteger: IExactNumber {
-        internal readonly bool      m2RL;
-        internal readonly long      K2Rm;
+        internal readonly bool      isLong;
+        internal readonly long      longValue;
         private readonly int        sign;
-        internal ExactBigInteger               y2RE             = null;
-        internal int                f2R3             = -1;
+        internal ExactBigInteger               bigValue             = null;
+        internal int                cachedLeadingZeros             = -1;
 
         internal ExactInteger(long v) {
-            this.m2RL = true;
-            K2Rm = v;
+            this.isLong = true;
+            longValue = v;
             sign = v != 0 ? ((v > 0) ? 1 : -1) : 0;
         }
 
         internal ExactInteger([NotNull] ExactBigInteger initValue) {
-            y2RE = initValue;
+            bigValue = initValue;
             if(initValue.B2rq()) {
-                this.m2RL = true;
-                K2Rm = initValue.K2rJ();
-                this.sign = K2Rm != 0 ? ((K2Rm > 0) ? 1 : -1) : 0;
+                this.isLong = true;
+                longValue = initValue.K2rJ();
+                this.sign = longValue != 0 ? ((longValue > 0) ? 1 : -1) : 0;
             }
             else {
-                this.m2RL = false;
-                // In big form K2Rm and sign are placeholders; sign checks go through the big value
+                this.isLong = false;
+                // In big form longValue and sign are placeholders; sign checks go through the big value
                 // instead.
-                K2Rm = 1;
+                longValue = 1;
                 this.sign = 0;
             }
         }
@@ -44,18 +44,18 @@ namespace W3 {
 
         [NotNull]
         private ExactBigInteger GetBigValue() {
-            if(y2RE == null) {
-                y2RE = ExactBigInteger.P2ru(K2Rm);
+            if(bigValue == null) {
+                bigValue = ExactBigInteger.P2ru(longValue);
             }
-            return y2RE;
+            return bigValue;
         }
 
 
         internal int x2Ry() {
-            if(y2RE == null) {
+            if(bigValue == null) {
                 return sign;
             } else {
-                return y2RE.t2rS();
+                return bigValue.t2rS();
             }
 
         }
@@ -63,19 +63,19 @@ namespace W3 {
         [NotNull]
         public IExactNumber Add( [NotNull] IExactNumber number) {
             ExactInteger num = (ExactInteger)number;
-            if(m2RL && num.m2RL) {
+            if(isLong && num.isLong) {
                 if(sign != num.sign) {
-                    return new ExactInteger(K2Rm + num.K2Rm);
+                    return new ExactInteger(longValue + num.longValue);
                 }
                 if(sign > 0) {
                     // Same-sign sums stay in long form only when both operands are below half of
                     // Int64.MaxValue, so the sum cannot overflow; mixed signs can never overflow.
-                    if(K2Rm < Int64.MaxValue / 2 && num.K2Rm < Int64.MaxValue / 2) {
-                        return new ExactInteger(K2Rm + num.K2Rm);
+                    if(longValue < Int64.MaxValue / 2 && num.longValue < Int64.MaxValue / 2) {
+                        return new ExactInteger(longValue + num.longValue);
                     }
                 }else if(sign < 0) {
-                    if(K2Rm > -(Int64.MaxValue / 2) && num.K2Rm > -(Int64.MaxValue / 2)) {
-                        return new ExactInteger(K2Rm + num.K2Rm);
+                    if(longValue > -(Int64.MaxValue / 2) && num.longValue > -(Int64.MaxValue / 2)) {
+                        return new ExactInteger(longValue + num.longValue);
                     }
                 }
             }
@@ -83,20 +83,20 @@ namespace W3 {
         }
 
         [NotNull]
-        public IExactNumber sNiF( [NotNull] IExactNumber number) {
+        public IExactNumber Subtract( [NotNull] IExactNumber number) {
             ExactInteger num = (ExactInteger)number;
-            if(m2RL && num.m2RL) {
+            if(isLong && num.isLong) {
                 // Subtracting numbers of the same sign cannot overflow.
                 if(sign == num.sign) {
-                    return new ExactInteger(K2Rm - num.K2Rm);
+                    return new ExactInteger(longValue - num.longValue);
                 }
                 if(sign > 0) {
-                    if(K2Rm < Int64.MaxValue / 2 && num.K2Rm > -(Int64.MaxValue / 2)) {
-                        return new ExactInteger(K2Rm - num.K2Rm);
+                    if(longValue < Int64.MaxValue / 2 && num.longValue > -(Int64.MaxValue / 2)) {
+                        return new ExactInteger(longValue - num.longValue);
                     }
                 } else if(sign < 0) {
-                    if(K2Rm > -(Int64.MaxValue / 2) && num.K2Rm < Int64.MaxValue / 2) {
-                        return new ExactInteger(K2Rm - num.K2Rm);
+                    if(longValue > -(Int64.MaxValue / 2) && num.longValue < Int64.MaxValue / 2) {
+                        return new ExactInteger(longValue - num.longValue);
                     }
                 }
             }
@@ -104,34 +104,34 @@ namespace W3 {
         }
 
         [NotNull]
-        public IExactNumber NNif(  [NotNull] IExactNumber number) {
+        public IExactNumber Multiply(  [NotNull] IExactNumber number) {
             ExactInteger num = (ExactInteger)number;
-            if(m2RL && num.m2RL) {
+            if(isLong && num.isLong) {
                 // A total of more than 64 leading zeros means the product magnitude stays below
                 // 2^63. For example, 2^30 times 2^30 has 33+33 leading zeros.
                 if (LeadingZeros() + num.LeadingZeros() > 64) {
-                    return new ExactInteger(K2Rm*num.K2Rm);
+                    return new ExactInteger(longValue*num.longValue);
                 }
             }
             return new ExactInteger(GetBigValue().U2r8(num.GetBigValue()));
         }
 
         /// <summary>
-        /// Counts the leading zero bits of |K2Rm| by binary search and caches the result in f2R3,
+        /// Counts the leading zero bits of |longValue| by binary search and caches the result in cachedLeadingZeros,
         /// where -1 means not yet computed.
         /// </summary>
         private int LeadingZeros() {
-            if(f2R3 >= 0) {
-                return f2R3;
+            if(cachedLeadingZeros >= 0) {
+                return cachedLeadingZeros;
             }
-            if(K2Rm == Int64.MinValue) {
-                f2R3 = 0;
-                return f2R3;
+            if(longValue == Int64.MinValue) {
+                cachedLeadingZeros = 0;
+                return cachedLeadingZeros;
             }
-            long magnitude = Math.Abs(K2Rm);
+            long magnitude = Math.Abs(longValue);
             if(magnitude == 0) {
-                f2R3 = 64;
-                return f2R3;
+                cachedLeadingZeros = 64;
+                return cachedLeadingZeros;
             }
 
             long shifted;
@@ -162,12 +162,12 @@ namespace W3 {
                 magnitude = shifted;
             }
             shifted = magnitude >> 1;
-            f2R3 = shifted != 0 ? count - 2 : (int)(count - magnitude);
-            return f2R3;
+            cachedLeadingZeros = shifted != 0 ? count - 2 : (int)(count - magnitude);
+            return cachedLeadingZeros;
         }
 
-        public int MNi0() {
-            if(!m2RL) {
+        public int GetSign() {
+            if(!isLong) {
                 return GetBigValue().t2rS();
             }
 
@@ -175,27 +175,27 @@ namespace W3 {
         }
 
         [NotNull]
-        public IExactNumber VNiI() {
-            if(!m2RL) {
+        public IExactNumber Negate() {
+            if(!isLong) {
                 return new ExactInteger(GetBigValue().y2rG());
             }
 
-            return new ExactInteger(-K2Rm);
+            return new ExactInteger(-longValue);
         }
 
         public int CompareTo([NotNull] object number) {
             ExactInteger num = (ExactInteger)number;
-            if(!m2RL || !num.m2RL) {
+            if(!isLong || !num.isLong) {
                 return GetBigValue().E2ra(num.GetBigValue());
             }
 
-            return IEnumerableExtensions.Compare(K2Rm, num.K2Rm);
+            return IEnumerableExtensions.Compare(longValue, num.longValue);
         }
 
 
-        public double eNis() {
-            if(m2RL) {
-                return K2Rm;
+        public double ToDouble() {
+            if(isLong) {
+                return longValue;
             }
 
             try {
@@ -219,12 +219,12 @@ namespace W3 {
             ExactInteger num = (ExactInteger)obj;
             // Assumes a value has only one representation; the same number held as a long and as a
             // big value compares unequal here.
-            if(m2RL != num.m2RL) {
+            if(isLong != num.isLong) {
                 return false;
             }
 
-            if(m2RL) {
-                return K2Rm == num.K2Rm;
+            if(isLong) {
+                return longValue == num.longValue;
             }
 
             return GetBigValue().Equals(num.GetBigValue());
@@ -238,15 +238,15 @@ namespace W3 {
 
         [NotNull]
         public override string ToString() {
-            if(!m2RL) {
+            if(!isLong) {
                 return GetBigValue().ToString();
             }
 
             if(sign < 0) {
                 // Formats in hexadecimal with a leading minus sign for negative values.
-                return "-" + Convert.ToString(-K2Rm, 16);
+                return "-" + Convert.ToString(-longValue, 16);
             }
-            return Convert.ToString(K2Rm, 16);
+            return Convert.ToString(longValue, 16);
         }
     }
 }

@@ -27,14 +27,14 @@ namespace W3
     public override bool Equals(object obj)
     {
       return obj is ExactPoint other
-        && X.NNif(other.W).sNiF(other.X.NNif(W)).MNi0() == 0
-        && Y.NNif(other.W).sNiF(other.Y.NNif(W)).MNi0() == 0;
+        && X.Multiply(other.W).Subtract(other.X.Multiply(W)).GetSign() == 0
+        && Y.Multiply(other.W).Subtract(other.Y.Multiply(W)).GetSign() == 0;
     }
 
     public override int GetHashCode()
     {
-      double w = W.eNis();
-      return System.HashCode.Combine(X.eNis() / w, Y.eNis() / w);
+      double w = W.ToDouble();
+      return System.HashCode.Combine(X.ToDouble() / w, Y.ToDouble() / w);
     }
   }
 }

@@ -54,7 +54,7 @@ namespace W3
         {
             LayoutGraphGrouping iGraphGrouping = decompositionStuff.xWW5();
             oXNU stuff = decompositionStuff.hWWN();
-            YList<Node> list = SeriesParallelGroupSupport.CWdp(iGraphGrouping);
+            YList<Node> list = SeriesParallelGroupSupport.GetGroupsBottomUp(iGraphGrouping);
             list.Add(iGraphGrouping.Root);
 
             decompositionStuff.yWdt(graph, iGraphGrouping, stuff, list);
@@ -74,7 +74,7 @@ namespace W3
                     {
                         //if we only keep two nodes awake for the embeddings and they're both connected
                         //we should hide that edge, so we can continue the embedding
-                        hiderStuff.Hide(nodesToHideEdgesOf.First.cXEz(nodesToHideEdgesOf.Last));
+                        hiderStuff.Hide(nodesToHideEdgesOf.First.GetEdgeTo(nodesToHideEdgesOf.Last));
                     }
                 }
 
@@ -351,7 +351,7 @@ namespace W3
                 yu[curIndex] = cur.Degree;
                 cur.SortOutEdges((edge1, edge2) => W3.IEnumerableExtensions.Compare(nodeIndexMapper[edge1.Target], nodeIndexMapper[edge2.Target]));
 
-                foreach (Node target in cur.nX3k)
+                foreach (Node target in cur.Successors)
                 {
                     int targetIndex = IndexOf(nodeIndexMapper, target);
                     yu[targetIndex] = target.Degree;
@@ -437,10 +437,10 @@ namespace W3
             {
                 node2 = nodePairsThatHaveBeenAdded[pair0];
             }
-            else if (s.cXEz(t) != null)
+            else if (s.GetEdgeTo(t) != null)
             {
                 node2 = decomposition.CreateNode(null, null);
-                nodeInfos[node2] = new rWdy(SeriesParallelNodeKind.xWdR, s, t);
+                nodeInfos[node2] = new rWdy(SeriesParallelNodeKind.SingleEdge, s, t);
             }
             else
             {
@@ -448,7 +448,7 @@ namespace W3
             }
 
             Node subNode = decomposition.CreateNode(null, null);
-            nodeInfos[subNode] = new rWdy(SeriesParallelNodeKind.LWde, s, t);
+            nodeInfos[subNode] = new rWdy(SeriesParallelNodeKind.Series, s, t);
             nodePairsThatHaveBeenAdded[pair0] = subNode;
 
             SPNodePair pair1 = new SPNodePair(s, iNode1);
@@ -456,7 +456,7 @@ namespace W3
             if (!nodePairsThatHaveBeenAdded.ContainsKey(pair1))
             {
                 iNode21 = decomposition.CreateNode(null, null);
-                nodeInfos[iNode21] = new rWdy(SeriesParallelNodeKind.xWdR, s, iNode1);
+                nodeInfos[iNode21] = new rWdy(SeriesParallelNodeKind.SingleEdge, s, iNode1);
             }
             else
             {
@@ -469,7 +469,7 @@ namespace W3
             if (!nodePairsThatHaveBeenAdded.ContainsKey(pair2))
             {
                 iNode22 = decomposition.CreateNode(null, null);
-                nodeInfos[iNode22] = new rWdy(SeriesParallelNodeKind.xWdR, iNode1, t);
+                nodeInfos[iNode22] = new rWdy(SeriesParallelNodeKind.SingleEdge, iNode1, t);
             }
             else
             {
@@ -484,10 +484,10 @@ namespace W3
                 // pair0 was always written above, so this check depends on whether node2 is
                 // already a parallel node: if it is, the new series joins it; if not, a new
                 // parallel node wraps both.
-                if (!nodePairsThatHaveBeenAdded.ContainsKey(pair0) || nodeInfos[node2].GetComponent() != SeriesParallelNodeKind.YWdM)
+                if (!nodePairsThatHaveBeenAdded.ContainsKey(pair0) || nodeInfos[node2].GetComponent() != SeriesParallelNodeKind.Parallel)
                 {
                     Node node1 = decomposition.CreateNode(null, null);
-                    nodeInfos[node1] = new rWdy(SeriesParallelNodeKind.YWdM, s, t);
+                    nodeInfos[node1] = new rWdy(SeriesParallelNodeKind.Parallel, s, t);
                     nodePairsThatHaveBeenAdded[pair0] = node1;
                     decomposition.CreateEdge(node1, subNode, null, RelativePosition.After, null, RelativePosition.After);
                     decomposition.CreateEdge(node1, node2, null, RelativePosition.After, null, RelativePosition.After);

@@ -56,7 +56,7 @@ namespace W3
                 double sum = 0.0;
                 // Self-loops are skipped in both sums so they never add to a node's in or out
                 // cost. They are marked separately below.
-                for (data::Edge edge = node.aX3P; edge != null; edge = edge.Next)
+                for (data::Edge edge = node.FirstOutEdge; edge != null; edge = edge.Next)
                 {
                     if (edge.Target != node)
                     {
@@ -65,7 +65,7 @@ namespace W3
                 }
                 outCosts[node.Index] = sum;
                 sum = 0.0;
-                for (data::Edge edge = node.YX3r; edge != null; edge = edge.NextLinked)
+                for (data::Edge edge = node.FirstInEdge; edge != null; edge = edge.NextLinked)
                 {
                     if (edge.Source != node)
                     {
@@ -129,7 +129,7 @@ namespace W3
                 // and its incoming edges are kept.
                 if (outCosts[index] < inCosts[index] || outCosts[index] == inCosts[index] && outDeltas[index] <= inDeltas[index])
                 {
-                    for (data::Edge edge = node.VX3s; edge != null; edge = edge.next)
+                    for (data::Edge edge = node.firstOutEdge; edge != null; edge = edge.next)
                     {
                         if (!handled[edge.Index])
                         {
@@ -159,7 +159,7 @@ namespace W3
                     }
                     // Incoming edges on this side stay unmarked. They are only flagged as handled
                     // and taken out of their sources' out cost.
-                    for (data::Edge edge = node.OX3Z; edge != null; edge = edge.nextLinked)
+                    for (data::Edge edge = node.firstInEdge; edge != null; edge = edge.nextLinked)
                     {
                         if (!handled[edge.Index])
                         {
@@ -187,7 +187,7 @@ namespace W3
                     continue;
                 }
                 // The in side is chosen here, so the unhandled incoming edges are the ones marked.
-                for (data::Edge edge = node.OX3Z; edge != null; edge = edge.nextLinked)
+                for (data::Edge edge = node.firstInEdge; edge != null; edge = edge.nextLinked)
                 {
                     if (!handled[edge.Index])
                     {
@@ -213,7 +213,7 @@ namespace W3
                         handled[edge.Index] = true;
                     }
                 }
-                for (data::Edge edge = node.VX3s; edge != null; edge = edge.next)
+                for (data::Edge edge = node.firstOutEdge; edge != null; edge = edge.next)
                 {
                     if (!handled[edge.Index])
                     {

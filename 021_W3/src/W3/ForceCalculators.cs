@@ -159,7 +159,7 @@ internal sealed class ForceApplier {
 	}
 	
 	/// <summary>
-	/// One iteration over all nodes. Nodes whose SyEx() is exactly 1.0 never get forces; only their
+	/// One iteration over all nodes. Nodes whose GetSpeed() is exactly 1.0 never get forces; only their
 	/// heat is updated. The node order is built lazily and kept between calls until ResetNodes.
 	/// </summary>
 	public void Execute(OrganicLayoutContext a)
@@ -181,9 +181,9 @@ internal sealed class ForceApplier {
 				int e = Math.Min(d + blockSize - 1, nodes.Length - 1);
 				for (int g = d; g <= e; g++) {
 					OrganicLayoutState.OrganicNodeInfo h = b.Egvf(nodes[g]);
-					if (h.SyEx() == 1.0d) {
+					if (h.GetSpeed() == 1.0d) {
 						h.gyAH();
-						h.AyE1(heatCalculator.ComputeHeat(h, a));
+						h.SetCharge(heatCalculator.ComputeHeat(h, a));
 					}
 					else {
 						c.Add(new ForceApplier.ForceTask(this, h, a));
@@ -200,9 +200,9 @@ internal sealed class ForceApplier {
 		}else {
 			for (int l = 0; l < nodes.Length; l++) {
 				OrganicLayoutState.OrganicNodeInfo m = b.Egvf(nodes[l]);
-				if (m.SyEx() == 1.0d) {
+				if (m.GetSpeed() == 1.0d) {
 					m.gyAH();
-					m.AyE1(heatCalculator.ComputeHeat(m, a));
+					m.SetCharge(heatCalculator.ComputeHeat(m, a));
 				}
 				else {
 					CalculateForces(m, a);
@@ -214,7 +214,7 @@ internal sealed class ForceApplier {
 			zaldaNia.Layout.Graph.Node[] p = (zaldaNia.Layout.Graph.Node[]) nodes.Clone();
 			for (int n = 0; n < nodes.Length; n++) {
 				OrganicLayoutState.OrganicNodeInfo o = b.Egvf(p[n]);
-				if (o.SyEx() != 1.0d) {
+				if (o.GetSpeed() != 1.0d) {
 					MoveNode(o, a);
 					ReorderNodes(n, n, a);
 				}
@@ -223,7 +223,7 @@ internal sealed class ForceApplier {
 	}
 		
 	/// <summary>
-	/// Reorders the slice [a, b] of the node order. In shuffle mode, nodes whose WyEY() is above
+	/// Reorders the slice [a, b] of the node order. In shuffle mode, nodes whose GetCharge() is above
 	/// 1.75 times EgUu() are pushed one slice length ahead, wrapping around. Then, with probability
 	/// about one half per node, two random positions in the next block are swapped.
 	/// </summary>
@@ -233,7 +233,7 @@ internal sealed class ForceApplier {
 		if (this.shuffle) {
 			int h = b - a + 1;
 			for (int i = a; i <= b; i++) {
-				if (e.Egvf(this.nodes[i]).WyEY() > g * 1.75) {
+				if (e.Egvf(this.nodes[i]).GetCharge() > g * 1.75) {
 					this.Swap(i, (i + h) % this.nodes.Length);
 				}
 			}
@@ -274,7 +274,7 @@ internal sealed class ForceApplier {
 	/// tasks.
 	/// </summary>
 	private void MoveNode(OrganicLayoutState.OrganicNodeInfo a, OrganicLayoutContext b) {
-		a.AyE1(this.heatCalculator.ComputeHeat(a, b));
+		a.SetCharge(this.heatCalculator.ComputeHeat(a, b));
 		this.tempVector.Reset();
 		this.nodeMover.Apply(a, b, this.tempVector);
 	}
@@ -282,8 +282,8 @@ internal sealed class ForceApplier {
 	private zaldaNia.Layout.Graph.Node[] CreateNodeOrder(OrganicLayoutState a) {
 		// The block size is a third of the node count plus one, so there are at most three blocks.
 		// Example: 10 nodes give blocks of 4.
-		this.blockSize = a.YgUY().Nodes.Count / 3 + 1;
-		return a.YgUY().Collect_All_Nodes();
+		this.blockSize = a.GetLayoutGraph().Nodes.Count / 3 + 1;
+		return a.GetLayoutGraph().Collect_All_Nodes();
 	}
 
 	private void Swap(int a, int b)
@@ -339,7 +339,7 @@ internal sealed class ForceApplier {
 		
 		internal TaskContext(OrganicLayoutContext a) {
 			this.inner = a;
-			this.random = new RandomSource(a.VNjW().gE0());
+			this.random = new RandomSource(a.VNjW().NextInt());
 		}
 		
 		internal override ForceDirectedLayoutCore XNiS() {
@@ -412,15 +412,15 @@ internal sealed class BoundsFitStage : IOrganicStage {
 	}
 	
 	/// <summary>
-	/// Nodes with SyEx() == 1.0 are hidden while fitting, so they are neither measured nor moved,
+	/// Nodes with GetSpeed() == 1.0 are hidden while fitting, so they are neither measured nor moved,
 	/// and are shown again afterwards.
 	/// </summary>
 	public void Apply(OrganicLayoutContext a, OrganicLayoutState b) {
-		zaldaNia.Layout.Graph.LayoutGraph h = b.YgUY();
+		zaldaNia.Layout.Graph.LayoutGraph h = b.GetLayoutGraph();
 		zaldaNia.Layout.Graph.LayoutGraphHider c = new zaldaNia.Layout.Graph.LayoutGraphHider(h);
 		zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node> d = new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node>();
 		foreach (zaldaNia.Layout.Graph.Node g in h.Nodes) {
-			if (b.Egvf(g).SyEx() == 1.0d) {
+			if (b.Egvf(g).GetSpeed() == 1.0d) {
 				d.Add(g);
 			}
 		}
@@ -435,7 +435,7 @@ internal sealed class BoundsFitStage : IOrganicStage {
 	/// not contained. If any single node is larger than the target, nothing is changed.
 	/// </summary>
 	internal void FitIntoBounds(OrganicLayoutContext a, OrganicLayoutState b) {
-		zaldaNia.Layout.Graph.LayoutGraph c = b.YgUY();
+		zaldaNia.Layout.Graph.LayoutGraph c = b.GetLayoutGraph();
 		if (c.Nodes.Count == 0) {
 			return;
 		}
@@ -452,8 +452,8 @@ internal sealed class BoundsFitStage : IOrganicStage {
 		double g = 1;
 		foreach (zaldaNia.Layout.Graph.Node t in c.Nodes) {
 			OrganicLayoutState.OrganicNodeInfo u = b.Egvf(t);
-			double l = Math.Abs(RectangleOps.CenterX(k) - u.eyE7());
-			double o = Math.Abs(RectangleOps.CenterY(k) - u.EyE5());
+			double l = Math.Abs(RectangleOps.CenterX(k) - u.GetCenterX());
+			double o = Math.Abs(RectangleOps.CenterY(k) - u.GetCenterY());
 			double p = m - u.Width / 2;
 			double q = n - u.Height / 2;
 			// This ratio is only ever lowered from 1, so nodes are never enlarged. A node sitting
@@ -471,8 +471,8 @@ internal sealed class BoundsFitStage : IOrganicStage {
 		if (!Contains(this.bounds, h)) {
 			foreach (zaldaNia.Layout.Graph.Node v in c.Nodes) {
 				OrganicLayoutState.OrganicNodeInfo w = b.Egvf(v);
-				w.LyA4(w.eyE7() + i);
-				w.fyEd(w.EyE5() + j);
+				w.SetCenterX(w.GetCenterX() + i);
+				w.SetCenterY(w.GetCenterY() + j);
 			}
 		}
 	}
@@ -496,12 +496,12 @@ internal sealed class BoundsFitStage : IOrganicStage {
 		double d = double.MaxValue;
 		double e = double.MinValue;
 		double g = double.MinValue;
-		foreach (zaldaNia.Layout.Graph.Node i in b.YgUY().Nodes) {
+		foreach (zaldaNia.Layout.Graph.Node i in b.GetLayoutGraph().Nodes) {
 			OrganicLayoutState.OrganicNodeInfo k = b.Egvf(i);
-			c = Math.Min(c, k.eyE7());
-			d = Math.Min(d, k.EyE5());
-			e = Math.Max(e, k.eyE7());
-			g = Math.Max(g, k.EyE5());
+			c = Math.Min(c, k.GetCenterX());
+			d = Math.Min(d, k.GetCenterY());
+			e = Math.Max(e, k.GetCenterX());
+			g = Math.Max(g, k.GetCenterY());
 		}
 		return new zaldaNia.Geometry.RectD(c, d, e - c, g - d);
 	}
@@ -511,7 +511,7 @@ internal sealed class BoundsFitStage : IOrganicStage {
 	/// translate back by (-c, -d).
 	/// </summary>
 	internal void Scale(OrganicLayoutContext a, OrganicLayoutState b, double c, double d, double e, double g) {
-		zaldaNia.Layout.Graph.LayoutGraph n = b.YgUY();
+		zaldaNia.Layout.Graph.LayoutGraph n = b.GetLayoutGraph();
 		AffineTransform h = new AffineTransform();
 		zaldaNia.Geometry.MutablePoint i = new zaldaNia.Geometry.MutablePoint();
 		h.Translate(c, d);
@@ -519,10 +519,10 @@ internal sealed class BoundsFitStage : IOrganicStage {
 		h.Translate(-c, -d);
 		foreach (zaldaNia.Layout.Graph.Node l in n.Nodes) {
 			OrganicLayoutState.OrganicNodeInfo m = b.Egvf(l);
-			i.SetLocation(m.eyE7(), m.EyE5());
+			i.SetLocation(m.GetCenterX(), m.GetCenterY());
 			h.Transform(i, i);
-			m.LyA4(i.X);
-			m.fyEd(i.Y);
+			m.SetCenterX(i.X);
+			m.SetCenterY(i.Y);
 		}
 	}
 }
@@ -1052,11 +1052,11 @@ internal class FlatteningCalculator : INodeForce  {
 		}
 		
 		/// <summary>
-		/// Nodes for which MyAa() is true get the flattening force multiplied by the factor.
+		/// Nodes for which HasParent() is true get the flattening force multiplied by the factor.
 		/// </summary>
 		public override Point3D NNDI(OrganicLayoutState.OrganicNodeInfo a, OrganicLayoutContext b, Point3D c) {
 			base.NNDI(a, b, c);
-			if (a.MyAa()) {
+			if (a.HasParent()) {
 				c.Scale(this.GetFactor());
 			}
 			return c;

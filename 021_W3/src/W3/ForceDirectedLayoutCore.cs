@@ -15,7 +15,7 @@ namespace W3 {
             return zaldaNia.Utils.Mappers.FromDelegate<zaldaNia.Layout.Graph.Node, bool>(new zaldaNia.Utils.DataGetter<zaldaNia.Layout.Graph.Node, bool>(n => data.IsFixedBoundsGroup(n)), null);
         }
         public void Apply(OrganicLayoutContext state, OrganicLayoutState graphData) {
-            zaldaNia.Layout.Graph.LayoutGraph graph = graphData.YgUY();
+            zaldaNia.Layout.Graph.LayoutGraph graph = graphData.GetLayoutGraph();
             if (GraphPathHelpers.IsFlat(graph)) {
                 return;
             }
@@ -70,10 +70,10 @@ namespace W3 {
                     }
                     outerForces[node] = outerForce;
                     // The settings on each filtered group node are made before any force lists are
-                    // assigned. The node-assignment loop below reads PyAp() on these same node
+                    // assigned. The node-assignment loop below reads IsFolded() on these same node
                     // entries.
-                    graphData.Egvf(node).NyE8(1d);
-                    graphData.Egvf(node).iyAt(true);
+                    graphData.Egvf(node).SetSpeed(1d);
+                    graphData.Egvf(node).SetGroupNode(true);
                 }
             }
             // This pass needs every group's outer force to exist first. That is why it cannot be
@@ -99,9 +99,9 @@ namespace W3 {
             }
             if (groupCount > 0) {
                 foreach (zaldaNia.Layout.Graph.Node node in graph.Nodes) {
-                    // Only nodes with PyAp() false or rejected by the filter get an entry here.
+                    // Only nodes with IsFolded() false or rejected by the filter get an entry here.
                     // Other nodes are left without a force list.
-                    if (!graphData.Egvf(node).PyAp() || !filter[node]) {
+                    if (!graphData.Egvf(node).IsFolded() || !filter[node]) {
                         zaldaNia.Layout.Graph.Node parent = grouping.GetParent(node);
                         for (; parent != grouping.Root && !filter[parent]; parent = grouping.GetParent(parent)) {
                         }
@@ -162,7 +162,7 @@ namespace W3 {
         /// </summary>
         internal void Cleanup(OrganicLayoutState graphData) {
             if (nodeForces != null) {
-                graphData.YgUY().DisposeDataMap<System.Collections.Generic.List<WeightedCalculator>>(nodeForces);
+                graphData.GetLayoutGraph().DisposeDataMap<System.Collections.Generic.List<WeightedCalculator>>(nodeForces);
                 nodeForces = null;
             }
             if (groupForce != null) {
@@ -347,7 +347,7 @@ namespace W3 {
             this.data = data;
         }
         public void Apply(OrganicLayoutContext state, OrganicLayoutState graphData) {
-            zaldaNia.Layout.Graph.LayoutGraph graph = graphData.YgUY();
+            zaldaNia.Layout.Graph.LayoutGraph graph = graphData.GetLayoutGraph();
             if (data != null) {
                 zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, double> inertias = graph.Context.GetItemData<double>(zaldaNia.Layout.Organic.OrganicLayout.NodeInertiaDataKey);
                 zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, double> stresses = graph.Context.GetItemData<double>(zaldaNia.Layout.Organic.OrganicLayout.NodeStressDataKey);
@@ -358,20 +358,20 @@ namespace W3 {
                     // Nodes rejected by agO7 are pinned: inertia is set to 1, stress to 0, and
                     // they are excluded from the movable count.
                     if (!data.IsIncluded(node)) {
-                        nodeData.NyE8(1d);
-                        nodeData.AyE1(0d);
+                        nodeData.SetSpeed(1d);
+                        nodeData.SetCharge(0d);
                         movableCount--;
                     } else if (hasCustomValues) {
                         double inertia = inertias == null ? 0d : System.Math.Max(0d, inertias[node]);
-                        nodeData.NyE8(inertia);
+                        nodeData.SetSpeed(inertia);
                         double stress = stresses == null ? 1d : System.Math.Min(1d, System.Math.Max(0d, stresses[node]));
-                        nodeData.AyE1(stress);
+                        nodeData.SetCharge(stress);
                     } else if (data.IsInNeighborhood(node)) {
                         // The factor scales both values by its square. For example, factor 2
                         // divides the current stress by 4 and sets inertia to 0.75.
                         int factor = data.GetNodeOrder(node);
-                        nodeData.AyE1(nodeData.WyEY() / (factor * factor));
-                        nodeData.NyE8(1d - 1d / (factor * factor));
+                        nodeData.SetCharge(nodeData.GetCharge() / (factor * factor));
+                        nodeData.SetSpeed(1d - 1d / (factor * factor));
                     }
                 }
                 // With custom values, IgvV() is called and WgvB() is skipped, so movableCount is
@@ -513,7 +513,7 @@ namespace W3 {
         }
         public System.Collections.Generic.IList<IForceCoreModule> Modules {
             get {
-                return ListHelpers.K7X<IForceCoreModule>(modules);
+                return ListHelpers.AsReadOnly<IForceCoreModule>(modules);
             }
         }
         public virtual void ApplyLayout(zaldaNia.Layout.Graph.LayoutGraph graph) {
@@ -542,7 +542,7 @@ namespace W3 {
         /// </summary>
         protected internal int Iterate(int iteration) {
             Running = true;
-            zaldaNia.Layout.Graph.LayoutAbortController abortController = GraphData.YgUY().Context.LayoutAbortController;
+            zaldaNia.Layout.Graph.LayoutAbortController abortController = GraphData.GetLayoutGraph().Context.LayoutAbortController;
             while (!IsFinished()) {
                 if (abortController.Check()) {
                     break;
@@ -679,7 +679,7 @@ namespace W3 {
         }
         public System.Collections.Generic.IList<INodeForce> Forces {
             get {
-                return ListHelpers.K7X<INodeForce>(forces);
+                return ListHelpers.AsReadOnly<INodeForce>(forces);
             }
         }
         /// <summary>

@@ -48,10 +48,10 @@ namespace W3
     internal void EgKI(OrganicLayoutContext state)
     {
       OrganicLayoutState data = state.aNDC();
-      foreach (Node node in data.YgUY().Nodes)
+      foreach (Node node in data.GetLayoutGraph().Nodes)
       {
         OrganicLayoutState.OrganicNodeInfo info = data.Egvf(node);
-        if (info.SyEx() >= 1.0)
+        if (info.GetSpeed() >= 1.0)
         {
           continue;
         }
@@ -67,19 +67,19 @@ namespace W3
           info.JyAK(push);
         }
       }
-      foreach (Node node in data.YgUY().Nodes)
+      foreach (Node node in data.GetLayoutGraph().Nodes)
       {
         OrganicLayoutState.OrganicNodeInfo info = data.Egvf(node);
-        if (info.SyEx() >= 1.0)
+        if (info.GetSpeed() >= 1.0)
         {
           continue;
         }
         if (heatController != null)
         {
-          info.AyE1(heatController.ComputeHeat(info, state));
+          info.SetCharge(heatController.ComputeHeat(info, state));
         }
-        Point3D movement = new Point3D(info.oyEu().GetX(), info.oyEu().GetY(), threeDimensional ? info.oyEu().GetZ() : 0.0);
-        movement.Scale(info.WyEY() * (1.0 - info.SyEx()));
+        Point3D movement = new Point3D(info.GetForce().GetX(), info.GetForce().GetY(), threeDimensional ? info.GetForce().GetZ() : 0.0);
+        movement.Scale(info.GetCharge() * (1.0 - info.GetSpeed()));
         info.QyAb(movement);
       }
     }

@@ -75,7 +75,7 @@ namespace W3
     protected FramedSubtreePlacerBase(PlacerMatrix modificationMatrix)
     {
       // No matrix means no turn or mirror.
-      V03 = modificationMatrix ?? PlacerMatrix.X5lC;
+      V03 = modificationMatrix ?? PlacerMatrix.Identity;
     }
 
     internal PlacerMatrix j01
@@ -114,8 +114,8 @@ namespace W3
     /// </summary>
     internal LayoutPortCandidate z0X(Node localRoot)
     {
-      Edge edge = localRoot.YX3r;
-      LayoutPortCandidate candidate = edge == null ? null : PortCandidateSupport.tUF(edge);
+      Edge edge = localRoot.FirstInEdge;
+      LayoutPortCandidate candidate = edge == null ? null : PortCandidateSupport.GetFirstSourceCandidate(edge);
       if (candidate == null)
       {
         return LayoutPortCandidate.CreateFree(PortSides.Any);
@@ -124,23 +124,23 @@ namespace W3
       {
         return candidate;
       }
-      RowVector direction = candidate.IsOnSide(PortSides.Top) ? RowVector.o5u8 : candidate.IsOnSide(PortSides.Right) ? RowVector.z5uP : candidate.IsOnSide(PortSides.Bottom) ? RowVector.C5uO : RowVector.r5ur;
-      RowVector side = direction.C5u3(V03.z5l6());
-      if (side.Equals(RowVector.o5u8))
+      RowVector direction = candidate.IsOnSide(PortSides.Top) ? RowVector.Up : candidate.IsOnSide(PortSides.Right) ? RowVector.Right : candidate.IsOnSide(PortSides.Bottom) ? RowVector.Down : RowVector.Left;
+      RowVector side = direction.Transform(V03.z5l6());
+      if (side.Equals(RowVector.Up))
       {
         return LayoutPortCandidate.CreateFree(PortSides.Top);
       }
-      if (side.Equals(RowVector.z5uP))
+      if (side.Equals(RowVector.Right))
       {
         return LayoutPortCandidate.CreateFree(PortSides.Right);
       }
-      return LayoutPortCandidate.CreateFree(side.Equals(RowVector.C5uO) ? PortSides.Bottom : PortSides.Left);
+      return LayoutPortCandidate.CreateFree(side.Equals(RowVector.Down) ? PortSides.Bottom : PortSides.Left);
     }
 
     /// <summary>A layout point in the frame of the given matrix (through its inverse).</summary>
     internal static PointD TransformPoint(PlacerMatrix matrix, PointD point)
     {
-      RowVector transformed = RowVector.i5uM(point.X, point.Y).C5u3(matrix.z5l6());
+      RowVector transformed = RowVector.i5uM(point.X, point.Y).Transform(matrix.z5l6());
       return new PointD(transformed.I5uE(0), transformed.I5uE(1));
     }
 
@@ -149,7 +149,7 @@ namespace W3
     /// </summary>
     internal partial class PlacerMatrix : MatrixMath.Matrix
     {
-      internal static readonly PlacerMatrix X5lC = new PlacerMatrix(1, 0, 0, 1);
+      internal static readonly PlacerMatrix Identity = new PlacerMatrix(1, 0, 0, 1);
 
       internal PlacerMatrix(double m00, double m01, double m10, double m11) : base(m00, m01, m10, m11)
       {
@@ -160,7 +160,7 @@ namespace W3
         return new PlacerMatrix(Get(0, 0), Get(1, 0), Get(0, 1), Get(1, 1));
       }
 
-      internal static PlacerMatrix r5lf(SubtreeTransform transform)
+      internal static PlacerMatrix FromTransform(SubtreeTransform transform)
       {
         MatrixMath.Matrix m = MatrixMath.Matrix.FromTransform(transform);
         return new PlacerMatrix(m.Get(0, 0), m.Get(0, 1), m.Get(1, 0), m.Get(1, 1));
@@ -263,7 +263,7 @@ namespace W3
         double delta = 0;
         foreach (D0e shape in shapes)
         {
-          double portX = TransformPoint(rootShape.II8(), shape.B0F().GetRoot().YX3r.SourcePortLocation).X;
+          double portX = TransformPoint(rootShape.II8(), shape.B0F().GetRoot().FirstInEdge.SourcePortLocation).X;
           if (Math.Abs(shape.I0G() - portX) < best)
           {
             best = Math.Abs(shape.I0G() - portX);
@@ -281,10 +281,10 @@ namespace W3
     /// <summary>A 2D row vector; the four unit directions use screen coordinates (y down).</summary>
     internal partial class RowVector
     {
-      internal static readonly RowVector o5u8 = new RowVector(0, -1);
-      internal static readonly RowVector z5uP = new RowVector(1, 0);
-      internal static readonly RowVector C5uO = new RowVector(0, 1);
-      internal static readonly RowVector r5ur = new RowVector(-1, 0);
+      internal static readonly RowVector Up = new RowVector(0, -1);
+      internal static readonly RowVector Right = new RowVector(1, 0);
+      internal static readonly RowVector Down = new RowVector(0, 1);
+      internal static readonly RowVector Left = new RowVector(-1, 0);
 
       private readonly double x;
       private readonly double y;
@@ -305,7 +305,7 @@ namespace W3
         return index == 0 ? x : y;
       }
 
-      internal RowVector C5u3(PlacerMatrix matrix)
+      internal RowVector Transform(PlacerMatrix matrix)
       {
         return new RowVector(x * matrix.Get(0, 0) + y * matrix.Get(1, 0), x * matrix.Get(0, 1) + y * matrix.Get(1, 1));
       }
@@ -346,13 +346,13 @@ namespace W3
         switch (direction)
         {
           case ParentConnectorDirection.Up:
-            return o5u8;
+            return Up;
           case ParentConnectorDirection.Right:
-            return z5uP;
+            return Right;
           case ParentConnectorDirection.Down:
-            return C5uO;
+            return Down;
           case ParentConnectorDirection.Left:
-            return r5ur;
+            return Left;
           default:
             throw new ArgumentException("Not a single direction: " + direction);
         }
@@ -376,22 +376,22 @@ namespace W3
       RowVector vector;
       switch (direction)
       {
-        case ParentConnectorDirection.Up: vector = RowVector.o5u8; break;
-        case ParentConnectorDirection.Right: vector = RowVector.z5uP; break;
-        case ParentConnectorDirection.Down: vector = RowVector.C5uO; break;
-        case ParentConnectorDirection.Left: vector = RowVector.r5ur; break;
+        case ParentConnectorDirection.Up: vector = RowVector.Up; break;
+        case ParentConnectorDirection.Right: vector = RowVector.Right; break;
+        case ParentConnectorDirection.Down: vector = RowVector.Down; break;
+        case ParentConnectorDirection.Left: vector = RowVector.Left; break;
         default: return direction;
       }
-      RowVector turned = vector.C5u3(matrix);
-      if (turned.Equals(RowVector.o5u8))
+      RowVector turned = vector.Transform(matrix);
+      if (turned.Equals(RowVector.Up))
       {
         return ParentConnectorDirection.Up;
       }
-      if (turned.Equals(RowVector.z5uP))
+      if (turned.Equals(RowVector.Right))
       {
         return ParentConnectorDirection.Right;
       }
-      return turned.Equals(RowVector.C5uO) ? ParentConnectorDirection.Down : ParentConnectorDirection.Left;
+      return turned.Equals(RowVector.Down) ? ParentConnectorDirection.Down : ParentConnectorDirection.Left;
     }
   }
 }

@@ -69,9 +69,9 @@ namespace W3
       /// <summary>The group's lines (AlignmentLine), in order along the shared line.</summary>
       internal readonly ArrayList<object> hX43 = new ArrayList<object>();
       /// <summary>The group's first line.</summary>
-      internal AlignmentLine mX41 => (AlignmentLine)hX43.G39(0);
+      internal AlignmentLine mX41 => (AlignmentLine)hX43.Get(0);
       /// <summary>The group's last line.</summary>
-      internal AlignmentLine YX4Y => (AlignmentLine)hX43.G39(hX43.S3H() - 1);
+      internal AlignmentLine YX4Y => (AlignmentLine)hX43.Get(hX43.Size() - 1);
     }
 
     /// <summary>The lines sorted by their key point's x (byX) or y, in a new list.</summary>
@@ -97,9 +97,9 @@ namespace W3
       /// </summary>
       internal bool fX4o(bool snapY, AlignmentLine line)
       {
-        for (int i = 0; i < OX4Q.S3H(); i++)
+        for (int i = 0; i < OX4Q.Size(); i++)
         {
-          AlignmentLine other = OX4Q.G39(i);
+          AlignmentLine other = OX4Q.Get(i);
           bool overlaps = snapY
               ? line.KX49.X - line.TX4n() < other.KX49.X + other.XX4U() && other.KX49.X - other.TX4n() < line.KX49.X + line.XX4U()
               : line.KX49.Y - line.WX4K() < other.KX49.Y + other.kX4H() && other.KX49.Y - other.WX4K() < line.KX49.Y + line.kX4H();
@@ -114,26 +114,26 @@ namespace W3
       /// <summary>Adds the line and snaps its key point onto the group's coordinate.</summary>
       internal void cX4O(bool snapY, AlignmentLine line)
       {
-        if (!OX4Q.q3k())
+        if (!OX4Q.IsEmpty())
         {
-          PointD key = OX4Q.G39(0).KX49;
+          PointD key = OX4Q.Get(0).KX49;
           line.KX49 = snapY ? new PointD(line.KX49.X, key.Y) : new PointD(key.X, line.KX49.Y);
         }
-        OX4Q.K3x(line);
+        OX4Q.Append(line);
       }
 
       /// <summary>A group of one aligns nothing: its line leaves it again.</summary>
       internal void iX4G(bool snapY)
       {
-        for (int i = 0; i < OX4Q.S3H(); i++)
+        for (int i = 0; i < OX4Q.Size(); i++)
         {
           if (snapY)
           {
-            OX4Q.G39(i).KX4f = null;
+            OX4Q.Get(i).KX4f = null;
           }
           else
           {
-            OX4Q.G39(i).PX40 = null;
+            OX4Q.Get(i).PX40 = null;
           }
         }
       }

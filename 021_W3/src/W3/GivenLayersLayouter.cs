@@ -473,7 +473,7 @@ namespace W3
                 var bestLayer = 0;
                 Node anchor = null;
                 var members = originalNodes[isolated];
-                foreach (var neighborOriginal in members.First.FX3f)
+                foreach (var neighborOriginal in members.First.Neighbors)
                 {
                     var neighbor = representatives[neighborOriginal];
                     if (placed[neighbor])
@@ -515,7 +515,7 @@ namespace W3
                 anchors[isolated] = anchor;
                 layerSizes[bestLayer]++;
                 placed[isolated] = true;
-                foreach (var neighborOriginal in members.First.FX3f)
+                foreach (var neighborOriginal in members.First.Neighbors)
                 {
                     var neighbor = representatives[neighborOriginal];
                     if (queue.Contains(neighbor))
@@ -631,8 +631,8 @@ namespace W3
                 if (splitEdges[opposite] != null)
                 {
                     //the opposite node splits an edge, so we actually have to find the detour
-                    var firstEdge = opposite.aX3P;
-                    var detourEnd = firstEdge == edge ? opposite.lX39.Target : firstEdge.Target;
+                    var firstEdge = opposite.FirstOutEdge;
+                    var detourEnd = firstEdge == edge ? opposite.LastOutEdge.Target : firstEdge.Target;
                     oppositeLayer = layers[detourEnd];
                 }
                 else

@@ -51,11 +51,11 @@ namespace W3
                 // Neighbours of v are about to leave the queue, so each of their remaining
                 // neighbours loses one from its key. This keeps the keys equal to the degrees
                 // among the nodes still open.
-                foreach (Node node in v.FX3f)
+                foreach (Node node in v.Neighbors)
                 {
                     if (!handled[node])
                     {
-                        foreach (Node v2 in node.FX3f)
+                        foreach (Node v2 in node.Neighbors)
                         {
                             if (!handled[v2])
                             {
@@ -65,7 +65,7 @@ namespace W3
                         }
                     }
                 }
-                foreach (Node node2 in v.FX3f)
+                foreach (Node node2 in v.Neighbors)
                 {
                     if (!handled[node2])
                     {
@@ -494,7 +494,7 @@ namespace W3
                 Node node2 = queue.yNre();
                 coreNumbers[node2] = core;
                 steps++;
-                foreach (Node node3 in node2.FX3f)
+                foreach (Node node3 in node2.Neighbors)
                 {
                     if (queue.Contains(node3))
                     {
@@ -551,7 +551,7 @@ namespace W3
             HeapNode parentHeap = ((parentIndex != -1) ? heaps[parentIndex] : null);
             int otherCount = 0;
             Edge best = null;
-            for (Edge edge = nodes[nodeIndex].aX3P; edge != null; edge = edge.Next)
+            for (Edge edge = nodes[nodeIndex].FirstOutEdge; edge != null; edge = edge.Next)
             {
                 bool sidetrack = isSidetrack[edge];
                 double cost = sidetrackCosts[edge];
@@ -581,7 +581,7 @@ namespace W3
                 {
                     Edge[] array = new Edge[otherCount];
                     int count = 0;
-                    for (Edge edge3 = nodes[nodeIndex].aX3P; edge3 != null; edge3 = edge3.Next)
+                    for (Edge edge3 = nodes[nodeIndex].FirstOutEdge; edge3 != null; edge3 = edge3.Next)
                     {
                         if (isSidetrack[edge3] && edge3 != best)
                         {
@@ -780,7 +780,7 @@ namespace W3
                         foreach (Node node in graph.Nodes)
                         {
                             Edge treeEdge = treeEdges[node];
-                            for (Edge edge4 = node.aX3P; edge4 != null; edge4 = edge4.Next)
+                            for (Edge edge4 = node.FirstOutEdge; edge4 != null; edge4 = edge4.Next)
                             {
                                 if (edge4 != treeEdge && distances[edge4.Target] < double.MaxValue)
                                 {
@@ -806,7 +806,7 @@ namespace W3
                             Node node2 = pending.hgJ();
                             Edge edge5 = treeEdges[node2];
                             owner.BuildHeap(node2.Index, (edge5 == null) ? (-1) : edge5.Target.Index);
-                            for (Edge edge6 = node2.YX3r; edge6 != null; edge6 = edge6.NextLinked)
+                            for (Edge edge6 = node2.FirstInEdge; edge6 != null; edge6 = edge6.NextLinked)
                             {
                                 Node edgeSource = edge6.Source;
                                 if (treeEdges[edgeSource] == edge6)

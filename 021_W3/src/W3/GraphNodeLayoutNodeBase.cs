@@ -64,7 +64,7 @@ namespace W3
 			return value;
 		}
 
-		public override InsetsD zNwM()
+		public override InsetsD GetInsets()
 		{
 			// Without a per-node padding the defaults of a new GroupBoundsCalculator are used.
 			IMapper<Node, InsetsD?> paddingDataKey = vXug.Context.GetItemData<InsetsD?>(LayoutKeys.GroupNodePaddingDataKey);
@@ -78,7 +78,7 @@ namespace W3
 			return insetsD.Value;
 		}
 
-		public override SizeD TNwx()
+		public override SizeD GetMinimumSize()
 		{
 			IMapper<Node, SizeD?> itemData = vXug.Context.GetItemData<SizeD?>(LayoutKeys.MinimumGroupNodeSizeDataKey);
 			// A missing mapper leaves the size null, which yields a zero minimum size.
@@ -164,7 +164,7 @@ namespace W3
 
 		public bool xXlz()
 		{
-			return !oXu3.q3k();
+			return !oXu3.IsEmpty();
 		}
 
 		public override bool wNwP()

@@ -506,22 +506,22 @@ namespace W3
         internal static Edge OtherEdge([NotNull] Node node,
             [CanBeNull] Edge edge)
         {
-            var res = node.YX3r;
+            var res = node.FirstInEdge;
             if (res != null && res != edge)
             {
                 return res;
             }
-            res = node.aX3P;
+            res = node.FirstOutEdge;
             if (res != null && res != edge)
             {
                 return res;
             }
-            res = node.lX39;
+            res = node.LastOutEdge;
             if (res != null && res != edge)
             {
                 return res;
             }
-            res = node.AX3t;
+            res = node.LastInEdge;
             if (res != null && res != edge)
             {
                 return res;
@@ -541,7 +541,7 @@ namespace W3
             while (stack.tRP != 0)
             {
                 var n = stack.Pop();
-                for (var e = n.lX39; e != null; e = e.Previous)
+                for (var e = n.LastOutEdge; e != null; e = e.Previous)
                 {
                     var p = e.Target;
                     var index = p.Index;
@@ -567,7 +567,7 @@ namespace W3
             while (stack.tRP != 0)
             {
                 var n = stack.Pop();
-                for (var e = n.AX3t; e != null; e = e.PreviousLinked)
+                for (var e = n.LastInEdge; e != null; e = e.PreviousLinked)
                 {
                     var p = e.Source;
                     var index = p.Index;

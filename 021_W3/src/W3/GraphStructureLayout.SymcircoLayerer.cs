@@ -548,7 +548,7 @@ namespace W3
           Node node = cell.Info;
 
           YList<Node> list = new YList<Node>();
-          foreach (Node node2 in node.FX3f)
+          foreach (Node node2 in node.Neighbors)
           {
             if (isOnCircle[node2])
             {
@@ -886,7 +886,7 @@ namespace W3
     {
       public void Apply(OrganicLayoutContext context, OrganicLayoutState state)
       {
-        foreach (Node node in state.YgUY().Nodes)
+        foreach (Node node in state.GetLayoutGraph().Nodes)
         {
           // Each node's size for the force run is its larger side.
           state.Egvf(node).ryEr(System.Math.Max(node.Layout.Width, node.Layout.Height));
@@ -901,8 +901,8 @@ namespace W3
       {
         foreach (Node node in layerer.GetNodeOrder())
         {
-          // Gives every circle node the value 1.0 through NyE8.
-          state.Egvf(node).NyE8(1.0);
+          // Gives every circle node the value 1.0 through SetSpeed.
+          state.Egvf(node).SetSpeed(1.0);
         }
       }
       internal vylx(CircleRingLayout owner)
@@ -918,7 +918,7 @@ namespace W3
         base.NNDI(nodeState, context, force);
         // Records each node's force magnitude so the radius adjuster can average it over the inner
         // nodes.
-        layerer.nodeForces[nodeState.yyEe()] = force.ogKD();
+        layerer.nodeForces[nodeState.GetNode()] = force.ogKD();
         return force;
       }
 
@@ -954,7 +954,7 @@ namespace W3
 
       public void Apply(OrganicLayoutContext context, OrganicLayoutState state)
       {
-        LayoutGraph graph = state.YgUY();
+        LayoutGraph graph = state.GetLayoutGraph();
         YList<Node> circleNodes = layerer.GetNodeOrder();
         // With no inner nodes there is nothing to average, and the division below would be by
         // zero.
@@ -964,12 +964,12 @@ namespace W3
         }
 
         double averageForce = 0.0;
-        // Each inner node's force is weighted by its WyEY() value divided by EgUu().
+        // Each inner node's force is weighted by its GetCharge() value divided by EgUu().
         double inverse = 1.0 / state.EgUu();
         foreach (Node node in graph.Nodes)
         {
           if (layerer.isOnCircle[node]) continue;
-          double num4 = state.Egvf(node).WyEY() * inverse;
+          double num4 = state.Egvf(node).GetCharge() * inverse;
           averageForce += layerer.nodeForces[node] * num4;
         }
 
@@ -989,8 +989,8 @@ namespace W3
         foreach (Node node in circleNodes)
         {
           OrganicLayoutState.OrganicNodeInfo jyAo = state.Egvf(node);
-          double num8 = jyAo.eyE7() * num7;
-          double num9 = jyAo.EyE5() * num7;
+          double num8 = jyAo.GetCenterX() * num7;
+          double num9 = jyAo.GetCenterY() * num7;
           jyAo.wyAU(num8, num9, 0.0);
         }
       }

@@ -223,7 +223,7 @@ internal sealed class GridCellAssigner
         // A worse swap is accepted with probability e^(-delta/temperature). For delta 10, that is
         // about 0.90 at temperature 100 and about 0.00005 at temperature 1, so uphill moves die
         // out as the temperature falls.
-        return MathLib.Exp(-delta / temperature) >= random.yEI();
+        return MathLib.Exp(-delta / temperature) >= random.NextDouble();
     }
 
     private void UpdatePositions(Node[][] grid)
@@ -351,7 +351,7 @@ internal sealed class GridCellAssigner
         int row = rowOf[node];
         int column = columnOf[node];
         double cost = 0;
-        for (Edge edge = node.YX3r; edge != null; edge = edge.NextLinked)
+        for (Edge edge = node.FirstInEdge; edge != null; edge = edge.NextLinked)
         {
             if (!edge.SelfLoop)
             {
@@ -361,7 +361,7 @@ internal sealed class GridCellAssigner
                 cost += MathLib.Abs(column - columnOf[edge.source]) + MathLib.Abs(row - rowOf[edge.source]);
             }
         }
-        for (Edge edge = node.aX3P; edge != null; edge = edge.Next)
+        for (Edge edge = node.FirstOutEdge; edge != null; edge = edge.Next)
         {
             if (!edge.SelfLoop)
             {

@@ -89,7 +89,7 @@ namespace W3
         AddNonEmptyCells(vertices, allCells);
       }
 
-      if (!vertices.q3k())
+      if (!vertices.IsEmpty())
       {
         ConstraintLayouter layeredLayout = new ConstraintLayouter(vertices);
         layeredLayout.vXRT(pathCost);
@@ -108,12 +108,12 @@ namespace W3
 
     private void AddNonEmptyCells(ArrayList<IConstraintLayoutNode> target, ArrayList<Cell> source)
     {
-      for (int i = 0; i < source.S3H(); i++)
+      for (int i = 0; i < source.Size(); i++)
       {
-        Cell oq = source.G39(i);
+        Cell oq = source.Get(i);
         if (!oq.Empty)
         {
-          target.K3x(oq);
+          target.Append(oq);
         }
       }
     }
@@ -130,7 +130,7 @@ namespace W3
         for (int j = 0; j < columnCount; j++)
         {
           cells[i][j] = CreateCell(i, j);
-          allCells.K3x(cells[i][j]);
+          allCells.Append(cells[i][j]);
         }
       }
       rowSeparators = new Separator[RowCount + 1];
@@ -139,19 +139,19 @@ namespace W3
       for (int i = 0; i < RowCount + 1; i++)
       {
         rowSeparators[i] = CreateRowSeparator(i);
-        separators.K3x(rowSeparators[i]);
+        separators.Append(rowSeparators[i]);
       }
       for (int j = 0; j < columnCount + 1; j++)
       {
         columnSeparators[j] = CreateColumnSeparator(j);
-        separators.K3x(columnSeparators[j]);
+        separators.Append(columnSeparators[j]);
       }
     }
 
     private ArrayList<IConstraintLayoutNode> CreateSingletonList(IConstraintLayoutNode node)
     {
       ArrayList<IConstraintLayoutNode> col = new ArrayList<IConstraintLayoutNode>();
-      col.K3x(node);
+      col.Append(node);
       return col;
     }
 
@@ -212,11 +212,11 @@ namespace W3
           Cell oq = (cells[row][i]);
           if (!oq.Empty)
           {
-            placeHolders.K3x(oq);
+            placeHolders.Append(oq);
           }
         }
 
-        if (!placeHolders.q3k())
+        if (!placeHolders.IsEmpty())
         {
           LayoutGrid.Row gridRow = gridRows[row];
 
@@ -237,11 +237,11 @@ namespace W3
           Cell oq = cells[i][col];
           if (!oq.Empty)
           {
-            placeHolders.K3x(oq);
+            placeHolders.Append(oq);
           }
         }
 
-        if (!placeHolders.q3k())
+        if (!placeHolders.IsEmpty())
         {
           LayoutGrid.Column hexagon = gridColumns[col];
 
@@ -574,22 +574,22 @@ namespace W3
 
       public abstract object JNww();
 
-      public InsetsD zNwM()
+      public InsetsD GetInsets()
       {
         return new InsetsD(0, 0, 0, 0);
       }
 
-      public SizeD TNwx()
+      public SizeD GetMinimumSize()
       {
         return SizeD.Zero;
       }
 
-      public IConstraintLayoutNode cNwn()
+      public IConstraintLayoutNode GetParent()
       {
         return null;
       }
 
-      public ArrayList<IConstraintLayoutNode> tNwv()
+      public ArrayList<IConstraintLayoutNode> GetChildren()
       {
         return new ArrayList<IConstraintLayoutNode>();
       }
@@ -672,22 +672,22 @@ namespace W3
 
       public abstract object JNww();
 
-      public InsetsD zNwM()
+      public InsetsD GetInsets()
       {
         return new InsetsD(0, 0, 0, 0);
       }
 
-      public SizeD TNwx()
+      public SizeD GetMinimumSize()
       {
         return SizeD.Zero;
       }
 
-      public IConstraintLayoutNode cNwn()
+      public IConstraintLayoutNode GetParent()
       {
         return null;
       }
 
-      public ArrayList<IConstraintLayoutNode> tNwv()
+      public ArrayList<IConstraintLayoutNode> GetChildren()
       {
         return new ArrayList<IConstraintLayoutNode>();
       }

@@ -28,19 +28,19 @@ namespace W3
       // Exits early when no edge is too short. In that case the grid and the nodes are left
       // untouched.
       ArrayList<Edge> changedEdges = GetTooShortEdges(expanded);
-      if (changedEdges.S3H() == 0) return;
+      if (changedEdges.Size() == 0) return;
       IMapper<Node, LayoutGrid.CellDescriptor> gridMapping = CreateGridMapping(grid, sourceGridMapping);
       columnShifts = new double[grid.GetColumns().Count - 1];
       rowShifts = new double[grid.GetRows().Count - 1];
       // Edges spanning fewer grid cells are processed first. Shifts they cause are already
       // included when later, longer edges measure their current length.
-      changedEdges.C3T(delegate(Edge o1, Edge o2)
+      changedEdges.StableSort(delegate(Edge o1, Edge o2)
         {
           return IEnumerableExtensions.Compare(GetGridDistance(o1, gridMapping), GetGridDistance(o2, gridMapping));
         });
-      for (int i = 0; i < changedEdges.S3H(); i++)
+      for (int i = 0; i < changedEdges.Size(); i++)
       {
-        ExpandForEdge(changedEdges.G39(i), gridMapping, expanded);
+        ExpandForEdge(changedEdges.Get(i), gridMapping, expanded);
       }
       ApplyShifts(grid, gridMapping);
     }
@@ -52,7 +52,7 @@ namespace W3
       {
         // The 0.001 tolerance keeps edges that are already long enough, apart from floating-point
         // error, from triggering expansion.
-        if ((expanded[edge] > GetLength(edge) + 0.001)) changedEdges.K3x(edge);
+        if ((expanded[edge] > GetLength(edge) + 0.001)) changedEdges.Append(edge);
       }
       return changedEdges;
     }

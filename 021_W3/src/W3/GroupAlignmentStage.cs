@@ -46,8 +46,8 @@ namespace W3 {
 		}
 		private YList<Node> CollectNodes(LaneAssigner.Lane a) {
 			YList<Node> list = new YList<Node>();
-			for (int i = 0; i < a.members.S3H(); i = i + 1) {
-				LaneAssigner.Item c = (LaneAssigner.Item)(a.members.G39(i));
+			for (int i = 0; i < a.members.Size(); i = i + 1) {
+				LaneAssigner.Item c = (LaneAssigner.Item)(a.members.Get(i));
 				if (c.groupId == 0) {
 					list.Add(((NodeConstraint)c.GetOwner()).lXlZ());
 				}
@@ -55,14 +55,14 @@ namespace W3 {
 			return list;
 		}
 		private RowColumnEdgeRouter.DenseRowsAndColumns CreateRoutingData(LaneAssigner.Result a) {
-			YList<Node>[] array = new YList<Node>[a.yLanes.S3H()];
-			YList<Node>[] array2 = new YList<Node>[a.xLanes.S3H()];
-			for (int i = 0; i < a.yLanes.S3H(); i = i + 1) {
-				LaneAssigner.Lane b = a.yLanes.G39(i);
+			YList<Node>[] array = new YList<Node>[a.yLanes.Size()];
+			YList<Node>[] array2 = new YList<Node>[a.xLanes.Size()];
+			for (int i = 0; i < a.yLanes.Size(); i = i + 1) {
+				LaneAssigner.Lane b = a.yLanes.Get(i);
 				array[i] = CollectNodes(b);
 			}
-			for (int j = 0; j < a.xLanes.S3H(); j = j + 1) {
-				LaneAssigner.Lane d = a.xLanes.G39(j);
+			for (int j = 0; j < a.xLanes.Size(); j = j + 1) {
+				LaneAssigner.Lane d = a.xLanes.Get(j);
 				array2[j] = CollectNodes(d);
 			}
 			return new RowColumnEdgeRouter.DenseRowsAndColumns(array, array2);
@@ -159,15 +159,15 @@ namespace W3 {
 		}
 		private ArrayList<IPlaneObject> CreateNodeObstacles(ArrayList<LaneAssigner.Item> a, DefaultingHashMap<object, OverlapSeparator.NodeBox> b) {
 			ArrayList<IPlaneObject> list = new ArrayList<IPlaneObject>();
-			for (int i = 0; i < a.S3H(); i = i + 1) {
-				LaneAssigner.Item c = a.G39(i);
+			for (int i = 0; i < a.Size(); i = i + 1) {
+				LaneAssigner.Item c = a.Get(i);
 				if (c.GetGroupId() != AlignmentLineKind.mMl) {
 					Node node = ((NodeConstraint)c.GetOwner()).lXlZ();
 					RectD rectD = this.GetEnlargedBounds(minimumNodeDistance, node);
 					PointD point = GetNodeCenter(node);
 					OverlapSeparator.NodeBox obstacle = new OverlapSeparator.NodeBox(node, rectD, point);
 					obstacle.kind = ObstacleKind.NOo;
-					list.K3x(obstacle);
+					list.Append(obstacle);
 					b[node] = obstacle;
 				}
 			}
@@ -175,8 +175,8 @@ namespace W3 {
 		}
 		private ArrayList<OverlapSeparator.NodeBox> CreateBorderObstacles(ArrayList<LaneAssigner.Item> a, DefaultingHashMap<object, OverlapSeparator.NodeBox> b) {
 			ArrayList<OverlapSeparator.NodeBox> list = new ArrayList<OverlapSeparator.NodeBox>();
-			for (int i = 0; i < a.S3H(); i = i + 1) {
-				LaneAssigner.Item c = a.G39(i);
+			for (int i = 0; i < a.Size(); i = i + 1) {
+				LaneAssigner.Item c = a.Get(i);
 				if (c.GetGroupId() == AlignmentLineKind.mMl) {
 					GroupAlignmentStage.GroupBorder border = (GroupAlignmentStage.GroupBorder)(c.GetOwner());
 					RectD bounds = border.Bounds;
@@ -197,7 +197,7 @@ namespace W3 {
 					}
 					OverlapSeparator.NodeBox obstacle = new OverlapSeparator.NodeBox(border.GetGroupNode(), rectangle, point);
 					this.SetBorderOrientation(obstacle, border.BorderSide);
-					list.K3x(obstacle);
+					list.Append(obstacle);
 					b[c] = obstacle;
 				}
 			}
@@ -261,13 +261,13 @@ namespace W3 {
 		}
 		private ArrayList<OverlapSeparator.ScanLine> CreateLines(ArrayList<LaneAssigner.Lane> a, bool b, DefaultingHashMap<object, OverlapSeparator.NodeBox> c) {
 			ArrayList<OverlapSeparator.ScanLine> list = new ArrayList<OverlapSeparator.ScanLine>();
-			for (int i = 0; i < a.S3H(); i = i + 1) {
-				LaneAssigner.Lane group = a.G39(i);
+			for (int i = 0; i < a.Size(); i = i + 1) {
+				LaneAssigner.Lane group = a.Get(i);
 				// Each line keeps its group index i, which the sort in AddGridLines compares
 				// against.
 				GroupAlignmentStage.Line line = new GroupAlignmentStage.Line(group.groupId.HasValue && group.groupId.GetValueOrDefault() == AlignmentLineKind.oM1 ? IML.xMm : IML.lMA, i, b);
-				for (int j = 0; j < group.members.S3H(); j = j + 1) {
-					LaneAssigner.Item e = (LaneAssigner.Item)(group.members.G39(j));
+				for (int j = 0; j < group.members.Size(); j = j + 1) {
+					LaneAssigner.Item e = (LaneAssigner.Item)(group.members.Get(j));
 					OverlapSeparator.NodeBox obstacle = this.RegisterObstacle(c, line, e);
 					// b marks a horizontal line, so the row-side fields are set. Otherwise the
 					// column-side fields are set.
@@ -279,7 +279,7 @@ namespace W3 {
 						obstacle.horizontalLine = line;
 					}
 				}
-				list.K3x(line);
+				list.Append(line);
 			}
 			return list;
 		}
@@ -300,9 +300,9 @@ namespace W3 {
 			int k = c ? cellDescriptor.Row.Index : cellDescriptor.Column.Index;
 			int num = c ? grid.Rows.Count<Row>() : grid.Columns.Count<Column>();
 			for (int i = 0; i <= k; i = i + 1) {
-				b.K3x(new GroupAlignmentStage.Line(IML.sME, i - num, c));
+				b.Append(new GroupAlignmentStage.Line(IML.sME, i - num, c));
 			}
-			for (int j = 1; j < a.S3H(); j = j + 1) {
+			for (int j = 1; j < a.Size(); j = j + 1) {
 				CellDescriptor cellDescriptor2 = array[j - 1];
 				CellDescriptor cellDescriptor3 = array[j];
 				// When consecutive groups change row or column, one boundary is added per crossed
@@ -311,22 +311,22 @@ namespace W3 {
 					int l = c ? cellDescriptor2.Row.Index : cellDescriptor2.Column.Index;
 					int num2 = c ? cellDescriptor3.Row.Index : cellDescriptor3.Column.Index;
 					for (int k2 = l; k2 < num2; k2 = k2 + 1) {
-						b.K3x(new GroupAlignmentStage.Line(IML.sME, j, c));
+						b.Append(new GroupAlignmentStage.Line(IML.sME, j, c));
 					}
 				}
 			}
-			CellDescriptor cellDescriptor4 = array[a.S3H() - 1];
+			CellDescriptor cellDescriptor4 = array[a.Size() - 1];
 			// Boundaries after the last group's cell get indices past all group lines. The line
-			// added at a.S3H() closes the last occupied cell.
+			// added at a.Size() closes the last occupied cell.
 			int num3 = c ? (cellDescriptor4.Row.Index + 1) : (cellDescriptor4.Column.Index + 1);
 			int num4 = c ? grid.Rows.Count<Row>() : grid.Columns.Count<Column>();
 			for (int l2 = num3; l2 < num4; l2 = l2 + 1) {
-				b.K3x(new GroupAlignmentStage.Line(IML.sME, a.S3H() + l2, c));
+				b.Append(new GroupAlignmentStage.Line(IML.sME, a.Size() + l2, c));
 			}
-			b.K3x(new GroupAlignmentStage.Line(IML.sME, a.S3H(), c));
+			b.Append(new GroupAlignmentStage.Line(IML.sME, a.Size(), c));
 			// At equal index a grid line sorts before a group line, so a boundary stays above or
 			// left of the group it precedes.
-			b.C3T((line1, line2) => {
+			b.StableSort((line1, line2) => {
 				if (line1.index == line2.index) {
 					if (line1.orientation == IML.sME && line1.orientation != line2.orientation) {
 						return -1;
@@ -340,10 +340,10 @@ namespace W3 {
 		}
 		private ArrayList<GroupAlignmentStage.Line> GetGridLines(ArrayList<OverlapSeparator.ScanLine> a) {
 			ArrayList<GroupAlignmentStage.Line> list = new ArrayList<GroupAlignmentStage.Line>();
-			for (int i = 0; i < a.S3H(); i = i + 1) {
-				GroupAlignmentStage.Line line = (GroupAlignmentStage.Line)(a.G39(i));
+			for (int i = 0; i < a.Size(); i = i + 1) {
+				GroupAlignmentStage.Line line = (GroupAlignmentStage.Line)(a.Get(i));
 				if (line.orientation == IML.sME) {
-					list.K3x(line);
+					list.Append(line);
 				}
 			}
 			return list;
@@ -358,10 +358,10 @@ namespace W3 {
 			YList<Column> yList2 = grid.GetColumns();
 			ArrayList<GroupAlignmentStage.Line> list = GetGridLines(a);
 			// The list is empty when no grid lines were added, and the grid is then left as it is.
-			if (!list.q3k()) {
+			if (!list.IsEmpty()) {
 				foreach (Row row in yList) {
-					GroupAlignmentStage.Line a2 = list.G39(row.Index);
-					GroupAlignmentStage.Line a3 = list.G39(row.Index + 1);
+					GroupAlignmentStage.Line a2 = list.Get(row.Index);
+					GroupAlignmentStage.Line a3 = list.Get(row.Index + 1);
 					double num = row.Position + a2.separation;
 					double num2 = row.Position + row.Height + a3.separation;
 					row.Position = num;
@@ -369,12 +369,12 @@ namespace W3 {
 				}
 			}
 			ArrayList<GroupAlignmentStage.Line> list2 = GetGridLines(b);
-			if (list2.q3k()) {
+			if (list2.IsEmpty()) {
 				return;
 			}
 			foreach (Column column in yList2) {
-				GroupAlignmentStage.Line a4 = list2.G39(column.Index);
-				GroupAlignmentStage.Line a5 = list2.G39(column.Index + 1);
+				GroupAlignmentStage.Line a4 = list2.Get(column.Index);
+				GroupAlignmentStage.Line a5 = list2.Get(column.Index + 1);
 				double num3 = column.Position + a4.separation;
 				double num4 = column.Position + column.Width + a5.separation;
 				column.Position = num3;
@@ -382,15 +382,15 @@ namespace W3 {
 			}
 		}
 		private void ApplyLineOffsets(ArrayList<OverlapSeparator.ScanLine> a) {
-			for (int i = 0; i < a.S3H(); i = i + 1) {
-				GroupAlignmentStage.Line a2 = (GroupAlignmentStage.Line)(a.G39(i));
+			for (int i = 0; i < a.Size(); i = i + 1) {
+				GroupAlignmentStage.Line a2 = (GroupAlignmentStage.Line)(a.Get(i));
 				this.ApplyLineOffset(a2);
 			}
 		}
 		private void ApplyLineOffset(GroupAlignmentStage.Line a) {
 			double offset = a.separation;
-			for (int i = 0; i < a.boxes.S3H(); i = i + 1) {
-				Node node = a.boxes.G39(i).node;
+			for (int i = 0; i < a.boxes.Size(); i = i + 1) {
+				Node node = a.boxes.Get(i).node;
 				// A horizontal line (s5Wj) moves nodes in Y only. A vertical line moves them in X
 				// only.
 				double x = node.Layout.CenterX + ((!a.isVertical) ? offset : 0.0);
@@ -406,7 +406,7 @@ namespace W3 {
 				NodeConstraint nodeElement = (NodeConstraint)(c.GetOwner());
 				obstacle = a[nodeElement.lXlZ()];
 			}
-			b.boxes.K3x(obstacle);
+			b.boxes.Append(obstacle);
 			return obstacle;
 		}
 		private void CreateVerticalBorders(GroupAlignmentStage.ElementSet a) {
@@ -414,9 +414,9 @@ namespace W3 {
 			// back to back, so the borders form pairs (i, i+1). If a pair mixes two groups, this
 			// throws. Example: a top border at Y 0 with height 10 and a bottom border at Y 90 with
 			// height 10 give a frame from Y 0 with height 100.
-			for (int i = 0; i < a.HorizontalBorders.S3H(); i += 2) {
-				GroupAlignmentStage.GroupBorder border = a.HorizontalBorders.G39(i);
-				GroupAlignmentStage.GroupBorder border2 = a.HorizontalBorders.G39(i + 1);
+			for (int i = 0; i < a.HorizontalBorders.Size(); i += 2) {
+				GroupAlignmentStage.GroupBorder border = a.HorizontalBorders.Get(i);
+				GroupAlignmentStage.GroupBorder border2 = a.HorizontalBorders.Get(i + 1);
 				if (border.GetGroupNode() != border2.GetGroupNode()) {
 					throw new InvalidOperationException("The borders of the group nodes are not in the right order.");
 				}
@@ -456,8 +456,8 @@ namespace W3 {
 				RectD bottomBounds = new RectD(x, num2 - insetsD.Bottom, width, insetsD.Bottom);
 				GroupAlignmentStage.GroupBorder top = new GroupAlignmentStage.GroupBorder(b, Side.Top, topBounds, new InsetsD(insetsD2.Left, insetsD2.Top, insetsD2.Right, 0.0));
 				GroupAlignmentStage.GroupBorder bottom = new GroupAlignmentStage.GroupBorder(b, Side.Bottom, bottomBounds, new InsetsD(insetsD2.Left, 0.0, insetsD2.Right, insetsD2.Bottom));
-				a.HorizontalBorders.K3x(top);
-				a.HorizontalBorders.K3x(bottom);
+				a.HorizontalBorders.Append(top);
+				a.HorizontalBorders.Append(bottom);
 				frame.Top = top;
 				frame.Bottom = bottom;
 			}
@@ -466,8 +466,8 @@ namespace W3 {
 				RectD rightBounds = new RectD(num - insetsD.Right, y, insetsD.Right, height);
 				GroupAlignmentStage.GroupBorder left = new GroupAlignmentStage.GroupBorder(b, Side.Left, leftBounds, new InsetsD(insetsD2.Left, insetsD2.Top, 0.0, insetsD2.Bottom));
 				GroupAlignmentStage.GroupBorder right = new GroupAlignmentStage.GroupBorder(b, Side.Right, rightBounds, new InsetsD(0.0, insetsD2.Top, insetsD2.Right, insetsD2.Bottom));
-				a.VerticalBorders.K3x(left);
-				a.VerticalBorders.K3x(right);
+				a.VerticalBorders.Append(left);
+				a.VerticalBorders.Append(right);
 				frame.Left = left;
 				frame.Right = right;
 			}
@@ -482,22 +482,22 @@ namespace W3 {
 		/// </summary>
 		protected override void CreateIntraConstraints(ConstraintLayouter a, ConstraintOrientation b, LaneAssigner.Item c, IConstraintLayoutNode d) {
 			ArrayList<IConstraintLayoutNode> sources = new ArrayList<IConstraintLayoutNode>();
-			sources.K3x(d);
+			sources.Append(d);
 			ArrayList<IConstraintLayoutNode> originBorders = new ArrayList<IConstraintLayoutNode>();
 			ArrayList<IConstraintLayoutNode> list = new ArrayList<IConstraintLayoutNode>();
 			ArrayList<LaneAssigner.Item> neighbors = c.overlapping;
 			if (c.GetGroupId() == AlignmentLineKind.mMl) {
 				Node group = ((GroupAlignmentStage.GroupBorder)c.GetOwner()).GetGroupNode();
-				for (int i = 0; i < neighbors.S3H(); i = i + 1) {
-					LaneAssigner.Item other = neighbors.G39(i);
+				for (int i = 0; i < neighbors.Size(); i = i + 1) {
+					LaneAssigner.Item other = neighbors.Get(i);
 					if (other.GetGroupId() != AlignmentLineKind.mMl) {
 						GraphNodeLayoutNodeBase nodeElement = (GraphNodeLayoutNodeBase)(other.GetOwner());
 						Node node = nodeElement.lXlZ();
 						Node parent = groupLayoutHelper.GetParent(node);
 						if (parent == group) {
-							list.K3x(nodeElement);
+							list.Append(nodeElement);
 						} else {
-							originBorders.K3x(nodeElement);
+							originBorders.Append(nodeElement);
 						}
 					} else {
 						GroupAlignmentStage.GroupBorder border = (GroupAlignmentStage.GroupBorder)(other.GetOwner());
@@ -507,36 +507,36 @@ namespace W3 {
 							// Borders of a child group or of the parent group count as nested, not
 							// as unrelated.
 							if (parent2 == group || groupLayoutHelper.GetParent(group) == node2) {
-								list.K3x(border);
+								list.Append(border);
 							} else {
-								originBorders.K3x(border);
+								originBorders.Append(border);
 							}
 						}
 					}
 				}
 			} else {
 				Node node3 = ((NodeConstraint)c.GetOwner()).lXlZ();
-				for (int j = 0; j < neighbors.S3H(); j = j + 1) {
-					LaneAssigner.Item other2 = neighbors.G39(j);
+				for (int j = 0; j < neighbors.Size(); j = j + 1) {
+					LaneAssigner.Item other2 = neighbors.Get(j);
 					if (other2.GetGroupId() != AlignmentLineKind.mMl) {
 						GraphNodeLayoutNodeBase nodeElement2 = (GraphNodeLayoutNodeBase)(other2.GetOwner());
-						originBorders.K3x(nodeElement2);
+						originBorders.Append(nodeElement2);
 					} else {
 						GroupAlignmentStage.GroupBorder border2 = (GroupAlignmentStage.GroupBorder)(other2.GetOwner());
 						Node group2 = border2.GetGroupNode();
 						Node parent3 = groupLayoutHelper.GetParent(node3);
 						if (parent3 == group2) {
-							list.K3x(border2);
+							list.Append(border2);
 						} else {
-							originBorders.K3x(border2);
+							originBorders.Append(border2);
 						}
 					}
 				}
 			}
-			if (!originBorders.q3k()) {
+			if (!originBorders.IsEmpty()) {
 				a.AddSeparationConstraint<IConstraintLayoutNode, IConstraintLayoutNode>(sources, originBorders, b, minimumNodeDistance);
 			}
-			if (!list.q3k()) {
+			if (!list.IsEmpty()) {
 				a.AddSeparationConstraint<IConstraintLayoutNode, IConstraintLayoutNode>(sources, list, b, 0.01);
 			}
 		}
@@ -545,8 +545,8 @@ namespace W3 {
 		/// The result is null when no member has one or when there is no mapping.
 		/// </summary>
 		protected override CellDescriptor GetCellLocation(LaneAssigner.Lane a) {
-			for (int i = 0; i < a.members.S3H(); i = i + 1) {
-				LaneAssigner.Item c = (LaneAssigner.Item)(a.members.G39(i));
+			for (int i = 0; i < a.members.Size(); i = i + 1) {
+				LaneAssigner.Item c = (LaneAssigner.Item)(a.members.Get(i));
 				Node node = null;
 				if (a.groupId.HasValue && a.groupId.GetValueOrDefault() == AlignmentLineKind.mMl) {
 					node = ((GroupAlignmentStage.GroupBorder)c.GetOwner()).GetGroupNode();
@@ -573,8 +573,8 @@ namespace W3 {
 		}
 		private ArrayList<GroupAlignmentStage.BorderElement> CreateBorderElements(ArrayList<GroupAlignmentStage.GroupBorder> a) {
 			ArrayList<GroupAlignmentStage.BorderElement> list = new ArrayList<GroupAlignmentStage.BorderElement>();
-			for (int i = 0; i < a.S3H(); i = i + 1) {
-				GroupAlignmentStage.GroupBorder border = a.G39(i);
+			for (int i = 0; i < a.Size(); i = i + 1) {
+				GroupAlignmentStage.GroupBorder border = a.Get(i);
 				RectD bounds = border.Bounds;
 				double x = bounds.X + bounds.Width * 0.5;
 				double y = bounds.Y + bounds.Height * 0.5;
@@ -582,7 +582,7 @@ namespace W3 {
 				// The element's rectangle is the border grown by its insets, and its center stays
 				// the border's own center.
 				RectD rectD = new RectD(bounds.X - insets.Left, bounds.Y - insets.Top, bounds.Width + insets.Left + insets.Right, bounds.Height + insets.Top + insets.Bottom);
-				list.K3x(new GroupAlignmentStage.BorderElement(rectD, x, y, border, this.cellInfo));
+				list.Append(new GroupAlignmentStage.BorderElement(rectD, x, y, border, this.cellInfo));
 			}
 			return list;
 		}
@@ -620,7 +620,7 @@ namespace W3 {
 					// -1 marks a node with no parent, or a run where grouping is off.
 					int num = this.hasGroups && this.groupLayoutHelper.GetParent(i) != null ? this.groupLayoutHelper.GetParent(i).Index : -1;
 					NodeConstraint nodeElement = CreateNode(a, i, num);
-					elements.Nodes.K3x(nodeElement);
+					elements.Nodes.Append(nodeElement);
 				}
 			}
 			return elements;

@@ -125,9 +125,9 @@ namespace W3
       ArrayList<Node> newNodes = GetAddedGroupNodes(intersectingNodes, intersectingNodes2);
       if (newNodes != null)
       {
-        for (int i = 0; i < newNodes.S3H(); i++)
+        for (int i = 0; i < newNodes.Size(); i++)
         {
-          Node node = newNodes.G39(i);
+          Node node = newNodes.Get(i);
           if (!IsInTargetCell(node))
           {
             return true;
@@ -138,9 +138,9 @@ namespace W3
       ArrayList<Node> removedNodes = GetRemovedGroupNodes(intersectingNodes, intersectingNodes2);
       if (removedNodes != null)
       {
-        for (int i = 0; i < removedNodes.S3H(); i++)
+        for (int i = 0; i < removedNodes.Size(); i++)
         {
-          Node node = removedNodes.G39(i);
+          Node node = removedNodes.Get(i);
           bool sourceGroup = IsInSourceCell(node);
           bool targetGroup = IsInTargetCell(node);
 
@@ -183,7 +183,7 @@ namespace W3
           {
             newNodes = new ArrayList<Node>(nodesB.Count);
           }
-          newNodes.K3x(node);
+          newNodes.Append(node);
         }
       }
       return newNodes;
@@ -201,7 +201,7 @@ namespace W3
           {
             removedNodes = new ArrayList<Node>(nodesA.Count);
           }
-          removedNodes.K3x(node);
+          removedNodes.Append(node);
         }
       }
       return removedNodes;

@@ -183,7 +183,7 @@ namespace W3
 
                 // Group nodes in a source layer are reached through one link field and those in a
                 // target layer through the other, which leads back to the grouped original node.
-                Node originalNode = sourceSide ? node.GX3D : node.TX3G;
+                Node originalNode = sourceSide ? node.FirstPredecessor : node.FirstSuccessor;
                 HierarchicalLayoutNodeContext originalContext = layoutContext.GetNodeContext(originalNode);
 
                 // The group information and column of the original node are copied so the helper
@@ -193,12 +193,12 @@ namespace W3
 
                 if (groupInfo != null)
                 {
-                    if (!ReferenceEquals(nodeContext.GroupNode, groupInfo.i71c))
+                    if (!ReferenceEquals(nodeContext.GroupNode, groupInfo.graphNode))
                     {
-                        nodeContext.GroupNode = groupInfo.i71c;
+                        nodeContext.GroupNode = groupInfo.graphNode;
                     }
 
-                    groupInfo.r71y(node);
+                    groupInfo.AddMember(node);
                 }
 
                 LayoutGrid.Column column = originalContext.Column;
@@ -257,8 +257,8 @@ namespace W3
 
             public void Restore(LayoutGraph graph, HierarchicalLayoutContext layoutContext)
             {
-                HierarchicalLayoutEdgeContext sourceContext = layoutContext.GetEdgeContext(replacement.SplitNode.YX3r);
-                HierarchicalLayoutEdgeContext targetContext = layoutContext.GetEdgeContext(replacement.SplitNode.aX3P);
+                HierarchicalLayoutEdgeContext sourceContext = layoutContext.GetEdgeContext(replacement.SplitNode.FirstInEdge);
+                HierarchicalLayoutEdgeContext targetContext = layoutContext.GetEdgeContext(replacement.SplitNode.FirstOutEdge);
                 Edge edge = replacement.Edge;
                 // An edge still in the graph is moved back to its recorded end nodes; an edge that
                 // was removed is put back in.

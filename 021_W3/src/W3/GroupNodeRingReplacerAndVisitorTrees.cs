@@ -77,7 +77,7 @@ namespace W3
         {
             vg2I.gg26(data, reroutedEdges);
             data.ClassifyAllOutEdges();
-            VisitorTreeTraversal.qgWm(new GroupNodeSplitter(this), groupTree);
+            VisitorTreeTraversal.Visit(new GroupNodeSplitter(this), groupTree);
             data.SortAllOutEdges();
             this.SetRouter(new PlanarizationInfo(data.GetGraph()));
 
@@ -122,7 +122,7 @@ namespace W3
 
             // Routing starts from the first edge of the first child's node under the tree root;
             // this throws if the root has no children or that node has no edges.
-            var firstChild = (GraphVisitorNode)System.Linq.Enumerable.First<IVisitorNode>(groupTree.ONDL().MNDA());
+            var firstChild = (GraphVisitorNode)System.Linq.Enumerable.First<IVisitorNode>(groupTree.ONDL().GetChildren());
 
             var firstEdge = data.GetNonChildEdges(firstChild.ggdR()).First;
             this.dNiK().SetOuterFace(dNiK().GetFace(firstEdge));
@@ -140,7 +140,7 @@ namespace W3
 
         /// <summary>
         /// Undoes fNib: the context keys are removed and the maps and listeners released, then the
-        /// router is disposed. EdgePathRestorer.k2zw runs last, once the router is disposed.
+        /// router is disposed. EdgePathRestorer.Restore runs last, once the router is disposed.
         /// </summary>
         public void Merge()
         {
@@ -172,7 +172,7 @@ namespace W3
             graph.DisposeDataMap<zaldaNia.Layout.Graph.Node>(edgeGroups);
             this.dNiK().RestoreOriginalEdges();
             this.dNiK().Dispose();
-            EdgePathRestorer.k2zw(data, reroutedEdges);
+            EdgePathRestorer.Restore(data, reroutedEdges);
         }
 
         private sealed class GroupNodeSplitter : ITreeNodeVisitor
@@ -716,7 +716,7 @@ namespace W3
                 }
                 else
                 {
-                    foreach (IVisitorNode child in current.MNDA())
+                    foreach (IVisitorNode child in current.GetChildren())
                     {
                         queue.AddLast(child);
                     }
@@ -796,7 +796,7 @@ namespace W3
             Ugdp = depth;
         }
 
-        public System.Collections.Generic.IEnumerable<IVisitorNode> MNDA()
+        public System.Collections.Generic.IEnumerable<IVisitorNode> GetChildren()
         {
             // A null child list is swapped for an empty one, so callers can always enumerate.
             if (nNDE())
@@ -907,9 +907,9 @@ namespace W3
             hgd4 = tree;
         }
 
-        public System.Collections.Generic.IEnumerable<IVisitorNode> MNDA()
+        public System.Collections.Generic.IEnumerable<IVisitorNode> GetChildren()
         {
-            return System.Linq.Enumerable.Select<IVisitorNode, IVisitorNode>(NgdC.MNDA(), ToTreeNode);
+            return System.Linq.Enumerable.Select<IVisitorNode, IVisitorNode>(NgdC.GetChildren(), ToTreeNode);
         }
 
         public int aND3()
@@ -976,7 +976,7 @@ namespace W3
         /// <param name="creator">a TreeNodeCreator which will be used to create the tree nodes</param>
         public void lgWW(IVisitorNodeCreator creator)
         {
-            VisitorTreeTraversal.qgWm(new TreeNodeMapper(this, creator), wgW5);
+            VisitorTreeTraversal.Visit(new TreeNodeMapper(this, creator), wgW5);
         }
 
         /// <summary>
@@ -1032,7 +1032,7 @@ namespace W3
             {
                 IVisitorNode current = pending.Pop();
                 visitor.jNDY(current);
-                foreach (IVisitorNode child in current.MNDA())
+                foreach (IVisitorNode child in current.GetChildren())
                 {
                     pending.AddLast(child);
                 }
@@ -1042,7 +1042,7 @@ namespace W3
         /// <summary>
         /// Visits the tree based on the visitor.
         /// </summary>
-        public static void qgWm(ITreeNodeVisitor visitor, IVisitorTree tree)
+        public static void Visit(ITreeNodeVisitor visitor, IVisitorTree tree)
         {
             MgWA(visitor, tree.ONDL());
         }
@@ -1059,7 +1059,7 @@ namespace W3
             {
                 IVisitorNode current = pending.Pop();
                 visitor.jNDY(current);
-                foreach (IVisitorNode child in current.MNDA())
+                foreach (IVisitorNode child in current.GetChildren())
                 {
                     pending.AddFirst(child);
                 }
@@ -1080,7 +1080,7 @@ namespace W3
         /// </summary>
         public static void TgW3(ITreeNodeVisitor visitor, IVisitorNode start)
         {
-            foreach (IVisitorNode child in start.MNDA())
+            foreach (IVisitorNode child in start.GetChildren())
             {
                 TgW3(visitor, child);
             }
@@ -1130,7 +1130,7 @@ namespace W3
             {
                 graph.Remove(edge);
             }
-            foreach (GraphVisitorNode child in NgdC.MNDA())
+            foreach (GraphVisitorNode child in NgdC.GetChildren())
             {
                 graph.Remove(child.ggdR());
             }
@@ -1141,7 +1141,7 @@ namespace W3
         /// </summary>
         public void lgWx(zaldaNia.Layout.Graph.LayoutGraph graph)
         {
-            foreach (GraphVisitorNode child in NgdC.MNDA())
+            foreach (GraphVisitorNode child in NgdC.GetChildren())
             {
                 graph.Reinsert(child.ggdR());
             }
@@ -1243,7 +1243,7 @@ namespace W3
         private void VisitGroups()
         {
             hierarchy.Mg2P();
-            VisitorTreeTraversal.qgWm(new BundleCollector(this), hierarchy);
+            VisitorTreeTraversal.Visit(new BundleCollector(this), hierarchy);
             hierarchy.Hg2O();
         }
 
@@ -1253,7 +1253,7 @@ namespace W3
             hierarchy.fg2M();
             hierarchy.Mg2P();
             var checker = new GroupChecker(this);
-            VisitorTreeTraversal.qgWm(checker, hierarchy);
+            VisitorTreeTraversal.Visit(checker, hierarchy);
             hierarchy.Hg2O();
             hierarchy.qg2G();
             return checker.result;

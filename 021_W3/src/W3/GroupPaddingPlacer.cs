@@ -30,10 +30,10 @@ internal sealed class GroupPaddingPlacer : ISeriesParallelPlacer
 		InsetsD padding = GetGroupPadding(layoutGraph, groupNode);
 		// Padding widens the inner bounds on all four sides before the group's own constraints are
 		// applied.
-		double left = bounds.HWXk() - padding.Left;
-		double right = bounds.CWX0() + padding.Right;
-		double top = bounds.bWXF() - padding.Top;
-		double bottom = bounds.YWXZ() + padding.Bottom;
+		double left = bounds.GetMinX() - padding.Left;
+		double right = bounds.GetMaxX() + padding.Right;
+		double top = bounds.GetMinY() - padding.Top;
+		double bottom = bounds.GetMaxY() + padding.Bottom;
 		RectD rect = SeriesParallelGroupSupport.oWWd(layoutGraph, groupNode, left, top, right - left, bottom - top);
 		// Insets are added after the padded rectangle goes through SeriesParallelGroupSupport.oWWd, so they always
 		// enlarge the final group size.

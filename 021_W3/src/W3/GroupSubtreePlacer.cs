@@ -100,7 +100,7 @@ namespace W3
 			// For a root group, whole child subtree shapes are included, shifted from each child's
 			// own layout position to its absolute position.
 			if (includeChildSubtrees) {
-				foreach (Node child in localRoot.nX3k) {
+				foreach (Node child in localRoot.Successors) {
 					PointD childPosition = GetAbsolutePosition(child,localRoot,graph,shape,rootShapes);
 					double shiftX = childPosition.X-child.Layout.X;
 					double shiftY = childPosition.Y-child.Layout.Y;
@@ -264,7 +264,7 @@ namespace W3
 			if (handler!=null) {
 				return handler.XVs(node);
 			} else {
-				return node.YX3r;
+				return node.FirstInEdge;
 			}
 		}
 
@@ -398,7 +398,7 @@ namespace W3
 			SizeD rootSize = comparer.Model.GetMultiINode(root);
 			int rootWidth = (int)rootSize.Width;
 			int rootHeight = (int)rootSize.Height;
-			Node[] children = root.nX3k.ToArray();
+			Node[] children = root.Successors.ToArray();
 			ExtentTable[] widthLookups = new ExtentTable[children.Length];
 			ExtentTable[] heightLookups = new ExtentTable[children.Length];
 			comparer.Model.GetALOnNodes(children,heightLookups,widthLookups);
@@ -428,7 +428,7 @@ namespace W3
 			ExtentTable widthLookup = model.Leftwards(node);
 			ExtentTable heightLookup = model.GetA(node);
 			ExtentTable[] arrangementLookups = model.GetAL(node);
-			SizeD ownerSize = model.GetMultiINode(node.GX3D);
+			SizeD ownerSize = model.GetMultiINode(node.FirstPredecessor);
 			int availableHeight = (int)(size.Height-ownerSize.Height);
 			int width = widthLookup.Get(availableHeight);
 			int height = heightLookup.Get(width);
@@ -436,7 +436,7 @@ namespace W3
 			// Arrangement value 3 also assigns per-child values taken from the model.
 			if (arrangement==3) {
 				IMapper<Node,int> childValues = model.GetSubtreeMapping(width,node);
-				foreach (Node child in node.nX3k) {
+				foreach (Node child in node.Successors) {
 					model.SetDistance(child,childValues[child]);
 				}
 			}
@@ -481,13 +481,13 @@ namespace W3
 		public virtual TreeLayout.SubtreeShape PlaceSubtree([NotNull] IMapper<Node, TreeLayout.SubtreeShape> nodeShapeProvider, [NotNull] IMapper<Node, TreeLayout.SubtreeShape> subtreeShapeProvider, [NotNull] LayoutGraph graph, [NotNull] Node localRoot, ParentConnectorDirection parentConnectorDirection)
 		{
 			TreeLayout.SubtreeShape shape = nodeShapeProvider[localRoot];
-			D0e shapeBuilder = new D0e(FramedSubtreePlacerBase.PlacerMatrix.X5lC, shape);
+			D0e shapeBuilder = new D0e(FramedSubtreePlacerBase.PlacerMatrix.Identity, shape);
 			OrthogonalBoundedRoute.TwoShapeRoute transformer = new OrthogonalBoundedRoute.TwoShapeRoute(shapeBuilder, shapeBuilder);
 			// The builder is updated both before and after the transformation steps, so the shape
 			// is finalized only once the rotations are done.
 			shapeBuilder.n0n();
-			Edge inEdge = localRoot.YX3r;
-			LayoutPortCandidate portCandidate = inEdge != null ? PortCandidateSupport.tUF(inEdge) : null;
+			Edge inEdge = localRoot.FirstInEdge;
+			LayoutPortCandidate portCandidate = inEdge != null ? PortCandidateSupport.GetFirstSourceCandidate(inEdge) : null;
 			switch (parentConnectorDirection)
 			{
 				case ParentConnectorDirection.Up:

@@ -11,21 +11,21 @@ using zaldaNia.Layout.Graph;
 using zaldaNia.Utils;
 
 /// <summary>
-/// One group of nodes that spans the layers from P71q to u71k. l71I keeps one ordered list per
+/// One group of nodes that spans the layers from fromLayer to toLayer. l71I keeps one ordered list per
 /// spanned layer, holding nodes and nested GroupTreeNode children. The members list holds each node or child
 /// only once, across all layers.
 /// </summary>
 internal class GroupTreeNode
 {
-	internal GroupTreeNode P719;
+	internal GroupTreeNode parentTreeNode;
 
-	internal Node i71c;
+	internal Node graphNode;
 
 	private readonly YList<object> members;
 
-	internal HierarchicalLayoutLayer P71q;
+	internal HierarchicalLayoutLayer fromLayer;
 
-	internal HierarchicalLayoutLayer u71k;
+	internal HierarchicalLayoutLayer toLayer;
 
 	internal float Q71h;
 
@@ -81,9 +81,9 @@ internal class GroupTreeNode
 
 	public HierarchicalLayoutLayer I7lE;
 
-	internal GroupingSupport n7l3;
+	internal GroupingSupport groupingSupport;
 
-	internal FYu<object> v7lY;
+	internal FYu<object> memberSet;
 
 	internal double D7l1;
 
@@ -105,10 +105,10 @@ internal class GroupTreeNode
 	internal GroupTreeNode(GroupingSupport owner, Node groupNode)
 	{
 		r7lx = new DefaultingHashMap<Node, double>();
-		n7l3 = owner;
+		groupingSupport = owner;
 		if (groupNode != null)
 		{
-			i71c = groupNode;
+			graphNode = groupNode;
 			IMapper<Node, IRectangle> alternativeBounds = groupNode.Graph.Context.GetItemData<IRectangle>(HierarchicalLayout.AlternativeGroupBoundsDataKey);
 			NodeLayout layout = groupNode.Layout;
 			if (alternativeBounds == null || alternativeBounds[groupNode] == null)
@@ -123,19 +123,19 @@ internal class GroupTreeNode
 			}
 		}
 		members = new YList<object>();
-		v7lY = new FYu<object>();
+		memberSet = new FYu<object>();
 	}
 
 	/// <summary>
-	/// v7lY mirrors the members list so that an item is never added twice. Adding an item already
+	/// memberSet mirrors the members list so that an item is never added twice. Adding an item already
 	/// present does nothing.
 	/// </summary>
-	internal void r71y(object item)
+	internal void AddMember(object item)
 	{
-		if (!v7lY.JYr(item))
+		if (!memberSet.JYr(item))
 		{
 			members.AddLast(item);
-			v7lY.hYP(item);
+			memberSet.hYP(item);
 		}
 	}
 
@@ -144,10 +144,10 @@ internal class GroupTreeNode
 	/// </summary>
 	internal void M71N(object item)
 	{
-		if (v7lY.JYr(item))
+		if (memberSet.JYr(item))
 		{
 			members.Remove(item);
-			v7lY.sYx(item);
+			memberSet.sYx(item);
 		}
 	}
 
@@ -158,7 +158,7 @@ internal class GroupTreeNode
 	public void s71L(int layerIndex, HierarchicalLayoutContext context)
 	{
 		// A group whose first or last layer is unset has no per-layer lists, so it is skipped.
-		if (P71q != null && u71k != null && P71q.Index <= layerIndex && u71k.Index >= layerIndex)
+		if (fromLayer != null && toLayer != null && fromLayer.Index <= layerIndex && toLayer.Index >= layerIndex)
 		{
 			bool hasProxies = false;
 			ScoredList y7oI = i71j(layerIndex);
@@ -275,7 +275,7 @@ internal class GroupTreeNode
 	/// </summary>
 	internal void M71A(int layerIndex)
 	{
-		if (P71q.Index <= layerIndex && u71k.Index >= layerIndex)
+		if (fromLayer.Index <= layerIndex && toLayer.Index >= layerIndex)
 		{
 			ScoredList y7oI = i71j(layerIndex);
 			int position = 0;
@@ -304,10 +304,10 @@ internal class GroupTreeNode
 	{
 		LayoutGraph layoutGraph = LayoutGraph.CreateStructureGraph();
 		IMapper<Node, GroupTreeNode> nodeClusters = layoutGraph.CreateNodeDataMap<GroupTreeNode>();
-		if (P71q != null && u71k != null)
+		if (fromLayer != null && toLayer != null)
 		{
-			int index = P71q.Index;
-			int lastIndex = u71k.Index;
+			int index = fromLayer.Index;
+			int lastIndex = toLayer.Index;
 			DefaultingHashMap<GroupTreeNode, Node> clusterNodes = new DefaultingHashMap<GroupTreeNode, Node>();
 			for (int i = index; i <= lastIndex; i++)
 			{
@@ -329,11 +329,11 @@ internal class GroupTreeNode
 						clusterNodes[cluster] = node;
 						nodeClusters[node] = cluster;
 					}
-					if (previousNode != null && previousNode.cXEz(node) == null)
+					if (previousNode != null && previousNode.GetEdgeTo(node) == null)
 					{
 						// If the reverse edge already exists, two layers order the same pair in
 						// opposite directions, so the grouping cannot be drawn.
-						if (node.cXEz(previousNode) != null)
+						if (node.GetEdgeTo(previousNode) != null)
 						{
 							string text = "grouping inconsistent ";
 							GroupTreeNode obj2 = previousCluster;
@@ -387,14 +387,14 @@ internal class GroupTreeNode
 	/// </summary>
 	internal void x711()
 	{
-		if (P71q == null || u71k == null)
+		if (fromLayer == null || toLayer == null)
 		{
 			return;
 		}
 		LayoutGraph layoutGraph = LayoutGraph.CreateStructureGraph();
 		IMapper<Node, GroupTreeNode> nodeClusters = layoutGraph.CreateNodeDataMap<GroupTreeNode>();
-		int index = P71q.Index;
-		int lastIndex = u71k.Index;
+		int index = fromLayer.Index;
+		int lastIndex = toLayer.Index;
 		DefaultingHashMap<GroupTreeNode, Node> clusterNodes = new DefaultingHashMap<GroupTreeNode, Node>();
 		for (int i = index; i <= lastIndex; i++)
 		{
@@ -421,7 +421,7 @@ internal class GroupTreeNode
 				}
 				// Only one edge per ordered pair is created, however many layers repeat that
 				// neighbourhood.
-				if (previousNode != null && previousNode.cXEz(node) == null)
+				if (previousNode != null && previousNode.GetEdgeTo(node) == null)
 				{
 					layoutGraph.CreateEdge(previousNode, node, null, RelativePosition.After, null, RelativePosition.After);
 				}
@@ -435,7 +435,7 @@ internal class GroupTreeNode
 			// The bit sets are sized by the node count, and they are indexed by each cluster's
 			// c7l7.
 			cluster2.k71B = new GrowableBitSet(layoutGraph.Nodes.Count);
-			Edge edge = node2.aX3P;
+			Edge edge = node2.FirstOutEdge;
 			while (edge != null)
 			{
 				GroupTreeNode successor = nodeClusters[edge.Target];
@@ -444,7 +444,7 @@ internal class GroupTreeNode
 				edge = edge.Next;
 			}
 			cluster2.f71C = new GrowableBitSet(layoutGraph.Nodes.Count);
-			Edge edge2 = node2.YX3r;
+			Edge edge2 = node2.FirstInEdge;
 			while (edge2 != null)
 			{
 				GroupTreeNode predecessor = nodeClusters[edge2.Source];
@@ -493,7 +493,7 @@ internal class GroupTreeNode
 	/// </summary>
 	private static LayoutGrid.Column[] GetColumns(GroupTreeNode cluster, DefaultingHashMap<Node, LayoutGrid.Column[]> columns, DefaultingHashMap<Node, LayoutGrid.Column[]> fallbackColumns)
 	{
-		LayoutGrid.Column[] array = columns[cluster.i71c];
+		LayoutGrid.Column[] array = columns[cluster.graphNode];
 		if (HasColumns(array))
 		{
 			return array;
@@ -502,7 +502,7 @@ internal class GroupTreeNode
 		{
 			return null;
 		}
-		LayoutGrid.Column[] array2 = fallbackColumns[cluster.i71c];
+		LayoutGrid.Column[] array2 = fallbackColumns[cluster.graphNode];
 		if (!HasColumns(array2))
 		{
 			return null;
@@ -525,7 +525,7 @@ internal class GroupTreeNode
 	/// </summary>
 	private static bool ExtendsBeyondLayer(GroupTreeNode cluster, int layerIndex, bool fromTop)
 	{
-		if ((!fromTop || cluster.P71q.Index >= layerIndex) && (fromTop || cluster.u71k.Index <= layerIndex))
+		if ((!fromTop || cluster.fromLayer.Index >= layerIndex) && (fromTop || cluster.toLayer.Index <= layerIndex))
 		{
 			return false;
 		}
@@ -694,11 +694,11 @@ internal class GroupTreeNode
 				{
 					if (lastColumns != null)
 					{
-						fallbackColumns[cluster5.i71c] = lastColumns;
+						fallbackColumns[cluster5.graphNode] = lastColumns;
 					}
 					else
 					{
-						pendingNodes.Add(cluster5.i71c);
+						pendingNodes.Add(cluster5.graphNode);
 					}
 				}
 				else
@@ -880,17 +880,17 @@ internal class GroupTreeNode
 			}
 			GroupTreeNode child = (GroupTreeNode)item;
 			child.M71G();
-			if (child.P71q != null && (P71q == null || child.P71q.Index < P71q.Index))
+			if (child.fromLayer != null && (fromLayer == null || child.fromLayer.Index < fromLayer.Index))
 			{
-				P71q = child.P71q;
+				fromLayer = child.fromLayer;
 			}
 			if (child.D7lA != null && (D7lA == null || child.D7lA.Index < D7lA.Index))
 			{
 				D7lA = child.D7lA;
 			}
-			if (child.u71k != null && (u71k == null || child.u71k.Index > u71k.Index))
+			if (child.toLayer != null && (toLayer == null || child.toLayer.Index > toLayer.Index))
 			{
-				u71k = child.u71k;
+				toLayer = child.toLayer;
 			}
 			if (child.I7lE != null && (I7lE == null || child.I7lE.Index > I7lE.Index))
 			{
@@ -900,15 +900,15 @@ internal class GroupTreeNode
 	}
 
 	/// <summary>
-	/// Allocates one empty list per spanned layer. The list for layer k sits at k - P71q.Index. For
+	/// Allocates one empty list per spanned layer. The list for layer k sits at k - fromLayer.Index. For
 	/// example, a span of 3..5 gives 3 lists, and layer 4 uses index 1.
 	/// </summary>
 	internal void t71Q()
 	{
-		if (P71q != null && u71k != null)
+		if (fromLayer != null && toLayer != null)
 		{
-			int index = P71q.Index;
-			int index2 = u71k.Index;
+			int index = fromLayer.Index;
+			int index2 = toLayer.Index;
 			l71I = new ScoredList[index2 - index + 1];
 			for (int i = index; i <= index2; i++)
 			{
@@ -924,12 +924,12 @@ internal class GroupTreeNode
 	/// </summary>
 	internal void r71i(HierarchicalLayoutContext context, GroupTreeRoot helper)
 	{
-		if (P71q == null || u71k == null)
+		if (fromLayer == null || toLayer == null)
 		{
 			return;
 		}
-		int index = P71q.Index;
-		int index2 = u71k.Index;
+		int index = fromLayer.Index;
+		int index2 = toLayer.Index;
 		l71I = new ScoredList[index2 - index + 1];
 		for (int i = index; i <= index2; i++)
 		{
@@ -943,7 +943,7 @@ internal class GroupTreeNode
 				if (node.Graph != null && helper.y7Rc(node) == this)
 				{
 					int layer = context.GetNodeContext(node).Layer;
-					if (P71q.Index <= layer && u71k.Index >= layer)
+					if (fromLayer.Index <= layer && toLayer.Index >= layer)
 					{
 						i71j(layer).Add(node);
 					}
@@ -951,11 +951,11 @@ internal class GroupTreeNode
 				continue;
 			}
 			GroupTreeNode child = (GroupTreeNode)item;
-			if (child.P71q != null && child.u71k != null)
+			if (child.fromLayer != null && child.toLayer != null)
 			{
 				child.r71i(context, helper);
-				int index3 = child.P71q.Index;
-				int index4 = child.u71k.Index;
+				int index3 = child.fromLayer.Index;
+				int index4 = child.toLayer.Index;
 				for (int j = index3; j <= index4; j++)
 				{
 					i71j(j).Add(child);
@@ -973,7 +973,7 @@ internal class GroupTreeNode
 		WeightComparer weightComparer = new WeightComparer();
 		weightComparer.Weights = weights;
 		ComputeWeights(layerIndex, weightComparer.Weights, relevantNodes, downward);
-		n7l3.graph.Call_resetChanges();
+		groupingSupport.graph.Call_resetChanges();
 		Comparison<object> comparison = weightComparer.Compare;
 		System.Collections.Generic.IComparer<object> comparer = W3.IEnumerableExtensions.CreateComparer(comparison);
 		SortLayer(layerIndex, comparer, context);
@@ -1025,12 +1025,12 @@ internal class GroupTreeNode
 	}
 
 	/// <summary>
-	/// Precondition: P71q is set, the lists exist, and layerIndex lies within the span. Otherwise
+	/// Precondition: fromLayer is set, the lists exist, and layerIndex lies within the span. Otherwise
 	/// the array index is out of range.
 	/// </summary>
 	internal ScoredList i71j(int layerIndex)
 	{
-		return l71I[layerIndex - P71q.Index];
+		return l71I[layerIndex - fromLayer.Index];
 	}
 
 	/// <summary>
@@ -1063,7 +1063,7 @@ internal class GroupTreeNode
 				continue;
 			}
 			Node node = (Node)item;
-			HierarchicalLayoutNodeType type = n7l3.context.GetNodeContext(node).Type;
+			HierarchicalLayoutNodeType type = groupingSupport.context.GetNodeContext(node).Type;
 			if (t7lu && type != HierarchicalLayoutNodeType.GroupBegin && type != HierarchicalLayoutNodeType.GroupEnd)
 			{
 				continue;
@@ -1071,16 +1071,16 @@ internal class GroupTreeNode
 			if (relevantNodes != null && !relevantNodes[node])
 			{
 				M71F++;
-				f71V += weights[node.iX30()];
+				f71V += weights[node.GetRawIndex()];
 				continue;
 			}
 			if (downward && node.InDegree > 0 || !downward && node.OutDegree > 0)
 			{
 				M71p++;
-				Q71h += weights[node.iX30()];
+				Q71h += weights[node.GetRawIndex()];
 			}
 			c710++;
-			t71f += weights[node.iX30()];
+			t71f += weights[node.GetRawIndex()];
 		}
 		if (M71F > 0)
 		{
@@ -1107,7 +1107,7 @@ internal class GroupTreeNode
 	/// </summary>
 	internal ListCell<Node> o71J(HierarchicalLayoutLayer layer, ListCell<Node> cell, HierarchicalLayoutContext context, GroupTreeRoot helper)
 	{
-		if (P71q == null || P71q.Index > layer.Index || u71k == null || u71k.Index < layer.Index)
+		if (fromLayer == null || fromLayer.Index > layer.Index || toLayer == null || toLayer.Index < layer.Index)
 		{
 			return cell;
 		}
@@ -1135,10 +1135,10 @@ internal class GroupTreeNode
 				GroupTreeNode child = (GroupTreeNode)info;
 				if (createBorders)
 				{
-					Node beginNode = itemFactory.CreateGroupBorderNode(child.i71c, layer, HierarchicalLayoutNodeType.GroupBegin);
+					Node beginNode = itemFactory.CreateGroupBorderNode(child.graphNode, layer, HierarchicalLayoutNodeType.GroupBegin);
 					yList.InsertBefore(beginNode, cell);
 					cell = child.o71J(layer, cell, context, helper);
-					Node endNode = itemFactory.CreateGroupBorderNode(child.i71c, layer, HierarchicalLayoutNodeType.GroupEnd);
+					Node endNode = itemFactory.CreateGroupBorderNode(child.graphNode, layer, HierarchicalLayoutNodeType.GroupEnd);
 					// A null cell means the child's range reached the end of the layer, so the end
 					// border is appended.
 					if (cell != null)
@@ -1185,7 +1185,7 @@ internal class GroupTreeNode
 				if (nodeContext.Type == HierarchicalLayoutNodeType.GroupBegin || nodeContext.Type == HierarchicalLayoutNodeType.GroupEnd)
 				{
 					members.RemoveCell(listCell);
-					v7lY.sYx(info);
+					memberSet.sYx(info);
 				}
 			}
 			else
@@ -1225,8 +1225,8 @@ internal class GroupTreeNode
 	/// </summary>
 	public void Q71v(SelfLoopSegmentPlacer constraints, HierarchicalLayoutLayer layer, bool top, double offset)
 	{
-		HierarchicalLayoutContext context = n7l3.context;
-		LayoutGraph graph = n7l3.graph;
+		HierarchicalLayoutContext context = groupingSupport.context;
+		LayoutGraph graph = groupingSupport.graph;
 		bool useInsets = NodeMarginSupport.HasMargins(graph);
 		ScoredList y7oI = i71j(layer.Index);
 		Node beginNode = null;
@@ -1242,19 +1242,19 @@ internal class GroupTreeNode
 				if (top && D7lA == layer)
 				{
 					constraints.N7Qc(this, child, 2);
-					childBounds.Add(constraints.W7QJ(child));
+					childBounds.Add(constraints.GetSegmentData(child));
 				}
 				else if (!top && I7lE == layer)
 				{
 					constraints.N7Qc(child, this, 2);
-					childBounds.Add(constraints.W7QJ(child));
+					childBounds.Add(constraints.GetSegmentData(child));
 				}
 			}
 			else
 			{
 				Node node = (Node)info;
 				HierarchicalLayoutNodeContext nodeContext = context.GetNodeContext(node);
-				RecursiveEdgeSupport v7Hm = RecursiveEdgeSupport.s7Hp(graph);
+				RecursiveEdgeSupport v7Hm = RecursiveEdgeSupport.GetInstance(graph);
 				bool hasConstraints = v7Hm != null && v7Hm.j7Hc();
 				if (top && D7lA == layer)
 				{
@@ -1284,7 +1284,7 @@ internal class GroupTreeNode
 						double left = beginNode.Layout.X + beginNode.Layout.Width;
 						double right = node.Layout.X;
 						Node associatedNode = nodeContext.AssociatedNode;
-						InsetsD insets = n7l3.GetGroupPadding(associatedNode);
+						InsetsD insets = groupingSupport.GetGroupPadding(associatedNode);
 						double borderDistance = GetBorderDistance(associatedNode, context, top);
 						InsetsD? extraInsets = GroupingSupport.GetGroupInsets(nodeContext, context);
 						SelfLoopSegmentPlacer.SegmentData kynP = ((!useInsets) ? constraints.o7Qv(this, 0.0, borderDistance, insets.Top, left, !top, right, !top) : constraints.l7QH(this, 0.0, borderDistance, insets.Top, extraInsets.Value.Top, 0.0, left - extraInsets.Value.Left, !top, right + extraInsets.Value.Right, !top, false, 0.0));
@@ -1353,7 +1353,7 @@ internal class GroupTreeNode
 								}
 								else if (v7Hm.S7Hq(associatedEdge) == EdgeCategory.x7Kr)
 								{
-									GroupTreeNode cluster = n7l3.GetGroupData(oppositeContext.GroupNode);
+									GroupTreeNode cluster = groupingSupport.GetGroupData(oppositeContext.GroupNode);
 									constraints.N7Qc(cluster, edge, 1);
 								}
 							}
@@ -1420,14 +1420,14 @@ internal class GroupTreeNode
 						double left = beginNode.Layout.X + beginNode.Layout.Width;
 						double right = node.Layout.X;
 						Node associatedNode = nodeContext.AssociatedNode;
-						InsetsD insets = n7l3.GetGroupPadding(associatedNode);
+						InsetsD insets = groupingSupport.GetGroupPadding(associatedNode);
 						double borderDistance = GetBorderDistance(associatedNode, context, top);
 						InsetsD? extraInsets = GroupingSupport.GetGroupInsets(nodeContext, context);
 						SelfLoopSegmentPlacer.SegmentData kynP = ((!useInsets) ? constraints.o7Qv(this, 0.0, insets.Bottom, borderDistance, left, !top, right, !top) : constraints.l7QH(this, 0.0, insets.Bottom, borderDistance, 0.0, extraInsets.Value.Bottom, left - extraInsets.Value.Left, !top, right + extraInsets.Value.Right, !top, false, 0.0));
 						IMapper<Node, SizeD?> itemData = graph.Context.GetItemData<SizeD?>(LayoutKeys.MinimumGroupNodeSizeDataKey);
 						if (itemData != null)
 						{
-							SizeD? sizeD = itemData[i71c];
+							SizeD? sizeD = itemData[graphNode];
 							// The bottom limit starts at D7l1, plus the minimum group height when
 							// one is given. It is then raised below the content and each child's
 							// bound.
@@ -1498,7 +1498,7 @@ internal class GroupTreeNode
 								}
 								else if (v7Hm.S7Hq(associatedEdge) == EdgeCategory.x7Kr)
 								{
-									GroupTreeNode cluster = n7l3.GetGroupData(oppositeContext.GroupNode);
+									GroupTreeNode cluster = groupingSupport.GetGroupData(oppositeContext.GroupNode);
 									constraints.N7Qc(edge, cluster, 1);
 								}
 							}
@@ -1568,7 +1568,7 @@ internal class GroupTreeNode
 		}
 		if (sourceCluster != null)
 		{
-			GroupTreeNode sourceParent = sourceCluster.P719;
+			GroupTreeNode sourceParent = sourceCluster.parentTreeNode;
 			if (top)
 			{
 				constraints.N7Qc(sourceParent, edge, 1);
@@ -1582,7 +1582,7 @@ internal class GroupTreeNode
 		{
 			return;
 		}
-		GroupTreeNode targetParent = targetCluster.P719;
+		GroupTreeNode targetParent = targetCluster.parentTreeNode;
 		if (top)
 		{
 			constraints.N7Qc(targetParent, edge, 1);
@@ -1598,17 +1598,17 @@ internal class GroupTreeNode
 	private bool InSameGroup(Node source, Node target, HierarchicalLayoutContext context)
 	{
 		HierarchicalLayoutNodeContext nodeContext = context.GetNodeContext(source);
-		if ((nodeContext.Type == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup || nodeContext.Type == HierarchicalLayoutNodeType.GroupBegin || nodeContext.Type == HierarchicalLayoutNodeType.GroupEnd) && n7l3.IsDescendant(target, nodeContext.GroupNode))
+		if ((nodeContext.Type == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup || nodeContext.Type == HierarchicalLayoutNodeType.GroupBegin || nodeContext.Type == HierarchicalLayoutNodeType.GroupEnd) && groupingSupport.IsDescendant(target, nodeContext.GroupNode))
 		{
 			return false;
 		}
 		HierarchicalLayoutNodeContext nodeContext2 = context.GetNodeContext(target);
-		if ((nodeContext2.Type == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup || nodeContext2.Type == HierarchicalLayoutNodeType.GroupBegin || nodeContext2.Type == HierarchicalLayoutNodeType.GroupEnd) && n7l3.IsDescendant(source, nodeContext2.GroupNode))
+		if ((nodeContext2.Type == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup || nodeContext2.Type == HierarchicalLayoutNodeType.GroupBegin || nodeContext2.Type == HierarchicalLayoutNodeType.GroupEnd) && groupingSupport.IsDescendant(source, nodeContext2.GroupNode))
 		{
 			return false;
 		}
-		GroupTreeNode sourceCluster = n7l3.GetGroupData(context.GetNodeContext(source).GroupNode);
-		GroupTreeNode targetCluster = n7l3.GetGroupData(context.GetNodeContext(target).GroupNode);
+		GroupTreeNode sourceCluster = groupingSupport.GetGroupData(context.GetNodeContext(source).GroupNode);
+		GroupTreeNode targetCluster = groupingSupport.GetGroupData(context.GetNodeContext(target).GroupNode);
 		if (sourceCluster.Equals(targetCluster))
 		{
 			return true;
@@ -1624,9 +1624,9 @@ internal class GroupTreeNode
 	/// </summary>
 	private double GetBorderDistance(Node groupNode, HierarchicalLayoutContext context, bool top)
 	{
-		double distance = Math.Max(context.GetNodeContext(groupNode).NodeDescriptor?.MinimumDistance ?? 0.0, n7l3.MinimumDistance);
+		double distance = Math.Max(context.GetNodeContext(groupNode).NodeDescriptor?.MinimumDistance ?? 0.0, groupingSupport.MinimumDistance);
 		double extraDistance;
-		if (n7l3.IsEnabled())
+		if (groupingSupport.IsEnabled())
 		{
 			extraDistance = 0.0;
 			foreach (object item in i71j(top ? D7lA.Index : I7lE.Index))
@@ -1693,8 +1693,8 @@ internal class GroupTreeNode
 		/// </summary>
 		internal int Compare(object first, object second)
 		{
-			float firstWeight = ((first is GroupTreeNode firstCluster) ? firstCluster.averageWeight : Weights[((Node)first).iX30()]);
-			float secondWeight = ((second is GroupTreeNode secondCluster) ? secondCluster.averageWeight : Weights[((Node)second).iX30()]);
+			float firstWeight = ((first is GroupTreeNode firstCluster) ? firstCluster.averageWeight : Weights[((Node)first).GetRawIndex()]);
+			float secondWeight = ((second is GroupTreeNode secondCluster) ? secondCluster.averageWeight : Weights[((Node)second).GetRawIndex()]);
 			if (!(firstWeight < secondWeight))
 			{
 				if (!(firstWeight > secondWeight))
@@ -1740,12 +1740,12 @@ internal partial class GroupTreeRoot : GroupTreeNode
 			GroupTreeNode group = G7RC[node];
 			if (group != null)
 			{
-				group.P719 = parentGroup;
-				parentGroup.r71y(group);
+				group.parentTreeNode = parentGroup;
+				parentGroup.AddMember(group);
 			}
 			else
 			{
-				parentGroup.r71y(node);
+				parentGroup.AddMember(node);
 			}
 		}
 	}

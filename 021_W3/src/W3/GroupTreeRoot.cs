@@ -18,8 +18,8 @@ namespace W3
       IReadOnlyList<HierarchicalLayoutLayer> layers = context.Layers;
       foreach (GroupTreeNode group in W7R4)
       {
-        group.P71q = null;
-        group.u71k = null;
+        group.fromLayer = null;
+        group.toLayer = null;
         foreach (object member in group.G71b())
         {
           if (member is Node node && (ignoredNodes == null || !ignoredNodes[node]))
@@ -46,7 +46,7 @@ namespace W3
     {
       foreach (GroupTreeNode group in W7R4)
       {
-        if (group.P71q != null && group.u71k != null)
+        if (group.fromLayer != null && group.toLayer != null)
         {
           group.t71Q();
         }
@@ -75,7 +75,7 @@ namespace W3
     {
       foreach (GroupTreeNode group in W7R4)
       {
-        group.D7lA = group.P71q;
+        group.D7lA = group.fromLayer;
       }
     }
 
@@ -84,7 +84,7 @@ namespace W3
     {
       foreach (GroupTreeNode group in W7R4)
       {
-        group.I7lE = group.u71k;
+        group.I7lE = group.toLayer;
       }
     }
 
@@ -100,7 +100,7 @@ namespace W3
             HierarchicalLayoutNodeContext nodeContext = context.GetNodeContext(node);
             if (nodeContext != null)
             {
-              nodeContext.GroupNode = group.i71c;
+              nodeContext.GroupNode = group.graphNode;
             }
           }
         }
@@ -118,7 +118,7 @@ namespace W3
     internal void t7Rt(Node node, GroupTreeNode group)
     {
       GroupTreeNode target = group ?? this;
-      target.r71y(node);
+      target.AddMember(node);
       owners[node] = target;
     }
 
@@ -146,13 +146,13 @@ namespace W3
 
     private static void Include(GroupTreeNode group, HierarchicalLayoutLayer layer)
     {
-      if (group.P71q == null || layer.Index < group.P71q.Index)
+      if (group.fromLayer == null || layer.Index < group.fromLayer.Index)
       {
-        group.P71q = layer;
+        group.fromLayer = layer;
       }
-      if (group.u71k == null || layer.Index > group.u71k.Index)
+      if (group.toLayer == null || layer.Index > group.toLayer.Index)
       {
-        group.u71k = layer;
+        group.toLayer = layer;
       }
     }
   }

@@ -330,10 +330,10 @@ namespace W3
 			for (int i = 0; i < this.rootGroup.W7R4.Count; i++)
 			{
 				GroupTreeNode group = this.rootGroup.W7R4[i];
-				if (group.i71c != null && group.i71c.Graph != null)
+				if (group.graphNode != null && group.graphNode.Graph != null)
 				{
-					group.u7le = grouping.GetChildren(group.i71c);
-					this.groupHider.Hide(group.i71c);
+					group.u7le = grouping.GetChildren(group.graphNode);
+					this.groupHider.Hide(group.graphNode);
 				}
 			}
 		}
@@ -477,8 +477,8 @@ namespace W3
 					// Width and height are clamped to at least 1, so a degenerate group still gets
 					// a visible size.
 					double height = System.Math.Max(1.0, group.n7ly.Height);
-					group.i71c.Layout.SetSize(System.Math.Max(1.0, group.n7ly.Width), height);
-					group.i71c.Layout.SetLocation(group.n7ly.X, group.n7ly.Y);
+					group.graphNode.Layout.SetSize(System.Math.Max(1.0, group.n7ly.Width), height);
+					group.graphNode.Layout.SetLocation(group.n7ly.X, group.n7ly.Y);
 				}
 			}
 		}
@@ -532,8 +532,8 @@ namespace W3
 			int firstColumn = (column != null) ? column.Index : 0;
 			column = this.GetLastColumn(groupNode);
 			int lastColumn = (column != null) ? column.Index : 0;
-			int lastLayer = group.u71k.Index;
-			int firstLayer = group.P71q.Index;
+			int lastLayer = group.toLayer.Index;
+			int firstLayer = group.fromLayer.Index;
 			YList<Node>[] groupLayers = new YList<Node>[lastLayer - firstLayer + 1];
 			int minLayer = int.MaxValue;
 			int maxLayer = int.MinValue;
@@ -596,14 +596,14 @@ namespace W3
 								GroupTreeNode otherGroup = this.GetGroupData(otherParent);
 								if (otherGroup != null)
 								{
-									if (minLayer > otherGroup.P71q.Index)
+									if (minLayer > otherGroup.fromLayer.Index)
 									{
-										minLayer = otherGroup.P71q.Index;
+										minLayer = otherGroup.fromLayer.Index;
 										hasLayerRange = true;
 									}
-									if (maxLayer < otherGroup.u71k.Index)
+									if (maxLayer < otherGroup.toLayer.Index)
 									{
-										maxLayer = otherGroup.u71k.Index;
+										maxLayer = otherGroup.toLayer.Index;
 										hasLayerRange = true;
 									}
 								}
@@ -980,12 +980,12 @@ namespace W3
 			IReadOnlyList<HierarchicalLayoutLayer> layers = context.Layers;
 			float[] positions = new float[this.graph.Nodes.Count];
 			this.ResetGroupOrder(0, layers.Count);
-			if (this.rootGroup.P71q == null || this.rootGroup.u71k == null)
+			if (this.rootGroup.fromLayer == null || this.rootGroup.toLayer == null)
 			{
 				return;
 			}
-			int firstLayer = this.rootGroup.P71q.Index;
-			int lastLayer = this.rootGroup.u71k.Index;
+			int firstLayer = this.rootGroup.fromLayer.Index;
+			int lastLayer = this.rootGroup.toLayer.Index;
 			DefaultingHashMap<Node, LayoutGrid.Column[]> columnCache = new DefaultingHashMap<Node, LayoutGrid.Column[]>();
 			this.rootGroup.l718(firstLayer, lastLayer);
 			for (int j = firstLayer; j <= lastLayer; j++)
@@ -1051,8 +1051,8 @@ namespace W3
 			// With usePositions false, random keys break order ties. The layers are then sorted by
 			// group, and the resulting positions are written back to the positions array.
 			this.ResetGroupOrder(0, layers.Length);
-			int firstLayer = this.rootGroup.P71q.Index;
-			int lastLayer = this.rootGroup.u71k.Index;
+			int firstLayer = this.rootGroup.fromLayer.Index;
+			int lastLayer = this.rootGroup.toLayer.Index;
 			DefaultingHashMap<Node, LayoutGrid.Column[]> columnCache = new DefaultingHashMap<Node, LayoutGrid.Column[]>();
 			this.rootGroup.l718(firstLayer, lastLayer);
 			for (int k = firstLayer; k <= lastLayer; k++)
@@ -1076,7 +1076,7 @@ namespace W3
 			for (int i = groups.Count - 1; i >= 0; i--)
 			{
 				GroupTreeNode group = groups[i];
-				if (group.P71q != null && group.u71k != null && group.P71q.Index >= firstLayer && group.u71k.Index <= lastLayer)
+				if (group.fromLayer != null && group.toLayer != null && group.fromLayer.Index >= firstLayer && group.toLayer.Index <= lastLayer)
 				{
 					group.Q71s = -1;
 				}
@@ -1153,11 +1153,11 @@ namespace W3
 				// iterating the edge list directly would invalidate it.
 				while (node.InDegree > 0)
 				{
-					this.graph.Remove(node.YX3r);
+					this.graph.Remove(node.FirstInEdge);
 				}
 				while (node.OutDegree > 0)
 				{
-					this.graph.Remove(node.aX3P);
+					this.graph.Remove(node.FirstOutEdge);
 				}
 			}
 		}
@@ -1186,7 +1186,7 @@ namespace W3
 						// bottom with a border edge. The edge leaves the bottom and enters the
 						// top. No edge is added when one already exists.
 						Node previous = lastBegin[groupNode];
-						if (previous != null && previous.cXEz(node) == null)
+						if (previous != null && previous.GetEdgeTo(node) == null)
 						{
 							Edge edge = itemFactory.CreateGroupBorderEdge(previous, node);
 							itemFactory.SetSelectedPortCandidate(edge, true, LayoutPortCandidate.CreateFree(PortSides.Bottom, 0.0, 1, null));
@@ -1198,7 +1198,7 @@ namespace W3
 					{
 						Node groupNode = nodeContext.AssociatedNode;
 						Node previous = lastEnd[groupNode];
-						if (previous != null && previous.cXEz(node) == null)
+						if (previous != null && previous.GetEdgeTo(node) == null)
 						{
 							Edge edge = itemFactory.CreateGroupBorderEdge(previous, node);
 							itemFactory.SetSelectedPortCandidate(edge, true, LayoutPortCandidate.CreateFree(PortSides.Bottom, 0.0, 1, null));
@@ -1461,7 +1461,7 @@ namespace W3
 					if (borders.f7Qq(group))
 					{
 						double distance = borders.C7ie(group);
-						InsetsD padding = this.GetGroupPadding(group.i71c);
+						InsetsD padding = this.GetGroupPadding(group.graphNode);
 						InsetsD? insets = GroupingSupport.GetGroupInsets(nodeContext, this.context);
 						if (top && group.D7lA == layer)
 						{
@@ -1469,7 +1469,7 @@ namespace W3
 							group.D7l1 = distance;
 							if (borderLine != null)
 							{
-								SelfLoopSegmentPlacer.SegmentData range = borders.W7QJ(group);
+								SelfLoopSegmentPlacer.SegmentData range = borders.GetSegmentData(group);
 								borderLine.SetMaxValue(range.wynD, range.oynj, distance + padding.Top);
 							}
 						}
@@ -1479,7 +1479,7 @@ namespace W3
 							group.S7lL = distance - offset - node.Layout.Y;
 							if (borderLine != null)
 							{
-								SelfLoopSegmentPlacer.SegmentData range = borders.W7QJ(group);
+								SelfLoopSegmentPlacer.SegmentData range = borders.GetSegmentData(group);
 								borderLine.SetMaxValue(range.wynD, range.oynj, distance + insets.Value.Bottom);
 							}
 						}
@@ -1562,7 +1562,7 @@ namespace W3
 				if (nodeContext.Type == HierarchicalLayoutNodeType.GroupBegin || nodeContext.Type == HierarchicalLayoutNodeType.GroupEnd)
 				{
 					GroupTreeNode group = this.GetGroupData(nodeContext.GroupNode);
-					if (group.P71q != null && group.u71k != null && group.P71q.Index <= nodeContext.Layer && group.u71k.Index >= nodeContext.Layer)
+					if (group.fromLayer != null && group.toLayer != null && group.fromLayer.Index <= nodeContext.Layer && group.toLayer.Index >= nodeContext.Layer)
 					{
 						ignoredNodes[node] = false;
 					}
@@ -1624,7 +1624,7 @@ namespace W3
 			IReadOnlyList<HierarchicalLayoutLayer> layers = context.Layers;
 			IMapper<Node, NodePortCandidates> nodePortCandidates = this.graph.Context.GetItemData<NodePortCandidates>(NodePortCandidates.NodePortCandidatesDataKey);
 			PortCandidateAssigner portCandidateHelper = new PortCandidateAssigner(context, nodePortCandidates);
-			RecursiveEdgeSupport edgeCategories = RecursiveEdgeSupport.s7Hp(this.graph);
+			RecursiveEdgeSupport edgeCategories = RecursiveEdgeSupport.GetInstance(this.graph);
 			foreach (Edge edge in this.graph.Edges)
 			{
 				HierarchicalLayoutEdgeContext edgeContext = context.GetEdgeContext(edge);
@@ -1649,8 +1649,8 @@ namespace W3
 					if (proxy == null)
 					{
 						GroupTreeNode sourceGroup = this.GetGroupData(source);
-						HierarchicalLayoutLayer firstLayer = sourceGroup.P71q;
-						HierarchicalLayoutLayer lastLayer = sourceGroup.u71k;
+						HierarchicalLayoutLayer firstLayer = sourceGroup.fromLayer;
+						HierarchicalLayoutLayer lastLayer = sourceGroup.toLayer;
 						HierarchicalLayoutNodeContext targetContext = context.GetNodeContext(target);
 						int side = -1;
 						if (targetContext != null)
@@ -1776,7 +1776,7 @@ namespace W3
 										itemFactory.SetSelectedPortCandidate(edge, true, LayoutPortCandidate.CreateFree(PortSides.Bottom, 0.0, 1, null));
 									}
 								}
-								else if (this.IsDescendant(source, targetGroup.i71c))
+								else if (this.IsDescendant(source, targetGroup.graphNode))
 								{
 									proxyLayer = lastLayer;
 									side = 1;
@@ -1785,7 +1785,7 @@ namespace W3
 										itemFactory.SetSelectedPortCandidate(edge, true, LayoutPortCandidate.CreateFree(PortSides.Bottom, 0.0, 1, null));
 									}
 								}
-								else if (source == targetGroup.i71c)
+								else if (source == targetGroup.graphNode)
 								{
 									LayoutPortCandidate targetCandidate = edgeContext.SelectedTargetPortCandidate;
 									if (targetCandidate != null && targetCandidate.IsOnAllSides)
@@ -1807,12 +1807,12 @@ namespace W3
 										itemFactory.SetSelectedPortCandidate(edge, true, LayoutPortCandidate.CreateFree(PortSides.Bottom, 0.0, 1, null));
 									}
 								}
-								else if (firstLayer.Index > targetGroup.u71k.Index)
+								else if (firstLayer.Index > targetGroup.toLayer.Index)
 								{
 									proxyLayer = firstLayer;
 									side = 0;
 								}
-								else if (lastLayer.Index < targetGroup.P71q.Index)
+								else if (lastLayer.Index < targetGroup.fromLayer.Index)
 								{
 									proxyLayer = lastLayer;
 									side = 1;
@@ -1823,8 +1823,8 @@ namespace W3
 									// layer of their common range. For a group spanning 2..6 and
 									// another spanning 4..9, the common range is 4..6 and the
 									// proxy goes in layer 5.
-									int from = System.Math.Max(firstLayer.Index, targetGroup.P71q.Index);
-									int to = System.Math.Min(lastLayer.Index, targetGroup.u71k.Index);
+									int from = System.Math.Max(firstLayer.Index, targetGroup.fromLayer.Index);
+									int to = System.Math.Min(lastLayer.Index, targetGroup.toLayer.Index);
 									if (to < from)
 									{
 										throw new InvalidOperationException("huh?");
@@ -1903,8 +1903,8 @@ namespace W3
 					if (proxy == null)
 					{
 						GroupTreeNode targetGroup = this.GetGroupData(target);
-						HierarchicalLayoutLayer firstLayer = targetGroup.P71q;
-						HierarchicalLayoutLayer lastLayer = targetGroup.u71k;
+						HierarchicalLayoutLayer firstLayer = targetGroup.fromLayer;
+						HierarchicalLayoutLayer lastLayer = targetGroup.toLayer;
 						HierarchicalLayoutNodeContext sourceContext = context.GetNodeContext(source);
 						int side = -1;
 						if (sourceContext != null)
@@ -2043,7 +2043,7 @@ namespace W3
 										itemFactory.SetSelectedPortCandidate(edge, false, LayoutPortCandidate.CreateFree(PortSides.Top, 0.0, 1, null));
 									}
 								}
-								else if (this.IsDescendant(target, sourceGroup.i71c))
+								else if (this.IsDescendant(target, sourceGroup.graphNode))
 								{
 									proxyLayer = firstLayer;
 									side = 0;
@@ -2052,7 +2052,7 @@ namespace W3
 										itemFactory.SetSelectedPortCandidate(edge, false, LayoutPortCandidate.CreateFree(PortSides.Top, 0.0, 1, null));
 									}
 								}
-								else if (target == sourceGroup.i71c)
+								else if (target == sourceGroup.graphNode)
 								{
 									LayoutPortCandidate sourceCandidate = edgeContext.SelectedSourcePortCandidate;
 									if (sourceCandidate != null && sourceCandidate.IsOnAllSides)
@@ -2074,20 +2074,20 @@ namespace W3
 										itemFactory.SetSelectedPortCandidate(edge, false, LayoutPortCandidate.CreateFree(PortSides.Top, 0.0, 1, null));
 									}
 								}
-								else if (firstLayer.Index > sourceGroup.u71k.Index)
+								else if (firstLayer.Index > sourceGroup.toLayer.Index)
 								{
 									proxyLayer = firstLayer;
 									side = 0;
 								}
-								else if (lastLayer.Index < sourceGroup.P71q.Index)
+								else if (lastLayer.Index < sourceGroup.fromLayer.Index)
 								{
 									proxyLayer = lastLayer;
 									side = 1;
 								}
 								else
 								{
-									int from = System.Math.Max(firstLayer.Index, sourceGroup.P71q.Index);
-									int to = System.Math.Min(lastLayer.Index, sourceGroup.u71k.Index);
+									int from = System.Math.Max(firstLayer.Index, sourceGroup.fromLayer.Index);
+									int to = System.Math.Min(lastLayer.Index, sourceGroup.toLayer.Index);
 									if (to < from)
 									{
 										throw new InvalidOperationException("huh?");
@@ -2526,7 +2526,7 @@ namespace W3
 					HierarchicalLayoutEdgeContext edgeContext = context.GetEdgeContext(edge);
 					LayoutPortCandidate candidate = (edge.Source == node) ? edgeContext.SelectedSourcePortCandidate : edgeContext.SelectedTargetPortCandidate;
 					HierarchicalLayoutNodeContext oppositeContext = context.GetNodeContext(edge.Opposite(node));
-					if (oppositeContext.GroupNode == group.i71c || oppositeContext.Type == HierarchicalLayoutNodeType.SourceBackLoopProxy || oppositeContext.Type == HierarchicalLayoutNodeType.TargetBackLoopProxy)
+					if (oppositeContext.GroupNode == group.graphNode || oppositeContext.Type == HierarchicalLayoutNodeType.SourceBackLoopProxy || oppositeContext.Type == HierarchicalLayoutNodeType.TargetBackLoopProxy)
 					{
 						continue;
 					}
@@ -2537,7 +2537,7 @@ namespace W3
 					// Only direct same-layer edges, uniform middle proxies, or edges that do not
 					// run along the group's top or bottom layer in their own direction are
 					// reattached. All others are skipped.
-					if (!(edgeContext.Type == HierarchicalLayoutEdgeType.DirectSameLayerEdge || this.IsUniformMiddleProxy(group.i71c, node, uniformGroups) || ((group.P71q.Index != proxyContext.Layer || !edgeContext.UpperSameLayerEdge) && (group.u71k.Index != proxyContext.Layer || edgeContext.UpperSameLayerEdge))))
+					if (!(edgeContext.Type == HierarchicalLayoutEdgeType.DirectSameLayerEdge || this.IsUniformMiddleProxy(group.graphNode, node, uniformGroups) || ((group.fromLayer.Index != proxyContext.Layer || !edgeContext.UpperSameLayerEdge) && (group.toLayer.Index != proxyContext.Layer || edgeContext.UpperSameLayerEdge))))
 					{
 						continue;
 					}
@@ -2668,7 +2668,7 @@ namespace W3
 					foreach (Edge edge in new List<Edge>(node.InEdges))
 					{
 						GroupTreeNode group = this.GetGroupData(nodeContext.GroupNode);
-						Node groupNode = group.i71c;
+						Node groupNode = group.graphNode;
 						MutableRectangle bounds = group.n7ly;
 						YList<PointD> path = GraphPathHelpers.GetPathList(edge);
 						bool upward = isContentProxy && isUpward[edge];
@@ -2691,7 +2691,7 @@ namespace W3
 					foreach (Edge edge in LinkedItemEnumerableExtensions.ToYList<Edge>(node.OutEdges))
 					{
 						GroupTreeNode group = this.GetGroupData(nodeContext.GroupNode);
-						Node groupNode = group.i71c;
+						Node groupNode = group.graphNode;
 						YList<PointD> path = GraphPathHelpers.GetPathList(edge);
 						MutableRectangle bounds = group.n7ly;
 						this.graph.ChangeEdge(edge, groupNode, edge.Target, null, RelativePosition.After, null, RelativePosition.After);
@@ -2717,7 +2717,7 @@ namespace W3
 						if (this.context.GetEdgeContext(edge).Type != HierarchicalLayoutEdgeType.BorderEdge)
 						{
 							GroupTreeNode group = this.GetGroupData(nodeContext.GroupNode);
-							Node groupNode = group.i71c;
+							Node groupNode = group.graphNode;
 							if (edge.Target == node)
 							{
 								YList<PointD> path = GraphPathHelpers.GetPathList(edge);
@@ -2952,9 +2952,9 @@ namespace W3
 						HierarchicalLayoutNodeContext nodeContext = context.GetNodeContext(node);
 						if (nodeContext.Type == HierarchicalLayoutNodeType.Bend)
 						{
-							this.rootGroup.J7RH(currentGroup.i71c, nodeContext);
-							nodeContext.GroupNode = currentGroup.i71c;
-							currentGroup.r71y(node);
+							this.rootGroup.J7RH(currentGroup.graphNode, nodeContext);
+							nodeContext.GroupNode = currentGroup.graphNode;
+							currentGroup.AddMember(node);
 						}
 						else if (nodeContext.Type == HierarchicalLayoutNodeType.GroupBegin)
 						{
@@ -3250,7 +3250,7 @@ namespace W3
 					else if (nodeContext.Type == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup && this.proxySides[node] != 2)
 					{
 						GroupTreeNode group = this.GetGroupData(groupNode);
-						if (group.P71q.Index == group.u71k.Index)
+						if (group.fromLayer.Index == group.toLayer.Index)
 						{
 							if (allProxies)
 							{
@@ -3283,11 +3283,11 @@ namespace W3
 									HierarchicalLayoutNodeContext oppositeContext = context.GetNodeContext(opposite);
 									if (oppositeContext.Type == HierarchicalLayoutNodeType.Regular)
 									{
-										if (oppositeContext.Layer > group.u71k.Index)
+										if (oppositeContext.Layer > group.toLayer.Index)
 										{
 											bottomList.Add(node);
 										}
-										else if (oppositeContext.Layer < group.P71q.Index)
+										else if (oppositeContext.Layer < group.fromLayer.Index)
 										{
 											topList.Add(node);
 										}
@@ -3310,11 +3310,11 @@ namespace W3
 												topList.Add(node);
 											}
 										}
-										else if (oppositeGroup.u71k.Index < group.P71q.Index)
+										else if (oppositeGroup.toLayer.Index < group.fromLayer.Index)
 										{
 											topList.Add(node);
 										}
-										else if (oppositeGroup.P71q.Index > group.u71k.Index)
+										else if (oppositeGroup.fromLayer.Index > group.toLayer.Index)
 										{
 											bottomList.Add(node);
 										}
@@ -3344,11 +3344,11 @@ namespace W3
 								}
 							}
 						}
-						else if (nodeContext.Layer == group.P71q.Index)
+						else if (nodeContext.Layer == group.fromLayer.Index)
 						{
 							topList.Add(node);
 						}
-						else if (nodeContext.Layer == group.u71k.Index)
+						else if (nodeContext.Layer == group.toLayer.Index)
 						{
 							bottomList.Add(node);
 						}
@@ -3391,14 +3391,14 @@ namespace W3
 					if (tops.Count != 0)
 					{
 						HierarchicalLayoutLayer sourceLayer = layers[context.GetNodeContext(tops.First).Layer];
-						this.MoveToNewLayer(tops, group.P71q.Index, sourceLayer, sourceLayer.Row, context, true);
+						this.MoveToNewLayer(tops, group.fromLayer.Index, sourceLayer, sourceLayer.Row, context, true);
 						this.UpdateGroupLayers(context);
 					}
 					YList<Node> bottoms = bottomProxies[groupNode];
 					if (bottoms.Count != 0)
 					{
 						HierarchicalLayoutLayer sourceLayer = layers[context.GetNodeContext(bottoms.First).Layer];
-						this.MoveToNewLayer(bottoms, group.u71k.Index, sourceLayer, sourceLayer.Row, context, false);
+						this.MoveToNewLayer(bottoms, group.toLayer.Index, sourceLayer, sourceLayer.Row, context, false);
 						this.UpdateGroupLayers(context);
 					}
 				}
@@ -3525,7 +3525,7 @@ namespace W3
 								groupToStructure[otherGroupNode] = otherStructureNode;
 								structureToGroup[otherStructureNode] = otherGroupNode;
 							}
-							if (structureNode != otherStructureNode && structureNode.VX3d(otherStructureNode) == null)
+							if (structureNode != otherStructureNode && structureNode.GetConnectingEdge(otherStructureNode) == null)
 							{
 								if (this.IsDescendant(otherGroupNode, groupNode))
 								{
@@ -3550,7 +3550,7 @@ namespace W3
 				{
 					Node from = groupToStructure[current];
 					Node to = groupToStructure[ancestor];
-					if (from != null && to != null && to.VX3d(from) == null)
+					if (from != null && to != null && to.GetConnectingEdge(from) == null)
 					{
 						Edge nestingEdge = structureGraph.CreateEdge(from, to, null, RelativePosition.After, null, RelativePosition.After);
 						if (!allProxies)
@@ -3706,7 +3706,7 @@ namespace W3
 					Node node = (Node)item;
 					if (node.Graph != null)
 					{
-						visitor.Visit(node, group.i71c);
+						visitor.Visit(node, group.graphNode);
 					}
 				}
 				else if (item is GroupTreeNode)
@@ -3746,7 +3746,7 @@ namespace W3
 				else
 				{
 					GroupTreeNode child = (GroupTreeNode)item;
-					result.Add(child.i71c);
+					result.Add(child.graphNode);
 				}
 			}
 			return result;
@@ -3758,7 +3758,7 @@ namespace W3
 			{
 				return null;
 			}
-			return this.rootGroup.y7Rc(node).i71c;
+			return this.rootGroup.y7Rc(node).graphNode;
 		}
 
 		public bool IsDescendant(Node node, Node ancestor)
@@ -3793,13 +3793,13 @@ namespace W3
 			// group is among them. The first ancestor of the second group found in that set is the
 			// common group. A root group on either side short-circuits.
 			FYu<GroupTreeNode> ancestors = new FYu<GroupTreeNode>();
-			if (firstGroup.P719 == null)
+			if (firstGroup.parentTreeNode == null)
 			{
 				ancestors.hYP(firstGroup);
 			}
 			else
 			{
-				for (GroupTreeNode group = firstGroup; group != null; group = group.P719)
+				for (GroupTreeNode group = firstGroup; group != null; group = group.parentTreeNode)
 				{
 					if (group == secondGroup)
 					{
@@ -3808,11 +3808,11 @@ namespace W3
 					ancestors.hYP(group);
 				}
 			}
-			if (secondGroup.P719 == null)
+			if (secondGroup.parentTreeNode == null)
 			{
 				return secondGroup;
 			}
-			for (GroupTreeNode group = secondGroup; group != null; group = group.P719)
+			for (GroupTreeNode group = secondGroup; group != null; group = group.parentTreeNode)
 			{
 				if (ancestors.JYr(group))
 				{
@@ -3830,7 +3830,7 @@ namespace W3
 			{
 				// Proxies and border nodes belong to the parent of the group they serve, not to
 				// that group.
-				return this.GetGroupData(nodeContext.GroupNode).P719.i71c;
+				return this.GetGroupData(nodeContext.GroupNode).parentTreeNode.graphNode;
 			}
 			return nodeContext.GroupNode;
 		}
@@ -3914,7 +3914,7 @@ namespace W3
 						}
 					}
 				}
-				RecursiveEdgeSupport edgeCategories = RecursiveEdgeSupport.s7Hp(graph);
+				RecursiveEdgeSupport edgeCategories = RecursiveEdgeSupport.GetInstance(graph);
 				// The edge categories can add more nodes to the result before the descendants of
 				// groups with alternative bounds are marked true.
 				if (edgeCategories != null && edgeCategories.j7Hc())
@@ -3966,7 +3966,7 @@ namespace W3
 		internal GroupLayerRange GetLayerRange(Node groupNode)
 		{
 			GroupTreeNode group = this.GetGroupData(groupNode);
-			return group == null ? null : new GroupLayerRange(group.P71q, group.u71k);
+			return group == null ? null : new GroupLayerRange(group.fromLayer, group.toLayer);
 		}
 	
 

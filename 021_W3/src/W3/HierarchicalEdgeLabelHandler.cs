@@ -140,7 +140,7 @@ namespace W3
         /// <summary>
         /// Unconditionally restores the bounds of label dummy node to their original values.
         /// </summary>
-        internal static void V7L8(Node node, LayoutGraph graph, HierarchicalEdgeLabelHandler instance)
+        internal static void RestoreLabelNodeBounds(Node node, LayoutGraph graph, HierarchicalEdgeLabelHandler instance)
         {
             if (instance == null)
             {
@@ -156,13 +156,13 @@ namespace W3
                 node.Layout.SetSize(0, 0);
                 node.Layout.SetCenter(newCenter.X, newCenter.Y);
 
-                if (node.YX3r != null)
+                if (node.FirstInEdge != null)
                 {
-                    node.YX3r.TargetPortOffset = PointD.Origin;
+                    node.FirstInEdge.TargetPortOffset = PointD.Origin;
                 }
-                if (node.aX3P != null)
+                if (node.FirstOutEdge != null)
                 {
-                    node.aX3P.SourcePortOffset = PointD.Origin;
+                    node.FirstOutEdge.SourcePortOffset = PointD.Origin;
                 }
                 edgeLabelMap[node] = null;
             }
@@ -171,9 +171,9 @@ namespace W3
         /// <summary>
         /// Returns the parent filter associated with the given layout graph.
         /// </summary>
-        internal static EdgeLabelOrientationSupport Y7LP(LayoutGraph graph)
+        internal static EdgeLabelOrientationSupport GetParentFilter(LayoutGraph graph)
         {
-            return l7Lo(graph)?.parentFilter;
+            return GetHandler(graph)?.parentFilter;
         }
 
         /// <summary>
@@ -196,7 +196,7 @@ namespace W3
         /// Retrieves a label element handler of a given layout graph if possible.
         /// </summary>
         /// <returns><b>null</b> if there is no such handler.</returns>
-        internal static HierarchicalEdgeLabelHandler l7Lo(LayoutGraph graph)
+        internal static HierarchicalEdgeLabelHandler GetHandler(LayoutGraph graph)
         {
             return graph.Context.GetData(HandlerDataKey);
         }
@@ -315,9 +315,9 @@ namespace W3
                 }
 
                 var hasArrowAtSource = node.InDegree > 0
-                                        && IsArrowLabelCandidate(node.GX3D, context, contextCenterLabel, criticalEdgePriorityNodeMapping);
+                                        && IsArrowLabelCandidate(node.FirstPredecessor, context, contextCenterLabel, criticalEdgePriorityNodeMapping);
                 var hasArrowAtTarget = node.OutDegree > 0
-                                        && IsArrowLabelCandidate(node.TX3G, context, contextCenterLabel, criticalEdgePriorityNodeMapping);
+                                        && IsArrowLabelCandidate(node.FirstSuccessor, context, contextCenterLabel, criticalEdgePriorityNodeMapping);
                 if (!(hasArrowAtSource || hasArrowAtTarget))
                 {
                     continue;
@@ -325,7 +325,7 @@ namespace W3
 
                 // When both ends qualify, the source side's edge is the one used for direction,
                 // reversal and the minimum distance.
-                var edge = hasArrowAtSource ? node.YX3r : node.aX3P;
+                var edge = hasArrowAtSource ? node.FirstInEdge : node.FirstOutEdge;
                 var assocEdge = context.GetEdgeContext(edge).AssociatedEdge ?? edge;
                 var numberOfAssignedLabels = 0;
                 var edgeContext = context.GetEdgeContext(assocEdge);
@@ -337,9 +337,9 @@ namespace W3
 
                 if (hasArrowAtSource)
                 {
-                    var sourceNode = node.GX3D;
+                    var sourceNode = node.FirstPredecessor;
                     var storage = this.GetStorage(sourceNode, nodeStorage, context, graph);
-                    var nl = storage.XyS1(node.YX3r);
+                    var nl = storage.XyS1(node.FirstInEdge);
                     if (nl != null)
                     {
                         foreach (var elj in HierarchicalEdgeLabelHandler.FilterLabels(labels, reversed? LabelAlongEdgePlacements.AtTarget 
@@ -361,9 +361,9 @@ namespace W3
 
                 if (hasArrowAtTarget)
                 {
-                    var targetNode = node.TX3G;
+                    var targetNode = node.FirstSuccessor;
                     var storage = this.GetStorage(targetNode, nodeStorage, context, graph);
-                    var nl = storage.XyS1(node.aX3P);
+                    var nl = storage.XyS1(node.FirstOutEdge);
                     if (nl != null)
                     {
                         foreach (var elj in HierarchicalEdgeLabelHandler.FilterLabels(labels, reversed
@@ -388,7 +388,7 @@ namespace W3
                 if (numberOfAssignedLabels == labels.Count)
                 {
                     //all labels are handled by mapping the dummy and its space to the end
-                    HierarchicalEdgeLabelHandler.V7L8(node, graph, this);
+                    HierarchicalEdgeLabelHandler.RestoreLabelNodeBounds(node, graph, this);
                 }
                 else if (numberOfAssignedLabels > 0)
                 {
@@ -437,7 +437,7 @@ namespace W3
         /// <summary>
         /// Returns the list of <see cref="NodeArrowLabel"/> instances that have been associated to a given node.
         /// </summary>
-        internal List<NodeArrowLabel> q7LT(Node node)
+        internal List<NodeArrowLabel> GetNodeArrowLabels(Node node)
         {
             return this.nodeArrowLabels?[node];
         }
@@ -446,9 +446,9 @@ namespace W3
         /// Retrieves the <see cref="NodeArrowLabel"/> list that are associated to a given node and for which results have been
         /// cached during previous layout calculations in the given graph.
         /// </summary>
-        internal static List<NodeArrowLabel> d7Lv(Node node, LayoutGraph graph)
+        internal static List<NodeArrowLabel> GetCachedNodeArrowLabels(Node node, LayoutGraph graph)
         {
-            return HierarchicalEdgeLabelHandler.l7Lo(graph).q7LT(node);
+            return HierarchicalEdgeLabelHandler.GetHandler(graph).GetNodeArrowLabels(node);
         }
 
         /// <summary>
@@ -685,7 +685,7 @@ namespace W3
                                 }
 
                                 var currentTargetNode = currentEdge.Target;
-                                currentEdge = currentTargetNode.aX3P;
+                                currentEdge = currentTargetNode.FirstOutEdge;
                                 currentNodeContext = context.GetNodeContext(currentTargetNode);
                             }
 
@@ -753,12 +753,12 @@ namespace W3
 
                             // A recursive-edge bend with no outgoing edge ends the chain.
                             if (currentNodeContext.Type == HierarchicalLayoutNodeType.RecursiveEdgeBend &&
-                                currentBend.aX3P == null)
+                                currentBend.FirstOutEdge == null)
                             {
                                 break;
                             }
 
-                            edgeEdge = currentBend.aX3P;
+                            edgeEdge = currentBend.FirstOutEdge;
                             currentNodeContext = context.GetNodeContext(edgeEdge.Target);
                         }
 
@@ -825,7 +825,7 @@ namespace W3
                 var sourceGroup = sourceContext.GroupNode;
                 if (sourceGroup != null && sourceGroup == contextCP.GroupNode)
                 {
-                    return sameLayerEdgeManager.GetGroupData(sourceGroup).u71k.Index == contextCP.Layer;
+                    return sameLayerEdgeManager.GetGroupData(sourceGroup).toLayer.Index == contextCP.Layer;
                 }
             }
             return false;
@@ -969,11 +969,11 @@ namespace W3
                 }
                 else if (elp.AllowsLeftOfEdge() ^ isReversed)
                 {
-                    maxWidthL = System.Math.Max(maxWidthL, ec.Width + HierarchicalEdgeLabelHandler.y7mu(ec));
+                    maxWidthL = System.Math.Max(maxWidthL, ec.Width + HierarchicalEdgeLabelHandler.GetSideLabelDistance(ec));
                 }
                 else
                 {
-                    maxWidth1 = System.Math.Max(maxWidth1, ec.Width + HierarchicalEdgeLabelHandler.y7mu(ec));
+                    maxWidth1 = System.Math.Max(maxWidth1, ec.Width + HierarchicalEdgeLabelHandler.GetSideLabelDistance(ec));
                 }
             }
 
@@ -1042,13 +1042,13 @@ namespace W3
                 for (var j = 0; j < labelsL1.Count; ++j)
                 {
                     var ec = labelsL1[j];
-                    ec.mQv(maxWidth1 + HierarchicalEdgeLabelHandler.y7mu(ec), 0);
+                    ec.mQv(maxWidth1 + HierarchicalEdgeLabelHandler.GetSideLabelDistance(ec), 0);
                     this.StackLabel(ec, borderLine);
                 }
                 for (var j = 0; j < labelsR1.Count; ++j)
                 {
                     var ec = labelsR1[j];
-                    ec.mQv(maxWidth1 - ec.Width - HierarchicalEdgeLabelHandler.y7mu(ec), 0);
+                    ec.mQv(maxWidth1 - ec.Width - HierarchicalEdgeLabelHandler.GetSideLabelDistance(ec), 0);
                     this.StackLabel(ec, borderLine);
                 }
                 for (var j = 0; j < labelsC1.Count; ++j)
@@ -1068,9 +1068,9 @@ namespace W3
             // The x value is where the edge runs inside the node, measured from its center. For
             // example, with widths of 10 on the left and 30 on the other side, it is 30 - 20 = 10.
             var pp1 = new PointD(maxWidth1 - (maxWidthL + maxWidth1) * 0.5, -newSize * 0.5);
-            ghostNode.YX3r.TargetPortOffset = pp1;
+            ghostNode.FirstInEdge.TargetPortOffset = pp1;
             var pp2 = new PointD(maxWidth1 - (maxWidthL + maxWidth1) * 0.5, newSize * 0.5);
-            ghostNode.aX3P.SourcePortOffset = pp2;
+            ghostNode.FirstOutEdge.SourcePortOffset = pp2;
         }
 
         /// <summary>
@@ -1106,7 +1106,7 @@ namespace W3
                 //proxy and label layer use center node, so change reversal to have normal placements
                 if (nodeContext.Type == HierarchicalLayoutNodeType.RecursiveEdgeBend)
                 {
-                    var nextBend = node.eX3H;
+                    var nextBend = node.FirstEdge;
                     var nextBendNodeContext = context.GetNodeContext(nextBend.Opposite(node));
                     if (nextBendNodeContext.Type == HierarchicalLayoutNodeType.Bend)
                     {
@@ -1143,11 +1143,11 @@ namespace W3
                     }
                     else if (elp.AllowsLeftOfEdge() ^ isReversed)
                     {
-                        maxWidthL = System.Math.Max(maxWidthL, ec.Width + HierarchicalEdgeLabelHandler.y7mu(ec));
+                        maxWidthL = System.Math.Max(maxWidthL, ec.Width + HierarchicalEdgeLabelHandler.GetSideLabelDistance(ec));
                     }
                     else
                     {
-                        maxWidth1 = System.Math.Max(maxWidth1, ec.Width + HierarchicalEdgeLabelHandler.y7mu(ec));
+                        maxWidth1 = System.Math.Max(maxWidth1, ec.Width + HierarchicalEdgeLabelHandler.GetSideLabelDistance(ec));
                     }
                 }
 
@@ -1207,13 +1207,13 @@ namespace W3
                     for (var j = 0; j < labelsL.Count; ++j)
                     {
                         var ec = labelsL[j];
-                        ec.mQv(maxWidth1 + HierarchicalEdgeLabelHandler.y7mu(ec), 0);
+                        ec.mQv(maxWidth1 + HierarchicalEdgeLabelHandler.GetSideLabelDistance(ec), 0);
                         this.StackLabel(ec, borderLine);
                     }
                     for (var j = 0; j < labelsR.Count; ++j)
                     {
                         var ec = labelsR[j];
-                        ec.mQv(maxWidth1 - ec.Width - HierarchicalEdgeLabelHandler.y7mu(ec), 0);
+                        ec.mQv(maxWidth1 - ec.Width - HierarchicalEdgeLabelHandler.GetSideLabelDistance(ec), 0);
                         this.StackLabel(ec, borderLine);
                     }
                     for (var j = 0; j < lablesC.Count; ++j)
@@ -1228,14 +1228,14 @@ namespace W3
                 var newSize = borderLine.MaxValue + padding;
                 node.Layout.SetSize(maxWidthL + maxWidth1, newSize);
                 var pp1 = new PointD(maxWidth1 - (maxWidthL + maxWidth1) * 0.5, -newSize * 0.5);
-                if (node.YX3r != null)
+                if (node.FirstInEdge != null)
                 {
-                    node.YX3r.TargetPortOffset = pp1;
+                    node.FirstInEdge.TargetPortOffset = pp1;
                 }
                 var pp2 = new PointD(maxWidth1 - (maxWidthL + maxWidth1) * 0.5, newSize * 0.5);
-                if (node.aX3P != null)
+                if (node.FirstOutEdge != null)
                 {
-                    node.aX3P.SourcePortOffset = pp2;
+                    node.FirstOutEdge.SourcePortOffset = pp2;
                 }
 
                 // The same-layer edge at a recursive bend has to attach at the moved port, or it
@@ -1391,7 +1391,7 @@ namespace W3
         {
             foreach (var node in graph.Nodes)
             {
-                var arrowLabels = HierarchicalEdgeLabelHandler.d7Lv(node, graph);
+                var arrowLabels = HierarchicalEdgeLabelHandler.GetCachedNodeArrowLabels(node, graph);
                 if (arrowLabels == null || CollectionOps.IsNullOrEmpty(arrowLabels))
                 {
                     continue;
@@ -1505,7 +1505,7 @@ namespace W3
                 // The edge's x is read from a port before the ports are reset, because that is
                 // where the edge really passes. A node with no incoming edge must have an outgoing
                 // one.
-                var oldX = node.YX3r != null ? node.YX3r.TargetPortLocation.X : node.aX3P.SourcePortLocation.X;
+                var oldX = node.FirstInEdge != null ? node.FirstInEdge.TargetPortLocation.X : node.FirstOutEdge.SourcePortLocation.X;
                 var oldY = node.Layout.CenterY;
                 if (copyLabelsToPorts != null &&
                     this.labelHandler.fHb() &&
@@ -1788,13 +1788,13 @@ namespace W3
                         //LminYY will always mark the top or bottom (at a certain moment)
                         //that is not harmed by the swaps
                         var yy = posTexts ? LminYY : LminYY - lHeight;
-                        l.mQv(x - lWidth - HierarchicalEdgeLabelHandler.y7mu(l), yy);
+                        l.mQv(x - lWidth - HierarchicalEdgeLabelHandler.GetSideLabelDistance(l), yy);
                         LminYY += (lHeight + this.labelGap) * (posTexts ? 1 : -1);
                     }
                     else
                     {
                         var yy = posTexts ? RminYY : RminYY - lHeight;
-                        l.mQv(x + HierarchicalEdgeLabelHandler.y7mu(l), yy);
+                        l.mQv(x + HierarchicalEdgeLabelHandler.GetSideLabelDistance(l), yy);
                         RminYY += (lHeight + this.labelGap) * (posTexts ? 1 : -1);
                     }
                 }
@@ -1901,7 +1901,7 @@ namespace W3
             var requiredSize = this.B7mA(
                 graph,
                 edge,
-                AxisOrientation.q7Qm,
+                AxisOrientation.Horizontal,
                 lrMaxValues,
                 true,
                 posH,
@@ -1963,13 +1963,13 @@ namespace W3
                         //LminXX will always mark the top or bottom (at a certain moment)
                         //that is not harmed by the swaps
                         var xx = posH ? LminXX : LminXX - cWide;
-                        c.mQv(xx, varY - cHigh - HierarchicalEdgeLabelHandler.y7mu(c));
+                        c.mQv(xx, varY - cHigh - HierarchicalEdgeLabelHandler.GetSideLabelDistance(c));
                         LminXX += (cWide + this.labelGap) * (posH ? 1 : -1);
                     }
                     else
                     {
                         var xx = posH ? RminXX : RminXX - cWide;
-                        c.mQv(xx, varY + HierarchicalEdgeLabelHandler.y7mu(c));
+                        c.mQv(xx, varY + HierarchicalEdgeLabelHandler.GetSideLabelDistance(c));
                         RminXX += (cWide + this.labelGap) * (posH ? 1 : -1);
                     }
                 }
@@ -2109,7 +2109,7 @@ namespace W3
                         var inverse = this.UsesLeftSide(preferred, sideOfEdge);
                         var ab = inverse ? lix : rix;
                         var multiplyingIndex = inverse ? lix : rix;
-                        if (orientation == AxisOrientation.q7Qm)
+                        if (orientation == AxisOrientation.Horizontal)
                         {
                             if (lrMaxValues[ab] > 0)
                             {
@@ -2117,7 +2117,7 @@ namespace W3
                             }
                             else if (!edgeBased)
                             {
-                                lrMaxValues[ab] += HierarchicalEdgeLabelHandler.y7mu(item);
+                                lrMaxValues[ab] += HierarchicalEdgeLabelHandler.GetSideLabelDistance(item);
                             }
 
                             lrMaxValues[ab] += item.Width;
@@ -2125,7 +2125,7 @@ namespace W3
                             var cm = item.Height;
                             if (edgeBased)
                             {
-                                cm += HierarchicalEdgeLabelHandler.y7mu(item);
+                                cm += HierarchicalEdgeLabelHandler.GetSideLabelDistance(item);
                             }
 
                             lrMaxOfWOrHValues[multiplyingIndex] =
@@ -2139,18 +2139,18 @@ namespace W3
                             }
                             else if (edgeBased)
                             {
-                                lrMaxOfWOrHValues[multiplyingIndex] += HierarchicalEdgeLabelHandler.y7mu(item);
+                                lrMaxOfWOrHValues[multiplyingIndex] += HierarchicalEdgeLabelHandler.GetSideLabelDistance(item);
                             }
                             lrMaxOfWOrHValues[multiplyingIndex] += item.Height;
                             var cm = item.Width;
                             if (!edgeBased)
                             {
-                                cm += HierarchicalEdgeLabelHandler.y7mu(item);
+                                cm += HierarchicalEdgeLabelHandler.GetSideLabelDistance(item);
                             }
                             lrMaxValues[ab] = System.Math.Max(lrMaxValues[ab], cm);
                         }
                     }
-                    else if (orientation == AxisOrientation.q7Qm)
+                    else if (orientation == AxisOrientation.Horizontal)
                     {
                         if (edgeBased)
                         {
@@ -2271,13 +2271,13 @@ namespace W3
                     var sls = this.raggedLineCalculator.GetSmallestMultipleGreaterOrEqual(this.GetOctilinearOffset(context, e));
                     if (isProxySource)
                     {
-                        var dims = this.B7mA(graph, e, AxisOrientation.q7Qm, new double[2], true, true, context);
+                        var dims = this.B7mA(graph, e, AxisOrientation.Horizontal, new double[2], true, true, context);
                         var dist = dims.Width + 2 * sls; //leave space too
                         maxDist = System.Math.Max(maxDist, dist);
                     }
                     else
                     {
-                        var dims = this.B7mA(graph, e, AxisOrientation.q7Qm, new double[2], true, false, context);
+                        var dims = this.B7mA(graph, e, AxisOrientation.Horizontal, new double[2], true, false, context);
                         var dist = dims.Width + 2 * sls; //leave space too
                         maxDist = System.Math.Max(maxDist, dist);
                     }
@@ -2369,7 +2369,7 @@ namespace W3
         /// <summary>
         /// Only side labels keep a distance from the edge. Negative distances are treated as zero.
         /// </summary>
-        internal static double y7mu(EQJ item)
+        internal static double GetSideLabelDistance(EQJ item)
         {
             var preferred = item.pQF;
             if (!preferred.AllowsLeftOfEdge() && !preferred.AllowsRightOfEdge())

@@ -16,7 +16,7 @@ namespace W3
     /// <summary>
     /// Creates the graph information used for crossing minimization and adds helper nodes for same-layer edges.
     /// </summary>
-    public static LayerSequencingData a7cZ(LayoutGraph graph, HierarchicalLayoutContext layoutContext, bool originalOrderWins, bool normalizeSelfLoops)
+    public static LayerSequencingData CreateSequencingData(LayoutGraph graph, HierarchicalLayoutContext layoutContext, bool originalOrderWins, bool normalizeSelfLoops)
     {
       // Each same-layer edge is counted at both of its end nodes, so this sum is twice the number
       // of same-layer edges.
@@ -333,10 +333,10 @@ namespace W3
       var improvementCount = 0;
       // SequenceIndices holds the current position of each node; each counted edge adds the sign of (other
       // position - own position).
-      var ownOrderValue = gi.SequenceIndices[a.iX30()];
-      for (Edge e = a.YX3r; e != null; e = e.NextLinked)
+      var ownOrderValue = gi.SequenceIndices[a.GetRawIndex()];
+      for (Edge e = a.FirstInEdge; e != null; e = e.NextLinked)
       {
-        var sourceOrder = gi.LayerIndices[e.Source.iX30()];
+        var sourceOrder = gi.LayerIndices[e.Source.GetRawIndex()];
         // Only sources with a negative order, that is helper nodes, are counted; edges from real
         // nodes are skipped.
         if (sourceOrder >= 0) continue;
@@ -344,7 +344,7 @@ namespace W3
         // The partner node being compared is skipped, since swapping with it changes the
         // difference by itself.
         if (otherNode == b) continue;
-        var differenceSign = gi.SequenceIndices[otherNode.iX30()] - ownOrderValue;
+        var differenceSign = gi.SequenceIndices[otherNode.GetRawIndex()] - ownOrderValue;
         // Each edge adds only the sign (+1, 0 or -1), so the result counts edges, not distances.
         improvementCount += differenceSign > 0 ? 1 : differenceSign < 0 ? -1 : 0;
       }
@@ -355,15 +355,15 @@ namespace W3
     private static int ComplexityCompareOutEdges(Node a, Node b, LayerSequencingData gi)
     {
       var improvementCount = 0;
-      var ownOrderValue = gi.SequenceIndices[a.iX30()];
-      for (Edge e = a.aX3P; e != null; e = e.Next)
+      var ownOrderValue = gi.SequenceIndices[a.GetRawIndex()];
+      for (Edge e = a.FirstOutEdge; e != null; e = e.Next)
       {
-        var targetOrder = gi.LayerIndices[e.Target.iX30()];
+        var targetOrder = gi.LayerIndices[e.Target.GetRawIndex()];
         // Only targets with a negative order, that is helper nodes, are counted, as with in-edges.
         if (targetOrder >= 0) continue;
         var otherNode = e.NextLinked == null ? e.PreviousLinked.Source : e.NextLinked.Source;
         if (otherNode == b) continue;
-        var differenceSign = gi.SequenceIndices[otherNode.iX30()] - ownOrderValue;
+        var differenceSign = gi.SequenceIndices[otherNode.GetRawIndex()] - ownOrderValue;
         improvementCount += differenceSign > 0 ? 1 : differenceSign < 0 ? -1 : 0;
       }
       return improvementCount;
@@ -388,8 +388,8 @@ namespace W3
           {
             // This is a single insertion step: it only works if every edge but the last one is
             // already sorted.
-            var last = node.YX3r;  // last edge in inEdges
-            var last2 = node.AX3t; // edge previous to last in inEdges
+            var last = node.FirstInEdge;  // last edge in inEdges
+            var last2 = node.LastInEdge; // edge previous to last in inEdges
 
             // bubble down the last element
             while(inEdgeComparison(last, last2) > 0)
@@ -404,7 +404,7 @@ namespace W3
                 // situation:           last2--last
                 graph.ChangeEdge(last2, last2.Source, last2.Target, last2.Previous, RelativePosition.After, last, RelativePosition.Before);
               }
-              last2 = node.AX3t;
+              last2 = node.LastInEdge;
             }
           }
         }
@@ -413,8 +413,8 @@ namespace W3
           var outDegree = node.OutDegree;
           if(outDegree > 1)
           {
-            var first1 = node.aX3P; // first edge in outEdges
-            var first2 = node.lX39; // edge next to first in outEdges
+            var first1 = node.FirstOutEdge; // first edge in outEdges
+            var first2 = node.LastOutEdge; // edge next to first in outEdges
 
             // bubble up the first element
             while (outEdgeComparison(first1, first2) > 0)
@@ -431,7 +431,7 @@ namespace W3
                 graph.ChangeEdge(first2, first2.Source, first2.Target, first1, RelativePosition.Before, first2.PreviousLinked,
                     RelativePosition.After);
               }
-              first2 = node.lX39;
+              first2 = node.LastOutEdge;
             }
           }
         }
@@ -441,8 +441,8 @@ namespace W3
         // list is read again after each move.
         if (inEdgeComparison != null && node.InDegree > 1)
         {
-          var last2 = node.AX3t; // last edge in inEdges
-          var last = node.YX3r;  // edge previous to last in inEdges
+          var last2 = node.LastInEdge; // last edge in inEdges
+          var last = node.FirstInEdge;  // edge previous to last in inEdges
 
           // bubble down the last element
           while(inEdgeComparison(last, last2) > 0)
@@ -457,13 +457,13 @@ namespace W3
               // situation:           last2--last
               graph.ChangeEdge(last, last.Source, last.Target, last.Previous, RelativePosition.After, last2, RelativePosition.After);
             }
-            last = node.YX3r;
+            last = node.FirstInEdge;
           }
         }
         if (outEdgeComparison != null && node.OutDegree > 1)
         {
-          var first2 = node.lX39; // edge next to first in sucEdges
-          var first1 = node.aX3P; // first edge in sucEdges
+          var first2 = node.LastOutEdge; // edge next to first in sucEdges
+          var first1 = node.FirstOutEdge; // first edge in sucEdges
 
           // bubble up the first element
           while(outEdgeComparison(first1, first2) > 0)
@@ -478,7 +478,7 @@ namespace W3
               // situation:           first1--first2
               graph.ChangeEdge(first1, first1.Source, first1.Target, first2, RelativePosition.After, first1.PreviousLinked, RelativePosition.After);
             }
-            first1 = node.aX3P;
+            first1 = node.FirstOutEdge;
           }
         }
       }
@@ -492,7 +492,7 @@ namespace W3
     /// <param name="gi">the current GraphInfo instance</param>
     /// <param name="inCompare">the comparison used to sort the incident incoming edges</param>
     /// <param name="outCompare">the comparison used to sort the incident outgoing edges</param>
-    public static void e7tg(YList<Node> nodes, LayerSequencingData gi,
+    public static void SortIncidentEdges(YList<Node> nodes, LayerSequencingData gi,
                             Comparison<Edge> inCompare, Comparison<Edge> outCompare)
     {
       // With neither comparison given, nothing is sorted.
@@ -506,11 +506,11 @@ namespace W3
         var node = c.Info;
         if(inCompare != null)
         {
-          node.TX3m(inCompare, gi.EdgeBuffer);
+          node.SortInEdgeList(inCompare, gi.EdgeBuffer);
         }
         if(outCompare != null)
         {
-          node.OX3L(outCompare, gi.EdgeBuffer);
+          node.SortOutEdgeList(outCompare, gi.EdgeBuffer);
         }
       }
     }
@@ -595,7 +595,7 @@ namespace W3
       {
         for(var i = 0; i < gi.Layers.Length; i++)
         {
-          swimlaneDescriptor.S7jT(i, LayerSweepDirection.b7jx, false);
+          swimlaneDescriptor.RecountLayer(i, LayerSweepDirection.b7jx, false);
         }
       }
     }
@@ -610,7 +610,7 @@ namespace W3
       {
         // Each node gets a random key; the two comparisons then sort in-edges by source key and
         // out-edges by target key.
-        gi.NodeWeights[node.Index] = random.gE0();
+        gi.NodeWeights[node.Index] = random.NextInt();
       }
       // The keys are cast to int before comparing, so two keys with the same whole part compare as
       // equal.
@@ -684,7 +684,7 @@ namespace W3
     /// <param name="values">the list</param>
     /// <param name="size">the length of the list</param>
     /// <returns>the median value of <code>values</code></returns>
-    public static float x7tL(float[] values, int size)
+    public static float Median(float[] values, int size)
     {
       //Sort the list.
       ArrayOps.SortRange(values, 0, size);

@@ -12,13 +12,13 @@ namespace W3
 
   internal partial interface IConstraintLayoutNode
   {
-    ArrayList<IConstraintLayoutNode> tNwv();
-    IConstraintLayoutNode cNwn();
+    ArrayList<IConstraintLayoutNode> GetChildren();
+    IConstraintLayoutNode GetParent();
     bool pNwK();
     RectD CNwD();
     bool DNw9();
-    InsetsD zNwM();
-    SizeD TNwx();
+    InsetsD GetInsets();
+    SizeD GetMinimumSize();
     bool MNwa();
     bool MNw8();
     void CNwj(RectD bounds);

@@ -16,10 +16,10 @@ namespace W3
         PointD vNSl([zaldaNia.Annotations.NotNull] ExactPoint p);
 
         [zaldaNia.Annotations.NotNull]
-        ExactPoint vNSE(double x, double y);
+        ExactPoint ToExactPoint(double x, double y);
 
         [zaldaNia.Annotations.NotNull]
-        ExactPoint vNSE([zaldaNia.Annotations.NotNull] PointD p);
+        ExactPoint ToExactPoint([zaldaNia.Annotations.NotNull] PointD p);
 
         /// <summary>
         /// Three separate comparers are exposed for points; pick the one the caller's ordering
@@ -29,10 +29,10 @@ namespace W3
         IComparer<ExactPoint> XNSy { get; }
 
         [zaldaNia.Annotations.NotNull]
-        IComparer<ExactPoint> WNSN { get; }
+        IComparer<ExactPoint> YComparer { get; }
 
         [zaldaNia.Annotations.NotNull]
-        IComparer<ExactPoint> mNSL { get; }
+        IComparer<ExactPoint> XComparer { get; }
 
         /// <summary>
         /// This overload takes three points and returns an int.
@@ -67,7 +67,7 @@ namespace W3
                   [zaldaNia.Annotations.NotNull] ExactPoint tp);
 
         [zaldaNia.Annotations.NotNull]
-        IComparer<ExactSegment> wNS5 { get; }
+        IComparer<ExactSegment> SlopeComparer { get; }
 
         /// <summary>
         /// Tests a single point against an array of points.

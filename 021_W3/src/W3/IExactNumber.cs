@@ -11,11 +11,11 @@ namespace W3
 
   internal partial interface IExactNumber
   {
-    int MNi0();
-    IExactNumber NNif(  IExactNumber number);
+    int GetSign();
+    IExactNumber Multiply(  IExactNumber number);
     /// <summary>The difference of this number and the given one.</summary>
-    IExactNumber sNiF(IExactNumber number);
+    IExactNumber Subtract(IExactNumber number);
     /// <summary>The number as a double.</summary>
-    double eNis();
+    double ToDouble();
   }
 }

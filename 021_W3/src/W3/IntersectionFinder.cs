@@ -792,10 +792,10 @@ namespace W3
                         if ((first.Equals(edge1) && second.Equals(edge2)) ||
                             (first.Equals(edge2) && second.Equals(edge1)))
                         {
-                            int searchedIndex1 = searchedIntersection.pNyz;
-                            int searchedIndex2 = searchedIntersection.kNNd;
-                            int index1 = first.Equals(edge1) ? intersection.pNyz : intersection.kNNd;
-                            int index2 = first.Equals(edge1) ? intersection.kNNd : intersection.pNyz;
+                            int searchedIndex1 = searchedIntersection.FirstSegmentIndex;
+                            int searchedIndex2 = searchedIntersection.SecondSegmentIndex;
+                            int index1 = first.Equals(edge1) ? intersection.FirstSegmentIndex : intersection.SecondSegmentIndex;
+                            int index2 = first.Equals(edge1) ? intersection.SecondSegmentIndex : intersection.FirstSegmentIndex;
 
                             // check if the intersected segment indices are in a row.
                             // this also catches "packed" corner cases.
@@ -803,8 +803,8 @@ namespace W3
                             {
                                 PointD point = points[0];
                                 // we assert the point lies on corners
-                                if (searchedIntersection.tNyB.Contains(point, 1e-8)
-                                    || searchedIntersection.rNy4.Contains(point, 1e-8))
+                                if (searchedIntersection.FirstSegment.Contains(point, 1e-8)
+                                    || searchedIntersection.SecondSegment.Contains(point, 1e-8))
                                 {
                                     list.Remove(intersection);
                                 }

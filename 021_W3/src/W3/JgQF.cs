@@ -22,9 +22,9 @@ namespace W3
         private SubstructureLayoutBase CreateLayoutStage(OrganicLayout layout)
         {
             var stage = new IndexedStarStage();
-            stage.JgQb(OrganicSubstructureHelpers.VgSL(layout));
-            stage.pgQc(OrganicSubstructureHelpers.hgS3(layout, Vgis, Nodes, true));
-            stage.vgSQ(SubstructureLayoutBase.bgSu(this));
+            stage.JgQb(OrganicSubstructureHelpers.GetMinimumNodeDistance(layout));
+            stage.pgQc(OrganicSubstructureHelpers.GetCoveringRadius(layout, Vgis, Nodes, true));
+            stage.vgSQ(SubstructureLayoutBase.CreateSubstructureOrder(this));
             return stage;
         }
 

@@ -10,7 +10,7 @@ namespace W3
   internal static class LabelOverlapMeasures
   {
     /// <summary>The area that the label box and the rectangle share.</summary>
-    internal static double ogBt(IOrientedRectangle box, RectD rect)
+    internal static double GetOverlapArea(IOrientedRectangle box, RectD rect)
     {
       PointD[] corners =
       {
@@ -21,13 +21,13 @@ namespace W3
     }
 
     /// <summary>The area that the two label boxes share.</summary>
-    internal static double ggBc(IOrientedRectangle first, IOrientedRectangle second)
+    internal static double GetBoxOverlapArea(IOrientedRectangle first, IOrientedRectangle second)
     {
       return IntersectionArea(RectangleOps.GetCorners(first), RectangleOps.GetCorners(second));
     }
 
     /// <summary>The length of the part of the segment that lies inside the label box.</summary>
-    internal static double WgBf(IOrientedRectangle box, LineSegment segment)
+    internal static double GetLengthInside(IOrientedRectangle box, LineSegment segment)
     {
       PointD[] polygon = RectangleOps.GetCorners(box);
       PointD a = segment.FirstEndPoint, b = segment.SecondEndPoint;

@@ -13,8 +13,8 @@ namespace W3 {
         /// </summary>
         internal static OrientedRectangle gQP(ArrayList<OrientedRectangle> rectangles, PointD point) {
             List<TaggedRectangle<object>> entries = new List<TaggedRectangle<object>>();
-            for (int i = 0; i < rectangles.S3H(); i++) {
-                entries.Add(new TaggedRectangle<object>(rectangles.G39(i), null));
+            for (int i = 0; i < rectangles.Size(); i++) {
+                entries.Add(new TaggedRectangle<object>(rectangles.Get(i), null));
             }
             var best = JQO(entries, point).vQj;
             return best as OrientedRectangle ?? new OrientedRectangle(best);
@@ -77,7 +77,7 @@ namespace W3 {
                 // A null node throws rather than creating a label.
                 throw new System.Exception("Use of old construct -> add pattern found");
             }
-            return node.rX3E(layout);
+            return node.AddLabel(layout);
         }
     }
 

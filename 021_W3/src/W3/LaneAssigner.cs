@@ -31,7 +31,7 @@ namespace W3 {
 			W3.LaneAssigner.LaneBuilder xForward = new W3.LaneAssigner.LaneBuilder(this,false,false);
 			W3.LaneAssigner.LaneBuilder yBackward = new W3.LaneAssigner.LaneBuilder(this,true,true);
 			W3.LaneAssigner.LaneBuilder xBackward = new W3.LaneAssigner.LaneBuilder(this,false,true);
-			int center = items.S3H()/2;
+			int center = items.Size()/2;
 			W3.LaneAssigner.LaneBuilder[] builders = new[]{yBackward, xBackward, yForward, xForward};
 			// The centre item itself is handled by CreateCenterLanes, so the cursors start one
 			// step away from it on each side.
@@ -45,7 +45,7 @@ namespace W3 {
 			// on y, odd slots on x. The loop runs until every cursor has left its list, so a list
 			// that is empty because its axis is not snapped is simply skipped by the bounds check
 			// in TryAssign.
-			while (indices[0] >= 0 || indices[1] >= 0 || indices[2] < yItems.S3H() || indices[3] < xItems.S3H()) {
+			while (indices[0] >= 0 || indices[1] >= 0 || indices[2] < yItems.Size() || indices[3] < xItems.Size()) {
 				if (abortController.Check()) {
 					// On abort an empty Result is returned, not the lanes built so far.
 					return new W3.LaneAssigner.Result();
@@ -64,13 +64,13 @@ namespace W3 {
 			if (alignmentPolicy == zaldaNia.Layout.AlignmentPolicy.SnapXY || alignmentPolicy == zaldaNia.Layout.AlignmentPolicy.SnapX) {
 				AddIfNotEmpty(xLanes,xForward);
 				AddIfNotEmpty(xLanes,xBackward);
-				if (!centerLanes[1].members.q3k()) {
-					xLanes.K3x(centerLanes[1]);
+				if (!centerLanes[1].members.IsEmpty()) {
+					xLanes.Append(centerLanes[1]);
 				}
 				// Backward lanes have negative indices, the centre lane has 0 and forward lanes
 				// have positive ones. Sorting by index therefore puts them in spatial order before
 				// renumbering. For example, -2, -1, 0, 1 become 0, 1, 2, 3.
-				xLanes.C3T(delegate (W3.LaneAssigner.Lane lane1, W3.LaneAssigner.Lane lane2) {
+				xLanes.StableSort(delegate (W3.LaneAssigner.Lane lane1, W3.LaneAssigner.Lane lane2) {
 					return lane1.index - lane2.index;
 				}
 				);
@@ -79,10 +79,10 @@ namespace W3 {
 			if (alignmentPolicy == zaldaNia.Layout.AlignmentPolicy.SnapXY || alignmentPolicy == zaldaNia.Layout.AlignmentPolicy.SnapY) {
 				AddIfNotEmpty(yLanes,yForward);
 				AddIfNotEmpty(yLanes,yBackward);
-				if (!centerLanes[0].members.q3k()) {
-					yLanes.K3x(centerLanes[0]);
+				if (!centerLanes[0].members.IsEmpty()) {
+					yLanes.Append(centerLanes[0]);
 				}
-				yLanes.C3T(delegate (W3.LaneAssigner.Lane lane1, W3.LaneAssigner.Lane lane2) {
+				yLanes.StableSort(delegate (W3.LaneAssigner.Lane lane1, W3.LaneAssigner.Lane lane2) {
 					return lane1.index-lane2.index;
 				}
 				);
@@ -106,11 +106,11 @@ namespace W3 {
 		internal static W3.ArrayList <W3.LaneAssigner.Item> SortItems(W3.ArrayList <W3.LaneAssigner.Item> items, bool byX) {
 			W3.ArrayList <W3.LaneAssigner.Item> fixedItems = new W3.ArrayList <W3.LaneAssigner.Item>();
 			W3.ArrayList <W3.LaneAssigner.Item> freeItems = new W3.ArrayList <W3.LaneAssigner.Item>();
-			for (int i = 0; i < items.S3H(); i++) {
-				W3.LaneAssigner.Item item = items.G39(i);
-				((byX?item.HasFixedXLane():item.HasFixedYLane()) ?fixedItems:freeItems).K3x(item);
+			for (int i = 0; i < items.Size(); i++) {
+				W3.LaneAssigner.Item item = items.Get(i);
+				((byX?item.HasFixedXLane():item.HasFixedYLane()) ?fixedItems:freeItems).Append(item);
 			}
-			fixedItems.C3T(delegate (W3.LaneAssigner.Item item1, W3.LaneAssigner.Item item2) {
+			fixedItems.StableSort(delegate (W3.LaneAssigner.Item item1, W3.LaneAssigner.Item item2) {
 				int lane1 = byX?item1.FixedXLane():item1.FixedYLane();
 				int lane2 = byX?item2.FixedXLane():item2.FixedYLane();
 				if (lane1 < lane2) {
@@ -127,55 +127,55 @@ namespace W3 {
 				return Math.Sign(coordinate1-coordinate2);
 			}
 			);
-			freeItems.C3T(delegate (W3.LaneAssigner.Item item1, W3.LaneAssigner.Item item2) {
+			freeItems.StableSort(delegate (W3.LaneAssigner.Item item1, W3.LaneAssigner.Item item2) {
 				double coordinate1 = byX?item1.location.X:item1.location.Y;
 				double coordinate2 = byX?item2.location.X:item2.location.Y;
 				return Math.Sign(coordinate1-coordinate2);
 			}
 			);
-			if (freeItems.S3H() == 0) {
+			if (freeItems.Size() == 0) {
 				return fixedItems;
 			}
-			if (fixedItems.S3H() == 0) {
+			if (fixedItems.Size() == 0) {
 				return freeItems;
 			}
 			W3.ArrayList <W3.LaneAssigner.Item> merged = new W3.ArrayList <W3.LaneAssigner.Item>();
 			int fixedIndex = 0;
 			int freeIndex = 0;
-			while(fixedIndex < fixedItems.S3H() && freeIndex < freeItems.S3H()) {
-				W3.LaneAssigner.Item fixedItem = fixedItems.G39(fixedIndex);
-				W3.LaneAssigner.Item freeItem = freeItems.G39(freeIndex);
+			while(fixedIndex < fixedItems.Size() && freeIndex < freeItems.Size()) {
+				W3.LaneAssigner.Item fixedItem = fixedItems.Get(fixedIndex);
+				W3.LaneAssigner.Item freeItem = freeItems.Get(freeIndex);
 				double fixedCoordinate = byX?fixedItem.location.X:fixedItem.location.Y;
 				double freeCoordinate = byX?freeItem.location.X:freeItem.location.Y;
 				// On equal coordinates the free item goes first, because only a strictly smaller
 				// fixed coordinate wins.
 				if (fixedCoordinate < freeCoordinate) {
-					merged.K3x(fixedItem);
+					merged.Append(fixedItem);
 					fixedIndex++;
 				} else {
-					merged.K3x(freeItem);
+					merged.Append(freeItem);
 					freeIndex++;
 				}
 			}
-			for (; fixedIndex < fixedItems.S3H(); fixedIndex++) {
-				merged.K3x(fixedItems.G39(fixedIndex));
+			for (; fixedIndex < fixedItems.Size(); fixedIndex++) {
+				merged.Append(fixedItems.Get(fixedIndex));
 			}
-			for (; freeIndex < freeItems.S3H(); freeIndex++) {
-				merged.K3x(freeItems.G39(freeIndex));
+			for (; freeIndex < freeItems.Size(); freeIndex++) {
+				merged.Append(freeItems.Get(freeIndex));
 			}
 			return merged;
 		}
 		private void AddIfNotEmpty(W3.ArrayList <W3.LaneAssigner.Lane> lanes, W3.LaneAssigner.LaneBuilder builder) {
 			W3.LaneAssigner.Lane lane = builder.CreateLane();
-			if (!lane.members.q3k()) {
-				lanes.K3x(lane);
+			if (!lane.members.IsEmpty()) {
+				lanes.Append(lane);
 			}
 		}
 		private void TryAssign(W3.LaneAssigner.LaneBuilder builder, int index, W3.ArrayList <W3.LaneAssigner.Item> candidates, W3.ArrayList <W3.LaneAssigner.Lane> lanes) {
-			if (index < 0 || candidates.S3H() <= index) {
+			if (index < 0 || candidates.Size() <= index) {
 				return;
 			}
-			W3.LaneAssigner.Item item = candidates.G39(index);
+			W3.LaneAssigner.Item item = candidates.Get(index);
 			bool forY = builder.forY;
 			if (!item.CanSnap(forY) || (forY && item.inYLane) || (!forY && item.inXLane)) {
 				return;
@@ -185,7 +185,7 @@ namespace W3 {
 			// builder leaves its lane open.
 			if (!builder.TryAdd(item) && !builder.members.IsEmpty()) {
 				W3.LaneAssigner.Lane lane = builder.CreateLane();
-				lanes.K3x(lane);
+				lanes.Append(lane);
 				builder.TryAdd(item);
 			}
 		}
@@ -198,29 +198,29 @@ namespace W3 {
 		private W3.ArrayList <W3.LaneAssigner.Item> CollectCenterItems(W3.ArrayList <W3.LaneAssigner.Item> sorted, int centerIndex, bool byX) {
 			// The sorted list is either empty or holds every item, so centerIndex is in range
 			// whenever this line is passed.
-			if (sorted.q3k()) {
+			if (sorted.IsEmpty()) {
 				return sorted;
 			}
 			W3.ArrayList <W3.LaneAssigner.Item> result = new W3.ArrayList <W3.LaneAssigner.Item>();
-			W3.LaneAssigner.Item centerItem = sorted.G39(centerIndex);
-			result.K3x(centerItem);
-			for (int i = centerIndex+1; i < sorted.S3H(); i++) {
-				W3.LaneAssigner.Item item = sorted.G39(i);
+			W3.LaneAssigner.Item centerItem = sorted.Get(centerIndex);
+			result.Append(centerItem);
+			for (int i = centerIndex+1; i < sorted.Size(); i++) {
+				W3.LaneAssigner.Item item = sorted.Get(i);
 				if (byX && item.location.X <= centerItem.location.X+laneDistance/2 ||!byX && item.location.Y <= centerItem.location.Y+laneDistance/2) {
-					result.K3x(item);
+					result.Append(item);
 				} else {
 					break;
 				}
 			}
 			for (int i = centerIndex-1; i >= 0; i--) {
-				W3.LaneAssigner.Item item = sorted.G39(i);
+				W3.LaneAssigner.Item item = sorted.Get(i);
 				if (byX && centerItem.location.X-laneDistance/2 <= item.location.X || !byX && centerItem.location.Y-laneDistance/2 <= item.location.Y) {
-					result.K3x(item);
+					result.Append(item);
 				} else {
 					break;
 				}
 			}
-			result.C3T(delegate (W3.LaneAssigner.Item item1, W3.LaneAssigner.Item item2) {
+			result.StableSort(delegate (W3.LaneAssigner.Item item1, W3.LaneAssigner.Item item2) {
 				double distance1 = byX?Math.Abs(centerItem.location.X-item1.location.X):Math.Abs(centerItem.location.Y-item1.location.Y);
 				double distance2 = byX?Math.Abs(centerItem.location.X-item2.location.X):Math.Abs(centerItem.location.Y-item2.location.Y);
 				return Math.Sign(distance1-distance2);
@@ -229,7 +229,7 @@ namespace W3 {
 			return result;
 		}
 		private W3.LaneAssigner.Lane[] CreateCenterLanes(W3.ArrayList <W3.LaneAssigner.Item> xItems, W3.ArrayList <W3.LaneAssigner.Item> yItems) {
-			int center = items.S3H()/2;
+			int center = items.Size()/2;
 			W3.ArrayList <W3.LaneAssigner.Item> xCenterItems = CollectCenterItems(xItems,center,true);
 			W3.ArrayList <W3.LaneAssigner.Item> yCenterItems = CollectCenterItems(yItems,center,false);
 			// Both centre builders get index 0, which the outward builders never use: they start
@@ -242,16 +242,16 @@ namespace W3 {
 			W3.LaneAssigner.RangeSet yRanges = new W3.LaneAssigner.RangeSet();
 			int yIndex = 0;
 			int xIndex = 0;
-			while(xIndex < xCenterItems.S3H() || yIndex < yCenterItems.S3H()) {
-				if (xIndex < xCenterItems.S3H()) {
-					W3.LaneAssigner.Item item = xCenterItems.G39(xIndex);
+			while(xIndex < xCenterItems.Size() || yIndex < yCenterItems.Size()) {
+				if (xIndex < xCenterItems.Size()) {
+					W3.LaneAssigner.Item item = xCenterItems.Get(xIndex);
 					W3.LaneAssigner.Range range = new W3.LaneAssigner.Range(item,false);
 					if (yRanges.IsFree(range)) {
 						if (item.CanSnap(false) && !item.inXLane) {
 							// An item from another group ends collection for both axes, because
 							// the break leaves the shared loop.
 							if (xBuilder.groupId.HasValue && item.groupId != xBuilder.groupId.Value) {
-								xIndex = xCenterItems.S3H();
+								xIndex = xCenterItems.Size();
 								break;
 							}
 							xBuilder.TryAdd(item);
@@ -259,13 +259,13 @@ namespace W3 {
 					}
 					xIndex++;
 				}
-				if (yIndex < yCenterItems.S3H()) {
-					W3.LaneAssigner.Item item = yCenterItems.G39(yIndex);
+				if (yIndex < yCenterItems.Size()) {
+					W3.LaneAssigner.Item item = yCenterItems.Get(yIndex);
 					W3.LaneAssigner.Range range = new W3.LaneAssigner.Range(item,true);
 					if (xRanges.IsFree(range)) {
 						if (item.CanSnap(true) && !item.inYLane) {
 							if (yBuilder.groupId.HasValue && item.groupId != yBuilder.groupId.Value) {
-								yIndex = yCenterItems.S3H();
+								yIndex = yCenterItems.Size();
 								break;
 							}
 							yBuilder.TryAdd(item);
@@ -284,12 +284,12 @@ namespace W3 {
 		/// that MarkAssigned stored.
 		/// </summary>
 		private void NumberLanes(W3.ArrayList <W3.LaneAssigner.Lane> lanes, bool xLane) {
-			for (int i = 0; i < lanes.S3H(); i++) {
-				W3.LaneAssigner.Lane lane = lanes.G39(i);
+			for (int i = 0; i < lanes.Size(); i++) {
+				W3.LaneAssigner.Lane lane = lanes.Get(i);
 				lane.index = i;
 				W3.ArrayList <object> members = lane.members;
-				for (int j = 0; j < members.S3H(); j++) {
-					W3.LaneAssigner.Item item = (W3.LaneAssigner.Item)members.G39(j);
+				for (int j = 0; j < members.Size(); j++) {
+					W3.LaneAssigner.Item item = (W3.LaneAssigner.Item)members.Get(j);
 					if (xLane) {
 						item.xLane = i;
 					} else {
@@ -305,29 +305,29 @@ namespace W3 {
 		/// </summary>
 		internal static void ComputeOverlaps(W3.ArrayList <W3.LaneAssigner.Lane> lanes, bool alongX) {
 			// Lists are reset first, so repeated calls do not pile up old overlaps.
-			for (int i = 0; i < lanes.S3H(); i++) {
-				W3.ArrayList <object> members = lanes.G39(i).members;
-				for (int j = 0; j < members.S3H(); j++) {
-					((W3.LaneAssigner.Item )members.G39(j)).overlapping = new W3.ArrayList <W3.LaneAssigner.Item>();
+			for (int i = 0; i < lanes.Size(); i++) {
+				W3.ArrayList <object> members = lanes.Get(i).members;
+				for (int j = 0; j < members.Size(); j++) {
+					((W3.LaneAssigner.Item )members.Get(j)).overlapping = new W3.ArrayList <W3.LaneAssigner.Item>();
 				}
 			}
 			W3.ArrayList <W3.LaneAssigner.Range> ranges = new W3.ArrayList <W3.LaneAssigner.Range>();
-			for (int i = 0; i < lanes.S3H(); i++) {
-				W3.ArrayList <object> members = lanes.G39(i).members;
-				for (int j = 0; j < members.S3H(); j++) {
-					W3.LaneAssigner.Range range = new W3.LaneAssigner.Range((W3.LaneAssigner.Item )members.G39(j),alongX);
+			for (int i = 0; i < lanes.Size(); i++) {
+				W3.ArrayList <object> members = lanes.Get(i).members;
+				for (int j = 0; j < members.Size(); j++) {
+					W3.LaneAssigner.Range range = new W3.LaneAssigner.Range((W3.LaneAssigner.Item )members.Get(j),alongX);
 					if (i == 0 && j == 0) {
-						ranges.K3x(range);
+						ranges.Append(range);
 					}
 					else {
 						bool inserted = false;
 						int position = 0;
-						W3.LaneAssigner.Range current = ranges.G39(position);
+						W3.LaneAssigner.Range current = ranges.Get(position);
 						// Skips ranges that end at or before the new start, but stops on the last
 						// range so that current is always valid.
-						while(current.end <= range.start && position < ranges.S3H()-1) {
+						while(current.end <= range.start && position < ranges.Size()-1) {
 							position++;
-							current = ranges.G39(position);
+							current = ranges.Get(position);
 						}
 						if (current.end > range.start) {
 							while(current.start < range.end) {
@@ -384,10 +384,10 @@ namespace W3 {
 									}
 								}
 								position++;
-								if (position >= ranges.S3H()) {
+								if (position >= ranges.Size()) {
 									break;
 								}
-								current = ranges.G39(position);
+								current = ranges.Get(position);
 							}
 						} else {
 							position++;
@@ -462,14 +462,14 @@ namespace W3 {
 					return true;
 				}
 				W3.ArrayList <W3.LaneAssigner.Range> pending = new W3.ArrayList <W3.LaneAssigner.Range>();
-				pending.K3x(range);
-				while (!pending.q3k()) {
+				pending.Append(range);
+				while (!pending.IsEmpty()) {
 					W3.LaneAssigner.Range current = W3.CollectionOps.RemoveLast<W3.LaneAssigner.Range>(pending);
 					W3.LaneAssigner.Range overlap = ranges[current];
 					if (overlap != null) {
 						W3.LaneAssigner.Range[] parts = current.Subtract(overlap);
 						for (int i = 0; i < parts.Length; i++) {
-							pending.K3x(parts[i]);
+							pending.Append(parts[i]);
 						}
 					}
 				}
@@ -533,8 +533,8 @@ namespace W3 {
 			internal bool TryAddGroup(W3.LaneAssigner.ItemGroup group) {
 				int maxLane = - 1;
 				bool wasEmpty = members.IsEmpty();
-				for (int i = 0; i < group.members.S3H(); i++) {
-					W3.LaneAssigner.Item item = group.members.G39(i);
+				for (int i = 0; i < group.members.Size(); i++) {
+					W3.LaneAssigner.Item item = group.members.Get(i);
 					int lane = forY?item.FixedYLane():item.FixedXLane();
 					bool added = false;
 					if (wasEmpty || fixedLane == - 1 || lane == - 1 || lane == fixedLane) {
@@ -544,7 +544,7 @@ namespace W3 {
 					}
 					if (!added) {
 						for (int j = 0; j < i; j++) {
-							members.Remove(group.members.G39(j));
+							members.Remove(group.members.Get(j));
 						}
 						return false;
 					}
@@ -616,8 +616,8 @@ namespace W3 {
 				MarkAssigned(item);
 			}
 			private void RegisterGroup(W3.LaneAssigner.ItemGroup group) {
-				for (int i = 0; i < group.members.S3H(); i++) {
-					Register(group.members.G39(i));
+				for (int i = 0; i < group.members.Size(); i++) {
+					Register(group.members.Get(i));
 				}
 			}
 			/// <summary>
@@ -712,7 +712,7 @@ namespace W3 {
 			internal void Add(bool forY,W3.LaneAssigner.Item item) {
 				// Each added item overwrites fixedLane, so the last item decides it.
 				fixedLane = forY?item.FixedYLane():item.FixedXLane();
-				members.K3x(item);
+				members.Append(item);
 			}
 			internal bool Accepts(bool forY,W3.LaneAssigner.Item item) {
 				if (forY) {
@@ -731,9 +731,9 @@ namespace W3 {
 			/// </summary>
 			internal void Detach(bool forY) {
 				if (forY) {
-					members.G39(0).yGroup = null;
+					members.Get(0).yGroup = null;
 				} else {
-					members.G39(0).xGroup = null;
+					members.Get(0).xGroup = null;
 				}
 			}
 			internal int fixedLane = - 1;
@@ -834,7 +834,7 @@ namespace W3 {
 			}
 			internal void AddOverlap(W3.LaneAssigner.Range other) {
 				if (!item.overlapping.Contains(other.item)) {
-					item.overlapping.K3x(other.item);
+					item.overlapping.Append(other.item);
 				}
 			}
 			private bool Contains(W3.LaneAssigner.Range other) {

@@ -19,7 +19,7 @@ namespace W3 {
         internal double vhh = 0.5;
         internal double Vhf = 40d;
 
-        internal LevelAlignedSubtreePlacerImpl(FramedSubtreePlacerBase.PlacerMatrix modificationMatrix = null, object id = null) : base(modificationMatrix ?? FramedSubtreePlacerBase.PlacerMatrix.X5lC) {
+        internal LevelAlignedSubtreePlacerImpl(FramedSubtreePlacerBase.PlacerMatrix modificationMatrix = null, object id = null) : base(modificationMatrix ?? FramedSubtreePlacerBase.PlacerMatrix.Identity) {
             RhF = id ?? "TheDefaultKey";
             ahc = FramedSubtreePlacerBase.RootAligner.Center;
         }
@@ -58,7 +58,7 @@ namespace W3 {
             bool previousSkipsLayer = false;
 
             double previousConnectorX = 0;
-            for (Edge edge = localRoot.aX3P; edge != null; edge = edge.Next) {
+            for (Edge edge = localRoot.FirstOutEdge; edge != null; edge = edge.Next) {
                 Node child = edge.Target;
                 D0e childShape = D07(child);
 
@@ -129,7 +129,7 @@ namespace W3 {
             else if (OhI && HasNonEmptyEdgeLabels(localRoot, S0Y)) {
                 // Starts at MaxValue so the first child's top always replaces it.
                 var min = double.MaxValue;
-                for (Edge edge = localRoot.aX3P; edge != null; edge = edge.Next) {
+                for (Edge edge = localRoot.FirstOutEdge; edge != null; edge = edge.Next) {
                     Node child = edge.Target;
                     D0e childShape = D07(child);
                     min = System.Math.Min(min, childShape.s0Q());
@@ -139,7 +139,7 @@ namespace W3 {
 
             // Non-orthogonal edges without labels and without bus mode are drawn as one straight
             // segment from the root's connector to the child's.
-            for (Edge edge = localRoot.aX3P; edge != null; edge = edge.Next) {
+            for (Edge edge = localRoot.FirstOutEdge; edge != null; edge = edge.Next) {
                 Node child = edge.Target;
                 if (IsOrthogonal() || OhI || BhV) {
                     D0e childShape = D07(child);
@@ -173,7 +173,7 @@ namespace W3 {
             if (labelMap == null) {
                 return false;
             }
-            for (Edge edge = node.aX3P; edge != null; edge = edge.Next) {
+            for (Edge edge = node.FirstOutEdge; edge != null; edge = edge.Next) {
                 EQJ[] labels = labelMap[edge];
                 if (labels != null) {
                     for (int i = 0; i < labels.Length; i++) {
@@ -210,7 +210,7 @@ namespace W3 {
             }
 
             // A node without an incoming edge has no parent connector to adjust.
-            if (node.YX3r == null) {
+            if (node.FirstInEdge == null) {
                 return;
             }
             LayoutPortCandidate candidate = z0X(node);
@@ -357,11 +357,11 @@ namespace W3 {
                     AlignedLayer layer;
                     // The root and any node without an incoming edge open layer 0; every other
                     // node goes one layer below its parent, creating that layer when needed.
-                    if (node == root || node.YX3r == null) {
+                    if (node == root || node.FirstInEdge == null) {
                         layer = layers.W5YB(0);
                     }
                     else {
-                        Node parent = node.YX3r.Source;
+                        Node parent = node.FirstInEdge.Source;
                         var parentLayer = layerMap[parent];
                         layer = parentLayer.n513();
                     }
@@ -375,7 +375,7 @@ namespace W3 {
                     // Descends only into children whose placer is a LevelAlignedSubtreePlacer with
                     // the same key; other subtrees end the level alignment.
                     if (subtreePlacer is LevelAlignedSubtreePlacer && placer.RhF.Equals(((LevelAlignedSubtreePlacer)subtreePlacer).hhG)) {
-                        for (Edge edge = node.aX3P; edge != null; edge = edge.Next) {
+                        for (Edge edge = node.FirstOutEdge; edge != null; edge = edge.Next) {
                             Node child = edge.Target;
                             queue.Add(child);
                         }
@@ -474,7 +474,7 @@ namespace W3 {
                     }
                     else {
                         int minChildLayer = int.MaxValue;
-                        foreach (var child in node.nX3k) {
+                        foreach (var child in node.Successors) {
                             AlignedLayer childLayer = layerMap[child];
                             if (childLayer.Y51A() < minChildLayer) {
                                 minChildLayer = childLayer.Y51A();

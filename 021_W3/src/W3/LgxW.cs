@@ -122,7 +122,7 @@ namespace W3
         int column = descriptor.Column.Index;
         info.eydn.FgLe = row;
         info.eydn.zgLM = column;
-        Dgxx[row][column].K3x(info);
+        Dgxx[row][column].Append(info);
         heights[row] = System.Math.Max(heights[row], egxo[row].TopPadding + egxo[row].BottomPadding + info.VydO);
         widths[column] = System.Math.Max(widths[column], sgxG[column].LeftPadding + sgxG[column].RightPadding + info.RydP);
       }
@@ -151,9 +151,9 @@ namespace W3
         for (int j = 0; j < YgxP; j++)
         {
           ArrayList<OrganicLayoutCore.OrganicNodeInfo> cell = Dgxx[i][j];
-          for (int k = 0; k < cell.S3H(); k++)
+          for (int k = 0; k < cell.Size(); k++)
           {
-            OrganicLayoutCore.OrganicNodeInfo info = cell.G39(k);
+            OrganicLayoutCore.OrganicNodeInfo info = cell.Get(k);
             if (info.eydn.dgLx)
             {
               double left = columnLineInfos[j].AydM + sgxG[j].LeftPadding + info.RydP / 2;
@@ -201,21 +201,21 @@ namespace W3
       /// <summary>Adds a node to the cell.</summary>
       internal void cyyV(OrganicLayoutCore.OrganicNodeInfo info)
       {
-        nodes.K3x(info);
+        nodes.Append(info);
       }
 
-      public override bool Empty => nodes.q3k();
+      public override bool Empty => nodes.IsEmpty();
 
       public override RectD CNwD()
       {
-        if (nodes.q3k())
+        if (nodes.IsEmpty())
         {
           return GetBounds();
         }
         double minX = double.MaxValue, minY = double.MaxValue, maxX = double.MinValue, maxY = double.MinValue;
-        for (int i = 0; i < nodes.S3H(); i++)
+        for (int i = 0; i < nodes.Size(); i++)
         {
-          OrganicLayoutCore.OrganicNodeInfo info = nodes.G39(i);
+          OrganicLayoutCore.OrganicNodeInfo info = nodes.Get(i);
           minX = System.Math.Min(minX, info.AydM - info.RydP / 2);
           minY = System.Math.Min(minY, info.bydx - info.VydO / 2);
           maxX = System.Math.Max(maxX, info.AydM + info.RydP / 2);
@@ -230,9 +230,9 @@ namespace W3
         double dx = value.X - current.X;
         double dy = value.Y - current.Y;
         base.CNwj(value);
-        for (int i = 0; i < nodes.S3H(); i++)
+        for (int i = 0; i < nodes.Size(); i++)
         {
-          OrganicLayoutCore.OrganicNodeInfo info = nodes.G39(i);
+          OrganicLayoutCore.OrganicNodeInfo info = nodes.Get(i);
           Move(info, dx, dy);
           if (grouping != null && grouping.IsGroupNode(info.mydY))
           {

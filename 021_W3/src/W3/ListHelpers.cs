@@ -33,13 +33,13 @@ namespace W3
     }
 
     /// <summary>An empty hash set with room for <paramref name="capacity"/> elements.</summary>
-    internal static HashSet<T> y7y<T>(int capacity)
+    internal static HashSet<T> CreateHashSet<T>(int capacity)
     {
       return new HashSet<T>(Math.Max(0, capacity));
     }
 
     /// <summary>A read-only view of the list.</summary>
-    internal static IList<T> K7X<T>(IList<T> list)
+    internal static IList<T> AsReadOnly<T>(IList<T> list)
     {
       return new ReadOnlyCollection<T>(list);
     }

@@ -375,7 +375,7 @@ namespace W3
                         // becomes the insertion point for the next one, so they keep the order in
                         // which they are created.
                         ListCell<Node> insertionCell = cell;
-                        for (Edge inEdge = node.YX3r; inEdge != null; inEdge = inEdge.NextLinked)
+                        for (Edge inEdge = node.FirstInEdge; inEdge != null; inEdge = inEdge.NextLinked)
                         {
                             HierarchicalLayoutEdgeContext inEdgeContext = context.GetEdgeContext(inEdge);
                             if (inEdgeContext.SelectedTargetPortCandidate != null && !inEdgeContext.SelectedTargetPortCandidate.IsOnTopSide)
@@ -393,7 +393,7 @@ namespace W3
 
                         leftOutEdges.Clear();
                         rightOutEdges.Clear();
-                        for (Edge outEdge = node.aX3P; outEdge != null; outEdge = outEdge.Next)
+                        for (Edge outEdge = node.FirstOutEdge; outEdge != null; outEdge = outEdge.Next)
                         {
                             HierarchicalLayoutEdgeContext outEdgeContext = context.GetEdgeContext(outEdge);
                             if (outEdgeContext.SelectedSourcePortCandidate != null && !outEdgeContext.SelectedSourcePortCandidate.IsOnBottomSide)
@@ -722,8 +722,8 @@ namespace W3
                 if (candidate != null && (candidate.IsOnRightSide || candidate.IsOnLeftSide) && associatedContext is RegularNodeContext shapedContext)
                 {
                     PointD topLeft = node.Layout.TopLeft;
-                    BorderLine upperLine = shapedContext.v7Zc(0, layout);
-                    BorderLine lowerLine = shapedContext.v7Zc(2, layout);
+                    BorderLine upperLine = shapedContext.GetOrCreateBorderLine(0, layout);
+                    BorderLine lowerLine = shapedContext.GetOrCreateBorderLine(2, layout);
                     // Horizontal position of the proxy relative to the left edge of its node.
                     double deltaX = topLeft.X - layout.X;
                     if (topLeft.X > layout.X)
@@ -795,7 +795,7 @@ namespace W3
                         case HierarchicalLayoutNodeType.GridComponentBusNode:
                             {
                                 Edge next;
-                                for (Edge edge = node.AX3t; edge != null; edge = next)
+                                for (Edge edge = node.LastInEdge; edge != null; edge = next)
                                 {
                                     // The next edge is read before the call because the factory
                                     // may change this node's edge list.
@@ -814,7 +814,7 @@ namespace W3
                                 }
 
                                 Edge next2;
-                                for (Edge edge2 = node.lX39; edge2 != null; edge2 = next2)
+                                for (Edge edge2 = node.LastOutEdge; edge2 != null; edge2 = next2)
                                 {
                                     next2 = edge2.Previous;
                                     HierarchicalLayoutEdgeContext edgeContext2 = context.GetEdgeContext(edge2);
@@ -1181,7 +1181,7 @@ namespace W3
             // channel from above.
             BorderLine lowerBorder = new BorderLine(double.MinValue, double.MaxValue, double.MinValue);
             bool allGroupedPolyline = AllGroupedEdgesPolyline(graph, context);
-            HierarchicalEdgeLabelHandler labelHelper = HierarchicalEdgeLabelHandler.l7Lo(graph);
+            HierarchicalEdgeLabelHandler labelHelper = HierarchicalEdgeLabelHandler.GetHandler(graph);
             for (int layerIndex = 0; layerIndex < layers.Count; layerIndex++)
             {
                 HierarchicalLayoutLayer layer = layers[layerIndex];
@@ -1352,7 +1352,7 @@ namespace W3
                             Node node = cell.Info;
                             // Nodes with no out-edges and group begin or end markers add no
                             // segments.
-                            if (node.aX3P == null)
+                            if (node.FirstOutEdge == null)
                             {
                                 continue;
                             }
@@ -1363,7 +1363,7 @@ namespace W3
                                 continue;
                             }
 
-                            for (Edge edge = node.aX3P; edge != null; edge = edge.Next)
+                            for (Edge edge = node.FirstOutEdge; edge != null; edge = edge.Next)
                             {
                                 PointD sourceLocation = edge.SourcePortLocation;
                                 PointD targetLocation = edge.TargetPortLocation;
@@ -1400,7 +1400,7 @@ namespace W3
                         for (ListCell<Node> cell = nodes.FirstCell; cell != null; cell = cell.Next)
                         {
                             Node node = cell.Info;
-                            if (node.aX3P == null)
+                            if (node.FirstOutEdge == null)
                             {
                                 continue;
                             }
@@ -1411,7 +1411,7 @@ namespace W3
                                 continue;
                             }
 
-                            for (Edge edge = node.aX3P; edge != null; edge = edge.Next)
+                            for (Edge edge = node.FirstOutEdge; edge != null; edge = edge.Next)
                             {
                                 PointD sourceLocation = edge.SourcePortLocation;
                                 PointD targetLocation = edge.TargetPortLocation;
@@ -1422,7 +1422,7 @@ namespace W3
                                         YList<MutablePoint> bends = GetBends(edge);
                                         if (IsOctilinear(context, edge))
                                         {
-                                            SelfLoopSegmentPlacer.SegmentData segment = channel.W7QJ(edge);
+                                            SelfLoopSegmentPlacer.SegmentData segment = channel.GetSegmentData(edge);
                                             if (!double.IsNaN(segment.Rynv))
                                             {
                                                 // Octilinear segment: a 45-degree diagonal runs from
@@ -1494,14 +1494,14 @@ namespace W3
                             // layers did not exist.
                             if (groupId == null)
                             {
-                                Node targetNode = groupNode.aX3P.Target;
+                                Node targetNode = groupNode.FirstOutEdge.Target;
                                 if (GetEdgeGroupId(targetNode, context) != null)
                                 {
                                     continue;
                                 }
 
-                                Edge firstEdge = groupNode.YX3r;
-                                Edge lastEdge = targetNode.aX3P;
+                                Edge firstEdge = groupNode.FirstInEdge;
+                                Edge lastEdge = targetNode.FirstOutEdge;
                                 PointD sourceLocation = firstEdge.SourcePortLocation;
                                 PointD targetLocation = lastEdge.TargetPortLocation;
                                 if (sourceLocation.X != targetLocation.X)
@@ -1538,11 +1538,11 @@ namespace W3
                             double sourceLimit = double.MinValue;
                             double targetBound = double.MaxValue;
                             double targetLimit = double.MaxValue;
-                            for (Edge outEdge = groupNode.aX3P; outEdge != null; outEdge = outEdge.Next)
+                            for (Edge outEdge = groupNode.FirstOutEdge; outEdge != null; outEdge = outEdge.Next)
                             {
                                 Node targetGroupNode = outEdge.Target;
                                 double centerX = targetGroupNode.Layout.CenterX;
-                                for (Edge targetEdge = targetGroupNode.aX3P; targetEdge != null; targetEdge = targetEdge.Next)
+                                for (Edge targetEdge = targetGroupNode.FirstOutEdge; targetEdge != null; targetEdge = targetEdge.Next)
                                 {
                                     PointD targetLocation = targetEdge.TargetPortLocation;
                                     HierarchicalLayoutNodeContext targetContext = context.GetNodeContext(targetEdge.Target);
@@ -1565,7 +1565,7 @@ namespace W3
                             }
 
                             PointD center = groupNode.Layout.Center;
-                            for (Edge inEdge = groupNode.YX3r; inEdge != null; inEdge = inEdge.NextLinked)
+                            for (Edge inEdge = groupNode.FirstInEdge; inEdge != null; inEdge = inEdge.NextLinked)
                             {
                                 PointD sourceLocation = inEdge.SourcePortLocation;
                                 portLocations.Add(sourceLocation);
@@ -1590,13 +1590,13 @@ namespace W3
                             // A new key for each group, so the fan-out segments of this group are
                             // bundled with each other and with nothing else.
                             object innerGroupId = new object();
-                            for (Edge outEdge = groupNode.aX3P; outEdge != null; outEdge = outEdge.Next)
+                            for (Edge outEdge = groupNode.FirstOutEdge; outEdge != null; outEdge = outEdge.Next)
                             {
                                 Node targetNode = outEdge.Target;
                                 object targetGroupId = GetEdgeGroupId(targetNode, context);
                                 if (targetGroupId == null)
                                 {
-                                    Edge lastEdge = targetNode.aX3P;
+                                    Edge lastEdge = targetNode.FirstOutEdge;
                                     PointD targetLocation = lastEdge.TargetPortLocation;
                                     portLocations.Add(targetLocation);
                                     if (targetLocation.X != center.X)
@@ -1646,11 +1646,11 @@ namespace W3
 
                             double sourceBound = double.MinValue;
                             double sourceLimit = double.MinValue;
-                            for (Edge inEdge = groupNode.YX3r; inEdge != null; inEdge = inEdge.NextLinked)
+                            for (Edge inEdge = groupNode.FirstInEdge; inEdge != null; inEdge = inEdge.NextLinked)
                             {
                                 Node sourceGroupNode = inEdge.Source;
                                 PointD sourceCenter = sourceGroupNode.Layout.Center;
-                                for (Edge sourceEdge = sourceGroupNode.YX3r; sourceEdge != null; sourceEdge = sourceEdge.NextLinked)
+                                for (Edge sourceEdge = sourceGroupNode.FirstInEdge; sourceEdge != null; sourceEdge = sourceEdge.NextLinked)
                                 {
                                     PointD sourceLocation = sourceEdge.SourcePortLocation;
                                     HierarchicalLayoutNodeContext sourceContext = context.GetNodeContext(sourceEdge.Source);
@@ -1666,7 +1666,7 @@ namespace W3
                             double targetBound = double.MaxValue;
                             double targetLimit = double.MaxValue;
                             PointD center = groupNode.Layout.Center;
-                            for (Edge outEdge = groupNode.aX3P; outEdge != null; outEdge = outEdge.Next)
+                            for (Edge outEdge = groupNode.FirstOutEdge; outEdge != null; outEdge = outEdge.Next)
                             {
                                 PointD targetLocation = outEdge.TargetPortLocation;
                                 portLocations.Add(targetLocation);
@@ -1689,7 +1689,7 @@ namespace W3
                             }
 
                             object innerGroupId = new object();
-                            for (Edge inEdge = groupNode.YX3r; inEdge != null; inEdge = inEdge.NextLinked)
+                            for (Edge inEdge = groupNode.FirstInEdge; inEdge != null; inEdge = inEdge.NextLinked)
                             {
                                 Node sourceNode = inEdge.Source;
                                 if (GetEdgeGroupId(sourceNode, context) != null)
@@ -1697,7 +1697,7 @@ namespace W3
                                     continue;
                                 }
 
-                                Edge firstEdge = sourceNode.YX3r;
+                                Edge firstEdge = sourceNode.FirstInEdge;
                                 PointD sourceLocation = firstEdge.SourcePortLocation;
                                 portLocations.Add(sourceLocation);
                                 if (sourceLocation.X != center.X)
@@ -1726,7 +1726,7 @@ namespace W3
                             object groupId = GetEdgeGroupId(groupNode, context);
                             if (groupId == null)
                             {
-                                Edge middleEdge = groupNode.aX3P;
+                                Edge middleEdge = groupNode.FirstOutEdge;
                                 Node targetNode = middleEdge.Target;
                                 if (GetEdgeGroupId(targetNode, context) != null)
                                 {
@@ -1736,8 +1736,8 @@ namespace W3
                                     continue;
                                 }
 
-                                Edge firstEdge = groupNode.YX3r;
-                                Edge lastEdge = targetNode.aX3P;
+                                Edge firstEdge = groupNode.FirstInEdge;
+                                Edge lastEdge = targetNode.FirstOutEdge;
                                 PointD sourceLocation = firstEdge.SourcePortLocation;
                                 PointD targetLocation = lastEdge.TargetPortLocation;
                                 if (!IsPolyline(context, firstEdge) || sourceLocation.X == targetLocation.X)
@@ -1746,7 +1746,7 @@ namespace W3
                                     targetNode.Layout.SetCenter(targetLocation.X, channelTop);
                                     if (sourceLocation.X != targetLocation.X)
                                     {
-                                        SelfLoopSegmentPlacer.SegmentData segment = channel.W7QJ(firstEdge);
+                                        SelfLoopSegmentPlacer.SegmentData segment = channel.GetSegmentData(firstEdge);
                                         double segmentY = segment.Rynv;
                                         if (!double.IsNaN(segmentY))
                                         {
@@ -1795,7 +1795,7 @@ namespace W3
                                     // The middle edge links the two ports just set, so it runs
                                     // straight between them.
                                     middleEdge.SourcePortLocation = firstEdge.TargetPortLocation;
-                                    middleEdge.TargetPortLocation = targetNode.aX3P.SourcePortLocation;
+                                    middleEdge.TargetPortLocation = targetNode.FirstOutEdge.SourcePortLocation;
                                 }
                                 else if (flipped)
                                 {
@@ -1806,13 +1806,13 @@ namespace W3
                             }
 
                             double groupTop = channelTop;
-                            for (Edge outEdge = groupNode.aX3P; outEdge != null; outEdge = outEdge.Next)
+                            for (Edge outEdge = groupNode.FirstOutEdge; outEdge != null; outEdge = outEdge.Next)
                             {
                                 Node targetNode = outEdge.Target;
                                 object targetGroupId = GetEdgeGroupId(targetNode, context);
                                 if (targetGroupId == null)
                                 {
-                                    PointD targetLocation = targetNode.aX3P.TargetPortLocation;
+                                    PointD targetLocation = targetNode.FirstOutEdge.TargetPortLocation;
                                     targetNode.Layout.SetCenter(centerX, channelTop);
                                     if (targetLocation.X != centerX)
                                     {
@@ -1822,7 +1822,7 @@ namespace W3
                                             groupTop = Math.Min(groupTop, segmentY);
                                             targetNode.Layout.SetCenter(centerX, segmentY);
                                             outEdge.TargetPortLocation = new PointD(centerX, segmentY);
-                                            targetNode.aX3P.SourcePortLocation = new PointD(targetLocation.X, segmentY);
+                                            targetNode.FirstOutEdge.SourcePortLocation = new PointD(targetLocation.X, segmentY);
                                             lowerBorder.MergeWithMax(new BorderLine(Math.Min(targetLocation.X, centerX), Math.Max(targetLocation.X, centerX), segmentY));
                                         }
                                     }
@@ -1854,7 +1854,7 @@ namespace W3
                             {
                                 double groupY = channel.r7i8(groupId);
                                 groupNode.Layout.SetCenter(centerX, groupY);
-                                for (Edge inEdge = groupNode.YX3r; inEdge != null; inEdge = inEdge.NextLinked)
+                                for (Edge inEdge = groupNode.FirstInEdge; inEdge != null; inEdge = inEdge.NextLinked)
                                 {
                                     PointD sourceLocation = inEdge.SourcePortLocation;
                                     if (sourceLocation.X != centerX)
@@ -1897,7 +1897,7 @@ namespace W3
                             {
                                 double groupY = channel.r7i8(groupId);
                                 groupNode.Layout.SetCenter(centerX, groupY);
-                                for (Edge outEdge = groupNode.aX3P; outEdge != null; outEdge = outEdge.Next)
+                                for (Edge outEdge = groupNode.FirstOutEdge; outEdge != null; outEdge = outEdge.Next)
                                 {
                                     PointD targetLocation = outEdge.TargetPortLocation;
                                     if (targetLocation.X != centerX)
@@ -1917,7 +1917,7 @@ namespace W3
                                 groupNode.Layout.SetCenter(centerX, channelTop);
                             }
 
-                            for (Edge inEdge = groupNode.YX3r; inEdge != null; inEdge = inEdge.NextLinked)
+                            for (Edge inEdge = groupNode.FirstInEdge; inEdge != null; inEdge = inEdge.NextLinked)
                             {
                                 Node sourceNode = inEdge.Source;
                                 if (GetEdgeGroupId(sourceNode, context) != null)
@@ -1925,7 +1925,7 @@ namespace W3
                                     continue;
                                 }
 
-                                Edge firstEdge = sourceNode.YX3r;
+                                Edge firstEdge = sourceNode.FirstInEdge;
                                 PointD sourceLocation = firstEdge.SourcePortLocation;
                                 if (sourceLocation.X != centerX)
                                 {
@@ -1957,9 +1957,9 @@ namespace W3
                             object groupId = GetEdgeGroupId(groupNode, context);
                             if (groupId == null)
                             {
-                                Edge firstEdge = groupNode.YX3r;
+                                Edge firstEdge = groupNode.FirstInEdge;
                                 PointD sourceLocation = firstEdge.SourcePortLocation;
-                                Edge lastEdge = groupNode.aX3P;
+                                Edge lastEdge = groupNode.FirstOutEdge;
                                 PointD targetLocation = lastEdge.TargetPortLocation;
                                 if (sourceLocation.X != targetLocation.X)
                                 {
@@ -1993,7 +1993,7 @@ namespace W3
                             double targetBound = double.MaxValue;
                             double targetLimit = double.MaxValue;
                             PointD center = groupNode.Layout.Center;
-                            for (Edge outEdge = groupNode.aX3P; outEdge != null; outEdge = outEdge.Next)
+                            for (Edge outEdge = groupNode.FirstOutEdge; outEdge != null; outEdge = outEdge.Next)
                             {
                                 PointD targetLocation = outEdge.TargetPortLocation;
                                 HierarchicalLayoutNodeContext targetContext = context.GetNodeContext(outEdge.Target);
@@ -2010,7 +2010,7 @@ namespace W3
                                 }
                             }
 
-                            for (Edge inEdge = groupNode.YX3r; inEdge != null; inEdge = inEdge.NextLinked)
+                            for (Edge inEdge = groupNode.FirstInEdge; inEdge != null; inEdge = inEdge.NextLinked)
                             {
                                 PointD sourceLocation = inEdge.SourcePortLocation;
                                 portLocations.Add(sourceLocation);
@@ -2033,7 +2033,7 @@ namespace W3
                             }
 
                             object innerGroupId = new object();
-                            for (Edge outEdge = groupNode.aX3P; outEdge != null; outEdge = outEdge.Next)
+                            for (Edge outEdge = groupNode.FirstOutEdge; outEdge != null; outEdge = outEdge.Next)
                             {
                                 PointD targetLocation = outEdge.TargetPortLocation;
                                 portLocations.Add(targetLocation);
@@ -2059,16 +2059,16 @@ namespace W3
                             object groupId = GetEdgeGroupId(groupNode, context);
                             if (groupId == null)
                             {
-                                Edge firstEdge = groupNode.YX3r;
+                                Edge firstEdge = groupNode.FirstInEdge;
                                 PointD sourceLocation = firstEdge.SourcePortLocation;
-                                Edge lastEdge = groupNode.aX3P;
+                                Edge lastEdge = groupNode.FirstOutEdge;
                                 PointD targetLocation = lastEdge.TargetPortLocation;
                                 if (!IsPolyline(context, firstEdge) || sourceLocation.X == targetLocation.X)
                                 {
                                     groupNode.Layout.SetCenter(sourceLocation.X, channelTop);
                                     if (sourceLocation.X != targetLocation.X)
                                     {
-                                        SelfLoopSegmentPlacer.SegmentData segment = channel.W7QJ(firstEdge);
+                                        SelfLoopSegmentPlacer.SegmentData segment = channel.GetSegmentData(firstEdge);
                                         double segmentY = segment.Rynv;
                                         if (!double.IsNaN(segmentY))
                                         {
@@ -2125,7 +2125,7 @@ namespace W3
                             {
                                 double groupY = channel.r7i8(groupId);
                                 groupNode.Layout.SetCenter(centerX, groupY);
-                                for (Edge inEdge = groupNode.YX3r; inEdge != null; inEdge = inEdge.NextLinked)
+                                for (Edge inEdge = groupNode.FirstInEdge; inEdge != null; inEdge = inEdge.NextLinked)
                                 {
                                     PointD sourceLocation = inEdge.SourcePortLocation;
                                     if (sourceLocation.X != centerX)
@@ -2150,7 +2150,7 @@ namespace W3
                                 groupNode.Layout.SetCenter(centerX, channelTop);
                             }
 
-                            for (Edge outEdge = groupNode.aX3P; outEdge != null; outEdge = outEdge.Next)
+                            for (Edge outEdge = groupNode.FirstOutEdge; outEdge != null; outEdge = outEdge.Next)
                             {
                                 PointD targetLocation = outEdge.TargetPortLocation;
                                 if (targetLocation.X != centerX)
@@ -2180,9 +2180,9 @@ namespace W3
                             object groupId = GetEdgeGroupId(groupNode, context);
                             if (groupId == null)
                             {
-                                Edge firstEdge = groupNode.YX3r;
+                                Edge firstEdge = groupNode.FirstInEdge;
                                 PointD sourceLocation = firstEdge.SourcePortLocation;
-                                Edge lastEdge = groupNode.aX3P;
+                                Edge lastEdge = groupNode.FirstOutEdge;
                                 PointD targetLocation = lastEdge.TargetPortLocation;
                                 if (sourceLocation.X != targetLocation.X)
                                 {
@@ -2216,7 +2216,7 @@ namespace W3
                             PointD center = groupNode.Layout.Center;
                             double sourceBound = double.MinValue;
                             double sourceLimit = double.MinValue;
-                            for (Edge inEdge = groupNode.YX3r; inEdge != null; inEdge = inEdge.NextLinked)
+                            for (Edge inEdge = groupNode.FirstInEdge; inEdge != null; inEdge = inEdge.NextLinked)
                             {
                                 PointD sourceLocation = inEdge.SourcePortLocation;
                                 HierarchicalLayoutNodeContext sourceContext = context.GetNodeContext(inEdge.Source);
@@ -2230,7 +2230,7 @@ namespace W3
 
                             double targetBound = double.MaxValue;
                             double targetLimit = double.MaxValue;
-                            for (Edge outEdge = groupNode.aX3P; outEdge != null; outEdge = outEdge.Next)
+                            for (Edge outEdge = groupNode.FirstOutEdge; outEdge != null; outEdge = outEdge.Next)
                             {
                                 PointD targetLocation = outEdge.TargetPortLocation;
                                 portLocations.Add(targetLocation);
@@ -2258,7 +2258,7 @@ namespace W3
                             }
 
                             object innerGroupId = new object();
-                            for (Edge inEdge = groupNode.YX3r; inEdge != null; inEdge = inEdge.NextLinked)
+                            for (Edge inEdge = groupNode.FirstInEdge; inEdge != null; inEdge = inEdge.NextLinked)
                             {
                                 PointD sourceLocation = inEdge.SourcePortLocation;
                                 portLocations.Add(sourceLocation);
@@ -2284,16 +2284,16 @@ namespace W3
                             object groupId = GetEdgeGroupId(groupNode, context);
                             if (groupId == null)
                             {
-                                Edge lastEdge = groupNode.aX3P;
+                                Edge lastEdge = groupNode.FirstOutEdge;
                                 PointD targetLocation = lastEdge.TargetPortLocation;
-                                Edge firstEdge = groupNode.YX3r;
+                                Edge firstEdge = groupNode.FirstInEdge;
                                 PointD sourceLocation = firstEdge.SourcePortLocation;
                                 if (!IsPolyline(context, lastEdge) || sourceLocation.X == targetLocation.X)
                                 {
                                     groupNode.Layout.SetCenter(sourceLocation.X, channelTop);
                                     if (sourceLocation.X != targetLocation.X)
                                     {
-                                        SelfLoopSegmentPlacer.SegmentData segment = channel.W7QJ(lastEdge);
+                                        SelfLoopSegmentPlacer.SegmentData segment = channel.GetSegmentData(lastEdge);
                                         double segmentY = segment.Rynv;
                                         if (!double.IsNaN(segmentY))
                                         {
@@ -2350,7 +2350,7 @@ namespace W3
                             {
                                 double groupY = channel.r7i8(groupId);
                                 groupNode.Layout.SetCenter(centerX, groupY);
-                                for (Edge outEdge = groupNode.aX3P; outEdge != null; outEdge = outEdge.Next)
+                                for (Edge outEdge = groupNode.FirstOutEdge; outEdge != null; outEdge = outEdge.Next)
                                 {
                                     PointD targetLocation = outEdge.TargetPortLocation;
                                     if (targetLocation.X != centerX)
@@ -2375,7 +2375,7 @@ namespace W3
                                 groupNode.Layout.SetCenter(centerX, channelTop);
                             }
 
-                            for (Edge inEdge = groupNode.YX3r; inEdge != null; inEdge = inEdge.NextLinked)
+                            for (Edge inEdge = groupNode.FirstInEdge; inEdge != null; inEdge = inEdge.NextLinked)
                             {
                                 PointD sourceLocation = inEdge.SourcePortLocation;
                                 if (sourceLocation.X != centerX)
@@ -2505,7 +2505,7 @@ namespace W3
             Edge current = edge;
             while (current.Source != source && current.Source.InDegree == 1)
             {
-                current = current.Source.YX3r;
+                current = current.Source.FirstInEdge;
             }
 
             if (current.Source != source)
@@ -2618,7 +2618,7 @@ namespace W3
                         bool reachedNonBend = false;
                         bool longEnough = false;
                         double straightLength = 0.0;
-                        Edge edge = sourceEdge.Source.YX3r;
+                        Edge edge = sourceEdge.Source.FirstInEdge;
                         double currentX = sourceLocation.X;
                         double currentY = sourceLocation.Y;
                         // Walks upward through bend dummies while the edge stays vertical, adding
@@ -2650,7 +2650,7 @@ namespace W3
 
                             currentX = edgeSource.X;
                             currentY = edgeSourceY;
-                            edge = edge.Source.YX3r;
+                            edge = edge.Source.FirstInEdge;
                         }
 
                         if (!longEnough)
@@ -2767,7 +2767,7 @@ namespace W3
             }
 
             GroupTreeNode groupRecord = groupHandler.GetGroupData(nodeContext.GroupNode);
-            SelfLoopSegmentPlacer.SegmentData segment = channel.W7QJ(groupRecord);
+            SelfLoopSegmentPlacer.SegmentData segment = channel.GetSegmentData(groupRecord);
             return Math.Max(y, (segment == null) ? groupRecord.r7ll : segment.fynV);
         }
 
@@ -2783,7 +2783,7 @@ namespace W3
             }
 
             GroupTreeNode groupRecord = groupHandler.GetGroupData(nodeContext.GroupNode);
-            SelfLoopSegmentPlacer.SegmentData segment = channel.W7QJ(groupRecord);
+            SelfLoopSegmentPlacer.SegmentData segment = channel.GetSegmentData(groupRecord);
             if (segment != null)
             {
                 return Math.Min(y, segment.Dynp);
@@ -2873,7 +2873,7 @@ namespace W3
                 // A bend dummy whose previous edge starts at the real source takes its limits from
                 // that real source.
                 Edge originalEdge = HierarchicalLayout.GetOriginalEdge(firstEdge, context);
-                Edge previousEdge = firstEdge.Source.YX3r;
+                Edge previousEdge = firstEdge.Source.FirstInEdge;
                 if (previousEdge.Source == originalEdge.Source)
                 {
                     PointD sourceLocation = previousEdge.SourcePortLocation;
@@ -3219,7 +3219,7 @@ namespace W3
                 {
                     item.Byn9 = labelCandidate.GetAboveHeight();
                     item.gync = labelCandidate.GetBelowHeight();
-                    HierarchicalEdgeLabelHandler.V7L8(labelCandidate.GetNode(), graph, labelHelper);
+                    HierarchicalEdgeLabelHandler.RestoreLabelNodeBounds(labelCandidate.GetNode(), graph, labelHelper);
                 }
                 else
                 {
@@ -3464,9 +3464,9 @@ namespace W3
                     MutablePoint last = points.Last;
                     points.Clear();
                     Node firstDummy = edge.Target;
-                    Edge middleEdge = firstDummy.aX3P;
+                    Edge middleEdge = firstDummy.FirstOutEdge;
                     Node secondDummy = middleEdge.Target;
-                    Edge lastEdge = secondDummy.aX3P;
+                    Edge lastEdge = secondDummy.FirstOutEdge;
                     edge.TargetPortOffset = PointD.Origin;
                     middleEdge.SourcePortOffset = PointD.Origin;
                     middleEdge.TargetPortOffset = PointD.Origin;
@@ -3484,7 +3484,7 @@ namespace W3
                     MutablePoint last = GetBends(edge).Last;
                     last.Y += shift;
                     Node dummy = edge.Target;
-                    Edge nextEdge = dummy.aX3P;
+                    Edge nextEdge = dummy.FirstOutEdge;
                     edge.TargetPortOffset = PointD.Origin;
                     nextEdge.SourcePortOffset = PointD.Origin;
                     dummy.Layout.SetCenter(last.X, last.Y);
@@ -3620,9 +3620,9 @@ namespace W3
             switch (chainLength)
             {
                 case 1:
-                    return edge.Target.aX3P;
+                    return edge.Target.FirstOutEdge;
                 case 2:
-                    return edge.Target.aX3P.Target.aX3P;
+                    return edge.Target.FirstOutEdge.Target.FirstOutEdge;
                 default:
                     return edge;
             }
@@ -3801,7 +3801,7 @@ namespace W3
             if (isTop)
             {
                 border.SetMinValue(layout.X - leftSpacing - insets.Value.Left, layout.X + layout.Width + rightSpacing + insets.Value.Right, offset + layout.Y - insets.Value.Top);
-                if (nodeContext is RegularNodeContext shapedContext && shapedContext.J7Zt(0) is BorderLine shapeLine)
+                if (nodeContext is RegularNodeContext shapedContext && shapedContext.GetBorderLine(0) is BorderLine shapeLine)
                 {
                     // The shared shape line is moved to layout coordinates for merging and then
                     // moved back. Skipping the undo would shift it again on the next merge.
@@ -3812,7 +3812,7 @@ namespace W3
                     shapeLine.AddPositionOffset(0.0 - layout.X);
                 }
 
-                for (Edge edge = node.YX3r; edge != null; edge = edge.NextLinked)
+                for (Edge edge = node.FirstInEdge; edge != null; edge = edge.NextLinked)
                 {
                     PointD targetLocation = edge.TargetPortLocation;
                     // Ports that lie outside the node's spaced footprint get their own small
@@ -3826,7 +3826,7 @@ namespace W3
             else
             {
                 border.SetMaxValue(layout.X - leftSpacing - insets.Value.Left, layout.X + layout.Width + rightSpacing + insets.Value.Right, offset + layout.Y + layout.Height + insets.Value.Bottom);
-                if (nodeContext is RegularNodeContext shapedContext2 && shapedContext2.J7Zt(2) is BorderLine shapeLine2)
+                if (nodeContext is RegularNodeContext shapedContext2 && shapedContext2.GetBorderLine(2) is BorderLine shapeLine2)
                 {
                     shapeLine2.AddPositionOffset(layout.X);
                     shapeLine2.AddValueOffset(layout.Y + offset);
@@ -3835,7 +3835,7 @@ namespace W3
                     shapeLine2.AddPositionOffset(0.0 - layout.X);
                 }
 
-                for (Edge edge2 = node.aX3P; edge2 != null; edge2 = edge2.Next)
+                for (Edge edge2 = node.FirstOutEdge; edge2 != null; edge2 = edge2.Next)
                 {
                     PointD sourceLocation = edge2.SourcePortLocation;
                     if (sourceLocation.X < layout.X - distance - insets.Value.Left || sourceLocation.X > layout.X + layout.Width + distance + insets.Value.Right)

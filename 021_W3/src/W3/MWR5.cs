@@ -90,7 +90,7 @@ namespace W3
             }
             else
             {
-              var info = Context.GetPathSearchResults().WWtA(e);
+              var info = Context.GetPathSearchResults().GetPath(e);
               if (info != null)
               {
                 optimizedResult = info.wW8D;
@@ -102,9 +102,9 @@ namespace W3
             if (optimizedResult != null && ReferenceEquals(e.Source, currentHyperEdge.GetCommonNode()))
             {
               var entrances = optimizedResult.GetEntrances();
-              for (var i = 0; i < entrances.S3H(); i++)
+              for (var i = 0; i < entrances.Size(); i++)
               {
-                var entrance = entrances.G39(i);
+                var entrance = entrances.Get(i);
                 var cell = entrance.Cell;
                 entrance.SetSettled(false);
                 entrance.Costs = 0;
@@ -274,7 +274,7 @@ namespace W3
           {
             nextEntrance = entrance;
             selectedPortOptimizationInfo.Add(info);
-            infos.Add(context.GetPathSearchResults().WWtA(info.Edge));
+            infos.Add(context.GetPathSearchResults().GetPath(info.Edge));
           }
           else
           {
@@ -290,7 +290,7 @@ namespace W3
               }
             }
 
-            infos.Add(context.GetPathSearchResults().WWtA(info.Edge));
+            infos.Add(context.GetPathSearchResults().GetPath(info.Edge));
             selectedPortOptimizationInfo.Add(info);
           }
         }
@@ -381,9 +381,9 @@ namespace W3
       {
         var directGroupContentEdgeRouting = Context.CurrentEdgeDescriptor.DirectGroupContentEdgeRouting;
         var entrances = pathSearchResult.GetEntrances();
-        for (var i = 0; i < entrances.S3H(); i++)
+        for (var i = 0; i < entrances.Size(); i++)
         {
-          var entrance = entrances.G39(i);
+          var entrance = entrances.Get(i);
           var cell = entrance.Cell;
           entrance.SetSettled(false);
           entrance.Costs = 0;
@@ -1143,7 +1143,7 @@ namespace W3
       else
       {
         PreserveNodeRelativeInformation(edgeOptimizationDatabase, hyperEdge, optimizedPoints);
-        resultPoint = (PointD)CollectionUtil.d7S(optimizedPoints);
+        resultPoint = (PointD)CollectionUtil.TakeLast(optimizedPoints);
       }
 
       var newCommonNode = edgeOptimizationDatabase.AddFakeNode(resultPoint);

@@ -151,13 +151,13 @@ namespace W3 {
             // the occupied set before checking the source cell; the shared list is cleared first
             // because it is reused.
             if (type == RoutingType.UTurn) {
-                uTurnIntervals.k3i();
+                uTurnIntervals.ClearAll();
                 if (additionalSourceIntervals != null) {
-                    for (int i = 0; i < additionalSourceIntervals.S3H(); i++) {
-                        uTurnIntervals.K3x(additionalSourceIntervals.G39(i));
+                    for (int i = 0; i < additionalSourceIntervals.Size(); i++) {
+                        uTurnIntervals.Append(additionalSourceIntervals.Get(i));
                     }
                 }
-                uTurnIntervals.K3x(entrance.EnterInterval);
+                uTurnIntervals.Append(entrance.EnterInterval);
                 additionalSourceIntervals = uTurnIntervals;
             }
             CalculateCellIntervalCosts(sourceCell, crossingIntervals, additionalSourceIntervals, spaceConflict, bendStraightDistanceCosts);
@@ -184,14 +184,14 @@ namespace W3 {
             if (!entrance.IsRestricted() && exceptionData.JWqP(true)) {
                 for (int i = 0; i < crossingIntervals.Length; i++) {
                     if (crossCellInfos[i].Type == RoutingType.Straight) {
-                        IList<PortCandidateMatcher.CandidateMatch> exceptionList = exceptionData.bWq3(exceptionData.mWql(entrance.Cell, nextCell, crossingIntervals[i], true));
+                        IList<PortCandidateMatcher.CandidateMatch> exceptionList = exceptionData.bWq3(exceptionData.SelectMatches(entrance.Cell, nextCell, crossingIntervals[i], true));
                         exceptions[i] = exceptionList.Count > 0;
                     }
                 }
             }
             if (exceptionData.JWqP(false)) {
                 for (int i = 0; i < crossingIntervals.Length; i++) {
-                    IList<PortCandidateMatcher.CandidateMatch> exceptionList = exceptionData.bWq3(exceptionData.mWql(entrance.Cell, nextCell, crossingIntervals[i], false));
+                    IList<PortCandidateMatcher.CandidateMatch> exceptionList = exceptionData.bWq3(exceptionData.SelectMatches(entrance.Cell, nextCell, crossingIntervals[i], false));
                     exceptions[i] |= exceptionList.Count > 0;
                 }
             }
@@ -289,7 +289,7 @@ namespace W3 {
             CellOccupancy intervalData = cell.GetAttachedData();
             // Without occupied intervals only the grid and exceptions are checked; otherwise the
             // occupied intervals of the current route also count as blocking.
-            bool[] isFree = additionalIntervals == null || additionalIntervals.q3k() ? intervalData.ArePassable(possibleFreeIntervals, gridExceptions) : intervalData.ArePassableWith(possibleFreeIntervals, gridExceptions, additionalIntervals);
+            bool[] isFree = additionalIntervals == null || additionalIntervals.IsEmpty() ? intervalData.ArePassable(possibleFreeIntervals, gridExceptions) : intervalData.ArePassableWith(possibleFreeIntervals, gridExceptions, additionalIntervals);
             for (int i = 0; i < possibleFreeIntervals.Length; ++i) {
                 // Each interval costs either zero or the full minDistanceCost; there is no partial
                 // scaling.
@@ -340,20 +340,20 @@ namespace W3 {
             }
             // Capacity is the inherited count plus one interval for straight steps and up to three
             // otherwise: enter, exit and exit buffer.
-            ArrayList<OrthogonalInterval> intervals = new ArrayList<OrthogonalInterval>(((additionalIntervals != null ? additionalIntervals.S3H() : 0) + (type == RoutingType.Straight ? 1 : 3)));
+            ArrayList<OrthogonalInterval> intervals = new ArrayList<OrthogonalInterval>(((additionalIntervals != null ? additionalIntervals.Size() : 0) + (type == RoutingType.Straight ? 1 : 3)));
             if (additionalIntervals != null) {
-                for (int i = 0; i < additionalIntervals.S3H(); ++i) {
-                    intervals.K3x(additionalIntervals.G39(i));
+                for (int i = 0; i < additionalIntervals.Size(); ++i) {
+                    intervals.Append(additionalIntervals.Get(i));
                 }
             }
-            intervals.K3x(edgeCellInfo.EnterInterval);
+            intervals.Append(edgeCellInfo.EnterInterval);
 
             if (type != RoutingType.Straight) {
-                intervals.K3x(edgeCellInfo.ExitInterval);
+                intervals.Append(edgeCellInfo.ExitInterval);
                 // Bending steps add only enter and exit; StraightBending and UTurn also reserve
                 // the exit buffer.
                 if (type != RoutingType.Bending) {
-                    intervals.K3x(GetExitBufferInterval(edgeCellInfo.Cell, edgeCellInfo.EnterInterval.Vertical));
+                    intervals.Append(GetExitBufferInterval(edgeCellInfo.Cell, edgeCellInfo.EnterInterval.Vertical));
                 }
             }
             return intervals;
@@ -364,8 +364,8 @@ namespace W3 {
                 PathSearchResult result = this.Context.GetPathSearch().GetResult(edge);
                 if (result != null) {
                     ArrayList<CellEntrance> entrances = result.GetEntrances();
-                    for (int i = 0; i < entrances.S3H(); i++) {
-                        CellEntrance cellEntrance = entrances.G39(i);
+                    for (int i = 0; i < entrances.Size(); i++) {
+                        CellEntrance cellEntrance = entrances.Get(i);
                         // Clearing the per-entrance maps and lists once all edges are finished
                         // drops references held by stored path results.
                         cellEntrance.Data = null;
@@ -386,12 +386,12 @@ namespace W3 {
         {
             OrthogonalInterval[] additionalSpaceIntervals;
             
-            // The pool is indexed by size, and null slots are added up to that size so G39(size)
+            // The pool is indexed by size, and null slots are added up to that size so Get(size)
             // is always in range.
-            for (int i = bufferIntervalBuffers.S3H(); i <= size; i++) {
-                bufferIntervalBuffers.K3x(null);
+            for (int i = bufferIntervalBuffers.Size(); i <= size; i++) {
+                bufferIntervalBuffers.Append(null);
             }
-            additionalSpaceIntervals = bufferIntervalBuffers.G39(size);
+            additionalSpaceIntervals = bufferIntervalBuffers.Get(size);
             if (additionalSpaceIntervals == null) {
                 additionalSpaceIntervals = new OrthogonalInterval[size];
                 // Arrays are cached by exact length so that CalculateCellIntervalCosts, which

@@ -37,20 +37,20 @@ internal sealed class MomentumForce
     public void Apply(OrganicLayoutState.OrganicNodeInfo node, OrganicLayoutContext context, rgKi force)
     {
         // Zero heat, a fully fixed node or no movement all leave the node untouched.
-        if (node.WyEY() == 0.0)
+        if (node.GetCharge() == 0.0)
         {
             return;
         }
-        if (node.SyEx() == 1.0)
+        if (node.GetSpeed() == 1.0)
         {
             return;
         }
-        double magnitude = Math.Sqrt(node.WyEY());
+        double magnitude = Math.Sqrt(node.GetCharge());
         if (magnitude == 0.0)
         {
             return;
         }
-        rgKi movement = node.oyEu();
+        rgKi movement = node.GetForce();
         if (movement.Zero)
         {
             return;
@@ -59,7 +59,7 @@ internal sealed class MomentumForce
         force.RgKv();
         // For example, heat 0.25 and fixedness 0 give a magnitude of 0.5, so the push is 0.5 × 100
         // = 50 along the unit movement.
-        force.egKT((1.0 - node.SyEx()) * magnitude * GetFactor());
+        force.egKT((1.0 - node.GetSpeed()) * magnitude * GetFactor());
         node.QyAb(force);
     }
 }

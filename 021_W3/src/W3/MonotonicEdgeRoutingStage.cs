@@ -315,12 +315,12 @@ namespace W3
       foreach (Node node in graph.Nodes) {
         if (node.InDegree == 0) {
           bool foundPred = false;
-          foreach (Node predPred in node.nX3k) {
+          foreach (Node predPred in node.Successors) {
             if (foundPred) {
               break;
             }
 
-            foreach (Node pred in predPred.UX3p) {
+            foreach (Node pred in predPred.Predecessors) {
               if (foundPred) {
                 break;
               }
@@ -591,7 +591,7 @@ namespace W3
       int maxConnected = 0;
       foreach (Node node in nodes) {
         int connected = 0;
-        foreach (Node predecessor in node.UX3p) {
+        foreach (Node predecessor in node.Predecessors) {
           if (nodeSet.Contains(predecessor)) {
             connected++;
           }
@@ -624,10 +624,10 @@ namespace W3
       YList<Edge> createdEdges = new YList<Edge>();
       foreach (Node node in nodes) {
         if (!node.Equals(rootNode)) {
-          // If cXEz returns an edge, that edge is reused as a tree edge and is not listed as
+          // If GetEdgeTo returns an edge, that edge is reused as a tree edge and is not listed as
           // created. Only the newly created edges are returned, so only those are candidates for
           // retargeting.
-          Edge existingEdge = node.cXEz(rootNode);
+          Edge existingEdge = node.GetEdgeTo(rootNode);
           if (existingEdge == null) {
             existingEdge = graph.CreateEdge(node, rootNode, null, RelativePosition.After, null, RelativePosition.After);
             createdEdges.Add(existingEdge);

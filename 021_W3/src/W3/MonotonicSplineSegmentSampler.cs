@@ -82,7 +82,7 @@ namespace W3
 				map.v3w(index, representative);
 				foreach (EdgeSegmentCell part in parts)
 				{
-					map.z3r(part);
+					map.RemoveItem(part);
 				}
 				// The merged segment is recorded so RestoreOriginalSegments can swap the
 				// representative back for its parts after locking.
@@ -101,7 +101,7 @@ namespace W3
 				int index = map.p3G(representative);
 				if (index > -1)
 				{
-					map.d3O(index);
+					map.TakeAt(index);
 					foreach (EdgeSegmentCell part in merged.GetMembers())
 					{
 						if (!part.IsFixed())
@@ -122,7 +122,7 @@ namespace W3
 			comparer.AssignGroups(context);
 			comparer.CompareGroupsFirst = false;
 			//Sorts the segments by their minimal vertical or horizontal position
-			context.GetSegments().C3T(comparer.Compare);
+			context.GetSegments().StableSort(comparer.Compare);
 
 			//groups segments with overlapping ranges
 			YList<YList<EdgeSegmentCell>> groups = new YList<YList<EdgeSegmentCell>>();

@@ -21,7 +21,7 @@ namespace W3
 
     internal MultiLayerPlacerCore(MultiLayerSubtreePlacerRootAlignment rootAlignment)
     {
-      oVi = eh4(rootAlignment);
+      oVi = IsRootAtLeadingEnd(rootAlignment);
       SVx = BusAlignment.Leading;
       yVG = 20;
       UVd(20);
@@ -34,7 +34,7 @@ namespace W3
     internal bool oVi { get; set; }
 
     /// <summary>The root alignment as the core reads it: true for a root at the bus's leading end.</summary>
-    internal static bool eh4(MultiLayerSubtreePlacerRootAlignment rootAlignment)
+    internal static bool IsRootAtLeadingEnd(MultiLayerSubtreePlacerRootAlignment rootAlignment)
     {
       return rootAlignment == MultiLayerSubtreePlacerRootAlignment.Leading;
     }
@@ -51,7 +51,7 @@ namespace W3
     private bool fromSketch;
 
     /// <summary>Spreads the children by the given mode instead of the layer index data.</summary>
-    internal void VV2(LayerSpreadMode mode) => layering = mode;
+    internal void SetLayerSpreadMode(LayerSpreadMode mode) => layering = mode;
 
     /// <summary>The minimum length of the segment at the root.</summary>
     internal void cV7(double length) => minimumFirstSegmentLength = length;
@@ -162,7 +162,7 @@ namespace W3
 
       // The root stands above the first bus, its first port on the vertical bus (at the bus's
       // leading end) or centred over the widest layer.
-      PointD port = ToFrame(localRoot.aX3P.SourcePortLocation);
+      PointD port = ToFrame(localRoot.FirstOutEdge.SourcePortLocation);
       PointD center = ToFrame(localRoot.Layout.Center);
       double rootDx = oVi || rows.Count > 1 ? busX - port.X : widest * 0.5 - center.X;
       double rootDy = busYs[0] - firstSegment - rootFrame.MaxY;

@@ -372,10 +372,10 @@ namespace W3 {
 
     private static ILinkedItemEnumerable<Node> GetChildren(Node node, bool reversed) {
       if (!reversed) {
-        return node.UX3p;
+        return node.Predecessors;
       }
 
-      return node.nX3k;
+      return node.Successors;
     }
 
     private static int ChildCount(Node node, bool reversed) {
@@ -392,16 +392,16 @@ namespace W3 {
 
     private static Edge GetParentEdge(Node node, bool reversed) {
       if (!reversed) {
-        return node.aX3P;
+        return node.FirstOutEdge;
       }
 
-      return node.YX3r;
+      return node.FirstInEdge;
     }
 
     private static Node GetParent(Node node, bool reversed) {
       if (reversed) {
         if (node.InDegree > 0) {
-          return node.YX3r.Source;
+          return node.FirstInEdge.Source;
         }
 
         return null;
@@ -411,7 +411,7 @@ namespace W3 {
         return null;
       }
 
-      return node.aX3P.Target;
+      return node.FirstOutEdge.Target;
     }
 
     /// <summary>

@@ -691,7 +691,7 @@ namespace W3
 			sumX = (sumY = (double) 0);
 			zaldaNia.Layout.Graph.Edge edge;
 			// Attraction along all incident edges, growing with the square of the drawn length.
-			for (edge = node.YX3r; edge != null; edge = edge.NextLinked)
+			for (edge = node.FirstInEdge; edge != null; edge = edge.NextLinked)
 			{
 				int other;
 				double v = positionX[(other = edge.Source.Index)] - positionX[index];
@@ -700,7 +700,7 @@ namespace W3
 				sumX += v * l;
 				sumY += y * l;
 			}
-			for (edge = node.aX3P; edge != null; edge = edge.Next)
+			for (edge = node.FirstOutEdge; edge != null; edge = edge.Next)
 			{
 				int other;
 				double w = positionX[(other = edge.Target.Index)] - positionX[index];
@@ -839,7 +839,7 @@ namespace W3
 			{
 				visited[current.Index] = true;
 				zaldaNia.Layout.Graph.Edge edge;
-				for (edge = current.YX3r; edge != null; edge = edge.NextLinked)
+				for (edge = current.FirstInEdge; edge != null; edge = edge.NextLinked)
 				{
 					zaldaNia.Layout.Graph.Node neighbor = edge.Source;
 					int neighborIndex = neighbor.Index;
@@ -875,7 +875,7 @@ namespace W3
 						}
 					}
 				}
-				for (edge = current.aX3P; edge != null; edge = edge.Next)
+				for (edge = current.FirstOutEdge; edge != null; edge = edge.Next)
 				{
 					zaldaNia.Layout.Graph.Node neighbor = edge.Target;
 					int neighborIndex = neighbor.Index;
@@ -1044,7 +1044,7 @@ namespace W3
 				collected.Rge(start);
 				marks[start.Index] = mark;
 				zaldaNia.Layout.Graph.Edge edge;
-				for (edge = start.aX3P; edge != null; edge = edge.Next)
+				for (edge = start.FirstOutEdge; edge != null; edge = edge.Next)
 				{
 					zaldaNia.Layout.Graph.Node target = edge.Target;
 					int h = target.Index;
@@ -1056,7 +1056,7 @@ namespace W3
 						marks[h] = -mark;
 					}
 				}
-				for (edge = start.YX3r; edge != null; edge = edge.NextLinked)
+				for (edge = start.FirstInEdge; edge != null; edge = edge.NextLinked)
 				{
 					zaldaNia.Layout.Graph.Node source = edge.Source;
 					int h = source.Index;
@@ -1188,7 +1188,7 @@ namespace W3
 				this.layout = layout;
 				this.node = node;
 				this.level = level;
-				random = new RandomSource((long) (this.layout.random.gE0()));
+				random = new RandomSource((long) (this.layout.random.NextInt()));
 			}
 			public RandomSource GetRandom()
 			{

@@ -63,7 +63,7 @@ namespace W3
 				{
 					continue;
 				}
-				ICursor<Edge> cursor = node.QXE6(null);
+				ICursor<Edge> cursor = node.GetOutEdgeCursor(null);
 				if (itemData[node] == null)
 				{
 					continue;
@@ -143,7 +143,7 @@ namespace W3
 				NodeTriple triple = triples[num];
 				Node node = triple.GetFirst();
 				Node node2 = triple.GetSecond();
-				Edge edge = node.VX3d(node2);
+				Edge edge = node.GetConnectingEdge(node2);
 				// An edge that already links the two neighbours is only marked, and no new edge is
 				// created.
 				if (edge != null)
@@ -156,7 +156,7 @@ namespace W3
 				int num2 = 0;
 				Node node3 = triple.GetCenter();
 				bool flag = CountOutEdges(node3, graphData)[0] == 1;
-				ICursor<Edge> cursor = node.QXE6(null);
+				ICursor<Edge> cursor = node.GetOutEdgeCursor(null);
 				while (cursor.Ok)
 				{
 					Edge current = cursor.Current;

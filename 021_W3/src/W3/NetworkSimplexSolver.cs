@@ -351,12 +351,12 @@ namespace W3
 				int position = 0;
 				// Out-edges are listed first, then in-edges, so incidentEdges[v] holds all Degree
 				// edges of v.
-				for (Edge edge = current5.aX3P; edge != null; edge = edge.Next)
+				for (Edge edge = current5.FirstOutEdge; edge != null; edge = edge.Next)
 				{
 					incidentEdges[nodeIndex][position] = edge.Index;
 					position++;
 				}
-				for (Edge edge = current5.YX3r; edge != null; edge = edge.NextLinked)
+				for (Edge edge = current5.FirstInEdge; edge != null; edge = edge.NextLinked)
 				{
 					incidentEdges[nodeIndex][position] = edge.Index;
 					position++;
@@ -418,7 +418,7 @@ namespace W3
 			while (nodeCursor.Ok)
 			{
 				Node current = nodeCursor.Current;
-				cursors[current.Index] = current.SXEZ();
+				cursors[current.Index] = current.GetEdgeCursor();
 				nodeCursor.Next();
 			}
 			while (!CollectionOps.IsNullOrEmpty<Node>(path))
@@ -457,7 +457,7 @@ namespace W3
 			while (nodeCursor.Ok)
 			{
 				Node current = nodeCursor.Current;
-				cursors[current.Index] = (cursors[current.Index] = current.SXEZ());
+				cursors[current.Index] = (cursors[current.Index] = current.GetEdgeCursor());
 				nodeCursor.Next();
 			}
 			// A depth-first walk from the root orients the marked tree edges, filling the child

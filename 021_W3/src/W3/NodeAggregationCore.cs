@@ -341,7 +341,7 @@ namespace W3
     private YList<Node> CollectNeighbors(Node node, IMapper<Node, NodeAggregationInfo> nodeInfo, HashSet<Node> set)
     {
       YList<Node> result = new YList<Node>();
-      foreach (Node neighbor in node.FX3f)
+      foreach (Node neighbor in node.Neighbors)
       {
         if (!set.Contains(neighbor) && nodeInfo[neighbor] == null)
         {
@@ -351,7 +351,7 @@ namespace W3
 
       if (result.Count > 0 && result.Count < this.GetPreferredNeighborCount())
       {
-        YList<Node> queue = new YList<Node>(node.vXEB());
+        YList<Node> queue = new YList<Node>(node.GetNeighborCursor());
         HashSet<Node> collected = new HashSet<Node>(queue);
         HashSet<Node> visited = new HashSet<Node>(queue);
         bool done = false;
@@ -458,7 +458,7 @@ namespace W3
       foreach (Node candidate in aggregationCandidates)
       {
         Node tempCandidateSource = tempNodeMap[candidate];
-        foreach (Node candidateTarget in candidate.nX3k)
+        foreach (Node candidateTarget in candidate.Successors)
         {
           Node tempCandidateTarget = tempNodeMap[candidateTarget];
           if (tempCandidateTarget != null)

@@ -62,11 +62,11 @@ namespace W3
             {
                 if (obstacles[i].Data is zaldaNia.Layout.Graph.Node)
                 {
-                    directNodes.K3x((zaldaNia.Layout.Graph.Node)obstacles[i].Data);
+                    directNodes.Append((zaldaNia.Layout.Graph.Node)obstacles[i].Data);
                 }
             }
             // Wrapper obstacles can only be present when not every obstacle is a direct node.
-            if (obstacles.Count > directNodes.S3H())
+            if (obstacles.Count > directNodes.Size())
             {
                 for (int j = 0; j < obstacles.Count; ++j)
                 {

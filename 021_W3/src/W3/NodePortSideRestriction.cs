@@ -40,24 +40,24 @@ namespace W3 {
                 // A self loop shows up twice in node.Edges, once as outgoing and once as incoming.
                 // It is added only once so that its restriction is built a single time.
                 if (!edge.SelfLoop || !edges.X3S(edge)) {
-                    edges.K3x(edge);
+                    edges.Append(edge);
                 }
             }
 
             // port side restrictions per edge
-            DefaultingHashMap<Edge, PortSideRestriction> restrictions = new DefaultingHashMap<Edge, PortSideRestriction>(edges.S3H());
+            DefaultingHashMap<Edge, PortSideRestriction> restrictions = new DefaultingHashMap<Edge, PortSideRestriction>(edges.Size());
 
             ArrayList<SubcomponentInfo> candidates = new ArrayList<SubcomponentInfo>();
-            candidates.K3x(sourceCandidates);
+            candidates.Append(sourceCandidates);
             if (targetCandidates != null) {
-                candidates.K3x(targetCandidates);
+                candidates.Append(targetCandidates);
             }
             // This is a fixpoint loop. Each failed pass removes one candidate, so it runs at most
             // once per candidate plus one. If the list runs empty, the method returns with nothing
             // applied.
             bool valid = false;
             while (!valid) {
-                if (candidates.q3k()) {
+                if (candidates.IsEmpty()) {
                     // no candidate left to assign
                     return;
                 }
@@ -67,8 +67,8 @@ namespace W3 {
                 restrictions.Clear();
                 // The non-short-circuit '&' still stops the loop, because valid is checked before
                 // each iteration. The first edge that fails ends the pass.
-                for (int i = 0; i < edges.S3H() & valid; i++) {
-                    Edge edge = edges.G39(i);
+                for (int i = 0; i < edges.Size() & valid; i++) {
+                    Edge edge = edges.Get(i);
                     PortSideRestriction restriction = new PortSideRestriction();
                     if (!edge.SelfLoop) {
                         bool isSource = node == edge.Source;
@@ -96,9 +96,9 @@ namespace W3 {
 
             // If the while loop ran the candidates to empty, the method has already returned. This
             // check guards the apply phase only.
-            if (!candidates.q3k()) {
-                for (int i = 0; i < edges.S3H(); i++) {
-                    Edge edge = edges.G39(i);
+            if (!candidates.IsEmpty()) {
+                for (int i = 0; i < edges.Size(); i++) {
+                    Edge edge = edges.Get(i);
 
                     // An edge has an entry only if its restriction passed in the last, fully valid
                     // pass.
@@ -135,7 +135,7 @@ namespace W3 {
 
         // UpDown Orientation allows vertical ports
         private bool IsVerticalOrientation() {
-            LayoutOrientation layoutOrientation = context.d7hF.LayoutOrientation;
+            LayoutOrientation layoutOrientation = context.hierarchicalLayout.LayoutOrientation;
             return layoutOrientation == LayoutOrientation.TopToBottom || layoutOrientation == LayoutOrientation.BottomToTop;
         }
 
@@ -188,14 +188,14 @@ namespace W3 {
 
         private bool AssignSelfLoopCandidates(Edge edge, ArrayList<SubcomponentInfo> candidates, PortSideRestriction restriction, IMapper<Node, int?> layering) {
             if (!restriction.HasAny(false)) {
-                for (int i = 0; i < candidates.S3H(); i++) {
-                    SubcomponentInfo candidate = candidates.G39(i);
+                for (int i = 0; i < candidates.Size(); i++) {
+                    SubcomponentInfo candidate = candidates.Get(i);
                     // No in side is left for the self loop. If some candidate's side is near a
                     // remaining out side and could serve as an in side, it is dropped and handed
                     // to the context. Returning false then restarts the outer loop with one fewer
                     // candidate.
                     if (restriction.HasSideNear(candidate.GetExternalPorts(), true) && IsSideAllowed(edge, candidate.GetExternalPorts(), false, layering)) {
-                        candidates.d3O(i);
+                        candidates.TakeAt(i);
                         context.U7hH(graph, candidate);
                         return false;
                     }
@@ -207,9 +207,9 @@ namespace W3 {
         private bool AssignCandidates(Edge edge, ArrayList<SubcomponentInfo> candidates, PortSideRestriction restriction, bool atSource) {
             // The candidate of the edge's other end node is left alone, so it never restricts this
             // end. Self loops have no opposite end, so every candidate applies to them.
-            SubcomponentInfo oppositeCandidate = edge.SelfLoop ? null : context.q7hu(atSource ? edge.Target : edge.Source);
-            for (int i = 0; i < candidates.S3H(); i++) {
-                SubcomponentInfo candidate = candidates.G39(i);
+            SubcomponentInfo oppositeCandidate = edge.SelfLoop ? null : context.GetSubcomponent(atSource ? edge.Target : edge.Source);
+            for (int i = 0; i < candidates.Size(); i++) {
+                SubcomponentInfo candidate = candidates.Get(i);
                 if (candidate != oppositeCandidate) {
                     // Each other candidate takes its side from this end. When that leaves no side,
                     // the candidate that emptied it is removed from the list and passed to the
@@ -218,7 +218,7 @@ namespace W3 {
                     restriction.Remove(candidate.GetExternalPorts(), atSource);
                     if (!restriction.HasAny(atSource)) {
                         context.U7hH(graph, candidate);
-                        candidates.d3O(i);
+                        candidates.TakeAt(i);
                         return false;
                     }
                 }

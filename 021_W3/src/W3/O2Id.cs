@@ -901,7 +901,7 @@ namespace W3
 			{
 				return true;
 			}
-			if (S2Za() != null && S2Za().e2ti() != null && !CollectionUtil.IsNullOrEmpty<OrthogonalChainHandler.ChainInfo>(S2Za().e2ti()))
+			if (S2Za() != null && S2Za().GetChains() != null && !CollectionUtil.IsNullOrEmpty<OrthogonalChainHandler.ChainInfo>(S2Za().GetChains()))
 			{
 				return true;
 			}
@@ -993,7 +993,7 @@ namespace W3
 		{
 			// Both chains must be simple, the second must start at most one angle step after the
 			// first, their last directions must match, and neither end may be excluded.
-			return first.IsSimple() && second.IsSimple() && representation.GetAngle(second.GetStartEdge())<=1 && second.GetLastDirection().N2qb(first.GetLastDirection()) && !excludedNodes.Contains(first.EndNode) && !excludedNodes.Contains(second.EndNode);
+			return first.IsSimple() && second.IsSimple() && representation.GetAngle(second.GetStartEdge())<=1 && second.GetLastDirection().IsSameAs(first.GetLastDirection()) && !excludedNodes.Contains(first.EndNode) && !excludedNodes.Contains(second.EndNode);
 		}
 		
 		private static Edge CreateConnectingEdge(Chain first, Chain second, OrthogonalRepresentation representation)
@@ -1005,19 +1005,19 @@ namespace W3
 			PlanarizationInfo embedding=(PlanarizationInfo) representation.GetPlanarInformation();
 			embedding.SplitFace(embedding.GetFace(second.GetStartEdge()), edge);
 			OrthogonalDirection direction=second.GetLastDirection();
-			if (OrthogonalDirection.Up.N2qb(direction))
+			if (OrthogonalDirection.Up.IsSameAs(direction))
 			{
 				representation.SetShape(edge, "<");
 			}
-			else if (OrthogonalDirection.Down.N2qb(direction))
+			else if (OrthogonalDirection.Down.IsSameAs(direction))
 			{
 				representation.SetShape(edge, ">");
 			}
-			else if (OrthogonalDirection.Right.N2qb(direction))
+			else if (OrthogonalDirection.Right.IsSameAs(direction))
 			{
 				representation.SetShape(edge, "^");
 			}
-			else if (OrthogonalDirection.Left.N2qb(direction))
+			else if (OrthogonalDirection.Left.IsSameAs(direction))
 			{
 				representation.SetShape(edge, "_");
 			}
@@ -1133,7 +1133,7 @@ namespace W3
 			// value starts a new side. More than four corners would overrun the four-element
 			// array.
 			Edge firstEdge=GetFirstCornerEdge(node, representation);
-			ICursor<Edge> cursor=node.QXE6(firstEdge);
+			ICursor<Edge> cursor=node.GetOutEdgeCursor(firstEdge);
 			for (int i=0;i < node.OutDegree;i++)
 			{
 				Edge edge=cursor.Current;
@@ -1181,7 +1181,7 @@ namespace W3
 					if ((object) outEdge != (object) edge && representation.IsCrossing(target))
 					{
 						OrthogonalDirection direction=representation.GetFirstDirection(outEdge);
-						bool horizontal=OrthogonalDirection.Up.N2qb(direction) || OrthogonalDirection.Down.N2qb(direction);
+						bool horizontal=OrthogonalDirection.Up.IsSameAs(direction) || OrthogonalDirection.Down.IsSameAs(direction);
 						// Half the width or height of each other adjacent marked node is added,
 						// depending on whether that edge runs horizontally. This value feeds the
 						// minimum segment length above.
@@ -1197,7 +1197,7 @@ namespace W3
 					if ((object) inEdge != (object) edge && representation.IsCrossing(source))
 					{
 						OrthogonalDirection direction=representation.GetFirstDirection(inEdge);
-						bool horizontal=OrthogonalDirection.Up.N2qb(direction) || OrthogonalDirection.Down.N2qb(direction);
+						bool horizontal=OrthogonalDirection.Up.IsSameAs(direction) || OrthogonalDirection.Down.IsSameAs(direction);
 						length=(int) (length+(horizontal?source.Layout.Width*0.5:source.Layout.Height*0.5));
 					}
 				}
@@ -1231,7 +1231,7 @@ namespace W3
 				while (representation.IsBend(current.Target))
 				{
 					Edge reverse=representation.GetReverseEdge(current);
-					current=((object) current.Target.aX3P == (object) reverse)?current.Target.lX39:current.Target.aX3P;
+					current=((object) current.Target.FirstOutEdge == (object) reverse)?current.Target.LastOutEdge:current.Target.FirstOutEdge;
 					shape=GetShape()+representation.GetShape(current);
 				}
 				EndNode=current.Target;

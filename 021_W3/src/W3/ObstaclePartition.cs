@@ -154,7 +154,7 @@ namespace W3
             foreach (RoutingObstacle obstacle in obstacles)
             {
                 ArrayList<PartitionCell> cells = new ArrayList<PartitionCell>();
-                cells.K3x(rootCell);
+                cells.Append(rootCell);
                 pendingCells[obstacle] = cells;
             }
             FireCellCreated(rootCell);
@@ -269,7 +269,7 @@ namespace W3
             }
             else
             {
-                secondData.PendingNeighbors.K3x(firstCell);
+                secondData.PendingNeighbors.Append(firstCell);
             }
             if (secondData.IsFinal)
             {
@@ -277,7 +277,7 @@ namespace W3
             }
             else
             {
-                firstData.PendingNeighbors.K3x(secondCell);
+                firstData.PendingNeighbors.Append(secondCell);
             }
             // Neighbours hold a non-final cell in their pending lists. The parent is removed from
             // them because its children were already linked in CreateChildCell.
@@ -285,13 +285,13 @@ namespace W3
             {
                 PartitionCell neighbor = data.FinalNeighbors[i];
                 CellData neighborData = GetData(neighbor);
-                neighborData.PendingNeighbors.z3r(cell);
+                neighborData.PendingNeighbors.RemoveItem(cell);
             }
-            for (int j = 0; j < data.PendingNeighbors.S3H(); j++)
+            for (int j = 0; j < data.PendingNeighbors.Size(); j++)
             {
-                PartitionCell neighbor = data.PendingNeighbors.G39(j);
+                PartitionCell neighbor = data.PendingNeighbors.Get(j);
                 CellData neighborData = GetData(neighbor);
-                neighborData.PendingNeighbors.z3r(cell);
+                neighborData.PendingNeighbors.RemoveItem(cell);
             }
             // The parent no longer represents any obstacle's pending area. Its children took its
             // place during CreateChildCell.
@@ -299,7 +299,7 @@ namespace W3
             {
                 RoutingObstacle obstacle = obstaclesByX[k];
                 ArrayList<PartitionCell> cells = pendingCells[obstacle];
-                cells.z3r(cell);
+                cells.RemoveItem(cell);
             }
             // Release nulls the lists read by the loops above and by CreateChildCell, so it must
             // stay after them.
@@ -494,7 +494,7 @@ namespace W3
                 {
                     RoutingObstacle obstacle = obstaclesByX[i];
                     ArrayList<PartitionCell> cells = pendingCells[obstacle];
-                    cells.K3x(cell);
+                    cells.Append(cell);
                 }
             }
             else
@@ -514,9 +514,9 @@ namespace W3
             {
                 ConnectIfNeighbors(cell, parentData.FinalNeighbors[k], data);
             }
-            for (int l = 0; l < parentData.PendingNeighbors.S3H(); l++)
+            for (int l = 0; l < parentData.PendingNeighbors.Size(); l++)
             {
-                ConnectIfNeighbors(cell, parentData.PendingNeighbors.G39(l), data);
+                ConnectIfNeighbors(cell, parentData.PendingNeighbors.Get(l), data);
             }
             FireCellCreated(cell);
             return cell;
@@ -559,14 +559,14 @@ namespace W3
                 }
                 else
                 {
-                    neighborData.PendingNeighbors.K3x(cell);
+                    neighborData.PendingNeighbors.Append(cell);
                 }
                 if (neighborData.IsFinal)
                 {
                     cellData.FinalNeighbors.Add(neighbor);
                     return;
                 }
-                cellData.PendingNeighbors.K3x(neighbor);
+                cellData.PendingNeighbors.Append(neighbor);
             }
         }
 
@@ -578,11 +578,11 @@ namespace W3
         public IList<PartitionCell> GetNeighbors(PartitionCell cell)
         {
             CellData data = GetData(cell);
-            while (data.PendingNeighbors.S3H() > 0)
+            while (data.PendingNeighbors.Size() > 0)
             {
-                for (int i = 0; i < data.PendingNeighbors.S3H(); i++)
+                for (int i = 0; i < data.PendingNeighbors.Size(); i++)
                 {
-                    PartitionCell neighbor = data.PendingNeighbors.G39(i);
+                    PartitionCell neighbor = data.PendingNeighbors.Get(i);
                     Subdivide(neighbor);
                 }
             }
@@ -601,12 +601,12 @@ namespace W3
         public IList<PartitionCell> GetCoveredCells(RoutingObstacle obstacle)
         {
             ArrayList<PartitionCell> cells = GetPendingCells(obstacle);
-            while (!cells.q3k())
+            while (!cells.IsEmpty())
             {
-                Object[] array = new Object[cells.S3H()];
+                Object[] array = new Object[cells.Size()];
                 for (int i = 0; i < array.Length; i++)
                 {
-                    array[i] = cells.G39(i);
+                    array[i] = cells.Get(i);
                 }
                 for (int j = 0; j < array.Length; j++)
                 {
@@ -665,7 +665,7 @@ namespace W3
                                 list.Add(cell);
                             }
                         }
-                        foreach (Node node in cell.partitionEntry.Node.nX3k)
+                        foreach (Node node in cell.partitionEntry.Node.Successors)
                         {
                             PartitionCell child = nodeToCell[node];
                             queue.Add(child);
@@ -708,7 +708,7 @@ namespace W3
             IList<PartitionCell> queue = new YList<PartitionCell> {rootCell};
             while (!CollectionUtil.IsNullOrEmpty(queue))
             {
-                PartitionCell cell = CollectionUtil.A7Q(queue, 0);
+                PartitionCell cell = CollectionUtil.TakeAt(queue, 0);
                 if (RectangleOps.Overlaps(cell.Bounds, shrunkBounds))
                 {
                     CellData data = GetData(cell);
@@ -728,23 +728,23 @@ namespace W3
                             {
                                 RoutingObstacle cellObstacle = data.ObstaclesByX[i];
                                 GetFinalCoveredCells(cellObstacle).Remove(cell);
-                                GetPendingCells(cellObstacle).K3x(cell);
+                                GetPendingCells(cellObstacle).Append(cell);
                             }
                             data.InsertObstacle(obstacle);
-                            pending.K3x(cell);
+                            pending.Append(cell);
                             for (int j = 0; j < data.FinalNeighbors.Count; j++)
                             {
                                 PartitionCell neighbor = data.FinalNeighbors[j];
                                 CellData neighborData = GetData(neighbor);
                                 neighborData.FinalNeighbors.Remove(cell);
-                                neighborData.PendingNeighbors.K3x(cell);
+                                neighborData.PendingNeighbors.Append(cell);
                             }
-                            for (int k = 0; k < data.PendingNeighbors.S3H(); k++)
+                            for (int k = 0; k < data.PendingNeighbors.Size(); k++)
                             {
-                                PartitionCell neighbor = data.PendingNeighbors.G39(k);
+                                PartitionCell neighbor = data.PendingNeighbors.Get(k);
                                 CellData neighborData = GetData(neighbor);
                                 neighborData.FinalNeighbors.Remove(cell);
-                                neighborData.PendingNeighbors.K3x(cell);
+                                neighborData.PendingNeighbors.Append(cell);
                             }
                             data.IsFinal = false;
                             FireCellUnlocked(cell);
@@ -752,7 +752,7 @@ namespace W3
                     }
                     else if (data.IsSubdivided)
                     {
-                        foreach (Node node in cell.partitionEntry.Node.nX3k)
+                        foreach (Node node in cell.partitionEntry.Node.Successors)
                         {
                             PartitionCell child = nodeToCell[node];
                             queue.Add(child);
@@ -761,7 +761,7 @@ namespace W3
                     else
                     {
                         data.InsertObstacle(obstacle);
-                        pending.K3x(cell);
+                        pending.Append(cell);
                     }
                 }
             }
@@ -900,7 +900,7 @@ namespace W3
                     }
                     else
                     {
-                        data.PendingNeighbors.K3x(borderCell);
+                        data.PendingNeighbors.Append(borderCell);
                     }
                 }
             }
@@ -966,11 +966,11 @@ namespace W3
                 {
                     if (data.IsFinal)
                     {
-                        cells.K3x(cell);
+                        cells.Append(cell);
                     }
                     else if (data.IsSubdivided)
                     {
-                        foreach (Node node in cell.partitionEntry.Node.nX3k)
+                        foreach (Node node in cell.partitionEntry.Node.Successors)
                         {
                             PartitionCell child = nodeToCell[node];
                             queue.Add(child);
@@ -1006,7 +1006,7 @@ namespace W3
             {
                 Subdivide(cell);
             }
-            foreach (Node node in cell.partitionEntry.Node.nX3k)
+            foreach (Node node in cell.partitionEntry.Node.Successors)
             {
                 PartitionCell child = nodeToCell[node];
                 CollectCells(child, result, subdivide);
@@ -1077,15 +1077,15 @@ namespace W3
                     insideBorder = false;
                 }
                 CellData data = GetData(cell);
-                if (!data.PendingNeighbors.q3k())
+                if (!data.PendingNeighbors.IsEmpty())
                 {
                     neighborsConsistent = false;
                 }
-                List<PartitionCell> neighbors = new List<PartitionCell>(data.FinalNeighbors.Count + data.PendingNeighbors.S3H());
+                List<PartitionCell> neighbors = new List<PartitionCell>(data.FinalNeighbors.Count + data.PendingNeighbors.Size());
                 CollectionOps.AddAll(neighbors, data.FinalNeighbors);
-                for (int i = 0; i < data.PendingNeighbors.S3H(); i++)
+                for (int i = 0; i < data.PendingNeighbors.Size(); i++)
                 {
-                    neighbors.Add(data.PendingNeighbors.G39(i));
+                    neighbors.Add(data.PendingNeighbors.Get(i));
                 }
                 foreach (PartitionCell neighbor in neighbors)
                 {

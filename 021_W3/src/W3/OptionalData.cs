@@ -121,7 +121,7 @@ namespace W3
 
       internal bool IsEmpty()
       {
-        return keys.q3k();
+        return keys.IsEmpty();
       }
 
       internal OrderData([NotNull] OptionalData owner)
@@ -138,7 +138,7 @@ namespace W3
         // The dictionary entry is overwritten, but the key is appended again, so a repeated key is
         // visited twice in CreateMapper. Both visits write the same value.
         nodesByKey[key] = nodes;
-        keys.K3x(key);
+        keys.Append(key);
       }
 
       [NotNull]
@@ -147,9 +147,9 @@ namespace W3
         // These calls are paired around the loop that reads the owner's orientation.
         owner.bX1K();
         var mapper = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, Containment>();
-        for (var i = 0; i < keys.S3H(); i++)
+        for (var i = 0; i < keys.Size(); i++)
         {
-          var key = keys.G39(i);
+          var key = keys.Get(i);
           var nodes = nodesByKey[key];
 
           var value = key;
@@ -219,7 +219,7 @@ namespace W3
         for (var i = 0; i < entries.Count; i++)
         {
           var entry = entries[i];
-          result.K3x(new MinDistanceNodePair(entry.First, entry.Second, entry.Distance));
+          result.Append(new MinDistanceNodePair(entry.First, entry.Second, entry.Distance));
         }
         return result;
       }

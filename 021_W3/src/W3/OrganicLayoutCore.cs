@@ -215,9 +215,9 @@ namespace W3
 		/// <summary>
 		/// The stored placement applies only while WgOl holds. Otherwise vg5S is reported.
 		/// </summary>
-		public InitialPlacement hgyK() => sgND.IsFullLayout ? initialPlacement : InitialPlacement.vg5S;
+		public InitialPlacement GetInitialPlacement() => sgND.IsFullLayout ? initialPlacement : InitialPlacement.vg5S;
 
-		public void wgyb(InitialPlacement a) => initialPlacement = a;
+		public void SetInitialPlacement(InitialPlacement a) => initialPlacement = a;
 
 		/// <summary>
 		/// Determines the time limit for the main stage of this algorithm in milliseconds.
@@ -829,7 +829,7 @@ namespace W3
 			// shuffles and jitter.
 			vgN7 = cgyw() ? new RandomSource(666) : new RandomSource();
 			double initialHeat;
-			if (hgyK() == InitialPlacement.vg5S)
+			if (GetInitialPlacement() == InitialPlacement.vg5S)
 			{
 				// Example: the default factor 0.65 with length 80 gives 52, or 39 in the vg5S
 				// placement. The result is clamped to [0.1, maxHeat].
@@ -953,7 +953,7 @@ namespace W3
 					case ScopeMode.Neighborhood:
 						if (IsMovable(node))
 						{
-							info = new OrganicNodeInfo(node, initialHeat, true, preferredEdgeLength, nodeCount, vgN7, hgyK());
+							info = new OrganicNodeInfo(node, initialHeat, true, preferredEdgeLength, nodeCount, vgN7, GetInitialPlacement());
 							if (!represented)
 							{
 								movableInfos[--movableCount] = info;
@@ -967,7 +967,7 @@ namespace W3
 						}
 						else
 						{
-							info = new OrganicNodeInfo(node, 0, false, preferredEdgeLength, nodeCount, vgN7, hgyK());
+							info = new OrganicNodeInfo(node, 0, false, preferredEdgeLength, nodeCount, vgN7, GetInitialPlacement());
 							info.NydQ = sgND.GetNodeOrder(node);
 							if (sgND.IsInNeighborhood(node) && sgND.IsLaidOut(node) && !represented)
 							{
@@ -982,7 +982,7 @@ namespace W3
 					case ScopeMode.Partial:
 						if (IsMovable(node))
 						{
-							info = new OrganicNodeInfo(node, initialHeat, true, preferredEdgeLength, nodeCount, vgN7, hgyK());
+							info = new OrganicNodeInfo(node, initialHeat, true, preferredEdgeLength, nodeCount, vgN7, GetInitialPlacement());
 							if (!represented)
 							{
 								movableInfos[--movableCount] = info;
@@ -994,12 +994,12 @@ namespace W3
 						}
 						else
 						{
-							info = new OrganicNodeInfo(node, 0, false, preferredEdgeLength, nodeCount, vgN7, hgyK());
+							info = new OrganicNodeInfo(node, 0, false, preferredEdgeLength, nodeCount, vgN7, GetInitialPlacement());
 						}
 
 						break;
 					default:
-						info = new OrganicNodeInfo(node, initialHeat, true, preferredEdgeLength, nodeCount, vgN7, hgyK());
+						info = new OrganicNodeInfo(node, initialHeat, true, preferredEdgeLength, nodeCount, vgN7, GetInitialPlacement());
 						if (!represented)
 						{
 							movableInfos[--movableCount] = info;
@@ -1068,7 +1068,7 @@ namespace W3
 				useEdgeLengths = false;
 			}
 
-			// The neighbor interpolation runs only when WgOl is false; hgyK then reports vg5S as
+			// The neighbor interpolation runs only when WgOl is false; GetInitialPlacement then reports vg5S as
 			// the placement.
 			if (!sgND.IsFullLayout)
 			{
@@ -1131,7 +1131,7 @@ namespace W3
 			{
 				if (IsMovable(cur))
 				{
-					foreach (Node neighbour in cur.FX3f)
+					foreach (Node neighbour in cur.Neighbors)
 					{
 						if (IsMovable(neighbour) && nodeMap[neighbour] == null)
 						{
@@ -1151,7 +1151,7 @@ namespace W3
 				int numNeighbors = 0;
 				int dx = 0;
 				int dy = 0;
-				foreach (Node neighbor in curNode.FX3f)
+				foreach (Node neighbor in curNode.Neighbors)
 				{
 					if (nodeMap[neighbor] == null && IsMovable(neighbor))
 					{
@@ -1191,7 +1191,7 @@ namespace W3
 			{
 				if (nodeInfos[cur.Index].eydn.dgLx && IsMovable(cur))
 				{
-					foreach (Node neighbour in cur.FX3f)
+					foreach (Node neighbour in cur.Neighbors)
 					{
 						if (nodeInfos[neighbour.Index].eydn.dgLx && IsMovable(neighbour) && nodeMap[neighbour] == null)
 						{
@@ -1209,7 +1209,7 @@ namespace W3
 				int numNeighbors = 0;
 				int dx = 0;
 				int dy = 0;
-				foreach (Node neighbor in curNode.FX3f)
+				foreach (Node neighbor in curNode.Neighbors)
 				{
 					OrganicNodeInfo linfo = nodeInfos[neighbor.Index];
 					if (nodeMap[neighbor] == null && IsMovable(neighbor) && linfo.eydn.dgLx)
@@ -1254,7 +1254,7 @@ namespace W3
 		/* computes attraction of adjacent nodes based on the preferred lengths of incoming and outgoing edges. */
 		private void AddEdgeLengthAttraction(OrganicNodeInfo linfo, Vector3D ret, bool[] closeNodes)
 		{
-			int tmpidx = linfo.mydY.iX30();
+			int tmpidx = linfo.mydY.GetRawIndex();
 
 			double x = 0;
 			double y = 0;
@@ -1278,8 +1278,8 @@ namespace W3
 				{
 					Edge edge = spec.Info;
 
-					OrganicNodeInfo specInfo = nodeInfos[edge.Source.iX30()];
-					int adjidx = edge.Target.iX30();
+					OrganicNodeInfo specInfo = nodeInfos[edge.Source.GetRawIndex()];
+					int adjidx = edge.Target.GetRawIndex();
 					OrganicNodeInfo adjInfo = nodeInfos[adjidx];
 					closeNodes[adjidx] = true;
 					double xd, yd, zd;
@@ -1323,9 +1323,9 @@ namespace W3
 				{
 					Edge edge = spec.Info;
 
-					OrganicNodeInfo specInfo = nodeInfos[edge.Target.iX30()];
+					OrganicNodeInfo specInfo = nodeInfos[edge.Target.GetRawIndex()];
 
-					int adjidx = edge.Source.iX30();
+					int adjidx = edge.Source.GetRawIndex();
 					OrganicNodeInfo adjInfo = nodeInfos[adjidx];
 					closeNodes[adjidx] = true;
 					double xd, yd, zd;
@@ -1366,9 +1366,9 @@ namespace W3
 				}
 			}
 
-			for (Edge edge = linfo.mydY.YX3r; edge != null; edge = edge.NextLinked)
+			for (Edge edge = linfo.mydY.FirstInEdge; edge != null; edge = edge.NextLinked)
 			{
-				int adjidx = edge.Source.iX30();
+				int adjidx = edge.Source.GetRawIndex();
 				OrganicNodeInfo adjInfo = nodeInfos[adjidx];
 				closeNodes[adjidx] = true;
 
@@ -1532,9 +1532,9 @@ namespace W3
 				z += (zd * fact);
 			}
 
-			for (Edge edge = linfo.mydY.aX3P; edge != null; edge = edge.Next)
+			for (Edge edge = linfo.mydY.FirstOutEdge; edge != null; edge = edge.Next)
 			{
-				int adjidx = edge.Target.iX30();
+				int adjidx = edge.Target.GetRawIndex();
 				OrganicNodeInfo adjInfo = nodeInfos[adjidx];
 				closeNodes[adjidx] = true;
 
@@ -1716,7 +1716,7 @@ namespace W3
 			{
 				for (int i = 0; i < parInfo.bydJ.Count; i++)
 				{
-					int nindex = parInfo.bydJ[i].iX30();
+					int nindex = parInfo.bydJ[i].GetRawIndex();
 					OrganicNodeInfo info = nodeInfos[nindex];
 
 					pos2.Vyd7 = info.AydM + parInfo.AydM;
@@ -1851,7 +1851,7 @@ namespace W3
 			double x = 0;
 			double y = 0;
 			double z = 0;
-			int mindex = linfo.mydY.iX30();
+			int mindex = linfo.mydY.GetRawIndex();
 			closeNodes[mindex] = true;
 			double bendMovementConstraint;
 			if (linfo.rydi == hgxz.xg8W)
@@ -1872,8 +1872,8 @@ namespace W3
 				{
 					Edge edge = spec.Info;
 
-					OrganicNodeInfo specInfo = nodeInfos[edge.Source.iX30()];
-					int adjidx = edge.Target.iX30();
+					OrganicNodeInfo specInfo = nodeInfos[edge.Source.GetRawIndex()];
+					int adjidx = edge.Target.GetRawIndex();
 					OrganicNodeInfo adjInfo = nodeInfos[adjidx];
 					closeNodes[adjidx] = true;
 					double xd, yd, zd;
@@ -1917,9 +1917,9 @@ namespace W3
 				{
 					Edge edge = spec.Info;
 
-					OrganicNodeInfo specInfo = nodeInfos[edge.Target.iX30()];
+					OrganicNodeInfo specInfo = nodeInfos[edge.Target.GetRawIndex()];
 
-					int adjidx = edge.Source.iX30();
+					int adjidx = edge.Source.GetRawIndex();
 					OrganicNodeInfo adjInfo = nodeInfos[adjidx];
 					closeNodes[adjidx] = true;
 					double xd, yd, zd;
@@ -1960,10 +1960,10 @@ namespace W3
 				}
 			}
 
-			for (Edge edge = linfo.mydY.YX3r; edge != null; edge = edge.NextLinked)
+			for (Edge edge = linfo.mydY.FirstInEdge; edge != null; edge = edge.NextLinked)
 			{
 				int edgeindex = edge.Index;
-				int adjidx = edge.Source.iX30();
+				int adjidx = edge.Source.GetRawIndex();
 				OrganicNodeInfo adjInfo = nodeInfos[adjidx];
 				double xd, yd, zd;
 				OrganicNodeInfo par = adjInfo.FydD;
@@ -2104,10 +2104,10 @@ namespace W3
 				z += zd * fact;
 			}
 
-			for (Edge edge = linfo.mydY.aX3P; edge != null; edge = edge.Next)
+			for (Edge edge = linfo.mydY.FirstOutEdge; edge != null; edge = edge.Next)
 			{
 				int edgeindex = edge.Index;
-				int adjidx = edge.Target.iX30();
+				int adjidx = edge.Target.GetRawIndex();
 				OrganicNodeInfo adjInfo = nodeInfos[adjidx];
 				double xd, yd, zd;
 				OrganicNodeInfo par = adjInfo.FydD;
@@ -2283,7 +2283,7 @@ namespace W3
 			{
 				for (int i = 0; i < hilfe.bydJ.Count; i++)
 				{
-					int nindex = hilfe.bydJ[i].iX30();
+					int nindex = hilfe.bydJ[i].GetRawIndex();
 					OrganicNodeInfo info = nodeInfos[nindex];
 					pos2.Vyd7 = info.AydM + hilfe.AydM;
 					pos2.KydX = info.bydx + hilfe.bydx;
@@ -2824,7 +2824,7 @@ namespace W3
 				double newMax = preferredEdgeLength + 1;
 				for (int i = 0; i < children.Count; i++)
 				{
-					OrganicNodeInfo tinfo = nodeInfos[children[i].iX30()];
+					OrganicNodeInfo tinfo = nodeInfos[children[i].GetRawIndex()];
 					double diffX = info.AydM - tinfo.AydM;
 					double diffY = info.bydx - tinfo.bydx;
 					double diffZ = info.Oyd8 - tinfo.Oyd8;
@@ -3147,7 +3147,7 @@ namespace W3
 				// Each job draws its seed from the shared randomizer when it is created on the
 				// calling thread. A parallel run therefore repeats exactly when the main
 				// randomizer is seeded.
-				seed = this.algorithm.vgN7.gE0();
+				seed = this.algorithm.vgN7.NextInt();
 			}
 
 			/* recycle the job with a new node */

@@ -92,21 +92,21 @@ namespace W3 {
         /// no info or its speed is below 1.0.
         /// </summary>
         internal void IgvV() {
-            nodeCount = YgUY().Nodes.Count;
+            nodeCount = GetLayoutGraph().Nodes.Count;
             lowEnergyNodeCount = 0;
             totalCharge = 0.0;
             squaredChargeSum = 0.0;
 
-            foreach (Node node in YgUY().Nodes) {
+            foreach (Node node in GetLayoutGraph().Nodes) {
                 OrganicNodeInfo info = nodeData[node];
 
-                if (info == null || info.SyEx() < 1.0) {
+                if (info == null || info.GetSpeed() < 1.0) {
                     lowEnergyNodeCount++;
                 }
 
                 // A node without info counts with the default charge 0.9, so the totals stay
                 // consistent with freshly created infos.
-                double charge = (info == null) ? 0.9 : info.WyEY();
+                double charge = (info == null) ? 0.9 : info.GetCharge();
                 totalCharge += charge;
                 squaredChargeSum += charge * charge;
             }
@@ -124,28 +124,28 @@ namespace W3 {
         public double Mgv4() {
             // Uses the live node count of the graph rather than the cached nodeCount, so the two
             // may differ until IgvV runs.
-            return MathUtil.StandardDeviation(YgUY().Nodes.Count, totalCharge, squaredChargeSum);
+            return MathUtil.StandardDeviation(GetLayoutGraph().Nodes.Count, totalCharge, squaredChargeSum);
         }
 
         ///<summary>
         ///	Returns a statistic of the node x-coordinates.
         ///	</summary>
         public double WgUd() {
-            return MathUtil.StandardDeviation(YgUY().Nodes.Count, coordinateSums.OgKH(), squaredCoordinateSums.OgKH());
+            return MathUtil.StandardDeviation(GetLayoutGraph().Nodes.Count, coordinateSums.OgKH(), squaredCoordinateSums.OgKH());
         }
 
         ///<summary>
         ///	Returns a statistic of the node y-coordinates.
         ///	</summary>
         public double fgU2() {
-            return MathUtil.StandardDeviation(YgUY().Nodes.Count, coordinateSums.EgKa(), squaredCoordinateSums.EgKa());
+            return MathUtil.StandardDeviation(GetLayoutGraph().Nodes.Count, coordinateSums.EgKa(), squaredCoordinateSums.EgKa());
         }
 
         ///<summary>
         ///	Returns a statistic of the node z-coordinates.
         ///	</summary>
         public double lgU7() {
-            return MathUtil.StandardDeviation(YgUY().Nodes.Count, coordinateSums.BgKt(), squaredCoordinateSums.BgKt());
+            return MathUtil.StandardDeviation(GetLayoutGraph().Nodes.Count, coordinateSums.BgKt(), squaredCoordinateSums.BgKt());
         }
 
         /// <summary>
@@ -216,10 +216,10 @@ namespace W3 {
         /// node infos must exist before edge infos look them up.
         /// </summary>
         private void Initialize() {
-            nodeCount = YgUY().Nodes.Count;
+            nodeCount = GetLayoutGraph().Nodes.Count;
             lowEnergyNodeCount = nodeCount;
-            CreateNodeData(YgUY());
-            CreateEdgeData(YgUY());
+            CreateNodeData(GetLayoutGraph());
+            CreateEdgeData(GetLayoutGraph());
         }
 
         /// <summary>
@@ -228,18 +228,18 @@ namespace W3 {
         /// the info's size.
         /// </summary>
         public void BgvI() {
-            IMapper<Node, double> zCoordinates = YgUY().Context.GetItemData<double>(OrganicLayout.ZCoordinateResultDataKey);
+            IMapper<Node, double> zCoordinates = GetLayoutGraph().Context.GetItemData<double>(OrganicLayout.ZCoordinateResultDataKey);
 
-            foreach (Node node in YgUY().Nodes) {
+            foreach (Node node in GetLayoutGraph().Nodes) {
                 OrganicNodeInfo info = Egvf(node);
                 NodeLayout layout = node.Layout;
-                layout.SetLocation(info.eyE7() - (layout.Width / 2.0), info.EyE5() - (layout.Height / 2.0));
+                layout.SetLocation(info.GetCenterX() - (layout.Width / 2.0), info.GetCenterY() - (layout.Height / 2.0));
                 layout.SetSize(info.Width, info.Height);
 
                 // A z-coordinate is stored only when a z-coordinate mapper has been registered in
                 // the graph context.
                 if (zCoordinates != null) {
-                    zCoordinates[node] = info.syEN();
+                    zCoordinates[node] = info.GetCenterZ();
                 }
             }
         }
@@ -250,7 +250,7 @@ namespace W3 {
         ///<returns>
         ///	the layout graph.
         ///	</returns>
-        public LayoutGraph YgUY() {
+        public LayoutGraph GetLayoutGraph() {
             return layoutGraph;
         }
 
@@ -284,7 +284,7 @@ namespace W3 {
         /// disposed against the same graph it was created for.
         /// </summary>
         public void Ggvs(LayoutGraph lg) {
-            if (!ReferenceEquals(lg, YgUY())) {
+            if (!ReferenceEquals(lg, GetLayoutGraph())) {
                 throw new InvalidOperationException();
             }
 
@@ -367,8 +367,8 @@ namespace W3 {
             ///<returns>
             ///	Whether or not this node has a parent.
             ///	</returns>
-            public bool MyAa() {
-                return iyAk() != null;
+            public bool HasParent() {
+                return GetParent() != null;
             }
 
             ///<summary>
@@ -377,7 +377,7 @@ namespace W3 {
             ///<returns>
             ///	True if this node is a group node.
             ///	</returns>
-            public bool MyAc() {
+            public bool IsGroupNode() {
                 // True when the group bit is set, whether or not the node is folded. Like the
                 // folded check, the whole-state markers 4 and 5 do not count.
                 return state == 2 || state == 3;
@@ -386,7 +386,7 @@ namespace W3 {
             ///<summary>
             ///	Sets whether or not this node represents a group node.
             ///	</summary>
-            public void iyAt(bool isGroup) {
+            public void SetGroupNode(bool isGroup) {
                 if (isGroup) {
                     state |= 2;
                 } else {
@@ -400,7 +400,7 @@ namespace W3 {
             ///<returns>
             ///	The parent of this node or <code>null</code> if there is no parent defined.
             ///	</returns>
-            public OrganicLayoutState.OrganicNodeInfo iyAk() {
+            public OrganicLayoutState.OrganicNodeInfo GetParent() {
                 return parent;
             }
 
@@ -408,7 +408,7 @@ namespace W3 {
             ///	Sets the parent node. Passing <code>null</code> causes this node to be at the "top level". 
             ///	This node is not set as a child of the specified parent node implicitly.
             ///	</summary>
-            public void WyAh(OrganicLayoutState.OrganicNodeInfo newParent) {
+            public void SetParent(OrganicLayoutState.OrganicNodeInfo newParent) {
                 parent = newParent;
             }
 
@@ -418,7 +418,7 @@ namespace W3 {
             ///<returns>
             ///	True if this node is folded.
             ///	</returns>
-            public bool PyAp() {
+            public bool IsFolded() {
                 // Compares the whole value rather than masking bit 1, so state 5 is not reported
                 // as folded even though bit 1 is set.
                 return state == 1 || state == 3;
@@ -427,7 +427,7 @@ namespace W3 {
             ///<summary>
             ///	Sets whether or not this node is currently folded.
             ///	</summary>
-            public void YyAF(bool folded) {
+            public void SetFolded(bool folded) {
                 if (folded) {
                     state |= 1;
                 } else {
@@ -460,7 +460,7 @@ namespace W3 {
             /// sums consistent.
             /// </summary>
             public void wyAi() {
-                NodeLayout layout = yyEe().Layout;
+                NodeLayout layout = GetNode().Layout;
                 wyAS(layout.Width, layout.Height);
                 wyAU(layout.X + layout.Width / 2.0, layout.Y + layout.Height / 2.0, 0.0);
             }
@@ -525,14 +525,14 @@ namespace W3 {
             ///<summary>
             ///	Sets the center coordinates of this node.
             ///	</summary>
-            public void ayAB(rgKi position) {
+            public void SetCenter(rgKi position) {
                 wyAU(position.OgKH(), position.EgKa(), position.BgKt());
             }
 
             ///<summary>
             ///	Sets the center x-coordinate of this node.
             ///	</summary>
-            public void LyA4(double x) {
+            public void SetCenterX(double x) {
                 UpdateXSums(center.OgKH(), /*to*/ x);
                 center.YgKK(x);
             }
@@ -540,7 +540,7 @@ namespace W3 {
             ///<summary>
             ///	Sets the center y-coordinate of this node.
             ///	</summary>
-            public void fyEd(double y) {
+            public void SetCenterY(double y) {
                 UpdateYSums(center.EgKa(), /*to*/ y);
                 center.XgK9(y);
             }
@@ -548,7 +548,7 @@ namespace W3 {
             ///<summary>
             ///	Sets the center z-coordinate of this node.
             ///	</summary>
-            public void MyE2(double z) {
+            public void SetCenterZ(double z) {
                 UpdateZSums(center.BgKt(), /*to*/ z);
                 center.HgKq(z);
             }
@@ -559,7 +559,7 @@ namespace W3 {
             ///<returns>
             ///	x-coordinate of the center of this node.
             ///	</returns>
-            public double eyE7() {
+            public double GetCenterX() {
                 return center.OgKH();
             }
 
@@ -569,7 +569,7 @@ namespace W3 {
             ///<returns>
             ///	the y-center of this node
             ///	</returns>
-            public double EyE5() {
+            public double GetCenterY() {
                 return center.EgKa();
             }
 
@@ -579,7 +579,7 @@ namespace W3 {
             ///<returns>
             ///	the z-center of this node
             ///	</returns>
-            public double syEN() {
+            public double GetCenterZ() {
                 return center.BgKt();
             }
 
@@ -618,14 +618,14 @@ namespace W3 {
             ///<summary>
             ///	Gets the charge of this node.
             ///	</summary>
-            public double WyEY() {
+            public double GetCharge() {
                 return charge;
             }
 
             ///<summary>
             ///	Sets the charge of this node.
             ///	</summary>
-            public void AyE1(double newCharge) {
+            public void SetCharge(double newCharge) {
                 // Goes through the delta update so that the owner's totals and balance follow
                 // every charge change.
                 UpdateChargeSums(charge, newCharge);
@@ -639,7 +639,7 @@ namespace W3 {
             }
 
             public void gyAH() {
-                oyEu().NgKS();
+                GetForce().NgKS();
             }
 
             ///<summary>
@@ -648,12 +648,12 @@ namespace W3 {
             ///<returns>
             ///	The force acting on this node.
             ///	</returns>
-            public rgKi oyEu() {
+            public rgKi GetForce() {
                 return force;
             }
 
             public void JyAK(rgKi additionalForce) {
-                oyEu().ggKw(additionalForce);
+                GetForce().ggKw(additionalForce);
             }
 
             public void QyAb(rgKi offset) {
@@ -666,7 +666,7 @@ namespace W3 {
             ///<returns>
             ///	The node.
             ///	</returns>
-            public Node yyEe() {
+            public Node GetNode() {
                 return node;
             }
 
@@ -676,14 +676,14 @@ namespace W3 {
             ///<returns>
             ///	The current scalar speed of this node.
             ///	</returns>
-            public double SyEx() {
+            public double GetSpeed() {
                 return speed;
             }
 
             ///<summary>
             ///	Sets the current scalar speed of this node.
             ///	</summary>
-            public void NyE8(double newSpeed) {
+            public void SetSpeed(double newSpeed) {
                 speed = newSpeed;
             }
 
@@ -707,14 +707,14 @@ namespace W3 {
             ///<summary>
             ///	Returns the artificial radius that is used when overlaps occur
             ///	</summary>
-            public double tyEG() {
+            public double GetOverlapRadius() {
                 return overlapRadius;
             }
 
             ///<summary>
             ///	Sets the artificial radius that is used when overlaps occur
             ///	</summary>
-            public void lyEQ(double newRadius) {
+            public void SetOverlapRadius(double newRadius) {
                 overlapRadius = newRadius;
             }
 
@@ -724,8 +724,8 @@ namespace W3 {
             ///<returns>
             ///	x-coordinate of the left-hand edge of this node.
             ///	</returns>
-            public double NyES() {
-                return eyE7() - (Width / 2.0);
+            public double GetLeft() {
+                return GetCenterX() - (Width / 2.0);
             }
 
             ///<summary>
@@ -734,8 +734,8 @@ namespace W3 {
             ///<returns>
             ///	x-coordinate of the right-hand edge of this node.
             ///	</returns>
-            public double GyEj() {
-                return eyE7() + (Width / 2.0);
+            public double GetRight() {
+                return GetCenterX() + (Width / 2.0);
             }
 
             ///<summary>
@@ -744,8 +744,8 @@ namespace W3 {
             ///<returns>
             ///	y-coordinate of the upper edge of this node.
             ///	</returns>
-            public double xyEJ() {
-                return EyE5() - (Height / 2.0);
+            public double GetTop() {
+                return GetCenterY() - (Height / 2.0);
             }
 
             ///<summary>
@@ -754,8 +754,8 @@ namespace W3 {
             ///<returns>
             ///	y-coordinate of the lower edge of this node.
             ///	</returns>
-            public double gyEv() {
-                return EyE5() + (Height / 2.0);
+            public double GetBottom() {
+                return GetCenterY() + (Height / 2.0);
             }
         }
     }

@@ -17,7 +17,7 @@ namespace W3
       return Math.Sqrt(node.Layout.Width * node.Layout.Width + node.Layout.Height * node.Layout.Height);
     }
 
-    internal static double VgSL(OrganicLayout layout)
+    internal static double GetMinimumNodeDistance(OrganicLayout layout)
     {
       return layout.DefaultMinimumNodeDistance;
     }
@@ -26,7 +26,7 @@ namespace W3
     /// The radius of the circles covering the given nodes: the largest one, or with
     /// <paramref name="maximum"/> false their mean (0 for no nodes).
     /// </summary>
-    internal static double hgS3(OrganicLayout layout, LayoutGraph graph, IEnumerable<Node> nodes, bool maximum)
+    internal static double GetCoveringRadius(OrganicLayout layout, LayoutGraph graph, IEnumerable<Node> nodes, bool maximum)
     {
       double max = 0;
       double sum = 0;
@@ -42,7 +42,7 @@ namespace W3
     }
 
     /// <summary>The vector from <paramref name="from"/> to <paramref name="to"/>.</summary>
-    internal static MutableVector2D ogSN(PointD to, PointD from)
+    internal static MutableVector2D CreateVector(PointD to, PointD from)
     {
       return new MutableVector2D(to, from);
     }

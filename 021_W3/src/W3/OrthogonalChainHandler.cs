@@ -50,7 +50,7 @@ namespace W3
         public void p2tZ(CycleSubstructureStyle value) { cycleStyle = value; }
         [System.Runtime.CompilerServices.SpecialName]
         public void b2t6(int value) { minimumCycleSize = value; }
-        internal IList<ChainInfo> e2ti() { return chains; }
+        internal IList<ChainInfo> GetChains() { return chains; }
         [System.Runtime.CompilerServices.SpecialName]
         public void p2tC(IMapper<Edge, zaldaNia.Layout.Orthogonal.OrthogonalLayoutEdgeDescriptor> value) { edgeDescriptors = value; }
         internal void Q2tS(ISet<Node> nodes) { excludedNodes = nodes; }
@@ -149,24 +149,24 @@ foreach (Edge chainEdge in chain.d56p) { graph.Reinsert(chainEdge); } graph.Rein
 return firstDirection; }
         private bool IsDirectionFree(Edge edge, OrthogonalDirection firstDirection, OrthogonalDirection secondDirection, bool atSource) { OrthogonalDirection outDirection, turnDirection;
 if (atSource) { outDirection = firstDirection; turnDirection = secondDirection; } else { outDirection = secondDirection.Opposite(); turnDirection = firstDirection.Opposite(); }
-foreach (Edge outEdge in (atSource ? edge.Source : edge.Target).OutEdges) { if (representation.GetFirstDirection(outEdge).N2qb(outDirection) && !representation.IsBend(outEdge.Target) && (representation.GetShape(outEdge).Length == 1)) { return false; } }
+foreach (Edge outEdge in (atSource ? edge.Source : edge.Target).OutEdges) { if (representation.GetFirstDirection(outEdge).IsSameAs(outDirection) && !representation.IsBend(outEdge.Target) && (representation.GetShape(outEdge).Length == 1)) { return false; } }
 // The neighboring edge in the rotation order on the turn side blocks the turn if it leaves in the
 // same direction and then bends toward the turn. It also blocks if it bends the opposite way with
 // a single bend and a parallel edge exists at its far end.
-if (turnDirection.TurnClockwise().N2qb(outDirection)) { Edge nextEdge = embedding.GetCyclicNextOutEdge(atSource ? edge : representation.GetReverseEdge(edge)); if (representation.GetFirstDirection(nextEdge).N2qb(outDirection)) { string nextShape = GetFullShape(nextEdge); OrthogonalDirection nextDirection = OrthogonalDirection.FromCharacter(nextShape[1]); if (nextDirection.N2qb(turnDirection)) { return false; } if (nextDirection.N2qb(turnDirection.Opposite()) && nextShape.Length == 2 && HasParallelOutEdge(representation.GetReverseEdge(nextEdge))) { return false; } } } else { Edge previousEdge = embedding.GetCyclicPreviousOutEdge(atSource ? edge : representation.GetReverseEdge(edge)); if (representation.GetFirstDirection(previousEdge).N2qb(outDirection)) { string previousShape = GetFullShape(previousEdge); OrthogonalDirection previousDirection = OrthogonalDirection.FromCharacter(previousShape[1]); if (previousDirection.N2qb(turnDirection)) { return false; } if (previousDirection.N2qb(turnDirection.Opposite()) && previousShape.Length == 2 && HasParallelOutEdge(representation.GetReverseEdge(previousEdge))) { return false; } } }
+if (turnDirection.TurnClockwise().IsSameAs(outDirection)) { Edge nextEdge = embedding.GetCyclicNextOutEdge(atSource ? edge : representation.GetReverseEdge(edge)); if (representation.GetFirstDirection(nextEdge).IsSameAs(outDirection)) { string nextShape = GetFullShape(nextEdge); OrthogonalDirection nextDirection = OrthogonalDirection.FromCharacter(nextShape[1]); if (nextDirection.IsSameAs(turnDirection)) { return false; } if (nextDirection.IsSameAs(turnDirection.Opposite()) && nextShape.Length == 2 && HasParallelOutEdge(representation.GetReverseEdge(nextEdge))) { return false; } } } else { Edge previousEdge = embedding.GetCyclicPreviousOutEdge(atSource ? edge : representation.GetReverseEdge(edge)); if (representation.GetFirstDirection(previousEdge).IsSameAs(outDirection)) { string previousShape = GetFullShape(previousEdge); OrthogonalDirection previousDirection = OrthogonalDirection.FromCharacter(previousShape[1]); if (previousDirection.IsSameAs(turnDirection)) { return false; } if (previousDirection.IsSameAs(turnDirection.Opposite()) && previousShape.Length == 2 && HasParallelOutEdge(representation.GetReverseEdge(previousEdge))) { return false; } } }
 return true; }
         /// <summary>
         /// For a bend dummy, the shape continues through the dummy's other edge, so two segments
         /// are joined.
         /// </summary>
-        private string GetFullShape(Edge edge) { Node target = edge.Target; if (representation.IsBend(target)) { Edge continuation = (target.aX3P == representation.GetReverseEdge(edge)) ? target.lX39 : target.aX3P; return representation.GetShape(edge) + representation.GetShape(continuation); } return representation.GetShape(edge); }
-        private bool HasParallelOutEdge(Edge edge) { foreach (Edge outEdge in edge.Source.OutEdges) { if (representation.GetFirstDirection(outEdge).N2qb(representation.GetFirstDirection(edge))) { return true; } }
+        private string GetFullShape(Edge edge) { Node target = edge.Target; if (representation.IsBend(target)) { Edge continuation = (target.FirstOutEdge == representation.GetReverseEdge(edge)) ? target.LastOutEdge : target.FirstOutEdge; return representation.GetShape(edge) + representation.GetShape(continuation); } return representation.GetShape(edge); }
+        private bool HasParallelOutEdge(Edge edge) { foreach (Edge outEdge in edge.Source.OutEdges) { if (representation.GetFirstDirection(outEdge).IsSameAs(representation.GetFirstDirection(edge))) { return true; } }
 return false; }
         /// <summary>
         /// The dangling chain hangs off R56f in the direction of the last segment of its anchor
         /// edge.
         /// </summary>
-        private void LayoutDanglingChain(ChainInfo chain) { graphHider.UnhideNodes(chain.S56V, true); chain.m56k = chain.R56f.YX3r.Source; Edge anchorEdge = chain.m56k.cXEz(chain.R56f); string shape = representation.GetShape(anchorEdge); OrthogonalDirection direction = OrthogonalDirection.FromCharacter(shape[shape.Length - 1]); LayoutChain(chain, anchorEdge, direction); representation.SetBend(chain.R56f); foreach (Node node in chain.S56V) { representation.SetBend(node); } }
+        private void LayoutDanglingChain(ChainInfo chain) { graphHider.UnhideNodes(chain.S56V, true); chain.m56k = chain.R56f.FirstInEdge.Source; Edge anchorEdge = chain.m56k.GetEdgeTo(chain.R56f); string shape = representation.GetShape(anchorEdge); OrthogonalDirection direction = OrthogonalDirection.FromCharacter(shape[shape.Length - 1]); LayoutChain(chain, anchorEdge, direction); representation.SetBend(chain.R56f); foreach (Node node in chain.S56V) { representation.SetBend(node); } }
         private void LayoutChain(ChainInfo chain, Edge refEdge, OrthogonalDirection startDirection) { bool straight = chainStyle == ChainSubstructureStyle.Straight; bool bendsAtTurns = chainStyle == ChainSubstructureStyle.WrappedWithBendsAtTurns;
 // For the whole-graph case the anchor is added as a node, and its first row is one node shorter
 // because the anchor already fills a slot.

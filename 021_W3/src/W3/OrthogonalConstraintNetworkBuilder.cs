@@ -6,8 +6,8 @@ using System.Linq;
 namespace W3
 {
 /// <summary>
-/// Turns the orthogonal representation s29D into a constraint network x29J. b292 builds the
-/// network; E29R maps the compacted grid coordinates back onto the graph f29S. E29R disposes the
+/// Turns the orthogonal representation originalRepresentation into a constraint network structureRepresentation. b292 builds the
+/// network; E29R maps the compacted grid coordinates back onto the graph originalGraph. E29R disposes the
 /// data maps that b292 created, so each instance handles a single run.
 /// </summary>
 internal class OrthogonalConstraintNetworkBuilder
@@ -15,11 +15,11 @@ internal class OrthogonalConstraintNetworkBuilder
 
 	private bool alignCentralEdge = false;
 	private static readonly int defaultMinimumLength;
-	protected zaldaNia.Layout.Graph.LayoutGraph f29S;
-	protected OrthogonalRepresentation s29D;
+	protected zaldaNia.Layout.Graph.LayoutGraph originalGraph;
+	protected OrthogonalRepresentation originalRepresentation;
 	protected G2HK v29j;
-	protected zaldaNia.Layout.Graph.LayoutGraph N29w;
-	protected MarkableRepresentation x29J;
+	protected zaldaNia.Layout.Graph.LayoutGraph structureGraph;
+	protected MarkableRepresentation structureRepresentation;
 	protected zaldaNia.Utils.YList<Face> R29v;
 	protected int g29U;
 	private readonly BusComponentAssigner groupingData;
@@ -46,8 +46,8 @@ internal class OrthogonalConstraintNetworkBuilder
 	/// </summary>
 	public OrthogonalConstraintNetworkBuilder(OrthogonalRepresentation representation, short nodeModel, int gridDistance, BusComponentAssigner grouping)
 	{
-		f29S = representation.GetGraph();
-		s29D = representation;
+		originalGraph = representation.GetGraph();
+		originalRepresentation = representation;
 		g29U = gridDistance;
 		groupingData = grouping;
 
@@ -101,7 +101,7 @@ internal class OrthogonalConstraintNetworkBuilder
 
 	public MarkableRepresentation D29O()
 	{
-		return x29J;
+		return structureRepresentation;
 	}
 
 	public zaldaNia.Utils.YList<Face> Y29o()
@@ -116,28 +116,28 @@ internal class OrthogonalConstraintNetworkBuilder
 	/// </summary>
 	public void b292()
 	{
-		v29j.eNiT(s29D);
+		v29j.eNiT(originalRepresentation);
 
-		zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, zaldaNia.Layout.Graph.Edge> nodeEdges = f29S.CreateNodeDataMap<zaldaNia.Layout.Graph.Edge>();
+		zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, zaldaNia.Layout.Graph.Edge> nodeEdges = originalGraph.CreateNodeDataMap<zaldaNia.Layout.Graph.Edge>();
 
-		zaldaNia.Layout.Graph.Edge firstEdge = s29D.GetOuterFace().GetEdges().First;
+		zaldaNia.Layout.Graph.Edge firstEdge = originalRepresentation.GetOuterFace().GetEdges().First;
 		double boundaryLength = 30;
-		zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Graph.Edge> edgeMap = f29S.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
+		zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Graph.Edge> edgeMap = originalGraph.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
 
-		N29w = zaldaNia.Layout.Graph.LayoutGraph.CreateStructureGraph();
-		x29J = new MarkableRepresentation(N29w);
+		structureGraph = zaldaNia.Layout.Graph.LayoutGraph.CreateStructureGraph();
+		structureRepresentation = new MarkableRepresentation(structureGraph);
 
-		S29H = f29S.CreateNodeDataMap<OrthogonalConstraintNetworkBuilder.ICornerNodes>();
+		S29H = originalGraph.CreateNodeDataMap<OrthogonalConstraintNetworkBuilder.ICornerNodes>();
 		CreateStructureNodes();
 
-		C29K = f29S.CreateEdgeDataMap<zaldaNia.Layout.Graph.Node>();
-		S29b = f29S.CreateEdgeDataMap<zaldaNia.Layout.Graph.Node>();
+		C29K = originalGraph.CreateEdgeDataMap<zaldaNia.Layout.Graph.Node>();
+		S29b = originalGraph.CreateEdgeDataMap<zaldaNia.Layout.Graph.Node>();
 		AssignEdgeEndNodes();
-		CopyConstraints(s29D, x29J);
+		CopyConstraints(originalRepresentation, structureRepresentation);
 
 		// Edges whose flag is set are marked in the network. The array is indexed by Edge.Index.
-		bool[] flags = s29D.ComputeKandinskyEdges();
-		foreach (zaldaNia.Layout.Graph.Node current in f29S.Nodes)
+		bool[] flags = originalRepresentation.ComputeKandinskyEdges();
+		foreach (zaldaNia.Layout.Graph.Node current in originalGraph.Nodes)
 		{
 			zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = null;
 			zaldaNia.Layout.Graph.Node node = current;
@@ -151,7 +151,7 @@ internal class OrthogonalConstraintNetworkBuilder
 			zaldaNia.Layout.Graph.Edge startEdge = z29y(node);
 			if (startEdge != null)
 			{
-				cursor = node.QXE6(startEdge);
+				cursor = node.GetOutEdgeCursor(startEdge);
 			}
 			zaldaNia.Layout.Graph.Edge edge = startEdge;
 			// Walks the four sides in order. For each side it chains border edges corner -> port
@@ -164,7 +164,7 @@ internal class OrthogonalConstraintNetworkBuilder
 				int minLength = defaultMinimumLength;
 				while (more)
 				{
-					if (s29D.GetFirstDirectionIndex(edge) == side)
+					if (originalRepresentation.GetFirstDirectionIndex(edge) == side)
 					{
 						zaldaNia.Layout.Graph.Node sourceNode = C29K[edge];
 						zaldaNia.Layout.Graph.Node targetNode = S29b[edge];
@@ -174,25 +174,25 @@ internal class OrthogonalConstraintNetworkBuilder
 						zaldaNia.Layout.Graph.Edge border = CreateBorderEdges(previous, sourceNode, side, boundaryLength, minLength);
 						nodeEdges[node] = border;
 						previous = C29K[edge];
-						zaldaNia.Layout.Graph.Edge structureEdge = N29w.CreateEdge(sourceNode, targetNode, null, zaldaNia.Layout.RelativePosition.After, null, zaldaNia.Layout.RelativePosition.After);
+						zaldaNia.Layout.Graph.Edge structureEdge = structureGraph.CreateEdge(sourceNode, targetNode, null, zaldaNia.Layout.RelativePosition.After, null, zaldaNia.Layout.RelativePosition.After);
 						if (flags[edge.Index])
 						{
-							x29J.MarkEdge(structureEdge);
+							structureRepresentation.MarkEdge(structureEdge);
 						}
-						x29J.SetShape(structureEdge, s29D.GetShape(edge));
-						x29J.SetWeight(structureEdge, 1.0);
-						if (s29D.i2fk(edge))
+						structureRepresentation.SetShape(structureEdge, originalRepresentation.GetShape(edge));
+						structureRepresentation.SetWeight(structureEdge, 1.0);
+						if (originalRepresentation.i2fk(edge))
 						{
 							// Edges with a set minimum length get at least 1; all other edges get
 							// exactly 1.
-							x29J.SetFirstValue(structureEdge, Math.Max(s29D.GetFirstValue(edge), 1));
+							structureRepresentation.SetFirstValue(structureEdge, Math.Max(originalRepresentation.GetFirstValue(edge), 1));
 						}
 						else
 						{
-							x29J.SetFirstValue(structureEdge, 1);
+							structureRepresentation.SetFirstValue(structureEdge, 1);
 						}
-						x29J.SetSecondValue(structureEdge, s29D.GetSecondValue(edge));
-						x29J.SetThirdValue(structureEdge, s29D.GetThirdValue(edge));
+						structureRepresentation.SetSecondValue(structureEdge, originalRepresentation.GetSecondValue(edge));
+						structureRepresentation.SetThirdValue(structureEdge, originalRepresentation.GetThirdValue(edge));
 						edgeMap[edge] = structureEdge;
 						mXNt.QXNq<zaldaNia.Layout.Graph.Edge>(cursor);
 						edge = cursor.Current;
@@ -217,50 +217,50 @@ internal class OrthogonalConstraintNetworkBuilder
 				}
 			}
 		}
-		foreach (zaldaNia.Layout.Graph.Edge edge in f29S.Edges)
+		foreach (zaldaNia.Layout.Graph.Edge edge in originalGraph.Edges)
 		{
 			// Each edge pair is linked once as reverses, from the copy whose target index is
 			// lower.
 			if (edge.Target.Index < edge.Source.Index)
 			{
-				zaldaNia.Layout.Graph.Edge reverse = s29D.GetReverseEdge(edge);
-				x29J.SetReverseEdge(edgeMap[edge], edgeMap[reverse]);
+				zaldaNia.Layout.Graph.Edge reverse = originalRepresentation.GetReverseEdge(edge);
+				structureRepresentation.SetReverseEdge(edgeMap[edge], edgeMap[reverse]);
 			}
 		}
-		x29J.UpdateFaces();
+		structureRepresentation.UpdateFaces();
 		AssignTurns();
 		zaldaNia.Layout.Graph.Edge firstStructureEdge = edgeMap[firstEdge];
 		// The face next to the first edge's structure edge is passed to SetOuterFace.
-		x29J.SetOuterFace(x29J.GetFace(firstStructureEdge));
+		structureRepresentation.SetOuterFace(structureRepresentation.GetFace(firstStructureEdge));
 		R29v = new zaldaNia.Utils.YList<Face>();
 
-		foreach (zaldaNia.Layout.Graph.Node node in f29S.Nodes)
+		foreach (zaldaNia.Layout.Graph.Node node in originalGraph.Nodes)
 		{
 			if (v29j.xNSq(node))
 			{
 				zaldaNia.Layout.Graph.Edge border = nodeEdges[node];
-				Face face = x29J.GetFace(border);
+				Face face = structureRepresentation.GetFace(border);
 				R29v.Add(face);
 			}
 		}
 		AddNodeSizeConstraints();
 		// Edges between two IsBend nodes with no set minimum length may shrink to zero.
-		foreach (zaldaNia.Layout.Graph.Edge structureEdge in N29w.Edges)
+		foreach (zaldaNia.Layout.Graph.Edge structureEdge in structureGraph.Edges)
 		{
-			if (x29J.IsBend(structureEdge.Source) && x29J.IsBend(structureEdge.Target) && !x29J.IsEdgeMarked(structureEdge))
+			if (structureRepresentation.IsBend(structureEdge.Source) && structureRepresentation.IsBend(structureEdge.Target) && !structureRepresentation.IsEdgeMarked(structureEdge))
 			{
-				x29J.SetFirstValue(structureEdge, 0);
+				structureRepresentation.SetFirstValue(structureEdge, 0);
 			}
 		}
-		p29a = f29S.CreateEdgeDataMap<double>();
+		p29a = originalGraph.CreateEdgeDataMap<double>();
 
-		foreach (zaldaNia.Layout.Graph.Edge edge in f29S.Edges)
+		foreach (zaldaNia.Layout.Graph.Edge edge in originalGraph.Edges)
 		{
 			p29a[edge] = 0.0;
 		}
 		M29X(edgeMap);
-		f29S.DisposeDataMap<zaldaNia.Layout.Graph.Edge>(edgeMap);
-		f29S.DisposeDataMap<zaldaNia.Layout.Graph.Edge>(nodeEdges);
+		originalGraph.DisposeDataMap<zaldaNia.Layout.Graph.Edge>(edgeMap);
+		originalGraph.DisposeDataMap<zaldaNia.Layout.Graph.Edge>(nodeEdges);
 	}
 
 	private void CopyConstraints(OrthogonalRepresentation source, OrthogonalRepresentation target)
@@ -282,22 +282,22 @@ internal class OrthogonalConstraintNetworkBuilder
 		CompactionConstraint result;
 		OrthogonalConstraintNetworkBuilder.ICornerNodes sourceCorners = S29H[source];
 		OrthogonalConstraintNetworkBuilder.ICornerNodes targetCorners = S29H[target];
-		OrthogonalDirection direction = constraint.v2kl();
+		OrthogonalDirection direction = constraint.GetDirection();
 		if (direction == OrthogonalDirection.Down)
 		{
-			result = new CompactionConstraint(sourceCorners.eNJB(), targetCorners.bNJ6(), constraint.Distance, constraint.y2k3(), direction);
+			result = new CompactionConstraint(sourceCorners.eNJB(), targetCorners.bNJ6(), constraint.Distance, constraint.GetKind(), direction);
 		}
 		else if (direction == OrthogonalDirection.Up)
 		{
-			result = new CompactionConstraint(sourceCorners.bNJ6(), targetCorners.eNJB(), constraint.Distance, constraint.y2k3(), direction);
+			result = new CompactionConstraint(sourceCorners.bNJ6(), targetCorners.eNJB(), constraint.Distance, constraint.GetKind(), direction);
 		}
 		else if (direction == OrthogonalDirection.Right)
 		{
-			result = new CompactionConstraint(sourceCorners.PNJ4(), targetCorners.bNJ6(), constraint.Distance, constraint.y2k3(), direction);
+			result = new CompactionConstraint(sourceCorners.PNJ4(), targetCorners.bNJ6(), constraint.Distance, constraint.GetKind(), direction);
 		}
 		else
 		{
-			result = new CompactionConstraint(sourceCorners.bNJ6(), targetCorners.PNJ4(), constraint.Distance, constraint.y2k3(), direction);
+			result = new CompactionConstraint(sourceCorners.bNJ6(), targetCorners.PNJ4(), constraint.Distance, constraint.GetKind(), direction);
 		}
 		return result;
 	}
@@ -320,22 +320,22 @@ internal class OrthogonalConstraintNetworkBuilder
 	/// </summary>
 	private void CreateStructureNodes()
 	{
-		foreach (zaldaNia.Layout.Graph.Node node in f29S.Nodes)
+		foreach (zaldaNia.Layout.Graph.Node node in originalGraph.Nodes)
 		{
 			if (!v29j.xNSq(node))
 			{
-				zaldaNia.Layout.Graph.Node structureNode = N29w.CreateNode();
-				if (s29D.IsCrossing(node))
+				zaldaNia.Layout.Graph.Node structureNode = structureGraph.CreateNode();
+				if (originalRepresentation.IsCrossing(node))
 				{
-					x29J.SetOriginal(structureNode);
+					structureRepresentation.SetOriginal(structureNode);
 				}
-				if (s29D.IsBend(node))
+				if (originalRepresentation.IsBend(node))
 				{
-					x29J.SetBend(structureNode);
+					structureRepresentation.SetBend(structureNode);
 				}
-				if (s29D.IsOriginal(node))
+				if (originalRepresentation.IsOriginal(node))
 				{
-					x29J.SetOriginal(structureNode);
+					structureRepresentation.SetOriginal(structureNode);
 				}
 				S29H[node] = new OrthogonalConstraintNetworkBuilder.c56S(structureNode);
 
@@ -343,17 +343,17 @@ internal class OrthogonalConstraintNetworkBuilder
 			else
 			{
 				OrthogonalConstraintNetworkBuilder.X56x corners = new OrthogonalConstraintNetworkBuilder.X56x();
-				zaldaNia.Layout.Graph.Node firstCorner = N29w.CreateNode();
-				x29J.SetSpecialNode(firstCorner);
+				zaldaNia.Layout.Graph.Node firstCorner = structureGraph.CreateNode();
+				structureRepresentation.SetSpecialNode(firstCorner);
 				corners.c568(firstCorner);
-				zaldaNia.Layout.Graph.Node secondCorner = N29w.CreateNode();
-				x29J.SetSpecialNode(secondCorner);
+				zaldaNia.Layout.Graph.Node secondCorner = structureGraph.CreateNode();
+				structureRepresentation.SetSpecialNode(secondCorner);
 				corners.T56r(secondCorner);
-				zaldaNia.Layout.Graph.Node thirdCorner = N29w.CreateNode();
-				x29J.SetSpecialNode(thirdCorner);
+				zaldaNia.Layout.Graph.Node thirdCorner = structureGraph.CreateNode();
+				structureRepresentation.SetSpecialNode(thirdCorner);
 				corners.V56O(thirdCorner);
-				zaldaNia.Layout.Graph.Node fourthCorner = N29w.CreateNode();
-				x29J.SetSpecialNode(fourthCorner);
+				zaldaNia.Layout.Graph.Node fourthCorner = structureGraph.CreateNode();
+				structureRepresentation.SetSpecialNode(fourthCorner);
 				corners.i56P(fourthCorner);
 				S29H[node] = corners;
 			}
@@ -380,7 +380,7 @@ internal class OrthogonalConstraintNetworkBuilder
 		foreach (zaldaNia.Layout.Graph.Edge outEdge in node.OutEdges)
 		{
 			edge = outEdge;
-			int side = s29D.GetFirstDirectionIndex(edge);
+			int side = originalRepresentation.GetFirstDirectionIndex(edge);
 			usedSides[side] = 1;
 			if (side < minSide)
 			{
@@ -391,12 +391,12 @@ internal class OrthogonalConstraintNetworkBuilder
 		{
 			// Skips forward past edges on minSide, then stops on the first edge that is back on
 			// minSide.
-			zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = node.QXE6(null);
+			zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = node.GetOutEdgeCursor(null);
 			searching = true;
 			while (searching)
 			{
 				edge = cursor.Current;
-				if (s29D.GetFirstDirectionIndex(edge) != minSide)
+				if (originalRepresentation.GetFirstDirectionIndex(edge) != minSide)
 				{
 					searching = false;
 				}
@@ -406,7 +406,7 @@ internal class OrthogonalConstraintNetworkBuilder
 			while (searching)
 			{
 				edge = cursor.Current;
-				if (s29D.GetFirstDirectionIndex(edge) == minSide)
+				if (originalRepresentation.GetFirstDirectionIndex(edge) == minSide)
 				{
 					searching = false;
 				}
@@ -415,11 +415,11 @@ internal class OrthogonalConstraintNetworkBuilder
 			return edge;
 		}
 		searching = true;
-		zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> allEdges = node.QXE6(null);
+		zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> allEdges = node.GetOutEdgeCursor(null);
 		while (searching)
 		{
 			edge = allEdges.Current;
-			if (s29D.GetAngle(edge) == 4)
+			if (originalRepresentation.GetAngle(edge) == 4)
 			{
 				searching = false;
 			}
@@ -437,39 +437,39 @@ internal class OrthogonalConstraintNetworkBuilder
 		}
 		OrthogonalDirection forward = OrthogonalDirection.FromIndex(side).TurnClockwise();
 		OrthogonalDirection backward = OrthogonalDirection.FromIndex(side).TurnCounterClockwise();
-		zaldaNia.Layout.Graph.Edge forwardEdge = N29w.CreateEdge(from, to, null, zaldaNia.Layout.RelativePosition.After, null, zaldaNia.Layout.RelativePosition.After);
-		x29J.SetShape(forwardEdge, forward.ToString());
-		x29J.SetWeight(forwardEdge, length);
-		x29J.SetFirstValue(forwardEdge, minLength);
+		zaldaNia.Layout.Graph.Edge forwardEdge = structureGraph.CreateEdge(from, to, null, zaldaNia.Layout.RelativePosition.After, null, zaldaNia.Layout.RelativePosition.After);
+		structureRepresentation.SetShape(forwardEdge, forward.ToString());
+		structureRepresentation.SetWeight(forwardEdge, length);
+		structureRepresentation.SetFirstValue(forwardEdge, minLength);
 		// The backward edge is inserted before the second edge at 'to' when one exists, so the
 		// cyclic edge order there matches the planar embedding.
-		zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = to.QXE6(null);
+		zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = to.GetOutEdgeCursor(null);
 		zaldaNia.Layout.Graph.Edge backwardEdge;
 		if (!cursor.Ok)
 		{
-			backwardEdge = N29w.CreateEdge(to, from, null, zaldaNia.Layout.RelativePosition.After, null, zaldaNia.Layout.RelativePosition.After);
+			backwardEdge = structureGraph.CreateEdge(to, from, null, zaldaNia.Layout.RelativePosition.After, null, zaldaNia.Layout.RelativePosition.After);
 		}
 		else
 		{
 			cursor.Next();
 			zaldaNia.Layout.Graph.Edge reference = cursor.Current;
-			backwardEdge = N29w.CreateEdge(to, from, reference, zaldaNia.Layout.RelativePosition.Before, null, zaldaNia.Layout.RelativePosition.After);
+			backwardEdge = structureGraph.CreateEdge(to, from, reference, zaldaNia.Layout.RelativePosition.Before, null, zaldaNia.Layout.RelativePosition.After);
 
 		}
-		x29J.SetShape(backwardEdge, backward.ToString());
-		x29J.SetWeight(backwardEdge, length);
-		x29J.SetFirstValue(backwardEdge, minLength);
-		x29J.SetReverseEdge(forwardEdge, backwardEdge);
+		structureRepresentation.SetShape(backwardEdge, backward.ToString());
+		structureRepresentation.SetWeight(backwardEdge, length);
+		structureRepresentation.SetFirstValue(backwardEdge, minLength);
+		structureRepresentation.SetReverseEdge(forwardEdge, backwardEdge);
 		return backwardEdge;
 	}
 
 	private void AssignEdgeEndNodes()
 	{
-		foreach (zaldaNia.Layout.Graph.Node node in f29S.Nodes)
+		foreach (zaldaNia.Layout.Graph.Node node in originalGraph.Nodes)
 		{
 			// Port nodes are created in the same order that b292 later walks. CountEdgesPerSide supplies the
 			// per-side counts, and GetCyclicNextOutEdge moves to the next edge.
-			int[] sideCounts = s29D.CountEdgesPerSide(node);
+			int[] sideCounts = originalRepresentation.CountEdgesPerSide(node);
 			zaldaNia.Layout.Graph.Edge edge = z29y(node);
 			for (int side = 0; side < 4; side++)
 			{
@@ -477,13 +477,13 @@ internal class OrthogonalConstraintNetworkBuilder
 				{
 					zaldaNia.Layout.Graph.Node endNode = CreatePortNode(edge);
 					C29K[edge] = endNode;
-					edge = s29D.GetPlanarInformation().GetCyclicNextOutEdge(edge);
+					edge = originalRepresentation.GetPlanarInformation().GetCyclicNextOutEdge(edge);
 				}
 			}
 		}
-		foreach (zaldaNia.Layout.Graph.Edge edge in f29S.Edges)
+		foreach (zaldaNia.Layout.Graph.Edge edge in originalGraph.Edges)
 		{
-			zaldaNia.Layout.Graph.Edge reverse = s29D.GetReverseEdge(edge);
+			zaldaNia.Layout.Graph.Edge reverse = originalRepresentation.GetReverseEdge(edge);
 			// An edge's target port is its reverse's source port.
 			S29b[edge] = C29K[reverse];
 			S29b[reverse] = C29K[edge];
@@ -503,15 +503,15 @@ internal class OrthogonalConstraintNetworkBuilder
 		}
 		else
 		{
-			portNode = N29w.CreateNode();
-			x29J.SetCrossing(portNode);
+			portNode = structureGraph.CreateNode();
+			structureRepresentation.SetCrossing(portNode);
 		}
 		return portNode;
 	}
 
 	private void AddNodeSizeConstraints()
 	{
-		foreach (zaldaNia.Layout.Graph.Node node in f29S.Nodes)
+		foreach (zaldaNia.Layout.Graph.Node node in originalGraph.Nodes)
 		{
 			if (v29j.xNSq(node))
 			{
@@ -521,9 +521,9 @@ internal class OrthogonalConstraintNetworkBuilder
 				// A weight of 0 is used when YNSV holds for the node, and 1 otherwise.
 				int weight = !v29j.YNSV(node) ? 1 : 0;
 				CompactionConstraint firstConstraint = new CompactionConstraint(firstCorner, thirdCorner, v29j.bNSk(node), weight, OrthogonalDirection.Right);
-				x29J.AddItem(firstConstraint);
+				structureRepresentation.AddItem(firstConstraint);
 				CompactionConstraint secondConstraint = new CompactionConstraint(firstCorner, thirdCorner, v29j.zNSh(node), weight, OrthogonalDirection.Down);
-				x29J.AddItem(secondConstraint);
+				structureRepresentation.AddItem(secondConstraint);
 			}
 		}
 	}
@@ -534,7 +534,7 @@ internal class OrthogonalConstraintNetworkBuilder
 	/// </summary>
 	private void AssignTurns()
 	{
-		foreach (Face face in x29J.Faces())
+		foreach (Face face in structureRepresentation.Faces())
 		{
 			zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = face.GetEdges().GetCursor();
 			zaldaNia.Layout.Graph.Edge previous = cursor.Current;
@@ -543,9 +543,9 @@ internal class OrthogonalConstraintNetworkBuilder
 			do
 			{
 				zaldaNia.Layout.Graph.Edge current = cursor.Current;
-				int previousDirection = x29J.GetFirstDirection(previous).Opposite().X2qa();
-				int currentDirection = x29J.GetFirstDirectionIndex(current);
-				x29J.SetAngle(current, OrthogonalDirection.FromIndex(currentDirection - previousDirection).X2qa());
+				int previousDirection = structureRepresentation.GetFirstDirection(previous).Opposite().GetIndex();
+				int currentDirection = structureRepresentation.GetFirstDirectionIndex(current);
+				structureRepresentation.SetAngle(current, OrthogonalDirection.FromIndex(currentDirection - previousDirection).GetIndex());
 				previous = current;
 				mXNt.QXNq<zaldaNia.Layout.Graph.Edge>(cursor);
 			} while (cursor.Current != start);
@@ -554,11 +554,11 @@ internal class OrthogonalConstraintNetworkBuilder
 
 	private void AddPortOrderConstraints()
 	{
-		foreach (zaldaNia.Layout.Graph.Node node in f29S.Nodes)
+		foreach (zaldaNia.Layout.Graph.Node node in originalGraph.Nodes)
 		{
 			if (v29j.xNSq(node))
 			{
-				int[][] sideCounts = s29D.GetSideEdgeCounts(node);
+				int[][] sideCounts = originalRepresentation.GetSideEdgeCounts(node);
 				for (int side = 0; side < 4; side++)
 				{
 					OrthogonalDirection direction = OrthogonalDirection.FromIndex(side);
@@ -586,7 +586,7 @@ internal class OrthogonalConstraintNetworkBuilder
 								zaldaNia.Layout.Graph.Node previousNode = C29K[previous];
 								zaldaNia.Layout.Graph.Node currentNode = C29K[current];
 								CompactionConstraint constraint = new CompactionConstraint(previousNode, currentNode, 1, 1, OrthogonalDirection.FromCharacter(orientation));
-								x29J.AddItem(constraint);
+								structureRepresentation.AddItem(constraint);
 							}
 						}
 					}
@@ -598,15 +598,15 @@ internal class OrthogonalConstraintNetworkBuilder
 	private void AddPortDistributionConstraints(zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Graph.Edge> edgeMap)
 	{
 		// Either map may be absent. Label placement is applied only for the scaled grid model.
-		zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, EQJ> nodeData = s29D.GetGraph().Context.GetItemData<EQJ>(StubEdgeLabelHandler.z2VE);
-		zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, MinDistAroundNodes.SideDistances> insets = s29D.GetGraph().Context.GetItemData<MinDistAroundNodes.SideDistances>(MinDistAroundNodes.s2bj);
+		zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, EQJ> nodeData = originalRepresentation.GetGraph().Context.GetItemData<EQJ>(StubEdgeLabelHandler.z2VE);
+		zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, MinDistAroundNodes.SideDistances> insets = originalRepresentation.GetGraph().Context.GetItemData<MinDistAroundNodes.SideDistances>(MinDistAroundNodes.s2bj);
 		bool useLabelPlacement = v29j is ScaledGridDescriptor && nodeData != null;
-		foreach (zaldaNia.Layout.Graph.Node node in f29S.Nodes)
+		foreach (zaldaNia.Layout.Graph.Node node in originalGraph.Nodes)
 		{
 			if (v29j.xNSq(node))
 			{
 				OrthogonalConstraintNetworkBuilder.ICornerNodes corners = S29H[node];
-				int[][] sideCounts = s29D.GetSideEdgeCounts(node);
+				int[][] sideCounts = originalRepresentation.GetSideEdgeCounts(node);
 				for (int side = 0; side < 4; side++)
 				{
 					OrthogonalDirection direction = OrthogonalDirection.FromIndex(side);
@@ -641,7 +641,7 @@ internal class OrthogonalConstraintNetworkBuilder
 						int upperOffset = scaledExtent;
 						int freeSpace;
 						OrthogonalConstraintNetworkBuilder.SideSlots slots;
-						if (insets != null && s29D.IsCrossing(node))
+						if (insets != null && originalRepresentation.IsCrossing(node))
 						{
 							MinDistAroundNodes.SideDistances inset = insets[node];
 							if (inset != null)
@@ -669,14 +669,14 @@ internal class OrthogonalConstraintNetworkBuilder
 						// allocate a too-short level array, so the offsets must not exceed
 						// sideLength.
 						freeSpace = (int)(Math.Floor((sideLength - lowerOffset - upperOffset) * 0.5));
-						slots = new OrthogonalConstraintNetworkBuilder.SideSlots(before, central, after, groupingData, s29D.GetPlanarInformation());
+						slots = new OrthogonalConstraintNetworkBuilder.SideSlots(before, central, after, groupingData, originalRepresentation.GetPlanarInformation());
 						DistributePorts(before, corners, sideLength, freeSpace, scale, upperExtent + lowerExtent, lowerOffset, true, alignCentralEdge && central == null, slots.FirstSlots());
 						if (central != null)
 						{
 							if (useLabelPlacement && nodeData[node] != null)
 							{
 								zaldaNia.Layout.EdgeLabelPreferredPlacement placement = nodeData[node].pQF;
-								OrthogonalDirection centralDirection = s29D.IsInsertedEdge(central) ? direction.Opposite() : direction;
+								OrthogonalDirection centralDirection = originalRepresentation.IsInsertedEdge(central) ? direction.Opposite() : direction;
 								bool reversed = centralDirection == OrthogonalDirection.Up || centralDirection == OrthogonalDirection.Right;
 								int lowerDistance = freeSpace + scaledExtent;
 								int upperDistance = freeSpace + scaledExtent;
@@ -702,7 +702,7 @@ internal class OrthogonalConstraintNetworkBuilder
 							}
 						}
 						DistributePorts(after, corners, sideLength, freeSpace, scale, upperExtent + lowerExtent, lowerOffset, false, alignCentralEdge && central == null, slots.SecondSlots());
-						slots.ApplyGroupDistances(node, g29U, x29J, edgeMap);
+						slots.ApplyGroupDistances(node, g29U, structureRepresentation, edgeMap);
 					}
 				}
 			}
@@ -798,7 +798,7 @@ internal class OrthogonalConstraintNetworkBuilder
 					// The sub-grid shift is stored for both directions of the edge. E29R later
 					// converts it to a coordinate offset using g29U / dNSp().
 					p29a[edge] = sign * shift;
-					p29a[s29D.GetReverseEdge(edge)] = sign * shift;
+					p29a[originalRepresentation.GetReverseEdge(edge)] = sign * shift;
 				}
 				if (slots != null)
 				{
@@ -824,29 +824,29 @@ internal class OrthogonalConstraintNetworkBuilder
 		CompactionConstraint first = null;
 		CompactionConstraint second = null;
 		zaldaNia.Layout.Graph.Node portNode = C29K[edge];
-		OrthogonalDirection direction = s29D.GetFirstDirection(edge);
-		if (direction.N2qb(OrthogonalDirection.Left))
+		OrthogonalDirection direction = originalRepresentation.GetFirstDirection(edge);
+		if (direction.IsSameAs(OrthogonalDirection.Left))
 		{
 			first = new CompactionConstraint(corners.bNJ6(), portNode, lowerDistance, 1, OrthogonalDirection.Down);
 			second = new CompactionConstraint(portNode, corners.eNJB(), upperDistance, 1, OrthogonalDirection.Down);
 		}
-		if (direction.N2qb(OrthogonalDirection.Right))
+		if (direction.IsSameAs(OrthogonalDirection.Right))
 		{
 			first = new CompactionConstraint(corners.PNJ4(), portNode, lowerDistance, 1, OrthogonalDirection.Down);
 			second = new CompactionConstraint(portNode, corners.zNJC(), upperDistance, 1, OrthogonalDirection.Down);
 		}
-		if (direction.N2qb(OrthogonalDirection.Up))
+		if (direction.IsSameAs(OrthogonalDirection.Up))
 		{
 			first = new CompactionConstraint(corners.bNJ6(), portNode, lowerDistance, 1, OrthogonalDirection.Right);
 			second = new CompactionConstraint(portNode, corners.PNJ4(), upperDistance, 1, OrthogonalDirection.Right);
 		}
-		if (direction.N2qb(OrthogonalDirection.Down))
+		if (direction.IsSameAs(OrthogonalDirection.Down))
 		{
 			first = new CompactionConstraint(corners.eNJB(), portNode, lowerDistance, 1, OrthogonalDirection.Right);
 			second = new CompactionConstraint(portNode, corners.zNJC(), upperDistance, 1, OrthogonalDirection.Right);
 		}
-		x29J.AddItem(first);
-		x29J.AddItem(second);
+		structureRepresentation.AddItem(first);
+		structureRepresentation.AddItem(second);
 	}
 
 	protected zaldaNia.Layout.Graph.Edge W29u(zaldaNia.Layout.Graph.Node node, OrthogonalDirection direction, zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> before, zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> after, int[] counts)
@@ -857,7 +857,7 @@ internal class OrthogonalConstraintNetworkBuilder
 		zaldaNia.Layout.Graph.Edge central = null;
 		// The scan starts at the edge returned by z29y, so the port order is the same as the one
 		// used when port nodes were created.
-		zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = node.QXE6(z29y(node));
+		zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = node.GetOutEdgeCursor(z29y(node));
 		int found = 0;
 		int total = counts[0] + counts[1] + counts[2];
 		if (total == 0)
@@ -869,7 +869,7 @@ internal class OrthogonalConstraintNetworkBuilder
 		while (found < total)
 		{
 			zaldaNia.Layout.Graph.Edge edge = cursor.Current;
-			if (s29D.GetFirstDirection(edge).N2qb(direction))
+			if (originalRepresentation.GetFirstDirection(edge).IsSameAs(direction))
 			{
 				// The first counts[2] edges found on this side form the lower part. One edge is
 				// central only when counts[1] is exactly 1; all remaining edges form the upper
@@ -927,7 +927,7 @@ internal class OrthogonalConstraintNetworkBuilder
 		// On these two directions the cyclic order runs opposite to the side's coordinate order.
 		// Both lists are reversed and swapped so that "before" always lies towards the lower
 		// coordinate.
-		if (direction.N2qb(OrthogonalDirection.Left) || direction.N2qb(OrthogonalDirection.Down))
+		if (direction.IsSameAs(OrthogonalDirection.Left) || direction.IsSameAs(OrthogonalDirection.Down))
 		{
 			lower.Reverse();
 			upper.Reverse();
@@ -962,7 +962,7 @@ internal class OrthogonalConstraintNetworkBuilder
 		double scaleX = g29U;
 		double scaleY = g29U;
 
-		foreach (zaldaNia.Layout.Graph.Node node in f29S.Nodes)
+		foreach (zaldaNia.Layout.Graph.Node node in originalGraph.Nodes)
 		{
 			OrthogonalConstraintNetworkBuilder.ICornerNodes corners = S29H[node];
 			zaldaNia.Geometry.PointD firstCorner = coordinates[corners.bNJ6()];
@@ -971,7 +971,7 @@ internal class OrthogonalConstraintNetworkBuilder
 			// box their corners span.
 			double width = (thirdCorner.X - firstCorner.X) * scaleX;
 			double height = (thirdCorner.Y - firstCorner.Y) * scaleY;
-			if (!s29D.IsCrossing(node))
+			if (!originalRepresentation.IsCrossing(node))
 			{
 				// Only nodes for which IsCrossing is false get a size of 0 here. When i29T is set, the
 				// next step overwrites this size with the corner box plus half a grid cell.
@@ -994,13 +994,13 @@ internal class OrthogonalConstraintNetworkBuilder
 			FixCoincidentEdges();
 		}
 
-		foreach (zaldaNia.Layout.Graph.Edge edge in f29S.Edges)
+		foreach (zaldaNia.Layout.Graph.Edge edge in originalGraph.Edges)
 		{
 			zaldaNia.Layout.Graph.Node source = edge.Source;
 			zaldaNia.Layout.Graph.Node target = edge.Target;
 			double offsetX = 0.0;
 			double offsetY = 0.0;
-			if (s29D.GetFirstDirection(edge).IsVertical())
+			if (originalRepresentation.GetFirstDirection(edge).IsVertical())
 			{
 				// The sub-grid shift runs along the side: along X when IsVertical holds for the edge
 				// direction, and along Y otherwise.
@@ -1017,22 +1017,22 @@ internal class OrthogonalConstraintNetworkBuilder
 
 			if (!i29T)
 			{
-				if (s29D.GetFirstDirection(edge).N2qb(OrthogonalDirection.Left))
+				if (originalRepresentation.GetFirstDirection(edge).IsSameAs(OrthogonalDirection.Left))
 				{
 					sourcePoint = new zaldaNia.Geometry.PointD(source.Layout.X, sourcePoint.Y);
 					targetPoint = new zaldaNia.Geometry.PointD(target.Layout.X + target.Layout.Width, targetPoint.Y);
 				}
-				if (s29D.GetFirstDirection(edge).N2qb(OrthogonalDirection.Right))
+				if (originalRepresentation.GetFirstDirection(edge).IsSameAs(OrthogonalDirection.Right))
 				{
 					sourcePoint = new zaldaNia.Geometry.PointD(source.Layout.X + source.Layout.Width, sourcePoint.Y);
 					targetPoint = new zaldaNia.Geometry.PointD(target.Layout.X, targetPoint.Y);
 				}
-				if (s29D.GetFirstDirection(edge).N2qb(OrthogonalDirection.Up))
+				if (originalRepresentation.GetFirstDirection(edge).IsSameAs(OrthogonalDirection.Up))
 				{
 					sourcePoint = new zaldaNia.Geometry.PointD(sourcePoint.X, source.Layout.Y);
 					targetPoint = new zaldaNia.Geometry.PointD(targetPoint.X, target.Layout.Y + target.Layout.Height);
 				}
-				if (s29D.GetFirstDirection(edge).N2qb(OrthogonalDirection.Down))
+				if (originalRepresentation.GetFirstDirection(edge).IsSameAs(OrthogonalDirection.Down))
 				{
 					sourcePoint = new zaldaNia.Geometry.PointD(sourcePoint.X, source.Layout.Y + source.Layout.Height);
 					targetPoint = new zaldaNia.Geometry.PointD(targetPoint.X, target.Layout.Y);
@@ -1040,7 +1040,7 @@ internal class OrthogonalConstraintNetworkBuilder
 			}
 			// Nodes for which IsCrossing holds keep their position and get port locations. For other
 			// nodes the node itself is placed at the point through VX1L.
-			if (s29D.IsCrossing(source))
+			if (originalRepresentation.IsCrossing(source))
 			{
 				edge.SourcePortLocation = sourcePoint;
 			}
@@ -1049,7 +1049,7 @@ internal class OrthogonalConstraintNetworkBuilder
 				source.Layout.SetCenter(sourcePoint.X, sourcePoint.Y);
 			}
 
-			if (s29D.IsCrossing(target))
+			if (originalRepresentation.IsCrossing(target))
 			{
 				edge.TargetPortLocation = targetPoint;
 			}
@@ -1058,10 +1058,10 @@ internal class OrthogonalConstraintNetworkBuilder
 				target.Layout.SetCenter(targetPoint.X, targetPoint.Y);
 			}
 		}
-		f29S.DisposeDataMap<OrthogonalConstraintNetworkBuilder.ICornerNodes>(S29H);
-		f29S.DisposeDataMap<double>(p29a);
-		f29S.DisposeDataMap<zaldaNia.Layout.Graph.Node>(C29K);
-		f29S.DisposeDataMap<zaldaNia.Layout.Graph.Node>(S29b);
+		originalGraph.DisposeDataMap<OrthogonalConstraintNetworkBuilder.ICornerNodes>(S29H);
+		originalGraph.DisposeDataMap<double>(p29a);
+		originalGraph.DisposeDataMap<zaldaNia.Layout.Graph.Node>(C29K);
+		originalGraph.DisposeDataMap<zaldaNia.Layout.Graph.Node>(S29b);
 		v29j.Dispose();
 	}
 
@@ -1073,8 +1073,8 @@ internal class OrthogonalConstraintNetworkBuilder
 	private void FixCoincidentEdges()
 	{
 		zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> coincident = new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge>();
-		PlanarizationInfo structure = (PlanarizationInfo) s29D.GetPlanarInformation();
-		foreach (zaldaNia.Layout.Graph.Edge edge in f29S.Edges)
+		PlanarizationInfo structure = (PlanarizationInfo) originalRepresentation.GetPlanarInformation();
+		foreach (zaldaNia.Layout.Graph.Edge edge in originalGraph.Edges)
 		{
 			if (!structure.IsTemporary(edge) && HasCoincidentEnds(edge) && structure.IsDummy(edge.Source) && structure.IsDummy(edge.Target))
 			{
@@ -1083,7 +1083,7 @@ internal class OrthogonalConstraintNetworkBuilder
 		}
 		foreach (zaldaNia.Layout.Graph.Edge edge in coincident)
 		{
-			zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = edge.Source.xXEs(null);
+			zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = edge.Source.GetInEdgeCursor(null);
 			if (cursor.Current != null)
 			{
 				if (structure.IsTemporary(cursor.Current))
@@ -1092,7 +1092,7 @@ internal class OrthogonalConstraintNetworkBuilder
 				}
 				zaldaNia.Layout.Graph.Edge sourceEdge = cursor.Current;
 				zaldaNia.Layout.Graph.Edge sourceReverse = structure.GetReverse(sourceEdge);
-				cursor = edge.Target.QXE6(null);
+				cursor = edge.Target.GetOutEdgeCursor(null);
 				if (cursor.Current != null)
 				{
 					if (structure.IsTemporary(cursor.Current))
@@ -1116,8 +1116,8 @@ internal class OrthogonalConstraintNetworkBuilder
 							zaldaNia.Layout.Graph.Edge splitReverse = structure.GetReverse(splitEdge);
 							p29a[splitEdge] = p29a[sourceEdge];
 							p29a[splitReverse] = p29a[sourceEdge];
-							s29D.SetShape(splitEdge, s29D.GetShape(sourceEdge));
-							s29D.SetShape(splitReverse, s29D.GetShape(sourceReverse));
+							originalRepresentation.SetShape(splitEdge, originalRepresentation.GetShape(sourceEdge));
+							originalRepresentation.SetShape(splitReverse, originalRepresentation.GetShape(sourceReverse));
 							C29K[splitEdge] = C29K[sourceEdge];
 							S29b[splitEdge] = S29b[sourceEdge];
 							S29b[splitReverse] = C29K[sourceEdge];
@@ -1130,7 +1130,7 @@ internal class OrthogonalConstraintNetworkBuilder
 							for (; structure.IsCrossing(current.Source); current = next)
 							{
 								chain = structure.GetOriginalEdge(current);
-								chainCursor = current.Source.QXE6(current);
+								chainCursor = current.Source.GetOutEdgeCursor(current);
 								// The cursor moves before the loop test, so current itself is
 								// never taken as the candidate.
 								mXNt.QXNq<zaldaNia.Layout.Graph.Edge>(chainCursor);
@@ -1151,7 +1151,7 @@ internal class OrthogonalConstraintNetworkBuilder
 							for (; structure.IsCrossing(current.Target); current = targetCandidate)
 							{
 								targetChain = structure.GetOriginalEdge(current);
-								targetCursor = current.Target.QXE6(current);
+								targetCursor = current.Target.GetOutEdgeCursor(current);
 								mXNt.QXNq<zaldaNia.Layout.Graph.Edge>(targetCursor);
 								targetCandidate = targetCursor.Current;
 								while (structure.GetOriginalEdge(targetCandidate) != targetChain)
@@ -1301,20 +1301,20 @@ internal class OrthogonalConstraintNetworkBuilder
 				// When both ends of the group have been resolved, the tighter of the two ends'
 				// spans is applied to both structure edges and to their reverses. Otherwise only
 				// the master edge gets this end's counts.
-				if (group.GetInsertionPolicy() == 0 && group.R2V9() != null && group.E2Vq() != null)
+				if (group.GetInsertionPolicy() == 0 && group.GetSourceMaster() != null && group.GetTargetMaster() != null)
 				{
 					int firstDistance = (int)(Math.Min(Math.Floor(Math.Abs(group.c2pl()) / gridSize), Math.Floor(Math.Abs(group.B2pm()) / gridSize)));
 					int secondDistance = (int)(Math.Min(Math.Floor(Math.Abs(group.Q2p3()) / gridSize), Math.Floor(Math.Abs(group.d2py()) / gridSize)));
-					network.SetThirdValue(group.R2V9(), secondDistance);
-					network.SetFourthValue(group.R2V9(), firstDistance);
-					zaldaNia.Layout.Graph.Edge reverse = network.GetReverseEdge(group.R2V9());
+					network.SetThirdValue(group.GetSourceMaster(), secondDistance);
+					network.SetFourthValue(group.GetSourceMaster(), firstDistance);
+					zaldaNia.Layout.Graph.Edge reverse = network.GetReverseEdge(group.GetSourceMaster());
 					network.SetThirdValue(reverse, secondDistance);
 					network.SetFourthValue(reverse, firstDistance);
-					if (group.E2Vq() != reverse)
+					if (group.GetTargetMaster() != reverse)
 					{
-						network.SetThirdValue(group.E2Vq(), secondDistance);
-						network.SetFourthValue(group.E2Vq(), firstDistance);
-						zaldaNia.Layout.Graph.Edge otherReverse = network.GetReverseEdge(group.E2Vq());
+						network.SetThirdValue(group.GetTargetMaster(), secondDistance);
+						network.SetFourthValue(group.GetTargetMaster(), firstDistance);
+						zaldaNia.Layout.Graph.Edge otherReverse = network.GetReverseEdge(group.GetTargetMaster());
 						network.SetThirdValue(otherReverse, secondDistance);
 						network.SetFourthValue(otherReverse, firstDistance);
 					}

@@ -36,13 +36,13 @@ namespace W3
       return All[index];
     }
 
-    internal int X2qa() => index;
+    internal int GetIndex() => index;
 
     internal int M2qc() => index;
 
-    internal char I2qt() => Characters[index];
+    internal char ToCharacter() => Characters[index];
 
-    internal bool N2qb(OrthogonalDirection other) => other != null && other.index == index;
+    internal bool IsSameAs(OrthogonalDirection other) => other != null && other.index == index;
 
     internal bool IsHorizontal() => index % 2 == 0;
 
@@ -56,10 +56,10 @@ namespace W3
     /// <summary>One quarter turn counter-clockwise: a '&lt;' bend.</summary>
     internal OrthogonalDirection TurnCounterClockwise() => FromIndex(index - 1);
 
-    internal OrthogonalDirection D2qn(int quarterTurns) => FromIndex(index + quarterTurns);
+    internal OrthogonalDirection TurnClockwise(int quarterTurns) => FromIndex(index + quarterTurns);
 
-    internal OrthogonalDirection m2qH(int quarterTurns) => FromIndex(index - quarterTurns);
+    internal OrthogonalDirection TurnCounterClockwise(int quarterTurns) => FromIndex(index - quarterTurns);
 
-    public override string ToString() => I2qt().ToString();
+    public override string ToString() => ToCharacter().ToString();
   }
 }

@@ -579,7 +579,7 @@ namespace W3 {
         // of its neighbours, so whole dangling branches disappear.
         while (!queue.Empty && queue.UAj() <= 1) {
           Node node = queue.yNre();
-          foreach (Node aNode in node.FX3f) {
+          foreach (Node aNode in node.Neighbors) {
             if (queue.Contains(aNode)) {
               queue.gNrR(aNode, queue.ANrM(aNode) - 1);
             }
@@ -630,7 +630,7 @@ namespace W3 {
           graph.Remove(edge);
           foreach (Node aNode in new Node[] { edge.Source, edge.Target }) {
             if (aNode.Degree == 1 && !fixedPoints.Contains(aNode.Layout.Center)) {
-              toRemove.AddLast(aNode.YX3r ?? aNode.aX3P);
+              toRemove.AddLast(aNode.FirstInEdge ?? aNode.FirstOutEdge);
             }
           }
         }

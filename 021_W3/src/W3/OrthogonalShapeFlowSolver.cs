@@ -6,9 +6,9 @@ namespace W3;
 /// </summary>
 internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
 {
-    protected zaldaNia.Layout.Graph.LayoutGraph f2aP;
+    protected zaldaNia.Layout.Graph.LayoutGraph planarGraph;
 
-    protected OrthogonalRepresentation K2aO;
+    protected OrthogonalRepresentation orthogonalRepresentation;
 
     protected zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Graph.Edge> m2ar;
 
@@ -117,8 +117,8 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
     [System.Runtime.CompilerServices.SpecialName]
     public void eNiT(OrthogonalRepresentation representation)
     {
-        K2aO = representation;
-        f2aP = representation.GetGraph();
+        orthogonalRepresentation = representation;
+        planarGraph = representation.GetGraph();
     }
 
     [System.Runtime.CompilerServices.SpecialName]
@@ -163,44 +163,44 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
     public virtual void PNic()
     {
         h2aH = TimeLimitClock.Start();
-        F2aK = f2aP.Context.LayoutAbortController;
-        zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, string> bends = f2aP.CreateEdgeDataMap<string>();
+        F2aK = planarGraph.Context.LayoutAbortController;
+        zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, string> bends = planarGraph.CreateEdgeDataMap<string>();
         G2bF(bends);
         // c2aJ should be read only after PNic returns, since it is accumulated during G2bF.
-        K2aO.AssignShapes(bends, f2aP.Edges.First, OrthogonalDirection.Up);
+        orthogonalRepresentation.AssignShapes(bends, planarGraph.Edges.First, OrthogonalDirection.Up);
         // The improvement step runs only while P2bb still allows more time.
-        if (fNSZ() && P2bb(f2aP))
+        if (fNSZ() && P2bb(planarGraph))
         {
-            DegreeSixNodeReducer.Apply(K2aO);
+            DegreeSixNodeReducer.Apply(orthogonalRepresentation);
         }
         if (c2am())
         {
-            foreach (zaldaNia.Layout.Graph.Node node in f2aP.Nodes)
+            foreach (zaldaNia.Layout.Graph.Node node in planarGraph.Nodes)
             {
                 // This picks nodes with exactly one outgoing edge whose bend string has a single
                 // character and whose target is not a node selected by IsBend. A straight edge like
                 // this can be turned into two bends that point toward the side holding fewer of
                 // the parent's edges.
-                if (node.OutDegree == 1 && K2aO.GetShape(node.aX3P).Length == 1 && !K2aO.IsBend(node.aX3P.Target))
+                if (node.OutDegree == 1 && orthogonalRepresentation.GetShape(node.FirstOutEdge).Length == 1 && !orthogonalRepresentation.IsBend(node.FirstOutEdge.Target))
                 {
-                    zaldaNia.Layout.Graph.Edge edge = node.YX3r;
+                    zaldaNia.Layout.Graph.Edge edge = node.FirstInEdge;
                     zaldaNia.Layout.Graph.Node source = edge.Source;
-                    OrthogonalDirection direction = K2aO.GetFirstDirection(edge);
-                    SidePartition partition = SidePartition.Create(source, direction, K2aO);
+                    OrthogonalDirection direction = orthogonalRepresentation.GetFirstDirection(edge);
+                    SidePartition partition = SidePartition.Create(source, direction, orthogonalRepresentation);
                     // When both sides are equal in size, the edge is left unchanged.
                     if (partition.Positive.Count > partition.Negative.Count)
                     {
-                        AssignTwoBends(edge, false, K2aO);
+                        AssignTwoBends(edge, false, orthogonalRepresentation);
                     }
                     else if (partition.Positive.Count < partition.Negative.Count)
                     {
-                        AssignTwoBends(edge, true, K2aO);
+                        AssignTwoBends(edge, true, orthogonalRepresentation);
                     }
                 }
             }
         }
-        K2aO.InitFaces();
-        f2aP.DisposeDataMap(bends);
+        orthogonalRepresentation.InitFaces();
+        planarGraph.DisposeDataMap(bends);
     }
 
     protected bool P2bb(zaldaNia.Layout.Graph.LayoutGraph graph)
@@ -229,15 +229,15 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
         }
         OrthogonalDirection direction = OrthogonalDirection.FromCharacter(text[0]);
         string newText;
-        if (OrthogonalDirection.Up.N2qb(direction))
+        if (OrthogonalDirection.Up.IsSameAs(direction))
         {
             newText = (reverse ? "^<" : "^>");
         }
-        else if (OrthogonalDirection.Down.N2qb(direction))
+        else if (OrthogonalDirection.Down.IsSameAs(direction))
         {
             newText = (reverse ? "_>" : "_<");
         }
-        else if (OrthogonalDirection.Left.N2qb(direction))
+        else if (OrthogonalDirection.Left.IsSameAs(direction))
         {
             newText = (reverse ? "<_" : "<^");
         }
@@ -259,7 +259,7 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
                 int size = 1;
                 // Layers are handled deepest first, so a child's subtree size is already stored
                 // when its parent reads it.
-                for (zaldaNia.Layout.Graph.Edge edge = node.aX3P; edge != null; edge = edge.Next)
+                for (zaldaNia.Layout.Graph.Edge edge = node.FirstOutEdge; edge != null; edge = edge.Next)
                 {
                     if (IsTreeEdge(edge, levels))
                     {
@@ -288,7 +288,7 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
             {
                 int value = 0;
                 int descendants = 0;
-                for (zaldaNia.Layout.Graph.Edge edge = node.aX3P; edge != null; edge = edge.Next)
+                for (zaldaNia.Layout.Graph.Edge edge = node.FirstOutEdge; edge != null; edge = edge.Next)
                 {
                     if (IsTreeEdge(edge, levels))
                     {
@@ -377,7 +377,7 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
             level++;
             foreach (zaldaNia.Layout.Graph.Node node in currentLayer)
             {
-                foreach (zaldaNia.Layout.Graph.Node succeedingNode in node.FX3f)
+                foreach (zaldaNia.Layout.Graph.Node succeedingNode in node.Neighbors)
                 {
                     // include filters the nodes of the component, and AddIfAbsent decides whether the node
                     // is taken at a level.
@@ -583,10 +583,10 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
         zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, string> labels = network.CreateNodeDataMap<string>();
         zaldaNia.Layout.Graph.Node[] terminals = new zaldaNia.Layout.Graph.Node[2];
         int totalSupply = jNSB(network, costs, constraints, terminals, labels, nodeConstraints);
-        network.Context.LayoutAbortController = f2aP.Context.LayoutAbortController;
+        network.Context.LayoutAbortController = planarGraph.Context.LayoutAbortController;
         JNSC(network, totalSupply, costs, terminals, constraints, nodeConstraints, bends, labels);
         // Face optimization runs only when it is enabled and there is still time left.
-        if (x2al() && P2bb(f2aP))
+        if (x2al() && P2bb(planarGraph))
         {
             iNS6(bends);
         }
@@ -596,16 +596,16 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
 
     protected virtual void iNS6(zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, string> bends)
     {
-        c2a2(K2aO, bends);
-        zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, bool> handled = W3.ArrayMappers.CreateEdgeMapper(new bool[f2aP.Edges.Count]);
-        AssignTreeShapes(f2aP, K2aO, bends, handled);
-        zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> indices = W3.ArrayMappers.CreateEdgeMapper(new int[f2aP.Edges.Count]);
-        PlanarEmbedding embedding = K2aO.GetPlanarInformation();
+        c2a2(orthogonalRepresentation, bends);
+        zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, bool> handled = W3.ArrayMappers.CreateEdgeMapper(new bool[planarGraph.Edges.Count]);
+        AssignTreeShapes(planarGraph, orthogonalRepresentation, bends, handled);
+        zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> indices = W3.ArrayMappers.CreateEdgeMapper(new int[planarGraph.Edges.Count]);
+        PlanarEmbedding embedding = orthogonalRepresentation.GetPlanarInformation();
         foreach (Face face in embedding.GetFaces())
         {
             // Faces of up to 30 edges are always processed, and larger ones only while time
             // remains.
-            if (face.GetEdgeCount() <= 30 || P2bb(f2aP))
+            if (face.GetEdgeCount() <= 30 || P2bb(planarGraph))
             {
                 zaldaNia.Layout.Graph.Edge start = FindStartEdge(face, embedding);
                 if (IsSameFaceOnBothSides(start, embedding))
@@ -617,18 +617,18 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
                     // predecessor are never reshaped.
                     for (int i = 0; i < face.GetEdgeCount() - 2; i++)
                     {
-                        int angle = K2aO.GetAngle(current);
+                        int angle = orthogonalRepresentation.GetAngle(current);
                         zaldaNia.Layout.Graph.Edge next = embedding.GetCyclicNextOutEdge(current);
-                        int nextAngle = K2aO.GetAngle(next);
+                        int nextAngle = orthogonalRepresentation.GetAngle(next);
                         int available = angle + nextAngle - 1;
                         zaldaNia.Layout.Graph.Node source = current.Source;
                         if (!IsSameFaceOnBothSides(current, embedding) || (angle <= 1 && nextAngle <= 1 && source.OutDegree != 3) || next == current || handled[current] || handled[next])
                         {
-                            turn += GetAngleTurn(current, K2aO);
+                            turn += GetAngleTurn(current, orthogonalRepresentation);
                             turn += GetBendTurn(current, bends);
                             // At a node where all four angles are nonzero the direction is fixed,
                             // so the accumulated turn is reset.
-                            if (CountNonZeroAngles(source, K2aO) == 4)
+                            if (CountNonZeroAngles(source, orthogonalRepresentation) == 4)
                             {
                                 turn = 0;
                             }
@@ -639,35 +639,35 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
                         // with 2 and 2.
                         if (source.OutDegree == 2 && available >= 2)
                         {
-                            K2aO.SetAngle(current, 2);
-                            K2aO.SetAngle(next, 2);
+                            orthogonalRepresentation.SetAngle(current, 2);
+                            orthogonalRepresentation.SetAngle(next, 2);
                             handled[current] = true;
                             handled[next] = true;
                         }
-                        else if (source.OutDegree == 3 && CountNonZeroAngles(source, K2aO) == 3 && IsSameFaceOnBothSides(next, embedding))
+                        else if (source.OutDegree == 3 && CountNonZeroAngles(source, orthogonalRepresentation) == 3 && IsSameFaceOnBothSides(next, embedding))
                         {
                             if (GetIndexDistance(current, indices, embedding) - GetIndexDistance(next, indices, embedding) > 0)
                             {
                                 if (angle == 1 && nextAngle == 2)
                                 {
-                                    K2aO.SetAngle(current, 2);
-                                    K2aO.SetAngle(next, 1);
+                                    orthogonalRepresentation.SetAngle(current, 2);
+                                    orthogonalRepresentation.SetAngle(next, 1);
                                 }
                                 else if (angle == 1 && nextAngle == 1)
                                 {
-                                    K2aO.SetAngle(current, 2);
-                                    K2aO.SetAngle(embedding.GetCyclicNextOutEdge(next), 1);
+                                    orthogonalRepresentation.SetAngle(current, 2);
+                                    orthogonalRepresentation.SetAngle(embedding.GetCyclicNextOutEdge(next), 1);
                                 }
                             }
                             else if (angle == 1 && nextAngle == 2)
                             {
-                                K2aO.SetAngle(next, 1);
-                                K2aO.SetAngle(embedding.GetCyclicNextOutEdge(next), 2);
+                                orthogonalRepresentation.SetAngle(next, 1);
+                                orthogonalRepresentation.SetAngle(embedding.GetCyclicNextOutEdge(next), 2);
                             }
                             else if (angle == 2 && nextAngle == 1)
                             {
-                                K2aO.SetAngle(current, 1);
-                                K2aO.SetAngle(embedding.GetCyclicNextOutEdge(next), 2);
+                                orthogonalRepresentation.SetAngle(current, 1);
+                                orthogonalRepresentation.SetAngle(embedding.GetCyclicNextOutEdge(next), 2);
                             }
                             handled[current] = true;
                             handled[next] = true;
@@ -677,8 +677,8 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
                         {
                             if (available >= 1)
                             {
-                                K2aO.SetAngle(current, 1);
-                                K2aO.SetAngle(next, nextAngle + angle - 1);
+                                orthogonalRepresentation.SetAngle(current, 1);
+                                orthogonalRepresentation.SetAngle(next, nextAngle + angle - 1);
                                 handled[current] = true;
                                 handled[next] = true;
                             }
@@ -687,29 +687,29 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
                         {
                             if (available >= 3)
                             {
-                                K2aO.SetAngle(current, 3);
-                                K2aO.SetAngle(next, nextAngle + angle - 3);
+                                orthogonalRepresentation.SetAngle(current, 3);
+                                orthogonalRepresentation.SetAngle(next, nextAngle + angle - 3);
                                 handled[current] = true;
                                 handled[next] = true;
                             }
                             else if (available == 2)
                             {
-                                K2aO.SetAngle(current, 2);
-                                K2aO.SetAngle(next, nextAngle + angle - 2);
+                                orthogonalRepresentation.SetAngle(current, 2);
+                                orthogonalRepresentation.SetAngle(next, nextAngle + angle - 2);
                                 handled[current] = true;
                                 handled[next] = true;
                             }
                         }
                         else if (available >= 2)
                         {
-                            K2aO.SetAngle(current, 2);
-                            K2aO.SetAngle(next, nextAngle + angle - 2);
+                            orthogonalRepresentation.SetAngle(current, 2);
+                            orthogonalRepresentation.SetAngle(next, nextAngle + angle - 2);
                             handled[current] = true;
                             handled[next] = true;
                         }
-                        turn += GetAngleTurn(current, K2aO);
+                        turn += GetAngleTurn(current, orthogonalRepresentation);
                         turn += GetBendTurn(current, bends);
-                        if (CountNonZeroAngles(source, K2aO) == 4)
+                        if (CountNonZeroAngles(source, orthogonalRepresentation) == 4)
                         {
                             turn = 0;
                         }
@@ -731,9 +731,9 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
                 {
                     if (j > 0)
                     {
-                        position += GetAngleTurn(edge, K2aO);
+                        position += GetAngleTurn(edge, orthogonalRepresentation);
                     }
-                    Turn sourceTurn = new Turn(edge, position, index++, K2aO, atSource: true);
+                    Turn sourceTurn = new Turn(edge, position, index++, orthogonalRepresentation, atSource: true);
                     turnList.Add(sourceTurn);
                     Face oppositeFace = embedding.GetFace(embedding.GetReverse(edge));
                     System.Collections.Generic.List<Turn> faceTurns = turnsByFace[oppositeFace];
@@ -744,7 +744,7 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
                     }
                     faceTurns.Add(sourceTurn);
                     position += GetBendTurn(edge, bends);
-                    Turn targetTurn = new Turn(edge, position, index++, K2aO, atSource: false);
+                    Turn targetTurn = new Turn(edge, position, index++, orthogonalRepresentation, atSource: false);
                     turnList.Add(targetTurn);
                     faceTurns.Add(targetTurn);
                     edge = NextInFace(edge, embedding);
@@ -792,8 +792,8 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
                             }
                             if (bestShift != 0)
                             {
-                                ShiftAngle(first, bestShift, K2aO);
-                                ShiftAngle(second, -bestShift, K2aO);
+                                ShiftAngle(first, bestShift, orthogonalRepresentation);
+                                ShiftAngle(second, -bestShift, orthogonalRepresentation);
                                 // After a shift, positions and slack are recomputed for the whole
                                 // face. Turns come in source and target pairs, so m also moves
                                 // forward inside the loop.
@@ -803,7 +803,7 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
                                     Turn sourceSide = turns[m];
                                     if (m > 0)
                                     {
-                                        position += GetAngleTurn(sourceSide.Edge, K2aO);
+                                        position += GetAngleTurn(sourceSide.Edge, orthogonalRepresentation);
                                     }
                                     sourceSide.Position = position;
                                     sourceSide.UpdateSlack();
@@ -1010,12 +1010,12 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
 
     private int GetEdgeCost(zaldaNia.Layout.Graph.Edge edge)
     {
-        int cost = ((PlanarizationInfo)K2aO.GetPlanarInformation()).GetPrimaryWeight(edge);
+        int cost = ((PlanarizationInfo)orthogonalRepresentation.GetPlanarInformation()).GetPrimaryWeight(edge);
         if (b2aX() == null)
         {
             return cost;
         }
-        zaldaNia.Layout.Graph.Edge original = (K2aO.IsInsertedEdge(edge) ? K2aO.GetReverseEdge(edge) : edge);
+        zaldaNia.Layout.Graph.Edge original = (orthogonalRepresentation.IsInsertedEdge(edge) ? orthogonalRepresentation.GetReverseEdge(edge) : edge);
         // The provider's factor is raised by 1, so a factor of 0 keeps the base cost, and a factor
         // of 2 triples it.
         return (b2aX().D2pV(original) + 1) * cost;
@@ -1027,13 +1027,13 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
     /// <returns>The total supply of the source terminal.</returns>
     protected virtual int jNSB(zaldaNia.Layout.Graph.LayoutGraph network, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> edgeWeightMap, System.Collections.Generic.List<SharedCapacityEdges> constraintList, zaldaNia.Layout.Graph.Node[] terminals, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, string> nodeLabelMap, System.Collections.Generic.List<System.Collections.Generic.List<SharedCapacityEdges>> nodeConstraintList)
     {
-        N2ai = f2aP.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
-        G2aD = f2aP.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
-        m2ar = f2aP.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
-        B2aG = f2aP.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
-        v2aQ = f2aP.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
-        zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, zaldaNia.Layout.Graph.Node> nodeVertices = f2aP.CreateNodeDataMap<zaldaNia.Layout.Graph.Node>();
-        zaldaNia.Utils.IMapper<Face, zaldaNia.Layout.Graph.Node> faceVertices = K2aO.CreateFaceMap<zaldaNia.Layout.Graph.Node>();
+        N2ai = planarGraph.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
+        G2aD = planarGraph.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
+        m2ar = planarGraph.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
+        B2aG = planarGraph.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
+        v2aQ = planarGraph.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
+        zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, zaldaNia.Layout.Graph.Node> nodeVertices = planarGraph.CreateNodeDataMap<zaldaNia.Layout.Graph.Node>();
+        zaldaNia.Utils.IMapper<Face, zaldaNia.Layout.Graph.Node> faceVertices = orthogonalRepresentation.CreateFaceMap<zaldaNia.Layout.Graph.Node>();
         k2aw = network.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
         s2aj = network.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
         zaldaNia.Layout.Graph.Node source = network.CreateNode();
@@ -1043,7 +1043,7 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
         terminals[0] = source;
         terminals[1] = sink;
         int totalSupply = 0;
-        foreach (zaldaNia.Layout.Graph.Node node in f2aP.Nodes)
+        foreach (zaldaNia.Layout.Graph.Node node in planarGraph.Nodes)
         {
             zaldaNia.Layout.Graph.Node nodeVertex = network.CreateNode();
             nodeLabelMap[nodeVertex] = "V(" + node + ")";
@@ -1068,20 +1068,20 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
             }
         }
         int faceIndex = 0;
-        foreach (Face face in K2aO.Faces())
+        foreach (Face face in orthogonalRepresentation.Faces())
         {
             zaldaNia.Layout.Graph.Node faceVertex = network.CreateNode();
             nodeLabelMap[faceVertex] = "F(" + faceIndex++ + ")";
             // An inner face with fewer than four edges is given 4 - count units of supply. This
             // per-face rule skips the outer face, which is handled separately below.
-            if (face.GetEdges().Count < 4 && K2aO.GetOuterFace() != face)
+            if (face.GetEdges().Count < 4 && orthogonalRepresentation.GetOuterFace() != face)
             {
                 zaldaNia.Layout.Graph.Edge supplyEdge = network.CreateEdge(source, faceVertex);
                 edgeWeightMap[supplyEdge] = r2aT;
                 constraintList.Add(new SharedCapacityEdges(supplyEdge, 4 - face.GetEdges().Count));
                 totalSupply += 4 - face.GetEdges().Count;
             }
-            if (face.GetEdges().Count > 4 && K2aO.GetOuterFace() != face)
+            if (face.GetEdges().Count > 4 && orthogonalRepresentation.GetOuterFace() != face)
             {
                 zaldaNia.Layout.Graph.Edge demandEdge = network.CreateEdge(faceVertex, sink);
                 edgeWeightMap[demandEdge] = r2aT;
@@ -1089,7 +1089,7 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
             }
             // The outer face always drains count + 4 units to the sink, whatever its size. For
             // example, an outer face bounded by 6 edges takes 10.
-            if (K2aO.GetOuterFace() == face)
+            if (orthogonalRepresentation.GetOuterFace() == face)
             {
                 zaldaNia.Layout.Graph.Edge outerEdge = network.CreateEdge(faceVertex, sink);
                 edgeWeightMap[outerEdge] = r2aT;
@@ -1097,7 +1097,7 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
             }
             faceVertices[face] = faceVertex;
         }
-        foreach (Face face in K2aO.Faces())
+        foreach (Face face in orthogonalRepresentation.Faces())
         {
             zaldaNia.Layout.Graph.Node faceVertex = faceVertices[face];
             foreach (zaldaNia.Layout.Graph.Edge faceEdge in face.GetEdges())
@@ -1111,7 +1111,7 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
                     edgeWeightMap[angleEdge] = r2aT;
                     // Nodes that IsOriginal selects get a capacity of 0 on their angle arcs. Every other
                     // node gets 3, so that together with the +1 in JNSC an angle never exceeds 4.
-                    if (K2aO.IsOriginal(faceEdge.Source))
+                    if (orthogonalRepresentation.IsOriginal(faceEdge.Source))
                     {
                         constraintList.Add(new SharedCapacityEdges(angleEdge, 0));
                     }
@@ -1121,7 +1121,7 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
                     }
                     N2ai[faceEdge] = angleEdge;
                 }
-                Face oppositeFace = K2aO.GetFace(K2aO.GetReverseEdge(faceEdge));
+                Face oppositeFace = orthogonalRepresentation.GetFace(orthogonalRepresentation.GetReverseEdge(faceEdge));
                 zaldaNia.Layout.Graph.Node target = faceVertices[oppositeFace];
                 zaldaNia.Layout.Graph.Edge bendEdge = network.CreateEdge(faceVertex, target);
                 edgeWeightMap[bendEdge] = GetEdgeCost(faceEdge);
@@ -1131,13 +1131,13 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
                 constraintList.Add(new SharedCapacityEdges(bendEdge, 10000));
             }
         }
-        zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Graph.Node> angleVertices = f2aP.CreateEdgeDataMap<zaldaNia.Layout.Graph.Node>();
-        foreach (zaldaNia.Layout.Graph.Node node in f2aP.Nodes)
+        zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Graph.Node> angleVertices = planarGraph.CreateEdgeDataMap<zaldaNia.Layout.Graph.Node>();
+        foreach (zaldaNia.Layout.Graph.Node node in planarGraph.Nodes)
         {
             // Nodes that IsOriginal selects are always skipped here. When l2av is set, nodes with
             // in-degree up to four are skipped as well, so only nodes of higher degree get the
             // extra construction that follows.
-            if (K2aO.IsOriginal(node) || (l2av && node.InDegree <= 4))
+            if (orthogonalRepresentation.IsOriginal(node) || (l2av && node.InDegree <= 4))
             {
                 continue;
             }
@@ -1150,7 +1150,7 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
                 // one unit to the node vertex. This lets an angle shrink to 0 when the node has
                 // more than four edges.
                 zaldaNia.Layout.Graph.Node angleVertex = network.CreateNode();
-                Face face = K2aO.GetFace(cursor.Current);
+                Face face = orthogonalRepresentation.GetFace(cursor.Current);
                 nodeLabelMap[angleVertex] = "H(" + node + "," + nodeLabelMap[faceVertices[face]] + ")";
                 angleVertices[cursor.Current] = angleVertex;
                 zaldaNia.Layout.Graph.Edge angleEdge = network.CreateEdge(angleVertex, nodeVertex);
@@ -1175,8 +1175,8 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
                 mXNt.QXNq(cursor);
                 previous = current;
                 current = cursor.Current;
-                Face currentFace = K2aO.GetFace(current);
-                Face previousFace = K2aO.GetFace(previous);
+                Face currentFace = orthogonalRepresentation.GetFace(current);
+                Face previousFace = orthogonalRepresentation.GetFace(previous);
                 zaldaNia.Layout.Graph.Node leftVertex = network.CreateNode();
                 zaldaNia.Layout.Graph.Node rightVertex = network.CreateNode();
                 nodeLabelMap[leftVertex] = "NC-L (" + previous.Target + "," + node + ")";
@@ -1227,8 +1227,8 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
             k2aw[firstRight] = lastRight;
             s2aj[lastRight] = firstRight;
         }
-        f2aP.DisposeDataMap(angleVertices);
-        f2aP.DisposeDataMap(nodeVertices);
+        planarGraph.DisposeDataMap(angleVertices);
+        planarGraph.DisposeDataMap(nodeVertices);
         return totalSupply;
     }
 
@@ -1242,7 +1242,7 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
         double result = -1.0;
         // Within the time limit the configured solver is used. Once the limit or an abort is hit,
         // a new SimpleMinCostFlowSolver is used instead.
-        if (P2bb(f2aP))
+        if (P2bb(planarGraph))
         {
             result = T2an.XNSc(network, terminals[0], terminals[1], edgeWeightMap, flow, totalEdgeLength, constraintList, nodeConstraintList, s2aj, k2aw);
         }
@@ -1251,9 +1251,9 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
             result = new SimpleMinCostFlowSolver().XNSc(network, terminals[0], terminals[1], edgeWeightMap, flow, totalEdgeLength, constraintList, nodeConstraintList, s2aj, k2aw);
         }
         System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder(12);
-        foreach (zaldaNia.Layout.Graph.Edge edge in f2aP.Edges)
+        foreach (zaldaNia.Layout.Graph.Edge edge in planarGraph.Edges)
         {
-            zaldaNia.Layout.Graph.Edge reverse = K2aO.GetReverseEdge(edge);
+            zaldaNia.Layout.Graph.Edge reverse = orthogonalRepresentation.GetReverseEdge(edge);
             stringBuilder.Length = 0;
             zaldaNia.Layout.Graph.Edge leftEdge = v2aQ[edge];
             int leftFlow = ((leftEdge != null) ? flow[leftEdge] : 0);
@@ -1285,16 +1285,16 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
             // Angle flow plus 1 gives the angle in quarter turns, and each unit of reducing flow
             // takes one quarter away. For example, an angle flow of 1 with a reducing flow of 0
             // gives 2.
-            K2aO.SetAngle(edge, angleFlow - reducingFlow + 1);
+            orthogonalRepresentation.SetAngle(edge, angleFlow - reducingFlow + 1);
         }
         // This halving is done in place on c2aJ, which is not reset first, so calling this method
         // again adds to the earlier count.
         c2aJ /= 2;
-        f2aP.DisposeDataMap(N2ai);
-        f2aP.DisposeDataMap(G2aD);
-        f2aP.DisposeDataMap(m2ar);
-        f2aP.DisposeDataMap(B2aG);
-        f2aP.DisposeDataMap(v2aQ);
+        planarGraph.DisposeDataMap(N2ai);
+        planarGraph.DisposeDataMap(G2aD);
+        planarGraph.DisposeDataMap(m2ar);
+        planarGraph.DisposeDataMap(B2aG);
+        planarGraph.DisposeDataMap(v2aQ);
         network.DisposeDataMap(flow);
         network.DisposeDataMap(s2aj);
         network.DisposeDataMap(k2aw);
@@ -1303,7 +1303,7 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
 
     protected void c2a2(OrthogonalRepresentation representation, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, string> bends)
     {
-        s2Fp.l2FF(f2aP, representation, zaldaNia.Utils.Mappers.FromDelegate<zaldaNia.Layout.Graph.Edge, bool>(edge =>
+        s2Fp.l2FF(planarGraph, representation, zaldaNia.Utils.Mappers.FromDelegate<zaldaNia.Layout.Graph.Edge, bool>(edge =>
         {
             string text = bends[edge];
             if (text != null)
@@ -1342,7 +1342,7 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
             PlanarEmbedding embedding = representation.GetPlanarInformation();
             foreach (zaldaNia.Layout.Graph.Edge outEdge in node.OutEdges)
             {
-                if (!representation.GetFirstDirection(outEdge).N2qb(direction))
+                if (!representation.GetFirstDirection(outEdge).IsSameAs(direction))
                 {
                     continue;
                 }
@@ -1403,19 +1403,19 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
         /// </summary>
         private static bool IsPositiveTurn(OrthogonalDirection from, OrthogonalDirection to)
         {
-            if (OrthogonalDirection.Up.N2qb(from))
+            if (OrthogonalDirection.Up.IsSameAs(from))
             {
-                return OrthogonalDirection.Left.N2qb(to);
+                return OrthogonalDirection.Left.IsSameAs(to);
             }
-            if (OrthogonalDirection.Down.N2qb(from))
+            if (OrthogonalDirection.Down.IsSameAs(from))
             {
-                return OrthogonalDirection.Right.N2qb(to);
+                return OrthogonalDirection.Right.IsSameAs(to);
             }
-            if (OrthogonalDirection.Left.N2qb(from))
+            if (OrthogonalDirection.Left.IsSameAs(from))
             {
-                return OrthogonalDirection.Down.N2qb(to);
+                return OrthogonalDirection.Down.IsSameAs(to);
             }
-            return OrthogonalDirection.Up.N2qb(to);
+            return OrthogonalDirection.Up.IsSameAs(to);
         }
     }
 

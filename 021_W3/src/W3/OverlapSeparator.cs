@@ -36,13 +36,13 @@ namespace W3
 				{
 					// An empty scan line reports position 0; otherwise the first box on the line
 					// supplies the coordinate.
-					if (boxes.q3k())
+					if (boxes.IsEmpty())
 					{
 						return 0;
 					}
 					else
 					{
-						return boxes.G39(0).GetCoordinate(isVertical);
+						return boxes.Get(0).GetCoordinate(isVertical);
 					}
 				}
 			}
@@ -183,7 +183,7 @@ namespace W3
 					// noise.
 					if (box.HasValue && box.Value.Height > 1.0E-3 && box.Value.Width > 1.0E-3)
 					{
-						this.owner.overlaps.K3x(new Overlap(owner, box1, box2, box.Value));
+						this.owner.overlaps.Append(new Overlap(owner, box1, box2, box.Value));
 					}
 				}
 			}
@@ -524,25 +524,25 @@ namespace W3
 			}
 
 			var boxes = new YList<IPlaneObject>();
-			for (var i = 0; i < planeObjects.S3H(); i++)
+			for (var i = 0; i < planeObjects.Size(); i++)
 			{
-				boxes.Add(planeObjects.G39(i));
+				boxes.Add(planeObjects.Get(i));
 			}
 
 			FindOverlaps(boxes);
 			// With no overlaps and no grid, nothing changes; a nonzero grid still snaps the lines.
-			if (overlaps.q3k() && gridSpacing == 0)
+			if (overlaps.IsEmpty() && gridSpacing == 0)
 			{
 				return;
 			}
 
 			ComputeSeparations();
-			if (!verticalLines.q3k())
+			if (!verticalLines.IsEmpty())
 			{
 				ApplySeparations(verticalLines);
 			}
 
-			if (!horizontalLines.q3k())
+			if (!horizontalLines.IsEmpty())
 			{
 				ApplySeparations(horizontalLines);
 			}
@@ -553,17 +553,17 @@ namespace W3
 		/// </summary>
 		private void ApplySeparations(ArrayList<ScanLine> verticalOrientationLines)
 		{
-			var v = verticalOrientationLines.G39(0);
+			var v = verticalOrientationLines.Get(0);
 			// Only lines with the default orientation act as predecessors for grid snapping; iPi
 			// keeps the index of that predecessor.
 			var pred = v.orientation == default(IML) ? v : null;
 			var iPi = pred == null ? -1 : 0;
-			var maxSeps = new double[verticalOrientationLines.S3H()];
+			var maxSeps = new double[verticalOrientationLines.Size()];
 			maxSeps[0] = 0;
-			for (var i = 1; i < verticalOrientationLines.S3H(); ++i)
+			for (var i = 1; i < verticalOrientationLines.Size(); ++i)
 			{
-				var currV = verticalOrientationLines.G39(i - 1);
-				var currVNext = verticalOrientationLines.G39(i);
+				var currV = verticalOrientationLines.Get(i - 1);
+				var currVNext = verticalOrientationLines.Get(i);
 				// Separations accumulate: a negative shift on the previous line and a positive
 				// shift on the next line both push every later line further out.
 				maxSeps[i] = maxSeps[i - 1];
@@ -597,9 +597,9 @@ namespace W3
 			}
 
 			// Each line's separation is replaced by its accumulated shift.
-			for (var i = 0; i < verticalOrientationLines.S3H(); ++i)
+			for (var i = 0; i < verticalOrientationLines.Size(); ++i)
 			{
-				verticalOrientationLines.G39(i).separation = maxSeps[i];
+				verticalOrientationLines.Get(i).separation = maxSeps[i];
 			}
 		}
 
@@ -631,12 +631,12 @@ namespace W3
 		{
 			var c = new OverlapComparer(isVertical);
 			var pps = new ArrayList<Overlap>();
-			for (var i = 0; i < overlaps.S3H(); i++)
+			for (var i = 0; i < overlaps.Size(); i++)
 			{
-				pps.K3x(overlaps.G39(i));
+				pps.Append(overlaps.Get(i));
 			}
 
-			pps.C3T(c.Compare);
+			pps.StableSort(c.Compare);
 			return pps;
 		}
 
@@ -661,8 +661,8 @@ namespace W3
 			// Make an array of scans starting in the middle
 			// of the sorted overlaps
 			//
-			var verticalStart = verticalOverlaps.S3H() / 2;
-			var horizontalStart = horizontalOverlaps.S3H() / 2;
+			var verticalStart = verticalOverlaps.Size() / 2;
+			var horizontalStart = horizontalOverlaps.Size() / 2;
 			var scans = new[]
 			{
 				new Scan(false, verticalStart, true),
@@ -676,33 +676,33 @@ namespace W3
 			while (changed)
 			{
 				changed = false;
-				if (scans[0].index >= 0 && !verticalOverlaps.q3k())
+				if (scans[0].index >= 0 && !verticalOverlaps.IsEmpty())
 				{
-					var item = verticalOverlaps.G39(scans[0].index);
+					var item = verticalOverlaps.Get(scans[0].index);
 					scans[0].Process(item);
 					--scans[0].index;
 					changed = true;
 				}
 
-				if (scans[1].index >= 0 && !horizontalOverlaps.q3k())
+				if (scans[1].index >= 0 && !horizontalOverlaps.IsEmpty())
 				{
-					var item = horizontalOverlaps.G39(scans[1].index);
+					var item = horizontalOverlaps.Get(scans[1].index);
 					scans[1].Process(item);
 					--scans[1].index;
 					changed = true;
 				}
 
-				if (scans[2].index < verticalOverlaps.S3H() && !verticalOverlaps.q3k())
+				if (scans[2].index < verticalOverlaps.Size() && !verticalOverlaps.IsEmpty())
 				{
-					var item = verticalOverlaps.G39(scans[2].index);
+					var item = verticalOverlaps.Get(scans[2].index);
 					scans[2].Process(item);
 					++scans[2].index;
 					changed = true;
 				}
 
-				if (scans[3].index < horizontalOverlaps.S3H() && !horizontalOverlaps.q3k())
+				if (scans[3].index < horizontalOverlaps.Size() && !horizontalOverlaps.IsEmpty())
 				{
-					var item = horizontalOverlaps.G39(scans[3].index);
+					var item = horizontalOverlaps.Get(scans[3].index);
 					scans[3].Process(item);
 					++scans[3].index;
 					changed = true;

@@ -202,7 +202,7 @@ namespace W3
                     if (num <= 0.0)
                     {
                         Edge reverseEdge;
-                        if ((reverseEdge = edge.Target.cXEz(edge.Source)) == null)
+                        if ((reverseEdge = edge.Target.GetEdgeTo(edge.Source)) == null)
                         {
                             Edge edgeData = graph.CreateEdge(edge.Target, edge.Source, null, RelativePosition.After, null, RelativePosition.After);
                             edgeWeights[edgeData] = edgeWeights[edge];
@@ -276,7 +276,7 @@ namespace W3
                     {
                         double val2 = 0.0;
                         double val3 = 0.0;
-                        foreach (Node successor in node.nX3k)
+                        foreach (Node successor in node.Successors)
                         {
                             // In this mode each target's share is further scaled by its fraction
                             // of the siblings' in-degree and out-degree. The out-degree factor is
@@ -285,7 +285,7 @@ namespace W3
                             val3 += successor.OutDegree;
                         }
                         val1 = 0.0;
-                        foreach (Node successor in node.nX3k)
+                        foreach (Node successor in node.Successors)
                         {
                             double x = nodeData[successor];
                             double num1 = successor.InDegree / val2;
@@ -352,7 +352,7 @@ namespace W3
             {
                 double num2 = ranks[node.Index] * this.dampingFactor;
                 double val1 = 0.0;
-                for (Edge edge = node.aX3P; edge != null; edge = edge.Next)
+                for (Edge edge = node.FirstOutEdge; edge != null; edge = edge.Next)
                 {
                     double num3 = transitionWeights[edge.Index];
                     val1 += num3;

@@ -515,7 +515,7 @@ namespace W3
 			{
 				if (this.GetResult(current2) != null)
 				{
-					EdgeCellRoute cellPathInfo = edgeCellInfoStore.WWtA(current2);
+					EdgeCellRoute cellPathInfo = edgeCellInfoStore.GetPath(current2);
 					if (cellPathInfo != null)
 					{
 						oWPy pathSearchRequest = a.GetAdjacencyHandler(current2);
@@ -719,7 +719,7 @@ namespace W3
 			// A straight continuation uses the split intervals, a turn uses the raw candidates.
 			List<OrthogonalInterval> list = this.CollectEnterIntervals(a, b, d, c) ? this.splitIntervals : this.candidateIntervals;
 			CellEntrance[] array = new CellEntrance[list.Count];
-			this.uniqueIntervals.k3i();
+			this.uniqueIntervals.ClearAll();
 			this.seenRanges.Clear();
 			HashSet<zaldaNia.Layout.Router.Interval> hashSet = this.seenRanges;
 			int num = 0;
@@ -743,25 +743,25 @@ namespace W3
 					{
 						array[num++] = null;
 					}
-					this.uniqueIntervals.K3x(current);
+					this.uniqueIntervals.Append(current);
 					this.CheckDebugStop(c, false);
 				}
 			}
 			PathSearchRequest currentRequest = c.CurrentRequest;
 			PartitionCell cell = a.Cell;
 			int exitSegmentIndex = (a.PreviousEdgeCellInfo != null) ? a.PreviousEdgeCellInfo.ExitSegmentIndex : 0;
-			OrthogonalInterval[] array2 = new OrthogonalInterval[this.uniqueIntervals.S3H()];
-			EdgeCellInfo[] array3 = new EdgeCellInfo[this.uniqueIntervals.S3H()];
-			if (this.maxCosts == null || this.maxCosts.Length < this.uniqueIntervals.S3H())
+			OrthogonalInterval[] array2 = new OrthogonalInterval[this.uniqueIntervals.Size()];
+			EdgeCellInfo[] array3 = new EdgeCellInfo[this.uniqueIntervals.Size()];
+			if (this.maxCosts == null || this.maxCosts.Length < this.uniqueIntervals.Size())
 			{
 				// Buffers are reused across expansions. When one is too small it grows to at least
 				// the needed size, with 5 slots extra: 15 on first use.
-				int num2 = System.Math.Max((this.maxCosts == null) ? 15 : (this.maxCosts.Length + 5), this.uniqueIntervals.S3H());
+				int num2 = System.Math.Max((this.maxCosts == null) ? 15 : (this.maxCosts.Length + 5), this.uniqueIntervals.Size());
 				this.maxCosts = new double[num2];
 			}
-			for (int i = 0; i < this.uniqueIntervals.S3H(); i++)
+			for (int i = 0; i < this.uniqueIntervals.Size(); i++)
 			{
-				OrthogonalInterval orthogonalInterval = this.uniqueIntervals.G39(i);
+				OrthogonalInterval orthogonalInterval = this.uniqueIntervals.Get(i);
 				array2[i] = orthogonalInterval;
 				array3[i] = new EdgeCellInfo(currentRequest, cell, a.EnterInterval, orthogonalInterval, a.EnterDirection, new System.Nullable<Direction>(d), exitSegmentIndex);
 				CellEntrance cellEntrance2 = array[i];
@@ -838,9 +838,9 @@ namespace W3
 				ArrayList<CellEntrance> w3e = this.GetCoveredEntrances(a, b, orthogonalInterval2);
 				if (w3e != null)
 				{
-					for (int num7 = 0; num7 < w3e.S3H(); num7++)
+					for (int num7 = 0; num7 < w3e.Size(); num7++)
 					{
-						CellEntrance cellEntrance5 = w3e.G39(num7);
+						CellEntrance cellEntrance5 = w3e.Get(num7);
 						if (cellEntrance5 != cellEntrance4 && cellEntrance5.Costs > num4 && this.queue.Contains(cellEntrance5))
 						{
 							this.queue.Remove(cellEntrance5);
@@ -872,7 +872,7 @@ namespace W3
 				w3e = new ArrayList<CellEntrance>();
 				hashMap[cell2] = w3e;
 			}
-			w3e.K3x(a);
+			w3e.Append(a);
 		}
 
 		private ArrayList<CellEntrance> GetCoveredEntrances(CellEntrance a, PartitionCell b, OrthogonalInterval c)
@@ -888,12 +888,12 @@ namespace W3
 				return null;
 			}
 			ArrayList<CellEntrance> w3e2 = new ArrayList<CellEntrance>();
-			for (int i = 0; i < w3e.S3H(); i++)
+			for (int i = 0; i < w3e.Size(); i++)
 			{
-				CellEntrance cellEntrance = w3e.G39(i);
+				CellEntrance cellEntrance = w3e.Get(i);
 				if (cellEntrance.EnterInterval.CoveredBy(c))
 				{
-					w3e2.K3x(cellEntrance);
+					w3e2.Append(cellEntrance);
 				}
 			}
 			return w3e2;
@@ -907,9 +907,9 @@ namespace W3
 				return null;
 			}
 			CellEntrance cellEntrance = null;
-			for (int i = 0; i < w3e.S3H(); i++)
+			for (int i = 0; i < w3e.Size(); i++)
 			{
-				CellEntrance cellEntrance2 = w3e.G39(i);
+				CellEntrance cellEntrance2 = w3e.Get(i);
 				if (cellEntrance == null || cellEntrance.Costs > cellEntrance2.Costs)
 				{
 					cellEntrance = cellEntrance2;

@@ -203,7 +203,7 @@ namespace W3
                         // later call.
                         if (nodePeer != null)
                         {
-                            nodePeer.AyE1(cnodeWidth.Value);
+                            nodePeer.SetCharge(cnodeWidth.Value);
                         }
                     }
                     pendingWidths.Clear();
@@ -219,7 +219,7 @@ namespace W3
                         OrganicLayoutState.OrganicNodeInfo nodePeer = GetNodePeer(layoutStylesGraph, node);
                         if (nodePeer != null)
                         {
-                            nodePeer.NyE8(cnodeHeight.Value);
+                            nodePeer.SetSpeed(cnodeHeight.Value);
                         }
                     }
                     pendingHeights.Clear();
@@ -232,7 +232,7 @@ namespace W3
                         OrganicLayoutState.OrganicNodeInfo nodePeer = GetNodePeer(layoutStylesGraph, cnodeX.Key);
                         if (nodePeer != null)
                         {
-                            nodePeer.LyA4(cnodeX.Value);
+                            nodePeer.SetCenterX(cnodeX.Value);
                         }
                     }
                     pendingX.Clear();
@@ -248,8 +248,8 @@ namespace W3
                         if (nodePeer != null)
                         {
                             PointD point = cnodeLoc.Value;
-                            nodePeer.LyA4(point.X);
-                            nodePeer.fyEd(point.Y);
+                            nodePeer.SetCenterX(point.X);
+                            nodePeer.SetCenterY(point.Y);
                         }
                     }
                     pendingPositions.Clear();
@@ -264,7 +264,7 @@ namespace W3
                         OrganicLayoutState.OrganicNodeInfo nodePeer = GetNodePeer(layoutStylesGraph, cnodeY.Key);
                         if (nodePeer != null)
                         {
-                            nodePeer.fyEd(cnodeY.Value);
+                            nodePeer.SetCenterY(cnodeY.Value);
                         }
                     }
                     pendingY.Clear();
@@ -276,7 +276,7 @@ namespace W3
                         OrganicLayoutState.OrganicNodeInfo nodePeer = GetNodePeer(layoutStylesGraph, cnodeR.Key);
                         if (nodePeer != null)
                         {
-                            nodePeer.MyE2(cnodeR.Value);
+                            nodePeer.SetCenterZ(cnodeR.Value);
                         }
                     }
                     pendingR.Clear();
@@ -300,7 +300,7 @@ namespace W3
                         OrganicLayoutState.OrganicNodeInfo nodePeer = GetNodePeer(layoutStylesGraph, cnodeInsets.Key);
                         if (nodePeer != null)
                         {
-                            nodePeer.ayAB(cnodeInsets.Value);
+                            nodePeer.SetCenter(cnodeInsets.Value);
                         }
                     }
                     pendingInsets.Clear();

@@ -191,14 +191,14 @@ namespace W3 {
     /// </summary>
     public Edge GetCyclicNextOutEdge(Edge edge){
       // Wraps to the node's first out edge after the last one, which makes the order cyclic.
-      return edge.Next ?? edge.Source.aX3P;
+      return edge.Next ?? edge.Source.FirstOutEdge;
     }
     
     /// <summary>
     /// Returns the out edge preceding the given one at the same node, cyclically.
     /// </summary>
     public Edge GetCyclicPreviousOutEdge(Edge edge){
-      return edge.Previous ?? edge.Source.lX39;
+      return edge.Previous ?? edge.Source.LastOutEdge;
     }
     
     protected Edge GetFaceSuccessor(Edge edge){
@@ -357,7 +357,7 @@ namespace W3 {
           text = current.ToString();
         }
         DebugOutput.WriteLine(prefix + text);
-        ICursor<zaldaNia.Layout.Graph.Edge> cursor = node.QXE6(null);
+        ICursor<zaldaNia.Layout.Graph.Edge> cursor = node.GetOutEdgeCursor(null);
         cursor.ToFirst();
         while (cursor.Ok){
           DebugOutput.WriteLine("  edge: " + (cursor.Current)?.ToString());

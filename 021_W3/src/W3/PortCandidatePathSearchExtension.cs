@@ -95,7 +95,7 @@ namespace W3 {
       double sourceCost = 0.0;
       if (this.inSourceArea) {
         sourceCost = this.violationCost;
-        foreach (PortCandidateMatcher.CandidateMatch match in this.Context.CurrentRequest.GetPortCandidateInfo().mWql(cell, enteredCell, enterInterval, true)) {
+        foreach (PortCandidateMatcher.CandidateMatch match in this.Context.CurrentRequest.GetPortCandidateInfo().SelectMatches(cell, enteredCell, enterInterval, true)) {
           sourceCost = System.Math.Min(sourceCost, match.Cost());
         }
       }
@@ -111,7 +111,7 @@ namespace W3 {
       if (!this.targetRestricted || this.Context.IsTargetCell(fromCell) || !this.Context.IsTargetCell(toCell))
         return 0.0;
       EdgePortCandidateAssignment portData = this.Context.CurrentRequest.GetPortCandidateInfo();
-      System.Collections.Generic.IList<PortCandidateMatcher.CandidateMatch> list = portData.mWql(fromCell, toCell, interval, false);
+      System.Collections.Generic.IList<PortCandidateMatcher.CandidateMatch> list = portData.SelectMatches(fromCell, toCell, interval, false);
       double cost = this.violationCost;
       foreach (PortCandidateMatcher.CandidateMatch match in list) {
         cost = System.Math.Min(cost, portData.iWqE(match));
@@ -140,7 +140,7 @@ namespace W3 {
       if (from != null) {
         if (this.sourceRestricted && this.Context.IsSourceCell(from.Cell)) {
           sourceCost = this.violationCost;
-          foreach (PortCandidateMatcher.CandidateMatch match in this.Context.CurrentRequest.GetPortCandidateInfo().mWql(from.Cell, entrance.Cell, entrance.EnterInterval, true)) {
+          foreach (PortCandidateMatcher.CandidateMatch match in this.Context.CurrentRequest.GetPortCandidateInfo().SelectMatches(from.Cell, entrance.Cell, entrance.EnterInterval, true)) {
             sourceCost = System.Math.Min(sourceCost, match.Cost());
           }
         }
@@ -231,7 +231,7 @@ namespace W3 {
       // Uses the node candidate when it is fixed, otherwise the edge candidate.
       zaldaNia.Layout.LayoutPortCandidate candidate = chosenMatch.NodeCandidate != null && chosenMatch.NodeCandidate.IsConcrete ? chosenMatch.NodeCandidate : chosenMatch.EdgeCandidate;
       zaldaNia.Geometry.PointD pointD = portData.vWqr(candidate, atSource);
-      EdgeCellRoute edgePath = this.Context.GetPathSearchResults().WWtA(edge);
+      EdgeCellRoute edgePath = this.Context.GetPathSearchResults().GetPath(edge);
       if (atSource)
         edgePath.fW88(new System.Nullable<zaldaNia.Geometry.PointD>(pointD));
       else

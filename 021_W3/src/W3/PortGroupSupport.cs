@@ -203,7 +203,7 @@ namespace W3
             }
             ItemFactory itemFactory = context.ItemFactory;
             groupInfo.HideGroups();
-            RecursiveEdgeSupport edgeInfo = RecursiveEdgeSupport.s7Hp(graph);
+            RecursiveEdgeSupport edgeInfo = RecursiveEdgeSupport.GetInstance(graph);
             foreach (Edge edge in graph.Edges)
             {
                 bool directGroupContentEdgeRouting = context.GetEdgeContext(edge).EdgeDescriptor.DirectGroupContentEdgeRouting;
@@ -331,8 +331,8 @@ namespace W3
         private static PortSides DetermineGroupSide(YList<Edge> edges, Node node, HierarchicalLayoutContext context, GroupingSupport groupInfo, IMapper<Edge, double?> directednessMapper)
         {
             GroupTreeNode layers = groupInfo.GetGroupData(node);
-            int topLayer = layers.P71q.Index;
-            int bottomLayer = layers.u71k.Index;
+            int topLayer = layers.fromLayer.Index;
+            int bottomLayer = layers.toLayer.Index;
             int topCount = 0;
             int bottomCount = 0;
             foreach (Edge edge in edges)
@@ -401,7 +401,7 @@ namespace W3
         private LayoutPortCandidate CreateGroupPortCandidate(GroupTreeNode layers, Edge edge, HierarchicalLayoutContext context, PortCandidateAssigner candidateProvider, int averageLayer, PortSides side)
         {
             HierarchicalLayoutEdgeContext edgeContext = context.GetEdgeContext(edge);
-            bool atSource = edge.Source == layers.i71c;
+            bool atSource = edge.Source == layers.graphNode;
             LayoutPortCandidate layoutPortCandidate = (atSource ? edgeContext.SelectedSourcePortCandidate : edgeContext.SelectedTargetPortCandidate);
             // When no candidate is selected, candidateProvider may supply one. A candidate for
             // which IjZ is false is returned unchanged.
@@ -424,8 +424,8 @@ namespace W3
                 }
                 return layoutPortCandidate.WithSide(side);
             }
-            int topLayer = layers.P71q.Index;
-            int bottomLayer = layers.u71k.Index;
+            int topLayer = layers.fromLayer.Index;
+            int bottomLayer = layers.toLayer.Index;
             PortSides portSides;
             if (averageLayer < topLayer)
             {
@@ -460,8 +460,8 @@ namespace W3
                 return 0;
             }
             GroupTreeNode layers = groupInfo.GetGroupData(node);
-            int topLayer = layers.P71q.Index;
-            int bottomLayer = layers.u71k.Index;
+            int topLayer = layers.fromLayer.Index;
+            int bottomLayer = layers.toLayer.Index;
             double sum = 0.0;
             foreach (Edge edge in edges)
             {
@@ -501,7 +501,7 @@ namespace W3
             if (groupInfo.IsGroupNode(node))
             {
                 GroupTreeNode layers = groupInfo.GetGroupData(node);
-                return new int[2] { layers.P71q.Index, layers.u71k.Index };
+                return new int[2] { layers.fromLayer.Index, layers.toLayer.Index };
             }
             layer = context.GetNodeContext(node).Layer;
             return new int[2] { layer, layer };

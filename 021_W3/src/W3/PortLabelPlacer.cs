@@ -24,7 +24,7 @@ namespace W3
 		{
 			// Group collection runs between I7aj and P7aS on the helper, the same pair that
 			// BeginDistribution and EndDistribution use.
-			this.labelData = HierarchicalEdgeLabelHandler.l7Lo(graph);
+			this.labelData = HierarchicalEdgeLabelHandler.GetHandler(graph);
 			HierarchicalSelfLoopRouter helper = context.ItemFactory.C7Oh();
 			helper.I7aj(graph);
 			bool result = this.CollectPortLabels(graph, context);
@@ -38,7 +38,7 @@ namespace W3
 		/// </summary>
 		internal static bool HasPortLabels(LayoutGraph graph)
 		{
-			HierarchicalEdgeLabelHandler data = HierarchicalEdgeLabelHandler.l7Lo(graph);
+			HierarchicalEdgeLabelHandler data = HierarchicalEdgeLabelHandler.GetHandler(graph);
 			if (data == null)
 			{
 				return false;
@@ -110,7 +110,7 @@ namespace W3
 		/// </summary>
 		private bool CollectPortLabels(LayoutGraph graph, HierarchicalLayoutContext context)
 		{
-			EdgeLabelOrientationSupport portLabels = HierarchicalEdgeLabelHandler.Y7LP(graph);
+			EdgeLabelOrientationSupport portLabels = HierarchicalEdgeLabelHandler.GetParentFilter(graph);
 			BusBundleHandler segmentData = BusBundleHandler.getFrom(graph);
 			i7fV fragment = i7fV.Get(graph);
 			bool result = false;
@@ -680,7 +680,7 @@ namespace W3
 				Edge originalEdge = sameLayerData.GetOriginalEdge(helperNode);
 				if (context.GetEdgeContext(originalEdge).UpperSameLayerEdge)
 				{
-					Edge firstEdge = helperNode.aX3P;
+					Edge firstEdge = helperNode.FirstOutEdge;
 					Edge secondEdge = firstEdge.Next;
 					g7U3 sourceGroup = PortLabelPlacer.GetLabelGroup(originalEdge, context, this.sourceLabelGroups);
 					if (sourceGroup != null)
@@ -726,7 +726,7 @@ namespace W3
 				}
 				else
 				{
-					Edge firstEdge = helperNode.YX3r;
+					Edge firstEdge = helperNode.FirstInEdge;
 					Edge secondEdge = firstEdge.NextLinked;
 					g7U3 sourceGroup = PortLabelPlacer.GetLabelGroup(originalEdge, context, this.sourceLabelGroups);
 					if (sourceGroup != null)

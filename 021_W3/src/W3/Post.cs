@@ -346,7 +346,7 @@ namespace W3
 				return false;
 
 			if (height2TreeEdges != null)
-				if (height2TreeEdges[node.eX3H.Index] || height2TreeEdges[node.aX3b.Index])
+				if (height2TreeEdges[node.FirstEdge.Index] || height2TreeEdges[node.LastEdge.Index])
 					return false;
 			return true;
 		}
@@ -520,7 +520,7 @@ namespace W3
 		private YList<yEdge> GetVerticalCandidates(yNode node, bool upward)
 		{
 			var result = new YList<yEdge>();
-			for (var edge = node.aX3P; edge != null; edge = edge.Next)
+			for (var edge = node.FirstOutEdge; edge != null; edge = edge.Next)
 			{
 				var opposite = edge.Target;
 				if ((upward && IsAbove(opposite, node)) || (!upward && IsBelow(opposite, node)))
@@ -532,7 +532,7 @@ namespace W3
 				}
 			}
 
-			for (var edge = node.YX3r; edge != null; edge = edge.NextLinked)
+			for (var edge = node.FirstInEdge; edge != null; edge = edge.NextLinked)
 			{
 				var opposite = edge.Source;
 				if ((upward && IsAbove(opposite, node)) || (!upward && IsBelow(opposite, node)))
@@ -937,7 +937,7 @@ namespace W3
 			int down = 0;
 			upStarting = null;
 			downStarting = null;
-			for (var edge = node.aX3P; edge != null; edge = edge.Next)
+			for (var edge = node.FirstOutEdge; edge != null; edge = edge.Next)
 			{
 				if (IsNotDownOrUp(node, edge, usedEdges, ref downStarting, ref upStarting, ref up, ref down))
 				{
@@ -951,7 +951,7 @@ namespace W3
 					return;
 				}
 			}
-			for (yEdge edge = node.YX3r; edge != null; edge = edge.NextLinked)
+			for (yEdge edge = node.FirstInEdge; edge != null; edge = edge.NextLinked)
 			{
 				if (IsNotDownOrUp(node, edge, usedEdges, ref downStarting, ref upStarting, ref up, ref down))
 				{
@@ -1160,8 +1160,8 @@ namespace W3
 					int upper = center + i;
 					var lowerNode = nodes[lower];
 					var upperNode = nodes[upper];
-					var lowerEdge = lowerNode.VX3d(nodes[lower + 1]);
-					var upperEdge = upperNode.VX3d(nodes[upper - 1]);
+					var lowerEdge = lowerNode.GetConnectingEdge(nodes[lower + 1]);
+					var upperEdge = upperNode.GetConnectingEdge(nodes[upper - 1]);
 					int minLength = Math.Max(post.GetCreatedMinLength(lowerEdge), post.GetCreatedMinLength(upperEdge));
 					offsets[lower] = offsets[lower + 1] - minLength - offset;
 					offsets[upper] = offsets[upper - 1] + minLength + offset;
@@ -1202,8 +1202,8 @@ namespace W3
 			private void RemoveMiddleNode(yNode middle, LayoutGraph graph, YList<yEdge> edges)
 			{
 				workNodes.Remove(middle);
-				var inEdge = middle.YX3r;
-				var outEdge = middle.aX3P;
+				var inEdge = middle.FirstInEdge;
+				var outEdge = middle.FirstOutEdge;
 				var source = inEdge.Source;
 				var target = outEdge.Target;
 				graph.Remove(inEdge);
@@ -1232,7 +1232,7 @@ namespace W3
 				var before = cell.Info;
 				cell = cell.Next;
 				var after = cell.Info;
-				var edge = before.VX3d(after);
+				var edge = before.GetConnectingEdge(after);
 				post.workGraph.Remove(edge);
 				var middle = post.workGraph.CreateNode((yNode)null, (RectD?)null);
 				workNodes.InsertBefore(middle, cell);
@@ -1455,8 +1455,8 @@ namespace W3
 				bool blocked = false;
 				foreach (var node in nodes)
 				{
-					var firstEdge = first.VX3d(node);
-					var secondEdge = second.VX3d(node);
+					var firstEdge = first.GetConnectingEdge(node);
+					var secondEdge = second.GetConnectingEdge(node);
 					if (post.minLengthMap[firstEdge] != 0 || post.minLengthMap[secondEdge] != 0)
 					{
 						blocked = true;

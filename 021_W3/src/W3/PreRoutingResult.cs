@@ -38,13 +38,13 @@ namespace W3
     // Whether the pre-search found a path without crossings.
     internal bool HWhA() => directPathFound;
 
-    internal void GWhQ(PartitionCell cell) => startCell = cell;
+    internal void SetStartCell(PartitionCell cell) => startCell = cell;
 
-    internal PartitionCell aWhG() => startCell;
+    internal PartitionCell GetStartCell() => startCell;
 
-    internal void EWhD(PartitionCell cell) => targetCell = cell;
+    internal void SetTargetCell(PartitionCell cell) => targetCell = cell;
 
-    internal PartitionCell WWhS() => targetCell;
+    internal PartitionCell GetTargetCell() => targetCell;
 
     internal void JWhP(object component, int crossings)
     {

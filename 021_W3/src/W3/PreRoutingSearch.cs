@@ -75,8 +75,8 @@ namespace W3
                 }
                 // Both end cells must already have a component from the last build; a cell outside
                 // it makes the mapper lookup return null or fail.
-                Node node = componentNodes[GetCellComponent(path.aWhG())];
-                Node node2 = componentNodes[GetCellComponent(path.WWhS())];
+                Node node = componentNodes[GetCellComponent(path.GetStartCell())];
+                Node node2 = componentNodes[GetCellComponent(path.GetTargetCell())];
                 IList<IList<Edge>> list = new List<IList<Edge>>();
                 // Starts at int.MaxValue so the first path is always kept; later paths are kept
                 // only while their cost does not exceed that of the path before them, so only the
@@ -110,8 +110,8 @@ namespace W3
                     // used as the number of regions the path passes through; cells get decreasing
                     // values along the path and the target component gets 0.
                     var num3 = item2.Count / 2;
-                    path.JWhP(GetCellComponent(path.aWhG()), num3);
-                    path.JWhP(GetCellComponent(path.WWhS()), 0);
+                    path.JWhP(GetCellComponent(path.GetStartCell()), num3);
+                    path.JWhP(GetCellComponent(path.GetTargetCell()), 0);
                     var num4 = num3 - 1;
                     var flag = false;
                     foreach (var item in item2)
@@ -212,7 +212,7 @@ namespace W3
                         if (hashSet.Add(obj3) && !GetCellComponent(item2).Equals(obj3))
                         {
                             var node2 = componentNodes[obj3];
-                            if (node.cXEz(node2) == null)
+                            if (node.GetEdgeTo(node2) == null)
                             {
                                 componentGraph.CreateEdge(node, node2);
                                 componentGraph.CreateEdge(node2, node);
@@ -442,12 +442,12 @@ namespace W3
             var array = new bool[1];
             var hashSet = new HashSet<PartitionCell>();
             var targetCells = FindTargetCells(forward, array, hashSet);
-            if (targetCells.q3k())
+            if (targetCells.IsEmpty())
             {
                 return true;
             }
 
-            path.EWhD(targetCells.G39(0));
+            path.SetTargetCell(targetCells.Get(0));
             if (searchContext.CurrentEdge.SelfLoop)
             {
                 return true;
@@ -463,9 +463,9 @@ namespace W3
             if (array[0])
             {
                 hashSet2 = new HashSet<object>();
-                for (var i = 0; i < targetCells.S3H(); i++)
+                for (var i = 0; i < targetCells.Size(); i++)
                 {
-                    var partitionCell2 = targetCells.G39(i);
+                    var partitionCell2 = targetCells.Get(i);
                     var obj = GetCellComponent(partitionCell2);
                     if (obj != null)
                     {
@@ -477,12 +477,12 @@ namespace W3
             var startCells = new ArrayList<PartitionCell>();
             var hashSet3 = new HashSet<PartitionCell>();
             EnqueueStartNeighbors(priorityQueue, partitionCell, hashSet3, startCells, forward);
-            if (startCells.q3k())
+            if (startCells.IsEmpty())
             {
                 return true;
             }
 
-            path.GWhQ(startCells.G39(0));
+            path.SetStartCell(startCells.Get(0));
             var flag = false;
             while (!priorityQueue.Empty)
             {
@@ -510,7 +510,7 @@ namespace W3
                         continue;
                     }
 
-                    startCells.K3x(partitionCell3);
+                    startCells.Append(partitionCell3);
                     // Reaching a target neighbour means a direct path exists; the entrance built
                     // here is not kept.
                     if (hashSet.Contains(partitionCell3))
@@ -582,7 +582,7 @@ namespace W3
                     cellEntrance.PreviousEntrance = new CellEntrance(partitionCell2);
                     queue.i5z(cellEntrance, GetDistance(partitionCell, partitionCell3));
                     handled.Add(partitionCell3);
-                    neighbors.K3x(partitionCell3);
+                    neighbors.Append(partitionCell3);
                 }
             }
         }
@@ -661,14 +661,14 @@ namespace W3
                     else
                     {
                         possiblesuccessors.Add(partitionCell2);
-                        targetCells.K3x(partitionCell2);
+                        targetCells.Append(partitionCell2);
                     }
                 }
             }
 
             // With no direct target neighbour, the cheapest ways from each candidate through
             // crossing cells to free space are searched, and their cells become the targets.
-            if (targetCells.q3k())
+            if (targetCells.IsEmpty())
             {
                 pathFound[0] = false;
                 var path = searchContext.GetPreRoutingResult();
@@ -749,7 +749,7 @@ namespace W3
                             continue;
                         }
 
-                        targetCells.K3x(partitionCell4);
+                        targetCells.Append(partitionCell4);
                         var array = dictionary[partitionCell4];
                         if (array != null)
                         {
@@ -838,7 +838,7 @@ namespace W3
                             list.Add(item3);
                         }
 
-                        if (node3.cXEz(node2) != null)
+                        if (node3.GetEdgeTo(node2) != null)
                         {
                             continue;
                         }

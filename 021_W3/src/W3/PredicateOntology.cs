@@ -129,7 +129,7 @@ namespace W3
         {
             // A predicate whose only target is the dummy node reports null instead of a list
             // holding the dummy, which would have a predicate tag rather than a subject.
-            if (a.OutDegree == 1 && a.aX3P.Target == dummyNode)
+            if (a.OutDegree == 1 && a.FirstOutEdge.Target == dummyNode)
             {
                 return null;
             }
@@ -284,7 +284,7 @@ namespace W3
 
             // Removes at most one edge per side even if parallel edges exist; EGQ loops to remove
             // all of them.
-            Edge subjectEdge = subjectNode.cXEz(predicateNode);
+            Edge subjectEdge = subjectNode.GetEdgeTo(predicateNode);
             if (null != subjectEdge)
             {
                 graph.Remove(subjectEdge);
@@ -292,7 +292,7 @@ namespace W3
 
             if (null != objectNode)
             {
-                Edge objectEdge = predicateNode.cXEz(objectNode);
+                Edge objectEdge = predicateNode.GetEdgeTo(objectNode);
                 if (null != objectEdge)
                 {
                     graph.Remove(objectEdge);
@@ -506,13 +506,13 @@ namespace W3
         {
             Node predicateNode = predicateNodes[predicate];
             Node subjectNode = subjectNodes[subject];
-            Edge edge = subjectNode.VX3d(predicateNode);
+            Edge edge = subjectNode.GetConnectingEdge(predicateNode);
             // Keeps removing until none is left, since Connect may have created several parallel
             // subject-to-predicate edges.
             while (null != edge)
             {
                 edge.Graph.Remove(edge);
-                edge = subjectNode.VX3d(predicateNode);
+                edge = subjectNode.GetConnectingEdge(predicateNode);
             }
 
         }

@@ -52,7 +52,7 @@ namespace W3 {
                 // The group itself becomes a node of this level's graph and each child is linked
                 // to it, so the children are laid out inside the group's bounds.
                 rootNode = new VirtualRootNode(this.graph, virtualRoot);
-                graph.K3x(rootNode);
+                graph.Append(rootNode);
             }
 
             ArrayList<NodeConstraint> childNodes = new ArrayList<NodeConstraint>(children.Count);
@@ -61,8 +61,8 @@ namespace W3 {
                 // gets -1.
                 int parentId = grouping != null && grouping.GetParent(child) != null ? grouping.GetParent(child).Index : -1;
                 var node = CreateNode(this.graph, child, parentId);
-                graph.K3x(node);
-                childNodes.K3x(node);
+                graph.Append(node);
+                childNodes.Append(node);
                 if (rootNode != null) {
                     node.hXum(rootNode);
                 }
@@ -131,11 +131,11 @@ namespace W3 {
         ArrayList<LaneAssigner.Item> GetChildlessNodes(ArrayList<LaneAssigner.Item> nodeInfos) {
             // collect all nodes with no children
             ArrayList<LaneAssigner.Item> childless = new ArrayList<LaneAssigner.Item>();
-            for (int i = 0; i < nodeInfos.S3H(); i++) {
-                LaneAssigner.Item nodeInfo = nodeInfos.G39(i);
+            for (int i = 0; i < nodeInfos.Size(); i++) {
+                LaneAssigner.Item nodeInfo = nodeInfos.Get(i);
                 NodeConstraint node = (NodeConstraint)nodeInfo.GetOwner();
                 if (!groupLayoutHelper.HasChildren(node.lXlZ())) {
-                    childless.K3x(nodeInfo);
+                    childless.Append(nodeInfo);
                 }
             }
 
@@ -182,14 +182,14 @@ namespace W3 {
 
         protected override void CreateIntraConstraints(ConstraintLayouter graphManager, zaldaNia.Layout.ConstraintOrientation orientation, LaneAssigner.Item nodeInfo, IConstraintLayoutNode node) {
             ArrayList<IConstraintLayoutNode> sourceNodes = new ArrayList<IConstraintLayoutNode>();
-            sourceNodes.K3x(node);
+            sourceNodes.Append(node);
             ArrayList<IConstraintLayoutNode> targets = new ArrayList<IConstraintLayoutNode>();
             ArrayList<LaneAssigner.Item> edgeInfos = nodeInfo.overlapping;
-            for (int i = 0; i < edgeInfos.S3H(); i++) {
+            for (int i = 0; i < edgeInfos.Size(); i++) {
                 // Each overlapping entry is added as a target node of the constraint, with the given
                 // node as the only source.
-                ConstraintLayoutNodeBase edge = (ConstraintLayoutNodeBase)edgeInfos.G39(i).GetOwner();
-                targets.K3x(edge);
+                ConstraintLayoutNodeBase edge = (ConstraintLayoutNodeBase)edgeInfos.Get(i).GetOwner();
+                targets.Append(edge);
             }
 
             graphManager.AddSeparationConstraint<IConstraintLayoutNode, IConstraintLayoutNode>(sourceNodes, targets, orientation, minimumNodeDistance);
@@ -218,8 +218,8 @@ namespace W3 {
         }
 
         protected override zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor GetCellLocation(LaneAssigner.Lane nodeLayer) {
-            for (int i = 0; i < nodeLayer.members.S3H(); i++) {
-                LaneAssigner.Item nodeInfo = (LaneAssigner.Item)nodeLayer.members.G39(i);
+            for (int i = 0; i < nodeLayer.members.Size(); i++) {
+                LaneAssigner.Item nodeInfo = (LaneAssigner.Item)nodeLayer.members.Get(i);
                 var n = ((NodeConstraint)nodeInfo.GetOwner()).lXlZ();
                 // cellInfo may be null, and then no layer has a cell.
                 var cellDesc = cellInfo?[n];

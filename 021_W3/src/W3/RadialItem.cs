@@ -10,59 +10,59 @@ namespace W3
   internal partial class RadialItem
   {
     /// <summary>The layer (ring) the item is placed on; 0 is the root.</summary>
-    internal int iWsF;
+    internal int layerIndex;
     /// <summary>The child items in their order around the parent.</summary>
-    internal YList<RadialItem> xWss;
+    internal YList<RadialItem> children;
     /// <summary>The item this one hangs from.</summary>
-    internal RadialItem eWsZ;
+    internal RadialItem parentItem;
     /// <summary>The item's position among the items of its layer.</summary>
-    internal int nWs0;
-    // Angles (radians) and widths of the item's sector: MWsq maximal and oWsV used sector angle,
-    // uWst its start angle, hWsh the angle the item itself needs, FWsI the angle it is placed at;
-    // fWsc the width of the item, aWsk the width of its subtree and DWsp the gap between sectors.
-    internal double MWsq;
-    internal double oWsV;
-    internal double uWst;
-    internal double hWsh;
-    internal double FWsI;
-    internal double fWsc;
-    internal double aWsk;
-    internal double DWsp;
+    internal int positionInLayer;
+    // Angles (radians) and widths of the item's sector: maxSectorAngle maximal and usedSectorAngle used sector angle,
+    // startAngle its start angle, neededAngle the angle the item itself needs, placementAngle the angle it is placed at;
+    // itemWidth the width of the item, subtreeWidth the width of its subtree and sectorGap the gap between sectors.
+    internal double maxSectorAngle;
+    internal double usedSectorAngle;
+    internal double startAngle;
+    internal double neededAngle;
+    internal double placementAngle;
+    internal double itemWidth;
+    internal double subtreeWidth;
+    internal double sectorGap;
 
     /// <summary>Items linked to this one that are not its tree children (edge chains off the tree).</summary>
     internal readonly YList<RadialItem> linked = new YList<RadialItem>();
 
     internal RadialItem(int circle, int position)
     {
-      iWsF = circle;
-      nWs0 = position;
-      xWss = new YList<RadialItem>();
+      layerIndex = circle;
+      positionInLayer = position;
+      children = new YList<RadialItem>();
     }
 
     /// <summary>Adds a tree child.</summary>
-    internal void nWsK(RadialItem child) => xWss.Add(child);
+    internal void AddChild(RadialItem child) => children.Add(child);
 
     /// <summary>Links an item that hangs from this one outside the tree.</summary>
-    internal void yWsb(RadialItem item) => linked.Add(item);
+    internal void Link(RadialItem item) => linked.Add(item);
 
     /// <summary>Whether the item has tree children.</summary>
-    internal bool CWsa() => xWss.Count > 0;
+    internal bool HasChildren() => children.Count > 0;
 
     /// <summary>Orders the children by their position on their layer.</summary>
-    internal void DWs9() => xWss.Sort((first, second) => first.nWs0.CompareTo(second.nWs0));
+    internal void SortChildrenByPosition() => children.Sort((first, second) => first.positionInLayer.CompareTo(second.positionInLayer));
 
     /// <summary>The angle of the middle of the item's sector.</summary>
-    internal double GWsn() => uWst + MWsq / 2d;
+    internal double GetMiddleAngle() => startAngle + maxSectorAngle / 2d;
 
     /// <summary>Clears the sector data before the sectors are assigned anew.</summary>
-    internal void kWsH()
+    internal void ResetSectors()
     {
-      MWsq = 0d;
-      oWsV = 0d;
-      uWst = 0d;
-      hWsh = 0d;
-      aWsk = 0d;
-      DWsp = 0d;
+      maxSectorAngle = 0d;
+      usedSectorAngle = 0d;
+      startAngle = 0d;
+      neededAngle = 0d;
+      subtreeWidth = 0d;
+      sectorGap = 0d;
     }
   }
 }

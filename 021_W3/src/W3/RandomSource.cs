@@ -25,10 +25,10 @@ namespace W3
     internal int PNoX(int bound) => random.Next(bound);
 
     /// <summary>Any non-negative number.</summary>
-    internal int gE0() => random.Next();
+    internal int NextInt() => random.Next();
 
     /// <summary>A number in [0, 1).</summary>
-    internal double yEI() => random.NextDouble();
+    internal double NextDouble() => random.NextDouble();
 
     /// <summary>A number in [0, 1) of single precision.</summary>
     internal float yEZ() => (float) random.NextDouble();

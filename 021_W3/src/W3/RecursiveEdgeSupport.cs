@@ -20,7 +20,7 @@ namespace W3
     {
         /// <summary>
         /// The instance is stored in the graph context under this key so other phases can reach it
-        /// through s7Hp; A7H3 adds it and G7H9 removes it.
+        /// through GetInstance; A7H3 adds it and G7H9 removes it.
         /// </summary>
         private static readonly ValueDataKey<RecursiveEdgeSupport> InstanceDataKey = bXdP.BX2O;
 
@@ -261,10 +261,10 @@ namespace W3
                             // bottom layer is 3 (below the center) leaves upward.
                             double sourceCenter = (sourceMin + sourceMax) * 0.5;
                             double targetCenter = (targetMin + targetMax) * 0.5;
-                            int sourceTop = sourceIsGroup ? sourceGroupLayers.P71q.Index : sourceContext.Layer;
-                            int sourceBottom = sourceIsGroup ? sourceGroupLayers.u71k.Index : sourceContext.Layer;
-                            int targetTop = targetIsGroup ? targetGroupLayers.P71q.Index : targetContext.Layer;
-                            int targetBottom = targetIsGroup ? targetGroupLayers.u71k.Index : targetContext.Layer;
+                            int sourceTop = sourceIsGroup ? sourceGroupLayers.fromLayer.Index : sourceContext.Layer;
+                            int sourceBottom = sourceIsGroup ? sourceGroupLayers.toLayer.Index : sourceContext.Layer;
+                            int targetTop = targetIsGroup ? targetGroupLayers.fromLayer.Index : targetContext.Layer;
+                            int targetBottom = targetIsGroup ? targetGroupLayers.toLayer.Index : targetContext.Layer;
                             bool sourceUpward;
                             if (sourceBottom < sourceCenter)
                                 sourceUpward = true;
@@ -321,7 +321,7 @@ namespace W3
                 parent = grouping.GetParent(current);
                 if (Equals(parent, ancestor))
                     return grouping.IsGroupNode(current)
-                        ? groupLayers.GetGroupData(current).P71q.Index
+                        ? groupLayers.GetGroupData(current).fromLayer.Index
                         : context.GetNodeContext(current).Layer;
             }
 
@@ -341,7 +341,7 @@ namespace W3
                 parent = grouping.GetParent(current);
                 if (Equals(parent, ancestor))
                     return grouping.IsGroupNode(current)
-                        ? groupLayers.GetGroupData(current).u71k.Index
+                        ? groupLayers.GetGroupData(current).toLayer.Index
                         : context.GetNodeContext(current).Layer;
             }
 
@@ -377,7 +377,7 @@ namespace W3
             Node sourceBend;
             if (sourceCandidate != null && sourceCandidate.IsOnTopSide)
             {
-                sourceBend = CreateBendNode(edge, context, sourceLayer, sourceGroup, BendType.i7Hy, sourceColumn);
+                sourceBend = CreateBendNode(edge, context, sourceLayer, sourceGroup, BendType.Source, sourceColumn);
                 CreateHelperEdge(edge, context, source, sourceBend, true, false, helperEdges);
             }
             else
@@ -388,7 +388,7 @@ namespace W3
             Node targetBend;
             if (targetCandidate != null && targetCandidate.IsOnBottomSide)
             {
-                targetBend = CreateBendNode(edge, context, targetLayer, targetGroup, BendType.T7HN, targetColumn);
+                targetBend = CreateBendNode(edge, context, targetLayer, targetGroup, BendType.Target, targetColumn);
                 CreateHelperEdge(edge, context, targetBend, target, false, true, helperEdges);
             }
             else
@@ -475,14 +475,14 @@ namespace W3
             else if (bendAtSource)
             {
                 sourceBend = CreateBendNode(edge, context, sourceLayer, GetEnclosingGroup(sourceContext, grouping),
-                    BendType.i7Hy, sourceContext.Column);
+                    BendType.Source, sourceContext.Column);
                 sourceTurn = CreateGroupBendNode(edge, context, grouping, turnLayerIndex, turnLayer, top, true,
-                    BendType.i7Hy, sourceContext.Column);
+                    BendType.Source, sourceContext.Column);
             }
             else
             {
                 sourceTurn = CreateGroupBendNode(edge, context, grouping, turnLayerIndex, turnLayer, top, true,
-                    BendType.i7Hy, sourceContext.Column);
+                    BendType.Source, sourceContext.Column);
                 sourceBend = null;
             }
 
@@ -495,14 +495,14 @@ namespace W3
             else if (bendAtTarget)
             {
                 targetBend = CreateBendNode(edge, context, targetLayer, GetEnclosingGroup(targetContext, grouping),
-                    BendType.T7HN, targetContext.Column);
+                    BendType.Target, targetContext.Column);
                 targetTurn = CreateGroupBendNode(edge, context, grouping, turnLayerIndex, turnLayer, top, false,
-                    BendType.T7HN, targetContext.Column);
+                    BendType.Target, targetContext.Column);
             }
             else
             {
                 targetTurn = CreateGroupBendNode(edge, context, grouping, turnLayerIndex, turnLayer, top, false,
-                    BendType.T7HN, targetContext.Column);
+                    BendType.Target, targetContext.Column);
                 targetBend = null;
             }
 
@@ -684,7 +684,7 @@ namespace W3
             // ancestor, because then no group border needs to be left.
             if (!sourceAtAncestor && sourceCandidate != null && sourceCandidate.IsOnTopSide)
             {
-                start = CreateBendNode(edge, context, sourceLayer, sourceGroup, BendType.i7Hy, sourceColumn);
+                start = CreateBendNode(edge, context, sourceLayer, sourceGroup, BendType.Source, sourceColumn);
                 CreateEdgeWithPortSide(edge, context, PortSides.Top, source, start, true, false, false, helperEdges);
             }
             else
@@ -695,7 +695,7 @@ namespace W3
             Node end;
             if (!targetAtAncestor && targetCandidate != null && targetCandidate.IsOnBottomSide)
             {
-                end = CreateBendNode(edge, context, targetLayer, targetGroup, BendType.T7HN, targetColumn);
+                end = CreateBendNode(edge, context, targetLayer, targetGroup, BendType.Target, targetColumn);
                 CreateEdgeWithPortSide(edge, context, PortSides.Bottom, end, target, false, true, true, helperEdges);
             }
             else
@@ -731,7 +731,7 @@ namespace W3
                 if (sourceSide == PortSides.Bottom && targetSide == PortSides.Top ||
                     sourceSide == PortSides.Top && targetSide == PortSides.Bottom)
                 {
-                    Node turn = CreateBendNode(edge, context, bottomLayer, ancestor, BendType.M7HL, bendColumn);
+                    Node turn = CreateBendNode(edge, context, bottomLayer, ancestor, BendType.Middle, bendColumn);
                     bool startsAtSource = Equals(start, source);
                     CreateEdgeWithPortSide(edge, context, sourceSide, start, turn, startsAtSource, false, false, helperEdges);
                     bool endsAtTarget = Equals(end, target);
@@ -770,7 +770,7 @@ namespace W3
                 if (sourceLayerIndex != bottomLayerIndex)
                 {
                     sourceTurn = CreateGroupBendNode(edge, context, grouping, bottomLayerIndex, bottomLayer, false, true,
-                        BendType.i7Hy, sourceColumn);
+                        BendType.Source, sourceColumn);
                     CreateHelperEdge(edge, context, start, sourceTurn, Equals(start, source), false, helperEdges);
                 }
                 else
@@ -782,7 +782,7 @@ namespace W3
                 if (targetLayerIndex != topLayerIndex)
                 {
                     targetTurn = CreateGroupBendNode(edge, context, grouping, topLayerIndex, topLayer, true, false,
-                        BendType.T7HN, targetColumn);
+                        BendType.Target, targetColumn);
                     CreateHelperEdge(edge, context, targetTurn, end, false, Equals(end, target), helperEdges);
                 }
                 else
@@ -790,11 +790,11 @@ namespace W3
                     targetTurn = end;
                 }
 
-                Node lowerBend = CreateBendNode(edge, context, bottomLayer, ancestor, BendType.M7HL, bendColumn);
+                Node lowerBend = CreateBendNode(edge, context, bottomLayer, ancestor, BendType.Middle, bendColumn);
                 bool turnAtSource = Equals(sourceTurn, source);
                 CreateEdgeWithPortSide(edge, context, sourceSide, sourceTurn, lowerBend, turnAtSource, false, false,
                     helperEdges);
-                Node upperBend = CreateBendNode(edge, context, topLayer, ancestor, BendType.M7HL, bendColumn);
+                Node upperBend = CreateBendNode(edge, context, topLayer, ancestor, BendType.Middle, bendColumn);
                 bool turnAtTarget = Equals(targetTurn, target);
                 CreateEdgeWithPortSide(edge, context, targetSide, upperBend, targetTurn, false, turnAtTarget, true,
                     helperEdges);
@@ -807,7 +807,7 @@ namespace W3
                 if (sourceLayerIndex != topLayerIndex)
                 {
                     sourceTurn = CreateGroupBendNode(edge, context, grouping, topLayerIndex, topLayer, true, true,
-                        BendType.i7Hy, sourceColumn);
+                        BendType.Source, sourceColumn);
                     CreateHelperEdge(edge, context, start, sourceTurn, Equals(start, source), false, helperEdges);
                 }
                 else
@@ -819,7 +819,7 @@ namespace W3
                 if (targetLayerIndex != bottomLayerIndex)
                 {
                     targetTurn = CreateGroupBendNode(edge, context, grouping, bottomLayerIndex, bottomLayer, false, false,
-                        BendType.T7HN, targetColumn);
+                        BendType.Target, targetColumn);
                     CreateHelperEdge(edge, context, targetTurn, end, false, Equals(end, target), helperEdges);
                 }
                 else
@@ -828,10 +828,10 @@ namespace W3
                 }
 
                 bool turnAtSource = Equals(sourceTurn, source);
-                Node upperBend = CreateBendNode(edge, context, topLayer, ancestor, BendType.M7HL, bendColumn);
+                Node upperBend = CreateBendNode(edge, context, topLayer, ancestor, BendType.Middle, bendColumn);
                 CreateEdgeWithPortSide(edge, context, sourceSide, sourceTurn, upperBend, turnAtSource, false, false,
                     helperEdges);
-                Node lowerBend = CreateBendNode(edge, context, bottomLayer, ancestor, BendType.M7HL, bendColumn);
+                Node lowerBend = CreateBendNode(edge, context, bottomLayer, ancestor, BendType.Middle, bendColumn);
                 bool turnAtTarget = Equals(targetTurn, target);
                 CreateEdgeWithPortSide(edge, context, targetSide, lowerBend, targetTurn, false, turnAtTarget, true,
                     helperEdges);
@@ -845,7 +845,7 @@ namespace W3
                 if (sourceContext.Layer != topLayerIndex)
                 {
                     sourceTurn = CreateGroupBendNode(edge, context, grouping, topLayerIndex, topLayer, true, true,
-                        BendType.i7Hy, sourceColumn);
+                        BendType.Source, sourceColumn);
                     CreateHelperEdge(edge, context, start, sourceTurn, Equals(start, source), false, helperEdges);
                 }
                 else
@@ -857,7 +857,7 @@ namespace W3
                 if (targetContext.Layer != topLayerIndex)
                 {
                     targetTurn = CreateGroupBendNode(edge, context, grouping, topLayerIndex, topLayer, true, false,
-                        BendType.T7HN, targetColumn);
+                        BendType.Target, targetColumn);
                     CreateHelperEdge(edge, context, targetTurn, end, false, Equals(end, target), helperEdges);
                 }
                 else
@@ -900,7 +900,7 @@ namespace W3
                 if (targetContext.Layer != bottomLayerIndex)
                 {
                     targetTurn = CreateGroupBendNode(edge, context, grouping, bottomLayerIndex, bottomLayer, false, false,
-                        BendType.T7HN, targetColumn);
+                        BendType.Target, targetColumn);
                     CreateHelperEdge(edge, context, targetTurn, end, false, Equals(target, end), helperEdges);
                 }
                 else
@@ -912,7 +912,7 @@ namespace W3
                 if (sourceContext.Layer != bottomLayerIndex)
                 {
                     sourceTurn = CreateGroupBendNode(edge, context, grouping, bottomLayerIndex, bottomLayer, false, true,
-                        BendType.i7Hy, sourceColumn);
+                        BendType.Source, sourceColumn);
                     CreateHelperEdge(edge, context, start, sourceTurn, Equals(source, start), false, helperEdges);
                 }
                 else
@@ -977,11 +977,11 @@ namespace W3
         private Node CreateBendNode(Edge edge, HierarchicalLayoutContext context, HierarchicalLayoutLayer layer,
             Node group, BendType bendType, LayoutGrid.Column column)
         {
-            // The bend type (i7Hy at the source, T7HN at the target, M7HL in the middle) is stored
+            // The bend type (Source at the source, Target at the target, Middle in the middle) is stored
             // on the node context. DistributeLabels, F7HZ and W7K7 branch on it.
             Node bendNode = context.ItemFactory.CreateBendNode(edge, layer, column, true);
             ((RecursiveEdgeBendNodeContext) context.GetNodeContext(bendNode))
-                .f7ZV(bendType);
+                .SetBendType(bendType);
             SetGroup(bendNode, group, context);
             bendNodes.Add(bendNode);
             return bendNode;
@@ -993,7 +993,7 @@ namespace W3
         {
             Node bendNode = context.ItemFactory.CreateBendNode(edge, layer, column, true);
             ((RecursiveEdgeBendNodeContext) context.GetNodeContext(bendNode))
-                .f7ZV(bendType);
+                .SetBendType(bendType);
             AssignGroup(bendNode, edge, layerIndex, context, grouping, top, atSource);
             bendNodes.Add(bendNode);
             return bendNode;
@@ -1019,16 +1019,16 @@ namespace W3
                 edgeContext.SelectedTargetPortCandidate;
             Node columnNode = null;
             // If one side has no group range, the column of the opposite end node is used.
-            if (sourceGroupLayers == null || sourceGroupLayers.i71c == null)
+            if (sourceGroupLayers == null || sourceGroupLayers.graphNode == null)
                 columnNode = target;
-            else if (targetGroupLayers == null || targetGroupLayers.i71c == null)
+            else if (targetGroupLayers == null || targetGroupLayers.graphNode == null)
                 columnNode = source;
             else
             {
-                Node sourceLeft = FindOuterColumnNode(sourceGroupLayers.i71c, context, grouping, true);
-                Node sourceRight = FindOuterColumnNode(sourceGroupLayers.i71c, context, grouping, false);
-                Node targetLeft = FindOuterColumnNode(targetGroupLayers.i71c, context, grouping, true);
-                Node targetRight = FindOuterColumnNode(targetGroupLayers.i71c, context, grouping, false);
+                Node sourceLeft = FindOuterColumnNode(sourceGroupLayers.graphNode, context, grouping, true);
+                Node sourceRight = FindOuterColumnNode(sourceGroupLayers.graphNode, context, grouping, false);
+                Node targetLeft = FindOuterColumnNode(targetGroupLayers.graphNode, context, grouping, true);
+                Node targetRight = FindOuterColumnNode(targetGroupLayers.graphNode, context, grouping, false);
                 HierarchicalLayoutNodeContext sourceContext = context.GetNodeContext(source);
                 bool targetInSource = IsInsideGroup(target, sourceContext, source, grouping, context);
                 int sourceMinColumn, sourceMaxColumn;
@@ -1302,11 +1302,11 @@ namespace W3
             GroupTreeNode firstGroup = groupLayers.GetGroupData(firstContext.GroupNode);
             GroupTreeNode secondGroup = groupLayers.GetGroupData(secondContext.GroupNode);
             // Reached only when both ranges are null. If just one is null, the Equals call or the
-            // P719 walk below would throw.
+            // parentTreeNode walk below would throw.
             if (firstGroup == null && secondGroup == null) return groupLayers.GetGroupData(null);
             if (firstGroup.Equals(secondGroup)) return firstGroup;
             FYu<GroupTreeNode> secondAncestors = new FYu<GroupTreeNode>();
-            if (secondGroup.P719 == null)
+            if (secondGroup.parentTreeNode == null)
             {
                 secondAncestors.hYP(secondGroup);
             }
@@ -1314,7 +1314,7 @@ namespace W3
             {
                 // Walks up from the second range. If it meets the first range, the child directly
                 // below it is returned, or the root range when the two are the same.
-                for (GroupTreeNode previous = null, current = secondGroup; current != null; current = current.P719)
+                for (GroupTreeNode previous = null, current = secondGroup; current != null; current = current.parentTreeNode)
                 {
                     if (Equals(current, firstGroup)) return previous ?? groupLayers.GetGroupData(null);
                     secondAncestors.hYP(current);
@@ -1323,7 +1323,7 @@ namespace W3
             }
 
             GroupTreeNode child = firstGroup;
-            for (GroupTreeNode current = firstGroup; current != null; current = current.P719)
+            for (GroupTreeNode current = firstGroup; current != null; current = current.parentTreeNode)
             {
                 if (secondAncestors.JYr(current)) return child;
                 child = current;
@@ -1383,9 +1383,9 @@ namespace W3
                         middleEdge = helper;
                     else if (helperSourceContext.Type == HierarchicalLayoutNodeType.RecursiveEdgeBend &&
                              helperTargetContext.Type == HierarchicalLayoutNodeType.RecursiveEdgeBend)
-                        if (((RecursiveEdgeBendNodeContext) helperSourceContext).Q7Zh() == BendType.i7Hy || ((RecursiveEdgeBendNodeContext) helperTargetContext).Q7Zh() == BendType.i7Hy)
+                        if (((RecursiveEdgeBendNodeContext) helperSourceContext).GetBendType() == BendType.Source || ((RecursiveEdgeBendNodeContext) helperTargetContext).GetBendType() == BendType.Source)
                             upperEdge = helper;
-                        else if (((RecursiveEdgeBendNodeContext) helperSourceContext).Q7Zh() == BendType.T7HN || ((RecursiveEdgeBendNodeContext) helperTargetContext).Q7Zh() == BendType.T7HN) lowerEdge = helper;
+                        else if (((RecursiveEdgeBendNodeContext) helperSourceContext).GetBendType() == BendType.Target || ((RecursiveEdgeBendNodeContext) helperTargetContext).GetBendType() == BendType.Target) lowerEdge = helper;
                 }
 
             bool reversed = context.GetEdgeContext(edge).Reversed;
@@ -1563,7 +1563,7 @@ namespace W3
             if (nodeContext.Type != HierarchicalLayoutNodeType.ProxyForEdgeAtGroup)
                 return nodeContext.Layer;
             GroupTreeNode groupLayerRange = groupLayers.GetGroupData(nodeContext.GroupNode);
-            return !top ? groupLayerRange.u71k.Index : groupLayerRange.P71q.Index;
+            return !top ? groupLayerRange.toLayer.Index : groupLayerRange.fromLayer.Index;
         }
 
         private void AssignGroup(Node bendNode, Edge edge, int layerIndex, HierarchicalLayoutContext context,
@@ -1577,7 +1577,7 @@ namespace W3
                 // Assigns the bend node to the innermost enclosing group whose top or bottom
                 // border is the turn layer. If none matches, the node belongs to the common
                 // ancestor.
-                if (top && groupLayerRange.P71q.Index == layerIndex || !top && groupLayerRange.u71k.Index == layerIndex)
+                if (top && groupLayerRange.fromLayer.Index == layerIndex || !top && groupLayerRange.toLayer.Index == layerIndex)
                 {
                     SetGroup(bendNode, group, context);
                     return;
@@ -1594,7 +1594,7 @@ namespace W3
         private void SetGroup(Node node, Node group, HierarchicalLayoutContext context)
         {
             context.GetNodeContext(node).GroupNode = group;
-            if (groupLayers.HasGroups) groupLayers.GetGroupData(group).r71y(node);
+            if (groupLayers.HasGroups) groupLayers.GetGroupData(group).AddMember(node);
         }
 
         /// <summary>
@@ -1616,19 +1616,19 @@ namespace W3
             int result;
             if (top)
             {
-                if (sourceChildGroup != null && targetChildGroup != null) result = System.Math.Min(sourceChildGroup.P71q.Index, targetChildGroup.P71q.Index);
-                else if (sourceChildGroup != null) result = System.Math.Min(sourceChildGroup.P71q.Index, targetLayer);
+                if (sourceChildGroup != null && targetChildGroup != null) result = System.Math.Min(sourceChildGroup.fromLayer.Index, targetChildGroup.fromLayer.Index);
+                else if (sourceChildGroup != null) result = System.Math.Min(sourceChildGroup.fromLayer.Index, targetLayer);
                 else if (targetChildGroup != null)
-                    result = System.Math.Min(sourceLayer, targetChildGroup.P71q.Index);
+                    result = System.Math.Min(sourceLayer, targetChildGroup.fromLayer.Index);
                 else
                     result = System.Math.Min(sourceLayer, targetLayer);
             }
             else
             {
-                if (sourceChildGroup != null && targetChildGroup != null) result = System.Math.Max(sourceChildGroup.u71k.Index, targetChildGroup.u71k.Index);
-                else if (sourceChildGroup != null) result = System.Math.Max(sourceChildGroup.u71k.Index, targetLayer);
+                if (sourceChildGroup != null && targetChildGroup != null) result = System.Math.Max(sourceChildGroup.toLayer.Index, targetChildGroup.toLayer.Index);
+                else if (sourceChildGroup != null) result = System.Math.Max(sourceChildGroup.toLayer.Index, targetLayer);
                 else if (targetChildGroup != null)
-                    result = System.Math.Max(sourceLayer, targetChildGroup.u71k.Index);
+                    result = System.Math.Max(sourceLayer, targetChildGroup.toLayer.Index);
                 else
                     result = System.Math.Max(sourceLayer, targetLayer);
             }
@@ -1637,11 +1637,11 @@ namespace W3
                 if (grouping.HasChildren(descendant))
                 {
                     GroupTreeNode groupLayerRange = groupLayers.GetGroupData(descendant);
-                    if (groupLayerRange.P71q.Index < result && groupLayerRange.u71k.Index > result)
+                    if (groupLayerRange.fromLayer.Index < result && groupLayerRange.toLayer.Index > result)
                         if (top)
-                            result = System.Math.Min(result, groupLayerRange.P71q.Index);
+                            result = System.Math.Min(result, groupLayerRange.fromLayer.Index);
                         else
-                            result = System.Math.Max(result, groupLayerRange.u71k.Index);
+                            result = System.Math.Max(result, groupLayerRange.toLayer.Index);
                 }
 
             return result;
@@ -1717,9 +1717,9 @@ namespace W3
                 // Walks backward along the single in-edges to the source. Bends are prepended in
                 // reverse order so they keep their direction, and the walk stops at the first node
                 // that is not a recursive-edge bend.
-                for (Node current = bendNode, predecessor = bendNode.YX3r.Source; predecessor != null; current = predecessor, predecessor = predecessor.YX3r.Source)
+                for (Node current = bendNode, predecessor = bendNode.FirstInEdge.Source; predecessor != null; current = predecessor, predecessor = predecessor.FirstInEdge.Source)
                 {
-                    Edge inEdge = current.YX3r;
+                    Edge inEdge = current.FirstInEdge;
                     foreach (Bend bend in inEdge.Bends.Reverse())
                         points.AddFirst(bend.Location);
                     if (context.GetNodeContext(predecessor).Type == HierarchicalLayoutNodeType.RecursiveEdgeBend)
@@ -1732,9 +1732,9 @@ namespace W3
                     break;
                 }
 
-                for (Node current = bendNode, successor = bendNode.aX3P.Target; successor != null; current = successor, successor = successor.aX3P.Target)
+                for (Node current = bendNode, successor = bendNode.FirstOutEdge.Target; successor != null; current = successor, successor = successor.FirstOutEdge.Target)
                 {
-                    Edge outEdge = current.aX3P;
+                    Edge outEdge = current.FirstOutEdge;
                     foreach (Bend bend in outEdge.Bends)
                         points.AddLast(bend.Location);
                     if (context.GetNodeContext(successor).Type == HierarchicalLayoutNodeType.RecursiveEdgeBend)
@@ -1899,7 +1899,7 @@ namespace W3
             return node;
         }
 
-        internal static RecursiveEdgeSupport s7Hp(LayoutGraph graph)
+        internal static RecursiveEdgeSupport GetInstance(LayoutGraph graph)
         {
             return graph.Context.GetData(InstanceDataKey);
         }
@@ -2070,18 +2070,18 @@ namespace W3
             foreach (Node bendNode in nodes)
             {
                 HierarchicalLayoutNodeContext bendContext = context.GetNodeContext(bendNode);
-                BendType bendType = ((RecursiveEdgeBendNodeContext) bendContext).Q7Zh();
+                BendType bendType = ((RecursiveEdgeBendNodeContext) bendContext).GetBendType();
                 // A chain start is a bend node whose in-edge comes from a node without a context,
                 // meaning a node outside the current layering.
-                bool isChainStart = context.GetNodeContext(bendNode.YX3r.Source) == null;
+                bool isChainStart = context.GetNodeContext(bendNode.FirstInEdge.Source) == null;
                 Edge original = bendContext.AssociatedEdge;
                 HierarchicalLayoutEdgeContext edgeContext = context.GetEdgeContext(original);
                 HierarchicalLayoutNodeContext sourceContext = context.GetNodeContext(original.Source), targetContext = context.GetNodeContext(original.Target);
                 bool sourceIsProxy = sourceContext.Type == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup,
                     targetIsProxy = targetContext.Type == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup;
                 GroupTreeNode commonGroup = groupLayers.GetCommonGroup(original.Source, original.Target);
-                bool sourceInCommon = sourceContext.Type == HierarchicalLayoutNodeType.Regular && Equals(sourceContext.GroupNode, commonGroup.i71c),
-                    targetInCommon = targetContext.Type == HierarchicalLayoutNodeType.Regular && Equals(targetContext.GroupNode, commonGroup.i71c);
+                bool sourceInCommon = sourceContext.Type == HierarchicalLayoutNodeType.Regular && Equals(sourceContext.GroupNode, commonGroup.graphNode),
+                    targetInCommon = targetContext.Type == HierarchicalLayoutNodeType.Regular && Equals(targetContext.GroupNode, commonGroup.graphNode);
                 if (sourceInCommon && targetInCommon)
                 {
                     continue;
@@ -2092,24 +2092,24 @@ namespace W3
                     targetSideways = targetIsProxy && targetCandidate != null && (targetCandidate.IsOnRightSide || targetCandidate.IsOnLeftSide);
                 // A sideways port on a group proxy puts the whole chain on that side of the group:
                 // left ports go before it, right ports after it.
-                if (bendType == BendType.i7Hy && sourceSideways)
+                if (bendType == BendType.Source && sourceSideways)
                 {
                     bool left = sourceCandidate.IsOnLeftSide;
                     GroupTreeNode group = groupLayers.GetGroupData(sourceContext.GroupNode);
                     changed |= AssignToGroup(context, bendNode, group, positions, left ? beforeGroups : afterGroups, left, isChainStart);
                 }
-                else if (bendType == BendType.T7HN && targetSideways)
+                else if (bendType == BendType.Target && targetSideways)
                 {
                     bool left = targetCandidate.IsOnLeftSide;
                     GroupTreeNode group = groupLayers.GetGroupData(targetContext.GroupNode);
                     changed |= AssignToGroup(context, bendNode, group, positions, left ? beforeGroups : afterGroups, left, isChainStart);
                 }
-                else if (!((bendType == BendType.M7HL && (sourceInCommon || targetInCommon)) && isChainStart))
+                else if (!((bendType == BendType.Middle && (sourceInCommon || targetInCommon)) && isChainStart))
                 {
                     bool crossesGroups;
-                    if (sourceIsProxy && targetIsProxy || bendType == BendType.M7HL) crossesGroups = true;
-                    else if (bendType == BendType.T7HN && targetIsProxy && !Equals(sourceContext.GroupNode, targetContext.GroupNode)) crossesGroups = true;
-                    else if (bendType == BendType.i7Hy && sourceIsProxy && !Equals(sourceContext.GroupNode, targetContext.GroupNode))
+                    if (sourceIsProxy && targetIsProxy || bendType == BendType.Middle) crossesGroups = true;
+                    else if (bendType == BendType.Target && targetIsProxy && !Equals(sourceContext.GroupNode, targetContext.GroupNode)) crossesGroups = true;
+                    else if (bendType == BendType.Source && sourceIsProxy && !Equals(sourceContext.GroupNode, targetContext.GroupNode))
                         crossesGroups = true;
                     else
                         crossesGroups = false;
@@ -2122,14 +2122,14 @@ namespace W3
                         YList<Node> chain = new YList<Node>();
                         Node current = bendNode;
                         bool resolved = false;
-                        for (; current != null; current = current.OutDegree > 0 ? current.aX3P.Target : null)
+                        for (; current != null; current = current.OutDegree > 0 ? current.FirstOutEdge.Target : null)
                         {
                             HierarchicalLayoutNodeContext currentContext = context.GetNodeContext(current);
                             if (currentContext == null)
                                 break;
                             int layer = currentContext.Layer;
-                            bool inSource = layer >= sourceGroup.P71q.Index && layer <= sourceGroup.u71k.Index,
-                                inTarget = layer >= targetGroup.P71q.Index && layer <= targetGroup.u71k.Index;
+                            bool inSource = layer >= sourceGroup.fromLayer.Index && layer <= sourceGroup.toLayer.Index,
+                                inTarget = layer >= targetGroup.fromLayer.Index && layer <= targetGroup.toLayer.Index;
                             if (!inSource && !inTarget) continue;
                             inSourceGroup[current] = inSource;
                             inTargetGroup[current] = inTarget;
@@ -2224,13 +2224,13 @@ namespace W3
                             changed = true;
                             if (Equals(largest, beforeNodes))
                             {
-                                foreach (Node node in afterNodes) beforeGroups[node] = sourceFirst && inSourceGroup[node] ? sourceGroup.i71c : targetGroup.i71c;
-                                foreach (Node node in insideNodes) beforeGroups[node] = sourceFirst && inSourceGroup[node] ? sourceGroup.i71c : targetGroup.i71c;
+                                foreach (Node node in afterNodes) beforeGroups[node] = sourceFirst && inSourceGroup[node] ? sourceGroup.graphNode : targetGroup.graphNode;
+                                foreach (Node node in insideNodes) beforeGroups[node] = sourceFirst && inSourceGroup[node] ? sourceGroup.graphNode : targetGroup.graphNode;
                             }
                             else if (Equals(largest, afterNodes))
                             {
-                                foreach (Node node in beforeNodes) afterGroups[node] = sourceFirst && inTargetGroup[node] ? targetGroup.i71c : sourceGroup.i71c;
-                                foreach (Node node in insideNodes) afterGroups[node] = sourceFirst && inTargetGroup[node] ? targetGroup.i71c : sourceGroup.i71c;
+                                foreach (Node node in beforeNodes) afterGroups[node] = sourceFirst && inTargetGroup[node] ? targetGroup.graphNode : sourceGroup.graphNode;
+                                foreach (Node node in insideNodes) afterGroups[node] = sourceFirst && inTargetGroup[node] ? targetGroup.graphNode : sourceGroup.graphNode;
                             }
                             else if (Equals(largest, insideNodes))
                             {
@@ -2240,16 +2240,16 @@ namespace W3
                                     if (sourceFirst)
                                     {
                                         if (inSource)
-                                            afterGroups[node] = sourceGroup.i71c;
+                                            afterGroups[node] = sourceGroup.graphNode;
                                         else
-                                            beforeGroups[node] = targetGroup.i71c;
+                                            beforeGroups[node] = targetGroup.graphNode;
                                     }
                                     else
                                     {
                                         if (inSource)
-                                            beforeGroups[node] = sourceGroup.i71c;
+                                            beforeGroups[node] = sourceGroup.graphNode;
                                         else
-                                            afterGroups[node] = targetGroup.i71c;
+                                            afterGroups[node] = targetGroup.graphNode;
                                     }
                                 }
 
@@ -2259,40 +2259,40 @@ namespace W3
                                     if (sourceFirst)
                                     {
                                         if (inSource)
-                                            afterGroups[node] = sourceGroup.i71c;
+                                            afterGroups[node] = sourceGroup.graphNode;
                                         else
-                                            beforeGroups[node] = targetGroup.i71c;
+                                            beforeGroups[node] = targetGroup.graphNode;
                                     }
                                     else
                                     {
                                         if (inSource)
-                                            beforeGroups[node] = sourceGroup.i71c;
+                                            beforeGroups[node] = sourceGroup.graphNode;
                                         else
-                                            afterGroups[node] = targetGroup.i71c;
+                                            afterGroups[node] = targetGroup.graphNode;
                                     }
                                 }
                             }
                         }
                     }
-                    else if (bendType == BendType.i7Hy || bendType == BendType.T7HN)
+                    else if (bendType == BendType.Source || bendType == BendType.Target)
                     {
-                        if (bendType == BendType.i7Hy)
+                        if (bendType == BendType.Source)
                         {
                             if (sourceHandled.JYr(original)) continue;
                             sourceHandled.hYP(original);
                         }
 
-                        if (bendType == BendType.T7HN)
+                        if (bendType == BendType.Target)
                         {
                             if (targetHandled.JYr(original)) continue;
                             targetHandled.hYP(original);
                         }
-                        Node endNode = bendType == BendType.i7Hy ? original.Source : original.Target;
-                        if (endNode.Graph != null && Equals(groupLayers.GetOwnerGroupNode(endNode), commonGroup.i71c))
+                        Node endNode = bendType == BendType.Source ? original.Source : original.Target;
+                        if (endNode.Graph != null && Equals(groupLayers.GetOwnerGroupNode(endNode), commonGroup.graphNode))
                         {
-                            int endLayer = (bendType == BendType.i7Hy ? sourceContext : targetContext).Layer;
-                            GroupTreeNode endGroup = O7HG(original, bendType == BendType.T7HN, context);
-                            if (endGroup.i71c != null && endLayer >= endGroup.P71q.Index && endLayer <= endGroup.u71k.Index)
+                            int endLayer = (bendType == BendType.Source ? sourceContext : targetContext).Layer;
+                            GroupTreeNode endGroup = O7HG(original, bendType == BendType.Target, context);
+                            if (endGroup.graphNode != null && endLayer >= endGroup.fromLayer.Index && endLayer <= endGroup.toLayer.Index)
                             {
                                 bool before = positions[endNode.Index] < GetGroupBorder(endGroup, endLayer, positions, true);
                                 changed |= AssignToGroup(context, bendNode, endGroup, positions, before ? beforeGroups : afterGroups, before, isChainStart);
@@ -2322,18 +2322,18 @@ namespace W3
             bool changed = false;
             for (Node current = start;
                 current != null;
-                current = forward ? current.OutDegree > 0 ? current.aX3P.Target : null : current.InDegree > 0 ? current.YX3r.Source : null)
+                current = forward ? current.OutDegree > 0 ? current.FirstOutEdge.Target : null : current.InDegree > 0 ? current.FirstInEdge.Source : null)
             {
                 HierarchicalLayoutNodeContext nodeContext = context.GetNodeContext(current);
                 if (nodeContext == null || nodeContext.Type == HierarchicalLayoutNodeType.Regular ||
                     nodeContext.Type == HierarchicalLayoutNodeType.GroupBegin ||
                     nodeContext.Type == HierarchicalLayoutNodeType.GroupEnd)
                     break;
-                if (nodeContext.Layer >= group.P71q.Index && nodeContext.Layer <= group.u71k.Index &&
+                if (nodeContext.Layer >= group.fromLayer.Index && nodeContext.Layer <= group.toLayer.Index &&
                     positions[current.Index] < GetGroupBorder(group, nodeContext.Layer, positions, true) != before)
                 {
                     changed = true;
-                    groupMap[current] = group.i71c;
+                    groupMap[current] = group.graphNode;
                 }
             }
 
@@ -2367,8 +2367,8 @@ namespace W3
             foreach (Node bendNode in bendNodes)
                 if (!visited.JYr(bendNode))
                 {
-                    bool forward = bendNode.aX3P != null;
-                    BendType bendType = ((RecursiveEdgeBendNodeContext) context.GetNodeContext(bendNode)).Q7Zh();
+                    bool forward = bendNode.FirstOutEdge != null;
+                    BendType bendType = ((RecursiveEdgeBendNodeContext) context.GetNodeContext(bendNode)).GetBendType();
                     Edge original = context.GetNodeContext(bendNode).AssociatedEdge;
                     if (alternativePaths[original] != null)
                         for (Node current = bendNode; current != null;)
@@ -2389,9 +2389,9 @@ namespace W3
                                                   currentContext.Type == HierarchicalLayoutNodeType.Regular))
                                 break;
                             if (forward)
-                                current = current.aX3P != null ? current.aX3P.Target : null;
+                                current = current.FirstOutEdge != null ? current.FirstOutEdge.Target : null;
                             else
-                                current = current.YX3r != null ? current.YX3r.Source : null;
+                                current = current.FirstInEdge != null ? current.FirstInEdge.Source : null;
                         }
                 }
         }
@@ -2625,8 +2625,8 @@ namespace W3
         }
 
         /// <summary>
-        /// Returns the part of a detoured path that belongs to one bend type. i7Hy takes the path
-        /// up to the detour, T7HN takes the part after it, and M7HL takes the piece between the
+        /// Returns the part of a detoured path that belongs to one bend type. Source takes the path
+        /// up to the detour, Target takes the part after it, and Middle takes the piece between the
         /// bottom and top cells. A middle request with only one cell falls back to the side that
         /// exists.
         /// </summary>
@@ -2640,11 +2640,11 @@ namespace W3
             int direction = detourDirections[edge];
             // At the end the detour starts from, and with both cells present, the end piece is
             // treated as a middle piece.
-            if (direction == 1 && bendType == BendType.i7Hy && hasBoth) effectiveType = BendType.M7HL;
-            else if (direction == 2 && bendType == BendType.T7HN && hasBoth) effectiveType = BendType.M7HL;
+            if (direction == 1 && bendType == BendType.Source && hasBoth) effectiveType = BendType.Middle;
+            else if (direction == 2 && bendType == BendType.Target && hasBoth) effectiveType = BendType.Middle;
             else effectiveType = bendType;
             YList<PointD> result;
-            if (effectiveType == BendType.i7Hy && hasAny)
+            if (effectiveType == BendType.Source && hasAny)
             {
                 result = new YList<PointD>();
                 ListCell<PointD> end;
@@ -2660,7 +2660,7 @@ namespace W3
                 for (ListCell<PointD> cell = path.FirstCell; cell != null && !Equals(cell, end); cell = cell.Next)
                     result.Add(cell.Info);
             }
-            else if (effectiveType == BendType.T7HN && hasAny)
+            else if (effectiveType == BendType.Target && hasAny)
             {
                 result = new YList<PointD>();
                 ListCell<PointD> start;
@@ -2676,7 +2676,7 @@ namespace W3
                 for (ListCell<PointD> cell = start; cell != null; cell = cell.Next)
                     result.Add(cell.Info);
             }
-            else if (effectiveType == BendType.M7HL)
+            else if (effectiveType == BendType.Middle)
             {
                 if (hasBoth)
                 {
@@ -2686,8 +2686,8 @@ namespace W3
                 }
                 else
                 {
-                    if (topCell != null) return W7K7(edge, BendType.i7Hy, path);
-                    return W7K7(edge, BendType.T7HN, path);
+                    if (topCell != null) return W7K7(edge, BendType.Source, path);
+                    return W7K7(edge, BendType.Target, path);
                 }
             }
             else

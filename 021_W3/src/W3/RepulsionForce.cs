@@ -24,20 +24,20 @@ namespace W3
 
 		public rgKi NNDI(OrganicLayoutState.OrganicNodeInfo nodeData, OrganicLayoutContext context, rgKi force)
 		{
-			Node node = nodeData.yyEe();
+			Node node = nodeData.GetNode();
 			rgKi p = nodeData.qyA6();
 			OrganicLayoutState layer = context.aNDC();
 
 			double sourceNodeRadius = nodeData.lyEO();
 
-			foreach (Node n in layer.YgUY().Nodes)
+			foreach (Node n in layer.GetLayoutGraph().Nodes)
 			{
 				if (n != node)
 				{
 					OrganicLayoutState.OrganicNodeInfo otherData = layer.Egvf(n);
-					// Repulsion only comes from nodes whose flag from MyAc is false; flagged ones
+					// Repulsion only comes from nodes whose flag from IsGroupNode is false; flagged ones
 					// are skipped.
-					if (otherData.MyAc())
+					if (otherData.IsGroupNode())
 					{
 						continue;
 					}

@@ -107,7 +107,7 @@ namespace W3
 
         internal void fgLn(kgGu layoutData) {
             gXlm(constraintProvider.sgNB());
-            LayoutGraphGrouping grouping = LayoutGraphGrouping.CreateReadOnlyView(wXln);
+            LayoutGraphGrouping grouping = LayoutGraphGrouping.CreateReadOnlyView(layoutGraph);
             IMapper<Node, Containment> shapes = constraintProvider.sgNB().GetOrderMapper();
             CreateShapeConstraints(layoutData, grouping, shapes);
             CollectNodePairs();
@@ -116,13 +116,13 @@ namespace W3
                 IMapper<Node, object> chainKeys = Mappers.FromDelegate<Node, object>(
                     node => grouping.IsGroupNode(node) || layoutData.IsInSubstructure(node) || shapes?[node] != null ? null : (grouping.GetParent(node) ?? rootKey),
                     null);
-                chains = ExtendChains(grouping, FindChains(wXln, chainKeys, 1));
+                chains = ExtendChains(grouping, FindChains(layoutGraph, chainKeys, 1));
             }
         }
 
         // returns the other neighbor of a node of degree two
         private Node GetOtherNeighbor(Node neighbor, Node node) {
-            ICursor<Edge> edges = node.SXEZ();
+            ICursor<Edge> edges = node.GetEdgeCursor();
             if (edges.Current.Opposite(node) == neighbor) {
                 edges.Next();
             }
@@ -140,7 +140,7 @@ namespace W3
                     if (node.Degree == 2) {
                         YList<Node> chain = new YList<Node>();
                         chain.Add(node);
-                        ICursor<Edge> edges = node.SXEZ();
+                        ICursor<Edge> edges = node.GetEdgeCursor();
                         {
                             Node current = edges.Current.Opposite(node);
                             Node next;
@@ -163,7 +163,7 @@ namespace W3
                             }
                         }
                         if (chain.Count >= minLength) {
-                            result.K3x(chain);
+                            result.Append(chain);
                         }
                     }
                 }
@@ -178,8 +178,8 @@ namespace W3
         /// </summary>
         private static IList<YList<Node>> ExtendChains(LayoutGraphGrouping grouping, ArrayList<YList<Node>> candidates) {
             List<YList<Node>> result = new List<YList<Node>>();
-            for (int i = 0; i < candidates.S3H(); i++) {
-                YList<Node> chain = candidates.G39(i);
+            for (int i = 0; i < candidates.Size(); i++) {
+                YList<Node> chain = candidates.Get(i);
                 // if possible, build a longer tip for all chains
                 Node before = FindChainExtension(grouping, chain, true);
                 Node after = FindChainExtension(grouping, chain, false);
@@ -207,7 +207,7 @@ namespace W3
             // A single node has degree two here, so its first and second neighbors are the two
             // possible extensions.
             if (chain.Count == 1) {
-                ICursor<Node> neighbors = first.vXEB();
+                ICursor<Node> neighbors = first.GetNeighborCursor();
                 if (!atStart) {
                     neighbors.Next();
                 }
@@ -273,7 +273,7 @@ namespace W3
         private void CreateShapeConstraints(kgGu layoutData, LayoutGraphGrouping grouping, IMapper<Node, Containment> shapes) {
             if (shapes != null) {
                 DefaultingHashMap<Containment, ShapeArrangementConstraint> constraintByShape = new DefaultingHashMap<Containment, ShapeArrangementConstraint>();
-                foreach (Node node in wXln.Nodes) {
+                foreach (Node node in layoutGraph.Nodes) {
                     Containment shape = shapes[node];
                     if (shape != null) {
                         ShapeArrangementConstraint constraint = constraintByShape[shape];
@@ -287,7 +287,7 @@ namespace W3
                 var values = constraintByShape.Values.GetEnumerator();
                 try {
                     while (values.MoveNext()) {
-                        shapeConstraints.K3x(values.Current);
+                        shapeConstraints.Append(values.Current);
                     }
                 } finally {
                     values.Dispose();
@@ -298,19 +298,19 @@ namespace W3
                 ArrayList<YList<Node>> clusters = FindClusters();
                 ArrayList<YList<Node>> accepted = new ArrayList<YList<Node>>();
                 // remove those groups that don't seem to be clustered well enough
-                for (int i = 0; i < clusters.S3H(); i++) {
-                    YList<Node> cluster = clusters.G39(i);
+                for (int i = 0; i < clusters.Size(); i++) {
+                    YList<Node> cluster = clusters.Get(i);
                     if (IsClusterable(cluster, shapes, grouping, layoutData)) {
-                        accepted.K3x(cluster);
+                        accepted.Append(cluster);
                     }
                 }
-                for (int i = 0; i < accepted.S3H(); i++) {
-                    YList<Node> cluster = accepted.G39(i);
+                for (int i = 0; i < accepted.Size(); i++) {
+                    YList<Node> cluster = accepted.Get(i);
                     ShapeArrangementConstraint constraint = CreateShapeConstraint(Containment.CreateUnconstrained(true, 1));
                     foreach (Node node in cluster) {
                         constraint.lg84(node);
                     }
-                    shapeConstraints.K3x(constraint);
+                    shapeConstraints.Append(constraint);
                 }
             }
         }
@@ -321,21 +321,21 @@ namespace W3
         /// degree-two rings with at least 5 nodes.
         /// </summary>
         private ArrayList<YList<Node>> FindClusters() {
-            IList<Substructure> substructures = SubstructureAnalyzer.zXpb(wXln, 5, null, null);
+            IList<Substructure> substructures = SubstructureAnalyzer.zXpb(layoutGraph, 5, null, null);
             ArrayList<YList<Node>> clusters = new ArrayList<YList<Node>>();
             for (int i = 0; i < substructures.Count; i++) {
                 Substructure substructure = substructures[i];
-                if (substructure.InterEdges.Count > 0 || substructure.Nodes.Count == wXln.Nodes.Count) {
-                    clusters.K3x(substructure.Nodes);
+                if (substructure.InterEdges.Count > 0 || substructure.Nodes.Count == layoutGraph.Nodes.Count) {
+                    clusters.Append(substructure.Nodes);
                 }
             }
-            YList<Node>[] cycles = W3.GraphConnectivity.FindConnectedComponents(wXln, null);
+            YList<Node>[] cycles = W3.GraphConnectivity.FindConnectedComponents(layoutGraph, null);
             if (cycles.Length > 1) {
                 for (int i = 0; i < cycles.Length; i++) {
                     YList<Node> cycle = cycles[i];
                     YList<Node> cycleNodes = GetCycleNodes(cycle);
                     if (cycleNodes != null && cycleNodes.Count >= 5) {
-                        clusters.K3x(cycleNodes);
+                        clusters.Append(cycleNodes);
                     }
                 }
             }
@@ -373,17 +373,17 @@ namespace W3
         }
 
         private void CollectNodePairs() {
-            ArrayList<MinDistanceNodePair> pairs = constraintProvider.sgNB().GetSeparations(wXln);
+            ArrayList<MinDistanceNodePair> pairs = constraintProvider.sgNB().GetSeparations(layoutGraph);
             if (preferredEdgeLengths != null) {
-                foreach (Edge edge in wXln.Edges) {
+                foreach (Edge edge in layoutGraph.Edges) {
                     double length = preferredEdgeLengths[edge];
                     if (length > 0) {
-                        pairs.K3x(new MinDistanceNodePair(edge.Source, edge.Target, length));
+                        pairs.Append(new MinDistanceNodePair(edge.Source, edge.Target, length));
                     }
                 }
             }
             // sort by node indices and larger distances first, so that of duplicate pairs the largest distance is kept
-            pairs.C3T((first, second) => {
+            pairs.StableSort((first, second) => {
                     int bySource = W3.IEnumerableExtensions.Compare(first.sy28.Index, second.sy28.Index);
                     if (bySource != 0) {
                         return bySource;
@@ -393,14 +393,14 @@ namespace W3
                 }
             );
             MinDistanceNodePair previous = null;
-            for (int i = 0; i < pairs.S3H(); i++) {
-                MinDistanceNodePair pair = pairs.G39(i);
+            for (int i = 0; i < pairs.Size(); i++) {
+                MinDistanceNodePair pair = pairs.Get(i);
                 // Hy2x compares only the two nodes and ignores the distance, so later entries of
                 // the same pair are skipped. A null previous never matches, so the first pair is
                 // always kept.
                 if (!pair.Hy2x(previous)) {
                     previous = pair;
-                    nodePairs.K3x(previous);
+                    nodePairs.Append(previous);
                 }
             }
         }
@@ -408,10 +408,10 @@ namespace W3
         // only keep those node pairs where at least one node is marked as structural
         private ArrayList<MinDistanceNodePair> FilterStructuralPairs(ArrayList<MinDistanceNodePair> pairs) {
             ArrayList<MinDistanceNodePair> result = new ArrayList<MinDistanceNodePair>();
-            for (int i = 0; i < pairs.S3H(); i++) {
-                MinDistanceNodePair pair = pairs.G39(i);
+            for (int i = 0; i < pairs.Size(); i++) {
+                MinDistanceNodePair pair = pairs.Get(i);
                 if (IsStructuralPair(pair.sy28, pair.Ty2P)) {
-                    result.K3x(pair);
+                    result.Append(pair);
                 }
             }
             return result;
@@ -490,8 +490,8 @@ namespace W3
         }
 
         private void ResetShapeConstraints() {
-            for (int i = 0; i < shapeConstraints.S3H(); i++) {
-                ShapeArrangementConstraint constraint = shapeConstraints.G39(i);
+            for (int i = 0; i < shapeConstraints.Size(); i++) {
+                ShapeArrangementConstraint constraint = shapeConstraints.Get(i);
                 if (constraint is ShapeArrangementConstraint.PeripheryShapeConstraint resettable) {
                     resettable.DyN9();
                 }
@@ -546,24 +546,24 @@ namespace W3
             for (int i = 0; i < infos.Length; i++) {
                 OrganicLayoutCore.OrganicNodeInfo info = infos[i];
                 bool movable = !info.RydS;
-                OrganicGraphNode shape = new OrganicGraphNode(this, wXln, info, info.mydY, movable);
-                shapes.K3x(shape);
-                nodeShapes.K3x(shape);
+                OrganicGraphNode shape = new OrganicGraphNode(this, layoutGraph, info, info.mydY, movable);
+                shapes.Append(shape);
+                nodeShapes.Append(shape);
             }
 
-            for (int i = 0; i < groupBoxes.S3H(); i++) {
-                GroupBox box = groupBoxes.G39(i);
-                shapes.K3x(box.PguF());
-                shapes.K3x(box.uguf());
+            for (int i = 0; i < groupBoxes.Size(); i++) {
+                GroupBox box = groupBoxes.Get(i);
+                shapes.Append(box.PguF());
+                shapes.Append(box.uguf());
                 if (box.sgu6 != null) {
-                    shapes.K3x(box.sgu6);
+                    shapes.Append(box.sgu6);
                 }
             }
             xXlE(shapes);
             if (gridHandler != null) {
                 gridHandler.Pgxw(nodeShapes);
-                gridHandler.PathCost = new GridCellFilter(wXln);
-                nXli(new GridCellFilter(wXln));
+                gridHandler.PathCost = new GridCellFilter(layoutGraph);
+                nXli(new GridCellFilter(layoutGraph));
             }
             RunIteration();
         }
@@ -619,16 +619,16 @@ namespace W3
             if (!HasAdditionalConstraints()) {
                 return;
             }
-            for (int i = 0; i < qXlJ.S3H(); i++) {
-                qXlJ.G39(i).rNwr();
+            for (int i = 0; i < addedWrappers.Size(); i++) {
+                addedWrappers.Get(i).rNwr();
             }
-            ConstraintLayouter solver = new ConstraintLayouter(wXln.Context.LayoutAbortController).QXuP<ConstraintLayoutNodeBase>(qXlJ);
+            ConstraintLayouter solver = new ConstraintLayouter(layoutGraph.Context.LayoutAbortController).QXuP<ConstraintLayoutNodeBase>(addedWrappers);
             if (gridHandler != null) {
-                solver.vXRT(new GridCellFilter(wXln));
+                solver.vXRT(new GridCellFilter(layoutGraph));
             }
             solver.CXRw(phase == LayoutPhase.mgLj);
-            for (int i = 0; i < alignmentConstraints.S3H(); i++) {
-                alignmentConstraints.G39(i).ENDR(solver);
+            for (int i = 0; i < alignmentConstraints.Size(); i++) {
+                alignmentConstraints.Get(i).ENDR(solver);
             }
             bool needsReducedNodeSizes = Tgmc() || spacingFactor == 0;
             solver.LXRa(needsReducedNodeSizes);
@@ -636,26 +636,26 @@ namespace W3
             for (int i = 0; i < chains.Count; i++) {
                 ApplyChainConstraint(solver, chains[i]);
             }
-            for (int i = 0; i < shapeConstraints.S3H(); i++) {
-                shapeConstraints.G39(i).ng8z(solver);
+            for (int i = 0; i < shapeConstraints.Size(); i++) {
+                shapeConstraints.Get(i).ng8z(solver);
             }
             ApplyNodePairConstraints(solver);
             solver.Solve(solverQueue);
         }
 
         private bool HasAdditionalConstraints() {
-            return !alignmentConstraints.q3k() || !CollectionUtil.IsNullOrEmpty(chains) || !shapeConstraints.q3k() || !nodePairs.q3k();
+            return !alignmentConstraints.IsEmpty() || !CollectionUtil.IsNullOrEmpty(chains) || !shapeConstraints.IsEmpty() || !nodePairs.IsEmpty();
         }
 
         // minimum distance constraints between node pairs
         private void ApplyNodePairConstraints(ConstraintLayouter solver) {
             // With a spacing factor of 0 every scaled distance would be 0, so no constraints are
             // added then.
-            if (nodePairs.q3k() || spacingFactor == 0) {
+            if (nodePairs.IsEmpty() || spacingFactor == 0) {
                 return;
             }
-            for (int i = 0; i < nodePairs.S3H(); i++) {
-                MinDistanceNodePair pair = nodePairs.G39(i);
+            for (int i = 0; i < nodePairs.Size(); i++) {
+                MinDistanceNodePair pair = nodePairs.Get(i);
                 double minDistance = pair.Ny2O;
                 // scale the requested distance with the current spacing factor
                 minDistance *= spacingFactor;
@@ -749,7 +749,7 @@ namespace W3
                 if (node != chain.First && node != chain.Last) {
                     OrganicLayoutCore.OrganicNodeInfo info = ggmg(node);
                     PointD projection = new PointD(info.AydM, info.bydx).GetProjectionOnSegment(startPoint, endPoint);
-                    projections.K3x(projection);
+                    projections.Append(projection);
                     if ((projection.X == start.AydM && projection.Y == start.bydx) || (projection.X == end.AydM && projection.Y == end.bydx)) {
                         return;
                     }
@@ -766,11 +766,11 @@ namespace W3
             // offset from the first node. Example: start (0,0) and a projection (30,40) give
             // offsets 30 and 40.
             followers.Add(chain.Last);
-            projections.K3x(endPoint);
+            projections.Append(endPoint);
             double[] offsetsX = new double[followers.Count];
             double[] offsetsY = new double[followers.Count];
-            for (int i = 0; i < projections.S3H(); i++) {
-                PointD projection = projections.G39(i);
+            for (int i = 0; i < projections.Size(); i++) {
+                PointD projection = projections.Get(i);
                 offsetsX[i] = projection.X - start.AydM;
                 offsetsY[i] = projection.Y - start.bydx;
             }
@@ -795,11 +795,11 @@ namespace W3
         /// </summary>
         protected override void WNDu(LayoutGraphGrouping grouping, LayoutGraph graph) {
             base.WNDu(grouping, graph);
-            for (int i = 0; i < groupBoxes.S3H(); i++) {
-                GroupBox box = groupBoxes.G39(i);
+            for (int i = 0; i < groupBoxes.Size(); i++) {
+                GroupBox box = groupBoxes.Get(i);
                 if (box.AguB.tRP != 0) {
                     Node firstNode = box.AguB.First;
-                    OrganicGraphNode parentShape = (OrganicGraphNode) cXlM(firstNode).cNwn();
+                    OrganicGraphNode parentShape = (OrganicGraphNode) cXlM(firstNode).GetParent();
                     if (parentShape != null) {
                         box.uguf().hXum(parentShape);
                         box.PguF().hXum(parentShape);
@@ -817,8 +817,8 @@ namespace W3
         /// box plus padding.
         /// </summary>
         private void UpdateGroupBoxes(OrganicLayoutCore.OrganicNodeInfo[] infos, bool solverResult) {
-            for (int i = 0; i < groupBoxes.S3H(); i++) {
-                GroupBox box = groupBoxes.G39(i);
+            for (int i = 0; i < groupBoxes.Size(); i++) {
+                GroupBox box = groupBoxes.Get(i);
                 if (box.FgRy && box.wguk(spacingFactor, solverResult, infos)) {
                     box.FgRy = false;
                     if (box.rguc() != null) {
@@ -827,9 +827,9 @@ namespace W3
                         ownerShape.xXuy(false);
                     }
                 }
-                OrganicGraphNode shape = (OrganicGraphNode) box.PguF().cNwn();
+                OrganicGraphNode shape = (OrganicGraphNode) box.PguF().GetParent();
                 if (shape != null) {
-                    InsetsD padding = shape.zNwM();
+                    InsetsD padding = shape.GetInsets();
                     OrganicLayoutCore.OrganicNodeInfo info = shape.NodeInfo;
                     info.RydP = box.ugu4 + padding.Left + padding.Right;
                     info.VydO = box.fguz + padding.Top + padding.Bottom;
@@ -854,8 +854,8 @@ namespace W3
         /// The shape is fitted exactly around its content plus padding, ignoring its previous size.
         /// </summary>
         private void FitToContent(GraphNodeLayoutNodeBase shape, OrganicLayoutCore.OrganicNodeInfo info) {
-            RectD content = SNDM(shape.tNwv());
-            InsetsD padding = shape.zNwM();
+            RectD content = SNDM(shape.GetChildren());
+            InsetsD padding = shape.GetInsets();
             double left = content.X - padding.Left;
             double top = content.Y - padding.Top;
             info.RydP = content.Width + padding.Right + padding.Left;
@@ -865,8 +865,8 @@ namespace W3
         }
 
         private void RecordPositions(bool notify, OrganicLayoutCore.OrganicNodeInfo[] infos) {
-            for (int i = 0; i < nodeShapes.S3H(); i++) {
-                if (nodeShapes.G39(i) is OrganicGraphNode shape) {
+            for (int i = 0; i < nodeShapes.Size(); i++) {
+                if (nodeShapes.Get(i) is OrganicGraphNode shape) {
                     shape.NyWf();
                     if (notify) {
                         OrganicLayoutCore.OrganicNodeInfo info = infos[shape.lXlZ().Index];
@@ -879,8 +879,8 @@ namespace W3
         }
 
         private void UpdateTemperatures() {
-            for (int i = 0; i < nodeShapes.S3H(); i++) {
-                nodeShapes.G39(i)?.FyW0();
+            for (int i = 0; i < nodeShapes.Size(); i++) {
+                nodeShapes.Get(i)?.FyW0();
             }
         }
 
@@ -932,7 +932,7 @@ namespace W3
         internal SizeD Kgm3(IConstraintLayoutNode shape, double width, double height, RectD? contentBounds) {
             if (shape.MNwa() && JXlv && contentBounds.HasValue) {
                 OrganicGraphNode nodeShape = (OrganicGraphNode) shape;
-                InsetsD padding = shape.zNwM();
+                InsetsD padding = shape.GetInsets();
                 double innerWidth = width - padding.Left - padding.Right;
                 double innerHeight = height - padding.Top - padding.Bottom;
                 if (contentBounds.Value.Width > innerWidth + 0.001 || contentBounds.Value.Height > innerHeight + 0.001) {
@@ -988,8 +988,8 @@ namespace W3
             double maxX = Double.MinValue;
             double minY = Double.MaxValue;
             double maxY = Double.MinValue;
-            for (int i = 0; i < shapes.S3H(); i++) {
-                if (shapes.G39(i) is OrganicGraphNode shape) {
+            for (int i = 0; i < shapes.Size(); i++) {
+                if (shapes.Get(i) is OrganicGraphNode shape) {
                     OrganicLayoutCore.OrganicNodeInfo info = shape.NodeInfo;
                     if (shape.MNw8()) {
                         continue;
@@ -1010,8 +1010,8 @@ namespace W3
             double maxX = Double.MinValue;
             double minY = Double.MaxValue;
             double maxY = Double.MinValue;
-            for (int i = 0; i < shapes.S3H(); i++) {
-                if (shapes.G39(i) is OrganicGraphNode shape) {
+            for (int i = 0; i < shapes.Size(); i++) {
+                if (shapes.Get(i) is OrganicGraphNode shape) {
                     if (shape.MNw8()) {
                         continue;
                     }
@@ -1032,11 +1032,11 @@ namespace W3
         }
 
         public override void xNDx(YList<Node> nodes, ConstraintOrientation orientation) {
-            alignmentConstraints.K3x(new AlignmentConstraint(this, nodes, orientation));
+            alignmentConstraints.Append(new AlignmentConstraint(this, nodes, orientation));
         }
 
         public override void xNDx(YList<Node> nodes, ConstraintOrientation orientation, double distance) {
-            alignmentConstraints.K3x(new AlignmentWithDistanceConstraint(this, nodes, orientation, distance));
+            alignmentConstraints.Append(new AlignmentWithDistanceConstraint(this, nodes, orientation, distance));
         }
 
         /// <summary>
@@ -1046,7 +1046,7 @@ namespace W3
             if (nodes.Count <= 1) {
                 return;
             }
-            RXlD.K3x(new SequenceConstraint(this, nodes, orientation));
+            registeredConstraints.Append(new SequenceConstraint(this, nodes, orientation));
             hasSequenceConstraints = true;
         }
 
@@ -1056,11 +1056,11 @@ namespace W3
             }
             // Boxes with an owner are also indexed by owner, which lets AdjustGroupBounds find
             // them. Empty node lists create no box.
-            GroupBox box = new GroupBox(owner, wXln, nodes, x, y, width, height, true);
+            GroupBox box = new GroupBox(owner, layoutGraph, nodes, x, y, width, height, true);
             box.dgub(x, y, width, height);
-            groupBoxes.K3x(box);
+            groupBoxes.Append(box);
             groupBoxByOwner[owner] = box;
-            RXlD.K3x(new GroupBoxConstraint(this, box));
+            registeredConstraints.Append(new GroupBoxConstraint(this, box));
         }
 
         public override void lNDP(YList<Node> nodes, double x, double y, double width, double height) {
@@ -1071,9 +1071,9 @@ namespace W3
             if (nodes.tRP == 0) {
                 return;
             }
-            GroupBox box = new GroupBox(wXln, nodes, width, height);
-            groupBoxes.K3x(box);
-            RXlD.K3x(new BoxConstraint(this, box));
+            GroupBox box = new GroupBox(layoutGraph, nodes, width, height);
+            groupBoxes.Append(box);
+            registeredConstraints.Append(new BoxConstraint(this, box));
         }
 
         public override void GNDO() {
@@ -1100,8 +1100,8 @@ namespace W3
             if (box == null && infos[group.Index].eydn.dgLx || box != null && !box.FgRy) {
                 RectD content = GetContentBounds(children.ToYList());
                 OrganicGraphNode shape = (OrganicGraphNode) cXlM(group);
-                SizeD minimumSize = shape.TNwx();
-                InsetsD padding = shape.zNwM();
+                SizeD minimumSize = shape.GetMinimumSize();
+                InsetsD padding = shape.GetInsets();
                 OrganicLayoutCore.OrganicNodeInfo info = infos[group.Index];
                 // prefer original padding insets
                 double width = Math.Max(content.Width + padding.Left + padding.Right, minimumSize.Width);
@@ -1144,7 +1144,7 @@ namespace W3
                 // When the box has a third shape, the result is merged with that shape's bounds
                 // grown by the padding, and the merge is written back into bounds.
                 if (box != null && box.sgu6 != null) {
-                    IRectangle boxBounds = new MutableRectangle(box.sgu6.dy7N.X - padding.Left, box.sgu6.dy7N.Y - padding.Top, box.sgu6.dy7N.Width + padding.Left + padding.Right, box.sgu6.dy7N.Height + padding.Top + padding.Bottom);
+                    IRectangle boxBounds = new MutableRectangle(box.sgu6.shapeBounds.X - padding.Left, box.sgu6.shapeBounds.Y - padding.Top, box.sgu6.shapeBounds.Width + padding.Left + padding.Right, box.sgu6.shapeBounds.Height + padding.Top + padding.Bottom);
                     RectangleOps.SetToUnion(bounds, boxBounds, bounds);
                 }
                 shape.CurrentSize = new SizeD(bounds.Width, bounds.Height);
@@ -1188,21 +1188,21 @@ namespace W3
         /// cell.
         /// </summary>
         private void InitializeGrid() {
-            if (GraphPathHelpers.GetLayoutGrid(wXln) == null) {
+            if (GraphPathHelpers.GetLayoutGrid(layoutGraph) == null) {
                 return;
             }
             if (!HasFixedGridCells()) {
                 return;
             }
-            AgmI = LgxW.jgx2(wXln);
+            AgmI = LgxW.jgx2(layoutGraph);
         }
 
         private bool HasFixedGridCells() {
-            IMapper<Node, LayoutGrid.CellDescriptor> cellDescriptors = wXln.Context.GetItemData<LayoutGrid.CellDescriptor>(LayoutGrid.LayoutGridCellDescriptorDataKey);
+            IMapper<Node, LayoutGrid.CellDescriptor> cellDescriptors = layoutGraph.Context.GetItemData<LayoutGrid.CellDescriptor>(LayoutGrid.LayoutGridCellDescriptorDataKey);
             if (cellDescriptors == null) {
                 return false;
             }
-            foreach (Node node in wXln.Nodes) {
+            foreach (Node node in layoutGraph.Nodes) {
                 if (cellDescriptors[node] != null && !cellDescriptors[node].IsDynamic) {
                     return true;
                 }
@@ -1218,8 +1218,8 @@ namespace W3
         /// Each group box starts as the group node's layout rectangle shrunk by its padding.
         /// </summary>
         private void CreateGroupBoxes() {
-            LayoutGraphGrouping grouping = LayoutGraphGrouping.CreateReadOnlyView(wXln);
-            foreach (Node node in wXln.Nodes) {
+            LayoutGraphGrouping grouping = LayoutGraphGrouping.CreateReadOnlyView(layoutGraph);
+            foreach (Node node in layoutGraph.Nodes) {
                 if (grouping.IsGroupNode(node) && simulation.JNTy(node)) {
                     InsetsD padding = GetGroupPadding(node);
                     double width = node.Layout.Width;
@@ -1241,8 +1241,8 @@ namespace W3
 
         private void SyncGroupBoxes() {
             OrganicLayoutCore.OrganicNodeInfo[] infos = simulation.mNTW();
-            for (int i = 0; i < groupBoxes.S3H(); i++) {
-                GroupBox box = groupBoxes.G39(i);
+            for (int i = 0; i < groupBoxes.Size(); i++) {
+                GroupBox box = groupBoxes.Get(i);
                 box.Dgua(infos);
                 if (!box.VgR5) {
                     box.ugu9(infos);
@@ -1254,8 +1254,8 @@ namespace W3
 
         private void PrepareGroupBoxes() {
             OrganicLayoutCore.OrganicNodeInfo[] infos = simulation.mNTW();
-            for (int i = 0; i < groupBoxes.S3H(); i++) {
-                GroupBox box = groupBoxes.G39(i);
+            for (int i = 0; i < groupBoxes.Size(); i++) {
+                GroupBox box = groupBoxes.Get(i);
                 if (!box.VgR5) {
                     box.SguI(infos, simulation.QNJz());
                 }
@@ -1265,7 +1265,7 @@ namespace W3
         private void MarkGridEdges() {
             OrganicEdgeType[] edgeTypes = simulation.INTg();
             OrganicLayoutCore.OrganicNodeInfo[] infos = simulation.mNTW();
-            foreach (Edge edge in wXln.Edges) {
+            foreach (Edge edge in layoutGraph.Edges) {
                 AgLu sourceData = infos[edge.Source.Index].eydn;
                 AgLu targetData = infos[edge.Target.Index].eydn;
                 // Edges whose end nodes lie in different rows or columns are given the vgRn type.
@@ -1279,8 +1279,8 @@ namespace W3
         private void AssignGridCells(OrganicLayoutCore.OrganicNodeInfo[] infos) {
             gridHandler = new cgxQ(simulation, this);
             gridHandler.Initialize();
-            IMapper<Node, LayoutGrid.CellDescriptor> cellDescriptors = wXln.Context.GetItemData<LayoutGrid.CellDescriptor>(LayoutGrid.LayoutGridCellDescriptorDataKey);
-            foreach (Node node in wXln.Nodes) {
+            IMapper<Node, LayoutGrid.CellDescriptor> cellDescriptors = layoutGraph.Context.GetItemData<LayoutGrid.CellDescriptor>(LayoutGrid.LayoutGridCellDescriptorDataKey);
+            foreach (Node node in layoutGraph.Nodes) {
                 if (infos[node.Index].RydS) {
                     continue;
                 }
@@ -1367,8 +1367,8 @@ namespace W3
 
         private void ApplyRowForces(OrganicLayoutCore.OrganicNodeInfo info, ArrayList<OrganicLayoutCore.OrganicNodeInfo> others, OrganicLayoutCore.Vector3D force, bool below) {
             double border = AgmI.LgxE(info.eydn.FgLe).bydx;
-            for (int i = 0; i < others.S3H(); i++) {
-                OrganicLayoutCore.OrganicNodeInfo other = others.G39(i);
+            for (int i = 0; i < others.Size(); i++) {
+                OrganicLayoutCore.OrganicNodeInfo other = others.Get(i);
                 double halfHeight = other.VydO / 2;
                 double distance = below ? other.bydx - border : border - other.bydx;
                 double padding = below ? AgmI.egxo[other.eydn.FgLe].TopPadding : AgmI.egxo[other.eydn.FgLe].BottomPadding;
@@ -1380,8 +1380,8 @@ namespace W3
 
         private void ApplyColumnForces(OrganicLayoutCore.OrganicNodeInfo info, ArrayList<OrganicLayoutCore.OrganicNodeInfo> others, OrganicLayoutCore.Vector3D force, bool right) {
             double border = AgmI.TgxA(info.eydn.zgLM).AydM;
-            for (int i = 0; i < others.S3H(); i++) {
-                OrganicLayoutCore.OrganicNodeInfo other = others.G39(i);
+            for (int i = 0; i < others.Size(); i++) {
+                OrganicLayoutCore.OrganicNodeInfo other = others.Get(i);
                 double halfWidth = other.RydP / 2;
                 double distance = right ? other.AydM - border : border - other.AydM;
                 double padding = right ? AgmI.sgxG[other.eydn.zgLM].LeftPadding : AgmI.sgxG[other.eydn.zgLM].RightPadding;
@@ -1403,9 +1403,9 @@ namespace W3
             IMapper<Node, int> componentIds = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
             // The component ids are stored only when there is more than one component. Otherwise
             // RgmH returns true at once.
-            if (W3.GraphConnectivity.FindConnectedComponents(wXln, componentIds).Length > 1) {
+            if (W3.GraphConnectivity.FindConnectedComponents(layoutGraph, componentIds).Length > 1) {
                 hasSeveralComponents = true;
-                foreach (Node node in wXln.Nodes) {
+                foreach (Node node in layoutGraph.Nodes) {
                     infos[node.Index].eydn.lgLo = componentIds[node];
                 }
             }
@@ -1456,7 +1456,7 @@ namespace W3
         /// When no padding is given, the default padding of GroupBoundsCalculator is used.
         /// </summary>
         private InsetsD GetGroupPadding(Node group) {
-            IMapper<Node, InsetsD?> paddings = wXln.Context.GetItemData<InsetsD?>(LayoutKeys.GroupNodePaddingDataKey);
+            IMapper<Node, InsetsD?> paddings = layoutGraph.Context.GetItemData<InsetsD?>(LayoutKeys.GroupNodePaddingDataKey);
             GroupBoundsCalculator calculator = new GroupBoundsCalculator();
             InsetsD? padding = paddings?[group];
             if (!padding.HasValue) {
@@ -1533,8 +1533,8 @@ namespace W3
                     if (!xXlz() || MNwa()) {
                         TXu2 = new RectD(NodeInfo.AydM - originalSize.Width / 2, NodeInfo.bydx - originalSize.Height / 2, originalSize.Width, originalSize.Height);
                     } else {
-                        RectD content = algorithm.fgml(tNwv());
-                        InsetsD padding = zNwM();
+                        RectD content = algorithm.fgml(GetChildren());
+                        InsetsD padding = GetInsets();
                         double width = Math.Max(NodeInfo.RydP, content.Width + padding.Left + padding.Right);
                         double height = Math.Max(NodeInfo.VydO, content.Height + padding.Top + padding.Bottom);
                         if (pNwK()) {
@@ -1639,8 +1639,8 @@ namespace W3
             public void ENDR(ConstraintLayouter solver) {
                 ArrayList<GroupBox.BoxShape> starts = new ArrayList<GroupBox.BoxShape>();
                 ArrayList<GroupBox.BoxShape> ends = new ArrayList<GroupBox.BoxShape>();
-                starts.K3x(box.PguF());
-                ends.K3x(box.uguf());
+                starts.Append(box.PguF());
+                ends.Append(box.uguf());
                 ArrayList<IConstraintLayoutNode> contents = algorithm.eXle(box.AguB);
                 solver.AddSeparationConstraint<GroupBox.BoxShape, IConstraintLayoutNode>(starts, contents, ConstraintOrientation.Horizontal, 0);
                 solver.AddSeparationConstraint<IConstraintLayoutNode, GroupBox.BoxShape>(contents, ends, ConstraintOrientation.Horizontal, 0);
@@ -1671,8 +1671,8 @@ namespace W3
             public void ENDR(ConstraintLayouter solver) {
                 ArrayList<GroupBox.BoxShape> starts = new ArrayList<GroupBox.BoxShape>();
                 ArrayList<GroupBox.BoxShape> ends = new ArrayList<GroupBox.BoxShape>();
-                starts.K3x(box.PguF());
-                ends.K3x(box.uguf());
+                starts.Append(box.PguF());
+                ends.Append(box.uguf());
                 ArrayList<IConstraintLayoutNode> contents = algorithm.eXle(box.AguB);
                 solver.AddSeparationConstraint<GroupBox.BoxShape, IConstraintLayoutNode>(starts, contents, ConstraintOrientation.Horizontal, 0);
                 solver.AddSeparationConstraint<IConstraintLayoutNode, GroupBox.BoxShape>(contents, ends, ConstraintOrientation.Horizontal, 0);
@@ -1765,9 +1765,9 @@ namespace W3
                 foreach (Node node in nodes) {
                     if (previous != null) {
                         ArrayList<ConstraintLayoutNodeBase> sources = new ArrayList<ConstraintLayoutNodeBase>();
-                        sources.K3x(algorithm.cXlM(previous));
+                        sources.Append(algorithm.cXlM(previous));
                         ArrayList<ConstraintLayoutNodeBase> targets = new ArrayList<ConstraintLayoutNodeBase>();
-                        targets.K3x(algorithm.cXlM(node));
+                        targets.Append(algorithm.cXlM(node));
                         solver.AddSeparationConstraint(sources, targets, orientation, factor * distances[index], ConstraintPriority.gPm, true);
                     }
                     previous = node;
@@ -1858,18 +1858,18 @@ namespace W3
             }
 
             public bool ENTL(LayouterConstraintKind type, ArrayList<IConstraintLayoutNode> first, ArrayList<IConstraintLayoutNode> second) {
-                if (first.q3k() || cellDescriptors == null || IsIgnored(type)) {
+                if (first.IsEmpty() || cellDescriptors == null || IsIgnored(type)) {
                     return true;
                 }
-                IConstraintLayoutNode reference = first.G39(0);
+                IConstraintLayoutNode reference = first.Get(0);
                 return AllInSameCell(reference, first) && AllInSameCell(reference, second);
             }
 
             public bool ENTL(LayouterConstraintKind type, ArrayList<IConstraintLayoutNode> shapes) {
-                if (shapes.S3H() == 0 || cellDescriptors == null || IsIgnored(type)) {
+                if (shapes.Size() == 0 || cellDescriptors == null || IsIgnored(type)) {
                     return true;
                 }
-                IConstraintLayoutNode reference = shapes.G39(0);
+                IConstraintLayoutNode reference = shapes.Get(0);
                 return AllInSameCell(reference, shapes);
             }
 
@@ -1891,8 +1891,8 @@ namespace W3
             }
 
             private bool AllInSameCell(IConstraintLayoutNode reference, ArrayList<IConstraintLayoutNode> shapes) {
-                for (int i = 0; i < shapes.S3H(); i++) {
-                    IConstraintLayoutNode shape = shapes.G39(i);
+                for (int i = 0; i < shapes.Size(); i++) {
+                    IConstraintLayoutNode shape = shapes.Get(i);
                     if (!ReferenceEquals(shape, reference) && !InSameCell(reference, shape)) {
                         return false;
                     }

@@ -318,14 +318,14 @@ namespace W3 {
           intersectionList = new ArrayList<Intersection>();
           edge2BridgeNodes[edgeView] = intersectionList;
         }
-        intersectionList.K3x(i);
+        intersectionList.Append(i);
       }
 
       foreach (Edge currentView in copy.Edges) {
         if (edge2Horizontal[currentView]) {
           ArrayList<Intersection> ints = edge2BridgeNodes[currentView];
           if (ints != null) {
-            ints.C3T(delegate(Intersection o1, Intersection o2) {
+            ints.StableSort(delegate(Intersection o1, Intersection o2) {
               Intersection i1 = o1;
               Intersection i2 = o2;
               PointD p1 = i1.IntersectionPoints[0];
@@ -353,8 +353,8 @@ namespace W3 {
               row = index2Row[t.Index];
             }
 
-            for (int i = 0; i < ints.S3H(); i++) {
-              PointD intersection = ints.G39(i).IntersectionPoints[0];
+            for (int i = 0; i < ints.Size(); i++) {
+              PointD intersection = ints.Get(i).IntersectionPoints[0];
 
               // The +1 skips the border row. The +2 steps past the border column and past the
               // edge's left end, so the i-th crossing, sorted by X, lands in the i-th grid slot to
@@ -551,7 +551,7 @@ namespace W3 {
           FaceCell cellFace = new FaceCell(face, cell[0], cell[1]);
           cells[cell[0]][cell[1]] = cellFace;
           dartToFace[face] = cellFace;
-          faces.K3x(cellFace);
+          faces.Append(cellFace);
         }
       }
     }
@@ -587,8 +587,8 @@ namespace W3 {
         ArrayList<FaceCell> path = edgePaths[e];
 
         // determine the first and last cell
-        FaceCell firstCell = path.G39(0);
-        FaceCell lastCell = path.G39(path.S3H() - 1);
+        FaceCell firstCell = path.Get(0);
+        FaceCell lastCell = path.Get(path.Size() - 1);
 
         // determine shared boundaries for the source side
         Edge matchingFirstEdge = GetDualEdge(e.Source, firstCell);
@@ -609,7 +609,7 @@ namespace W3 {
         }
 
         // if the edge is adjacent to only one cell
-        if (path.S3H() == 1) {
+        if (path.Size() == 1) {
 
           // determine whether this is a vertical or horizontal edge
           Node sourceNode = originalToCopy[e.Source];
@@ -632,14 +632,14 @@ namespace W3 {
         // else, the edge is adjacent to more cells
         else {
           // if the path from the source node is horizontal
-          if (path.G39(1).Row == firstCell.Row) {
+          if (path.Get(1).Row == firstCell.Row) {
             data.HorizontalEdges.Add(e);
           } else {
             data.VerticalEdges.Add(e);
           }
 
           // if the path from the target node is horizontal
-          if (path.G39(path.S3H() - 2).Row == lastCell.Row) {
+          if (path.Get(path.Size() - 2).Row == lastCell.Row) {
             dataLast.HorizontalEdges.Add(e);
           } else {
             dataLast.VerticalEdges.Add(e);
@@ -655,8 +655,8 @@ namespace W3 {
       foreach (Edge e in originalGraph.Edges) {
         ArrayList<FaceCell> path = edgePaths[e];
         FaceCell prevCell = null;
-        for (int j = 0; j < path.S3H(); j++) {
-          FaceCell currCell = path.G39(j);
+        for (int j = 0; j < path.Size(); j++) {
+          FaceCell currCell = path.Get(j);
           Edge separatingEdge;
           // The first step is counted on the node-to-cell link of the source. Each later step is
           // counted on the dual edge between consecutive cells, so every boundary the connection
@@ -927,8 +927,8 @@ namespace W3 {
             // If the intersections touches at an edge but does not pass through it.
             if (intersection.cXCS.Length == 1) {
               // Add the current cell to the path for both the source->target and target->source direction.
-              firstToSecondCell.K3x(firstEnclosingCell);
-              secondToFirstCell.K3x(firstEnclosingCell);
+              firstToSecondCell.Append(firstEnclosingCell);
+              secondToFirstCell.Append(firstEnclosingCell);
 
               // Move to the intersection.
               currentPoint = intersection.cXCS[0];
@@ -946,8 +946,8 @@ namespace W3 {
 
           } else {
             // Add the current cell to the path for both the source->target and target->source direction.
-            firstToSecondCell.K3x(firstEnclosingCell);
-            secondToFirstCell.K3x(firstEnclosingCell);
+            firstToSecondCell.Append(firstEnclosingCell);
+            secondToFirstCell.Append(firstEnclosingCell);
 
             currentPoint = currentTarget;
           }
@@ -1314,11 +1314,11 @@ namespace W3 {
 
       if (Orientation(sourcePoint, targetPoint, copy.Layout.Center) < 0)
       {
-        fromFirst.K3x(dartToFace[dts[0].Face]);
-        toFirst.K3x(dartToFace[dts[1].Face]);
+        fromFirst.Append(dartToFace[dts[0].Face]);
+        toFirst.Append(dartToFace[dts[1].Face]);
       } else {
-        toFirst.K3x(dartToFace[dts[0].Face]);
-        fromFirst.K3x(dartToFace[dts[1].Face]);
+        toFirst.Append(dartToFace[dts[0].Face]);
+        fromFirst.Append(dartToFace[dts[1].Face]);
       }
     }
 
@@ -1338,19 +1338,19 @@ namespace W3 {
       int differenceStart = -1;
       // The second path is indexed at the same positions, so it must be at least as long as the
       // first.
-      for (int i = 0; i < firstToSecondPath.S3H(); i++) {
+      for (int i = 0; i < firstToSecondPath.Size(); i++) {
         // if they are different
-        FaceCell fromFirst = firstToSecondPath.G39(i);
-        FaceCell fromSecond = secondToFirstPath.G39(i);
+        FaceCell fromFirst = firstToSecondPath.Get(i);
+        FaceCell fromSecond = secondToFirstPath.Get(i);
         if (fromFirst != fromSecond) {
           //then find closest nodes that are the same in both paths both directions
           differenceStart = i;
 
           // Skips ahead to the next position where both paths agree again. The positions in
           // between form one differing stretch.
-          while ((fromFirst != fromSecond) && (i < firstToSecondPath.S3H())) {
-            fromFirst = firstToSecondPath.G39(i);
-            fromSecond = secondToFirstPath.G39(i);
+          while ((fromFirst != fromSecond) && (i < firstToSecondPath.Size())) {
+            fromFirst = firstToSecondPath.Get(i);
+            fromSecond = secondToFirstPath.Get(i);
             ++i;
           }
 
@@ -1360,27 +1360,27 @@ namespace W3 {
           for (int j = differenceStart; j < i; j++) {
             // A whole differing stretch is taken from a single path, so cells from the two walks
             // are never interleaved.
-            mergedPath.K3x(fsYOrder ? firstToSecondPath.G39(j) : secondToFirstPath.G39(j));
+            mergedPath.Append(fsYOrder ? firstToSecondPath.Get(j) : secondToFirstPath.Get(j));
           }
 
           // add the closest same node
-          if (i < firstToSecondPath.S3H()) {
-            mergedPath.K3x(firstToSecondPath.G39(i));
+          if (i < firstToSecondPath.Size()) {
+            mergedPath.Append(firstToSecondPath.Get(i));
           }
         } else {
           // add common node to the destination list
-          mergedPath.K3x(fromFirst);
+          mergedPath.Append(fromFirst);
         }
       }
 
       // create new path without duplicated nodes
       ArrayList<FaceCell> result = new ArrayList<FaceCell>();
-      for (int i = 0; i < mergedPath.S3H(); i++) {
-        FaceCell node = mergedPath.G39(i);
+      for (int i = 0; i < mergedPath.Size(); i++) {
+        FaceCell node = mergedPath.Get(i);
         // Collapses runs of the same cell that the merge produces at the boundaries between
         // stretches.
-        if (result.q3k() || result.G39(result.S3H() - 1) != node) {
-          result.K3x(node);
+        if (result.IsEmpty() || result.Get(result.Size() - 1) != node) {
+          result.Append(node);
         }
       }
       return result;
@@ -1401,10 +1401,10 @@ namespace W3 {
       sbyte direction = EQUAL;
 
       // first check up the path, because the current and last shared node should be closer
-      if (upperBound + 1 < firstToSecondPath.S3H()) {
-        FaceCell uv = firstToSecondPath.G39(upperBound + 1);
-        FaceCell v = firstToSecondPath.G39(upperBound);
-        FaceCell w = secondToFirstPath.G39(upperBound);
+      if (upperBound + 1 < firstToSecondPath.Size()) {
+        FaceCell uv = firstToSecondPath.Get(upperBound + 1);
+        FaceCell v = firstToSecondPath.Get(upperBound);
+        FaceCell w = secondToFirstPath.Get(upperBound);
 
         // if next cell is the same
         if (uv == v) {
@@ -1423,9 +1423,9 @@ namespace W3 {
       // then down the path from the last common cell,
       // but only if there is no result from the upper path!
       if (lowerBound - 1 >= 0) {
-        FaceCell uv = firstToSecondPath.G39(lowerBound - 1);
-        FaceCell v = firstToSecondPath.G39(lowerBound);
-        FaceCell w = secondToFirstPath.G39(lowerBound);
+        FaceCell uv = firstToSecondPath.Get(lowerBound - 1);
+        FaceCell v = firstToSecondPath.Get(lowerBound);
+        FaceCell w = secondToFirstPath.Get(lowerBound);
 
         // if next cell is the same
         if (uv == v) {
@@ -1462,11 +1462,11 @@ namespace W3 {
     private ArrayList<FaceCell> RemoveDuplicates(ArrayList<FaceCell> container) {
       // the same value of index associated
       Myk<FaceCell, int> occupied = new Myk<FaceCell, int>();
-      bool[] keeps = new bool[container.S3H()];
+      bool[] keeps = new bool[container.Size()];
       bool dpl = false;
 
-      for (int i = 0; i < container.S3H(); i++) {
-        FaceCell node = container.G39(i);
+      for (int i = 0; i < container.Size(); i++) {
+        FaceCell node = container.Get(i);
         int previousIndex;
         // try to add node to the set
         if (!occupied.TryGetValue(node, out previousIndex))
@@ -1486,9 +1486,9 @@ namespace W3 {
       }
 
       ArrayList<FaceCell> result = new ArrayList<FaceCell>();
-      for (int i = 0; i < container.S3H(); i++) {
+      for (int i = 0; i < container.Size(); i++) {
         if (keeps[i]) {
-          result.K3x(container.G39(i));
+          result.Append(container.Get(i));
         }
       }
       return result;
@@ -1625,7 +1625,7 @@ namespace W3 {
     /// <returns>Dual graph edge.</returns>
     internal Edge VeU(LayoutGraph graph, Edge e, Node v, bool start) {
       ArrayList<FaceCell> path = edgePaths[e];
-      FaceCell cell = start ? path.G39(0) : path.G39(path.S3H() - 1);
+      FaceCell cell = start ? path.Get(0) : path.Get(path.Size() - 1);
 
       // find an edge from the dual graph that corresponds to the need
       Node nodePlanar = cell.DualNode;
@@ -1666,8 +1666,8 @@ namespace W3 {
         // The previous bends are dropped and the path is rebuilt with one bend per cell center,
         // from the source end to the target end.
         e.ClearBends();
-        for (int i = 0; i < path.S3H(); i++) {
-          PointD cntr = path.G39(i).Center;
+        for (int i = 0; i < path.Size(); i++) {
+          PointD cntr = path.Get(i).Center;
           e.AddBend(cntr.X, cntr.Y, null, RelativePosition.After);
         }
       }

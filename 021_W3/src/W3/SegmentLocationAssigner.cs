@@ -63,14 +63,14 @@ namespace W3
 				}
 				// On equal level and score, the result with fewer swap candidates wins, since
 				// fewer segments still need improvement.
-				return this.Candidates.S3H() < other.Candidates.S3H();
+				return this.Candidates.Size() < other.Candidates.Size();
 			}
 
 			public bool HasMoveCandidates()
 			{
-				for (int i = 0; i < this.Candidates.S3H(); i++)
+				for (int i = 0; i < this.Candidates.Size(); i++)
 				{
-					if (this.Candidates.G39(i).HasMove())
+					if (this.Candidates.Get(i).HasMove())
 					{
 						return true;
 					}
@@ -224,10 +224,10 @@ namespace W3
 				// outgoing edges go to higher ones, because BuildConflictGraph adds edges from j
 				// to i only for j < i. Both lists are scanned because a reordering can move either
 				// kind to either side.
-				Edge edge = node.YX3r;
+				Edge edge = node.FirstInEdge;
 				while (edge != null)
 				{
-					int source = edge.Source.TXAZ;
+					int source = edge.Source.rawIndex;
 					int sourcePosition = this.PositionOf(source);
 					if ((before && sourcePosition < position) || (!before && sourcePosition > position))
 					{
@@ -240,10 +240,10 @@ namespace W3
 					}
 					edge = edge.NextLinked;
 				}
-				edge = node.aX3P;
+				edge = node.FirstOutEdge;
 				while (edge != null)
 				{
-					int target = edge.Target.TXAZ;
+					int target = edge.Target.rawIndex;
 					int targetPosition = this.PositionOf(target);
 					if ((before && targetPosition < position) || (!before && targetPosition > position))
 					{
@@ -493,16 +493,16 @@ namespace W3
 				}
 				improved = false;
 				ArrayList<SegmentLocationAssigner.SwapCandidate> candidates = best.Candidates;
-				SegmentLocationAssigner.SwapCandidate candidate = candidates.G39(0);
+				SegmentLocationAssigner.SwapCandidate candidate = candidates.Get(0);
 				int next = 1;
 				while (candidate != null && !candidate.HasMove())
 				{
-					if (next >= candidates.S3H())
+					if (next >= candidates.Size())
 					{
 						candidate = null;
 						continue;
 					}
-					candidate = candidates.G39(next++);
+					candidate = candidates.Get(next++);
 				}
 				int attempts = 0;
 				while (candidate != null)
@@ -528,7 +528,7 @@ namespace W3
 						from = candidate.OtherIndex;
 						to = candidate.OtherTargetIndex;
 					}
-					EdgeSegmentCell moved = segments.d3O(from);
+					EdgeSegmentCell moved = segments.TakeAt(from);
 					segments.v3w(to, moved);
 					SegmentLocationAssigner.PlacementResult result = this.ComputePlacement(false);
 					if (result.IsBetterThan(best))
@@ -539,12 +539,12 @@ namespace W3
 					}
 					// Undoes the trial move so the next candidate is tried against the order that
 					// produced best.
-					EdgeSegmentCell restored = segments.d3O(to);
+					EdgeSegmentCell restored = segments.TakeAt(to);
 					segments.v3w(from, restored);
-					candidate = next < candidates.S3H() ? candidates.G39(next++) : null;
+					candidate = next < candidates.Size() ? candidates.Get(next++) : null;
 					while (candidate != null && !candidate.HasMove())
 					{
-						candidate = next < candidates.S3H() ? candidates.G39(next++) : null;
+						candidate = next < candidates.Size() ? candidates.Get(next++) : null;
 					}
 				}
 			}
@@ -564,7 +564,7 @@ namespace W3
 			SegmentLocationAssigner.PlacementResult ordered = this.PlaceSegments(null, false, false);
 			// Any candidate at the order-only tier means order itself could not be met, so the
 			// stricter tiers are not attempted.
-			if (ordered.Candidates.S3H() != 0)
+			if (ordered.Candidates.Size() != 0)
 			{
 				return ordered;
 			}
@@ -619,7 +619,7 @@ namespace W3
 				}
 				if (this.NeedsImprovement(placements[i], grid, useEdgeDistances, useMinimumDistance))
 				{
-					candidates.K3x(this.FindSwapCandidate(i, placements, grid, useEdgeDistances, useMinimumDistance, score));
+					candidates.Append(this.FindSwapCandidate(i, placements, grid, useEdgeDistances, useMinimumDistance, score));
 				}
 			}
 			// Result level ranks how many constraint tiers were enforced: 0 order only, 1 minimum
@@ -1192,9 +1192,9 @@ namespace W3
 			{
 				// The depth is the longest chain of conflicts from the run start. Carrying the
 				// maximum forward keeps depths non-decreasing along the channel order.
-				for (Edge edge = this.conflictGraph.GetNode(k).YX3r; edge != null; edge = edge.NextLinked)
+				for (Edge edge = this.conflictGraph.GetNode(k).FirstInEdge; edge != null; edge = edge.NextLinked)
 				{
-					int source = edge.Source.TXAZ;
+					int source = edge.Source.rawIndex;
 					if (source >= startIndex)
 					{
 						depths[k] = Math.Max(depths[k], depths[source] + 1);

@@ -19,19 +19,19 @@ namespace W3
       segments.Add(segment);
     }
 
-    internal IEnumerable<AxisSegment> c2bO() => segments;
+    internal IEnumerable<AxisSegment> GetSegments() => segments;
 
-    internal void l2bM(IEnumerable<AxisSegment> more) => segments.AddAll(more);
+    internal void AddSegments(IEnumerable<AxisSegment> more) => segments.AddAll(more);
 
-    internal double A2bx() => segments.Count;
+    internal double GetLength() => segments.Count;
 
     /// <summary>
     /// Keeps every segment of <paramref name="to"/> at least <paramref name="distance"/> after
     /// every segment of <paramref name="from"/>, for the segments on the constraints' axis.
     /// </summary>
-    internal static void E2bP(AxisSegments constraints, SegmentPath from, SegmentPath to, int distance)
+    internal static void KeepAfter(AxisSegments constraints, SegmentPath from, SegmentPath to, int distance)
     {
-      foreach (AxisSegment axisSegment in constraints.c26O())
+      foreach (AxisSegment axisSegment in constraints.GetSegments())
       {
         short axis = axisSegment.Q2BI();
         foreach (AxisSegment first in from.segments)

@@ -21,7 +21,7 @@ namespace W3
       ComponentTerminals info = terminals[node];
       // The parts are put in order: each starts where the previous one ends.
       List<Node> parts = new List<Node>();
-      for (Edge edge = node.aX3P; edge != null; edge = edge.Next)
+      for (Edge edge = node.FirstOutEdge; edge != null; edge = edge.Next)
       {
         parts.Add(edge.Target);
       }
@@ -43,8 +43,8 @@ namespace W3
       {
         SeriesParallelShape part = context.CreateDefaultSubtreeShape(ordered[i]);
         ParallelComponentLayout.CenterOn(part, 0);
-        part.BWXq(0, (i == 0 ? 0 : bottom + distance) - part.bWXF());
-        bottom = System.Math.Max(bottom, part.YWXZ());
+        part.BWXq(0, (i == 0 ? 0 : bottom + distance) - part.GetMinY());
+        bottom = System.Math.Max(bottom, part.GetMaxY());
         shape.aWXv(part, true);
         if (i < ordered.Count - 1)
         {
@@ -52,8 +52,8 @@ namespace W3
           SeriesParallelShape jointShape = context.CreateNodeShape(joint);
           jointShape.PWXa(joint, graph);
           ParallelComponentLayout.CenterOn(jointShape, 0);
-          jointShape.BWXq(0, bottom + distance - jointShape.bWXF());
-          bottom = jointShape.YWXZ();
+          jointShape.BWXq(0, bottom + distance - jointShape.GetMinY());
+          bottom = jointShape.GetMaxY();
           joints.Add(jointShape);
           jointNodes.Add(joint);
         }
@@ -84,11 +84,11 @@ namespace W3
       double distance = context.GetMinimumNodeDistance();
       SeriesParallelShape shape = new SeriesParallelShape();
       double x = 0;
-      for (Edge edge = node.aX3P; edge != null; edge = edge.Next)
+      for (Edge edge = node.FirstOutEdge; edge != null; edge = edge.Next)
       {
         SeriesParallelShape branch = context.CreateDefaultSubtreeShape(edge.Target);
-        double width = branch.CWX0() - branch.HWXk();
-        branch.BWXq(x - branch.HWXk(), -branch.bWXF());
+        double width = branch.GetMaxX() - branch.GetMinX();
+        branch.BWXq(x - branch.GetMinX(), -branch.GetMinY());
         x += width + distance;
         shape.aWXv(branch, true);
       }
@@ -104,7 +104,7 @@ namespace W3
     internal static void CenterOn(SeriesParallelShape shape, double x)
     {
       SeriesParallelShape.ShapeBox core = shape.zW5x();
-      double center = core != null ? core.GetCenterX() : (shape.HWXk() + shape.CWX0()) / 2;
+      double center = core != null ? core.GetCenterX() : (shape.GetMinX() + shape.GetMaxX()) / 2;
       shape.BWXq(x - center, 0);
     }
 
@@ -116,15 +116,15 @@ namespace W3
     {
       LayoutGraph graph = context.GetGraph();
       double distance = context.GetMinimumNodeDistance();
-      double center = (shape.HWXk() + shape.CWX0()) / 2;
+      double center = (shape.GetMinX() + shape.GetMaxX()) / 2;
       SeriesParallelShape sourceShape = context.CreateNodeShape(source);
       sourceShape.PWXa(source, graph);
       CenterOn(sourceShape, center);
-      sourceShape.BWXq(0, shape.bWXF() - distance - sourceShape.YWXZ());
+      sourceShape.BWXq(0, shape.GetMinY() - distance - sourceShape.GetMaxY());
       SeriesParallelShape targetShape = context.CreateNodeShape(target);
       targetShape.PWXa(target, graph);
       CenterOn(targetShape, center);
-      targetShape.BWXq(0, shape.YWXZ() + distance - targetShape.bWXF());
+      targetShape.BWXq(0, shape.GetMaxY() + distance - targetShape.GetMinY());
       shape.PWXa(source, graph);
       shape.aWXv(sourceShape, false);
       shape.PWXa(target, graph);

@@ -230,13 +230,13 @@ namespace W3
 			BorderLine border;
 			if (growsTowardsMax)
 			{
-				border = new BorderLine(double.MinValue, double.MaxValue, shape.YWXZ());
-				minY = shape.YWXZ();
+				border = new BorderLine(double.MinValue, double.MaxValue, shape.GetMaxY());
+				minY = shape.GetMaxY();
 			}
 			else
 			{
-				border = new BorderLine(double.MinValue, double.MaxValue, shape.bWXF());
-				maxY = shape.bWXF();
+				border = new BorderLine(double.MinValue, double.MaxValue, shape.GetMinY());
+				maxY = shape.GetMinY();
 			}
 			double spacing = context.GetMinimumEdgeDistance();
 			EdgeLabelPreferredPlacement previousPlacement = null;

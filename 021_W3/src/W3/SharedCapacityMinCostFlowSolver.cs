@@ -358,7 +358,7 @@ namespace W3
 					break;
 				}
 				int reducedDistance = distances[nodeIndex] + potentials[nodeIndex];
-				edge = node.aX3P;
+				edge = node.FirstOutEdge;
 				for (; edge != null; edge = edge.Next)
 				{
 					edgeIndex = edge.Index;
@@ -381,7 +381,7 @@ namespace W3
 						}
 					}
 				}
-				edge = node.YX3r;
+				edge = node.FirstInEdge;
 				for (; edge != null; edge = edge.NextLinked)
 				{
 					edgeIndex = edge.Index;

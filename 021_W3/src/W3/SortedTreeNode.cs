@@ -15,42 +15,42 @@ namespace W3
   {
     public SortedTreeNode(T item)
     {
-      R1s = item;
+      Item = item;
     }
 
     /// <summary>The item.</summary>
-    public T R1s { get; set; }
+    public T Item { get; set; }
 
     /// <summary>The left child.</summary>
-    public SortedTreeNode<T> C1I { get; set; }
+    public SortedTreeNode<T> LeftChild { get; set; }
 
     /// <summary>The right child.</summary>
-    public SortedTreeNode<T> d1Z { get; set; }
+    public SortedTreeNode<T> RightChild { get; set; }
 
     /// <summary>The parent, null at the root.</summary>
-    public SortedTreeNode<T> p10 { get; private set; }
+    public SortedTreeNode<T> Parent { get; private set; }
 
     /// <summary>The balance: right height less left height.</summary>
-    public sbyte V16 { get; set; }
+    public sbyte Balance { get; set; }
 
-    public SortedTreeNode<T> Left() => C1I;
+    public SortedTreeNode<T> Left() => LeftChild;
 
-    public SortedTreeNode<T> Right() => d1Z;
+    public SortedTreeNode<T> Right() => RightChild;
 
     /// <summary>Makes the node (which may be null) the left child.</summary>
-    public void J1F(SortedTreeNode<T> child)
+    public void SetLeft(SortedTreeNode<T> child)
     {
-      C1I = child;
-      if (child != null) child.p10 = this;
+      LeftChild = child;
+      if (child != null) child.Parent = this;
     }
 
     /// <summary>Makes the node (which may be null) the right child.</summary>
-    public void r1f(SortedTreeNode<T> child)
+    public void SetRight(SortedTreeNode<T> child)
     {
-      d1Z = child;
-      if (child != null) child.p10 = this;
+      RightChild = child;
+      if (child != null) child.Parent = this;
     }
 
-    public override string ToString() => R1s?.ToString();
+    public override string ToString() => Item?.ToString();
   }
 }

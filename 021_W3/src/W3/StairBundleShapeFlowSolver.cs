@@ -56,30 +56,30 @@ namespace W3
 		public override void PNic()
 		{
 			h2aH = TimeLimitClock.Start();
-			F2aK = f2aP.Context.LayoutAbortController;
+			F2aK = planarGraph.Context.LayoutAbortController;
 			// Per-node map from a special node to the first edge of its stair sequence; filled
 			// while the network is built and freed when this pass ends.
-			firstStairEdges = f2aP.CreateNodeDataMap<zaldaNia.Layout.Graph.Edge>();
+			firstStairEdges = planarGraph.CreateNodeDataMap<zaldaNia.Layout.Graph.Edge>();
 			// With preset shapes the flow network is skipped and the given shapes are applied as
 			// they stand.
 			if (presetShapes == null)
 			{
-				zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,string> shapes = f2aP.CreateEdgeDataMap<string>();
+				zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,string> shapes = planarGraph.CreateEdgeDataMap<string>();
 				G2bF(shapes);
-				K2aO.AssignShapes(shapes,f2aP.Edges.First,OrthogonalDirection.Up);
+				orthogonalRepresentation.AssignShapes(shapes,planarGraph.Edges.First,OrthogonalDirection.Up);
 				// Post-processing runs only when it is enabled and the graph passes the P2bb
 				// check.
-				if (fNSZ() && P2bb(f2aP))
+				if (fNSZ() && P2bb(planarGraph))
 				{
-					DegreeSixNodeReducer.Apply(K2aO);
+					DegreeSixNodeReducer.Apply(orthogonalRepresentation);
 				}
-				f2aP.DisposeDataMap<string>(shapes);
+				planarGraph.DisposeDataMap<string>(shapes);
 			}
 			else
 			{
 				G2bF(presetShapes);
 			}
-			f2aP.DisposeDataMap<zaldaNia.Layout.Graph.Edge>(firstStairEdges);
+			planarGraph.DisposeDataMap<zaldaNia.Layout.Graph.Edge>(firstStairEdges);
 		}
 
 		protected override void iNS6(zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,string> shapes)
@@ -87,7 +87,7 @@ namespace W3
 			// Any node with a non-empty stair list, or any IsBend node, sends the graph down the
 			// stair path instead of c2a2.
 			bool hasStairs = false;
-			foreach (zaldaNia.Layout.Graph.Node node in f2aP.Nodes)
+			foreach (zaldaNia.Layout.Graph.Node node in planarGraph.Nodes)
 			{
 				zaldaNia.Utils.YList<NodeAngle> stairs = m2UC == null ? null : m2UC[node];
 				if (stairs != null && stairs.tRP != 0)
@@ -95,7 +95,7 @@ namespace W3
 					hasStairs = true;
 					break;
 				}
-				if (K2aO.IsBend(node))
+				if (orthogonalRepresentation.IsBend(node))
 				{
 					hasStairs = true;
 					break;
@@ -103,25 +103,25 @@ namespace W3
 			}
 			if (hasStairs)
 			{
-				foreach (zaldaNia.Layout.Graph.Node node in f2aP.Nodes)
+				foreach (zaldaNia.Layout.Graph.Node node in planarGraph.Nodes)
 				{
 					// A degree-4 plain node whose first and last edges border the same face gets a
 					// length of 2 on both edges.
-					if (node.Degree == 4 && !K2aO.IsBend(node) && !HasRelevantStairs(node,m2UC))
+					if (node.Degree == 4 && !orthogonalRepresentation.IsBend(node) && !HasRelevantStairs(node,m2UC))
 					{
-						zaldaNia.Layout.Graph.Edge firstEdge = node.aX3P;
-						zaldaNia.Layout.Graph.Edge lastEdge = node.lX39;
-						if (K2aO.GetFace(firstEdge) == K2aO.GetFace(lastEdge))
+						zaldaNia.Layout.Graph.Edge firstEdge = node.FirstOutEdge;
+						zaldaNia.Layout.Graph.Edge lastEdge = node.LastOutEdge;
+						if (orthogonalRepresentation.GetFace(firstEdge) == orthogonalRepresentation.GetFace(lastEdge))
 						{
-							K2aO.SetAngle(firstEdge,2);
-							K2aO.SetAngle(lastEdge,2);
+							orthogonalRepresentation.SetAngle(firstEdge,2);
+							orthogonalRepresentation.SetAngle(lastEdge,2);
 						}
 					}
 				}
 			}
 			else
 			{
-				c2a2(K2aO,shapes);
+				c2a2(orthogonalRepresentation,shapes);
 			}
 		}
 
@@ -156,16 +156,16 @@ namespace W3
 		/// </summary>
 		protected override int jNSB(zaldaNia.Layout.Graph.LayoutGraph network,zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,int> costs,System.Collections.Generic.List<SharedCapacityEdges> networkEdges,zaldaNia.Layout.Graph.Node[] terminals,zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,string> nodeNames,System.Collections.Generic.List<System.Collections.Generic.List<SharedCapacityEdges>> cycles)
 		{
-			N2ai = f2aP.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
-			G2aD = f2aP.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
-			m2ar = f2aP.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
-			B2aG = f2aP.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
-			v2aQ = f2aP.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
-			stairNetworkEdges = f2aP.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
+			N2ai = planarGraph.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
+			G2aD = planarGraph.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
+			m2ar = planarGraph.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
+			B2aG = planarGraph.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
+			v2aQ = planarGraph.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
+			stairNetworkEdges = planarGraph.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
 			// Maps each original edge to the network node its angle flow leaves from; filled first
 			// for special nodes, then stair nodes, then the vertex node as a fallback.
-			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Layout.Graph.Node> edgeToPortNode = f2aP.CreateEdgeDataMap<zaldaNia.Layout.Graph.Node>();
-			zaldaNia.Utils.IMapper<Face,zaldaNia.Layout.Graph.Node> faceNodes = K2aO.CreateFaceMap<zaldaNia.Layout.Graph.Node>();
+			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Layout.Graph.Node> edgeToPortNode = planarGraph.CreateEdgeDataMap<zaldaNia.Layout.Graph.Node>();
+			zaldaNia.Utils.IMapper<Face,zaldaNia.Layout.Graph.Node> faceNodes = orthogonalRepresentation.CreateFaceMap<zaldaNia.Layout.Graph.Node>();
 			k2aw = network.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
 			s2aj = network.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
 			zaldaNia.Layout.Graph.Node source = network.CreateNode();
@@ -175,17 +175,17 @@ namespace W3
 			terminals[0] = source;
 			terminals[1] = sink;
 			int supply = 0;
-			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,int> stairSides = f2aP.CreateEdgeDataMap<int>();
+			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,int> stairSides = planarGraph.CreateEdgeDataMap<int>();
 			// Records for each bend edge which side its stair bend lies on: 1 for kind 0, 2 for
 			// kind 2, 0 for any other kind.
 			if (bendEdges != null)
 			{
-				foreach (zaldaNia.Layout.Graph.Edge edge in f2aP.Edges)
+				foreach (zaldaNia.Layout.Graph.Edge edge in planarGraph.Edges)
 				{
 					if (bendEdges[edge])
 					{
 						zaldaNia.Utils.YList<NodeAngle> stairs = m2UC[edge.Target];
-						zaldaNia.Layout.Graph.Edge reverse = K2aO.GetReverseEdge(edge);
+						zaldaNia.Layout.Graph.Edge reverse = orthogonalRepresentation.GetReverseEdge(edge);
 						foreach (NodeAngle stair in stairs)
 						{
 							if (stair.GetEdges().First == reverse)
@@ -207,11 +207,11 @@ namespace W3
 					}
 				}
 			}
-			foreach (zaldaNia.Layout.Graph.Node node in f2aP.Nodes)
+			foreach (zaldaNia.Layout.Graph.Node node in planarGraph.Nodes)
 			{
 				// Special nodes get two port nodes, fed from the source, in place of a vertex
 				// node.
-				if (K2aO.IsBend(node))
+				if (orthogonalRepresentation.IsBend(node))
 				{
 					zaldaNia.Layout.Graph.Edge lastEdge = null;
 					zaldaNia.Layout.Graph.Edge firstEdge = null;
@@ -258,7 +258,7 @@ namespace W3
 								networkEdges.Add(new SharedCapacityEdges(supplyEdge,2));
 								supply += 2;
 							}
-							edge = K2aO.GetPlanarInformation().GetCyclicNextOutEdge(edge);
+							edge = orthogonalRepresentation.GetPlanarInformation().GetCyclicNextOutEdge(edge);
 						}
 						zaldaNia.Layout.Graph.Edge linkEdge = network.CreateEdge(portNodes[1],portNodes[0]);
 						networkEdges.Add(new SharedCapacityEdges(linkEdge,1));
@@ -266,9 +266,9 @@ namespace W3
 					}
 				}
 			}
-			foreach (zaldaNia.Layout.Graph.Node node in f2aP.Nodes)
+			foreach (zaldaNia.Layout.Graph.Node node in planarGraph.Nodes)
 			{
-				if (!K2aO.IsBend(node))
+				if (!orthogonalRepresentation.IsBend(node))
 				{
 					zaldaNia.Layout.Graph.Node vertexNode = network.CreateNode();
 					nodeNames[vertexNode] = "V(" + node + ")";
@@ -335,26 +335,26 @@ namespace W3
 				}
 			}
 			int faceIndex = 0;
-			foreach (Face face in K2aO.Faces())
+			foreach (Face face in orthogonalRepresentation.Faces())
 			{
 				zaldaNia.Layout.Graph.Node faceNode = network.CreateNode();
 				nodeNames[faceNode] = "F(" + faceIndex++ + ")";
 				// An inner face of k edges needs 4 - k net angle units; the outer face always
 				// demands k + 4.
-				if (face.GetEdges().Count < 4 && !(K2aO.GetOuterFace() == face))
+				if (face.GetEdges().Count < 4 && !(orthogonalRepresentation.GetOuterFace() == face))
 				{
 					zaldaNia.Layout.Graph.Edge supplyEdge = network.CreateEdge(source,faceNode);
 					costs[supplyEdge] = OrthogonalShapeFlowSolver.r2aT;
 					networkEdges.Add(new SharedCapacityEdges(supplyEdge,4 - face.GetEdges().Count));
 					supply += 4 - face.GetEdges().Count;
 				}
-				if (face.GetEdges().Count > 4 && !(K2aO.GetOuterFace() == face))
+				if (face.GetEdges().Count > 4 && !(orthogonalRepresentation.GetOuterFace() == face))
 				{
 					zaldaNia.Layout.Graph.Edge demandEdge = network.CreateEdge(faceNode,sink);
 					costs[demandEdge] = OrthogonalShapeFlowSolver.r2aT;
 					networkEdges.Add(new SharedCapacityEdges(demandEdge,face.GetEdges().Count - 4));
 				}
-				if (K2aO.GetOuterFace() == face)
+				if (orthogonalRepresentation.GetOuterFace() == face)
 				{
 					zaldaNia.Layout.Graph.Edge outerDemandEdge = network.CreateEdge(faceNode,sink);
 					costs[outerDemandEdge] = OrthogonalShapeFlowSolver.r2aT;
@@ -362,12 +362,12 @@ namespace W3
 				}
 				faceNodes[face] = faceNode;
 			}
-			foreach (Face face in K2aO.Faces())
+			foreach (Face face in orthogonalRepresentation.Faces())
 			{
 				zaldaNia.Layout.Graph.Node faceNode = faceNodes[face];
 				foreach (zaldaNia.Layout.Graph.Edge faceEdge in face.GetEdges())
 				{
-					Face oppositeFace = K2aO.GetFace(K2aO.GetReverseEdge(faceEdge));
+					Face oppositeFace = orthogonalRepresentation.GetFace(orthogonalRepresentation.GetReverseEdge(faceEdge));
 					zaldaNia.Layout.Graph.Node oppositeFaceNode = faceNodes[oppositeFace];
 					// Flow on a dual edge from a face to its neighbour across faceEdge is a bend
 					// on that edge, costed by I2U4 and uncapped.
@@ -380,7 +380,7 @@ namespace W3
 					costs[portEdge] = OrthogonalShapeFlowSolver.r2aT;
 					// Port edges from nodes where IsOriginal holds get capacity 0, so they carry no
 					// angle flow.
-					if (K2aO.IsOriginal(faceEdge.Source))
+					if (orthogonalRepresentation.IsOriginal(faceEdge.Source))
 					{
 						networkEdges.Add(new SharedCapacityEdges(portEdge,0));
 					}
@@ -391,9 +391,9 @@ namespace W3
 					N2ai[faceEdge] = portEdge;
 				}
 			}
-			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Layout.Graph.Node> edgeToHelperNode = f2aP.CreateEdgeDataMap<zaldaNia.Layout.Graph.Node>();
+			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Layout.Graph.Node> edgeToHelperNode = planarGraph.CreateEdgeDataMap<zaldaNia.Layout.Graph.Node>();
 			System.Collections.Generic.List<zaldaNia.Layout.Graph.Node> artificialNodes = new System.Collections.Generic.List<zaldaNia.Layout.Graph.Node>();
-			foreach (zaldaNia.Layout.Graph.Node node in f2aP.Nodes)
+			foreach (zaldaNia.Layout.Graph.Node node in planarGraph.Nodes)
 			{
 				if (!IsSpecialNode(node))
 				{
@@ -407,7 +407,7 @@ namespace W3
 							zaldaNia.Layout.Graph.Edge outEdge = cursor.Current;
 							zaldaNia.Layout.Graph.Node helperNode = network.CreateNode();
 							zaldaNia.Layout.Graph.Node portNode = edgeToPortNode[outEdge];
-							Face face = K2aO.GetFace(outEdge);
+							Face face = orthogonalRepresentation.GetFace(outEdge);
 							nodeNames[helperNode] = "H(" + node.Index + "," + nodeNames[faceNodes[face]] + ")";
 							edgeToHelperNode[outEdge] = helperNode;
 							zaldaNia.Layout.Graph.Edge helperEdge = network.CreateEdge(helperNode,portNode);
@@ -431,8 +431,8 @@ namespace W3
 							mXNt.QXNq(cursor);
 							previous = current;
 							current = cursor.Current;
-							Face currentFace = K2aO.GetFace(current);
-							Face previousFace = K2aO.GetFace(previous);
+							Face currentFace = orthogonalRepresentation.GetFace(current);
+							Face previousFace = orthogonalRepresentation.GetFace(previous);
 							zaldaNia.Layout.Graph.Node leftNode = network.CreateNode();
 							zaldaNia.Layout.Graph.Node rightNode = network.CreateNode();
 							artificialNodes.Add(leftNode);
@@ -482,7 +482,7 @@ namespace W3
 							cycleEdge.m2KT(leftEdge);
 							networkEdges.Add(cycleEdge);
 							nodeCycle.Add(cycleEdge);
-							if (bendEdges != null && bendEdges[previous] && K2aO.IsBend(previous.Target))
+							if (bendEdges != null && bendEdges[previous] && orthogonalRepresentation.IsBend(previous.Target))
 							{
 								zaldaNia.Layout.Graph.Node stairTarget = null;
 								if (stairSides[previous] == 2)
@@ -505,7 +505,7 @@ namespace W3
 								}
 								if (stairTarget != null && previous != null && firstStairEdges[previous.Target] != null)
 								{
-									zaldaNia.Layout.Graph.Node stairSource = edgeToPortNode[K2aO.GetPlanarInformation().GetCyclicNextOutEdge(firstStairEdges[previous.Target])];
+									zaldaNia.Layout.Graph.Node stairSource = edgeToPortNode[orthogonalRepresentation.GetPlanarInformation().GetCyclicNextOutEdge(firstStairEdges[previous.Target])];
 									zaldaNia.Layout.Graph.Edge stairEdge = network.CreateEdge(stairSource,stairTarget);
 									costs[stairEdge] = bendCost;
 									networkEdges.Add(new SharedCapacityEdges(stairEdge,1));
@@ -523,9 +523,9 @@ namespace W3
 					}
 				}
 			}
-			foreach (zaldaNia.Layout.Graph.Node node in f2aP.Nodes)
+			foreach (zaldaNia.Layout.Graph.Node node in planarGraph.Nodes)
 			{
-				if (K2aO.IsBend(node))
+				if (orthogonalRepresentation.IsBend(node))
 				{
 					zaldaNia.Utils.YList<NodeAngle> stairs = m2UC[node];
 					// Starts near int.MaxValue / 2, so when there is no kind-2 stair the stair
@@ -544,7 +544,7 @@ namespace W3
 					}
 					foreach (var outEdge in node.OutEdges)
 					{
-						zaldaNia.Layout.Graph.Edge stairEdge = stairNetworkEdges[K2aO.GetReverseEdge(outEdge)];
+						zaldaNia.Layout.Graph.Edge stairEdge = stairNetworkEdges[orthogonalRepresentation.GetReverseEdge(outEdge)];
 						if (stairEdge != null)
 						{
 							costs[stairEdge] = verticalCost;
@@ -557,15 +557,15 @@ namespace W3
 				var artificialNode = artificialNodes[j];
 				// On an artificial node with one edge in and one edge out, the cost moves from the
 				// incoming edge to the outgoing one when only the incoming edge has a cost.
-				if (artificialNode.InDegree <= 1 && artificialNode.OutDegree <= 1 && costs[artificialNode.YX3r] > 0 && costs[artificialNode.aX3P] == 0)
+				if (artificialNode.InDegree <= 1 && artificialNode.OutDegree <= 1 && costs[artificialNode.FirstInEdge] > 0 && costs[artificialNode.FirstOutEdge] == 0)
 				{
-					costs[artificialNode.aX3P] = costs[artificialNode.YX3r];
-					costs[artificialNode.YX3r] = 0;
+					costs[artificialNode.FirstOutEdge] = costs[artificialNode.FirstInEdge];
+					costs[artificialNode.FirstInEdge] = 0;
 				}
 			}
-			f2aP.DisposeDataMap<zaldaNia.Layout.Graph.Node>(edgeToHelperNode);
-			f2aP.DisposeDataMap<zaldaNia.Layout.Graph.Node>(edgeToPortNode);
-			f2aP.DisposeDataMap<int>(stairSides);
+			planarGraph.DisposeDataMap<zaldaNia.Layout.Graph.Node>(edgeToHelperNode);
+			planarGraph.DisposeDataMap<zaldaNia.Layout.Graph.Node>(edgeToPortNode);
+			planarGraph.DisposeDataMap<int>(stairSides);
 			return supply;
 		}
 
@@ -576,9 +576,9 @@ namespace W3
 			double cost = -1.0;
 			cost = T2an.XNSc(network,terminals[0],terminals[1],costs,flows,supply,networkEdges,cycles,s2aj,k2aw);
 			measurement.Restart();
-			foreach (zaldaNia.Layout.Graph.Edge edge in f2aP.Edges)
+			foreach (zaldaNia.Layout.Graph.Edge edge in planarGraph.Edges)
 			{
-				zaldaNia.Layout.Graph.Edge reverse = K2aO.GetReverseEdge(edge);
+				zaldaNia.Layout.Graph.Edge reverse = orthogonalRepresentation.GetReverseEdge(edge);
 				System.Text.StringBuilder shape = new System.Text.StringBuilder();
 				zaldaNia.Layout.Graph.Edge leftEdge = v2aQ[edge];
 				zaldaNia.Layout.Graph.Edge rightEdge = B2aG[edge];
@@ -611,15 +611,15 @@ namespace W3
 				}
 				// Length is 1 plus port flow minus helper flow; special source nodes have no
 				// helper edge, so their helper flow counts as 0.
-				K2aO.SetAngle(edge,portFlow - helperFlow + 1);
+				orthogonalRepresentation.SetAngle(edge,portFlow - helperFlow + 1);
 			}
-			foreach (zaldaNia.Layout.Graph.Node node in f2aP.Nodes)
+			foreach (zaldaNia.Layout.Graph.Node node in planarGraph.Nodes)
 			{
-				if (K2aO.IsBend(node))
+				if (orthogonalRepresentation.IsBend(node))
 				{
 					foreach (zaldaNia.Layout.Graph.Edge outEdge in node.OutEdges)
 					{
-						zaldaNia.Layout.Graph.Edge edge = K2aO.GetReverseEdge(outEdge);
+						zaldaNia.Layout.Graph.Edge edge = orthogonalRepresentation.GetReverseEdge(outEdge);
 						if (bendEdges != null && bendEdges[edge])
 						{
 							zaldaNia.Layout.Graph.Edge firstEdge = firstStairEdges[node];
@@ -632,14 +632,14 @@ namespace W3
 								int extra = flows[stairEdge];
 								if (extra > 0)
 								{
-									K2aO.SetAngle(firstEdge,K2aO.GetAngle(firstEdge) + extra);
-									zaldaNia.Layout.Graph.Edge reverse = K2aO.GetReverseEdge(edge);
+									orthogonalRepresentation.SetAngle(firstEdge,orthogonalRepresentation.GetAngle(firstEdge) + extra);
+									zaldaNia.Layout.Graph.Edge reverse = orthogonalRepresentation.GetReverseEdge(edge);
 									string shape = shapes[edge];
 									string reverseShape = shapes[reverse];
-									zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = node.QXE6(reverse);
+									zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = node.GetOutEdgeCursor(reverse);
 									mXNt.QXNq(cursor);
 									zaldaNia.Layout.Graph.Edge next = cursor.Current;
-									zaldaNia.Layout.Graph.Edge nextReverse = K2aO.GetReverseEdge(cursor.Current);
+									zaldaNia.Layout.Graph.Edge nextReverse = orthogonalRepresentation.GetReverseEdge(cursor.Current);
 									string nextShape = shapes[next];
 									string nextReverseShape = shapes[nextReverse];
 									shapes[next] = shape + nextShape;
@@ -653,12 +653,12 @@ namespace W3
 				}
 			}
 			c2aJ /= 2;
-			f2aP.DisposeDataMap<zaldaNia.Layout.Graph.Edge>(N2ai);
-			f2aP.DisposeDataMap<zaldaNia.Layout.Graph.Edge>(G2aD);
-			f2aP.DisposeDataMap<zaldaNia.Layout.Graph.Edge>(m2ar);
-			f2aP.DisposeDataMap<zaldaNia.Layout.Graph.Edge>(B2aG);
-			f2aP.DisposeDataMap<zaldaNia.Layout.Graph.Edge>(v2aQ);
-			f2aP.DisposeDataMap<zaldaNia.Layout.Graph.Edge>(stairNetworkEdges);
+			planarGraph.DisposeDataMap<zaldaNia.Layout.Graph.Edge>(N2ai);
+			planarGraph.DisposeDataMap<zaldaNia.Layout.Graph.Edge>(G2aD);
+			planarGraph.DisposeDataMap<zaldaNia.Layout.Graph.Edge>(m2ar);
+			planarGraph.DisposeDataMap<zaldaNia.Layout.Graph.Edge>(B2aG);
+			planarGraph.DisposeDataMap<zaldaNia.Layout.Graph.Edge>(v2aQ);
+			planarGraph.DisposeDataMap<zaldaNia.Layout.Graph.Edge>(stairNetworkEdges);
 			network.DisposeDataMap<int>(flows);
 			network.DisposeDataMap<zaldaNia.Layout.Graph.Edge>(k2aw);
 			network.DisposeDataMap<zaldaNia.Layout.Graph.Edge>(s2aj);
@@ -667,7 +667,7 @@ namespace W3
 
 		private bool IsSpecialNode(zaldaNia.Layout.Graph.Node node)
 		{
-			return K2aO.IsOriginal(node) || K2aO.IsBend(node);
+			return orthogonalRepresentation.IsOriginal(node) || orthogonalRepresentation.IsBend(node);
 		}
 
 		protected static readonly System.Nullable<int> o2UB = 2;

@@ -21,7 +21,7 @@ namespace W3
     internal override SubstructureLayoutBase kNDH()
     {
       ChainCircleLayout line = new ChainCircleLayout();
-      line.GgGB(OrganicSubstructureHelpers.VgSL(qgrr));
+      line.GgGB(OrganicSubstructureHelpers.GetMinimumNodeDistance(qgrr));
       return line;
     }
 
@@ -32,11 +32,11 @@ namespace W3
     /// </summary>
     public override void OND9(LayoutGraphHider hider)
     {
-      double averageDistance = OrganicSubstructureHelpers.hgS3(qgrr, Vgis, Nodes, false);
+      double averageDistance = OrganicSubstructureHelpers.GetCoveringRadius(qgrr, Vgis, Nodes, false);
       base.OND9(hider);
       if (edgeLengths != null)
       {
-        double edgeDistance = Math.Max(OrganicSubstructureHelpers.VgSL(qgrr), averageDistance);
+        double edgeDistance = Math.Max(OrganicSubstructureHelpers.GetMinimumNodeDistance(qgrr), averageDistance);
         foreach (Edge edge in RepresentativeNode.Edges)
         {
           edgeLengths[edge] = edgeDistance;

@@ -264,7 +264,7 @@ namespace W3
 				{
 					// Nodes of horizontal stubs are sorted by X, and all other nodes are sorted by
 					// Y.
-					if (this.RouterField.GetFirstDirection(node.aX3P).IsHorizontal())
+					if (this.RouterField.GetFirstDirection(node.FirstOutEdge).IsHorizontal())
 					{
 						horizontalNodes.Add(node);
 						coordinates[node] = node.Layout.X;
@@ -401,9 +401,9 @@ namespace W3
 
 		private void GetEdges(Node node, out Edge edge, out Edge otherEdge)
 		{
-			bool firstIsStub = this.RouterField.IsInsertedEdge(node.aX3P);
-			edge = firstIsStub ? node.lX39 : node.aX3P;
-			otherEdge = firstIsStub ? node.aX3P : node.lX39;
+			bool firstIsStub = this.RouterField.IsInsertedEdge(node.FirstOutEdge);
+			edge = firstIsStub ? node.LastOutEdge : node.FirstOutEdge;
+			otherEdge = firstIsStub ? node.FirstOutEdge : node.LastOutEdge;
 		}
 
 		/// <summary>
@@ -435,19 +435,19 @@ namespace W3
 				RectD? area = null;
 				// The corner is taken opposite the source on the side chosen by the routing
 				// direction. The area spans both ports and that corner.
-				if (OrthogonalDirection.Up.N2qb(direction))
+				if (OrthogonalDirection.Up.IsSameAs(direction))
 				{
 					area = calcLabelBoundingBox(source, target, source.X - value.Left, source.Y + value.Bottom);
 				}
-				else if (OrthogonalDirection.Right.N2qb(direction))
+				else if (OrthogonalDirection.Right.IsSameAs(direction))
 				{
 					area = calcLabelBoundingBox(source, target, source.X - value.Left, source.Y - value.Top);
 				}
-				else if (OrthogonalDirection.Down.N2qb(direction))
+				else if (OrthogonalDirection.Down.IsSameAs(direction))
 				{
 					area = calcLabelBoundingBox(source, target, source.X + value.Right, source.Y - value.Top);
 				}
-				else if (OrthogonalDirection.Left.N2qb(direction))
+				else if (OrthogonalDirection.Left.IsSameAs(direction))
 				{
 					area = calcLabelBoundingBox(source, target, source.X + value.Right, source.Y + value.Bottom);
 				}
@@ -742,19 +742,19 @@ namespace W3
 		private Direction GetDirection(Edge e)
 		{
 			OrthogonalDirection direction = this.RouterField.GetFirstDirection(e);
-			if (OrthogonalDirection.Up.N2qb(direction))
+			if (OrthogonalDirection.Up.IsSameAs(direction))
 			{
 				return Direction.Up;
 			}
-			if (OrthogonalDirection.Right.N2qb(direction))
+			if (OrthogonalDirection.Right.IsSameAs(direction))
 			{
 				return Direction.Right;
 			}
-			if (OrthogonalDirection.Down.N2qb(direction))
+			if (OrthogonalDirection.Down.IsSameAs(direction))
 			{
 				return Direction.Down;
 			}
-			if (OrthogonalDirection.Left.N2qb(direction))
+			if (OrthogonalDirection.Left.IsSameAs(direction))
 			{
 				return Direction.Left;
 			}
@@ -832,7 +832,7 @@ namespace W3
 		}
 		private Edge GetBendStub(Node stubNode)
 		{
-			Edge found = stubNode.YX3r;
+			Edge found = stubNode.FirstInEdge;
 			// For a node's stub edge, the routed edge that IsInsertedEdge reports is replaced by the edge
 			// GetReverseEdge returns.
 			if (this.RouterField.IsInsertedEdge(found))

@@ -339,7 +339,7 @@ namespace W3
             {
                 foreach (var edge in newS)
                 {
-                    var edge2 = edge.aX3P;
+                    var edge2 = edge.FirstOutEdge;
                     originalEndpoints[edge2] = edge;
                     // The port location is saved before ChangeEdge and written back after it, so
                     // the port stays where it was on the content node.
@@ -353,7 +353,7 @@ namespace W3
             {
                 foreach (var edge in newT)
                 {
-                    var edge2 = edge.YX3r;
+                    var edge2 = edge.FirstInEdge;
                     originalEndpoints[edge2] = edge;
                     var tLocation = edge2.TargetPortLocation;
                     toplevelGraph.ChangeEdge(edge2, edge2.Source, referenceNode, null, RelativePosition.After, null, RelativePosition.After);
@@ -377,9 +377,9 @@ namespace W3
             {
                 throw new InvalidOperationException("No reference node or original endpoint information for redirecting edges found");
             }
-            while (referenceNode.aX3P != null)
+            while (referenceNode.FirstOutEdge != null)
             {
-                Edge tEdge = referenceNode.aX3P;
+                Edge tEdge = referenceNode.FirstOutEdge;
                 Node orgSource = originalEndpoints[tEdge];
                 if (orgSource != null)
                 {
@@ -390,9 +390,9 @@ namespace W3
                     throw new InvalidOperationException("Did not find original source for edge " + tEdge);
                 }
             }
-            while (referenceNode.YX3r != null)
+            while (referenceNode.FirstInEdge != null)
             {
-                Edge fEdge = referenceNode.YX3r;
+                Edge fEdge = referenceNode.FirstInEdge;
                 Node orgTarget = originalEndpoints[fEdge];
                 if (orgTarget != null)
                 {

@@ -108,8 +108,8 @@ namespace W3 {
                 if (mapped != null && indices[mapped] == null) {
                     GroupTreeNode info = measures.GetGroupData(mapped);
                     target[mapped] = new int[]{
-                info.P71q.Index,
-                info.u71k.Index
+                info.fromLayer.Index,
+                info.toLayer.Index
             };
                 }
             }

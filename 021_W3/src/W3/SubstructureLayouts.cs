@@ -113,8 +113,8 @@ namespace W3
 	            internal igoy(YList<Node> subgraphNodes, LayoutGraph layoutGraph, OrganicLayout layout)
 	                : base(subgraphNodes, layoutGraph)
 	            {
-	                mindistance = Math.Max(OrganicSubstructureHelpers.VgSL(layout),
-	                    OrganicSubstructureHelpers.hgS3(layout, layoutGraph, subgraphNodes, true));
+	                mindistance = Math.Max(OrganicSubstructureHelpers.GetMinimumNodeDistance(layout),
+	                    OrganicSubstructureHelpers.GetCoveringRadius(layout, layoutGraph, subgraphNodes, true));
 	                // Nesting is used only when the cycle style is CircularNested.
 	                fgiC = layout.CycleSubstructureStyle == CycleSubstructureStyle.CircularNested;
 	            }
@@ -163,7 +163,7 @@ namespace W3
 	                // layout from the candidate's current center.
 	                PointD circleCenter = new PointD(newCenter.X - circleOffset.GetX(), 
 	                    newCenter.Y - circleOffset.GetY());
-	                MutableVector2D fv = OrganicSubstructureHelpers.ogSN(linearSubtreeOccupationCandidate.Layout.Center, circleCenter);
+	                MutableVector2D fv = OrganicSubstructureHelpers.CreateVector(linearSubtreeOccupationCandidate.Layout.Center, circleCenter);
 
 	                /* determine the angle between target and fixed node */
 	                double angleTarget = MutableVector2D.AngleBetween(circleOffset, fv);
@@ -208,8 +208,8 @@ namespace W3
 	        internal StarCycleSubstructure(YList<Node> subgraphNodes, LayoutGraph layoutGraph, OrganicLayout layout)
 	            : base(subgraphNodes, layoutGraph)
 	        {
-	            minNodeDistance = Math.Max(OrganicSubstructureHelpers.VgSL(layout),
-	                OrganicSubstructureHelpers.hgS3(layout, layoutGraph, subgraphNodes, true));
+	            minNodeDistance = Math.Max(OrganicSubstructureHelpers.GetMinimumNodeDistance(layout),
+	                OrganicSubstructureHelpers.GetCoveringRadius(layout, layoutGraph, subgraphNodes, true));
 	            fgiC = layout.StarSubstructureStyle == zaldaNia.Layout.Organic.StarSubstructureStyle.CircularNested;
 	        }
 
@@ -232,7 +232,7 @@ namespace W3
 	            SingleCycleSubstructureLayout patternCycle = new SingleCycleSubstructureLayout();
 
 	            patternCycle.igrC(minNodeDistance);
-	            patternCycle.vgSQ(SubstructureLayoutBase.bgSu(this));
+	            patternCycle.vgSQ(SubstructureLayoutBase.CreateSubstructureOrder(this));
 	            patternCycle.igod(GetCenterNode());
 
 	            return patternCycle;
@@ -441,9 +441,9 @@ namespace W3
 
 	        internal override SubstructureLayoutBase kNDH()
 	        {
-	            double minDistance = OrganicSubstructureHelpers.VgSL(qgrr);
+	            double minDistance = OrganicSubstructureHelpers.GetMinimumNodeDistance(qgrr);
 
-	            IComparer<Node> nodeComparer = SubstructureLayoutBase.bgSu(this);
+	            IComparer<Node> nodeComparer = SubstructureLayoutBase.CreateSubstructureOrder(this);
 
 	            if (isCircularDirected)
 	            {
@@ -464,14 +464,14 @@ namespace W3
 	        public override void OND9(LayoutGraphHider layoutGraphHider)
 	        {
 	            //remember edgelength before small edge is removed and restored
-	            double averageDistance = OrganicSubstructureHelpers.hgS3(qgrr, Vgis, Nodes, false);
+	            double averageDistance = OrganicSubstructureHelpers.GetCoveringRadius(qgrr, Vgis, Nodes, false);
 
 	            base.OND9(layoutGraphHider);
 
 	            if (edgeLengths != null)
 	            {
 	                double edgeDistance = Math.Max(
-	                    OrganicSubstructureHelpers.VgSL(qgrr),
+	                    OrganicSubstructureHelpers.GetMinimumNodeDistance(qgrr),
 	                    averageDistance);
 	                // The helper edge length spans the QgSm value of RepresentativeNode plus the distance on
 	                // both sides. Example: QgSm 40 and edgeDistance 15 give 70, and each handle
@@ -545,7 +545,7 @@ namespace W3
 	        protected override void iNDU(LayoutGraphHider hider, PointD targetCenter)
 	        {
 	            /* determine edge vector */
-	            MutableVector2D v = MutableVector2D.UnitNormal(OrganicSubstructureHelpers.ogSN(Xgro.Layout.Center, TgrG.Layout.Center));
+	            MutableVector2D v = MutableVector2D.UnitNormal(OrganicSubstructureHelpers.CreateVector(Xgro.Layout.Center, TgrG.Layout.Center));
 
 	            /* determine the angle between target and fixed node */
 	            double angle = MutableVector2D.AngleBetween(new MutableVector2D(1.0, 0.0), v);

@@ -342,7 +342,7 @@ namespace W3 {
       bool merged = false;
       foreach (Node node in Nodes)
       {
-        Edge edge = node.VX3d(atSecondEndpoint ? secondEndpoint : firstEndpoint);
+        Edge edge = node.GetConnectingEdge(atSecondEndpoint ? secondEndpoint : firstEndpoint);
         object type = GetEdgeType(node, atSecondEndpoint);
         if (!groupsByType.ContainsKey(type))
         {
@@ -367,7 +367,7 @@ namespace W3 {
     private object GetEdgeType(Node node, bool atSecondEndpoint)
     {
       Node endpoint = atSecondEndpoint ? secondEndpoint : firstEndpoint;
-      Edge edge = node.VX3d(endpoint);
+      Edge edge = node.GetConnectingEdge(endpoint);
       // The second argument tells whether the endpoint is the source of the edge, so the edge
       // direction can affect its type.
       return bgiV(edge, edge.Source == endpoint);
@@ -459,7 +459,7 @@ namespace W3 {
       {
         if (IsGroupSubstructure(constraints, grouping, orientedGraph, node))
         {
-          groupLists.K3x(CollectGroupNodes(grouping, node));
+          groupLists.Append(CollectGroupNodes(grouping, node));
         }
       }
       return groupLists;
@@ -495,10 +495,10 @@ namespace W3 {
 
       for (int i = 0; i < chains.Length; i++)
       {
-        // The chain spacing is at least the value OrganicSubstructureHelpers.VgSL gives for the algorithm, even when the
+        // The chain spacing is at least the value OrganicSubstructureHelpers.GetMinimumNodeDistance gives for the algorithm, even when the
         // chain-based value is smaller.
         double minOpt =
-            Math.Max(OrganicSubstructureHelpers.VgSL(algorithm), OrganicSubstructureHelpers.hgS3(algorithm, graph, chains[i], true));
+            Math.Max(OrganicSubstructureHelpers.GetMinimumNodeDistance(algorithm), OrganicSubstructureHelpers.GetCoveringRadius(algorithm, graph, chains[i], true));
 
         SubstructureBase psd;
         if (rectangular)
@@ -570,7 +570,7 @@ namespace W3 {
           // Degree here only counts edges that are still visible.
           if (node.Degree == 2)
           {
-            ICursor<Edge> edges = node.SXEZ();
+            ICursor<Edge> edges = node.GetEdgeCursor();
             Edge firstEdge = edges.Current;
             bool firstDirected = directedness[firstEdge].GetValueOrDefault() != 0;
             edges.Next();
@@ -703,9 +703,9 @@ namespace W3 {
       YList<Node> chain = new YList<Node>();
       chain.Add(start);
       Node current = start;
-      // Start is a node of degree 1, so eX3H is its only visible edge. The walk stops at the first
+      // Start is a node of degree 1, so FirstEdge is its only visible edge. The walk stops at the first
       // node whose degree is not 2.
-      Edge edge = start.eX3H;
+      Edge edge = start.FirstEdge;
       while (edge != null)
       {
         Node next = edge.Opposite(current);
@@ -745,8 +745,8 @@ namespace W3 {
       DiskEmbedder idef = new DiskEmbedder(this);
       idef.fgoT(true);
 
-      double activeSize = OrganicSubstructureHelpers.VgSL(TgoP);
-      double chainSize = OrganicSubstructureHelpers.hgS3(TgoP, Vgis, Nodes, true);
+      double activeSize = OrganicSubstructureHelpers.GetMinimumNodeDistance(TgoP);
+      double chainSize = OrganicSubstructureHelpers.GetCoveringRadius(TgoP, Vgis, Nodes, true);
       // The disk spacing uses the same lower bound as the non-disk chains in ChainManager.
       idef.ggoo(Math.Max(activeSize, chainSize));
       return idef;
@@ -799,10 +799,10 @@ namespace W3 {
       }
       Node v = (Node)endpoints.First;
       Node w = (Node)endpoints.Second;
-      MutableVector2D startVector = OrganicSubstructureHelpers.ogSN(os,
+      MutableVector2D startVector = OrganicSubstructureHelpers.CreateVector(os,
                   v.Layout.Center);
       // The rotation is the angle, seen from os, between the two boundary endpoints.
-      double angle = MutableVector2D.AngleBetween(OrganicSubstructureHelpers.ogSN(os, w.
+      double angle = MutableVector2D.AngleBetween(OrganicSubstructureHelpers.CreateVector(os, w.
           Layout.Center), startVector);
 
       CenteredSubstructureLayout source = new CenteredSubstructureLayout();

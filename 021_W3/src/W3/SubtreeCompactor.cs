@@ -115,7 +115,7 @@ namespace W3 {
         if (node.OutDegree > 4) {
           var comparer = new ChildAngleComparer();
           comparer.Center = node.Layout.Center;
-          PointD? parentCenter = node.InDegree > 0 ? (PointD?)node.YX3r.Source.Layout.Center : null;
+          PointD? parentCenter = node.InDegree > 0 ? (PointD?)node.FirstInEdge.Source.Layout.Center : null;
           // With no parent, the angular order starts at π.
           comparer.StartAngle = parentCenter.HasValue ? GetAngle(comparer.Center, parentCenter.Value) : Math.PI;
           YList<Edge> outEdges = LinkedItemEnumerableExtensions.ToYList(node.OutEdges);
@@ -637,7 +637,7 @@ namespace W3 {
     }
 
     private Edge GetFirstInEdge(Node node) {
-      ICursor<Edge> cursor = node.xXEs(null);
+      ICursor<Edge> cursor = node.GetInEdgeCursor(null);
       if (!cursor.Ok) return null;
       return cursor.Current;
     }
@@ -650,7 +650,7 @@ namespace W3 {
       // The area of a subtree is the sum of the node areas of all its nodes, and it is stored for
       // every node on the way.
       var result = subtreeRoot.Layout.Width * subtreeRoot.Layout.Height;
-      for (var edge = subtreeRoot.aX3P; edge != null; edge = edge.Next) {
+      for (var edge = subtreeRoot.FirstOutEdge; edge != null; edge = edge.Next) {
         var target = edge.Target;
         result += ComputeSubtreeArea(target, nodeAreas);
       }

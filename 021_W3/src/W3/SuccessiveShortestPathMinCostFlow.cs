@@ -554,7 +554,7 @@ namespace W3
 				}
 
 				w = distance[ti] + potential[ti];
-				i = t.aX3P;
+				i = t.FirstOutEdge;
 
 				while (i != null)
 				{
@@ -584,7 +584,7 @@ namespace W3
 				}
 				// Incoming arcs with at least delta flow are traversed backwards, which cancels
 				// flow; their reduced cost is the negative of the forward one.
-				i = t.YX3r;
+				i = t.FirstInEdge;
 
 				while (i != null)
 				{

@@ -58,7 +58,7 @@ namespace W3
 			for (int i = 0; i < edgeList.Count; i++)
 			{
 				Edge edge2 = edgeList[i];
-				Edge edge3 = this.graph.CreateEdge(edge2.Target, edge2.Source, edge2.Target.aX3P, RelativePosition.Before, null, RelativePosition.Before);
+				Edge edge3 = this.graph.CreateEdge(edge2.Target, edge2.Source, edge2.Target.FirstOutEdge, RelativePosition.Before, null, RelativePosition.Before);
 				planar.SetReverse(edge2, edge3);
 				SegmentStruct segmentStruct = this.segmentStructMap[edge2];
 				if (segmentStruct.IsDirectionCorrect())
@@ -125,7 +125,7 @@ namespace W3
 					this.pointMap[v] = point;
 					foreach (SegmentStruct seg in list)
 					{
-						Edge edge = this.graph.CreateEdge(v, seg.lastNode, v.aX3P, RelativePosition.Before, null, RelativePosition.Before);
+						Edge edge = this.graph.CreateEdge(v, seg.lastNode, v.FirstOutEdge, RelativePosition.Before, null, RelativePosition.Before);
 						this.segmentStructMap[edge] = seg;
 						seg.lastNode = v;
 					}
@@ -237,10 +237,10 @@ namespace W3
 					y2.endingSegments.Add(segmentStruct);
 				}
 			}
-			ExactPoint upperLeft = kernel.vNSE(-kernelMax, kernelMax);
-			ExactPoint upperRight = kernel.vNSE(kernelMax, kernelMax);
-			ExactPoint lowerLeft = kernel.vNSE(-kernelMax, -kernelMax);
-			ExactPoint lowerRight = kernel.vNSE(kernelMax, -kernelMax);
+			ExactPoint upperLeft = kernel.ToExactPoint(-kernelMax, kernelMax);
+			ExactPoint upperRight = kernel.ToExactPoint(kernelMax, kernelMax);
+			ExactPoint lowerLeft = kernel.ToExactPoint(-kernelMax, -kernelMax);
+			ExactPoint lowerRight = kernel.ToExactPoint(kernelMax, -kernelMax);
 			ExactSegment upperSegment = kernel.CNSA(upperLeft, upperRight);
 			ExactSegment lowerSegment = kernel.CNSA(lowerLeft, lowerRight);
 			SegmentStruct upperStruct = new SegmentStruct(this, upperLeft, upperRight, upperSegment, num++);
@@ -710,7 +710,7 @@ namespace W3
 			public SegmentOrderComparator(SweepLineArrangement outer)
 			{
 				this.outer = outer;
-				this.segmentComparer = this.outer.kernel.wNS5;
+				this.segmentComparer = this.outer.kernel.SlopeComparer;
 			}
 		}
 		public interface YStructureObserver

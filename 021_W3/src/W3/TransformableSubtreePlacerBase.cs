@@ -37,7 +37,7 @@ namespace W3
 			{
 				// Walks the outgoing edges of localRoot. The target of each edge is one child
 				// whose connector direction is recorded.
-				for (var edge = localRoot.aX3P; edge != null; edge = edge.Next)
+				for (var edge = localRoot.FirstOutEdge; edge != null; edge = edge.Next)
 				{
 					var child = edge.Target;
 					var parentConnectorDirection = GetChildConnectorDirection(child);
@@ -60,13 +60,13 @@ namespace W3
 		{
 			// This edge is used as the in-edge of localRoot. Without one, the root is a tree root
 			// and its port may lie on any side.
-			var edge = localRoot.YX3r;
+			var edge = localRoot.FirstInEdge;
 			LayoutPortCandidate candidate;
 			if (edge == null)
 				candidate = LayoutPortCandidate.CreateFree(PortSides.Any);
 			else
 			{
-				candidate = PortCandidateSupport.tUF(edge);
+				candidate = PortCandidateSupport.GetFirstSourceCandidate(edge);
 				if (candidate == null)
 					candidate = LayoutPortCandidate.CreateFree(PortSides.Any);
 			}
@@ -345,7 +345,7 @@ namespace W3
 				// SubtreeTransform's member order.
 				var list = new List<TransformMatrix>(10)
 				    { Identity, Rotate90, Rotate180, Rotate270, FlipY, FlipX, MirrorAntiDiagonal, MirrorDiagonal };
-				All = ListHelpers.K7X(list);
+				All = ListHelpers.AsReadOnly(list);
 				// Inverses are assigned directly instead of computed. Each rotation pairs with its
 				// opposite rotation, and every reflection is its own inverse.
 				Identity.Inverse = Identity;
@@ -792,7 +792,7 @@ namespace W3
 					var box = rootShape.X0r();
 					var num = double.MaxValue;
 					var num2 = double.MinValue;
-					for (var edge = root.aX3P; edge != null; edge = edge.tXXh)
+					for (var edge = root.FirstOutEdge; edge != null; edge = edge.tXXh)
 					{
 						var child = edge.Target;
 						var childBox = new gpy(shapeMatrix.Inverse, child.Layout);
@@ -903,9 +903,9 @@ namespace W3
 						var index = (int)Math.Floor(shapes.Count / 2.0) - 1;
 						var lowerShape = shapes[index];
 						var upperShape = shapes[index + 1];
-						var lowerPortX = TransformPoint(rootShape.II8(), lowerShape.B0F().K5Rr().YX3r.SourcePortLocation).X;
+						var lowerPortX = TransformPoint(rootShape.II8(), lowerShape.B0F().K5Rr().FirstInEdge.SourcePortLocation).X;
 						var lowerDistance = Math.Abs(lowerShape.I0G() - lowerPortX);
-						var upperPortX = TransformPoint(rootShape.II8(), upperShape.B0F().K5Rr().YX3r.SourcePortLocation).X;
+						var upperPortX = TransformPoint(rootShape.II8(), upperShape.B0F().K5Rr().FirstInEdge.SourcePortLocation).X;
 						var upperDistance = Math.Abs(upperShape.I0G() - upperPortX);
 						referenceShape = lowerDistance < upperDistance ? lowerShape : upperShape;
 					}
@@ -917,7 +917,7 @@ namespace W3
 					var minDistance = double.MaxValue;
 					foreach (var d in shapes)
 					{
-						var portX = TransformPoint(rootShape.II8(), d.B0F().K5Rr().YX3r.SourcePortLocation).X;
+						var portX = TransformPoint(rootShape.II8(), d.B0F().K5Rr().FirstInEdge.SourcePortLocation).X;
 						var distance = d.I0G() - portX;
 						if (Math.Abs(distance) < minDistance)
 						{
@@ -931,7 +931,7 @@ namespace W3
 					var referenceNode = referenceShape.B0F().K5Rr();
 					// The root moves so that the reference child's source port x matches that
 					// child's value.
-					rootShape.a0V(-TransformPoint(rootShape.II8(), referenceNode.YX3r.SourcePortLocation).X + referenceShape.I0G());
+					rootShape.a0V(-TransformPoint(rootShape.II8(), referenceNode.FirstInEdge.SourcePortLocation).X + referenceShape.I0G());
 				}
 			}
 

@@ -180,31 +180,31 @@ namespace W3 {
 		}
 
 		internal FramedSubtreePlacerBase.RowVector PushDown(BorderLine borderLine, double spacing) {
-			return Push(FramedSubtreePlacerBase.RowVector.C5uO, borderLine, spacing, false);
+			return Push(FramedSubtreePlacerBase.RowVector.Down, borderLine, spacing, false);
 		}
 
 		internal FramedSubtreePlacerBase.RowVector PushRight(BorderLine borderLine, double spacing) {
-			return Push(FramedSubtreePlacerBase.RowVector.z5uP, borderLine, spacing, false);
+			return Push(FramedSubtreePlacerBase.RowVector.Right, borderLine, spacing, false);
 		}
 
 		internal FramedSubtreePlacerBase.RowVector PushLeft(BorderLine borderLine, double spacing) {
-			return Push(FramedSubtreePlacerBase.RowVector.r5ur, borderLine, spacing, false);
+			return Push(FramedSubtreePlacerBase.RowVector.Left, borderLine, spacing, false);
 		}
 
 		internal FramedSubtreePlacerBase.RowVector PushDown(BorderLine borderLine) {
-			return Push(FramedSubtreePlacerBase.RowVector.C5uO, borderLine, 0d, false);
+			return Push(FramedSubtreePlacerBase.RowVector.Down, borderLine, 0d, false);
 		}
 
 		internal FramedSubtreePlacerBase.RowVector PushRight(BorderLine borderLine) {
-			return Push(FramedSubtreePlacerBase.RowVector.z5uP, borderLine, 0d, false);
+			return Push(FramedSubtreePlacerBase.RowVector.Right, borderLine, 0d, false);
 		}
 
 		internal FramedSubtreePlacerBase.RowVector PushLeft(BorderLine borderLine) {
-			return Push(FramedSubtreePlacerBase.RowVector.r5ur, borderLine, 0d, false);
+			return Push(FramedSubtreePlacerBase.RowVector.Left, borderLine, 0d, false);
 		}
 
 		internal FramedSubtreePlacerBase.RowVector PushUp(BorderLine borderLine, double spacing = 0d, bool ignoreNegative = false) {
-			return Push(FramedSubtreePlacerBase.RowVector.o5u8, borderLine, spacing, ignoreNegative);
+			return Push(FramedSubtreePlacerBase.RowVector.Up, borderLine, spacing, ignoreNegative);
 		}
 
 		/// <summary>
@@ -241,13 +241,13 @@ namespace W3 {
 		}
 
 		internal BorderLine GetBorderLineInDirection(FramedSubtreePlacerBase.RowVector direction) {
-			if (direction.Equals(FramedSubtreePlacerBase.RowVector.o5u8)) {
+			if (direction.Equals(FramedSubtreePlacerBase.RowVector.Up)) {
 				return GetBorderLine(Side.Top);
 			}
-			if (direction.Equals(FramedSubtreePlacerBase.RowVector.z5uP)) {
+			if (direction.Equals(FramedSubtreePlacerBase.RowVector.Right)) {
 				return GetBorderLine(Side.Right);
 			}
-			if (direction.Equals(FramedSubtreePlacerBase.RowVector.C5uO)) {
+			if (direction.Equals(FramedSubtreePlacerBase.RowVector.Down)) {
 				return GetBorderLine(Side.Bottom);
 			}
 			// Any direction that is not up, right or down falls through to the left side.
@@ -255,19 +255,19 @@ namespace W3 {
 		}
 
 		internal BorderLine MergeRightBorderInto(BorderLine target) {
-			return MergeBorderInto(FramedSubtreePlacerBase.RowVector.z5uP, target);
+			return MergeBorderInto(FramedSubtreePlacerBase.RowVector.Right, target);
 		}
 
 		internal BorderLine MergeBottomBorderInto(BorderLine target) {
-			return MergeBorderInto(FramedSubtreePlacerBase.RowVector.C5uO, target);
+			return MergeBorderInto(FramedSubtreePlacerBase.RowVector.Down, target);
 		}
 
 		internal BorderLine MergeLeftBorderInto(BorderLine target) {
-			return MergeBorderInto(FramedSubtreePlacerBase.RowVector.r5ur, target);
+			return MergeBorderInto(FramedSubtreePlacerBase.RowVector.Left, target);
 		}
 
 		internal BorderLine MergeTopBorderInto(BorderLine target) {
-			return MergeBorderInto(FramedSubtreePlacerBase.RowVector.o5u8, target);
+			return MergeBorderInto(FramedSubtreePlacerBase.RowVector.Up, target);
 		}
 
 		private BorderLine MergeBorderInto(FramedSubtreePlacerBase.RowVector direction, BorderLine target) {
@@ -283,19 +283,19 @@ namespace W3 {
 		}
 
 		internal void MergeIntoRightBorder(BorderLine source) {
-			MergeIntoBorder(FramedSubtreePlacerBase.RowVector.z5uP, source);
+			MergeIntoBorder(FramedSubtreePlacerBase.RowVector.Right, source);
 		}
 
 		internal void MergeIntoBottomBorder(BorderLine source) {
-			MergeIntoBorder(FramedSubtreePlacerBase.RowVector.C5uO, source);
+			MergeIntoBorder(FramedSubtreePlacerBase.RowVector.Down, source);
 		}
 
 		internal void MergeIntoLeftBorder(BorderLine source) {
-			MergeIntoBorder(FramedSubtreePlacerBase.RowVector.r5ur, source);
+			MergeIntoBorder(FramedSubtreePlacerBase.RowVector.Left, source);
 		}
 
 		internal void MergeIntoTopBorder(BorderLine source) {
-			MergeIntoBorder(FramedSubtreePlacerBase.RowVector.o5u8, source);
+			MergeIntoBorder(FramedSubtreePlacerBase.RowVector.Up, source);
 		}
 
 		private void MergeIntoBorder(FramedSubtreePlacerBase.RowVector direction, BorderLine source) {

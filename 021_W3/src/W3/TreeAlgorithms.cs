@@ -95,7 +95,7 @@ namespace W3 {
                 node = leaves.Pop();
                 // A node with InDegree 0 has no parent to decrement, so it ends the chain here.
                 if (node.InDegree > 0) {
-                    Node source = node.YX3r.Source;
+                    Node source = node.FirstInEdge.Source;
                     --outDegrees[source.Index];
                     //check if source node should be inserted
                     if (source.InDegree <= 1 && outDegrees[source.Index] == 0) {
@@ -121,7 +121,7 @@ namespace W3 {
                 } else if (outdeg > 0 && outdeg < node.OutDegree) {
                     subtree = new YList<Node>();
                     subtree.AddLast(node);
-                    foreach (Node child in node.nX3k) {
+                    foreach (Node child in node.Successors) {
                         // Only children that were fully peeled belong to this partial subtree.
                         if (outDegrees[child.Index] == 0 && child.InDegree == 1) {
                             subtree.AddLast(child);
@@ -584,7 +584,7 @@ namespace W3 {
         private static void CollectSubtreeNodesRecursive(
                 Node mother, ICollection<Node> subtreeNodes
                ) {
-            foreach (Node node in mother.nX3k) {
+            foreach (Node node in mother.Successors) {
                 subtreeNodes.Add(node);
                 CollectSubtreeNodesRecursive(node, subtreeNodes);
             }
@@ -603,7 +603,7 @@ namespace W3 {
         private static void CollectSubtreeNodesIterative(
                 Node mother, ICollection<Node> subtreeNodes
                ) {
-            YList<Node> pending = LinkedItemEnumerableExtensions.ToYList<Node>(mother.nX3k);
+            YList<Node> pending = LinkedItemEnumerableExtensions.ToYList<Node>(mother.Successors);
             Node u = null;
             // The pending list is used as a stack, so the nodes are added in depth-first
             // pre-order. The children of each node come out in reverse of the order they were
@@ -611,7 +611,7 @@ namespace W3 {
             while (pending.tRP != 0) {
                 u = pending.Pop();
                 subtreeNodes.Add(u);
-                for (Edge edge = u.lX39; edge != null; edge = edge.Previous) {
+                for (Edge edge = u.LastOutEdge; edge != null; edge = edge.Previous) {
                     pending.Push(edge.Target);
                 }
             }
@@ -681,9 +681,9 @@ namespace W3 {
             // The parent is reached against the edge direction when edges point away from the
             // root, and along it otherwise.
             if (directedFromRoot) {
-                return node.YX3r.Source;
+                return node.FirstInEdge.Source;
             } else {
-                return node.aX3P.Target;
+                return node.FirstOutEdge.Target;
             }
         }
 
@@ -707,7 +707,7 @@ namespace W3 {
             foreach (Node leaf in GetNodesRevDfsOrder(start)) {
                 int sum = 0;
                 int sumOfProducts = 0;
-                for (Edge child = leaf.aX3P; child != null; child = child.Next) {
+                for (Edge child = leaf.FirstOutEdge; child != null; child = child.Next) {
                     Node subtreeRoot = child.Target;
                     sum += subtreeSize[subtreeRoot];
                     for (Edge child2 = child.Next; child2 != null; child2 = child2.Next) {
@@ -745,7 +745,7 @@ namespace W3 {
                ) {
             int sum = 0;
             int sumOfProducts;
-            for (Edge edge = node.aX3P; edge != null; edge = edge.Next) {
+            for (Edge edge = node.FirstOutEdge; edge != null; edge = edge.Next) {
                 Node subtreeRoot = edge.Target;
                 int childMaxWeight = ComputeWeightsRecursive(subtreeRoot, weights, root, subtreeSize, maxWeight);
                 if (childMaxWeight > maxWeight) {
@@ -757,7 +757,7 @@ namespace W3 {
             // boundary plus pairs between distinct subtrees below it. Example: the middle node of
             // a 3-node path gets 1 * (3 - 1 - 1) = 1.
             sumOfProducts = sum * (node.Graph.Nodes.Count - 1 - sum);
-            for (Edge edge = node.aX3P; edge != null; edge = edge.Next) {
+            for (Edge edge = node.FirstOutEdge; edge != null; edge = edge.Next) {
                 Node subtreeRoot = edge.Target;
                 for (Edge edge2 = edge.Next; edge2 != null; edge2 = edge2.Next) {
                     Node subtreeRoot2 = edge2.Target;
@@ -788,7 +788,7 @@ namespace W3 {
                 // Prepending reverses the pre-order, so every node ends up after all nodes of its
                 // subtree.
                 ret.AddFirst(node);
-                for (Edge edge = node.aX3P; edge != null; edge = edge.Next) {
+                for (Edge edge = node.FirstOutEdge; edge != null; edge = edge.Next) {
                     pending.Push(edge.Target);
                 }
             }
@@ -836,8 +836,8 @@ namespace W3 {
                 // The values in iMapper are assumed to start at 0. Children have already raised
                 // this entry to their own largest depth, so adding 1 counts this node.
                 iMapper[node] = iMapper[node] + 1;
-                if (node.YX3r != null) {
-                    Node parent = node.YX3r.Source;
+                if (node.FirstInEdge != null) {
+                    Node parent = node.FirstInEdge.Source;
                     // Children come before their parent in this order, so the parent only gathers
                     // the maximum depth among its children.
                     int max = System.Math.Max(iMapper[parent], iMapper[node]);
@@ -851,8 +851,8 @@ namespace W3 {
                 // The values in iMapper are assumed to start at 0. Children have already added
                 // their sizes here, so adding 1 counts the node itself.
                 iMapper[node] = iMapper[node] + 1;
-                if (node.YX3r != null) {
-                    Node parent = node.YX3r.Source;
+                if (node.FirstInEdge != null) {
+                    Node parent = node.FirstInEdge.Source;
                     int max = iMapper[parent] + iMapper[node];
                     iMapper[parent] = max;
                 }
@@ -868,7 +868,7 @@ namespace W3 {
         private static int GetSubtreeSizesRecursive(Node subtreeRoot, IMapper<Node, int> subtreeSizes) {
             // Starting at 1 counts the subtree root. A leaf gets size 1.
             int sum = 1;
-            for (Edge edge = subtreeRoot.aX3P; edge != null; edge = edge.Next) {
+            for (Edge edge = subtreeRoot.FirstOutEdge; edge != null; edge = edge.Next) {
                 Node node = edge.Target;
                 sum += GetSubtreeSizesRecursive(node, subtreeSizes);
             }
@@ -887,7 +887,7 @@ namespace W3 {
                 Node subtreeRoot, IMapper<Node, int> subtreeDepths
                 ) {
             int maxDepth = 0;
-            for (Edge edge = subtreeRoot.aX3P; edge != null; edge = edge.Next) {
+            for (Edge edge = subtreeRoot.FirstOutEdge; edge != null; edge = edge.Next) {
                 Node node = edge.Target;
                 maxDepth = System.Math.Max(maxDepth, GetSubtreeDepthsRecursive(node, subtreeDepths));
             }

@@ -1048,8 +1048,8 @@ namespace W3
             }
 
             return horizontal
-                       ? new PointD(optimum, root.aX3P.SourcePortLocation.Y)
-                       : new PointD(root.aX3P.SourcePortLocation.X, optimum);
+                       ? new PointD(optimum, root.FirstOutEdge.SourcePortLocation.Y)
+                       : new PointD(root.FirstOutEdge.SourcePortLocation.X, optimum);
         }
 
         /// <inheritdoc/>
@@ -1308,7 +1308,7 @@ namespace W3
 
                 foreach (SubstructureInfo entry in d2cR())
                 {
-                    Edge edge = entry.Dummy.YX3r;
+                    Edge edge = entry.Dummy.FirstInEdge;
                     if (edge.Source == entry.Root)
                     {
                         routingData.MarkOriginal(edge);
@@ -1385,7 +1385,7 @@ namespace W3
                                     reverseThroughEndOfReferencedEdges = reverseThroughEndOfReferencedEdges2[0];
                                 }
                                 // mark the route for the reversion loop
-                                if (subtreeOrientation.N2qb(OrthogonalDirection.Left))
+                                if (subtreeOrientation.IsSameAs(OrthogonalDirection.Left))
                                 {
                                     if (reverseThroughEndOfReferencedEdges)
                                     {
@@ -1396,7 +1396,7 @@ namespace W3
                                         graphView.SetShape(edge, "<^<");
                                     }
                                 }
-                                else if (subtreeOrientation.N2qb(OrthogonalDirection.Right))
+                                else if (subtreeOrientation.IsSameAs(OrthogonalDirection.Right))
                                 {
                                     if (reverseThroughEndOfReferencedEdges)
                                     {
@@ -1407,7 +1407,7 @@ namespace W3
                                         graphView.SetShape(edge, ">_>");
                                     }
                                 }
-                                else if (subtreeOrientation.N2qb(OrthogonalDirection.Up))
+                                else if (subtreeOrientation.IsSameAs(OrthogonalDirection.Up))
                                 {
                                     if (reverseThroughEndOfReferencedEdges)
                                     {
@@ -1420,7 +1420,7 @@ namespace W3
                                 }
                                 else
                                 {
-                                    if (subtreeOrientation.N2qb(OrthogonalDirection.Down))
+                                    if (subtreeOrientation.IsSameAs(OrthogonalDirection.Down))
                                     {
                                         if (reverseThroughEndOfReferencedEdges)
                                         {

@@ -107,7 +107,7 @@ namespace W3
 				affectedNtoS[affectedNode.Index] = subnode;
 				// Only neighbours already mapped to a structure node produce edges; the others are
 				// picked up when their own structure node is created later in the loop.
-				for (Edge edge = affectedNode.YX3r; edge != null; edge = edge.NextLinked)
+				for (Edge edge = affectedNode.FirstInEdge; edge != null; edge = edge.NextLinked)
 				{
 					if (edge.SelfLoop)
 					{
@@ -119,7 +119,7 @@ namespace W3
 					{
 						continue;
 					}
-					Edge e = mappedSource.cXEz(subnode);
+					Edge e = mappedSource.GetEdgeTo(subnode);
 					if (e == null)
 					{
 						e = structureGraph.CreateEdge(mappedSource, subnode);
@@ -135,7 +135,7 @@ namespace W3
 						e2wMapper[e] = e2wMapper[e] + 1;
 					}
 				}
-				for (Edge edge = affectedNode.aX3P; edge != null; edge = edge.Next)
+				for (Edge edge = affectedNode.FirstOutEdge; edge != null; edge = edge.Next)
 				{
 					if (edge.SelfLoop)
 					{
@@ -147,7 +147,7 @@ namespace W3
 					{
 						continue;
 					}
-					Edge e = subnode.cXEz(mappedTarget);
+					Edge e = subnode.GetEdgeTo(mappedTarget);
 					if (e == null)
 					{
 						e = structureGraph.CreateEdge(subnode, mappedTarget);

@@ -64,12 +64,12 @@ namespace W3
 		public override void Run()
 		{
 			ArrayList<IConstraintLayoutNode> nodeLayouts = new ArrayList<IConstraintLayoutNode>();
-			foreach (Node n in wXln.Nodes)
+			foreach (Node n in layoutGraph.Nodes)
 			{
 				// Every node is wrapped, group nodes included, before xXlE builds the group
 				// structure.
-				NodeWrapper nodeLayout = new NodeWrapper(this, wXln, n);
-				nodeLayouts.K3x(nodeLayout);
+				NodeWrapper nodeLayout = new NodeWrapper(this, layoutGraph, n);
+				nodeLayouts.Append(nodeLayout);
 			}
 
 			xXlE(nodeLayouts);

@@ -712,7 +712,7 @@ namespace W3 {
             foreach (Node node in graph.Nodes) {
                 // Directed peeling starts at leaves whose only edge is directed into them.
                 if (node.Degree == 1) {
-                    Edge edge = node.eX3H;
+                    Edge edge = node.FirstEdge;
                     if (!IsUndirected(edge, directedness) && edge.Target == node) {
                         directedQueue.Add(node);
                         directedSubtrees[node.Index] = new YList<Node>();
@@ -722,7 +722,7 @@ namespace W3 {
 
             while (directedQueue.tRP != 0) {
                 Node child = directedQueue.Pop();
-                Node parent = child.YX3r.Source;
+                Node parent = child.FirstInEdge.Source;
                 int parentIndex = parent.Index;
                 if (directedSubtrees[parentIndex] == null) {
                     directedSubtrees[parentIndex] = new YList<Node>();
@@ -735,7 +735,7 @@ namespace W3 {
                 // A parent becomes peelable once all of its edges except one are finished children
                 // and that remaining edge is a directed in-edge. The subtree then grows toward the
                 // root.
-                if (directedChildCounts[parentIndex] == parent.Degree - 1 && parent.InDegree == 1 && !IsUndirected(parent.YX3r, directedness)) {
+                if (directedChildCounts[parentIndex] == parent.Degree - 1 && parent.InDegree == 1 && !IsUndirected(parent.FirstInEdge, directedness)) {
                     directedQueue.AddLast(parent);
                 }
             }
@@ -753,7 +753,7 @@ namespace W3 {
                         trees.Add(new Tuple<YList<Node>, bool>(subtree, true));
                     }
                 } else if (node.Degree == 1) {
-                    Edge edge = node.eX3H;
+                    Edge edge = node.FirstEdge;
                     if (IsUndirected(edge, directedness)) {
                         Node neighbor = edge.Opposite(node);
                         // Undirected peeling does not start next to a directed subtree, so no node

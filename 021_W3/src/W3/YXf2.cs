@@ -241,7 +241,7 @@ namespace W3
                     Int32 childCount = node.OutDegree;
                     if (childCount > 0 && childCount < GetMinimumSize())
                     {
-                        YList<zaldaNia.Layout.Graph.Node> children = LinkedItemEnumerableExtensions.ToYList<zaldaNia.Layout.Graph.Node>(node.nX3k);
+                        YList<zaldaNia.Layout.Graph.Node> children = LinkedItemEnumerableExtensions.ToYList<zaldaNia.Layout.Graph.Node>(node.Successors);
                         YList<zaldaNia.Layout.Graph.Node> mergeable = new YList<zaldaNia.Layout.Graph.Node>();
 
                         foreach (zaldaNia.Layout.Graph.Node child in children)
@@ -351,11 +351,11 @@ namespace W3
                     {
                         if (node.OutDegree == 1)
                         {
-                            zaldaNia.Layout.Graph.Node child = node.TX3G;
+                            zaldaNia.Layout.Graph.Node child = node.FirstSuccessor;
                             zaldaNia.Layout.Graph.Node parent = structure.GetParent(node);
                             if (parent != null)
                             {
-                                structureGraph.ChangeEdge(node.cXEz(child), parent, child, null, RelativePosition.After, null, RelativePosition.After);
+                                structureGraph.ChangeEdge(node.GetEdgeTo(child), parent, child, null, RelativePosition.After, null, RelativePosition.After);
                                 ReparentInfo(child, parent, structure);
                                 // A parent that had no type takes on the type of the removed
                                 // group, which keeps the type constraint from being lost.
@@ -523,7 +523,7 @@ namespace W3
             if (GetNodeTypePolicy() == NodeTypePolicy.SeparateAtLeaves && nodeTypeData != null && structure.GetClusterType(parent) != null)
             {
                 structure.SetClusterType(parent, null);
-                foreach (zaldaNia.Layout.Graph.Node child in parent.nX3k)
+                foreach (zaldaNia.Layout.Graph.Node child in parent.Successors)
                 {
                     if (!structure.IsAggregationNode(child))
                     {
@@ -909,7 +909,7 @@ namespace W3
             }
 
             structure.SetClusterType(parent, null);
-            foreach (zaldaNia.Layout.Graph.Node sibling in parent.nX3k)
+            foreach (zaldaNia.Layout.Graph.Node sibling in parent.Successors)
             {
                 if (!structure.IsAggregationNode(sibling))
                 {
@@ -1058,7 +1058,7 @@ namespace W3
                 if (root.OutDegree == 1)
                 {
                     zaldaNia.Layout.Graph.Node oldRoot = root;
-                    root = root.aX3P.Target;
+                    root = root.FirstOutEdge.Target;
                     StructureGraph.Remove(oldRoot);
                     AggregationNodes.Remove(oldRoot);
                 }
@@ -1196,7 +1196,7 @@ namespace W3
             {
                 // Every structure node has at most one incoming edge, its parent link, so this is
                 // the tree parent. The root has none.
-                zaldaNia.Layout.Graph.Edge inEdge = node.YX3r;
+                zaldaNia.Layout.Graph.Edge inEdge = node.FirstInEdge;
                 if (inEdge != null)
                 {
                     return inEdge.Opposite(node);

@@ -313,10 +313,10 @@ namespace W3
 			if (state != 0)
 			{
 				// create dummy point next to the previous spike
-				path.l2bM(previous.GetFirst().c2bO());
+				path.AddSegments(previous.GetFirst().GetSegments());
 			}
 
-			path.l2bM(current.GetSecond().c2bO());
+			path.AddSegments(current.GetSecond().GetSegments());
 
 			// the new ordering of the spikes
 			YList<Corner> result = new YList<Corner>();
@@ -356,7 +356,7 @@ namespace W3
 					}
 					else if (state == 1 && current.GetCornerType() == 1)
 					{
-						path.l2bM(current.GetSecond().c2bO());
+						path.AddSegments(current.GetSecond().GetSegments());
 						state = 2;
 					}
 					else if (state == 2 && current.GetCornerType() == 1)
@@ -365,7 +365,7 @@ namespace W3
 					}
 					else if (state == 3 && current.GetCornerType() == 0)
 					{
-						path.l2bM(current.GetSecond().c2bO());
+						path.AddSegments(current.GetSecond().GetSegments());
 						state = 0;
 					}
 				} while (previousState != state);
@@ -407,7 +407,7 @@ namespace W3
 					// self loop terminates the area
 
 					// mark path-end-position
-					path.l2bM(current.GetSecond().c2bO());
+					path.AddSegments(current.GetSecond().GetSegments());
 					// the spike which belongs to the edge between the nodes
 					direction = current.GetDirection();
 					spikeType = current.GetCornerType();
@@ -421,9 +421,9 @@ namespace W3
 				else if (state == 2)
 				{
 					// mark path-start-position
-					path.l2bM(previous.GetFirst().c2bO());
+					path.AddSegments(previous.GetFirst().GetSegments());
 					// mark path-end-position
-					path.l2bM(current.GetSecond().c2bO());
+					path.AddSegments(current.GetSecond().GetSegments());
 					// the spike which belongs to the edge between the nodes
 					direction = current.GetDirection();
 					// New spike is between two full spikes, so this spike is empty
@@ -432,7 +432,7 @@ namespace W3
 				else if (state == 3)
 				{
 					// mark start point of new path
-					path.l2bM(current.GetFirst().c2bO());
+					path.AddSegments(current.GetFirst().GetSegments());
 					// determine next spike
 					Corner next = spikes.First;
 					_ = spikes.Pop();
@@ -442,7 +442,7 @@ namespace W3
 					if (next.GetCornerType() == 0)
 					{
 						// is empty so mark end of path
-						path.l2bM(next.GetSecond().c2bO());
+						path.AddSegments(next.GetSecond().GetSegments());
 						spikeType = 1;
 
 						// this spike will be used for next iteration.
@@ -463,13 +463,13 @@ namespace W3
 						// for the next path restart
 						path = new SegmentPath();
 						// current position is also the end of this path
-						path.l2bM(current.GetSecond().c2bO());
+						path.AddSegments(current.GetSecond().GetSegments());
 
 						// determine next spike
 						Corner following = spikes.First;
 						_ = spikes.Pop();
 						// end of new path reached
-						path.l2bM(following.GetSecond().c2bO());
+						path.AddSegments(following.GetSecond().GetSegments());
 						// this spike will be used for the next iteration.
 						current = following;
 					}
@@ -498,24 +498,24 @@ namespace W3
 			// Each direction's reverse chooses the constraint set and the order of the arguments:
 			// Up and Down use the first set with opposite orders, while Left and Right use the
 			// second set.
-			if (reverse.N2qb(OrthogonalDirection.Up))
+			if (reverse.IsSameAs(OrthogonalDirection.Up))
 			{
-				SegmentPath.E2bP(firstConstraints, from, to, 1);
+				SegmentPath.KeepAfter(firstConstraints, from, to, 1);
 			}
 
-			if (reverse.N2qb(OrthogonalDirection.Down))
+			if (reverse.IsSameAs(OrthogonalDirection.Down))
 			{
-				SegmentPath.E2bP(firstConstraints, to, from, 1);
+				SegmentPath.KeepAfter(firstConstraints, to, from, 1);
 			}
 
-			if (reverse.N2qb(OrthogonalDirection.Left))
+			if (reverse.IsSameAs(OrthogonalDirection.Left))
 			{
-				SegmentPath.E2bP(secondConstraints, to, from, 1);
+				SegmentPath.KeepAfter(secondConstraints, to, from, 1);
 			}
 
-			if (reverse.N2qb(OrthogonalDirection.Right))
+			if (reverse.IsSameAs(OrthogonalDirection.Right))
 			{
-				SegmentPath.E2bP(secondConstraints, from, to, 1);
+				SegmentPath.KeepAfter(secondConstraints, from, to, 1);
 			}
 		}
 
@@ -548,14 +548,14 @@ namespace W3
 					int index;
 					for (index = 0; index < 4; index++)
 					{
-						if (square[index].GetDirection().N2qb(OrthogonalDirection.Up))
+						if (square[index].GetDirection().IsSameAs(OrthogonalDirection.Up))
 						{
 							break;
 						}
 					}
 
-					SegmentPath.E2bP(secondConstraints, square[(index + 1) % 4].GetSecond(), square[index].GetFirst(), 1);
-					SegmentPath.E2bP(firstConstraints, square[(index + 3) % 4].GetFirst(), square[index].GetSecond(), 1);
+					SegmentPath.KeepAfter(secondConstraints, square[(index + 1) % 4].GetSecond(), square[index].GetFirst(), 1);
+					SegmentPath.KeepAfter(firstConstraints, square[(index + 3) % 4].GetFirst(), square[index].GetSecond(), 1);
 				}
 			}
 		}
@@ -867,29 +867,29 @@ namespace W3
 				// The third spike's direction decides which constraint set each link goes into and
 				// in which argument order. Every branch ties the end of third with the end of
 				// first, and the end of second with the start of third.
-				if (match.Third.GetDirection().N2qb(OrthogonalDirection.Left))
+				if (match.Third.GetDirection().IsSameAs(OrthogonalDirection.Left))
 				{
-					SegmentPath.E2bP(owner.secondConstraints, thirdEnd, firstEnd, 1);
+					SegmentPath.KeepAfter(owner.secondConstraints, thirdEnd, firstEnd, 1);
 
-					SegmentPath.E2bP(owner.firstConstraints, secondEnd, thirdStart, 1);
+					SegmentPath.KeepAfter(owner.firstConstraints, secondEnd, thirdStart, 1);
 				}
-				else if (match.Third.GetDirection().N2qb(OrthogonalDirection.Right))
+				else if (match.Third.GetDirection().IsSameAs(OrthogonalDirection.Right))
 				{
-					SegmentPath.E2bP(owner.secondConstraints, firstEnd, thirdEnd, 1);
+					SegmentPath.KeepAfter(owner.secondConstraints, firstEnd, thirdEnd, 1);
 
-					SegmentPath.E2bP(owner.firstConstraints, thirdStart, secondEnd, 1);
+					SegmentPath.KeepAfter(owner.firstConstraints, thirdStart, secondEnd, 1);
 				}
-				else if (match.Third.GetDirection().N2qb(OrthogonalDirection.Down))
+				else if (match.Third.GetDirection().IsSameAs(OrthogonalDirection.Down))
 				{
-					SegmentPath.E2bP(owner.firstConstraints, thirdEnd, firstEnd, 1);
+					SegmentPath.KeepAfter(owner.firstConstraints, thirdEnd, firstEnd, 1);
 
-					SegmentPath.E2bP(owner.secondConstraints, thirdStart, secondEnd, 1);
+					SegmentPath.KeepAfter(owner.secondConstraints, thirdStart, secondEnd, 1);
 				}
-				else if (match.Third.GetDirection().N2qb(OrthogonalDirection.Up))
+				else if (match.Third.GetDirection().IsSameAs(OrthogonalDirection.Up))
 				{
-					SegmentPath.E2bP(owner.firstConstraints, firstEnd, thirdEnd, 1);
+					SegmentPath.KeepAfter(owner.firstConstraints, firstEnd, thirdEnd, 1);
 
-					SegmentPath.E2bP(owner.secondConstraints, secondEnd, thirdStart, 1);
+					SegmentPath.KeepAfter(owner.secondConstraints, secondEnd, thirdStart, 1);
 				}
 			}
 
@@ -929,29 +929,29 @@ namespace W3
 					SegmentPath secondEnd = second.GetSecond();
 					SegmentPath firstEnd = first.GetSecond();
 
-					if (third.GetDirection().N2qb(OrthogonalDirection.Left))
+					if (third.GetDirection().IsSameAs(OrthogonalDirection.Left))
 					{
-						SegmentPath.E2bP(owner.secondConstraints, thirdEnd, firstEnd, 1);
+						SegmentPath.KeepAfter(owner.secondConstraints, thirdEnd, firstEnd, 1);
 
-						SegmentPath.E2bP(owner.firstConstraints, secondEnd, thirdStart, 1);
+						SegmentPath.KeepAfter(owner.firstConstraints, secondEnd, thirdStart, 1);
 					}
-					else if (third.GetDirection().N2qb(OrthogonalDirection.Right))
+					else if (third.GetDirection().IsSameAs(OrthogonalDirection.Right))
 					{
-						SegmentPath.E2bP(owner.secondConstraints, firstEnd, thirdEnd, 1);
+						SegmentPath.KeepAfter(owner.secondConstraints, firstEnd, thirdEnd, 1);
 
-						SegmentPath.E2bP(owner.firstConstraints, thirdStart, secondEnd, 1);
+						SegmentPath.KeepAfter(owner.firstConstraints, thirdStart, secondEnd, 1);
 					}
-					else if (third.GetDirection().N2qb(OrthogonalDirection.Down))
+					else if (third.GetDirection().IsSameAs(OrthogonalDirection.Down))
 					{
-						SegmentPath.E2bP(owner.firstConstraints, thirdEnd, firstEnd, 1);
+						SegmentPath.KeepAfter(owner.firstConstraints, thirdEnd, firstEnd, 1);
 
-						SegmentPath.E2bP(owner.secondConstraints, thirdStart, secondEnd, 1);
+						SegmentPath.KeepAfter(owner.secondConstraints, thirdStart, secondEnd, 1);
 					}
-					else if (third.GetDirection().N2qb(OrthogonalDirection.Up))
+					else if (third.GetDirection().IsSameAs(OrthogonalDirection.Up))
 					{
-						SegmentPath.E2bP(owner.firstConstraints, firstEnd, thirdEnd, 1);
+						SegmentPath.KeepAfter(owner.firstConstraints, firstEnd, thirdEnd, 1);
 
-						SegmentPath.E2bP(owner.secondConstraints, secondEnd, thirdStart, 1);
+						SegmentPath.KeepAfter(owner.secondConstraints, secondEnd, thirdStart, 1);
 					}
 
 					return true;
@@ -999,29 +999,29 @@ namespace W3
 				SegmentPath secondEnd = match.Second.GetSecond();
 				SegmentPath firstEnd = match.First.GetSecond();
 
-				if (match.Third.GetDirection().N2qb(OrthogonalDirection.Left))
+				if (match.Third.GetDirection().IsSameAs(OrthogonalDirection.Left))
 				{
-					SegmentPath.E2bP(owner.secondConstraints, thirdEnd, firstEnd, 1);
+					SegmentPath.KeepAfter(owner.secondConstraints, thirdEnd, firstEnd, 1);
 
-					SegmentPath.E2bP(owner.firstConstraints, secondEnd, thirdStart, 1);
+					SegmentPath.KeepAfter(owner.firstConstraints, secondEnd, thirdStart, 1);
 				}
-				else if (match.Third.GetDirection().N2qb(OrthogonalDirection.Right))
+				else if (match.Third.GetDirection().IsSameAs(OrthogonalDirection.Right))
 				{
-					SegmentPath.E2bP(owner.secondConstraints, firstEnd, thirdEnd, 1);
+					SegmentPath.KeepAfter(owner.secondConstraints, firstEnd, thirdEnd, 1);
 
-					SegmentPath.E2bP(owner.firstConstraints, thirdStart, secondEnd, 1);
+					SegmentPath.KeepAfter(owner.firstConstraints, thirdStart, secondEnd, 1);
 				}
-				else if (match.Third.GetDirection().N2qb(OrthogonalDirection.Down))
+				else if (match.Third.GetDirection().IsSameAs(OrthogonalDirection.Down))
 				{
-					SegmentPath.E2bP(owner.firstConstraints, thirdEnd, firstEnd, 1);
+					SegmentPath.KeepAfter(owner.firstConstraints, thirdEnd, firstEnd, 1);
 
-					SegmentPath.E2bP(owner.secondConstraints, thirdStart, secondEnd, 1);
+					SegmentPath.KeepAfter(owner.secondConstraints, thirdStart, secondEnd, 1);
 				}
-				else if (match.Third.GetDirection().N2qb(OrthogonalDirection.Up))
+				else if (match.Third.GetDirection().IsSameAs(OrthogonalDirection.Up))
 				{
-					SegmentPath.E2bP(owner.firstConstraints, firstEnd, thirdEnd, 1);
+					SegmentPath.KeepAfter(owner.firstConstraints, firstEnd, thirdEnd, 1);
 
-					SegmentPath.E2bP(owner.secondConstraints, secondEnd, thirdStart, 1);
+					SegmentPath.KeepAfter(owner.secondConstraints, secondEnd, thirdStart, 1);
 				}
 			}
 
@@ -1061,29 +1061,29 @@ namespace W3
 					SegmentPath secondEnd = second.GetSecond();
 					SegmentPath firstEnd = first.GetSecond();
 
-					if (third.GetDirection().N2qb(OrthogonalDirection.Left))
+					if (third.GetDirection().IsSameAs(OrthogonalDirection.Left))
 					{
-						SegmentPath.E2bP(owner.secondConstraints, thirdEnd, firstEnd, 1);
+						SegmentPath.KeepAfter(owner.secondConstraints, thirdEnd, firstEnd, 1);
 
-						SegmentPath.E2bP(owner.firstConstraints, secondEnd, thirdStart, 1);
+						SegmentPath.KeepAfter(owner.firstConstraints, secondEnd, thirdStart, 1);
 					}
-					else if (third.GetDirection().N2qb(OrthogonalDirection.Right))
+					else if (third.GetDirection().IsSameAs(OrthogonalDirection.Right))
 					{
-						SegmentPath.E2bP(owner.secondConstraints, firstEnd, thirdEnd, 1);
+						SegmentPath.KeepAfter(owner.secondConstraints, firstEnd, thirdEnd, 1);
 
-						SegmentPath.E2bP(owner.firstConstraints, thirdStart, secondEnd, 1);
+						SegmentPath.KeepAfter(owner.firstConstraints, thirdStart, secondEnd, 1);
 					}
-					else if (third.GetDirection().N2qb(OrthogonalDirection.Down))
+					else if (third.GetDirection().IsSameAs(OrthogonalDirection.Down))
 					{
-						SegmentPath.E2bP(owner.firstConstraints, thirdEnd, firstEnd, 1);
+						SegmentPath.KeepAfter(owner.firstConstraints, thirdEnd, firstEnd, 1);
 
-						SegmentPath.E2bP(owner.secondConstraints, thirdStart, secondEnd, 1);
+						SegmentPath.KeepAfter(owner.secondConstraints, thirdStart, secondEnd, 1);
 					}
-					else if (third.GetDirection().N2qb(OrthogonalDirection.Up))
+					else if (third.GetDirection().IsSameAs(OrthogonalDirection.Up))
 					{
-						SegmentPath.E2bP(owner.firstConstraints, firstEnd, thirdEnd, 1);
+						SegmentPath.KeepAfter(owner.firstConstraints, firstEnd, thirdEnd, 1);
 
-						SegmentPath.E2bP(owner.secondConstraints, secondEnd, thirdStart, 1);
+						SegmentPath.KeepAfter(owner.secondConstraints, secondEnd, thirdStart, 1);
 					}
 
 					return true;
@@ -1130,29 +1130,29 @@ namespace W3
 				SegmentPath firstEnd = match.First.GetSecond();
 				SegmentPath secondEnd = match.Second.GetSecond();
 
-				if (match.Third.GetDirection().N2qb(OrthogonalDirection.Left))
+				if (match.Third.GetDirection().IsSameAs(OrthogonalDirection.Left))
 				{
-					SegmentPath.E2bP(owner.firstConstraints, secondEnd, thirdStart, 1);
+					SegmentPath.KeepAfter(owner.firstConstraints, secondEnd, thirdStart, 1);
 
-					SegmentPath.E2bP(owner.secondConstraints, thirdEnd, firstEnd, 1);
+					SegmentPath.KeepAfter(owner.secondConstraints, thirdEnd, firstEnd, 1);
 				}
-				else if (match.Third.GetDirection().N2qb(OrthogonalDirection.Right))
+				else if (match.Third.GetDirection().IsSameAs(OrthogonalDirection.Right))
 				{
-					SegmentPath.E2bP(owner.firstConstraints, thirdStart, secondEnd, 1);
+					SegmentPath.KeepAfter(owner.firstConstraints, thirdStart, secondEnd, 1);
 
-					SegmentPath.E2bP(owner.secondConstraints, firstEnd, thirdEnd, 1);
+					SegmentPath.KeepAfter(owner.secondConstraints, firstEnd, thirdEnd, 1);
 				}
-				else if (match.Third.GetDirection().N2qb(OrthogonalDirection.Down))
+				else if (match.Third.GetDirection().IsSameAs(OrthogonalDirection.Down))
 				{
-					SegmentPath.E2bP(owner.secondConstraints, thirdStart, secondEnd, 1);
+					SegmentPath.KeepAfter(owner.secondConstraints, thirdStart, secondEnd, 1);
 
-					SegmentPath.E2bP(owner.firstConstraints, thirdEnd, firstEnd, 1);
+					SegmentPath.KeepAfter(owner.firstConstraints, thirdEnd, firstEnd, 1);
 				}
-				else if (match.Third.GetDirection().N2qb(OrthogonalDirection.Up))
+				else if (match.Third.GetDirection().IsSameAs(OrthogonalDirection.Up))
 				{
-					SegmentPath.E2bP(owner.secondConstraints, secondEnd, thirdStart, 1);
+					SegmentPath.KeepAfter(owner.secondConstraints, secondEnd, thirdStart, 1);
 
-					SegmentPath.E2bP(owner.firstConstraints, firstEnd, thirdEnd, 1);
+					SegmentPath.KeepAfter(owner.firstConstraints, firstEnd, thirdEnd, 1);
 				}
 			}
 
@@ -1192,29 +1192,29 @@ namespace W3
 					SegmentPath firstEnd = first.GetSecond();
 					SegmentPath secondEnd = second.GetSecond();
 
-					if (third.GetDirection().N2qb(OrthogonalDirection.Left))
+					if (third.GetDirection().IsSameAs(OrthogonalDirection.Left))
 					{
-						SegmentPath.E2bP(owner.firstConstraints, secondEnd, thirdStart, 1);
+						SegmentPath.KeepAfter(owner.firstConstraints, secondEnd, thirdStart, 1);
 
-						SegmentPath.E2bP(owner.secondConstraints, thirdEnd, firstEnd, 1);
+						SegmentPath.KeepAfter(owner.secondConstraints, thirdEnd, firstEnd, 1);
 					}
-					else if (third.GetDirection().N2qb(OrthogonalDirection.Right))
+					else if (third.GetDirection().IsSameAs(OrthogonalDirection.Right))
 					{
-						SegmentPath.E2bP(owner.firstConstraints, thirdStart, secondEnd, 1);
+						SegmentPath.KeepAfter(owner.firstConstraints, thirdStart, secondEnd, 1);
 
-						SegmentPath.E2bP(owner.secondConstraints, firstEnd, thirdEnd, 1);
+						SegmentPath.KeepAfter(owner.secondConstraints, firstEnd, thirdEnd, 1);
 					}
-					else if (third.GetDirection().N2qb(OrthogonalDirection.Down))
+					else if (third.GetDirection().IsSameAs(OrthogonalDirection.Down))
 					{
-						SegmentPath.E2bP(owner.secondConstraints, thirdStart, secondEnd, 1);
+						SegmentPath.KeepAfter(owner.secondConstraints, thirdStart, secondEnd, 1);
 
-						SegmentPath.E2bP(owner.firstConstraints, thirdEnd, firstEnd, 1);
+						SegmentPath.KeepAfter(owner.firstConstraints, thirdEnd, firstEnd, 1);
 					}
-					else if (third.GetDirection().N2qb(OrthogonalDirection.Up))
+					else if (third.GetDirection().IsSameAs(OrthogonalDirection.Up))
 					{
-						SegmentPath.E2bP(owner.secondConstraints, secondEnd, thirdStart, 1);
+						SegmentPath.KeepAfter(owner.secondConstraints, secondEnd, thirdStart, 1);
 
-						SegmentPath.E2bP(owner.firstConstraints, firstEnd, thirdEnd, 1);
+						SegmentPath.KeepAfter(owner.firstConstraints, firstEnd, thirdEnd, 1);
 					}
 
 					return true;
@@ -1270,21 +1270,21 @@ namespace W3
 					SegmentPath thirdStart = third.GetFirst();
 					SegmentPath lastEnd = last.GetSecond();
 
-					if (third.GetDirection().N2qb(OrthogonalDirection.Left))
+					if (third.GetDirection().IsSameAs(OrthogonalDirection.Left))
 					{
-						SegmentPath.E2bP(owner.firstConstraints, thirdStart, lastEnd, 1);
+						SegmentPath.KeepAfter(owner.firstConstraints, thirdStart, lastEnd, 1);
 					}
-					else if (third.GetDirection().N2qb(OrthogonalDirection.Right))
+					else if (third.GetDirection().IsSameAs(OrthogonalDirection.Right))
 					{
-						SegmentPath.E2bP(owner.firstConstraints, lastEnd, thirdStart, 1);
+						SegmentPath.KeepAfter(owner.firstConstraints, lastEnd, thirdStart, 1);
 					}
-					else if (third.GetDirection().N2qb(OrthogonalDirection.Down))
+					else if (third.GetDirection().IsSameAs(OrthogonalDirection.Down))
 					{
-						SegmentPath.E2bP(owner.secondConstraints, lastEnd, thirdStart, 1);
+						SegmentPath.KeepAfter(owner.secondConstraints, lastEnd, thirdStart, 1);
 					}
-					else if (third.GetDirection().N2qb(OrthogonalDirection.Up))
+					else if (third.GetDirection().IsSameAs(OrthogonalDirection.Up))
 					{
-						SegmentPath.E2bP(owner.secondConstraints, thirdStart, lastEnd, 1);
+						SegmentPath.KeepAfter(owner.secondConstraints, thirdStart, lastEnd, 1);
 					}
 
 					return true;
@@ -1333,21 +1333,21 @@ namespace W3
 					SegmentPath thirdStart = third.GetFirst();
 					SegmentPath lastEnd = last.GetSecond();
 
-					if (first.GetDirection().N2qb(OrthogonalDirection.Left))
+					if (first.GetDirection().IsSameAs(OrthogonalDirection.Left))
 					{
-						SegmentPath.E2bP(owner.firstConstraints, thirdStart, lastEnd, 1);
+						SegmentPath.KeepAfter(owner.firstConstraints, thirdStart, lastEnd, 1);
 					}
-					else if (first.GetDirection().N2qb(OrthogonalDirection.Right))
+					else if (first.GetDirection().IsSameAs(OrthogonalDirection.Right))
 					{
-						SegmentPath.E2bP(owner.firstConstraints, lastEnd, thirdStart, 1);
+						SegmentPath.KeepAfter(owner.firstConstraints, lastEnd, thirdStart, 1);
 					}
-					else if (first.GetDirection().N2qb(OrthogonalDirection.Down))
+					else if (first.GetDirection().IsSameAs(OrthogonalDirection.Down))
 					{
-						SegmentPath.E2bP(owner.secondConstraints, lastEnd, thirdStart, 1);
+						SegmentPath.KeepAfter(owner.secondConstraints, lastEnd, thirdStart, 1);
 					}
-					else if (first.GetDirection().N2qb(OrthogonalDirection.Up))
+					else if (first.GetDirection().IsSameAs(OrthogonalDirection.Up))
 					{
-						SegmentPath.E2bP(owner.secondConstraints, thirdStart, lastEnd, 1);
+						SegmentPath.KeepAfter(owner.secondConstraints, thirdStart, lastEnd, 1);
 					}
 
 					return true;
@@ -1438,21 +1438,21 @@ namespace W3
 					SegmentPath thirdStart = third.GetFirst();
 					SegmentPath lastEnd = last.GetSecond();
 
-					if (first.GetDirection().N2qb(OrthogonalDirection.Left))
+					if (first.GetDirection().IsSameAs(OrthogonalDirection.Left))
 					{
-						SegmentPath.E2bP(owner.firstConstraints, thirdStart, lastEnd, 1);
+						SegmentPath.KeepAfter(owner.firstConstraints, thirdStart, lastEnd, 1);
 					}
-					else if (first.GetDirection().N2qb(OrthogonalDirection.Right))
+					else if (first.GetDirection().IsSameAs(OrthogonalDirection.Right))
 					{
-						SegmentPath.E2bP(owner.firstConstraints, lastEnd, thirdStart, 1);
+						SegmentPath.KeepAfter(owner.firstConstraints, lastEnd, thirdStart, 1);
 					}
-					else if (first.GetDirection().N2qb(OrthogonalDirection.Down))
+					else if (first.GetDirection().IsSameAs(OrthogonalDirection.Down))
 					{
-						SegmentPath.E2bP(owner.secondConstraints, lastEnd, thirdStart, 1);
+						SegmentPath.KeepAfter(owner.secondConstraints, lastEnd, thirdStart, 1);
 					}
-					else if (first.GetDirection().N2qb(OrthogonalDirection.Up))
+					else if (first.GetDirection().IsSameAs(OrthogonalDirection.Up))
 					{
-						SegmentPath.E2bP(owner.secondConstraints, thirdStart, lastEnd, 1);
+						SegmentPath.KeepAfter(owner.secondConstraints, thirdStart, lastEnd, 1);
 					}
 
 					return true;
@@ -1500,21 +1500,21 @@ namespace W3
 					SegmentPath thirdStart = third.GetFirst();
 					SegmentPath lastEnd = last.GetSecond();
 
-					if (first.GetDirection().N2qb(OrthogonalDirection.Left))
+					if (first.GetDirection().IsSameAs(OrthogonalDirection.Left))
 					{
-						SegmentPath.E2bP(owner.firstConstraints, lastEnd, thirdStart, 1);
+						SegmentPath.KeepAfter(owner.firstConstraints, lastEnd, thirdStart, 1);
 					}
-					else if (first.GetDirection().N2qb(OrthogonalDirection.Right))
+					else if (first.GetDirection().IsSameAs(OrthogonalDirection.Right))
 					{
-						SegmentPath.E2bP(owner.firstConstraints, thirdStart, lastEnd, 1);
+						SegmentPath.KeepAfter(owner.firstConstraints, thirdStart, lastEnd, 1);
 					}
-					else if (first.GetDirection().N2qb(OrthogonalDirection.Down))
+					else if (first.GetDirection().IsSameAs(OrthogonalDirection.Down))
 					{
-						SegmentPath.E2bP(owner.secondConstraints, thirdStart, lastEnd, 1);
+						SegmentPath.KeepAfter(owner.secondConstraints, thirdStart, lastEnd, 1);
 					}
-					else if (first.GetDirection().N2qb(OrthogonalDirection.Up))
+					else if (first.GetDirection().IsSameAs(OrthogonalDirection.Up))
 					{
-						SegmentPath.E2bP(owner.secondConstraints, lastEnd, thirdStart, 1);
+						SegmentPath.KeepAfter(owner.secondConstraints, lastEnd, thirdStart, 1);
 					}
 
 					return true;

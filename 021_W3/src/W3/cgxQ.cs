@@ -42,7 +42,7 @@ namespace W3
         }
       }
 
-      if (AssignUnassignedWaypoints().q3k())
+      if (AssignUnassignedWaypoints().IsEmpty())
       {
         SolveConstraints(true);
         UpdateGrid();
@@ -70,7 +70,7 @@ namespace W3
             {
               if (!LocateInGrid(node))
               {
-                buffer.K3x(node);
+                buffer.Append(node);
               }
             }
           }
@@ -123,9 +123,9 @@ namespace W3
       RgLJ.OrganicGraphNode[] rowUpper = new RgLJ.OrganicGraphNode[rowCount + 1];
       RgLJ.OrganicGraphNode[] columnLower = new RgLJ.OrganicGraphNode[columnCount + 1];
       RgLJ.OrganicGraphNode[] columnUpper = new RgLJ.OrganicGraphNode[columnCount + 1];
-      for (int i = 0; i < points.S3H(); i++)
+      for (int i = 0; i < points.Size(); i++)
       {
-        RgLJ.OrganicGraphNode point = points.G39(i);
+        RgLJ.OrganicGraphNode point = points.Get(i);
 
         OrganicLayoutCore.OrganicNodeInfo node = point.NodeInfo;
         if (!(node.RydS) && !(node.eydn.dgLx))
@@ -196,7 +196,7 @@ namespace W3
       if (point != null && !processed.Contains(point))
       {
         processed.Add(point);
-        portCandidates.K3x(new PortCandidatePlaceholder(point));
+        portCandidates.Append(new PortCandidatePlaceholder(point));
       }
     }
 

@@ -53,14 +53,14 @@ namespace W3 {
 				if (this.first == null) {
 					this.first = new ArrayList<PortInfo>();
 				}
-				this.first.K3x(info);
+				this.first.Append(info);
 			}
 
 			internal void AddSecond(PortInfo info) {
 				if (this.second == null) {
 					this.second = new ArrayList<PortInfo>();
 				}
-				this.second.K3x(info);
+				this.second.Append(info);
 			}
 		}
 
@@ -185,10 +185,10 @@ namespace W3 {
 
 			public PathAdjacency o5AY(SweepLineObstacle other) {
 				PathAdjacency result = new PathAdjacency();
-				for (int i = 0; i < S5AR.S3H(); i++) {
-					SweepGraphNode e1 = S5AR.G39(i);
-					for (int j = 0; j < other.S5AR.S3H(); j++) {
-						SweepGraphNode e2 = other.S5AR.G39(j);
+				for (int i = 0; i < S5AR.Size(); i++) {
+					SweepGraphNode e1 = S5AR.Get(i);
+					for (int j = 0; j < other.S5AR.Size(); j++) {
+						SweepGraphNode e2 = other.S5AR.Get(j);
 						result.b5AL(e1.X5ET(e2));
 					}
 				}
@@ -749,8 +749,8 @@ namespace W3 {
 			public SweepGraphNode A5EQ(SweepLineObstacle observable) {
 				SweepGraphNode node = new SweepGraphNode(R5ED.CreateNode((Node) null, (RectD?) null));
 				node.j5Ev.Tag = node;
-				node.p5En.K3x(observable);
-				observable.S5AR.K3x(node);
+				node.p5En.Append(observable);
+				observable.S5AR.Append(node);
 				return node;
 			}
 
@@ -1098,7 +1098,7 @@ namespace W3 {
 								continue;
 							}
 							CubicBezierCurve path = CreateLine(edgePath.First, edgePath.Last);
-							GraphPathHelpers.SetPathPoints(c, path.ix3());
+							GraphPathHelpers.SetPathPoints(c, path.ToPolyline());
 							continue;
 						}
 					}
@@ -1238,18 +1238,18 @@ namespace W3 {
 		}
 
 		private void AddOrderConstraints(ArrayList<PortInfo> container, LayoutGraph dummyGraph, IMapper<Node, Edge> edgeMapping, IMapper<Edge, Node> nodeMapping, IMapper<Edge, double> iLengths, Direction sortDir, bool pickFirst) {
-			if(container == null || container.S3H() < 2) {
+			if(container == null || container.Size() < 2) {
 				return;
 			}
-			container.C3T(new Comparison<PortInfo>((e1, e2) => ComparePortInfos(e1, e2, sortDir, pickFirst)));
-			for(int i = 1; i < container.S3H(); i++) {
-				PortInfo item1 = container.G39(i - 1);
-				PortInfo item2 = container.G39(i);
+			container.StableSort(new Comparison<PortInfo>((e1, e2) => ComparePortInfos(e1, e2, sortDir, pickFirst)));
+			for(int i = 1; i < container.Size(); i++) {
+				PortInfo item1 = container.Get(i - 1);
+				PortInfo item2 = container.Get(i);
 				Node currentNode = GetOrCreateOrderNode(dummyGraph, item1.edge, edgeMapping, nodeMapping);
 				Node headNode = GetOrCreateOrderNode(dummyGraph, item2.edge, edgeMapping, nodeMapping);
 				if(currentNode != headNode) {
 					Edge creationEdge = dummyGraph.CreateEdge(currentNode, headNode, null, RelativePosition.After, null, RelativePosition.After);
-					iLengths[creationEdge] = container.S3H();
+					iLengths[creationEdge] = container.Size();
 				}
 			}
 		}
@@ -1457,7 +1457,7 @@ namespace W3 {
 				int len = flagS ? segments.Length : segments.Length - 2;
 				for(int startPosition = flagS ? 2 : 0; startPosition < len; ++startPosition) {
 					segments[startPosition].t5Au = new PathAdjacency(false, true, false);
-					items.K3x(segments[startPosition]);
+					items.Append(segments[startPosition]);
 				}
 				PointD ptA = flagS ? pt1 : pNear;
 				PointD ptB = flagS ? pNear : pt1;
@@ -2101,8 +2101,8 @@ namespace W3 {
 		private bool Collides(Edge c, CubicBezierCurve p, ArrayList<SweepLineObstacle> c2) {
 			double thickness = LNoS(c);
 			double margin = xNoQ(c);
-			for(int i = 0; i < c2.S3H(); i++) {
-				SweepLineObstacle t = c2.G39(i);
+			for(int i = 0; i < c2.Size(); i++) {
+				SweepLineObstacle t = c2.Get(i);
 				// The obstacle's t5Au adjacency, set by zKo, chooses which margins apply to this
 				// test.
 				if(t.QNJo(c, thickness, margin, p, t.t5Au)) {
@@ -2125,8 +2125,8 @@ namespace W3 {
 		private SweepLineObstacle FindObstacle(Edge c, PointD zi, PointD thP, ArrayList<SweepLineObstacle> cd) {
 			double thres = LNoS(c);
 			double xbw = xNoQ(c);
-			for(int i = 0; i < cd.S3H(); i++) {
-				SweepLineObstacle t = cd.G39(i);
+			for(int i = 0; i < cd.Size(); i++) {
+				SweepLineObstacle t = cd.Get(i);
 				if(t.QNJo(c, thres, xbw, zi, thP, t.t5Au)) {
 					return t;
 				}
@@ -2136,8 +2136,8 @@ namespace W3 {
 		
 		private void CollectIntersections(ArrayList<SweepObject> sweepObjects) {
 			YList<IPlaneObject> c = new YList<IPlaneObject>();
-			for(int i = 0; i < sweepObjects.S3H(); i++) {
-				SweepObject so = sweepObjects.G39(i);
+			for(int i = 0; i < sweepObjects.Size(); i++) {
+				SweepObject so = sweepObjects.Get(i);
 				if(so.isBegin) {
 					c.Add(so.obstacle);
 				}
@@ -2334,14 +2334,14 @@ namespace W3 {
 
 		private void AddSweepObjects(ArrayList<SweepObject> sp, SweepLineObstacle o) {
 			SweepObject so = new SweepObject(o, null);
-			sp.K3x(so);
+			sp.Append(so);
 			SweepObject so2 = new SweepObject(o, so);
-			sp.K3x(so2);
+			sp.Append(so2);
 		}
 
 		private bool IsIgnorableEdge(Edge e) {
-			SweepLineObstacle obj1 = I5EG.K5Ei(e.Source).p5En.G39(0);
-			SweepLineObstacle obj2 = I5EG.K5Ei(e.Target).p5En.G39(0);
+			SweepLineObstacle obj1 = I5EG.K5Ei(e.Source).p5En.Get(0);
+			SweepLineObstacle obj2 = I5EG.K5Ei(e.Target).p5En.Get(0);
 			// Grid lines always keep their neighbours, and two non-segment obstacles never need a
 			// link.
 			if(obj1.dNJr() == 6 || obj2.dNJr() == 6) {
@@ -2374,13 +2374,13 @@ namespace W3 {
 			for(int i = 0; i < ls.Count; i++) {
 				CurveSegment j = ls[i];
 				foreach(EdgeSubpath t in j.replaced) {
-					for(int k = 0; k < t.S5AR.S3H(); k++) {
-						SweepGraphNode wq = t.S5AR.G39(k);
+					for(int k = 0; k < t.S5AR.Size(); k++) {
+						SweepGraphNode wq = t.S5AR.Get(k);
 						// The sweep-graph node now holds the curve instead of the replaced
 						// segment, so later queries see the curve geometry.
-						wq.p5En.z3r(t);
-						wq.p5En.K3x(j);
-						j.S5AR.K3x(wq);
+						wq.p5En.RemoveItem(t);
+						wq.p5En.Append(j);
+						j.S5AR.Append(wq);
 					}
 				}
 				j.replaced = null;
@@ -2404,18 +2404,18 @@ namespace W3 {
 			for(int j = 0; j < li.Count; ++j) {
 				CurveGroup inter = li[j];
 				foreach(CurveSegment part in inter.curves) {
-					for(int i = 0; i < part.S5AR.S3H(); i++) {
-						SweepGraphNode r = part.S5AR.G39(i);
-						r.p5En.z3r(part);
+					for(int i = 0; i < part.S5AR.Size(); i++) {
+						SweepGraphNode r = part.S5AR.Get(i);
+						r.p5En.RemoveItem(part);
 					}
-					part.S5AR.k3i();
+					part.S5AR.ClearAll();
 				}
 				foreach(EdgeSubpath pattern in inter.originals) {
 					if(previous == null || !ReferenceEquals(previous, pattern)) {
-						b.K3x(pattern);
-						for(int i = 0; i < pattern.S5AR.S3H(); i++) {
-							SweepGraphNode r = pattern.S5AR.G39(i);
-							r.p5En.K3x(pattern);
+						b.Append(pattern);
+						for(int i = 0; i < pattern.S5AR.Size(); i++) {
+							SweepGraphNode r = pattern.S5AR.Get(i);
+							r.p5En.Append(pattern);
 						}
 					}
 				}
@@ -2436,14 +2436,14 @@ namespace W3 {
 				if(ReferenceEquals(item, seg1)) {
 					newTrack[pos] = seg3;
 					i += 2;
-					SweepGraphNode st = seg1.S5AR.G39(0);
-					SweepGraphNode se = seg2.S5AR.G39(0);
-					seg3.S5AR.K3x(st);
-					seg3.S5AR.K3x(se);
-					st.p5En.z3r(seg1);
-					se.p5En.z3r(seg2);
-					st.p5En.K3x(seg3);
-					se.p5En.K3x(seg3);
+					SweepGraphNode st = seg1.S5AR.Get(0);
+					SweepGraphNode se = seg2.S5AR.Get(0);
+					seg3.S5AR.Append(st);
+					seg3.S5AR.Append(se);
+					st.p5En.RemoveItem(seg1);
+					se.p5En.RemoveItem(seg2);
+					st.p5En.Append(seg3);
+					se.p5En.Append(seg3);
 				} else {
 					newTrack[pos] = item;
 					i++;
@@ -2454,10 +2454,10 @@ namespace W3 {
 		}
 
 		private void Sweep(ArrayList<SweepObject> sp) {
-			sp.C3T(new Comparison<SweepObject>(CompareSweepObjects));
+			sp.StableSort(new Comparison<SweepObject>(CompareSweepObjects));
 			YList<SweepObject> cur = new YList<SweepObject>();
-			for(int i = 0; i < sp.S3H(); i++) {
-				SweepObject so = sp.G39(i);
+			for(int i = 0; i < sp.Size(); i++) {
+				SweepObject so = sp.Get(i);
 				cur.Add(so);
 				if(!so.isBegin) {
 					ConnectOverlapping(cur, so);
@@ -2487,15 +2487,15 @@ namespace W3 {
 			Edge c = a[0].k5Ai();
 			bool ignoreEdges = kNov(c, false);
 			foreach(EdgeSubpath sweepableSegment in a) {
-				for(int i = 0; i < sweepableSegment.S5AR.S3H(); i++) {
-					Node n = sweepableSegment.S5AR.G39(i).j5Ev;
+				for(int i = 0; i < sweepableSegment.S5AR.Size(); i++) {
+					Node n = sweepableSegment.S5AR.Get(i).j5Ev;
 					if(n == null || n.Degree == 0) {
 						continue;
 					}
 					foreach(Edge edge in n.Edges) {
 						SweepGraphNode info = I5EG.K5Ei(edge.Opposite(n));
-						for(int j = 0; j < info.p5En.S3H(); j++) {
-							SweepLineObstacle nei = info.p5En.G39(j);
+						for(int j = 0; j < info.p5En.Size(); j++) {
+							SweepLineObstacle nei = info.p5En.Get(j);
 							if(visited.JYr(nei) || IsIgnoredSegment(nei, ignoreEdges)) {
 								continue;
 							}
@@ -2517,7 +2517,7 @@ namespace W3 {
 							// Otherwise its adjacency flags are stored for Collides and
 							// FindObstacle to pick the margin.
 							if(!rep.l5Am) {
-								result.K3x(nei);
+								result.Append(nei);
 								nei.t5Au = rep;
 							}
 						}
@@ -2575,14 +2575,14 @@ namespace W3 {
 		}
 
 		private void ConnectOverlapping(YList<SweepObject> cur, SweepObject so) {
-			Node n1 = so.obstacle.S5AR.G39(0).j5Ev;
+			Node n1 = so.obstacle.S5AR.Get(0).j5Ev;
 			ListCell<SweepObject> cell = cur.FirstCell;
 			while(cell != null) {
 				SweepObject so1 = cell.Info;
 				if(ReferenceEquals(so, so1) || ReferenceEquals(so.begin, so1)) {
 					cur.RemoveCell(cell);
 				} else if(!so1.obstacle.o5AY(so.obstacle).l5Am) {
-					Node n2 = so1.obstacle.S5AR.G39(0).j5Ev;
+					Node n2 = so1.obstacle.S5AR.Get(0).j5Ev;
 					gb1.R5ED.CreateEdge(n1, n2, null, RelativePosition.After, null, RelativePosition.After);
 				}
 				cell = cell.Next;
@@ -3317,8 +3317,8 @@ namespace W3 {
 
 		internal void mbX(SweepLineObstacle st1, SweepLineObstacle st2, PathAdjacency path) {
 			// The adjacency is stored both ways, because o5AY can look it up from either obstacle.
-			st1.S5AR.G39(0).y5EJ(st2.S5AR.G39(0), path);
-			st2.S5AR.G39(0).y5EJ(st1.S5AR.G39(0), path);
+			st1.S5AR.Get(0).y5EJ(st2.S5AR.Get(0), path);
+			st2.S5AR.Get(0).y5EJ(st1.S5AR.Get(0), path);
 		}
 	}
 }

@@ -76,11 +76,11 @@ namespace W3 {
       while (buffer.Size != 0) {
         Node currentNode = buffer.Pop();
         preOrder.Add(currentNode);
-        buffer.AddAll(currentNode.nX3k);
+        buffer.AddAll(currentNode.Successors);
       }
       preOrder.Reverse();
       foreach(Node child in preOrder) {
-        Node parent = (child.InDegree == 0) ? null : child.YX3r.Source;
+        Node parent = (child.InDegree == 0) ? null : child.FirstInEdge.Source;
         if (HasCompactPlacer(child)){
           // A node counts as a subtree root when it has a compact placer and its parent has none
           // or it has no parent.
@@ -122,7 +122,7 @@ namespace W3 {
             Node node2 = null;
             // The first child marked as a subtree root is taken as the actual subtree root below
             // the assistant placer.
-            foreach (Node child in n.nX3k) {
+            foreach (Node child in n.Successors) {
               if (utc.IsSubtreeRoot(child)) {
                 node2 = child;
                 break;
@@ -150,10 +150,10 @@ namespace W3 {
     private void RemoveVirtualNodes(LayoutGraph graph) {
       if (virtualNodes.Size != 0) {
         foreach (Node virtualNode in virtualNodes) {
-          Node virtualTarget = virtualNode.YX3r.Source;
+          Node virtualTarget = virtualNode.FirstInEdge.Source;
           // The next edge is read first because ChangeEdge moves the current edge out of this
           // node's list.
-          for (Edge outEdge = virtualNode.aX3P, nextOutEdge; outEdge != null; outEdge = nextOutEdge) {
+          for (Edge outEdge = virtualNode.FirstOutEdge, nextOutEdge; outEdge != null; outEdge = nextOutEdge) {
             nextOutEdge = outEdge.Next;
             // Children move back to the source of the virtual node, appended at the end of its
             // out-edges.
@@ -185,11 +185,11 @@ namespace W3 {
         // The set stops a parent from being handled twice when several of its assistant children
         // are visited.
         if (IsParentNodeOfAssistant(node, isAssistantMap) && staySet.Add(node)) {
-          Node source = node.YX3r.Source;
+          Node source = node.FirstInEdge.Source;
           Node virtualNode = graph.CreateNode();
           // The virtual node gets a 1 by 1 size so the size multiples stay at one cell.
           virtualNode.Layout.SetSize(1, 1);
-          for (Edge outEdge = source.aX3P, nextOutEdge; outEdge != null; outEdge = nextOutEdge) {
+          for (Edge outEdge = source.FirstOutEdge, nextOutEdge; outEdge != null; outEdge = nextOutEdge) {
             nextOutEdge = outEdge.Next;
             Node target = outEdge.Target;
             // Non-assistant children are moved under the virtual node; assistant children stay
@@ -222,7 +222,7 @@ namespace W3 {
         return 0;
       }
       int n = 0;
-      foreach (Node successor in node.nX3k) {
+      foreach (Node successor in node.Successors) {
         if (successor.OutDegree == 0) {
           n++;
         }
@@ -268,7 +268,7 @@ namespace W3 {
       if (null==isAssistantMap) {
         return false;
       }
-      foreach (Node child in node.nX3k) {
+      foreach (Node child in node.Successors) {
         if (IsParentNodeOfAssistant(child, isAssistantMap)) {
           return true;
         }

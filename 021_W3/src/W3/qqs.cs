@@ -213,7 +213,7 @@ namespace W3
             {
                 //The rows of the stacked children are determined from the width of the subtree.
                 var rows = adapter.GetSubtreeMapping((int)subTreeSize.Value.Width, pNode);
-                foreach (var node in pNode.nX3k)
+                foreach (var node in pNode.Successors)
                 {
                     adapter.SetDistance(node, rows[node]);
                 }
@@ -222,7 +222,7 @@ namespace W3
             for (var i = 1; i < children.Length; i++)
             {
                 var node = children[i];
-                var parent = node.GX3D;
+                var parent = node.FirstPredecessor;
                 if (node.OutDegree > 0)
                 {
                     ApplyParentReduction(node);
@@ -293,7 +293,7 @@ namespace W3
         /// <param name="pChild">The node whose parent's chosen reduction strategy shall be applied.</param>
         private void ApplyParentReduction(Graph.Node pChild)
         {
-            var parent = pChild.GX3D;
+            var parent = pChild.FirstPredecessor;
             // we want to start the reduction with the size of the whole tree  
             var subTreeSize = adapter.GetAlternativeNodeSize(parent);
             var dim = adapter.GetSetUp(parent);
@@ -582,11 +582,11 @@ namespace W3
                 if (adapter.IsSubtreeRoot(child) || IsBusNode(child))
                 {
                     //add all children
-                    stack.AddAll(child.nX3k);
+                    stack.AddAll(child.Successors);
                 }
                 else
                 {
-                    foreach (var child2 in child.nX3k)
+                    foreach (var child2 in child.Successors)
                     {
                         // if child2 is not a bus add to stack so it will be added to set
                         if (!adapter.IsSubtreeRoot(child2) && !IsBusNode(child2))

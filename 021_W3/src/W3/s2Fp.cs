@@ -30,7 +30,7 @@ namespace W3
           if (referenceEdge.Source != node && referenceEdge.Target != node && IsChainNodeWithLeaves(node, fixedEdges))
           {
             chainNodes.Add(node);
-            Edge firstEdge = node.aX3P;
+            Edge firstEdge = node.FirstOutEdge;
             Edge firstChainEdge = null;
             foreach (Edge outEdge in node.OutEdges)
             {
@@ -170,8 +170,8 @@ namespace W3
       {
         if (node.Degree == 4)
         {
-          Edge firstOutEdge = node.aX3P;
-          Edge lastOutEdge = node.lX39;
+          Edge firstOutEdge = node.FirstOutEdge;
+          Edge lastOutEdge = node.LastOutEdge;
           // A degree-4 node whose first and last out-edges lie in the same face gets right angles
           // on both.
           if (representation.GetFace(firstOutEdge) == representation.GetFace(lastOutEdge))
@@ -195,7 +195,7 @@ namespace W3
         foreach (Node leaf in leaves)
         {
           hider.Unhide(leaf, true);
-          Edge leafEdge = leaf.YX3r;
+          Edge leafEdge = leaf.FirstInEdge;
           YList<Edge> outEdges = outEdgeLists[leafEdge.Source];
           // The leaf is placed before the first out-edge with an angle of at least 2, or else
           // before the last one with angle 1, so it takes its angle from that neighbour.

@@ -84,8 +84,8 @@ namespace W3
 
         internal static bool IsRigid(OrganicLayoutState.OrganicNodeInfo rigid)
         {
-            // A node counts as rigid only when SyEx() is exactly 1.
-            return rigid.SyEx() == 1;
+            // A node counts as rigid only when GetSpeed() is exactly 1.
+            return rigid.GetSpeed() == 1;
         }
 
         internal static bool IsGridLine(OrganicLayoutState.OrganicNodeInfo node)
@@ -95,17 +95,17 @@ namespace W3
 
         internal static bool IsAncestorGroup(OrganicLayoutState.OrganicNodeInfo group, OrganicLayoutState.OrganicNodeInfo node)
         {
-            if (!group.PyAp())
+            if (!group.IsFolded())
             {
                 return false;
             }
 
             // The walk goes up the parent chain until it reaches the group or the top. It is true
             // only for proper descendants.
-            OrganicLayoutState.OrganicNodeInfo ancestor = node.iyAk();
+            OrganicLayoutState.OrganicNodeInfo ancestor = node.GetParent();
             while (ancestor != null && ancestor != group)
             {
-                ancestor = ancestor.iyAk();
+                ancestor = ancestor.GetParent();
             }
 
             return ancestor != null;
@@ -349,11 +349,11 @@ namespace W3
                         line.SetPosition(coord);
                         if (vertical)
                         {
-                            line.GetNode().yyEe().Layout.SetCenter(0, coord);
+                            line.GetNode().GetNode().Layout.SetCenter(0, coord);
                         }
                         else
                         {
-                            line.GetNode().yyEe().Layout.SetCenter(coord, 0);
+                            line.GetNode().GetNode().Layout.SetCenter(coord, 0);
                         }
                         // Uniform placement advances by the minimum spacing of the line just
                         // placed, packing columns as tightly as allowed.
@@ -399,7 +399,7 @@ namespace W3
                             // The rigid chain reads coordinates from previousNode, which is only
                             // null for the first node, and that case is excluded by
                             // previousConstraintNode.
-                            var distance = comparer.Vertical ? (int)Math.Ceiling(node.EyE5() - previousNode.EyE5()) : (int)Math.Ceiling(node.eyE7() - previousNode.eyE7());
+                            var distance = comparer.Vertical ? (int)Math.Ceiling(node.GetCenterY() - previousNode.GetCenterY()) : (int)Math.Ceiling(node.GetCenterX() - previousNode.GetCenterX());
                             minLengths[edge] = distance;
                         }
 
@@ -458,7 +458,7 @@ namespace W3
                     if (!GraphConnectivity.IsConnected(constraintGraph))
                     {
                         var firstNode = rigidNodes.First;
-                        PlaceLinesUniformly(comparer.Vertical, comparer.Vertical ? firstNode.xyEJ() : firstNode.NyES());
+                        PlaceLinesUniformly(comparer.Vertical, comparer.Vertical ? firstNode.GetTop() : firstNode.GetLeft());
                         return;
                     }
 
@@ -495,7 +495,7 @@ namespace W3
                     // The solver's coordinates are relative. The last rigid node anchors them, so
                     // every line is shifted by the difference between its real and solved
                     // coordinate.
-                    var offset = (comparer.Vertical ? lastData.GetNode().EyE5() : lastData.GetNode().eyE7()) - coordinates[previousConstraintNode];
+                    var offset = (comparer.Vertical ? lastData.GetNode().GetCenterY() : lastData.GetNode().GetCenterX()) - coordinates[previousConstraintNode];
 
                     foreach (var node in constraintGraph.Nodes)
                     {
@@ -507,11 +507,11 @@ namespace W3
                             var coordinate = coordinates[node];
                             if (comparer.Vertical)
                             {
-                                nodeData.GetNode().fyEd(coordinate + offset);
+                                nodeData.GetNode().SetCenterY(coordinate + offset);
                             }
                             else
                             {
-                                nodeData.GetNode().LyA4(coordinate + offset);
+                                nodeData.GetNode().SetCenterX(coordinate + offset);
                             }
                         }
                     }
@@ -558,7 +558,7 @@ namespace W3
                 private YList<OrganicLayoutState.OrganicNodeInfo> CollectRigidNodes(OrganicLayoutState data)
                 {
                     var rigids = new YList<OrganicLayoutState.OrganicNodeInfo>();
-                    foreach (var node in data.YgUY().Nodes)
+                    foreach (var node in data.GetLayoutGraph().Nodes)
                     {
                         var rigid = data.Egvf(node);
                         if (IsRigid(rigid))
@@ -572,14 +572,14 @@ namespace W3
 
                 public void AlignNodes(OrganicLayoutState data)
                 {
-                    foreach (var node in data.YgUY().Nodes)
+                    foreach (var node in data.GetLayoutGraph().Nodes)
                     {
                         var nodeData = data.Egvf(node);
 
                         // Groups, lines and rigid nodes are not aligned. Other nodes are pushed
                         // back inside their cell, or centred when the cell is too small to hold
                         // them.
-                        if (nodeData.PyAp() || IsGridLine(nodeData) || IsRigid(nodeData))
+                        if (nodeData.IsFolded() || IsGridLine(nodeData) || IsRigid(nodeData))
                         {
                             continue;
                         }
@@ -591,17 +591,17 @@ namespace W3
                             var rightColStart = info.GetRightColumn().GetPosition() - info.GetRightColumn().GetLeadingPadding();
                             var center = (rightColStart + leftColEnd) / 2;
 
-                            if (leftColEnd > nodeData.eyE7() - nodeData.lyEO())
+                            if (leftColEnd > nodeData.GetCenterX() - nodeData.lyEO())
                             {
                                 // Taking the minimum with the centre keeps an oversized node
                                 // centred instead of pushing it past the right line.
                                 var x = Math.Min(center, leftColEnd + nodeData.lyEO());
-                                nodeData.LyA4(x);
+                                nodeData.SetCenterX(x);
                             }
-                            else if (rightColStart < nodeData.eyE7() + nodeData.lyEO())
+                            else if (rightColStart < nodeData.GetCenterX() + nodeData.lyEO())
                             {
                                 var x = Math.Max(center, rightColStart - nodeData.lyEO());
-                                nodeData.LyA4(x);
+                                nodeData.SetCenterX(x);
                             }
                         }
 
@@ -611,15 +611,15 @@ namespace W3
                             var bottomRowStart = info.GetBottomRow().GetPosition() - info.GetBottomRow().GetLeadingPadding();
                             var middle = (bottomRowStart + topRowEnd) / 2;
 
-                            if (topRowEnd > nodeData.EyE5() - nodeData.lyEO())
+                            if (topRowEnd > nodeData.GetCenterY() - nodeData.lyEO())
                             {
                                 var y = Math.Min(middle, topRowEnd + nodeData.lyEO());
-                                nodeData.fyEd(y);
+                                nodeData.SetCenterY(y);
                             }
-                            else if (bottomRowStart < nodeData.EyE5() + nodeData.lyEO())
+                            else if (bottomRowStart < nodeData.GetCenterY() + nodeData.lyEO())
                             {
                                 var y = Math.Max(middle, bottomRowStart - nodeData.lyEO());
-                                nodeData.fyEd(y);
+                                nodeData.SetCenterY(y);
                             }
                         }
                     }
@@ -660,7 +660,7 @@ namespace W3
                     {
                         var n1 = o1;
                         var n2 = o2;
-                        return Vertical ? W3.IEnumerableExtensions.Compare(n1.EyE5(), n2.EyE5()) : W3.IEnumerableExtensions.Compare(n1.eyE7(), n2.eyE7());
+                        return Vertical ? W3.IEnumerableExtensions.Compare(n1.GetCenterY(), n2.GetCenterY()) : W3.IEnumerableExtensions.Compare(n1.GetCenterX(), n2.GetCenterX());
                     }
                 }
 
@@ -863,7 +863,7 @@ namespace W3
                     // called in the loop below.
                     support.maxNodeRadius = 0;
 
-                    var graph = data.YgUY();
+                    var graph = data.GetLayoutGraph();
                     var cellDescriptors = graph.Context.GetItemData<LayoutGrid.CellDescriptor>(LayoutGrid.LayoutGridCellDescriptorDataKey);
                     rigidNodes = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, bool>();
                     foreach (var node in graph.Nodes)
@@ -941,12 +941,12 @@ namespace W3
                     var index = support.GetCellInfo(line).GetLeftColumn().GetIndex();
                     if (index > 0)
                     {
-                        force = force + ComputeForce(line.eyE7(), support.columnLines[index - 1].GetPosition(), support.GetMinimumColumnWidth(index - 1));
+                        force = force + ComputeForce(line.GetCenterX(), support.columnLines[index - 1].GetPosition(), support.GetMinimumColumnWidth(index - 1));
                     }
 
                     if (index + 1 < support.columnLines.Length)
                     {
-                        force = force + ComputeForce(line.eyE7(), support.columnLines[index + 1].GetPosition(), support.GetMinimumColumnWidth(index));
+                        force = force + ComputeForce(line.GetCenterX(), support.columnLines[index + 1].GetPosition(), support.GetMinimumColumnWidth(index));
                     }
 
                     return force;
@@ -958,12 +958,12 @@ namespace W3
                     var index = support.GetCellInfo(line).GetTopRow().GetIndex();
                     if (index > 0)
                     {
-                        force = force + ComputeForce(line.EyE5(), support.rowLines[index - 1].GetPosition(), support.GetMinimumRowHeight(index - 1));
+                        force = force + ComputeForce(line.GetCenterY(), support.rowLines[index - 1].GetPosition(), support.GetMinimumRowHeight(index - 1));
                     }
 
                     if (index + 1 < support.rowLines.Length)
                     {
-                        force = force + ComputeForce(line.EyE5(), support.rowLines[index + 1].GetPosition(), support.GetMinimumRowHeight(index));
+                        force = force + ComputeForce(line.GetCenterY(), support.rowLines[index + 1].GetPosition(), support.GetMinimumRowHeight(index));
                     }
 
                     return force;
@@ -1046,12 +1046,12 @@ namespace W3
                     {
                         // Both sides use a minimum spacing of at least 30, even when the column's
                         // minimum width is smaller.
-                        force = force + ComputeForce(line.eyE7(), support.columnLines[index - 1].GetPosition(), Math.Max(30, support.GetMinimumColumnWidth(index - 1)), false);
+                        force = force + ComputeForce(line.GetCenterX(), support.columnLines[index - 1].GetPosition(), Math.Max(30, support.GetMinimumColumnWidth(index - 1)), false);
                     }
 
                     if (index + 1 < support.columnLines.Length)
                     {
-                        force = force + ComputeForce(line.eyE7(), support.columnLines[index + 1].GetPosition(), Math.Max(30, support.GetMinimumColumnWidth(index)), true);
+                        force = force + ComputeForce(line.GetCenterX(), support.columnLines[index + 1].GetPosition(), Math.Max(30, support.GetMinimumColumnWidth(index)), true);
                     }
 
                     return force;
@@ -1063,12 +1063,12 @@ namespace W3
                     var index = support.GetCellInfo(line).GetTopRow().GetIndex();
                     if (index > 0)
                     {
-                        force = force + ComputeForce(line.EyE5(), support.rowLines[index - 1].GetPosition(), Math.Max(30, support.GetMinimumRowHeight(index - 1)), false);
+                        force = force + ComputeForce(line.GetCenterY(), support.rowLines[index - 1].GetPosition(), Math.Max(30, support.GetMinimumRowHeight(index - 1)), false);
                     }
 
                     if (index + 1 < support.rowLines.Length)
                     {
-                        force = force + ComputeForce(line.EyE5(), support.rowLines[index + 1].GetPosition(), Math.Max(30, support.GetMinimumRowHeight(index)), true);
+                        force = force + ComputeForce(line.GetCenterY(), support.rowLines[index + 1].GetPosition(), Math.Max(30, support.GetMinimumRowHeight(index)), true);
                     }
 
                     return force;
@@ -1148,13 +1148,13 @@ namespace W3
                 public rgKi NNDI(OrganicLayoutState.OrganicNodeInfo node, OrganicLayoutContext context, rgKi result)
                 {
                     // Group nodes are not held in cells.
-                    if (support.grid == null || node.PyAp())
+                    if (support.grid == null || node.IsFolded())
                     {
                         return result;
                     }
 
-                    var x = node.eyE7();
-                    var y = node.EyE5();
+                    var x = node.GetCenterX();
+                    var y = node.GetCenterY();
 
                     // Row and column lines are pushed by the nodes they bound, so lines move away
                     // from nodes as well as nodes away from lines.
@@ -1165,13 +1165,13 @@ namespace W3
                         var leadingPadding = rowLine.GetLeadingPadding() + 0;
                         foreach (var precedingNode in rowLine.GetPrecedingNodes())
                         {
-                            force = force + ComputeForce(y, precedingNode.EyE5(), precedingNode.lyEO(), leadingPadding, false);
+                            force = force + ComputeForce(y, precedingNode.GetCenterY(), precedingNode.lyEO(), leadingPadding, false);
                         }
 
                         var trailingPadding = rowLine.GetTrailingPadding() + 0;
                         foreach (var followingNode in rowLine.GetFollowingNodes())
                         {
-                            force = force + ComputeForce(y, followingNode.EyE5(), followingNode.lyEO(), trailingPadding, true);
+                            force = force + ComputeForce(y, followingNode.GetCenterY(), followingNode.lyEO(), trailingPadding, true);
                         }
 
                         result.TgKU(0, force, 0);
@@ -1183,13 +1183,13 @@ namespace W3
                         var leadingPadding = columnLine.GetLeadingPadding() + 0;
                         foreach (var precedingNode in columnLine.GetPrecedingNodes())
                         {
-                            force = force + ComputeForce(x, precedingNode.eyE7(), precedingNode.lyEO(), leadingPadding, false);
+                            force = force + ComputeForce(x, precedingNode.GetCenterX(), precedingNode.lyEO(), leadingPadding, false);
                         }
 
                         var trailingPadding = columnLine.GetTrailingPadding() + 0;
                         foreach (var followingNode in columnLine.GetFollowingNodes())
                         {
-                            force = force + ComputeForce(x, followingNode.eyE7(), followingNode.lyEO(), trailingPadding, true);
+                            force = force + ComputeForce(x, followingNode.GetCenterX(), followingNode.lyEO(), trailingPadding, true);
                         }
 
                         result.TgKU(force, 0, 0);
@@ -1424,12 +1424,12 @@ namespace W3
 
                 public override double GetPosition()
                 {
-                    return GetNode().eyE7();
+                    return GetNode().GetCenterX();
                 }
 
                 public override void SetPosition(double position)
                 {
-                    GetNode().LyA4(position);
+                    GetNode().SetCenterX(position);
                 }
 
                 public override double GetLeadingPadding()
@@ -1448,7 +1448,7 @@ namespace W3
                     {
                         // A line may not move before the far side of a rigid node that precedes
                         // it, plus the leading padding.
-                        minimum = Math.Max(minimum, precedingNode.GyEj() + GetLeadingPadding());
+                        minimum = Math.Max(minimum, precedingNode.GetRight() + GetLeadingPadding());
                     }
 
                     precedingNodes.Add(precedingNode);
@@ -1460,7 +1460,7 @@ namespace W3
                     {
                         // Symmetrically, a line must stay before the near side of a rigid node
                         // that follows it, minus the trailing padding.
-                        maximum = Math.Min(maximum, followingNode.NyES() - GetTrailingPadding());
+                        maximum = Math.Min(maximum, followingNode.GetLeft() - GetTrailingPadding());
                     }
 
                     followingNodes.Add(followingNode);
@@ -1480,12 +1480,12 @@ namespace W3
 
                 public override double GetPosition()
                 {
-                    return node.EyE5();
+                    return node.GetCenterY();
                 }
 
                 public override void SetPosition(double position)
                 {
-                    node.fyEd(position);
+                    node.SetCenterY(position);
                 }
 
                 public override double GetLeadingPadding()
@@ -1502,7 +1502,7 @@ namespace W3
                 {
                     if (IsRigid(precedingNode))
                     {
-                        minimum = Math.Max(minimum, precedingNode.gyEv() + GetLeadingPadding());
+                        minimum = Math.Max(minimum, precedingNode.GetBottom() + GetLeadingPadding());
                     }
 
                     precedingNodes.Add(precedingNode);
@@ -1512,7 +1512,7 @@ namespace W3
                 {
                     if (IsRigid(followingNode))
                     {
-                        maximum = Math.Min(maximum, followingNode.xyEJ() - GetTrailingPadding());
+                        maximum = Math.Min(maximum, followingNode.GetTop() - GetTrailingPadding());
                     }
 
                     followingNodes.Add(followingNode);
@@ -1597,7 +1597,7 @@ namespace W3
 
                 public rgKi NNDI(OrganicLayoutState.OrganicNodeInfo nodeData, OrganicLayoutContext context, rgKi result)
                 {
-                    var node = nodeData.yyEe();
+                    var node = nodeData.GetNode();
                     if (support.grouping != null && support.grouping.IsGroupNode(node))
                     {
                         var position = nodeData.qyA6();
@@ -1666,7 +1666,7 @@ namespace W3
                         for (var cell = support.nodes.LastCell; cell != null; cell = cell.Previous)
                         {
                             var group = cell.Info;
-                            if (grouping.IsGroupNode(group) && !data.Egvf(group).MyAc())
+                            if (grouping.IsGroupNode(group) && !data.Egvf(group).IsGroupNode())
                             {
                                 var children = grouping.GetChildren(group);
                                 var minX = double.MaxValue;
@@ -1678,9 +1678,9 @@ namespace W3
                                 foreach (var child in children)
                                 {
                                     var childData = data.Egvf(child);
-                                    var x = childData.eyE7();
-                                    var y = childData.EyE5();
-                                    var z = childData.syEN();
+                                    var x = childData.GetCenterX();
+                                    var y = childData.GetCenterY();
+                                    var z = childData.GetCenterZ();
                                     var radius = childData.lyEO();
                                     minX = Math.Min(minX, x - radius);
                                     maxX = Math.Max(maxX, x + radius);
@@ -1721,7 +1721,7 @@ namespace W3
                     support.grouping = null;
                     support.nodes = null;
 
-                    var graph = data.YgUY();
+                    var graph = data.GetLayoutGraph();
                     if (!GraphPathHelpers.HasLayoutGrid(graph))
                     {
                         return;
@@ -1734,14 +1734,14 @@ namespace W3
 
                         if (support.grouping.IsGroupNode(node))
                         {
-                            nodeData.YyAF(true);
+                            nodeData.SetFolded(true);
                         }
 
                         // Only non-root parents are linked, so top-level nodes keep no parent and
                         // get no parent attraction.
                         if (support.grouping.GetParent(node) != support.grouping.Root)
                         {
-                            nodeData.WyAh(data.Egvf(support.grouping.GetParent(node)));
+                            nodeData.SetParent(data.Egvf(support.grouping.GetParent(node)));
                         }
                     }
 
@@ -1756,7 +1756,7 @@ namespace W3
                         for (var cell = support.nodes.LastCell; cell != null; cell = cell.Previous)
                         {
                             var group = cell.Info;
-                            if (support.grouping.IsGroupNode(group) && !data.Egvf(group).MyAc())
+                            if (support.grouping.IsGroupNode(group) && !data.Egvf(group).IsGroupNode())
                             {
                                 var areaSum = 0.0;
                                 var children = support.grouping.GetChildren(group);
@@ -1776,9 +1776,9 @@ namespace W3
                                     // area.
                                     areaSum = areaSum + childRadius * childRadius * 3;
 
-                                    var x = childData.eyE7();
-                                    var y = childData.EyE5();
-                                    var z = childData.syEN();
+                                    var x = childData.GetCenterX();
+                                    var y = childData.GetCenterY();
+                                    var z = childData.GetCenterZ();
                                     var radius = childData.lyEO();
                                     minX = Math.Min(minX, x - radius);
                                     maxX = Math.Max(maxX, x + radius);
@@ -1792,15 +1792,15 @@ namespace W3
                                 // zero; it then gets the spacing-only size.
                                 var childSize = Math.Sqrt(areaSum / (children.Count + 1)) + spacing * 0.9;
 
-                                // The estimate is stored through lyEQ, separately from the radius,
-                                // and is later read back as tyEG() by the parent attraction force.
+                                // The estimate is stored through SetOverlapRadius, separately from the radius,
+                                // and is later read back as GetOverlapRadius() by the parent attraction force.
                                 // For example, with 4 children of radius 10 and spacing 20:
                                 // areaSum = 1200, childSize = sqrt(240) + 18 ≈ 33.5,
                                 // estimatedRadius ≈ sqrt(33.5² · 4) · 0.5 + 20 ≈ 53.5, and 0.9 of
                                 // that is about 48.2.
                                 var estimatedRadius = Math.Sqrt(childSize * childSize * children.Count) * 0.5 + spacing;
                                 var groupData = data.Egvf(group);
-                                groupData.lyEQ(estimatedRadius * 0.9);
+                                groupData.SetOverlapRadius(estimatedRadius * 0.9);
 
                                 var groupRadius = (maxX - minX) / 2;
                                 groupRadius = Math.Max(groupRadius, (maxY - minY) / 2);
@@ -1837,8 +1837,8 @@ namespace W3
 
                 public rgKi NNDI(OrganicLayoutState.OrganicNodeInfo nodeData, OrganicLayoutContext context, rgKi result)
                 {
-                    var parent = nodeData.iyAk();
-                    var hasMovableParent = parent != null && !parent.MyAc();
+                    var parent = nodeData.GetParent();
+                    var hasMovableParent = parent != null && !parent.IsGroupNode();
                     if (!hasMovableParent)
                     {
                         return result;
@@ -1852,16 +1852,16 @@ namespace W3
                     double dz = parentPosition.BgKt() - position.BgKt();
                     var distance = Math.Sqrt(dx * dx + dy * dy + dz * dz);
 
-                    // Only the part of the distance beyond half of the parent's tyEG() pulls the
+                    // Only the part of the distance beyond half of the parent's GetOverlapRadius() pulls the
                     // child. A child within that sphere feels nothing.
-                    var overflow = distance - parent.tyEG() * 0.5;
+                    var overflow = distance - parent.GetOverlapRadius() * 0.5;
                     if (overflow < 0.001)
                     {
                         return result;
                     }
 
-                    var halfSize = parent.tyEG() * 0.5;
-                    // This guards the divisions below when the parent's tyEG() is zero.
+                    var halfSize = parent.GetOverlapRadius() * 0.5;
+                    // This guards the divisions below when the parent's GetOverlapRadius() is zero.
                     if (halfSize == 0)
                     {
                         halfSize = 0.001;
@@ -1881,11 +1881,11 @@ namespace W3
                             break;
                     }
 
-                    // When the parent's radius has grown larger than tyEG(), the pull is scaled by
-                    // the square root of the ratio. A radius four times tyEG() doubles the force.
-                    if (parent.lyEO() > parent.tyEG())
+                    // When the parent's radius has grown larger than GetOverlapRadius(), the pull is scaled by
+                    // the square root of the ratio. A radius four times GetOverlapRadius() doubles the force.
+                    if (parent.lyEO() > parent.GetOverlapRadius())
                     {
-                        factor *= Math.Sqrt(parent.lyEO() / parent.tyEG());
+                        factor *= Math.Sqrt(parent.lyEO() / parent.GetOverlapRadius());
                     }
 
                     result.TgKU(dx * factor, dy * factor, dz * factor);
@@ -1917,12 +1917,12 @@ namespace W3
                     return result;
                 }
 
-                var node = nodeData.yyEe();
+                var node = nodeData.GetNode();
                 var position = nodeData.qyA6();
                 var data = context.aNDC();
                 var radius = nodeData.lyEO();
 
-                foreach (var other in data.YgUY().Nodes)
+                foreach (var other in data.GetLayoutGraph().Nodes)
                 {
                     if (other == node)
                     {
@@ -1930,8 +1930,8 @@ namespace W3
                     }
 
                     var otherData = data.Egvf(other);
-                    // Nodes reporting MyAc() exert no repulsion on others.
-                    if (otherData.MyAc() || IsGridLine(otherData))
+                    // Nodes reporting IsGroupNode() exert no repulsion on others.
+                    if (otherData.IsGroupNode() || IsGridLine(otherData))
                     {
                         continue;
                     }
@@ -2111,7 +2111,7 @@ namespace W3
 
             public rgKi NNDI(OrganicLayoutState.OrganicNodeInfo nodeData, OrganicLayoutContext context, rgKi result)
             {
-                var node = nodeData.yyEe();
+                var node = nodeData.GetNode();
                 var position = nodeData.qyA6();
 
                 // The result is reset here because edge attraction is accumulated from zero, while
@@ -2145,7 +2145,7 @@ namespace W3
                         length += cellDistance * 100;
                         edgeExponent = GetCrossCellExponent();
                     }
-                    else if (nodeData.iyAk() != oppositeData.iyAk())
+                    else if (nodeData.GetParent() != oppositeData.GetParent())
                     {
                         length *= GetInterGroupLengthFactor();
                         edgeExponent = GetInterGroupExponent();

@@ -219,7 +219,7 @@ namespace zaldaNia.Analysis
       {
         if ( node.Degree == 1 )
         {
-          var edge = node.eX3H;
+          var edge = node.FirstEdge;
           // find forest leaves
           if ( !IsOuterEdge( edge, weights ) && edge.Target == node )
           {
@@ -235,7 +235,7 @@ namespace zaldaNia.Analysis
       {
         Node node = visitedQueue.Pop( );
         
-        Node oppositeNode = node.YX3r.Source;
+        Node oppositeNode = node.FirstInEdge.Source;
         int oppNodeIndex = oppositeNode.Index;
         if ( pathsVisitedRing[oppNodeIndex] == null )
         {
@@ -249,7 +249,7 @@ namespace zaldaNia.Analysis
         visitedDegree[oppNodeIndex]++;
         // check if there is only one edge left
         if ( visitedDegree[oppNodeIndex] == oppositeNode.Degree - 1 && oppositeNode.InDegree == 1 &&
-             !IsOuterEdge( oppositeNode.YX3r, weights ) )
+             !IsOuterEdge( oppositeNode.FirstInEdge, weights ) )
         {
           visitedQueue.AddLast( oppositeNode );
         }
@@ -274,7 +274,7 @@ namespace zaldaNia.Analysis
         }
         else if ( node.Degree == 1 )
         {
-          var edge = node.eX3H;
+          var edge = node.FirstEdge;
           //search remaining leaves connected to an outer edge
           if ( IsOuterEdge( edge, weights ) )
           {

@@ -928,7 +928,7 @@ namespace zaldaNia.Layout
 
 		private void ComputeIncomingEdgeEvents(Node n, Block block, EdgeEvent[][] edgeEvents)
 		{
-			for (Edge edge = n.YX3r; edge != null; edge = edge.NextLinked)
+			for (Edge edge = n.FirstInEdge; edge != null; edge = edge.NextLinked)
 			{
 				EdgeEvent[] events = edgeEvents[edge.Index];
 				EdgeEvent lastEvent = events[events.Length - 1];
@@ -938,7 +938,7 @@ namespace zaldaNia.Layout
 
 		private void ComputeOutgoingEdgeEvents(Node n, Block block, EdgeEvent[][] edgeEvents)
 		{
-			for (Edge edge = n.aX3P; edge != null; edge = edge.Next)
+			for (Edge edge = n.FirstOutEdge; edge != null; edge = edge.Next)
 			{
 				EdgeEvent[] events = edgeEvents[edge.Index];
 				events[0].block = block;
@@ -1044,12 +1044,12 @@ namespace zaldaNia.Layout
 						double y = block.OffsetY +block.NodesBounds.Y+ block.NodesBounds.Y+ block.NodesBounds.Height - (l.Y + l.Height);
 						l.SetLocation(x, y);
 						//We changed the orientation of the node - reset the port locations
-						for (Edge e = node.YX3r; e != null; e = e.NextLinked)
+						for (Edge e = node.FirstInEdge; e != null; e = e.NextLinked)
 						{
 							PointD tpo = e.TargetPortOffset;
 							e.TargetPortOffset = new PointD(-tpo.X, -tpo.Y);
 						}
-						for (Edge e = node.aX3P; e != null; e = e.Next)
+						for (Edge e = node.FirstOutEdge; e != null; e = e.Next)
 						{
 							PointD spo = e.SourcePortOffset;
 							e.SourcePortOffset = new PointD(-((PointD) spo).X, -((PointD) spo).Y);

@@ -38,7 +38,7 @@ namespace zaldaNia.Layout.Graph
         {
             // The new edge takes the current edge count as its index, so this assumes it has not
             // been added to graph.Edges yet.
-            TXAZ = graph.Edges.Count;
+            rawIndex = graph.Edges.Count;
             this.source = source;
             this.target = target;
             // When zXLQ() is true every such edge shares the one Empty instance, so port offsets
@@ -147,7 +147,7 @@ namespace zaldaNia.Layout.Graph
         {
             // Negative width or height is clamped to zero, so AddLabel(-4, 8) yields a 0 x 8
             // label.
-            EdgeLabel label = new EdgeLabel(this, EdgeLabelPosition.pX50(), new SizeD(Math.Max(0, w), Math.Max(0, h)));
+            EdgeLabel label = new EdgeLabel(this, EdgeLabelPosition.CreateDefault(), new SizeD(Math.Max(0, w), Math.Max(0, h)));
             auxData.labels.Append(label);
             return label;
         }
@@ -158,7 +158,7 @@ namespace zaldaNia.Layout.Graph
             // The rectangle is passed through IXwg before both the position and the size are read
             // from it, so both come from the same rectangle.
             IOrientedRectangle orientedRectangle = OrientedRectangleExtensions.IXwg(rectangle);
-            var label = new EdgeLabel(this, W3.EdgeLabelPosition.xX5k(this, orientedRectangle), OrientedRectangleExtensions.GetSize(orientedRectangle));
+            var label = new EdgeLabel(this, W3.EdgeLabelPosition.FromRectangle(this, orientedRectangle), OrientedRectangleExtensions.GetSize(orientedRectangle));
             auxData.labels.Append(label);
             return label;
         }
@@ -217,11 +217,11 @@ namespace zaldaNia.Layout.Graph
         public TData GetData<TData>([NotNull] EdgeDataKey<TData> dataKey)
         {
             // Edges outside a graph have no context to read data from.
-            if (wXAI == null)
+            if (ownerGraph == null)
             {
                 throw new ArgumentException("Cannot get data of an Edge when it is not in a LayoutGraph.");
             }
-            IMapper<Edge, TData> mapper = wXAI.Context.GetItemData<TData>(dataKey);
+            IMapper<Edge, TData> mapper = ownerGraph.Context.GetItemData<TData>(dataKey);
             // With no mapper registered for the key, the key's fallback value is returned.
             if (mapper == null)
             {
@@ -238,21 +238,21 @@ namespace zaldaNia.Layout.Graph
             get {
                 // While rXLn is set the stored index may be stale, so pXLG runs first; RawIndex
                 // skips that step.
-                if (wXAI.edgesChanged)
+                if (ownerGraph.edgesChanged)
                 {
-                    wXAI.Perform_Reset_Edge_Changes();
+                    ownerGraph.Perform_Reset_Edge_Changes();
                 }
-                return TXAZ;
+                return rawIndex;
             }
         }
 
-        internal int RawIndex => TXAZ;
+        internal int RawIndex => rawIndex;
 
         /// <summary>
         /// Gets the <see cref="LayoutGraph"/> that contains this <see cref="Edge"/>.
         /// </summary>
         [CanBeNull]
-        public LayoutGraph Graph => wXAI;
+        public LayoutGraph Graph => ownerGraph;
 
         /// <summary>
         /// Gets an enumerable of the <see cref="Bend" /> objects of this <see cref="Edge" />.

@@ -21,16 +21,16 @@ namespace zaldaNia.Layout.Graph {
             // edge's current path.
             get {
                 if (!AbsolutePlacement) {
-                    return Position.DXyd(Owner, (ISize)Size);
+                    return Position.GetLabelBox(Owner, (ISize)Size);
                 }
 
-                return Position.vX5z(Size.Width, Size.Height);
+                return Position.GetLabelBox(Size.Width, Size.Height);
             }
             set {
                 // The stored position's kind depends on the current AbsolutePlacement; only the
                 // size is kept unchanged from the rectangle.
                 IOrientedRectangle rect = OrientedRectangleExtensions.IXwg(value);
-                Position = AbsolutePlacement ? EdgeLabelPosition.SX5I(rect) : EdgeLabelPosition.xX5k(Owner, rect);
+                Position = AbsolutePlacement ? EdgeLabelPosition.CreateAbsolute(rect) : EdgeLabelPosition.FromRectangle(Owner, rect);
                 Size = new SizeD(rect.Width, rect.Height);
             }
         }
@@ -164,11 +164,11 @@ namespace zaldaNia.Layout.Graph {
         internal EdgeLabel(Edge owner, IOrientedRectangle layout) {
             if (owner == null) {
                 absolutePlacement = true;
-                Position = EdgeLabelPosition.SX5I(layout);
+                Position = EdgeLabelPosition.CreateAbsolute(layout);
             }
             else {
                 Owner = owner;
-                Position = EdgeLabelPosition.xX5k(owner, layout);
+                Position = EdgeLabelPosition.FromRectangle(owner, layout);
             }
             Size = OrientedRectangleExtensions.GetSize(layout);
         }
@@ -176,12 +176,12 @@ namespace zaldaNia.Layout.Graph {
         internal void CopyPositionFrom(EdgeLabel from) {
             EdgeLabelPosition position = from.Position.WX5C();
             // A position copied between relative and absolute labels is converted with CXyN or
-            // LXyL against the relative label's owner and this label's size.
+            // ToRelative against the relative label's owner and this label's size.
             if (!from.AbsolutePlacement && AbsolutePlacement) {
                 position = position.CXyN(from.Owner, (ISize)OrientedRectangleExtensions.GetSize(Layout));
             }
             else if (from.AbsolutePlacement && !AbsolutePlacement) {
-                position = position.LXyL(Owner, (ISize)OrientedRectangleExtensions.GetSize(Layout));
+                position = position.ToRelative(Owner, (ISize)OrientedRectangleExtensions.GetSize(Layout));
             }
             Position = position;
         }

@@ -430,7 +430,7 @@ namespace zaldaNia.Layout.Graph
       edgeList.Remove(edge);
       // A null owning graph is what makes Contains false for a removed edge and what Reinsert
       // checks for.
-      edge.wXAI = null;
+      edge.ownerGraph = null;
       edgesChanged = true;
     }
 
@@ -448,18 +448,18 @@ namespace zaldaNia.Layout.Graph
 
       // The loop reads FirstOutEdge again on each pass because Remove unlinks the current edge. It
       // stops when the node has no out-edges left, and a self-loop is removed here as an out-edge.
-      for (var outEdges = node.VX3s; outEdges != null; outEdges = node.VX3s) {
+      for (var outEdges = node.firstOutEdge; outEdges != null; outEdges = node.firstOutEdge) {
         Remove(outEdges);
       }
       // In-edges are taken from the end in the same way until none remain.
-      for (var inEdges = node.QX3B; inEdges != null; inEdges = node.QX3B) {
+      for (var inEdges = node.lastInEdge; inEdges != null; inEdges = node.lastInEdge) {
         Remove(inEdges);
       }
 
       // Only after all incident edges are gone is the node taken out of the node list. No edge is
       // left pointing at a detached node.
       nodeList.Remove(node);
-      node.wXAI = null;
+      node.ownerGraph = null;
       // nodesChanged is set only when the removed node still has a following item.
       if (node.NextItem != null) {
         nodesChanged = true;
@@ -479,9 +479,9 @@ namespace zaldaNia.Layout.Graph
       }
       // The node is appended, so its index is the current node count. For example, 7 nodes give
       // index 7.
-      node.TXAZ = nodeList.Count;
-      node.wXAI = this;
-      node.gX3l();
+      node.rawIndex = nodeList.Count;
+      node.ownerGraph = this;
+      node.ClearEdgeLists();
       // Its data slots are enlarged when node maps were created while the node was out of the
       // graph.
       if (node.MapValues.Length < this.nodeMaps.Capacity) {
@@ -524,7 +524,7 @@ namespace zaldaNia.Layout.Graph
       } else {
         edgeList.Insert(edge, (Edge) edge.NextItem, RelativePosition.Before);
       }
-      edge.wXAI = this;
+      edge.ownerGraph = this;
       edge.ClearLinks();
       // The edge is appended at the end of its source's out-edges and its target's in-edges, not
       // at its former places there.
@@ -569,14 +569,14 @@ namespace zaldaNia.Layout.Graph
       // if no proper insertion position is given, just re-assign source/target
       if(sourceReference == null && targetReference == null) {
         if(oldSource != newSource) {
-          oldSource.eX3y(edge);
+          oldSource.UnlinkOutEdge(edge);
           edge.source = newSource;
-          newSource.CX3W(edge);
+          newSource.AppendOutEdge(edge);
         }
         if(oldTarget != newTarget) {
-          oldTarget.xX3N(edge);
+          oldTarget.UnlinkInEdge(edge);
           edge.target = newTarget;
-          newTarget.cX37(edge);
+          newTarget.AppendInEdge(edge);
         }
         return;
       } else {
@@ -703,7 +703,7 @@ namespace zaldaNia.Layout.Graph
     {
       // Membership is reference equality with the owning graph. A removed item has null there, so
       // it is never contained in any graph.
-      return ReferenceEquals(node.wXAI, this);
+      return ReferenceEquals(node.ownerGraph, this);
     }
 
     /// <summary>
@@ -711,7 +711,7 @@ namespace zaldaNia.Layout.Graph
     /// </summary>
     public bool Contains([NotNull]Edge edge)
     {
-      return ReferenceEquals(edge.wXAI, this);
+      return ReferenceEquals(edge.ownerGraph, this);
     }
 
     /// <summary>
@@ -720,7 +720,7 @@ namespace zaldaNia.Layout.Graph
     public bool Contains([NotNull]NodeLabel label)
     {
       // A label with no owner yields null and is never contained.
-      return ReferenceEquals(label.Owner?.wXAI, this);
+      return ReferenceEquals(label.Owner?.ownerGraph, this);
     }
 
     /// <summary>
@@ -728,7 +728,7 @@ namespace zaldaNia.Layout.Graph
     /// </summary>
     public bool Contains([NotNull]EdgeLabel label)
     {
-      return ReferenceEquals(label.Owner?.wXAI, this);
+      return ReferenceEquals(label.Owner?.ownerGraph, this);
     }
 
     /// <summary>
@@ -736,7 +736,7 @@ namespace zaldaNia.Layout.Graph
     /// </summary>
     public bool Contains([NotNull]Bend bend)
     {
-      return ReferenceEquals(bend.Owner?.wXAI, this);
+      return ReferenceEquals(bend.Owner?.ownerGraph, this);
     }
 
     /// Tests whether two nodes are connected by an edge.
@@ -754,7 +754,7 @@ namespace zaldaNia.Layout.Graph
       }
       // The directed form uses GetEdgeTo and the undirected form uses Call_getEdgeTo on the same
       // node1.
-      return directed ? node1.cXEz(node2) != null : node1.VX3d(node2) != null;
+      return directed ? node1.GetEdgeTo(node2) != null : node1.GetConnectingEdge(node2) != null;
     }
 
     /// Returns all edges between two nodes.
@@ -877,16 +877,16 @@ namespace zaldaNia.Layout.Graph
       // comparison is used.
       if(inEdgeComparison != null && outEdgeComparison != null) {
         for(var node = this.nodeList.First; node != null; node = (Node) node.NextItem) {
-          node.TX3m(inEdgeComparison, tempBuffer);
-          node.OX3L(outEdgeComparison, tempBuffer);
+          node.SortInEdgeList(inEdgeComparison, tempBuffer);
+          node.SortOutEdgeList(outEdgeComparison, tempBuffer);
         }
       } else if(outEdgeComparison == null) {
         for(var node = this.nodeList.First; node != null; node = (Node) node.NextItem) {
-          node.TX3m(inEdgeComparison, tempBuffer);
+          node.SortInEdgeList(inEdgeComparison, tempBuffer);
         }
       } else {
         for(var node = this.nodeList.First; node != null; node = (Node) node.NextItem) {
-          node.OX3L(outEdgeComparison, tempBuffer);
+          node.SortOutEdgeList(outEdgeComparison, tempBuffer);
         }
       }
     }
@@ -926,7 +926,7 @@ namespace zaldaNia.Layout.Graph
     {
       // Only checks that the bend's owner belongs to some graph, then removes the bend through
       // that owner.
-      if (bend.Owner?.wXAI == null) {
+      if (bend.Owner?.ownerGraph == null) {
         throw new ArgumentException("Bend is not in this graph.", "bend");
       }
       bend.Owner.RemoveBend(bend);
@@ -962,7 +962,7 @@ namespace zaldaNia.Layout.Graph
       if (double.IsNaN(height)) {
         throw new ArgumentException("The size must not contain a NaN value.", "height");
       }
-      return node.jX3A(width, height);
+      return node.AddLabel(width, height);
     }
 
     /// <summary>
@@ -980,7 +980,7 @@ namespace zaldaNia.Layout.Graph
       if (!layout.IsFinite()) {
         throw new ArgumentException("The layout must not contain a NaN or infinite value.", "layout");
       }
-      return node.rX3E(layout);
+      return node.AddLabel(layout);
     }
 
 
@@ -991,7 +991,7 @@ namespace zaldaNia.Layout.Graph
       if(!Contains(label)) {
         throw new ArgumentException("Label is not in this graph.", "label");
       }
-      label.Owner.WX3Y(label);
+      label.Owner.RemoveLabel(label);
     }
 
 
@@ -1133,14 +1133,14 @@ namespace zaldaNia.Layout.Graph
     /// </summary>
     static void Call_addToSourceAndTarget([NotNull]Edge edge, [NotNull]Node source, [CanBeNull]Edge sourceRef, [NotNull]Node target, [CanBeNull]Edge targetRef, RelativePosition sourceInsert, RelativePosition targetInsert)
     {
-      source.BX3g(edge, sourceRef, sourceInsert);
-      target.UX35(edge, targetRef, targetInsert);
+      source.InsertOutEdge(edge, sourceRef, sourceInsert);
+      target.InsertInEdge(edge, targetRef, targetInsert);
     }
 
     static void Call_removeFromSourceAndTarget([NotNull]Edge edge, [NotNull]Node source, [NotNull]Node target)
     {
-      source.eX3y(edge);
-      target.xX3N(edge);
+      source.UnlinkOutEdge(edge);
+      target.UnlinkInEdge(edge);
     }
 
     /// <summary>

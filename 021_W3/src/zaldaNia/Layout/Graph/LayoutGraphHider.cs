@@ -102,7 +102,7 @@ namespace zaldaNia.Layout.Graph {
     /// </summary>
     public void Hide( [NotNull] Node node ) {
       if (node == null) throw new ArgumentNullException("node");
-      var edge = node.OX3Z;
+      var edge = node.firstInEdge;
       Edge edge_;
       // The next edge is read before removal because removing an edge unlinks it from the node's
       // edge list.
@@ -113,7 +113,7 @@ namespace zaldaNia.Layout.Graph {
         _hiddenEdges.Push(edge_);
         Graph.Remove(edge_);
       }
-      edge = node.VX3s;
+      edge = node.firstOutEdge;
       while (edge != null) {
         edge_ = edge;
         edge = edge.next;

@@ -16,93 +16,93 @@ namespace zaldaNia.Layout.Graph {
   /// </summary>
   public sealed class Node : LayoutGraphItem {
     /// <summary>
-    /// Outgoing edges form a doubly linked list from VX3s (first) to BX36 (last), linked forward by
-    /// next and backward by previous. fX3C counts them.
+    /// Outgoing edges form a doubly linked list from firstOutEdge (first) to lastOutEdge (last), linked forward by
+    /// next and backward by previous. outEdgeCount counts them.
     /// </summary>
-    internal Edge? VX3s;
-    internal Edge? BX36;
+    internal Edge? firstOutEdge;
+    internal Edge? lastOutEdge;
     /// <summary>
-    /// Incoming edges form a second list from OX3Z (first) to QX3B (last), linked forward by nextLinked
-    /// and backward by previousLinked. pX34 counts them.
+    /// Incoming edges form a second list from firstInEdge (first) to lastInEdge (last), linked forward by nextLinked
+    /// and backward by previousLinked. inEdgeCount counts them.
     /// </summary>
-    internal Edge? OX3Z;
-    internal Edge? QX3B;
-    internal int fX3C;
-    internal int pX34;
-    internal readonly NodeData gX3z;
+    internal Edge? firstInEdge;
+    internal Edge? lastInEdge;
+    internal int outEdgeCount;
+    internal int inEdgeCount;
+    internal readonly NodeData nodeData;
 
     /// <summary>
-    /// TXAZ takes the node count before this node is added, so the first node gets index 0. When
+    /// rawIndex takes the node count before this node is added, so the first node gets index 0. When
     /// graph.IsStructureOnlyGraph is true, every such node shares the static bXYW data instead of getting its
     /// own.
     /// </summary>
-    internal Node(LayoutGraph graph, int infoSize) : base(graph,infoSize) { gX3z=graph.IsStructureOnlyGraph?NodeData.bXYW:new NodeData();TXAZ=graph.Nodes.Count;}
+    internal Node(LayoutGraph graph, int infoSize) : base(graph,infoSize) { nodeData=graph.IsStructureOnlyGraph?NodeData.bXYW:new NodeData();rawIndex=graph.Nodes.Count;}
 
-    [CanBeNull] internal Node? qX3R=>wXAI?.GetParent(this);
-    [SpecialName] internal IEnumerable<Node> hX3e() => wXAI==null?NodeEnumerable.Empty:wXAI.GetChildren(this);
+    [CanBeNull] internal Node? Parent=>ownerGraph?.GetParent(this);
+    [SpecialName] internal IEnumerable<Node> GetChildren() => ownerGraph==null?NodeEnumerable.Empty:ownerGraph.GetChildren(this);
 
-    [NotNull] public NodeLayout Layout{get=>gX3z.YXYg;internal set=>gX3z.YXYg=value;}
+    [NotNull] public NodeLayout Layout{get=>nodeData.YXYg;internal set=>nodeData.YXYg=value;}
 
-    public int Degree=>fX3C + pX34;
-    public int InDegree=>pX34;
-    public int OutDegree=>fX3C;
+    public int Degree=>outEdgeCount + inEdgeCount;
+    public int InDegree=>inEdgeCount;
+    public int OutDegree=>outEdgeCount;
 
-    [CanBeNull] internal Edge? aX3P=>VX3s;
-    [CanBeNull] internal Edge? YX3r=>OX3Z;
-    [CanBeNull] internal Node? TX3G=>VX3s?.Target;
-    [CanBeNull] internal Node? XX3i=>BX36?.Target;
-    [CanBeNull] internal Node? GX3D=>OX3Z?.Source;
-    [CanBeNull] internal Node? qX3w=>QX3B?.Source;
+    [CanBeNull] internal Edge? FirstOutEdge=>firstOutEdge;
+    [CanBeNull] internal Edge? FirstInEdge=>firstInEdge;
+    [CanBeNull] internal Node? FirstSuccessor=>firstOutEdge?.Target;
+    [CanBeNull] internal Node? LastSuccessor=>lastOutEdge?.Target;
+    [CanBeNull] internal Node? FirstPredecessor=>firstInEdge?.Source;
+    [CanBeNull] internal Node? LastPredecessor=>lastInEdge?.Source;
     /// <summary>
     /// Falls back to the first incoming source when there are no outgoing edges, matching the order
     /// of Edges, which lists outgoing edges first.
     /// </summary>
-    [CanBeNull] internal Node? jX3T=>VX3s?.Target??OX3Z?.Source;
+    [CanBeNull] internal Node? FirstNeighbor=>firstOutEdge?.Target??firstInEdge?.Source;
     /// <summary>
     /// The last incoming source wins, with the last outgoing target as the fallback.
     /// </summary>
-    [CanBeNull] internal Node? HX3U=>QX3B?.Source??BX36?.Target;
-    [CanBeNull] internal Edge? eX3H=>VX3s??OX3Z;
-    [CanBeNull] internal Edge? aX3b=>QX3B??BX36;
-    [CanBeNull] internal Edge? lX39=>BX36;
-    [CanBeNull] internal Edge? AX3t=>QX3B;
+    [CanBeNull] internal Node? LastNeighbor=>lastInEdge?.Source??lastOutEdge?.Target;
+    [CanBeNull] internal Edge? FirstEdge=>firstOutEdge??firstInEdge;
+    [CanBeNull] internal Edge? LastEdge=>lastInEdge??lastOutEdge;
+    [CanBeNull] internal Edge? LastOutEdge=>lastOutEdge;
+    [CanBeNull] internal Edge? LastInEdge=>lastInEdge;
 
     // cursors for all first/last adjacent edges/nodes
-    [NotNull] internal ICursor<Edge> SXEZ()=>new CursorAll(this);
-    [NotNull] internal ICursor<Edge> xXEs(Edge? startEdge=null)=>new CursorSIE(this,startEdge);
-    [NotNull] internal ICursor<Edge> QXE6(Edge? startEdge=null)=>new CursorSOE(this,startEdge);
-    [NotNull] internal ICursor<Node> vXEB()=>new CursorFA(this);
-    [NotNull] internal ICursor<Node> yXEC()=>new CursorInNodes(this);
-    [NotNull] internal ICursor<Node> pXE4()=>new CursorOutNodes(this);
+    [NotNull] internal ICursor<Edge> GetEdgeCursor()=>new CursorAll(this);
+    [NotNull] internal ICursor<Edge> GetInEdgeCursor(Edge? startEdge=null)=>new CursorSIE(this,startEdge);
+    [NotNull] internal ICursor<Edge> GetOutEdgeCursor(Edge? startEdge=null)=>new CursorSOE(this,startEdge);
+    [NotNull] internal ICursor<Node> GetNeighborCursor()=>new CursorFA(this);
+    [NotNull] internal ICursor<Node> GetPredecessorCursor()=>new CursorInNodes(this);
+    [NotNull] internal ICursor<Node> GetSuccessorCursor()=>new CursorOutNodes(this);
 
     // functions that find the edge connecting a specific node, if any
     [CanBeNull]
-    internal Edge? cXEz([NotNull] Node target) {
+    internal Edge? GetEdgeTo([NotNull] Node target) {
       // Scans whichever list is shorter: the target's incoming edges when it has fewer of them
       // than this node has outgoing edges, otherwise this node's outgoing edges. Only edges
       // directed from this node to the target are found.
-      if(target.pX34<fX3C) { for(Edge? edge=target.OX3Z;edge!=null;edge=edge.nextLinked)if(edge.source==this)return edge; }
-      else { for(Edge? edge=VX3s;edge!=null;edge=edge.next)if(edge.target==target)return edge; }
+      if(target.inEdgeCount<outEdgeCount) { for(Edge? edge=target.firstInEdge;edge!=null;edge=edge.nextLinked)if(edge.source==this)return edge; }
+      else { for(Edge? edge=firstOutEdge;edge!=null;edge=edge.next)if(edge.target==target)return edge; }
       return null;
     }
 
     // a function that finds the edge connecting this and the given node, if any
     [CanBeNull]
-    internal Edge? VX3d([NotNull] Node opposite) => cXEz(opposite)??opposite.cXEz(this);
+    internal Edge? GetConnectingEdge([NotNull] Node opposite) => GetEdgeTo(opposite)??opposite.GetEdgeTo(this);
 
     /// <summary>
     /// The buffer is allocated only for more than two edges, because the sort handles two in place.
     /// </summary>
-    public void SortInEdges([NotNull] Comparison<Edge> comparison)=>TX3m(comparison, pX34>2?new Edge[pX34]:null);
+    public void SortInEdges([NotNull] Comparison<Edge> comparison)=>SortInEdgeList(comparison, inEdgeCount>2?new Edge[inEdgeCount]:null);
     public void SortOutEdges([NotNull] Comparison<Edge> comparison){
-      if(fX3C<2)return;if(fX3C>2||comparison==null)OX3L(comparison,new Edge[fX3C]);else OX3L(comparison,null);
+      if(outEdgeCount<2)return;if(outEdgeCount>2||comparison==null)SortOutEdgeList(comparison,new Edge[outEdgeCount]);else SortOutEdgeList(comparison,null);
     }
 
-    internal void CX3W(Edge edge){
-      edge.previous=BX36;edge.next=null;if(BX36!=null)BX36.next=edge;else VX3s=edge;BX36=edge;++fX3C;
+    internal void AppendOutEdge(Edge edge){
+      edge.previous=lastOutEdge;edge.next=null;if(lastOutEdge!=null)lastOutEdge.next=edge;else firstOutEdge=edge;lastOutEdge=edge;++outEdgeCount;
     }
-    internal void FX32(Edge edge){
-      edge.next=VX3s;edge.previous=null;if(VX3s!=null)VX3s.previous=edge;else BX36=edge;VX3s=edge;++fX3C;
+    internal void PrependOutEdge(Edge edge){
+      edge.next=firstOutEdge;edge.previous=null;if(firstOutEdge!=null)firstOutEdge.previous=edge;else lastOutEdge=edge;firstOutEdge=edge;++outEdgeCount;
     }
 
     /// <summary>
@@ -111,56 +111,56 @@ namespace zaldaNia.Layout.Graph {
     /// the reference, and a first-edge reference prepends. A null reference always appends. The
     /// reference must already be in this node's outgoing list.
     /// </summary>
-    internal void BX3g(Edge edge,Edge? reference,RelativePosition position){
+    internal void InsertOutEdge(Edge edge,Edge? reference,RelativePosition position){
       if(position==RelativePosition.Before){
-        if(reference==null)CX3W(edge);
-        else if(reference==BX36)CX3W(edge);else{
-          if(BX36==null){edge.previous=null;edge.next=null;VX3s=BX36=edge;}
+        if(reference==null)AppendOutEdge(edge);
+        else if(reference==lastOutEdge)AppendOutEdge(edge);else{
+          if(lastOutEdge==null){edge.previous=null;edge.next=null;firstOutEdge=lastOutEdge=edge;}
           else{
             Edge neighbor=reference.next;reference.next=edge;edge.next=neighbor;neighbor.previous=edge;edge.previous=reference;
           }
-          ++fX3C;
+          ++outEdgeCount;
         }
-      }else if(reference==null)CX3W(edge);
-        else if(reference==VX3s)FX32(edge);else{
-          if(BX36==null){edge.previous=null;edge.next=null;VX3s=BX36=edge;}
+      }else if(reference==null)AppendOutEdge(edge);
+        else if(reference==firstOutEdge)PrependOutEdge(edge);else{
+          if(lastOutEdge==null){edge.previous=null;edge.next=null;firstOutEdge=lastOutEdge=edge;}
           else{
             Edge neighbor=reference.previous;reference.previous=edge;edge.previous=neighbor;neighbor.next=edge;edge.next=reference;
           }
-          ++fX3C;
+          ++outEdgeCount;
         }
     }
 
-    internal void cX37(Edge edge){
-      edge.previousLinked=QX3B;edge.nextLinked=null;if(QX3B!=null)QX3B.nextLinked=edge;else OX3Z=edge;QX3B=edge;++pX34;
+    internal void AppendInEdge(Edge edge){
+      edge.previousLinked=lastInEdge;edge.nextLinked=null;if(lastInEdge!=null)lastInEdge.nextLinked=edge;else firstInEdge=edge;lastInEdge=edge;++inEdgeCount;
     }
-    internal void qX3X(Edge edge){
-      edge.nextLinked=OX3Z;edge.previousLinked=null;if(OX3Z!=null)OX3Z.previousLinked=edge;else QX3B=edge;OX3Z=edge;++pX34;
+    internal void PrependInEdge(Edge edge){
+      edge.nextLinked=firstInEdge;edge.previousLinked=null;if(firstInEdge!=null)firstInEdge.previousLinked=edge;else lastInEdge=edge;firstInEdge=edge;++inEdgeCount;
     }
 
     /// <summary>
-    /// Same placement rules as BX3g, applied to the incoming list. The reference must already be in
+    /// Same placement rules as InsertOutEdge, applied to the incoming list. The reference must already be in
     /// this node's incoming list.
     /// </summary>
-    internal void UX35(Edge edge,Edge? reference,RelativePosition position){
+    internal void InsertInEdge(Edge edge,Edge? reference,RelativePosition position){
       if(position==RelativePosition.Before){
-        if(reference==null)cX37(edge);
-        else if(reference==QX3B)cX37(edge);
+        if(reference==null)AppendInEdge(edge);
+        else if(reference==lastInEdge)AppendInEdge(edge);
         else{
-          if(QX3B==null){edge.previousLinked=null;edge.nextLinked=null;OX3Z=QX3B=edge;}
+          if(lastInEdge==null){edge.previousLinked=null;edge.nextLinked=null;firstInEdge=lastInEdge=edge;}
           else{
             Edge neighbor=reference.nextLinked;reference.nextLinked=edge;edge.nextLinked=neighbor;neighbor.previousLinked=edge;edge.previousLinked=reference;
           }
-          ++pX34;
+          ++inEdgeCount;
         }
-      }else if(reference==null)cX37(edge);
-        else if(reference==OX3Z)qX3X(edge);
+      }else if(reference==null)AppendInEdge(edge);
+        else if(reference==firstInEdge)PrependInEdge(edge);
         else{
-          if(QX3B==null){edge.previousLinked=null;edge.nextLinked=null;OX3Z=QX3B=edge;}
+          if(lastInEdge==null){edge.previousLinked=null;edge.nextLinked=null;firstInEdge=lastInEdge=edge;}
           else{
             Edge neighbor=reference.previousLinked;reference.previousLinked=edge;edge.previousLinked=neighbor;neighbor.nextLinked=edge;edge.nextLinked=reference;
           }
-          ++pX34;
+          ++inEdgeCount;
         }
     }
 
@@ -169,47 +169,47 @@ namespace zaldaNia.Layout.Graph {
     /// that side, so the head or tail pointer moves instead. Only the neighbours are relinked, and
     /// the removed edge keeps its own links.
     /// </summary>
-    internal void eX3y(Edge edge){
-      if(edge!=VX3s)edge.previous!.next=edge.next;else VX3s=edge.next;
-      if(edge!=BX36)edge.next!.previous=edge.previous;else BX36=edge.previous;--fX3C;
+    internal void UnlinkOutEdge(Edge edge){
+      if(edge!=firstOutEdge)edge.previous!.next=edge.next;else firstOutEdge=edge.next;
+      if(edge!=lastOutEdge)edge.next!.previous=edge.previous;else lastOutEdge=edge.previous;--outEdgeCount;
     }
 
     /// <summary>
-    /// Mirror of eX3y for the incoming list. The edge must belong to it.
+    /// Mirror of UnlinkOutEdge for the incoming list. The edge must belong to it.
     /// </summary>
-    internal void xX3N(Edge edge){
-      if(edge!=OX3Z)edge.previousLinked!.nextLinked=edge.nextLinked;else OX3Z=edge.nextLinked;
-      if(edge!=QX3B)edge.nextLinked!.previousLinked=edge.previousLinked;else QX3B=edge.previousLinked;--pX34;
+    internal void UnlinkInEdge(Edge edge){
+      if(edge!=firstInEdge)edge.previousLinked!.nextLinked=edge.nextLinked;else firstInEdge=edge.nextLinked;
+      if(edge!=lastInEdge)edge.nextLinked!.previousLinked=edge.previousLinked;else lastInEdge=edge.previousLinked;--inEdgeCount;
     }
 
     /// <summary>
-    /// edgeArray must hold at least fX3C entries whenever fX3C &gt; 2. It may be null for two
+    /// edgeArray must hold at least outEdgeCount entries whenever outEdgeCount &gt; 2. It may be null for two
     /// edges, because that case is handled by a swap without the array. Nothing changes for fewer
     /// than two edges.
     /// </summary>
-    internal void OX3L([NotNull] Comparison<Edge> comparison, [CanBeNull] Edge[] edgeArray) {
-      if(fX3C < 2) return;
+    internal void SortOutEdgeList([NotNull] Comparison<Edge> comparison, [CanBeNull] Edge[] edgeArray) {
+      if(outEdgeCount < 2) return;
       int n;
       Edge? current,last;
-      if (fX3C == 2) {
-        if (comparison(VX3s!,BX36!) > 0) {
+      if (outEdgeCount == 2) {
+        if (comparison(firstOutEdge!,lastOutEdge!) > 0) {
           // Swaps the two edges: the old first becomes the last, the old second becomes the first,
           // and the outer links are cleared.
-          BX36=VX3s;VX3s=BX36.next;BX36.previous=VX3s;VX3s.next=BX36;
-          BX36.next=VX3s.previous=null;
+          lastOutEdge=firstOutEdge;firstOutEdge=lastOutEdge.next;lastOutEdge.previous=firstOutEdge;firstOutEdge.next=lastOutEdge;
+          lastOutEdge.next=firstOutEdge.previous=null;
         }
         return;
       }
-      n = fX3C;
+      n = outEdgeCount;
       int i = 0;
       // Copies the list in forward order. The sort then reorders the array, and the loop below
       // relinks the list in that order, setting both head and tail.
-      for (current=VX3s;current!=null;current=current.next) {
+      for (current=firstOutEdge;current!=null;current=current.next) {
         edgeArray[i] = current;
         ++i;
       }
       W3.ArrayOps.StableSortRange(edgeArray, 0, n,comparison);
-      last=VX3s=edgeArray[0];
+      last=firstOutEdge=edgeArray[0];
       last.previous = null;
       for (i = 1; i < n; ++i) {
         current = edgeArray[i];
@@ -217,36 +217,36 @@ namespace zaldaNia.Layout.Graph {
         last.next = current;
         last = current;
       }
-      BX36 = current;
+      lastOutEdge = current;
       current.next = null;
     }
 
     /// <summary>
-    /// Incoming counterpart of OX3L, with the same array precondition of at least pX34 entries when
-    /// pX34 &gt; 2.
+    /// Incoming counterpart of SortOutEdgeList, with the same array precondition of at least inEdgeCount entries when
+    /// inEdgeCount &gt; 2.
     /// </summary>
-    internal void TX3m([NotNull] Comparison<Edge> comparison, [CanBeNull] Edge[] edgeArray) {
-      if(pX34 < 2) return;
+    internal void SortInEdgeList([NotNull] Comparison<Edge> comparison, [CanBeNull] Edge[] edgeArray) {
+      if(inEdgeCount < 2) return;
       int n;
       Edge? current,last;
-      if (pX34 == 2) {
-        if (comparison(OX3Z!, QX3B!) > 0) {
-          QX3B = OX3Z;
-          OX3Z = QX3B.nextLinked;
-          QX3B.previousLinked = OX3Z;
-          OX3Z.nextLinked = QX3B;
-          QX3B.nextLinked = OX3Z.previousLinked = null;
+      if (inEdgeCount == 2) {
+        if (comparison(firstInEdge!, lastInEdge!) > 0) {
+          lastInEdge = firstInEdge;
+          firstInEdge = lastInEdge.nextLinked;
+          lastInEdge.previousLinked = firstInEdge;
+          firstInEdge.nextLinked = lastInEdge;
+          lastInEdge.nextLinked = firstInEdge.previousLinked = null;
         }
         return;
       }
-      n = pX34;
+      n = inEdgeCount;
       int i = 0;
-      for (current = OX3Z; current != null; current = current.nextLinked) {
+      for (current = firstInEdge; current != null; current = current.nextLinked) {
         edgeArray[i] = current;
         ++i;
       }
       W3.ArrayOps.StableSortRange(edgeArray, 0, n, comparison);
-      last = OX3Z = edgeArray[0];
+      last = firstInEdge = edgeArray[0];
       last.previousLinked = null;
       for (i = 1; i < n; ++i) {
         current = edgeArray[i];
@@ -254,7 +254,7 @@ namespace zaldaNia.Layout.Graph {
         last.nextLinked = current;
         last = current;
       }
-      QX3B = current;
+      lastInEdge = current;
       current.nextLinked = null;
     }
 
@@ -262,9 +262,9 @@ namespace zaldaNia.Layout.Graph {
     [NotNull] public ILinkedItemEnumerable<Edge> OutEdges=>new EdgesDirected(this,false);
     [NotNull] public ILinkedItemEnumerable<Edge> InEdges=>new EdgesDirected(this,true);
     [NotNull] public ILinkedItemEnumerable<Edge> Edges=>new EdgesAll(this);
-    [NotNull] internal ILinkedItemEnumerable<Node> nX3k=>new NodesForward(this);
-    [NotNull] internal ILinkedItemEnumerable<Node> UX3p=>new NodesBackward(this);
-    [NotNull] internal ILinkedItemEnumerable<Node> FX3f=>new NodesAll(this);
+    [NotNull] internal ILinkedItemEnumerable<Node> Successors=>new NodesForward(this);
+    [NotNull] internal ILinkedItemEnumerable<Node> Predecessors=>new NodesBackward(this);
+    [NotNull] internal ILinkedItemEnumerable<Node> Neighbors=>new NodesAll(this);
 
     // handling of the labels
 
@@ -272,43 +272,43 @@ namespace zaldaNia.Layout.Graph {
     /// This enumerable allows to iterate over all labels of
     /// this node.
     /// </summary>
-    [NotNull] public ILinkedItemEnumerable<NodeLabel> Labels=>gX3z.NXY7;
-    internal NodeLabel jX3A(double width, double height) {
+    [NotNull] public ILinkedItemEnumerable<NodeLabel> Labels=>nodeData.NXY7;
+    internal NodeLabel AddLabel(double width, double height) {
       // Negative widths and heights are clamped to 0.
       NodeLabel nodeLabel = new NodeLabel(this, new LabelModelParameter(null, null, null, 0, -1), new SizeD(Math.Max(0, width), Math.Max(0, height)));
-      gX3z.NXY7.Append(nodeLabel);
+      nodeData.NXY7.Append(nodeLabel);
       return nodeLabel;
     }
-    internal NodeLabel rX3E([NotNull] IOrientedRectangle rectangle) {
+    internal NodeLabel AddLabel([NotNull] IOrientedRectangle rectangle) {
       // Sizes the label from the converted box, and positions it relative to this node's current
       // Layout.
       IOrientedRectangle box = rectangle.IXwg();
       NodeLabel nodeLabel=new NodeLabel(this, LabelModelParameter.FindSimpleParameter(Layout, box), box.GetSize());
-      gX3z.NXY7.Append(nodeLabel);
+      nodeData.NXY7.Append(nodeLabel);
       return nodeLabel;
     }
     /// <summary>
     /// The label goes just before its TXA6 neighbour only while that neighbour is still owned by
     /// this node. Otherwise it is appended. Ownership is set afterwards in both cases.
     /// </summary>
-    internal void UX33([NotNull] NodeLabel label){
+    internal void InsertLabel([NotNull] NodeLabel label){
       NodeLabel other=(NodeLabel)label.NextItem;
-      if (other == null || other.Owner != this) gX3z.NXY7.Append(label);
-      else gX3z.NXY7.Insert(label,other,RelativePosition.Before);
+      if (other == null || other.Owner != this) nodeData.NXY7.Append(label);
+      else nodeData.NXY7.Insert(label,other,RelativePosition.Before);
       label.Owner=this;
     }
-    internal void WX3Y(NodeLabel label){
+    internal void RemoveLabel(NodeLabel label){
       // Labels owned by another node, or by none, are left alone.
       if (label.Owner != this) return;
-      gX3z.NXY7.Remove(label);
+      nodeData.NXY7.Remove(label);
       label.Owner = null;
     }
-    internal void jX31()=>gX3z.NXY7.Clear();
+    internal void ClearLabels()=>nodeData.NXY7.Clear();
 
     /// <summary>
     /// Only forgets the lists and counts. The edges themselves are not unlinked.
     /// </summary>
-    internal void gX3l(){VX3s=this.OX3Z=this.QX3B=BX36=null;fX3C=pX34=0;}
+    internal void ClearEdgeLists(){firstOutEdge=this.firstInEdge=this.lastInEdge=lastOutEdge=null;outEdgeCount=inEdgeCount=0;}
 
     [NotNull] public override string ToString() => Graph==null?"node without a graph":"node index:"+Index;
 
@@ -316,8 +316,8 @@ namespace zaldaNia.Layout.Graph {
     [CanBeNull]
     public TData GetData<TData>([NotNull] NodeDataKey<TData> dataKey) {
       // Data is resolved through the containing graph's context, so a detached node cannot answer.
-      if (wXAI == null) throw new ArgumentException("Cannot get data of a Node when it is not in a LayoutGraph.");
-      IMapper<Node, TData> m = wXAI.Context.GetItemData(dataKey)!;
+      if (ownerGraph == null) throw new ArgumentException("Cannot get data of a Node when it is not in a LayoutGraph.");
+      IMapper<Node, TData> m = ownerGraph.Context.GetItemData(dataKey)!;
       // With no mapper registered for the key, the key's own default is returned.
       return m == null ? dataKey.FallbackValue : m[this];
     }
@@ -328,17 +328,17 @@ namespace zaldaNia.Layout.Graph {
     public int Index {
       get {
         // The graph flags stale indices and renumbers them on demand, so read Index rather than
-        // TXAZ when the graph may have changed.
-        if (wXAI.nodesChanged) wXAI.Perform_Reset_Node_Changes();
-        return TXAZ;
+        // rawIndex when the graph may have changed.
+        if (ownerGraph.nodesChanged) ownerGraph.Perform_Reset_Node_Changes();
+        return rawIndex;
       }
     }
-    [SpecialName] internal int iX30()=>TXAZ;
+    [SpecialName] internal int GetRawIndex()=>rawIndex;
 
     /// <summary>
     /// Gets the graph that contains this node.
     /// </summary>
-    [CanBeNull] public LayoutGraph? Graph=>wXAI;
+    [CanBeNull] public LayoutGraph? Graph=>ownerGraph;
 
     #region enumeration classes
     /// <summary>
@@ -350,24 +350,24 @@ namespace zaldaNia.Layout.Graph {
       public void Next() {
         if (!inIncoming) {
           currentEdge=currentEdge!.next;
-          if(currentEdge==null){currentEdge=node.OX3Z;inIncoming=true;}
+          if(currentEdge==null){currentEdge=node.firstInEdge;inIncoming=true;}
         }else currentEdge=currentEdge.nextLinked;
       }
       public void Previous() {
         if(inIncoming){
           currentEdge=currentEdge!.previousLinked;
-          if(currentEdge==null){currentEdge=node.BX36;inIncoming=false;}
+          if(currentEdge==null){currentEdge=node.lastOutEdge;inIncoming=false;}
         }else currentEdge=currentEdge.previous;
       }
       public void ToFirst() {
-        currentEdge=node.VX3s;
+        currentEdge=node.firstOutEdge;
         // Starts in the incoming list when the node has no outgoing edges.
-        if(currentEdge==null){currentEdge=node.OX3Z;inIncoming=true;}else inIncoming=false;
+        if(currentEdge==null){currentEdge=node.firstInEdge;inIncoming=true;}else inIncoming=false;
       }
       public void ToLast() {
-        currentEdge=node.QX3B;
+        currentEdge=node.lastInEdge;
         // Starts at the last outgoing edge when there are no incoming edges.
-        if(currentEdge==null){currentEdge=node.BX36;inIncoming=false;}else inIncoming=true;
+        if(currentEdge==null){currentEdge=node.lastOutEdge;inIncoming=false;}else inIncoming=true;
       }
       public bool Ok => currentEdge != null;
       public Edge Current => currentEdge!;
@@ -382,13 +382,13 @@ namespace zaldaNia.Layout.Graph {
       /// A given start edge must lie in this node's outgoing list, or Next will follow another
       /// list.
       /// </summary>
-      internal CursorSOE(Node node,Edge? start=null){this.node=node;currentEdge=start??node.VX3s;}
+      internal CursorSOE(Node node,Edge? start=null){this.node=node;currentEdge=start??node.firstOutEdge;}
       public bool Ok => currentEdge != null;
       public void Next() { currentEdge=currentEdge!.next; }
       public void Previous() { currentEdge=currentEdge!.previous; }
-      public void ToFirst() { currentEdge=node.VX3s; }
-      public void ToLast() { currentEdge=node.BX36; }
-      public int Count => node.fX3C;
+      public void ToFirst() { currentEdge=node.firstOutEdge; }
+      public void ToLast() { currentEdge=node.lastOutEdge; }
+      public int Count => node.outEdgeCount;
       public Edge Current => currentEdge!;
       internal Edge? currentEdge;
       [NotNull]private readonly Node node;
@@ -398,13 +398,13 @@ namespace zaldaNia.Layout.Graph {
       /// <summary>
       /// A given start edge must lie in this node's incoming list.
       /// </summary>
-      public CursorSIE(Node node,Edge? start=null){this.node=node;currentEdge=start??node.OX3Z;}
+      public CursorSIE(Node node,Edge? start=null){this.node=node;currentEdge=start??node.firstInEdge;}
       public bool Ok => currentEdge != null;
       public void Next() { currentEdge=currentEdge!.nextLinked; }
       public void Previous() { currentEdge=currentEdge!.previousLinked; }
-      public void ToFirst() { currentEdge=node.OX3Z; }
-      public void ToLast() { currentEdge=node.QX3B; }
-      public int Count => node.pX34;
+      public void ToFirst() { currentEdge=node.firstInEdge; }
+      public void ToLast() { currentEdge=node.lastInEdge; }
+      public int Count => node.inEdgeCount;
       public Edge Current => currentEdge!;
       internal Edge? currentEdge;
       [NotNull] private readonly Node node;
@@ -459,14 +459,14 @@ namespace zaldaNia.Layout.Graph {
       }
 
       public ICursor<Node> GetCursor() {
-        return node.yXEC();
+        return node.GetPredecessorCursor();
       }
 
       public int Count => node.InDegree;
 
-      public Node? First => node.GX3D;
+      public Node? First => node.FirstPredecessor;
 
-      public Node? Last => node.qX3w;
+      public Node? Last => node.LastPredecessor;
 
       public Node? this[int index] {
         get {
@@ -506,14 +506,14 @@ namespace zaldaNia.Layout.Graph {
       }
 
       public ICursor<Node> GetCursor() {
-        return node.vXEB();
+        return node.GetNeighborCursor();
       }
 
       public int Count => node.Degree;
 
-      public Node? First => node.jX3T;
+      public Node? First => node.FirstNeighbor;
 
-      public Node? Last => node.HX3U;
+      public Node? Last => node.LastNeighbor;
 
       public Node? this[int index] {
         get {
@@ -555,14 +555,14 @@ namespace zaldaNia.Layout.Graph {
       }
 
       public ICursor<Node> GetCursor() {
-        return node.pXE4();
+        return node.GetSuccessorCursor();
       }
 
       public int Count => node.OutDegree;
 
-      public Node? First => node.TX3G;
+      public Node? First => node.FirstSuccessor;
 
-      public Node? Last => node.XX3i;
+      public Node? Last => node.LastSuccessor;
 
       public Node? this[int index] {
         get {
@@ -607,9 +607,9 @@ namespace zaldaNia.Layout.Graph {
 
       public int Count => node.Degree;
 
-      public Edge? First => node.eX3H;
+      public Edge? First => node.FirstEdge;
 
-      public Edge? Last => node.aX3b;
+      public Edge? Last => node.LastEdge;
 
       public Edge? this[int i] {
         get {
@@ -640,10 +640,10 @@ namespace zaldaNia.Layout.Graph {
         public bool MoveNext() {
           if (!started) {
             started = true;
-            Current = node.VX3s;
+            Current = node.firstOutEdge;
             if (Current == null) {
               inIncoming = true;
-              Current = node.OX3Z;
+              Current = node.firstInEdge;
             }
             return Current != null;
           }
@@ -655,7 +655,7 @@ namespace zaldaNia.Layout.Graph {
             Current = Current.next;
             if (Current == null) {
               inIncoming = true;
-              Current = node.OX3Z;
+              Current = node.firstInEdge;
               return Current != null;
             }
             return true;
@@ -691,17 +691,17 @@ namespace zaldaNia.Layout.Graph {
       }
 
       public ICursor<Edge> GetCursor() {
-        if (!isIncoming)return owner.QXE6(null);
-        return owner.xXEs(null);
+        if (!isIncoming)return owner.GetOutEdgeCursor(null);
+        return owner.GetInEdgeCursor(null);
       }
 
       public int Count {
-        get { return isIncoming?owner.pX34 : owner.fX3C; }
+        get { return isIncoming?owner.inEdgeCount : owner.outEdgeCount; }
       }
 
-      public Edge? First => isIncoming?owner.OX3Z:owner.VX3s;
+      public Edge? First => isIncoming?owner.firstInEdge:owner.firstOutEdge;
 
-      public Edge? Last => !isIncoming?owner.BX36:owner.QX3B;
+      public Edge? Last => !isIncoming?owner.lastOutEdge:owner.lastInEdge;
 
       public Edge? GetNext(Edge edge) {
         if(!isIncoming)return edge?.next;

@@ -295,8 +295,8 @@ namespace zaldaNia.Layout.Hierarchical
 
         private void CreateNeighborOrderings()
         {
-            this.inNeighborOrdering = new NeighborOrdering(this.data.LayerIndices, this.data.SequenceIndices, this.data.PrimaryFlags, this.data.PrimaryValues, this.data.GroupInfo.GetSourceOrientationId, node => node.YX3r, node => node.YX3r.Source);
-            this.outNeighborOrdering = new NeighborOrdering(this.data.LayerIndices, this.data.SequenceIndices, this.data.SecondaryFlags, this.data.SecondaryValues, this.data.GroupInfo.GetTargetOrientationId, node => node.aX3P, node => node.aX3P.Target);
+            this.inNeighborOrdering = new NeighborOrdering(this.data.LayerIndices, this.data.SequenceIndices, this.data.PrimaryFlags, this.data.PrimaryValues, this.data.GroupInfo.GetSourceOrientationId, node => node.FirstInEdge, node => node.FirstInEdge.Source);
+            this.outNeighborOrdering = new NeighborOrdering(this.data.LayerIndices, this.data.SequenceIndices, this.data.SecondaryFlags, this.data.SecondaryValues, this.data.GroupInfo.GetTargetOrientationId, node => node.FirstOutEdge, node => node.FirstOutEdge.Target);
         }
 
         private W3.TransposeResult TransposeAll()
@@ -319,7 +319,7 @@ namespace zaldaNia.Layout.Hierarchical
                     for (int layer = firstLayer; layer <= lastLayer; layer++)
                     {
                         NodeList nodes = this.data.Layers[layer];
-                        W3.HierarchicalLayoutUtil.e7tg(nodes, this.data, this.data.TargetPortComparison, this.data.SourcePortComparison);
+                        W3.HierarchicalLayoutUtil.SortIncidentEdges(nodes, this.data, this.data.TargetPortComparison, this.data.SourcePortComparison);
                         W3.TransposeResult swaps = this.TransposeLayer(nodes, true, true);
                         changed = (swaps & W3.TransposeResult.F7tu) != 0;
                         result |= swaps;
@@ -336,7 +336,7 @@ namespace zaldaNia.Layout.Hierarchical
                     for (int layer = firstLayer; layer >= lastLayer; layer--)
                     {
                         NodeList nodes = this.data.Layers[layer];
-                        W3.HierarchicalLayoutUtil.e7tg(nodes, this.data, this.data.TargetPortComparison, this.data.SourcePortComparison);
+                        W3.HierarchicalLayoutUtil.SortIncidentEdges(nodes, this.data, this.data.TargetPortComparison, this.data.SourcePortComparison);
                         W3.TransposeResult swaps = this.TransposeLayer(nodes, true, true);
                         changed = (swaps & W3.TransposeResult.F7tu) != 0;
                         result |= swaps;
@@ -448,7 +448,7 @@ namespace zaldaNia.Layout.Hierarchical
         {
             this.groupingSupport = graph.Context.GetData<W3.GroupingSupport>(HierarchicalLayoutCore.GroupingSupportDataKey);
             this.sequenceConstraints = graph.Context.GetData<W3.IHierarchicalConstraintSupport>(W3.LayoutDataKeys.CoreConstraintSupportDataKey);
-            this.layerPostProcessor = W3.RecursiveEdgeSupport.s7Hp(graph);
+            this.layerPostProcessor = W3.RecursiveEdgeSupport.GetInstance(graph);
             this.fixedOrderHandler = W3.BusBundleHandler.getFrom(graph);
             this.swapRestriction = W3.TabularGroupSupport.Get(graph);
             IReadOnlyList<HierarchicalLayoutLayer> layers = layoutContext.Layers;
@@ -458,7 +458,7 @@ namespace zaldaNia.Layout.Hierarchical
             // The time budget is the smaller of the abort controller's remaining time and
             // StopDuration. GetRoundCount and GetPatience read it.
             this.maxDurationMillis = remainingTime < this.stopDuration ? remainingTime.TotalMilliseconds : this.stopDuration.TotalMilliseconds;
-            this.data = W3.HierarchicalLayoutUtil.a7cZ(graph, layoutContext, this.GetDataCreationFlag(), true);
+            this.data = W3.HierarchicalLayoutUtil.CreateSequencingData(graph, layoutContext, this.GetDataCreationFlag(), true);
             this.CreateNeighborOrderings();
             this.crossingCounter = new W3.LayerCrossingCounter(this.data, this.GetCrossingCost);
             this.costTracker = new W3.SameLayerCrossingCounter(graph, layoutContext, this.data.Layers, this.data.SequenceIndices, this.sequenceConstraints, this.data.PrimaryValues, this.data.SecondaryValues, this.crossingCounter.U7ch, this.stopDuration, this.abortController);
@@ -660,7 +660,7 @@ namespace zaldaNia.Layout.Hierarchical
                 this.layerPostProcessor?.F7HZ(layoutContext, this.data.SequenceIndices, this.data.Layers, null);
                 for (int layer = 0; layer < this.data.Layers.Length; ++layer)
                 {
-                    this.costTracker.S7jT(layer, W3.LayerSweepDirection.b7jx, false);
+                    this.costTracker.RecountLayer(layer, W3.LayerSweepDirection.b7jx, false);
                 }
                 // The final full transposition only runs while the best score still has a nonzero
                 // first component.
@@ -927,7 +927,7 @@ namespace zaldaNia.Layout.Hierarchical
                     break;
             }
             this.groupingSupport.ProcessLayer(startLayer);
-            this.costTracker.S7jT(startLayer, W3.LayerSweepDirection.b7jO, false);
+            this.costTracker.RecountLayer(startLayer, W3.LayerSweepDirection.b7jO, false);
             W3.DefaultingHashMap<GraphNode, zaldaNia.Layout.Grid.LayoutGrid.Column[]> columnCache = new W3.DefaultingHashMap<GraphNode, zaldaNia.Layout.Grid.LayoutGrid.Column[]>();
             // Layers above the start are ordered against the layer below them, and layers below
             // the start against the layer above, so each layer's reference layer is already
@@ -1021,13 +1021,13 @@ namespace zaldaNia.Layout.Hierarchical
             {
                 this.data.SortLayerByWeight(layerIndex);
             }
-            this.costTracker.S7jT(layerIndex, W3.LayerSweepDirection.a7j8, true);
+            this.costTracker.RecountLayer(layerIndex, W3.LayerSweepDirection.a7j8, true);
             this.layerPostProcessor?.c7HF(nodes, this.data.SequenceIndices, context);
             this.fixedOrderHandler?.PrepareGroupOrdering(nodes, this.data.SequenceIndices, layerIndex);
             this.swapRestriction?.SortLayer(nodes, this.data.SequenceIndices, layerIndex);
             if (this.Transposition)
             {
-                W3.HierarchicalLayoutUtil.e7tg(nodes, this.data, this.data.TargetPortComparison, null);
+                W3.HierarchicalLayoutUtil.SortIncidentEdges(nodes, this.data, this.data.TargetPortComparison, null);
                 this.TransposeLayer(nodes, true, false);
             }
         }
@@ -1088,13 +1088,13 @@ namespace zaldaNia.Layout.Hierarchical
             {
                 this.data.SortLayerByWeight(layerIndex);
             }
-            this.costTracker.S7jT(layerIndex, W3.LayerSweepDirection.y7jP, true);
+            this.costTracker.RecountLayer(layerIndex, W3.LayerSweepDirection.y7jP, true);
             this.layerPostProcessor?.c7HF(nodes, this.data.SequenceIndices, context);
             this.fixedOrderHandler?.PrepareGroupOrdering(nodes, this.data.SequenceIndices, layerIndex);
             this.swapRestriction?.SortLayer(nodes, this.data.SequenceIndices, layerIndex);
             if (this.Transposition)
             {
-                W3.HierarchicalLayoutUtil.e7tg(nodes, this.data, null, this.data.SourcePortComparison);
+                W3.HierarchicalLayoutUtil.SortIncidentEdges(nodes, this.data, null, this.data.SourcePortComparison);
                 this.TransposeLayer(nodes, false, true);
             }
         }
@@ -1104,7 +1104,7 @@ namespace zaldaNia.Layout.Hierarchical
             int size = 0;
             if (downward)
             {
-                for (GraphEdge edge = node.aX3P; edge != null; edge = edge.Next)
+                for (GraphEdge edge = node.FirstOutEdge; edge != null; edge = edge.Next)
                 {
                     int target = edge.Target.Index;
                     if (this.data.LayerIndices[target] < 0)
@@ -1133,7 +1133,7 @@ namespace zaldaNia.Layout.Hierarchical
             }
             else
             {
-                for (GraphEdge edge = node.YX3r; edge != null; edge = edge.NextLinked)
+                for (GraphEdge edge = node.FirstInEdge; edge != null; edge = edge.NextLinked)
                 {
                     int source = edge.Source.Index;
                     if (this.data.LayerIndices[source] < 0)
@@ -1163,7 +1163,7 @@ namespace zaldaNia.Layout.Hierarchical
                 // = 4.
                 return (float)((fixedCount - 1) * positions[node.Index]) / (float)(count - 1);
             }
-            return W3.HierarchicalLayoutUtil.x7tL(this.data.DegreeBuffer, size);
+            return W3.HierarchicalLayoutUtil.Median(this.data.DegreeBuffer, size);
         }
 
         private void UpdateGroupMedianWeights(GraphNode node, int count, bool downward, int fixedCount, int[] positions)
@@ -1182,7 +1182,7 @@ namespace zaldaNia.Layout.Hierarchical
         {
             if ((downward ? member.OutDegree : member.InDegree) == 0)
             {
-                return (float)((fixedCount - 1) * positions[node.iX30()]) / (float)(count - 1);
+                return (float)((fixedCount - 1) * positions[node.GetRawIndex()]) / (float)(count - 1);
             }
             int size = 0;
             if (downward)
@@ -1199,7 +1199,7 @@ namespace zaldaNia.Layout.Hierarchical
                     this.data.DegreeBuffer[size++] = this.InEdgeSourcePosition(this.data.GroupInfo.GetOriginalEdge(edge), positions, count, fixedCount);
                 }
             }
-            return W3.HierarchicalLayoutUtil.x7tL(this.data.DegreeBuffer, size);
+            return W3.HierarchicalLayoutUtil.Median(this.data.DegreeBuffer, size);
         }
 
         private float BarycenterWeight(GraphNode node, int count, bool downward, int fixedCount, int[] positions)
@@ -1208,7 +1208,7 @@ namespace zaldaNia.Layout.Hierarchical
             int degree = downward ? node.OutDegree : node.InDegree;
             if (degree == 0)
             {
-                return (float)((fixedCount - 1) * positions[node.iX30()]) / (float)(count - 1);
+                return (float)((fixedCount - 1) * positions[node.GetRawIndex()]) / (float)(count - 1);
             }
             if (!this.data.GroupInfo.HasSplits)
             {
@@ -1222,7 +1222,7 @@ namespace zaldaNia.Layout.Hierarchical
                 int memberDegree = downward ? member.OutDegree : member.InDegree;
                 // Each member's own barycenter is stored as well, so that members can be ordered
                 // within the group.
-                this.data.GroupNodeWeights[member.iX30()] = weight;
+                this.data.GroupNodeWeights[member.GetRawIndex()] = weight;
                 sum += memberDegree * weight;
             }
             // This is a degree-weighted average of the member barycenters. For members with
@@ -1236,19 +1236,19 @@ namespace zaldaNia.Layout.Hierarchical
             int degree = downward ? member.OutDegree : member.InDegree;
             if (degree == 0)
             {
-                return (float)((fixedCount - 1) * positions[node.iX30()]) / (float)(count - 1);
+                return (float)((fixedCount - 1) * positions[node.GetRawIndex()]) / (float)(count - 1);
             }
             float sum = 0f;
             if (downward)
             {
-                for (GraphEdge edge = member.aX3P; edge != null; edge = edge.Next)
+                for (GraphEdge edge = member.FirstOutEdge; edge != null; edge = edge.Next)
                 {
                     sum += this.OutEdgeTargetPosition(this.data.GroupInfo.GetOriginalEdge(edge), positions, count, fixedCount);
                 }
             }
             else
             {
-                for (GraphEdge edge = member.YX3r; edge != null; edge = edge.NextLinked)
+                for (GraphEdge edge = member.FirstInEdge; edge != null; edge = edge.NextLinked)
                 {
                     sum += this.InEdgeSourcePosition(this.data.GroupInfo.GetOriginalEdge(edge), positions, count, fixedCount);
                 }
@@ -1259,12 +1259,12 @@ namespace zaldaNia.Layout.Hierarchical
         private float InEdgeSourcePosition(GraphEdge edge, int[] positions, int count, int fixedCount)
         {
             GraphEdge original = this.data.GroupInfo.GetOriginalEdge(edge);
-            int source = original.Source.iX30();
+            int source = original.Source.GetRawIndex();
             if (this.data.LayerIndices[source] < 0)
             {
                 GraphEdge other = original.Next ?? original.Previous;
                 GraphNode target = other.Target;
-                return (float)((fixedCount - 1) * positions[target.iX30()]) / (float)(count - 1) + this.TargetSideOffset(other) - this.TargetGroupOffset(other) - this.TargetSecondaryOffset(other);
+                return (float)((fixedCount - 1) * positions[target.GetRawIndex()]) / (float)(count - 1) + this.TargetSideOffset(other) - this.TargetGroupOffset(other) - this.TargetSecondaryOffset(other);
             }
             return positions[source] + this.SourceSideOffset(original) + this.SourceGroupOffset(original) + this.SourceSecondaryOffset(original);
         }
@@ -1272,12 +1272,12 @@ namespace zaldaNia.Layout.Hierarchical
         private float OutEdgeTargetPosition(GraphEdge edge, int[] positions, int count, int fixedCount)
         {
             GraphEdge original = this.data.GroupInfo.GetOriginalEdge(edge);
-            int target = original.Target.iX30();
+            int target = original.Target.GetRawIndex();
             if (this.data.LayerIndices[target] < 0)
             {
                 GraphEdge other = original.NextLinked ?? original.PreviousLinked;
                 GraphNode source = other.Source;
-                return (float)((fixedCount - 1) * positions[source.iX30()]) / (float)(count - 1) + this.SourceSideOffset(other) - this.SourceGroupOffset(other) - this.SourceSecondaryOffset(other);
+                return (float)((fixedCount - 1) * positions[source.GetRawIndex()]) / (float)(count - 1) + this.SourceSideOffset(other) - this.SourceGroupOffset(other) - this.SourceSecondaryOffset(other);
             }
             return positions[target] + this.TargetSideOffset(original) + this.TargetGroupOffset(original) + this.TargetSecondaryOffset(original);
         }
@@ -1375,7 +1375,7 @@ namespace zaldaNia.Layout.Hierarchical
             {
                 return 0d;
             }
-            return this.crossingCounter.y7cH(node.YX3r.Index);
+            return this.crossingCounter.y7cH(node.FirstInEdge.Index);
         }
 
         private double OutCrossingWeight(GraphNode node)
@@ -1384,7 +1384,7 @@ namespace zaldaNia.Layout.Hierarchical
             {
                 return 0d;
             }
-            return this.crossingCounter.y7cH(node.aX3P.Index);
+            return this.crossingCounter.y7cH(node.FirstOutEdge.Index);
         }
 
         private void SortChainsInLayer(int layer, Predicate<GraphNode> isChainNode, NeighborOrdering ordering)
@@ -1395,7 +1395,7 @@ namespace zaldaNia.Layout.Hierarchical
             for (NodeCell cell = nodes.FirstCell; cell != null; cell = cell.Next)
             {
                 GraphNode node = cell.Info;
-                blocked = this.fixedOrderHandler != null && W3.HierarchicalLayoutUtil.p7ty(node.iX30(), blocked, this.data, this.groupingSupport, this.fixedOrderHandler);
+                blocked = this.fixedOrderHandler != null && W3.HierarchicalLayoutUtil.p7ty(node.GetRawIndex(), blocked, this.data, this.groupingSupport, this.fixedOrderHandler);
                 if (blocked)
                 {
                     // Blocked nodes end the current run, and fixed nodes are never included in a
@@ -1497,13 +1497,13 @@ namespace zaldaNia.Layout.Hierarchical
             // a predecessor in a layer, and an in-edge cost at least as large as its out-edge
             // cost.
             return node.InDegree == 1 && node.OutDegree <= 1
-                && this.data.LayerIndices[node.YX3r.Source.Index] >= 0 && this.InCrossingWeight(node) >= this.OutCrossingWeight(node);
+                && this.data.LayerIndices[node.FirstInEdge.Source.Index] >= 0 && this.InCrossingWeight(node) >= this.OutCrossingWeight(node);
         }
 
         private bool FollowsSuccessor(GraphNode node)
         {
             return node.OutDegree == 1 && node.InDegree <= 1
-                && this.data.LayerIndices[node.aX3P.Target.Index] >= 0 && this.OutCrossingWeight(node) >= this.InCrossingWeight(node);
+                && this.data.LayerIndices[node.FirstOutEdge.Target.Index] >= 0 && this.OutCrossingWeight(node) >= this.InCrossingWeight(node);
         }
 
         private sealed class CellMover : W3.DepthFirstSearch

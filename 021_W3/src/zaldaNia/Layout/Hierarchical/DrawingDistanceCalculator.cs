@@ -396,8 +396,8 @@ namespace zaldaNia.Layout.Hierarchical
             {
                 return false;
             }
-            Node otherAdjacent = left.GX3D;
-            return otherAdjacent == right.GX3D
+            Node otherAdjacent = left.FirstPredecessor;
+            return otherAdjacent == right.FirstPredecessor
                 && otherAdjacent.OutDegree == 2
                 && otherAdjacent.InDegree == 1
                 && IsGroupNodeType(otherAdjacent, layoutContext);
@@ -413,8 +413,8 @@ namespace zaldaNia.Layout.Hierarchical
             {
                 return false;
             }
-            Node otherAdjacent = left.TX3G;
-            return otherAdjacent == right.TX3G
+            Node otherAdjacent = left.FirstSuccessor;
+            return otherAdjacent == right.FirstSuccessor
                 && otherAdjacent.InDegree == 2
                 && otherAdjacent.OutDegree == 1
                 && IsGroupNodeType(otherAdjacent, layoutContext);

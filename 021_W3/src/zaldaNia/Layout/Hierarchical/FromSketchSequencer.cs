@@ -364,7 +364,7 @@ namespace zaldaNia.Layout.Hierarchical
                     Node target = edge.Target;
                     if (n1 != null && n1.InDegree != 0)
                     {
-                        Node n1Pred = n1.YX3r.Source;
+                        Node n1Pred = n1.FirstInEdge.Source;
                         if (n1Pred != source && n1Pred != target
                             && !unassignedDummies.JYr(n1Pred))
                         {
@@ -377,7 +377,7 @@ namespace zaldaNia.Layout.Hierarchical
                     }
                     if (n3 != null && n3.InDegree != 0)
                     {
-                        Node n3Pred = n3.YX3r.Source;
+                        Node n3Pred = n3.FirstInEdge.Source;
                         if (n3Pred != source && n3Pred != target
                             && !unassignedDummies.JYr(n3Pred))
                         {
@@ -390,7 +390,7 @@ namespace zaldaNia.Layout.Hierarchical
                     }
                     if (n2 != null && n2.InDegree != 0)
                     {
-                        Node n2Pred = n2.YX3r.Source;
+                        Node n2Pred = n2.FirstInEdge.Source;
 
                         if (n2Pred != source && n2Pred != target
                             && !unassignedDummies.JYr(n2Pred))
@@ -465,14 +465,14 @@ namespace zaldaNia.Layout.Hierarchical
                 // assign closest x value and remove segment
                 currentSegments.RemoveCell(closestSegment);
                 node.Layout.SetCenter(bestX, layerY);
-                PropagateX(graph, unassignedDummies, node, node.YX3r, bestX);
+                PropagateX(graph, unassignedDummies, node, node.FirstInEdge, bestX);
             }
 
             private void AssignToSegment(Node node, W3.FYu<Node> unassignedDummies, Segment segment)
             {
                 double xPos = segment.ComputeX(upperBound, lowerBound, layerY);
                 node.Layout.SetCenter(xPos, layerY);
-                PropagateX(graph, unassignedDummies, node, node.YX3r, xPos);
+                PropagateX(graph, unassignedDummies, node, node.FirstInEdge, xPos);
             }
 
 
@@ -559,7 +559,7 @@ namespace zaldaNia.Layout.Hierarchical
         {
             IReadOnlyList<HierarchicalLayoutLayer> layers = layoutContext.Layers;
             groupingInfo = graph.Context.GetData<W3.GroupingSupport>(HierarchicalLayoutCore.GroupingSupportDataKey);
-            edgeOrderInfo = W3.RecursiveEdgeSupport.s7Hp(graph);
+            edgeOrderInfo = W3.RecursiveEdgeSupport.GetInstance(graph);
 
             // When no alternative group bounds are set, groupBoundsDp is null and the group-aware
             // path below is skipped.
@@ -685,18 +685,18 @@ namespace zaldaNia.Layout.Hierarchical
                     }
 
 
-                    if (i >= group.P71q.Index && i <= group.u71k.Index)
+                    if (i >= group.fromLayer.Index && i <= group.toLayer.Index)
                     {
                         Node generated = graph.CreateNode(null);
                         HierarchicalLayoutNodeContext nodeContext = layoutContext.ItemFactory.CreateNormalNodeContext(generated);
                         if (nodeContext != null)
                         {
-                            nodeContext.GroupNode = groupingInfo.GetParent(group.i71c);
+                            nodeContext.GroupNode = groupingInfo.GetParent(group.graphNode);
                         }
                         addedNodes.Add(generated);
 
 
-                        if (i == group.P71q.Index)
+                        if (i == group.fromLayer.Index)
                         {
                             generated.Layout.SetLocation(bounds.X, Math.Min(bounds.Y, p0Min));
 
@@ -1247,26 +1247,26 @@ namespace zaldaNia.Layout.Hierarchical
                                         W3.BendType bendType;
                                         if (srcType == HierarchicalLayoutNodeType.RecursiveEdgeBend)
                                         {
-                                            bendType = ((W3.RecursiveEdgeBendNodeContext) bendBendSrcCtx).Q7Zh();
+                                            bendType = ((W3.RecursiveEdgeBendNodeContext) bendBendSrcCtx).GetBendType();
                                         }
                                         else if (tgtType == HierarchicalLayoutNodeType.RecursiveEdgeBend)
                                         {
-                                            bendType = ((W3.RecursiveEdgeBendNodeContext) bendBendTgtCtx).Q7Zh();
+                                            bendType = ((W3.RecursiveEdgeBendNodeContext) bendBendTgtCtx).GetBendType();
                                         }
                                         else if (a_dummies.Count == 1)
                                         {
-                                            bendType = W3.BendType.M7HL;
+                                            bendType = W3.BendType.Middle;
                                         }
                                         else
                                         {
-                                            bendType = W3.BendType.M7HL;
+                                            bendType = W3.BendType.Middle;
                                         }
 
-                                        if (bendType == W3.BendType.i7Hy)
+                                        if (bendType == W3.BendType.Source)
                                         {
                                             firstBend = a_dummy;
                                         }
-                                        else if (bendType == W3.BendType.T7HN)
+                                        else if (bendType == W3.BendType.Target)
                                         {
                                             lastBend = a_dummy;
                                         }
@@ -1311,7 +1311,7 @@ namespace zaldaNia.Layout.Hierarchical
                                     if (e == null)
                                     {
                                         // nasty case we don't have the original edge, so search for it...
-                                        Edge current = bendAssociatedEdge.Source.YX3r;
+                                        Edge current = bendAssociatedEdge.Source.FirstInEdge;
                                         e = layoutContext.GetEdgeContext(current).AssociatedEdge;
                                         HierarchicalLayoutEdgeContext ctx = layoutContext.GetEdgeContext(e);
                                         // search for the entry edge with the same source and target group node first
@@ -1325,7 +1325,7 @@ namespace zaldaNia.Layout.Hierarchical
                                         if (current == null)
                                         {
                                             // try again at target outgoing edges
-                                            current = bendAssociatedEdge.Target.aX3P;
+                                            current = bendAssociatedEdge.Target.FirstOutEdge;
                                             e = layoutContext.GetEdgeContext(current).AssociatedEdge;
                                             ctx = layoutContext.GetEdgeContext(e);
                                             // search for the exit edge with the same source and target group node
@@ -1396,8 +1396,8 @@ namespace zaldaNia.Layout.Hierarchical
                                     // until it reaches s and uses that edge's port as the fixed
                                     // upper end. If s is never reached and the source is a group
                                     // proxy, the proxy centre is used instead.
-                                    Edge portLoc = node.YX3r;
-                                    for (; portLoc != null && portLoc.Source != s; portLoc = portLoc.Source.YX3r)
+                                    Edge portLoc = node.FirstInEdge;
+                                    for (; portLoc != null && portLoc.Source != s; portLoc = portLoc.Source.FirstInEdge)
                                     {
                                     }
                                     if (portLoc != null)
@@ -1422,8 +1422,8 @@ namespace zaldaNia.Layout.Hierarchical
                                 }
                                 else
                                 {
-                                    Edge portLoc = node.aX3P;
-                                    for (; portLoc != null && portLoc.Target != t; portLoc = portLoc.Target.aX3P)
+                                    Edge portLoc = node.FirstOutEdge;
+                                    for (; portLoc != null && portLoc.Target != t; portLoc = portLoc.Target.FirstOutEdge)
                                     {
                                     }
                                     if (portLoc != null)
@@ -1444,8 +1444,8 @@ namespace zaldaNia.Layout.Hierarchical
                             else
                             {
                                 W3.BendType type2 = firstBend != null ?
-                                               W3.BendType.i7Hy :
-                                               (lastBend != null ? W3.BendType.T7HN : W3.BendType.M7HL);
+                                               W3.BendType.Source :
+                                               (lastBend != null ? W3.BendType.Target : W3.BendType.Middle);
                                 AssignSingleBend(graph, layoutContext, node, type2, bendAssociatedEdge, upper[i], lower[i], y, unassignedDummies);
                             }
                         }
@@ -1486,12 +1486,12 @@ namespace zaldaNia.Layout.Hierarchical
                             && layoutContext.GetNodeContext(partnerNode).Type == HierarchicalLayoutNodeType.RecursiveEdgeBend)
                         {
                             Node first = null, middle = null, last = null;
-                            switch (((W3.RecursiveEdgeBendNodeContext) layoutContext.GetNodeContext(node)).Q7Zh())
+                            switch (((W3.RecursiveEdgeBendNodeContext) layoutContext.GetNodeContext(node)).GetBendType())
                             {
-                                case W3.BendType.i7Hy:
+                                case W3.BendType.Source:
                                     first = node;
                                     break;
-                                case W3.BendType.T7HN:
+                                case W3.BendType.Target:
                                     last = node;
                                     break;
                                 default:
@@ -1499,12 +1499,12 @@ namespace zaldaNia.Layout.Hierarchical
                                     break;
                             }
 
-                            switch (((W3.RecursiveEdgeBendNodeContext) layoutContext.GetNodeContext(partnerNode)).Q7Zh())
+                            switch (((W3.RecursiveEdgeBendNodeContext) layoutContext.GetNodeContext(partnerNode)).GetBendType())
                             {
-                                case W3.BendType.i7Hy:
+                                case W3.BendType.Source:
                                     first = partnerNode;
                                     break;
-                                case W3.BendType.T7HN:
+                                case W3.BendType.Target:
                                     last = partnerNode;
                                     break;
                                 default:
@@ -1518,7 +1518,7 @@ namespace zaldaNia.Layout.Hierarchical
                         }
                         else
                         {
-                            W3.BendType type2 = ((W3.RecursiveEdgeBendNodeContext) layoutContext.GetNodeContext(node)).Q7Zh();
+                            W3.BendType type2 = ((W3.RecursiveEdgeBendNodeContext) layoutContext.GetNodeContext(node)).GetBendType();
 
                             AssignSingleBend(graph, layoutContext, node, type2, recursiveEdge, upper[i], lower[i], y, unassignedDummies);
                         }
@@ -1541,14 +1541,14 @@ namespace zaldaNia.Layout.Hierarchical
                             }
                         }
 
-                        if (node.YX3r != null && unassignedDummies.IYi() > 0 && edgeOrderInfo != null
+                        if (node.FirstInEdge != null && unassignedDummies.IYi() > 0 && edgeOrderInfo != null
                             && edgeOrderInfo.E7Ht(fromGroupedEdge))
                         {
-                            Node prec = node.YX3r.Source;
+                            Node prec = node.FirstInEdge.Source;
                             if (unassignedDummies.JYr(prec))
                             {
                                 PointD anchor = node == fromGroupedEdge.Source ? SourcePoint(fromGroupedEdge) : TargetPoint(fromGroupedEdge);
-                                PropagateX(graph, unassignedDummies, node, node.YX3r, anchor.X);
+                                PropagateX(graph, unassignedDummies, node, node.FirstInEdge, anchor.X);
                             }
                         }
                     }
@@ -1636,11 +1636,11 @@ namespace zaldaNia.Layout.Hierarchical
                 Node dest;
                 if (forward)
                 {
-                    dest = node.OutDegree > 0 ? node.aX3P.Target : node;
+                    dest = node.OutDegree > 0 ? node.FirstOutEdge.Target : node;
                 }
                 else
                 {
-                    dest = node.InDegree > 0 ? node.YX3r.Source : node;
+                    dest = node.InDegree > 0 ? node.FirstInEdge.Source : node;
                 }
                 path[h] = new PathFollower(node, dest, dest.Layout.CenterX);
                 h++;
@@ -1675,7 +1675,7 @@ namespace zaldaNia.Layout.Hierarchical
                     {
                         if (ps.Current.OutDegree > 0)
                         {
-                            ps.Current = ps.Current.aX3P.Target;
+                            ps.Current = ps.Current.FirstOutEdge.Target;
                             ps.X = ps.Current.Layout.CenterX;
                             changed = true;
                         }
@@ -1684,7 +1684,7 @@ namespace zaldaNia.Layout.Hierarchical
                     {
                         if (ps.Current.InDegree > 0)
                         {
-                            ps.Current = ps.Current.YX3r.Source;
+                            ps.Current = ps.Current.FirstInEdge.Source;
                             ps.X = ps.Current.Layout.CenterX;
                             changed = true;
                         }
@@ -2047,11 +2047,11 @@ namespace zaldaNia.Layout.Hierarchical
 
             if (seg.SegmentCount() >= 1)
             {
-                if (type == W3.BendType.i7Hy)
+                if (type == W3.BendType.Source)
                 {
                     seg.AssignNodes(node, null, null, unassignedDummies, edge, 1, true);
                 }
-                else if (type == W3.BendType.T7HN)
+                else if (type == W3.BendType.Target)
                 {
                     seg.AssignNodes(null, null, node, unassignedDummies, edge, 1, true);
                 }
@@ -2063,9 +2063,9 @@ namespace zaldaNia.Layout.Hierarchical
             else
             { // must assign every node to something, otherwise they get assigned all by the same layer value...
                 // copy the position from the predecessor
-                if (node.YX3r != null && !unassignedDummies.JYr(node.YX3r.Source))
+                if (node.FirstInEdge != null && !unassignedDummies.JYr(node.FirstInEdge.Source))
                 {
-                    double px = node.YX3r.Source.Layout.CenterX;
+                    double px = node.FirstInEdge.Source.Layout.CenterX;
                     node.Layout.SetCenter(px, layerY);
                 }
                 else
@@ -2084,11 +2084,11 @@ namespace zaldaNia.Layout.Hierarchical
                     else
                     {
                         double curX;
-                        if (type == W3.BendType.T7HN)
+                        if (type == W3.BendType.Target)
                         {
                             curX = TargetPoint(edge).X;
                         }
-                        else if (type == W3.BendType.i7Hy)
+                        else if (type == W3.BendType.Source)
                         {
                             curX = SourcePoint(edge).X;
                         }
@@ -2097,7 +2097,7 @@ namespace zaldaNia.Layout.Hierarchical
                             curX = (SourcePoint(edge).X + TargetPoint(edge).X)*0.5;
                         }
                         node.Layout.SetCenter(curX, layerY);
-                        PropagateX(graph, unassignedDummies, node, node.YX3r, curX);
+                        PropagateX(graph, unassignedDummies, node, node.FirstInEdge, curX);
                     }
                 }
             }
@@ -2110,15 +2110,15 @@ namespace zaldaNia.Layout.Hierarchical
             {
                 if (first != null)
                 {
-                    AssignSingleBend(graph, layoutContext, first, W3.BendType.i7Hy, associatedEdge, upper, lower, layerY, unassignedDummies);
+                    AssignSingleBend(graph, layoutContext, first, W3.BendType.Source, associatedEdge, upper, lower, layerY, unassignedDummies);
                 }
                 if (middle != null)
                 {
-                    AssignSingleBend(graph, layoutContext, middle, W3.BendType.M7HL, associatedEdge, upper, lower, layerY, unassignedDummies);
+                    AssignSingleBend(graph, layoutContext, middle, W3.BendType.Middle, associatedEdge, upper, lower, layerY, unassignedDummies);
                 }
                 if (last != null)
                 {
-                    AssignSingleBend(graph, layoutContext, last, W3.BendType.T7HN, associatedEdge, upper, lower, layerY, unassignedDummies);
+                    AssignSingleBend(graph, layoutContext, last, W3.BendType.Target, associatedEdge, upper, lower, layerY, unassignedDummies);
                 }
             }
             else
@@ -2130,7 +2130,7 @@ namespace zaldaNia.Layout.Hierarchical
                 }
                 else
                 {
-                    Node predecessor = first.YX3r.Source;
+                    Node predecessor = first.FirstInEdge.Source;
 
                     if (!unassignedDummies.JYr(predecessor))
                     {
@@ -2143,10 +2143,10 @@ namespace zaldaNia.Layout.Hierarchical
                         // is undefined unless we set the points explicitly
                         double firstX = InterpolatePathX(path, upper, lower, upper);
                         first.Layout.SetCenter(firstX, layerY);
-                        PropagateX(graph, unassignedDummies, first, first.YX3r, firstX);
+                        PropagateX(graph, unassignedDummies, first, first.FirstInEdge, firstX);
                     }
 
-                    Node target = last.YX3r.Source;
+                    Node target = last.FirstInEdge.Source;
                     if (!unassignedDummies.JYr(target))
                     {
                         double px = target.Layout.CenterX;
@@ -2156,10 +2156,10 @@ namespace zaldaNia.Layout.Hierarchical
                     {
                         double lastX = InterpolatePathX(path, upper, lower, lower);
                         last.Layout.SetCenter(lastX, layerY);
-                        PropagateX(graph, unassignedDummies, last, last.YX3r, lastX);
+                        PropagateX(graph, unassignedDummies, last, last.FirstInEdge, lastX);
                     }
 
-                    Node source = middle.YX3r.Source;
+                    Node source = middle.FirstInEdge.Source;
                     if (!unassignedDummies.JYr(source))
                     {
                         double px = source.Layout.CenterX;
@@ -2169,7 +2169,7 @@ namespace zaldaNia.Layout.Hierarchical
                     {
                         double middleX = InterpolatePathX(path, upper, lower, layerY);
                         middle.Layout.SetCenter(middleX, layerY);
-                        PropagateX(graph, unassignedDummies, middle, middle.YX3r, middleX);
+                        PropagateX(graph, unassignedDummies, middle, middle.FirstInEdge, middleX);
                     }
                 }
             }
@@ -2183,15 +2183,15 @@ namespace zaldaNia.Layout.Hierarchical
             {
                 if (first != null)
                 {
-                    AssignSingleBend(graph, layoutContext, first, W3.BendType.i7Hy, associatedEdge, upper, lower, y, unassignedDummies);
+                    AssignSingleBend(graph, layoutContext, first, W3.BendType.Source, associatedEdge, upper, lower, y, unassignedDummies);
                 }
                 if (middle != null)
                 {
-                    AssignSingleBend(graph, layoutContext, middle, W3.BendType.M7HL, associatedEdge, upper, lower, y, unassignedDummies);
+                    AssignSingleBend(graph, layoutContext, middle, W3.BendType.Middle, associatedEdge, upper, lower, y, unassignedDummies);
                 }
                 if (last != null)
                 {
-                    AssignSingleBend(graph, layoutContext, last, W3.BendType.T7HN, associatedEdge, upper, lower, y, unassignedDummies);
+                    AssignSingleBend(graph, layoutContext, last, W3.BendType.Target, associatedEdge, upper, lower, y, unassignedDummies);
                 }
             }
             else
@@ -2229,8 +2229,8 @@ namespace zaldaNia.Layout.Hierarchical
                     // is not placed yet.
                     Node n1 = last ?? first;
                     Node n2 = middle ?? first;
-                    Edge s1 = n1.YX3r;
-                    Edge s2 = n2.YX3r;
+                    Edge s1 = n1.FirstInEdge;
+                    Edge s2 = n2.FirstInEdge;
                     if (s1 != null && s2 != null
                         && !unassignedDummies.JYr(s1.Source) && !unassignedDummies.JYr(s2.Source)
                     )
@@ -2268,17 +2268,17 @@ namespace zaldaNia.Layout.Hierarchical
                             if (middle != null)
                             {
                                 middle.Layout.SetCenter(averageX, y);
-                                PropagateX(graph, unassignedDummies, middle, middle.YX3r, averageX);
+                                PropagateX(graph, unassignedDummies, middle, middle.FirstInEdge, averageX);
                             }
                             if (first != null)
                             {
                                 first.Layout.SetCenter(x0, y);
-                                PropagateX(graph, unassignedDummies, first, first.YX3r, x0);
+                                PropagateX(graph, unassignedDummies, first, first.FirstInEdge, x0);
                             }
                             if (last != null)
                             {
                                 last.Layout.SetCenter(x1, y);
-                                PropagateX(graph, unassignedDummies, last, last.YX3r, x1);
+                                PropagateX(graph, unassignedDummies, last, last.FirstInEdge, x1);
                             }
                         }
 
@@ -2296,7 +2296,7 @@ namespace zaldaNia.Layout.Hierarchical
         internal static void PropagateX(LayoutGraph graph, W3.FYu<Node> unassignedDummies, Node node, Edge edge, double newX)
         {
             {
-                if (node.YX3r == null)
+                if (node.FirstInEdge == null)
                 {
                     return;
                 }
@@ -2304,10 +2304,10 @@ namespace zaldaNia.Layout.Hierarchical
                 // node lines up vertically under it. Nodes are not taken out of unassignedDummies
                 // here, so a later call can move them again.
                 for (Node s = edge.Source;
-                     unassignedDummies.JYr(s); s = s.YX3r.Source)
+                     unassignedDummies.JYr(s); s = s.FirstInEdge.Source)
                 {
                     s.Layout.SetCenter(newX, s.Layout.CenterY);
-                    if (s.YX3r == null)
+                    if (s.FirstInEdge == null)
                     {
                         break;
                     }

@@ -158,7 +158,7 @@ namespace zaldaNia.Layout.Hierarchical
 	            {
 	                if (nodeContext.Type == HierarchicalLayoutNodeType.Bend || nodeContext.Type == HierarchicalLayoutNodeType.TargetGroupNode) 
 	                {
-	                    Edge outEdge = node.aX3P;
+	                    Edge outEdge = node.FirstOutEdge;
 	                    Node targetGroupNode = context.GetNodeContext(outEdge.Target).GroupNode;
 	                    if (targetGroupNode != null && targetGroupNode != nodeContext.GroupNode) 
 	                    {
@@ -201,7 +201,7 @@ namespace zaldaNia.Layout.Hierarchical
 	                // Only a bend whose in-edge comes straight from the associated edge's source
 	                // starts a walk. That bend is the first of its chain, so each chain is
 	                // processed exactly once, starting at its head.
-	                if (!visited[node2] && node2.YX3r.Source == edge.Source) 
+	                if (!visited[node2] && node2.FirstInEdge.Source == edge.Source) 
 	                {
 	                    visited[node2] = true;
 	                    // The walk follows the single out-edge through consecutive bends and stops
@@ -247,7 +247,7 @@ namespace zaldaNia.Layout.Hierarchical
 	                                break;
 	                            }
 	                        }
-	                        node2 = node2.aX3P.Target;
+	                        node2 = node2.FirstOutEdge.Target;
 	                        nodeContext = context.GetNodeContext(node2);
 	                    }
 	                }
@@ -567,9 +567,9 @@ namespace zaldaNia.Layout.Hierarchical
 	            HierarchicalLayoutNodeContext centerNodeContext = context.GetNodeContext(centerNode);
 	            if (centerNodeContext.Type == HierarchicalLayoutNodeType.SameLayerCenterNode) 
 	            {
-	                Node sourceProxy = centerNode.YX3r.Source;
+	                Node sourceProxy = centerNode.FirstInEdge.Source;
 	                HierarchicalLayoutNodeContext sourceProxyContext = context.GetNodeContext(sourceProxy);
-	                Node targetProxy = centerNode.aX3P.Target;
+	                Node targetProxy = centerNode.FirstOutEdge.Target;
 	                HierarchicalLayoutNodeContext targetProxyContext = context.GetNodeContext(targetProxy);
 
 	                // The default is the source proxy's group. The later branches override it when
@@ -670,7 +670,7 @@ namespace zaldaNia.Layout.Hierarchical
 
 	        if (source) 
 	        {
-	            HierarchicalLayoutNodeContext sourceContext = context.GetNodeContext(node.YX3r.Source);
+	            HierarchicalLayoutNodeContext sourceContext = context.GetNodeContext(node.FirstInEdge.Source);
 	            // A connector fed directly by a group-edge proxy goes to the parent of that
 	            // proxy's group. This puts it just outside the group the proxy belongs to.
 	            if (sourceContext.Type == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup) 
@@ -680,7 +680,7 @@ namespace zaldaNia.Layout.Hierarchical
 	        } 
 	        else 
 	        {
-	            HierarchicalLayoutNodeContext targetContext = context.GetNodeContext(node.aX3P.Target);
+	            HierarchicalLayoutNodeContext targetContext = context.GetNodeContext(node.FirstOutEdge.Target);
 	            if (targetContext.Type == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup) {
 	                return GetParentItem(owner.GetGroupItem(targetContext.GroupNode));
 	            }
@@ -841,11 +841,11 @@ namespace zaldaNia.Layout.Hierarchical
 	        YList<Node> nodeStack = new YList<Node>();
 	        if (isInEdge)
 	        {
-	            nodeStack.AddAll(node.UX3p);
+	            nodeStack.AddAll(node.Predecessors);
 	        }
 	        else
 	        {
-	            nodeStack.AddAll(node.nX3k);
+	            nodeStack.AddAll(node.Successors);
 	        }
 	        while (nodeStack.Count != 0) 
 	        {
@@ -855,11 +855,11 @@ namespace zaldaNia.Layout.Hierarchical
 	            {
 	                if (isInEdge) 
 	                {
-	                    nodeStack.AddAll(neighbour.UX3p);
+	                    nodeStack.AddAll(neighbour.Predecessors);
 	                }
 	                else
 	                {
-	                    nodeStack.AddAll(neighbour.nX3k);
+	                    nodeStack.AddAll(neighbour.Successors);
 	                }
 	            }
 	            else

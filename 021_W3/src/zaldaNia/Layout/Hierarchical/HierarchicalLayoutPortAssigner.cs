@@ -637,8 +637,8 @@ namespace zaldaNia.Layout.Hierarchical
 				HierarchicalLayoutEdgeContext edgeContext = layoutContext.GetEdgeContext(edge);
 				if (node.OutDegree > 0)
 				{
-					Edge edge2 = node.aX3P;
-					Edge edge3 = node.lX39;
+					Edge edge2 = node.FirstOutEdge;
+					Edge edge3 = node.LastOutEdge;
 					HierarchicalLayoutEdgeContext edgeContext2 = layoutContext.GetEdgeContext(edge2);
 					HierarchicalLayoutEdgeContext edgeContext3 = layoutContext.GetEdgeContext(edge3);
 					// In the upper case both helper edges point into the real nodes, so the ports
@@ -673,8 +673,8 @@ namespace zaldaNia.Layout.Hierarchical
 				}
 				else
 				{
-					Edge edge4 = node.YX3r;
-					Edge edge5 = node.AX3t;
+					Edge edge4 = node.FirstInEdge;
+					Edge edge5 = node.LastInEdge;
 					HierarchicalLayoutEdgeContext edgeContext4 = layoutContext.GetEdgeContext(edge4);
 					HierarchicalLayoutEdgeContext edgeContext5 = layoutContext.GetEdgeContext(edge5);
 					if (edge4.Source == edge.Source)

@@ -404,12 +404,12 @@ namespace zaldaNia.Layout.Hierarchical
     private void ClearColumnIfPredecessorHasNone([CanBeNull] Node node)
     {
 
-      if (node.InDegree == 0 || context.GetNodeContext(node.YX3r.Source) == null || this.context.GetNodeContext(node) == null)
+      if (node.InDegree == 0 || context.GetNodeContext(node.FirstInEdge.Source) == null || this.context.GetNodeContext(node) == null)
       {
         return;
       }
 
-      if (context.GetNodeContext(node.YX3r.Source).Column == null)
+      if (context.GetNodeContext(node.FirstInEdge.Source).Column == null)
       {
         context.GetNodeContext(node).Column = null;
       }
@@ -571,7 +571,7 @@ namespace zaldaNia.Layout.Hierarchical
       Edge target;
       if (proxyNode.OutDegree > 0)
       {
-        var outEdge = proxyNode.aX3P;
+        var outEdge = proxyNode.FirstOutEdge;
         this.layoutGraph.ChangeEdge(target = outEdge, ctx.AssociatedNode, outEdge.Target);
         target.SourcePortOffset = sourcePortOffsets[target];
 
@@ -598,7 +598,7 @@ namespace zaldaNia.Layout.Hierarchical
       }
       else
       {
-        var inEdge = proxyNode.YX3r;
+        var inEdge = proxyNode.FirstInEdge;
         this.layoutGraph.ChangeEdge(target = inEdge, inEdge.Source, ctx.AssociatedNode);
         target.TargetPortOffset = targetPortOffsets[target];
         var edge = target;
@@ -930,7 +930,7 @@ namespace zaldaNia.Layout.Hierarchical
       {
         var proxy = edge.Target;
         var source = edge.Source;
-        var originalEdge = proxy.aX3P;
+        var originalEdge = proxy.FirstOutEdge;
         var portLocation = edge.TargetPortLocation;
         proxyEdge.AddBend(portLocation.X, portLocation.Y);
         originalEdge.SourcePortOffset = edge.SourcePortOffset;
@@ -946,7 +946,7 @@ namespace zaldaNia.Layout.Hierarchical
       {
         var proxy = edge.Source;
         var target = edge.Target;
-        var originalEdge = proxy.YX3r;
+        var originalEdge = proxy.FirstInEdge;
         var portLocation = edge.SourcePortLocation;
         originalEdge.AddBend(portLocation.X, portLocation.Y);
         originalEdge.TargetPortOffset = edge.TargetPortOffset;
@@ -1081,17 +1081,17 @@ namespace zaldaNia.Layout.Hierarchical
       if (edge.Source.Graph == null)
       {
         this.layoutGraph.Reinsert(edge.Source);
-        edge.Source.Layout.SetCenter(node.YX3r.Source.Layout.Center.X,node.YX3r.Source.Layout.Center.Y);
+        edge.Source.Layout.SetCenter(node.FirstInEdge.Source.Layout.Center.X,node.FirstInEdge.Source.Layout.Center.Y);
       }
       if (edge.Target.Graph == null)
       {
         this.layoutGraph.Reinsert(edge.Target);
-        edge.Target.Layout.SetCenter(node.aX3P.Target.Layout.Center.X, node.aX3P.Target.Layout.Center.Y);
+        edge.Target.Layout.SetCenter(node.FirstOutEdge.Target.Layout.Center.X, node.FirstOutEdge.Target.Layout.Center.Y);
       }
       this.layoutGraph.Reinsert(edge);
       edge.ClearBends();
 
-      var yx = node.YX3r;
+      var yx = node.FirstInEdge;
       edge.SourcePortOffset = yx.SourcePortOffset;
       foreach (var b in yx.Bends)
       {
@@ -1099,7 +1099,7 @@ namespace zaldaNia.Layout.Hierarchical
       }
       var center = node.Layout.Center;
       edge.AddBend(center.X, center.Y);
-      yx = node.aX3P;
+      yx = node.FirstOutEdge;
       foreach (var b in yx.Bends)
       {
         edge.AddBend(b.X, b.Y);
@@ -1468,7 +1468,7 @@ namespace zaldaNia.Layout.Hierarchical
       CreateGridComponentBusNodeContext(node, groupNode, column);
       if(stripeDescriptor.HasGroups)
       {
-        stripeDescriptor.GetGroupData(groupNode).r71y(node);
+        stripeDescriptor.GetGroupData(groupNode).AddMember(node);
       }
       layer.Add(node);
       return node;
@@ -1569,7 +1569,7 @@ namespace zaldaNia.Layout.Hierarchical
       HierarchicalLayoutNodeContext borderContext = new W3.GroupBorderNodeContext(column, groupNode, layer, type,
                                                               GetNodeMargin(groupNode));
       nodeContexts[node] = borderContext;
-      stripeDescriptor.GetGroupData(groupNode).r71y(node);
+      stripeDescriptor.GetGroupData(groupNode).AddMember(node);
       return node;
     }
 

@@ -617,7 +617,7 @@ namespace zaldaNia.Layout.Hierarchical
         public virtual void SelectAfterLayering([NotNull] LayoutGraph graph, [NotNull] HierarchicalLayoutContext layoutContext)
         {
             portAssignments = zaldaNia.Utils.Mappers.CreateMapper<Node, List<LayoutPortCandidate>>();
-            W3.RecursiveEdgeSupport edgeInfo = W3.RecursiveEdgeSupport.s7Hp(graph);
+            W3.RecursiveEdgeSupport edgeInfo = W3.RecursiveEdgeSupport.GetInstance(graph);
             // We compute for each node the valid port candidates
             foreach (Node node in graph.Nodes)
             {
@@ -687,8 +687,8 @@ namespace zaldaNia.Layout.Hierarchical
 
                 if (helperNode.OutDegree > 0)
                 {
-                    Edge sameLayerDownEdge = helperNode.aX3P;
-                    Edge sameLayerUpEdge = helperNode.lX39;
+                    Edge sameLayerDownEdge = helperNode.FirstOutEdge;
+                    Edge sameLayerUpEdge = helperNode.LastOutEdge;
                     HierarchicalLayoutEdgeContext sameLayerDownEdgeContext
                         = layoutContext
                             .GetEdgeContext(sameLayerDownEdge);
@@ -728,8 +728,8 @@ namespace zaldaNia.Layout.Hierarchical
                 }
                 else
                 {
-                    Edge sameLayerDownEdge = helperNode.YX3r;
-                    Edge sameLayerUpEdge = helperNode.AX3t;
+                    Edge sameLayerDownEdge = helperNode.FirstInEdge;
+                    Edge sameLayerUpEdge = helperNode.LastInEdge;
                     HierarchicalLayoutEdgeContext sameLayerDownEdgeContext
                         = layoutContext
                             .GetEdgeContext(sameLayerDownEdge);
@@ -1389,7 +1389,7 @@ namespace zaldaNia.Layout.Hierarchical
             double[] costModelA = new double[localGraph.Edges.Count];
             foreach (Edge e in localGraph.Edges)
             {
-                costModelA[e.TXAZ] = costModel[e];
+                costModelA[e.rawIndex] = costModel[e];
             }
 
             // get selected candidates of input graph
@@ -1417,7 +1417,7 @@ namespace zaldaNia.Layout.Hierarchical
         private static Edge[] GetInEdges(Node origin)
         {
             Edge[] inEdges = new Edge[origin.InDegree];
-            Edge inEdge = origin.YX3r;
+            Edge inEdge = origin.FirstInEdge;
             int index = 0;
             while (index < inEdges.Length)
             {
@@ -1614,8 +1614,8 @@ namespace zaldaNia.Layout.Hierarchical
                     // Edges already on the same candidate gain nothing from swapping.
                     if (oppA != oppB)
                     {
-                        Edge newA = oppB.cXEz(candA);
-                        Edge newB = oppA.cXEz(candB);
+                        Edge newA = oppB.GetEdgeTo(candA);
+                        Edge newB = oppA.GetEdgeTo(candB);
                         if (newA != null && newB != null)
                         {
                             Edge oldA = instance.Selection[i];
@@ -1728,7 +1728,7 @@ namespace zaldaNia.Layout.Hierarchical
                             // is kept about 61% of the time, and high temperatures keep more bad
                             // moves.
                             double prob = 1.0 - Math.Exp(-diff / currTemperature);
-                            double check = lcg.yEI();
+                            double check = lcg.NextDouble();
                             if (check < prob)
                             {
                                 Array.Copy(savedUses, 0, data.Uses, 0,
@@ -1925,7 +1925,7 @@ namespace zaldaNia.Layout.Hierarchical
             for (int nodeCount = 0; nodeCount < tuple.EdgeNodes.Length; nodeCount++)
             {
                 Edge selectedEdge = tuple.Selection[nodeCount];
-                result += tuple.Costs[selectedEdge.TXAZ];
+                result += tuple.Costs[selectedEdge.rawIndex];
 
                 bool atTarget = tuple.Edges[nodeCount].Target == node;
                 LayoutPortCandidate candA = tuple.Candidates[selectedEdge.Index];
@@ -1954,8 +1954,8 @@ namespace zaldaNia.Layout.Hierarchical
                     // Crossings compare the sorted candidate order of the two chosen ports against
                     // the edge order in the arrays: out-edges cross when order disagrees, and a
                     // left-side port reverses the expected direction.
-                    int compareValue = W3.IEnumerableExtensions.Compare(tuple.Order[selectedEdge.Source.TXAZ],
-                                                 tuple.Order[tuple.Selection[i].Source.TXAZ]);
+                    int compareValue = W3.IEnumerableExtensions.Compare(tuple.Order[selectedEdge.Source.rawIndex],
+                                                 tuple.Order[tuple.Selection[i].Source.rawIndex]);
 
                     if (!atTarget && !atTarget2)
                     {
@@ -2009,7 +2009,7 @@ namespace zaldaNia.Layout.Hierarchical
             {
                 // Over-usage is counted only for candidate nodes; origin nodes have no capacity
                 // and are never listed there.
-                int over = tuple.Uses[candidateNode.Index] - tuple.Capacities[candidateNode.TXAZ];
+                int over = tuple.Uses[candidateNode.Index] - tuple.Capacities[candidateNode.rawIndex];
                 if (over > 0)
                 {
                     result += over * overUsageCost;

@@ -37,16 +37,16 @@ internal sealed class InterEdgeComparer : IComparer<EdgeSegmentCell> {
  /// </summary>
  internal void AssignGroups(Channel channel) {
   ArrayList<EdgeSegmentCell> segments=channel.GetSegments();
-  for (int i=0; i<segments.S3H(); i++) {
-   EdgeSegmentCell segment=segments.G39(i);
+  for (int i=0; i<segments.Size(); i++) {
+   EdgeSegmentCell segment=segments.Get(i);
    int group=0;
    if (segment.GetEdge()==null) {
     m_groups[segment]=group;
     continue;
    }
-   EdgeCellRoute route=m_routingResult.WWtA(segment.GetEdge());
-   EdgeSegmentCell previous=route.aW87(segment);
-   EdgeSegmentCell next=route.TW8X(segment);
+   EdgeCellRoute route=m_routingResult.GetPath(segment.GetEdge());
+   EdgeSegmentCell previous=route.GetPreviousSegmentCell(segment);
+   EdgeSegmentCell next=route.GetNextSegmentCell(segment);
    if (previous!=null&&next!=null) {
     if ((previous.GetDirection()==Direction.Up&&next.GetDirection()==Direction.Down)||(previous.GetDirection()==Direction.Left&&next.GetDirection()==Direction.Right)) {
      group=2;

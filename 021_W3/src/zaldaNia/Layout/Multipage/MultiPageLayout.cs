@@ -434,7 +434,7 @@ namespace zaldaNia.Layout.Multipage
       IMapper<EdgeLabel, EdgeLabelPreferredPlacement> targetPlacements = target.Graph.Context.GetItemData(EdgeLabelPreferredPlacement.EdgeLabelPreferredPlacementDataKey);
       foreach (EdgeLabel label in source.Labels)
       {
-        EdgeLabel newLabel = target.wXAI.AddLabel(target, label.Layout);
+        EdgeLabel newLabel = target.ownerGraph.AddLabel(target, label.Layout);
         EdgeLabelPreferredPlacement placement = sourcePlacements != null ? sourcePlacements[label] : null;
         if (placement != null && targetPlacements != null)
         {
@@ -2180,8 +2180,8 @@ namespace zaldaNia.Layout.Multipage
     private YList<Edge> FuseConnectors(Node connector1, Node connector2, LayoutGraph graph, bool mapToOriginal)
     {
       // Each connector is taken to have exactly one neighbor; the first adjacent node is used.
-      Node neighbor1 = connector1.vXEB().Current;
-      Node neighbor2 = connector2.vXEB().Current;
+      Node neighbor1 = connector1.GetNeighborCursor().Current;
+      Node neighbor2 = connector2.GetNeighborCursor().Current;
 
       YList<Edge> newEdges = new YList<Edge>();
 
@@ -3126,7 +3126,7 @@ namespace zaldaNia.Layout.Multipage
             if (!candidate.Contains(opposite) && layout.Egqn(cluster, oppositeCluster))
             {
               LayoutGraph oppositeGraph = nodeToGraph[opposite];
-              Edge existing = merged.VX3d(opposite);
+              Edge existing = merged.GetConnectingEdge(opposite);
               int totalWeight = nodeWeights[opposite] + weight;
               if (existing != null)
               {

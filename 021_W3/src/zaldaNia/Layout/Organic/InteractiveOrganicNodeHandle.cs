@@ -43,16 +43,16 @@ namespace zaldaNia.Layout.Organic {
 		}
 
 		private void ApplyTo([NotNull] W3.OrganicLayoutState.OrganicNodeInfo information) {
-			if (stress >= 0) information.AyE1(stress);
-			if (inertia >= 0) information.NyE8(inertia);
+			if (stress >= 0) information.SetCharge(stress);
+			if (inertia >= 0) information.SetSpeed(inertia);
 			if (radius >= 0) information.ryEr(radius);
 			// X and Y are applied only as a pair. If only Z is set, the current live X and Y are
 			// kept. If X and Y are set without Z, the live Z is kept.
 			if (!double.IsNaN(centerX) && !double.IsNaN(centerY)) {
 				if (!double.IsNaN(centerZ)) information.wyAU(centerX, centerY, centerZ);
-				else information.wyAU(centerX, centerY, information.syEN());
+				else information.wyAU(centerX, centerY, information.GetCenterZ());
 			} else {
-				if (!double.IsNaN(centerZ)) information.wyAU(information.eyE7(), information.EyE5(), centerZ);
+				if (!double.IsNaN(centerZ)) information.wyAU(information.GetCenterX(), information.GetCenterY(), centerZ);
 			}
 		}
 
@@ -64,12 +64,12 @@ namespace zaldaNia.Layout.Organic {
 		}
 
 		private void ReadFrom([NotNull] W3.OrganicLayoutState.OrganicNodeInfo nodeInformation) {
-			centerX = nodeInformation.eyE7();
-			centerY = nodeInformation.EyE5();
-			centerZ = nodeInformation.syEN();
-			stress = nodeInformation.WyEY();
+			centerX = nodeInformation.GetCenterX();
+			centerY = nodeInformation.GetCenterY();
+			centerZ = nodeInformation.GetCenterZ();
+			stress = nodeInformation.GetCharge();
 			radius = nodeInformation.lyEO();
-			inertia = nodeInformation.SyEx();
+			inertia = nodeInformation.GetSpeed();
 		}
 	
 		/// <summary>
@@ -78,9 +78,9 @@ namespace zaldaNia.Layout.Organic {
 		public PointD GetCenter() {
 			// Refreshing Z here too keeps the three cached coordinates consistent with each other.
 			if (information != null) {
-				centerX = information.eyE7();
-				centerY = information.EyE5();
-				centerZ = information.syEN();
+				centerX = information.GetCenterX();
+				centerY = information.GetCenterY();
+				centerZ = information.GetCenterZ();
 			}
 			// Returns NaN coordinates if no center was ever set and no layout is attached.
 			return new PointD(centerX, centerY);
@@ -91,9 +91,9 @@ namespace zaldaNia.Layout.Organic {
 		/// </summary>
 		public double GetZ() {
 			if (information != null) {
-				centerX = information.eyE7();
-				centerY = information.EyE5();
-				centerZ = information.syEN();
+				centerX = information.GetCenterX();
+				centerY = information.GetCenterY();
+				centerZ = information.GetCenterZ();
 			}
 			return centerZ;
 		}
@@ -128,7 +128,7 @@ namespace zaldaNia.Layout.Organic {
 		/// <seealso cref="P:zaldaNia.Layout.Organic.InteractiveOrganicEdgeHandle.PreferredEdgeLength"/>
 		public double Stress {
 			get {
-				if (information != null) return stress = information.WyEY(); 
+				if (information != null) return stress = information.GetCharge(); 
 				// An unset value (-1) reads as 0 rather than exposing the sentinel.
 				if (stress != -1) return stress;
 				return 0;
@@ -151,7 +151,7 @@ namespace zaldaNia.Layout.Organic {
 		/// </summary>
 		public double Inertia {
 			get {
-				if (information != null) return inertia = information.SyEx(); 
+				if (information != null) return inertia = information.GetSpeed(); 
 				if (inertia != -1) return inertia;
 				return 0;
 			}

@@ -759,7 +759,7 @@ namespace zaldaNia.Layout.Radial
 			int maximumDepth=0;
 			foreach(zaldaNia.Layout.Graph.Node node in order) {
 				int depth=layers[node];
-				foreach (zaldaNia.Layout.Graph.Node successor in node.UX3p) {
+				foreach (zaldaNia.Layout.Graph.Node successor in node.Predecessors) {
 					int successorDepth=System.Math.Max(layers[successor], depth + 1);
 					
 					maximumDepth=System.Math.Max(maximumDepth, successorDepth);
@@ -1010,7 +1010,7 @@ namespace zaldaNia.Layout.Radial
 									double distance=(xW68(graph, node) - MinimumNodeDistance) / 2d + nodeLabelSpacing + labelInfo.MaximumWidth / 2d - (labelInfo.MaximumWidth - labelLayout.Width) / 2d;
 									if (distance > 0d) {
 										ray.Scale(distance);
-										if (item.xWss==null || item.xWss.Count==0) {
+										if (item.children==null || item.children.Count==0) {
 											anchor=W3.MutableVector2D.MovePoint((zaldaNia.Geometry.IPoint)node.Layout.Center, ray);
 										}  else {
 											W3.MutableVector2D inwardRay=new W3.MutableVector2D(ray);
@@ -1046,7 +1046,7 @@ namespace zaldaNia.Layout.Radial
 
 		private bool IsLabelHorizontal(W3.RadialItem item, int layerCount)
 		{
-			int layer=item.iWsF;
+			int layer=item.layerIndex;
 			if (this.NodeLabelPlacement==RadialNodeLabelPlacement.Horizontal) {
 				return true;
 			}
@@ -1054,7 +1054,7 @@ namespace zaldaNia.Layout.Radial
 				return layer==0;
 			}
 			// In the leaf mode, only the center and nodes with children keep horizontal labels.
-			return layer==0 || layer!=layerCount && item.xWss!=null && item.xWss.Count > 0;
+			return layer==0 || layer!=layerCount && item.children!=null && item.children.Count > 0;
 		}
 
 		private void RestoreNodeSizes(zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,zaldaNia.Geometry.SizeD> originalSizes)
@@ -1208,7 +1208,7 @@ namespace zaldaNia.Layout.Radial
 				graph.Context.AddItemData<bool>(zaldaNia.Layout.Hierarchical.BfsLayerAssigner.CoreNodesDataKey, new zaldaNia.Utils.DataGetter<zaldaNia.Layout.Graph.Node,bool>(centerNodes.Contains), null);
 			}  else {
 				zaldaNia.Layout.Graph.Node firstCenter=null;
-				System.Collections.Generic.HashSet<zaldaNia.Layout.Graph.Node> centerSet=W3.ListHelpers.y7y<zaldaNia.Layout.Graph.Node>(centerNodes.Count);
+				System.Collections.Generic.HashSet<zaldaNia.Layout.Graph.Node> centerSet=W3.ListHelpers.CreateHashSet<zaldaNia.Layout.Graph.Node>(centerNodes.Count);
 				
 				foreach(zaldaNia.Layout.Graph.Node node in centerNodes) {
 					if (firstCenter==null) {
@@ -1350,7 +1350,7 @@ namespace zaldaNia.Layout.Radial
 						if (item is W3.RadialNodeItem) {
 							zaldaNia.Layout.Graph.Node node=((W3.RadialNodeItem)item).OWBG();
 							
-							int layer=nodeItems[node].iWsF;
+							int layer=nodeItems[node].layerIndex;
 
 							minimumLayer=System.Math.Min(minimumLayer, layer);
 							maximumLayer=System.Math.Max(maximumLayer, layer);
@@ -1374,16 +1374,16 @@ namespace zaldaNia.Layout.Radial
 						zaldaNia.Layout.Graph.Node parent=parents[parentIndex];
 						W3.RadialNodeItem parentItem=nodeItems[parent];
 
-						double parentAngle=parentItem.GWsn();
+						double parentAngle=parentItem.GetMiddleAngle();
 
-						double parentSectorSize=parentItem.MWsq;
+						double parentSectorSize=parentItem.maxSectorAngle;
 						for (int childIndex=0; childIndex < children.Count; childIndex++) {
 							zaldaNia.Layout.Graph.Node child=children[childIndex];
 							W3.RadialNodeItem childItem=nodeItems[child];
 
-							double childAngle=childItem.GWsn();
+							double childAngle=childItem.GetMiddleAngle();
 
-							double childSectorSize=childItem.MWsq;
+							double childSectorSize=childItem.maxSectorAngle;
  
 							zaldaNia.Layout.Graph.Node currentParent=bundleParents[child];
 
@@ -1423,9 +1423,9 @@ namespace zaldaNia.Layout.Radial
 					W3.RadialItem item=cell.Info;
 					if (item is W3.RadialNodeItem) {
 						W3.RadialNodeItem nodeItem=(W3.RadialNodeItem)item;
-						nodeItem.fWsc=xW68(graph, nodeItem.OWBG());
+						nodeItem.itemWidth=xW68(graph, nodeItem.OWBG());
 						nodeItems[nodeItem.OWBG()]=nodeItem;
-						layer.SetRingOffset(System.Math.Max(layer.GetRingOffset(), nodeItem.fWsc / 2d));
+						layer.SetRingOffset(System.Math.Max(layer.GetRingOffset(), nodeItem.itemWidth / 2d));
 					}  else if (item is W3.RadialBendItem) {
 						W3.RadialBendItem dummy=(W3.RadialBendItem)item;
 						zaldaNia.Utils.YList<W3.RadialItem> dummies=edgeDummies[dummy.gWsj()];
@@ -1483,7 +1483,7 @@ namespace zaldaNia.Layout.Radial
 						foreach(zaldaNia.Layout.Graph.Edge edge in node.Edges) {
 							zaldaNia.Layout.Graph.Node opposite=edge.Opposite(node);
 							W3.RadialNodeItem oppositeItem=nodeItems[opposite];
-							if (oppositeItem.iWsF < nodeItem.iWsF) {
+							if (oppositeItem.layerIndex < nodeItem.layerIndex) {
 								zaldaNia.Geometry.PointD oppositeCenter=opposite.Layout.Center;
 								
 								double dx=center.X - oppositeCenter.X;
@@ -1498,20 +1498,20 @@ namespace zaldaNia.Layout.Radial
 								}
 							}
 						}
-						if (nodeItem.iWsF - parent.iWsF > 1 && parentEdge!=null) {
+						if (nodeItem.layerIndex - parent.layerIndex > 1 && parentEdge!=null) {
 							zaldaNia.Utils.YList<W3.RadialItem> dummies=edgeDummies[parentEdge];
 							
 							W3.RadialItem current=parent;
 							foreach(W3.RadialItem dummy in dummies) {
-								current.nWsK(dummy);
-								dummy.eWsZ=current;
+								current.AddChild(dummy);
+								dummy.parentItem=current;
 								current=dummy;
 							}
-							nodeItem.eWsZ=current;
-							current.nWsK(nodeItem);
+							nodeItem.parentItem=current;
+							current.AddChild(nodeItem);
 						}  else {
-							nodeItem.eWsZ=parent;
-							parent.nWsK(nodeItem);
+							nodeItem.parentItem=parent;
+							parent.AddChild(nodeItem);
 						}
 					}
 				}
@@ -1519,8 +1519,8 @@ namespace zaldaNia.Layout.Radial
 		}
 
 		/// <summary>
-		/// Dummies of edges that were not used as tree links are attached through yWsb rather than
-		/// nWsK, chaining from the upper end to the lower end of the edge.
+		/// Dummies of edges that were not used as tree links are attached through Link rather than
+		/// AddChild, chaining from the upper end to the lower end of the edge.
 		/// </summary>
 		private void AttachUnassignedDummies(zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,W3.RadialNodeItem> nodeItems, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Utils.YList<W3.RadialItem>> edgeDummies)
 		{
@@ -1528,34 +1528,34 @@ namespace zaldaNia.Layout.Radial
 				zaldaNia.Utils.YList<W3.RadialItem> dummies=edgeDummies[edge];
 				// The first dummy's parent shows whether AttachToParents already linked this
 				// chain.
-				if (dummies!=null && ((W3.RadialBendItem)dummies.First).eWsZ==null) {
+				if (dummies!=null && ((W3.RadialBendItem)dummies.First).parentItem==null) {
 					W3.RadialNodeItem sourceItem=nodeItems[edge.Source];
 					W3.RadialNodeItem targetItem=nodeItems[edge.Target];
-					W3.RadialNodeItem upperItem=sourceItem.iWsF < targetItem.iWsF ? sourceItem : targetItem;
+					W3.RadialNodeItem upperItem=sourceItem.layerIndex < targetItem.layerIndex ? sourceItem : targetItem;
 
-					W3.RadialNodeItem lowerItem=sourceItem.iWsF < targetItem.iWsF ? targetItem : sourceItem;
+					W3.RadialNodeItem lowerItem=sourceItem.layerIndex < targetItem.layerIndex ? targetItem : sourceItem;
 					W3.RadialItem current=upperItem;
 					for (zaldaNia.Utils.ListCell<W3.RadialItem> cell=dummies.FirstCell; cell!=null; cell=cell.Next) {
 						W3.RadialBendItem dummy=(W3.RadialBendItem)cell.Info;
-						dummy.eWsZ=current;
-						current.yWsb(dummy);
+						dummy.parentItem=current;
+						current.Link(dummy);
 						current=dummy;
 					}
-					current.yWsb(lowerItem);
+					current.Link(lowerItem);
 				}
 			}
 		}
 
 		/// <summary>
 		/// Resolves crossings between the child lists of neighbouring parents on each layer,
-		/// identified by nWs0 ranges that overlap. The overlapping children are split at the
+		/// identified by positionInLayer ranges that overlap. The overlapping children are split at the
 		/// position that best balances how many stay with each parent, with ties going to the
 		/// position nearest the midpoint. Children below the split go to previous and the rest to
 		/// current.
 		/// </summary>
 		private void UntangleChildren(W3.RadialCircle[] layers)
 		{
-			layers[0].GetFirstCell().Info.DWs9();
+			layers[0].GetFirstCell().Info.SortChildrenByPosition();
 			for (int layerIndex=1; layerIndex < layers.Length; layerIndex++) {
 				W3.RadialCircle layer = layers[layerIndex];
 				zaldaNia.Utils.ListCell<W3.RadialItem> previousCell=null;
@@ -1565,35 +1565,35 @@ namespace zaldaNia.Layout.Radial
 				zaldaNia.Utils.ListCell<W3.RadialItem> cell=layer.GetFirstCell();
 				while(cell!=null) {
 					W3.RadialItem current=cell.Info;
-					if (!current.CWsa()) {
+					if (!current.HasChildren()) {
 						cell=cell.Next;
 						continue;
 					}
-					current.DWs9();
+					current.SortChildrenByPosition();
 					zaldaNia.Utils.ListCell<W3.RadialItem> nextPreviousCell=cell;
 					zaldaNia.Utils.ListCell<W3.RadialItem> nextCell=cell.Next;
 					if (previous!=null) {
-						int currentFirst=current.xWss.First.nWs0;
+						int currentFirst=current.children.First.positionInLayer;
 						if (previousLast > currentFirst) {
 							bool reachesBack=currentFirst < previousFirst;
 							zaldaNia.Utils.YList<W3.RadialItem> overlapping=new zaldaNia.Utils.YList<W3.RadialItem>();
 							int previousCount=0;
-							for (zaldaNia.Utils.ListCell<W3.RadialItem> childCell=previous.xWss.LastCell; childCell!=null; childCell=childCell.Previous) {
+							for (zaldaNia.Utils.ListCell<W3.RadialItem> childCell=previous.children.LastCell; childCell!=null; childCell=childCell.Previous) {
 								W3.RadialItem child=childCell.Info;
-								if (child.nWs0 <= currentFirst) {
+								if (child.positionInLayer <= currentFirst) {
 									break;
 								}
 								overlapping.AddFirst(child);
 								previousCount++;
 							}
-							for (zaldaNia.Utils.ListCell<W3.RadialItem> childCell=current.xWss.FirstCell; childCell!=null; childCell=childCell.Next) {
+							for (zaldaNia.Utils.ListCell<W3.RadialItem> childCell=current.children.FirstCell; childCell!=null; childCell=childCell.Next) {
 								W3.RadialItem child=childCell.Info;
-								if (child.nWs0 >= previousLast) {
+								if (child.positionInLayer >= previousLast) {
 									break;
 								}
 								overlapping.AddLast(child);
 							}
-							overlapping.Sort((first, second) => first.nWs0.CompareTo(second.nWs0));
+							overlapping.Sort((first, second) => first.positionInLayer.CompareTo(second.positionInLayer));
 							// Integer division here truncates the midpoint before it is used as a
 							// tie-breaker.
 							double middle=(previousLast - currentFirst) / 2;
@@ -1604,13 +1604,13 @@ namespace zaldaNia.Layout.Radial
 							int remainingPrevious=previousCount;
 							for (zaldaNia.Utils.ListCell<W3.RadialItem> childCell=overlapping.FirstCell; childCell!=null; childCell=childCell.Next) {
 								W3.RadialItem child=childCell.Info;
-								if (child.eWsZ==current) {
+								if (child.parentItem==current) {
 									int imbalance=System.Math.Abs(remainingPrevious - currentChildren);
 									
-									if (imbalance < bestImbalance || (imbalance==bestImbalance && System.Math.Abs(child.nWs0 - middle) < bestDistance)) {
-										splitPosition=child.nWs0;
+									if (imbalance < bestImbalance || (imbalance==bestImbalance && System.Math.Abs(child.positionInLayer - middle) < bestDistance)) {
+										splitPosition=child.positionInLayer;
 										bestImbalance=imbalance;
-										bestDistance=System.Math.Abs(child.nWs0 - middle);
+										bestDistance=System.Math.Abs(child.positionInLayer - middle);
 									}
 									currentChildren++;
 								}  else {
@@ -1625,68 +1625,68 @@ namespace zaldaNia.Layout.Radial
 							}
 							for (zaldaNia.Utils.ListCell<W3.RadialItem> childCell=overlapping.FirstCell; childCell!=null; childCell=childCell.Next) {
 								W3.RadialItem child=childCell.Info;
-								if (child.nWs0 < splitPosition && child.eWsZ!=previous) {
-									current.xWss.Remove(child);
+								if (child.positionInLayer < splitPosition && child.parentItem!=previous) {
+									current.children.Remove(child);
 									if (current is W3.RadialBendItem) {
-										current.yWsb(child);
+										current.Link(child);
 									}
-									previous.nWsK(child);
-									child.eWsZ=previous;
-								}  else if (child.nWs0 >= splitPosition && child.eWsZ!=current) {
-									previous.xWss.Remove(child);
+									previous.AddChild(child);
+									child.parentItem=previous;
+								}  else if (child.positionInLayer >= splitPosition && child.parentItem!=current) {
+									previous.children.Remove(child);
 									if (previous is W3.RadialBendItem) {
-										previous.yWsb(child);
+										previous.Link(child);
 									}
-									current.nWsK(child);
-									child.eWsZ=current;
+									current.AddChild(child);
+									child.parentItem=current;
 								}
 							}
 							// A dummy that has lost all its children is detached, together with
 							// any chain of dummy ancestors that end up childless in turn.
-							if (previous is W3.RadialBendItem && !previous.CWsa()) {
+							if (previous is W3.RadialBendItem && !previous.HasChildren()) {
 								W3.RadialItem item=previous;
-								W3.RadialItem parent=previous.eWsZ;
+								W3.RadialItem parent=previous.parentItem;
 								do {
-									parent.xWss.Remove(item);
-									parent.yWsb(item);
+									parent.children.Remove(item);
+									parent.Link(item);
 									item=parent;
-									parent=parent.eWsZ;
-								}  while (item is W3.RadialBendItem && !item.CWsa());
+									parent=parent.parentItem;
+								}  while (item is W3.RadialBendItem && !item.HasChildren());
 							}
-							if (current is W3.RadialBendItem && !current.CWsa()) {
+							if (current is W3.RadialBendItem && !current.HasChildren()) {
 								W3.RadialItem item=current;
-								W3.RadialItem parent=current.eWsZ;
+								W3.RadialItem parent=current.parentItem;
 								do{
-									parent.xWss.Remove(item);
-									parent.yWsb(item);
+									parent.children.Remove(item);
+									parent.Link(item);
 									item=parent;
-									parent=parent.eWsZ;
-								}  while (item is W3.RadialBendItem && !item.CWsa());
+									parent=parent.parentItem;
+								}  while (item is W3.RadialBendItem && !item.HasChildren());
 							}
-							previous.DWs9();
-							current.DWs9();
+							previous.SortChildrenByPosition();
+							current.SortChildrenByPosition();
 							// When current's children reached back before previous's first child,
 							// scanning resumes from an earlier parent, because the move may have
 							// created a new overlap there.
 							if (reachesBack) {
 								zaldaNia.Utils.ListCell<W3.RadialItem> parentCell=null;
 								for (zaldaNia.Utils.ListCell<W3.RadialItem> searchCell=previousCell.Previous; searchCell!=null; searchCell=searchCell.Previous) {
-									if (searchCell.Info.CWsa()) {
+									if (searchCell.Info.HasChildren()) {
 										parentCell=searchCell;
 										break;
 									}
 								}
 								if (parentCell!=null) {
 									nextPreviousCell=parentCell;
-									if (previous.CWsa()) {
+									if (previous.HasChildren()) {
 										nextCell=previousCell;
 									}  else {
 										nextCell=cell;
 									}
-								}  else if (!current.CWsa()) {
+								}  else if (!current.HasChildren()) {
 									nextPreviousCell=previousCell;
 								}
-							}  else if (!current.CWsa()) {
+							}  else if (!current.HasChildren()) {
 								nextPreviousCell=previousCell;
 							}
 						}
@@ -1694,8 +1694,8 @@ namespace zaldaNia.Layout.Radial
 					if (nextPreviousCell!=previousCell) {
 						previousCell=nextPreviousCell;
 						previous=nextPreviousCell.Info;
-						previousFirst=previous.xWss.First.nWs0;
-						previousLast=previous.xWss.Last.nWs0;
+						previousFirst=previous.children.First.positionInLayer;
+						previousLast=previous.children.Last.positionInLayer;
 					}
 					cell=nextCell;
 				}
@@ -1706,15 +1706,15 @@ namespace zaldaNia.Layout.Radial
 		/// Distributes angles (radians) from the center outward after accumulating required child
 		/// widths from the outermost layer inward. The root always owns the full circle 2π. The
 		/// bottom-up pass must finish before the top-down pass, because the second pass reads the
-		/// aWsk totals that the first pass fills in.
+		/// subtreeWidth totals that the first pass fills in.
 		/// </summary>
 		private void AssignSectors(W3.RadialCircle[] layers)
 		{
 			ResetSectorData(layers);
 			W3.RadialItem root=layers[0].GetFirstCell().Info;
-			root.uWst=0.0d;
-			root.MWsq=6.283185307179586d;
-			root.oWsV=6.283185307179586d;
+			root.startAngle=0.0d;
+			root.maxSectorAngle=6.283185307179586d;
+			root.usedSectorAngle=6.283185307179586d;
 			for (int layerIndex=layers.Length - 1; layerIndex > 0; layerIndex--) {
 				double radius=layers[layerIndex].GetRadius();
 				double nextRadius=layerIndex < layers.Length - 1 ? layers[layerIndex + 1].GetRadius() : radius;
@@ -1726,43 +1726,43 @@ namespace zaldaNia.Layout.Radial
 				double limitedAngle=maximumAngle - 2d * System.Math.Asin(radius / nextRadius * System.Math.Sin(maximumAngle / 2d));
 				for (zaldaNia.Utils.ListCell<W3.RadialItem> cell=layers[layerIndex].GetFirstCell(); cell!=null; cell=cell.Next) {
 					W3.RadialItem item=cell.Info;
-					item.hWsh=item.fWsc / radius;
-					item.oWsV=item.hWsh;
-					if (item.aWsk > 0.0d) {
-						if (UseSectorDistance() && item.CWsa()) {
-							W3.RadialItem firstLeaf=DescendToRealNode(item.xWss.First);
-							W3.RadialItem lastLeaf=DescendToRealNode(item.xWss.Last);
+					item.neededAngle=item.itemWidth / radius;
+					item.usedSectorAngle=item.neededAngle;
+					if (item.subtreeWidth > 0.0d) {
+						if (UseSectorDistance() && item.HasChildren()) {
+							W3.RadialItem firstLeaf=DescendToRealNode(item.children.First);
+							W3.RadialItem lastLeaf=DescendToRealNode(item.children.Last);
 							double extraWidth=0.0d;
 							if (item is W3.RadialNodeItem) {
 								double sectorDistance=MinimumNodeDistance + MinimumSectorDistance;
 								// Only sectors whose first or last leaf reaches the outermost
 								// layer get the extra sector distance. The leading gap is stored
-								// in DWsp and is used later as the start offset.
-								if (firstLeaf.iWsF==layers.Length - 1) {
-									item.DWsp=sectorDistance;
+								// in sectorGap and is used later as the start offset.
+								if (firstLeaf.layerIndex==layers.Length - 1) {
+									item.sectorGap=sectorDistance;
 									extraWidth+=sectorDistance;
 								}
-								if (lastLeaf.iWsF==layers.Length - 1) {
+								if (lastLeaf.layerIndex==layers.Length - 1) {
 									extraWidth+=sectorDistance;
 								}
 							}
 
-							item.aWsk+=extraWidth;
+							item.subtreeWidth+=extraWidth;
 
-							item.oWsV=item.aWsk / nextRadius;
+							item.usedSectorAngle=item.subtreeWidth / nextRadius;
 
-							double requiredAngle=item.aWsk / nextRadius;
-							item.hWsh=System.Math.Max(item.hWsh + extraWidth / nextRadius, requiredAngle);
+							double requiredAngle=item.subtreeWidth / nextRadius;
+							item.neededAngle=System.Math.Max(item.neededAngle + extraWidth / nextRadius, requiredAngle);
 						}  else {
-							item.oWsV=System.Math.Max(limitedAngle, item.hWsh);
-							double requiredAngle=item.aWsk / nextRadius;
-							item.hWsh=System.Math.Max(item.hWsh, requiredAngle);
+							item.usedSectorAngle=System.Math.Max(limitedAngle, item.neededAngle);
+							double requiredAngle=item.subtreeWidth / nextRadius;
+							item.neededAngle=System.Math.Max(item.neededAngle, requiredAngle);
 						}
 					}
-					if (item.eWsZ!=null) {
+					if (item.parentItem!=null) {
 						// Adds this item's arc length on its own circle to the parent's required
 						// child width, which is consumed when the parent's children are laid out.
-						item.eWsZ.aWsk+=layers[layerIndex].GetRadius() * item.hWsh;
+						item.parentItem.subtreeWidth+=layers[layerIndex].GetRadius() * item.neededAngle;
 					}
 				}
 			}
@@ -1771,39 +1771,39 @@ namespace zaldaNia.Layout.Radial
 				double nextRadius=layerIndex < layers.Length - 1 ? layers[layerIndex + 1].GetRadius() : radius;
 				for (zaldaNia.Utils.ListCell<W3.RadialItem> cell=layers[layerIndex].GetFirstCell(); cell!=null; cell=cell.Next) {
 					W3.RadialItem parent=cell.Info;
-					if (parent.CWsa()) {
-						double requiredAngle=parent.aWsk / nextRadius;
+					if (parent.HasChildren()) {
+						double requiredAngle=parent.subtreeWidth / nextRadius;
 
 						// Centers the children within the parent's sector when the parent's
 						// allowed child angle is smaller than its sector.
-						double offset=System.Math.Max(0.0d, (parent.MWsq - parent.oWsV) / 2.0d);
+						double offset=System.Math.Max(0.0d, (parent.maxSectorAngle - parent.usedSectorAngle) / 2.0d);
 						// A scale of 1 or less means the children need at least the space
 						// available, so every child is shrunk proportionally and packed without
 						// gaps.
-						double scale=System.Math.Min(parent.MWsq, parent.oWsV) / requiredAngle;
+						double scale=System.Math.Min(parent.maxSectorAngle, parent.usedSectorAngle) / requiredAngle;
 
-						double start=parent.uWst + offset + parent.DWsp / nextRadius;
+						double start=parent.startAngle + offset + parent.sectorGap / nextRadius;
 						if (scale <= 1) {
-							for (zaldaNia.Utils.ListCell<W3.RadialItem> childCell=parent.xWss.FirstCell; childCell!=null; childCell=childCell.Next) {
+							for (zaldaNia.Utils.ListCell<W3.RadialItem> childCell=parent.children.FirstCell; childCell!=null; childCell=childCell.Next) {
 								W3.RadialItem child=childCell.Info;
 
-								child.uWst=start;
+								child.startAngle=start;
 
-								double size=child.hWsh * scale;
-								child.MWsq=size;
+								double size=child.neededAngle * scale;
+								child.maxSectorAngle=size;
 
 								start+=size;
 							}
 						}  else {
 							// When there is surplus space, children are processed largest first.
-							// Any child that would exceed its own cap (oWsV) is capped, and the
+							// Any child that would exceed its own cap (usedSectorAngle) is capped, and the
 							// scale is recomputed for the remaining children, so a capped child's
 							// leftover space passes to the others. Max(1, remainingWidth) prevents
 							// division by zero once all width is consumed.
-							var sortedChildren = new zaldaNia.Utils.YList<object>((System.Collections.Generic.IEnumerable<object>)parent.xWss);
+							var sortedChildren = new zaldaNia.Utils.YList<object>((System.Collections.Generic.IEnumerable<object>)parent.children);
 
 							sortedChildren.Sort((first, second) => {
-								double difference=((W3.RadialItem)first).hWsh - ((W3.RadialItem)second).hWsh;
+								double difference=((W3.RadialItem)first).neededAngle - ((W3.RadialItem)second).neededAngle;
 								if (difference > 0.0d) {
 									return -1;
 								}
@@ -1813,46 +1813,46 @@ namespace zaldaNia.Layout.Radial
 								return 0;
 							});
 
-							double remainingAngle=parent.MWsq;
+							double remainingAngle=parent.maxSectorAngle;
 
-							double remainingWidth=parent.aWsk;
+							double remainingWidth=parent.subtreeWidth;
 							for (zaldaNia.Utils.ListCell<object> childCell=sortedChildren.FirstCell; childCell!=null; childCell=childCell.Next) {
 								W3.RadialItem child=(W3.RadialItem)childCell.Info;
 
-								remainingWidth-=child.hWsh * nextRadius;
+								remainingWidth-=child.neededAngle * nextRadius;
 
-								double size=child.hWsh * scale;
-								if (size > child.oWsV) {
-									size=child.oWsV;
+								double size=child.neededAngle * scale;
+								if (size > child.usedSectorAngle) {
+									size=child.usedSectorAngle;
 									remainingAngle-=size;
 									scale=remainingAngle * nextRadius / System.Math.Max(1d, remainingWidth);
 								}  else {
 									remainingAngle-=size;
 								}
-								child.MWsq=size;
+								child.maxSectorAngle=size;
 							}
 							// In Dendrogram mode with a positive MinimumSectorDistance, non-root
-							// parents use the fixed gap DWsp in place of evenly spread slack.
-							if (UseSectorDistance() && parent.iWsF > 0) {
-								double gap=parent.DWsp;
-								double position=parent.uWst;
-								for (zaldaNia.Utils.ListCell<W3.RadialItem> childCell=parent.xWss.FirstCell; childCell!=null; childCell=childCell.Next) {
+							// parents use the fixed gap sectorGap in place of evenly spread slack.
+							if (UseSectorDistance() && parent.layerIndex > 0) {
+								double gap=parent.sectorGap;
+								double position=parent.startAngle;
+								for (zaldaNia.Utils.ListCell<W3.RadialItem> childCell=parent.children.FirstCell; childCell!=null; childCell=childCell.Next) {
 									W3.RadialItem child=childCell.Info;
 									position+=gap;
-									child.uWst=position;
-									position+=child.MWsq;
+									child.startAngle=position;
+									position+=child.maxSectorAngle;
 								}
 							}  else {
 								// Spreads the leftover angle evenly as a half gap before and after
 								// each child.
-								double gap=remainingAngle / (2 * parent.xWss.Count);
-								double position=parent.uWst;
-								for (zaldaNia.Utils.ListCell<W3.RadialItem> childCell=parent.xWss.FirstCell; childCell!=null; childCell=childCell.Next) {
+								double gap=remainingAngle / (2 * parent.children.Count);
+								double position=parent.startAngle;
+								for (zaldaNia.Utils.ListCell<W3.RadialItem> childCell=parent.children.FirstCell; childCell!=null; childCell=childCell.Next) {
 									W3.RadialItem child=childCell.Info;
 									position+=gap;
  
-									child.uWst=position;
-									position+=gap + child.MWsq;
+									child.startAngle=position;
+									position+=gap + child.maxSectorAngle;
 								}
 							}
 						}
@@ -1865,7 +1865,7 @@ namespace zaldaNia.Layout.Radial
 		{
 			W3.RadialItem current=item;
 			while(current is W3.RadialBendItem){
-				current=current.xWss.First;
+				current=current.children.First;
 			}
 			return (W3.RadialNodeItem)current;
 		}
@@ -1879,7 +1879,7 @@ namespace zaldaNia.Layout.Radial
 		{
 			for (int layerIndex=0; layerIndex < layers.Length; layerIndex++) {
 				for (zaldaNia.Utils.ListCell<W3.RadialItem> cell=layers[layerIndex].GetFirstCell(); cell!=null; cell=cell.Next) {
-					cell.Info.kWsH();
+					cell.Info.ResetSectors();
 				}
 			}
 		}
@@ -1910,25 +1910,25 @@ namespace zaldaNia.Layout.Radial
 					double nextRadius=RoundRadius(radius + 0.0001d);
 					for (zaldaNia.Utils.ListCell<W3.RadialItem> cell=layers[layerIndex].GetFirstCell(); cell!=null; cell=cell.Next) {
 						W3.RadialItem parent=cell.Info;
-						if (parent.CWsa()) {
+						if (parent.HasChildren()) {
 							double childWidth=0d;
-							for (zaldaNia.Utils.ListCell<W3.RadialItem> childCell=parent.xWss.FirstCell; childCell!=null; childCell=childCell.Next) {
+							for (zaldaNia.Utils.ListCell<W3.RadialItem> childCell=parent.children.FirstCell; childCell!=null; childCell=childCell.Next) {
 								W3.RadialItem child=childCell.Info;
-								childWidth+=child.fWsc;
-								if (child.MWsq > 0d) {
+								childWidth+=child.itemWidth;
+								if (child.maxSectorAngle > 0d) {
 									// A child whose sector already has an angle needs a radius of
 									// at least its width divided by that angle, since arc length
 									// equals radius times angle.
-									nextRadius=System.Math.Max(nextRadius, child.fWsc / child.MWsq);
+									nextRadius=System.Math.Max(nextRadius, child.itemWidth / child.maxSectorAngle);
 								}
 							}
 
 							double minimumRadius=ComputeMinimumRadius(radius, childWidth);
 							nextRadius=System.Math.Max(nextRadius, minimumRadius);
-							if (parent.MWsq > 0d) {
+							if (parent.maxSectorAngle > 0d) {
 								// All children of this parent must fit on the arc of the parent's
 								// own sector at the next radius.
-								double sectorRadius=childWidth / parent.MWsq;
+								double sectorRadius=childWidth / parent.maxSectorAngle;
 								nextRadius=System.Math.Max(nextRadius, sectorRadius);
 							}
 						}
@@ -2048,7 +2048,7 @@ namespace zaldaNia.Layout.Radial
 					W3.RadialItem item=cell.Info;
 					if (item is W3.RadialNodeItem) {
 						PlaceNode(layers, (W3.RadialNodeItem)item, placementResults);
-					}  else if (item is W3.RadialBendItem && item.MWsq==0.0d) {
+					}  else if (item is W3.RadialBendItem && item.maxSectorAngle==0.0d) {
 						PlaceDummy(layers, cell);
 					}
 				}
@@ -2067,15 +2067,15 @@ namespace zaldaNia.Layout.Radial
 		{
 			zaldaNia.Layout.Graph.Node node=nodeItem.OWBG();
 
-			double radius=layers[nodeItem.iWsF].GetRadius();
+			double radius=layers[nodeItem.layerIndex].GetRadius();
 
-			double angle=nodeItem.GWsn();
+			double angle=nodeItem.GetMiddleAngle();
 
 			zaldaNia.Geometry.PointD center=RadialLayout.PolarPoint.J5cx(radius, angle);
 			node.Layout.SetCenter(center.X, center.Y);
-			nodeItem.FWsI=angle;
+			nodeItem.placementAngle=angle;
 			if (placementResults!=null) {
-				NodePlacementResult result=new NodePlacementResult(){CircleIndex=nodeItem.iWsF, Radius=radius, CenterOffset=center, SectorStart=ToSectorStartDegrees(nodeItem.uWst + nodeItem.MWsq),SectorSize=zaldaNia.Geometry.GeometryUtilities.ToDegrees(nodeItem.MWsq)};
+				NodePlacementResult result=new NodePlacementResult(){CircleIndex=nodeItem.layerIndex, Radius=radius, CenterOffset=center, SectorStart=ToSectorStartDegrees(nodeItem.startAngle + nodeItem.maxSectorAngle),SectorSize=zaldaNia.Geometry.GeometryUtilities.ToDegrees(nodeItem.maxSectorAngle)};
 				placementResults[node]=result;
 			}
 		}
@@ -2102,9 +2102,9 @@ namespace zaldaNia.Layout.Radial
 			W3.RadialBendItem dummy=(W3.RadialBendItem)dummyCell.Info;
 
 			dummy.OWsJ(layers);
-			W3.RadialCircle layer=layers[dummy.iWsF];
+			W3.RadialCircle layer=layers[dummy.layerIndex];
 
-			double radius=layers[dummy.iWsF].GetRadius();
+			double radius=layers[dummy.layerIndex].GetRadius();
 
 			zaldaNia.Utils.ListCell<W3.RadialItem> predecessorCell=null;
 
@@ -2114,7 +2114,7 @@ namespace zaldaNia.Layout.Radial
 			zaldaNia.Utils.ListCell<W3.RadialItem> cell=layer.GetCyclicPredecessor(dummyCell);
 			while(cell!=null && cell!=dummyCell){
 				W3.RadialItem item=cell.Info;
-				if (item.MWsq > 0d) {
+				if (item.maxSectorAngle > 0d) {
 					predecessorCell=cell;
 					break;
 				}
@@ -2127,7 +2127,7 @@ namespace zaldaNia.Layout.Radial
 			cell=layer.GetCyclicSuccessor(dummyCell);
 			while(cell!=null && cell!=dummyCell){
 				W3.RadialItem item=cell.Info;
-				if (item.MWsq > 0d) {
+				if (item.maxSectorAngle > 0d) {
 					successorCell=cell;
 					break;
 				}
@@ -2145,29 +2145,29 @@ namespace zaldaNia.Layout.Radial
 			// halved.
 			double edgeSpacing=MinimumEdgeDistance / (2d * radius);
 
-			double predecessorHalf=(predecessor is W3.RadialNodeItem) ? predecessor.fWsc / (2d * radius) : edgeSpacing;
+			double predecessorHalf=(predecessor is W3.RadialNodeItem) ? predecessor.itemWidth / (2d * radius) : edgeSpacing;
 
-			double successorHalf=(successor is W3.RadialNodeItem) ? successor.fWsc / (2d * radius) : edgeSpacing;
+			double successorHalf=(successor is W3.RadialNodeItem) ? successor.itemWidth / (2d * radius) : edgeSpacing;
 			double gap;
 			// When the only angled neighbour is found in both directions, the whole circle counts
 			// as the gap.
 			if (predecessor==successor) {
 				gap=6.283185307179586d;
 			}  else {
-				gap=RadialLayout.PolarPoint.K5cY(predecessor.GWsn(),successor.GWsn(), true);
+				gap=RadialLayout.PolarPoint.AngleDifference(predecessor.GetMiddleAngle(),successor.GetMiddleAngle(), true);
 			}
 			double rangeStart;
 			double rangeEnd;
 			// When the neighbours overlap in angle, all dummies collapse to one angle midway
 			// between the neighbours' edges.
 			if (gap < predecessorHalf + successorHalf) {
-				rangeStart=predecessor.GWsn() + predecessorHalf - (predecessorHalf + successorHalf - gap) / 2d;
+				rangeStart=predecessor.GetMiddleAngle() + predecessorHalf - (predecessorHalf + successorHalf - gap) / 2d;
 				rangeEnd=rangeStart;
 			}  else {
-				rangeStart=predecessor.GWsn() + predecessorHalf;
-				rangeEnd=successor.GWsn() - successorHalf;
+				rangeStart=predecessor.GetMiddleAngle() + predecessorHalf;
+				rangeEnd=successor.GetMiddleAngle() - successorHalf;
 			}
-			double freeAngle=RadialLayout.PolarPoint.K5cY(rangeStart, rangeEnd, true);
+			double freeAngle=RadialLayout.PolarPoint.AngleDifference(rangeStart, rangeEnd, true);
 			// Compresses the spacing when the dummies cannot fit at the requested distance.
 			if (dummyCount > 1 && freeAngle < edgeSpacing * (dummyCount - 1)) {
 				edgeSpacing=freeAngle / (dummyCount - 1);
@@ -2184,39 +2184,39 @@ namespace zaldaNia.Layout.Radial
 				}
 				if (dummyCount==1) {
 					double angle;
-					if (RadialLayout.PolarPoint.d5cR(rangeStart, forwardAngle, rangeEnd)) {
+					if (RadialLayout.PolarPoint.IsAngleBetween(rangeStart, forwardAngle, rangeEnd)) {
 						angle=forwardAngle;
-					}  else if (RadialLayout.PolarPoint.K5cY(rangeEnd, forwardAngle, true) < RadialLayout.PolarPoint.K5cY(forwardAngle, rangeStart, true)) {
+					}  else if (RadialLayout.PolarPoint.AngleDifference(rangeEnd, forwardAngle, true) < RadialLayout.PolarPoint.AngleDifference(forwardAngle, rangeStart, true)) {
 						angle=rangeEnd;
 					}  else {
 						angle=rangeStart;
 					}
-					forwardDummy.uWst=angle - 5.0E-5;
-					forwardDummy.MWsq=0.0001d;
+					forwardDummy.startAngle=angle - 5.0E-5;
+					forwardDummy.maxSectorAngle=0.0001d;
 					return;
 				}
 				double share=System.Math.Max(0.0d, freeAngle - (dummyCount - 1) * edgeSpacing) / dummyCount;
 
 				double forwardLimit=RadialLayout.PolarPoint.m5cM(rangeStart + share);
 
-				double halfRange=RadialLayout.PolarPoint.K5cY(rangeEnd, rangeStart, true) / 2d + 1.0E-4;
+				double halfRange=RadialLayout.PolarPoint.AngleDifference(rangeEnd, rangeStart, true) / 2d + 1.0E-4;
 
 				double forwardLowerBound=RadialLayout.PolarPoint.m5cM(rangeStart - halfRange);
-				if (RadialLayout.PolarPoint.d5cR(forwardLowerBound, forwardAngle, forwardLimit)) {
-					double angle=RadialLayout.PolarPoint.d5cR(rangeStart, forwardAngle, forwardLimit) ? forwardAngle : rangeStart;
-					forwardDummy.uWst=angle - 5.0E-5;
-					forwardDummy.MWsq=0.0001d;
+				if (RadialLayout.PolarPoint.IsAngleBetween(forwardLowerBound, forwardAngle, forwardLimit)) {
+					double angle=RadialLayout.PolarPoint.IsAngleBetween(rangeStart, forwardAngle, forwardLimit) ? forwardAngle : rangeStart;
+					forwardDummy.startAngle=angle - 5.0E-5;
+					forwardDummy.maxSectorAngle=0.0001d;
 
 					double nextStart=RadialLayout.PolarPoint.m5cM(angle + edgeSpacing);
 
-					freeAngle-=RadialLayout.PolarPoint.K5cY(rangeStart, nextStart, true);
+					freeAngle-=RadialLayout.PolarPoint.AngleDifference(rangeStart, nextStart, true);
 					rangeStart=nextStart;
 					dummyCount--;
 					forwardCell=layer.GetCyclicSuccessor(forwardCell);
 				}  else {
-					double forwardDeviationToLimit=RadialLayout.PolarPoint.K5cY(forwardLimit, forwardAngle, true);
+					double forwardDeviationToLimit=RadialLayout.PolarPoint.AngleDifference(forwardLimit, forwardAngle, true);
 
-					double forwardDeviationToStart=RadialLayout.PolarPoint.K5cY(forwardAngle, rangeStart, true);
+					double forwardDeviationToStart=RadialLayout.PolarPoint.AngleDifference(forwardAngle, rangeStart, true);
 					double forwardDeviation;
 					double forwardPosition;
 					if (forwardDeviationToLimit < forwardDeviationToStart) {
@@ -2231,21 +2231,21 @@ namespace zaldaNia.Layout.Radial
 					double backwardAngle=backwardDummy.kWsw();
  
 					double backwardLimit=RadialLayout.PolarPoint.m5cM(rangeEnd - share);
-					if (RadialLayout.PolarPoint.d5cR(backwardLimit, backwardAngle, forwardLowerBound + 2.0E-4)) {
-						double angle=RadialLayout.PolarPoint.d5cR(backwardLimit, backwardAngle, rangeEnd) ? backwardAngle : rangeEnd;
-						backwardDummy.uWst=angle - 5.0E-5;
-						backwardDummy.MWsq=0.0001d;
+					if (RadialLayout.PolarPoint.IsAngleBetween(backwardLimit, backwardAngle, forwardLowerBound + 2.0E-4)) {
+						double angle=RadialLayout.PolarPoint.IsAngleBetween(backwardLimit, backwardAngle, rangeEnd) ? backwardAngle : rangeEnd;
+						backwardDummy.startAngle=angle - 5.0E-5;
+						backwardDummy.maxSectorAngle=0.0001d;
 
 						double nextEnd=RadialLayout.PolarPoint.m5cM(angle - edgeSpacing);
 
-						freeAngle-=RadialLayout.PolarPoint.K5cY(nextEnd, rangeEnd, true);
+						freeAngle-=RadialLayout.PolarPoint.AngleDifference(nextEnd, rangeEnd, true);
 						rangeEnd=nextEnd;
 						dummyCount--;
 						backwardCell=layer.GetCyclicPredecessor(backwardCell);
 					}  else {
-						double backwardDeviationToLimit=RadialLayout.PolarPoint.K5cY(backwardAngle, backwardLimit, true);
+						double backwardDeviationToLimit=RadialLayout.PolarPoint.AngleDifference(backwardAngle, backwardLimit, true);
 
-						double backwardDeviationToEnd=RadialLayout.PolarPoint.K5cY(rangeEnd,backwardAngle, true);
+						double backwardDeviationToEnd=RadialLayout.PolarPoint.AngleDifference(rangeEnd,backwardAngle, true);
 						double backwardDeviation;
 						double backwardPosition;
 						if (backwardDeviationToLimit < backwardDeviationToEnd) {
@@ -2256,22 +2256,22 @@ namespace zaldaNia.Layout.Radial
 							backwardPosition=rangeEnd;
 						}
 						if (forwardDeviation < backwardDeviation) {
-							forwardDummy.uWst=forwardPosition - 5.0E-5;
-							forwardDummy.MWsq=0.0001d;
+							forwardDummy.startAngle=forwardPosition - 5.0E-5;
+							forwardDummy.maxSectorAngle=0.0001d;
 
 							double nextStart=RadialLayout.PolarPoint.m5cM(forwardPosition + edgeSpacing);
 
-							freeAngle-=RadialLayout.PolarPoint.K5cY(rangeStart, nextStart, true);
+							freeAngle-=RadialLayout.PolarPoint.AngleDifference(rangeStart, nextStart, true);
 							rangeStart=nextStart;
 							dummyCount--;
 							forwardCell=layer.GetCyclicSuccessor(forwardCell);
 						}  else {
-							backwardDummy.uWst=backwardPosition - 5.0E-5;
-							backwardDummy.MWsq=0.0001d;
+							backwardDummy.startAngle=backwardPosition - 5.0E-5;
+							backwardDummy.maxSectorAngle=0.0001d;
 
 							double nextEnd=RadialLayout.PolarPoint.m5cM(backwardPosition - edgeSpacing);
 
-							freeAngle-=RadialLayout.PolarPoint.K5cY(nextEnd, rangeEnd, true);
+							freeAngle-=RadialLayout.PolarPoint.AngleDifference(nextEnd, rangeEnd, true);
 							rangeEnd=nextEnd;
 							dummyCount--;
 							backwardCell=layer.GetCyclicPredecessor(backwardCell);
@@ -2301,7 +2301,7 @@ namespace zaldaNia.Layout.Radial
 				if (dummies!=null) {
 					// The dummies are stored from the upper to the lower layer, so an edge
 					// pointing inward takes them in reverse order.
-					if (sourceItem.iWsF < targetItem.iWsF) {
+					if (sourceItem.layerIndex < targetItem.layerIndex) {
 						path.AddAll((System.Collections.Generic.IEnumerable<W3.RadialItem>)dummies);
 					}  else {
 						for (zaldaNia.Utils.ListCell<W3.RadialItem> cell=dummies.LastCell; cell!=null; cell=cell.Previous) {
@@ -2311,7 +2311,7 @@ namespace zaldaNia.Layout.Radial
 				}
 				path.Add(targetItem);
 
-				bool sameLayer=sourceItem.iWsF==targetItem.iWsF;
+				bool sameLayer=sourceItem.layerIndex==targetItem.layerIndex;
 				W3.tWZc router=GetEdgeRouter(sameLayer, EdgeRoutingStyle);
 
 				if (router is W3.PolarEdgeRouterBase) {
@@ -2403,7 +2403,7 @@ namespace zaldaNia.Layout.Radial
 			/// Signed angular difference from 'from' to 'to', wrapped into [0, 2π) clockwise or
 			/// (-2π, 0] otherwise.
 			/// </summary>
-			internal static double K5cY(double from, double to, bool clockwise)
+			internal static double AngleDifference(double from, double to, bool clockwise)
 			{
 				double difference=to - from;
 				if (clockwise && difference < 0.0d) {
@@ -2427,14 +2427,14 @@ namespace zaldaNia.Layout.Radial
 			
 			internal static bool W5cu(RadialLayout.PolarPoint start, RadialLayout.PolarPoint value, RadialLayout.PolarPoint end)
 			{
-				return RadialLayout.PolarPoint.d5cR(start.Angle, value.Angle, end.Angle);
+				return RadialLayout.PolarPoint.IsAngleBetween(start.Angle, value.Angle, end.Angle);
 			}
 			
 			/// <summary>
 			/// Reports whether value lies in the range from start to end, including ranges that
 			/// wrap past 2π, where end is less than start.
 			/// </summary>
-			internal static bool d5cR(double start, double value, double end)
+			internal static bool IsAngleBetween(double start, double value, double end)
 			{
 				return start <= value && value <= end || (end < start && (start < value || value < end));
 			}
@@ -2443,7 +2443,7 @@ namespace zaldaNia.Layout.Radial
 			{
 				double radius=(first.Radius + second.Radius) / 2d;
 
-				double difference=RadialLayout.PolarPoint.K5cY(first.Angle, second.Angle, clockwise);
+				double difference=RadialLayout.PolarPoint.AngleDifference(first.Angle, second.Angle, clockwise);
 
 				double angle=RadialLayout.PolarPoint.m5cM(first.Angle + difference / 2d);
 

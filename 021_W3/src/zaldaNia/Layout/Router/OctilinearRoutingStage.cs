@@ -131,7 +131,7 @@ namespace zaldaNia.Layout.Router {
             foreach (Edge edge in graph.Edges) {
                 if (EdgeRouter.IsOctilinearEdge(edge, graph)) {
                     EdgeCellRoute path = new EdgeCellRoute(edge, configuration);
-                    // Paths with no points are never registered, so WWtA returns null for them in
+                    // Paths with no points are never registered, so GetPath returns null for them in
                     // GroupSharedPoints.
                     if (path.gW85() > 0) {
                         paths.QWtu(edge, path);
@@ -144,15 +144,15 @@ namespace zaldaNia.Layout.Router {
         private void GroupSharedPoints (LayoutGraph graph,PathSearchResults paths) {
             System.Collections.Generic.Dictionary<PointD, EdgeSegmentCell> pointOwners = new System.Collections.Generic.Dictionary<PointD, EdgeSegmentCell>();
             foreach (Edge edge in graph.Edges) {
-                EdgeCellRoute path = paths.WWtA(edge);
+                EdgeCellRoute path = paths.GetPath(edge);
                 if (path != null) {
                     IForwardIterator<PointD> points = path.YW8m().hRY();
-                    // The first point is skipped so that the enumerator lines up with QW8g(index),
+                    // The first point is skipped so that the enumerator lines up with GetSegmentCell(index),
                     // which starts at 1. The loop ends at whichever runs out first.
                     points.Next();
                     for (int index = 1; index < path.gW85() && points.HasNext; index++) {
                         PointD point = points.Next();
-                        EdgeSegmentCell current = path.QW8g(index);
+                        EdgeSegmentCell current = path.GetSegmentCell(index);
                         // The first path seen at a point becomes its owner. The group is created
                         // only when a second path reaches that point, and it takes the owner's
                         // GetLocationRange.

@@ -134,7 +134,7 @@ namespace zaldaNia.Layout.Router
 				for (int i = 0 ; i < coveredCells.Count ; i++)
 				{
 					PartitionCell o = coveredCells[i];
-					sourceCells.K3x (o) ;
+					sourceCells.Append (o) ;
 					sourceCellSet.hYP (o) ;
 				}
 				IList<PartitionCell> coveredCells2 = Configuration.Partition.GetCoveredCells (value.Target) ;
@@ -142,7 +142,7 @@ namespace zaldaNia.Layout.Router
 				for (int i = 0 ; i < coveredCells2.Count ; i++)
 				{
 					PartitionCell o = coveredCells2[i];
-					targetCells.K3x (o) ;
+					targetCells.Append (o) ;
 					targetCellSet.hYP (o) ;
 				}
 				// The request's descriptor takes precedence over the one derived from CurrentEdge.
@@ -186,7 +186,7 @@ namespace zaldaNia.Layout.Router
 		/// <seealso cref="CurrentRequest" />
 		public int SourceCellCount()
 		{
-			return sourceCells.S3H () ;
+			return sourceCells.Size () ;
 		}
 
 		/// <summary>
@@ -200,7 +200,7 @@ namespace zaldaNia.Layout.Router
 			if (! IsSourceCell (cell) )
 			{
 				sourceCellSet.hYP (cell) ;
-				sourceCells.K3x (cell) ;
+				sourceCells.Append (cell) ;
 				combinedSourceCell = null;
 			}
 		}
@@ -212,7 +212,7 @@ namespace zaldaNia.Layout.Router
 		/// <returns>The <see cref="PartitionCell" /> which position is specified by the given index.</returns>
 		public PartitionCell GetSourceCell ( int index )
 		{
-			return sourceCells.G39 (index) ;
+			return sourceCells.Get (index) ;
 		}
 
 		/// <summary>
@@ -250,7 +250,7 @@ namespace zaldaNia.Layout.Router
 		/// <seealso cref="CurrentRequest" />
 		public int TargetCellCount()
 		{
-			return targetCells.S3H () ;
+			return targetCells.Size () ;
 		}
 
 		/// <summary>
@@ -264,7 +264,7 @@ namespace zaldaNia.Layout.Router
 			if (! targetCellSet.JYr (cell) )
 			{
 				targetCellSet.hYP (cell) ;
-				targetCells.K3x (cell) ;
+				targetCells.Append (cell) ;
 				combinedTargetCell = null;
 			}
 		}
@@ -276,7 +276,7 @@ namespace zaldaNia.Layout.Router
 		/// <returns>The <see cref="PartitionCell" /> which position is specified by the given index.</returns>
 		public PartitionCell GetTargetCell ( int index )
 		{
-			return targetCells.G39 (index) ;
+			return targetCells.Get (index) ;
 		}
 
 		/// <summary>

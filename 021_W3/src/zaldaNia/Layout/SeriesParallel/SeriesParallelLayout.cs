@@ -543,7 +543,7 @@ namespace zaldaNia.Layout.SeriesParallel
                 {
                     // A non-root node is reached through a single incoming tree edge, and its
                     // source is the parent whose offset is inherited.
-                    Node pre = nd.YX3r.Source;
+                    Node pre = nd.FirstInEdge.Source;
                     W3.SeriesParallelShape parentInfo = context.CreateDefaultSubtreeShape(pre);
                     dx = parentInfo.dWX6();
                     dy = parentInfo.qWX4();
@@ -651,7 +651,7 @@ namespace zaldaNia.Layout.SeriesParallel
         /// </summary>
         private void PrepareChildren(Node node, W3.SeriesParallelLayoutContext context)
         {
-            for (Edge edge = node.aX3P; edge != null; edge = edge.Next)
+            for (Edge edge = node.FirstOutEdge; edge != null; edge = edge.Next)
             {
                 Node child = edge.Target;
                 W3.SeriesParallelShape childInfo = context.CreateDefaultSubtreeShape(child);
@@ -666,7 +666,7 @@ namespace zaldaNia.Layout.SeriesParallel
 
         private void FinishChildren(Node node, W3.SeriesParallelLayoutContext context)
         {
-            for (Edge edge = node.aX3P; edge != null; edge = edge.Next)
+            for (Edge edge = node.FirstOutEdge; edge != null; edge = edge.Next)
             {
                 Node child = edge.Target;
                 W3.SeriesParallelShape childInfo = context.CreateDefaultSubtreeShape(child);
@@ -695,7 +695,7 @@ namespace zaldaNia.Layout.SeriesParallel
                 if (helper != null)
                 {
                     Edge edge = helper.a5M2();
-                    Edge edge2 = node.YX3r;
+                    Edge edge2 = node.FirstInEdge;
                     edge.SourcePortOffset = edge2.SourcePortOffset;
 
                     PointD pointD = edge2.SourcePortOffset;
@@ -714,7 +714,7 @@ namespace zaldaNia.Layout.SeriesParallel
                         edge.AddBend(node.Layout.CenterX, node.Layout.CenterY, null, RelativePosition.After);
                     }
 
-                    Edge edge3 = node.aX3P;
+                    Edge edge3 = node.FirstOutEdge;
                     foreach (Bend bend in edge3.Bends)
                     {
                         edge.AddBend(bend.X, bend.Y, null, RelativePosition.After);
@@ -772,11 +772,11 @@ namespace zaldaNia.Layout.SeriesParallel
             W3.ComponentTerminals nodeConfig = node.Graph.Context.GetItemData(W3.FW27.BW2Y)[node];
             // The kind of layouter depends on the node's configuration. Any value other than the
             // two tested here falls back to the last kind.
-            if (W3.SeriesParallelNodeKind.YWdM == nodeConfig.GetComponent())
+            if (W3.SeriesParallelNodeKind.Parallel == nodeConfig.GetComponent())
             {
                 layouter = new W3.ParallelComponentLayout();
             }
-            else if (W3.SeriesParallelNodeKind.LWde == nodeConfig.GetComponent())
+            else if (W3.SeriesParallelNodeKind.Series == nodeConfig.GetComponent())
             {
                 layouter = new W3.SeriesComponentLayout();
             }
@@ -819,7 +819,7 @@ namespace zaldaNia.Layout.SeriesParallel
                 // decremented.
                 if (current != root)
                 {
-                    Node parent = current.YX3r.Source;
+                    Node parent = current.FirstInEdge.Source;
                     remainingOutDegrees[parent.Index]--;
                     if (remainingOutDegrees[parent.Index] == 0)
                     {
@@ -1066,11 +1066,11 @@ namespace zaldaNia.Layout.SeriesParallel
                 HashSet<Node> set = new HashSet<Node>();
                 foreach (Node node in W3.TreeAlgorithms.GetLeaves(graph, true))
                 {
-                    Node source = node.YX3r.Source;
+                    Node source = node.FirstInEdge.Source;
                     W3.ComponentTerminals nodeConfig = nodeConfigMap[source];
-                    if (nodeConfig.GetComponent() == W3.SeriesParallelNodeKind.YWdM)
+                    if (nodeConfig.GetComponent() == W3.SeriesParallelNodeKind.Parallel)
                     {
-                        Edge edge = nodeConfig.GetSource().VX3d(nodeConfig.GetTarget());
+                        Edge edge = nodeConfig.GetSource().GetConnectingEdge(nodeConfig.GetTarget());
                         hasSketchPosition[edge] = true;
                         // The set keeps each split node in tmp only once, even when it is reached
                         // from several nodes.

@@ -52,7 +52,7 @@ namespace zaldaNia.Layout.Tree {
     public void DetermineChildConnectors([NotNull] Node localRoot, [NotNull] IMapper<Node, ParentConnectorDirection> connectorMap) {
       graph = localRoot.Graph;
       try {
-        for (Edge edge = localRoot.aX3P; edge != null; edge = edge.Next) {
+        for (Edge edge = localRoot.FirstOutEdge; edge != null; edge = edge.Next) {
           Node targetNode = edge.Target;
           connectorMap[targetNode] = ChildArrangement == ChildArrangementPolicy.Vertical ? ParentConnectorDirection.Left : ParentConnectorDirection.Up;
         }
@@ -148,7 +148,7 @@ namespace zaldaNia.Layout.Tree {
         MutableRectangle childrenBoundingBox = new MutableRectangle(0, 0, 0, 0);
 
         int index = 0;
-        for (Edge edge = localRoot.aX3P; edge != null; edge = edge.Next) {
+        for (Edge edge = localRoot.FirstOutEdge; edge != null; edge = edge.Next) {
           Node targetNode = edge.Target;
 
           SubtreeShape shape = QuerySubtreeShape(targetNode);
@@ -222,7 +222,7 @@ namespace zaldaNia.Layout.Tree {
 
         // move child placements to their positions and reroute edges
         index = 0;
-        for (Edge edge = localRoot.aX3P; edge != null; edge = edge.Next) {
+        for (Edge edge = localRoot.FirstOutEdge; edge != null; edge = edge.Next) {
           Node child = edge.Target;
 
           SubtreeShape shape = QuerySubtreeShape(child);
@@ -281,7 +281,7 @@ namespace zaldaNia.Layout.Tree {
 
       // append target points to root
       if (localRoot.InDegree > 0) {
-        PointD tp = localRoot.YX3r.TargetPortLocation;
+        PointD tp = localRoot.FirstInEdge.TargetPortLocation;
         rootShape.AddTargetPoint(tp.X, tp.Y);
         rootShape.UpdateConnectorShape();
       }
@@ -308,7 +308,7 @@ namespace zaldaNia.Layout.Tree {
       MutableRectangle[] boundingBoxes = new MutableRectangle[localRoot.OutDegree];
       MutableRectangle childBoundingBox = new MutableRectangle(0, 0, 0, 0);
       int index = 0;
-      for (Edge edge = localRoot.aX3P; edge != null; edge = edge.Next) {
+      for (Edge edge = localRoot.FirstOutEdge; edge != null; edge = edge.Next) {
         Node targetNode = edge.Target;
 
         RectD childShapeBounds = QuerySubtreeShape(targetNode).Bounds;
@@ -336,15 +336,15 @@ namespace zaldaNia.Layout.Tree {
       ArrayList<MutableRectangle> trailingChildNV = new ArrayList<MutableRectangle>();
       foreach (MutableRectangle childBoundingBox in boundingBoxes) {
         if (childBoundingBox.GetCenterX() <= childBoundingBoxCenterX) {
-          leadingChildNV.K3x(childBoundingBox);
+          leadingChildNV.Append(childBoundingBox);
         } else {
-          trailingChildNV.K3x(childBoundingBox);
+          trailingChildNV.Append(childBoundingBox);
         }
       }
 
       // Every child lies right of the centre: the box widens to the leading side by half the
       // spacing, and the hub runs along its new left edge.
-      if (leadingChildNV.S3H() == 0) {
+      if (leadingChildNV.Size() == 0) {
         double offset = isHorizontal ? 0.5 * HorizontalDistance : 0.5 * VerticalDistance;
         childrenBoundingBox.X -= offset;
         childrenBoundingBox.Width += offset;
@@ -352,7 +352,7 @@ namespace zaldaNia.Layout.Tree {
       }
       // Every child lies at or left of the centre: the box widens to the trailing side, and the
       // hub stays half the spacing inside the new right edge.
-      if (trailingChildNV.S3H() == 0) {
+      if (trailingChildNV.Size() == 0) {
         double offset = isHorizontal ? 0.5 * HorizontalDistance : 0.5 * VerticalDistance;
         childrenBoundingBox.Width += offset;
         return childrenBoundingBox.GetMaxX() - offset;

@@ -33,7 +33,7 @@ namespace zaldaNia.Layout.Tree
       set {
         // The field is assigned first and its converted value goes to the inner placer, so the
         // getter returns the value as it was given.
-        placer.V03 = W3.FramedSubtreePlacerBase.PlacerMatrix.r5lf(transformation = value);
+        placer.V03 = W3.FramedSubtreePlacerBase.PlacerMatrix.FromTransform(transformation = value);
       }
     }
 
@@ -63,7 +63,7 @@ namespace W3
 {
   sealed class Dko : FramedSubtreePlacerBase, Tree.ISubtreePlacer
   {
-    public Dko ( ) : base(PlacerMatrix.X5lC) { }
+    public Dko ( ) : base(PlacerMatrix.Identity) { }
 
     [zaldaNia.Annotations.NotNull] protected override D0e PlaceSubtreeCore ( [zaldaNia.Annotations.NotNull] Graph.Node localRoot , Tree.ParentConnectorDirection parentConnectorDirection ) {
       // The shape starts from the root node alone; each child's shape is merged in and its
@@ -92,7 +92,7 @@ namespace W3
 
     void AdjustParentConnector(Graph.Node node, Tree.ParentConnectorDirection direction, D0e shape) {
       // The root has no incoming edge and therefore no parent connector to route.
-      if (node.YX3r == null)
+      if (node.FirstInEdge == null)
       {
         return;
       }
@@ -199,7 +199,7 @@ namespace W3
       /// placer. Very deep trees use one stack frame per level.
       /// </summary>
       internal void AssignPlacer (Graph.Node node, IMapper <Graph.Node , Tree.ISubtreePlacer> placerMap ) {
-        for (Graph.Edge edge = node.aX3P; edge != null; edge = edge.Next)
+        for (Graph.Edge edge = node.FirstOutEdge; edge != null; edge = edge.Next)
         {
           placerMap [edge.Target] = placer;
           AssignPlacer(edge.Target, placerMap);

@@ -99,11 +99,11 @@ namespace zaldaNia.Layout.Tree
         var counter = 0;
         // Walks backwards from the last edge, so the result is in reverse edge order; the counter
         // stops it after totalCount edges.
-        for( var e = localRoot.lX39; e != null && counter < totalCount; counter++, e = e.Previous ){
+        for( var e = localRoot.LastOutEdge; e != null && counter < totalCount; counter++, e = e.Previous ){
           resList.Add( e.Target );
         }
       } else {
-        var cursor = localRoot.QXE6( null );
+        var cursor = localRoot.GetOutEdgeCursor( null );
         while( cursor.Ok ){
           var edge = cursor.Current;
           if( !isPrimaryNodeMapper[edge.Target] ){
@@ -132,11 +132,11 @@ namespace zaldaNia.Layout.Tree
         var counter = 0;
         // The first OutDegree / 2 edges in their current order; a single child yields an empty
         // primary group.
-        for( var e = localRoot.aX3P; e != null && counter < localListCount; counter++, e = e.Next ){
+        for( var e = localRoot.FirstOutEdge; e != null && counter < localListCount; counter++, e = e.Next ){
           resList.Add( e.Target );
         }
       } else {
-        var cursor = localRoot.QXE6( null );
+        var cursor = localRoot.GetOutEdgeCursor( null );
         while( cursor.Ok ){
           var edge = cursor.Current;
           if( isPrimaryNodeMapper[edge.Target] ){
@@ -211,14 +211,14 @@ namespace zaldaNia.Layout.Tree
         var fastRhs = evaluatedInstance.GetNodesRhs( currentRoot, graph );
 
         foreach( var node in fastLhs ){
-          var edge = currentRoot.cXEz( node );
+          var edge = currentRoot.GetEdgeTo( node );
 
           // Only the source changes, and each edge keeps its target, so PostProcess can give the
           // children back to the root.
           graph.ChangeEdge( edge, leftWedge, edge.Target );
         }
         foreach( var node in fastRhs ){
-          var edge = currentRoot.cXEz( node );
+          var edge = currentRoot.GetEdgeTo( node );
 
           graph.ChangeEdge( edge, rightWedge, edge.Target );
         }
@@ -233,7 +233,7 @@ namespace zaldaNia.Layout.Tree
         {
           // The next edge is read before ChangeEdge because moving the edge takes it out of this
           // node's out-edge list.
-          var edge = leftWedge.aX3P;
+          var edge = leftWedge.FirstOutEdge;
           while( edge != null ){
             var nextEdge = edge.Next;
 
@@ -246,7 +246,7 @@ namespace zaldaNia.Layout.Tree
         // children must be moved back first or their edges would be removed too.
         graph.Remove( leftWedge );
         {
-          var edge = rightWedge.aX3P;
+          var edge = rightWedge.FirstOutEdge;
           while( edge != null ){
             var nextEdge = edge.Next;
 

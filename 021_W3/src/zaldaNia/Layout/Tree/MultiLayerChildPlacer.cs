@@ -76,7 +76,7 @@ namespace zaldaNia.Layout.Tree
             {
                 IMapper<Node, int> layers = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
                 int layer = 0;
-                foreach (Node child in localRoot.nX3k)
+                foreach (Node child in localRoot.Successors)
                 {
                     layers[child] = layer++;
                 }
@@ -265,7 +265,7 @@ namespace zaldaNia.Layout.Tree
                 {
                     Node child = bus[childIndex];
                     // Each child's connector uses only its first incoming edge.
-                    Edge childEdge = child.YX3r;
+                    Edge childEdge = child.FirstInEdge;
                     RotatedSubtreeShape childSubtree = GetSubtreeShape(child);
 
                     ConnectorPath.ChildConnector connector = CreateConnector(childEdge, childSubtree);
@@ -343,8 +343,8 @@ namespace zaldaNia.Layout.Tree
             // First, split them all up onto separate layers
             List<Node[]> busses = new List<Node[]>();
             // This needs at least one out-edge; PlaceChildren returns early when a node has none.
-            int currentLayer = layerIndices[localRoot.aX3P.Target];
-            Edge lastEdge = localRoot.lX39;
+            int currentLayer = layerIndices[localRoot.FirstOutEdge.Target];
+            Edge lastEdge = localRoot.LastOutEdge;
             YList<Node> currentBus = new YList<Node>();
             foreach (Edge outEdge in localRoot.OutEdges)
             {
@@ -476,7 +476,7 @@ namespace zaldaNia.Layout.Tree
         private void PlaceConnector(Node localRoot, ParentConnectorDirection parentLocation, RotatedSubtreeShape shape)
         {
             // A root with no incoming edge has no parent connector to route.
-            if (localRoot.YX3r == null)
+            if (localRoot.FirstInEdge == null)
             {
                 return;
             }

@@ -34,14 +34,14 @@ namespace zaldaNia.Layout.Tree {
             get => rootAlignmentSetting;
             // The assigned value is stored in the field first and then converted for the internal
             // placer, so the getter returns exactly what was set.
-            set => RhB.oVi = W3.MultiLayerPlacerCore.eh4(rootAlignmentSetting = value);
+            set => RhB.oVi = W3.MultiLayerPlacerCore.IsRootAtLeadingEnd(rootAlignmentSetting = value);
         }
 
         public SubtreeTransform Transformation {
             get => transformation;
             // The transform is stored as given and also converted into the matrix the internal
             // placer uses.
-            set => RhB.V03 = W3.FramedSubtreePlacerBase.PlacerMatrix.r5lf(transformation = value);
+            set => RhB.V03 = W3.FramedSubtreePlacerBase.PlacerMatrix.FromTransform(transformation = value);
         }
 
         public double Spacing {

@@ -105,7 +105,7 @@ namespace zaldaNia.Layout.Tree
                         // The real edge is moved to start at the group node; its source port is
                         // reset to the group node's center and its candidate cleared while it is
                         // attached there.
-                        graph.ChangeEdge(edge, groupNode, edge.Target, groupNode.lX39, zaldaNia.Layout.RelativePosition.After, edge.NextLinked, zaldaNia.Layout.RelativePosition.Before);
+                        graph.ChangeEdge(edge, groupNode, edge.Target, groupNode.LastOutEdge, zaldaNia.Layout.RelativePosition.After, edge.NextLinked, zaldaNia.Layout.RelativePosition.Before);
                         edge.SourcePortLocation = zaldaNia.Geometry.PointD.Origin;
                         candidates.wUI(edge, true, null);
                     }
@@ -116,20 +116,20 @@ namespace zaldaNia.Layout.Tree
             {
                 // Every child of the root is a group node at this point, since PreProcess moved
                 // all original edges below them.
-                foreach (zaldaNia.Layout.Graph.Node groupNode in zaldaNia.Utils.LinkedItemEnumerableExtensions.ToYList<zaldaNia.Layout.Graph.Node>(root.nX3k)) {
-                    zaldaNia.Layout.Graph.Edge groupEdge = groupNode.YX3r;
+                foreach (zaldaNia.Layout.Graph.Node groupNode in zaldaNia.Utils.LinkedItemEnumerableExtensions.ToYList<zaldaNia.Layout.Graph.Node>(root.Successors)) {
+                    zaldaNia.Layout.Graph.Edge groupEdge = groupNode.FirstInEdge;
                     zaldaNia.Geometry.PointD sourceOffset = groupEdge.SourcePortOffset;
                     zaldaNia.Geometry.PointD center = groupNode.Layout.Center;
                     // The successor is read before the edge is moved, because moving it takes it
                     // out of the group node's out-edge list.
-                    zaldaNia.Layout.Graph.Edge next = groupNode.aX3P;
+                    zaldaNia.Layout.Graph.Edge next = groupNode.FirstOutEdge;
                     while (next != null) {
                         zaldaNia.Layout.Graph.Edge edge = next;
                         next = next.Next;
                         // Each edge is reattached to the root, gets back the group edge's port
                         // offset, and is then routed through the branch point and the group edge's
                         // bends.
-                        graph.ChangeEdge(edge, root, edge.Target, root.lX39, zaldaNia.Layout.RelativePosition.After, edge.NextLinked, zaldaNia.Layout.RelativePosition.Before);
+                        graph.ChangeEdge(edge, root, edge.Target, root.LastOutEdge, zaldaNia.Layout.RelativePosition.After, edge.NextLinked, zaldaNia.Layout.RelativePosition.Before);
                         edge.SourcePortOffset = sourceOffset;
                         W3.GraphPathHelpers.AddFirstBend(edge, center.X, center.Y);
                         // Each bend goes before the others, so the branch point comes first and

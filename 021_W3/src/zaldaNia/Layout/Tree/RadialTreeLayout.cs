@@ -466,7 +466,7 @@ namespace zaldaNia.Layout.Tree
 				{
 					// Non-root nodes start at the minimum edge length plus their parent's radius,
 					// so an edge of minimumEdgeLength remains between the two circles.
-					SetNodeInfo(node, new RadialTreeLayout.NodeInfo(minimumEdgeLength + GetNodeRadius(node.GX3D)));
+					SetNodeInfo(node, new RadialTreeLayout.NodeInfo(minimumEdgeLength + GetNodeRadius(node.FirstPredecessor)));
 				}
 				else
 				{
@@ -641,7 +641,7 @@ namespace zaldaNia.Layout.Tree
 				areas[node] = areas[node] + area;
 				if (node.InDegree > 0)
 				{
-					zaldaNia.Layout.Graph.Node source = node.YX3r.Source;
+					zaldaNia.Layout.Graph.Node source = node.FirstInEdge.Source;
 					areas[source] = areas[source] + areas[node];
 				}
 			}
@@ -765,7 +765,7 @@ namespace zaldaNia.Layout.Tree
 			// can be negative if the total still exceeds the preferred angle, and the division
 			// needs OutDegree > 0, which LayoutSubtree ensures.
 			double extraAngle = (preferredAngle - totalAngle) / (2 * root.OutDegree);
-			foreach (zaldaNia.Layout.Graph.Node child in root.nX3k)
+			foreach (zaldaNia.Layout.Graph.Node child in root.Successors)
 			{
 				// In interleaved mode only the outer children (even positions) get padding, since
 				// inner children sit in the gaps between them. The non-short-circuit | is a plain
@@ -792,7 +792,7 @@ namespace zaldaNia.Layout.Tree
 		}
 		private void ScaleChildDistances([zaldaNia.Annotations.NotNull] zaldaNia.Layout.Graph.Node node, double scale)
 		{
-			foreach (zaldaNia.Layout.Graph.Node child in node.nX3k)
+			foreach (zaldaNia.Layout.Graph.Node child in node.Successors)
 			{
 				GetNodeInfo(child).Distance *= scale;
 			}
@@ -855,7 +855,7 @@ namespace zaldaNia.Layout.Tree
 			}
 			else
 			{
-				parentCenter = new zaldaNia.Geometry.PointD?(node.YX3r.Source.Layout.Center);
+				parentCenter = new zaldaNia.Geometry.PointD?(node.FirstInEdge.Source.Layout.Center);
 			}
 			// With no parent, the reference angle is pi, which makes the sketch order start from
 			// the negative x direction.
@@ -1040,7 +1040,7 @@ namespace zaldaNia.Layout.Tree
 		}
 		private void SortInterleavedChildren([zaldaNia.Annotations.NotNull] zaldaNia.Layout.Graph.Node node)
 		{
-			zaldaNia.Layout.Graph.LayoutGraph graph = node.wXAI;
+			zaldaNia.Layout.Graph.LayoutGraph graph = node.ownerGraph;
 			zaldaNia.Layout.Graph.Edge[] edges = RadialTreeLayout.GetOutEdges(node);
 			W3.ArrayOps.StableSort<zaldaNia.Layout.Graph.Edge>(edges, RadialTreeLayout.CreateInterleavedComparison(this));
 			for (int i = 0; i < edges.Length; i++)
@@ -1168,8 +1168,8 @@ namespace zaldaNia.Layout.Tree
 				// lower side of the first child and the upper side of the last child.
 				if (GetPreferredChildSectorAngle(root) + labelAngle > 360d)
 				{
-					zaldaNia.Layout.Graph.Node firstChild = root.aX3P.Target;
-					zaldaNia.Layout.Graph.Node lastChild = root.lX39.Target;
+					zaldaNia.Layout.Graph.Node firstChild = root.FirstOutEdge.Target;
+					zaldaNia.Layout.Graph.Node lastChild = root.LastOutEdge.Target;
 					GetNodeInfo(firstChild).LowerAngle += labelLowerAngle;
 					GetNodeInfo(lastChild).UpperAngle += labelUpperAngle;
 					total += labelAngle;
@@ -1225,7 +1225,7 @@ namespace zaldaNia.Layout.Tree
 			// it.
 			if (parent.OutDegree % 2 == 0)
 			{
-				zaldaNia.Layout.Graph.Node lastChild = parent.lX39.Target;
+				zaldaNia.Layout.Graph.Node lastChild = parent.LastOutEdge.Target;
 				total += ComputeUpperAngle(lastChild, scale, extent);
 			}
 			if (GetNodeInfo(parent).EdgeLabelInfo != null)
@@ -1235,8 +1235,8 @@ namespace zaldaNia.Layout.Tree
 				double labelAngle = labelLowerAngle + labelUpperAngle;
 				if (GetPreferredChildSectorAngle(parent) + labelAngle > 360d)
 				{
-					zaldaNia.Layout.Graph.Node firstChild = parent.aX3P.Target;
-					zaldaNia.Layout.Graph.Node lastChild = parent.lX39.Target;
+					zaldaNia.Layout.Graph.Node firstChild = parent.FirstOutEdge.Target;
+					zaldaNia.Layout.Graph.Node lastChild = parent.LastOutEdge.Target;
 					GetNodeInfo(firstChild).LowerAngle += labelLowerAngle;
 					GetNodeInfo(lastChild).UpperAngle += labelUpperAngle;
 					total += labelAngle;
@@ -1390,7 +1390,7 @@ namespace zaldaNia.Layout.Tree
 			points.Add(new zaldaNia.Geometry.PointD(-radius, radius));
 			points.Add(new zaldaNia.Geometry.PointD(radius, -radius));
 			points.Add(new zaldaNia.Geometry.PointD(radius, radius));
-			foreach (zaldaNia.Layout.Graph.Node child in node.nX3k)
+			foreach (zaldaNia.Layout.Graph.Node child in node.Successors)
 			{
 				RadialTreeLayout.NodeInfo childInfo = GetNodeInfo(child);
 				points.Splice(childInfo.Hull);
@@ -1422,7 +1422,7 @@ namespace zaldaNia.Layout.Tree
 			}
 			// The parent is looked up only when the node has an incoming edge. A null parent makes
 			// IsInterleaved return false.
-			zaldaNia.Layout.Graph.Node parent = node.yXEC().Ok ? node.GX3D : null;
+			zaldaNia.Layout.Graph.Node parent = node.GetPredecessorCursor().Ok ? node.FirstPredecessor : null;
 			if (IsInterleaved(parent))
 			{
 				double maxDistance = 0d;
@@ -1510,7 +1510,7 @@ namespace zaldaNia.Layout.Tree
 							hull.Add(new zaldaNia.Geometry.PointD(halfWidth, -halfHeight));
 							hull.Add(new zaldaNia.Geometry.PointD(-halfWidth, halfHeight));
 							hull.Add(new zaldaNia.Geometry.PointD(-halfWidth, -halfHeight));
-							RadialTreeLayout.NodeInfo childInfo = GetNodeInfo(node.TX3G);
+							RadialTreeLayout.NodeInfo childInfo = GetNodeInfo(node.FirstSuccessor);
 							// A single-child node with ray-like labels pushes its child outward by
 							// half the label width, making room for the label on the ray.
 							childInfo.Distance += halfWidth;
@@ -1533,7 +1533,7 @@ namespace zaldaNia.Layout.Tree
 			double width = labelInfo.GetWidth();
 			bool horizontal = labelInfo.IsHorizontal();
 			zaldaNia.Geometry.PointD center = node.Layout.Center;
-			zaldaNia.Layout.Graph.Edge inEdge = node.YX3r;
+			zaldaNia.Layout.Graph.Edge inEdge = node.FirstInEdge;
 			if (inEdge != null && !horizontal)
 			{
 				toParent = new W3.MutableVector2D(node.Layout.Center, inEdge.Source.Layout.Center);
@@ -1576,7 +1576,7 @@ namespace zaldaNia.Layout.Tree
 		}
 		private void AddEdgeLabelHull([zaldaNia.Annotations.NotNull] zaldaNia.Layout.Graph.Node node, double radius, zaldaNia.Utils.YList<zaldaNia.Geometry.PointD> hull)
 		{
-			zaldaNia.Layout.Graph.Edge inEdge = node.YX3r;
+			zaldaNia.Layout.Graph.Edge inEdge = node.FirstInEdge;
 			if (inEdge == null)
 			{
 				return;
@@ -1768,7 +1768,7 @@ namespace zaldaNia.Layout.Tree
 			{
 				return;
 			}
-			zaldaNia.Layout.Graph.Edge inEdge = node.YX3r;
+			zaldaNia.Layout.Graph.Edge inEdge = node.FirstInEdge;
 			zaldaNia.Layout.Graph.EdgeLabel[] labels = zaldaNia.Utils.LinkedItemEnumerableExtensions.ToArray<zaldaNia.Layout.Graph.EdgeLabel>(inEdge.Labels);
 			if (labels.Length == 0)
 			{
@@ -1845,7 +1845,7 @@ namespace zaldaNia.Layout.Tree
 			int index = 0;
 			bool interleaved = IsInterleaved(node);
 			bool isOuter = true;
-			foreach (zaldaNia.Layout.Graph.Node child in node.nX3k)
+			foreach (zaldaNia.Layout.Graph.Node child in node.Successors)
 			{
 				double innerOffset = GetNodeInfo(child).CenterX - GetNodeRadius(child);
 				innerOffsets[index] = innerOffset;
@@ -1880,7 +1880,7 @@ namespace zaldaNia.Layout.Tree
 			{
 				isOuter = true;
 				double outerRange = maxOuter - minOuter;
-				foreach (zaldaNia.Layout.Graph.Node child in node.nX3k)
+				foreach (zaldaNia.Layout.Graph.Node child in node.Successors)
 				{
 					if (isOuter)
 					{
@@ -1892,7 +1892,7 @@ namespace zaldaNia.Layout.Tree
 				}
 				index = 0;
 				isOuter = true;
-				foreach (zaldaNia.Layout.Graph.Node child in node.nX3k)
+				foreach (zaldaNia.Layout.Graph.Node child in node.Successors)
 				{
 					if (!isOuter)
 					{
@@ -1908,7 +1908,7 @@ namespace zaldaNia.Layout.Tree
 			else
 			{
 				maxOuter = System.Math.Max(maxOuter, maxInner);
-				foreach (zaldaNia.Layout.Graph.Node child in node.nX3k)
+				foreach (zaldaNia.Layout.Graph.Node child in node.Successors)
 				{
 					RadialTreeLayout.NodeInfo info = GetNodeInfo(child);
 					info.Distance += maxOuter - innerOffsets[index];
@@ -1924,7 +1924,7 @@ namespace zaldaNia.Layout.Tree
 			double minOuter = 1.7976931348623157E+308;
 			bool interleaved = IsInterleaved(node);
 			bool isOuter = true;
-			foreach (zaldaNia.Layout.Graph.Node child in node.nX3k)
+			foreach (zaldaNia.Layout.Graph.Node child in node.Successors)
 			{
 				double centerX = GetNodeInfo(child).CenterX;
 				if (isOuter)
@@ -1951,7 +1951,7 @@ namespace zaldaNia.Layout.Tree
 			if (interleaved)
 			{
 				double outerRange = maxOuter - minOuter;
-				foreach (zaldaNia.Layout.Graph.Node child in node.nX3k)
+				foreach (zaldaNia.Layout.Graph.Node child in node.Successors)
 				{
 					if (isOuter)
 					{
@@ -1961,7 +1961,7 @@ namespace zaldaNia.Layout.Tree
 					isOuter = !isOuter;
 				}
 				isOuter = true;
-				foreach (zaldaNia.Layout.Graph.Node child in node.nX3k)
+				foreach (zaldaNia.Layout.Graph.Node child in node.Successors)
 				{
 					if (!isOuter)
 					{
@@ -1973,7 +1973,7 @@ namespace zaldaNia.Layout.Tree
 				return;
 			}
 			maxOuter = System.Math.Max(maxOuter, maxInner);
-			foreach (zaldaNia.Layout.Graph.Node child in node.nX3k)
+			foreach (zaldaNia.Layout.Graph.Node child in node.Successors)
 			{
 				RadialTreeLayout.NodeInfo info = GetNodeInfo(child);
 				info.Distance += maxOuter - info.CenterX;
@@ -1987,7 +1987,7 @@ namespace zaldaNia.Layout.Tree
 				return;
 			}
 			double maxCenterX = 0d;
-			foreach (zaldaNia.Layout.Graph.Node child in node.nX3k)
+			foreach (zaldaNia.Layout.Graph.Node child in node.Successors)
 			{
 				// Only children with at most one child decide the common center radius. Children
 				// are moved outward only, never inward.
@@ -2001,7 +2001,7 @@ namespace zaldaNia.Layout.Tree
 					}
 				}
 			}
-			foreach (zaldaNia.Layout.Graph.Node child in node.nX3k)
+			foreach (zaldaNia.Layout.Graph.Node child in node.Successors)
 			{
 				RadialTreeLayout.NodeInfo info = GetNodeInfo(child);
 				double shift = maxCenterX - info.CenterX;
@@ -2051,7 +2051,7 @@ namespace zaldaNia.Layout.Tree
 				// degrees in the local frame. For example, a child sector of 340 gives 180 - 20/2
 				// = 170, so children span from 170 down to -170.
 				double startAngle = 180d - (360d - GetPreferredChildSectorAngle(node)) / 2d;
-				foreach (zaldaNia.Layout.Graph.Node child in node.nX3k)
+				foreach (zaldaNia.Layout.Graph.Node child in node.Successors)
 				{
 					RadialTreeLayout.NodeInfo info = GetNodeInfo(child);
 					if (interleaved && isInner)
@@ -2107,13 +2107,13 @@ namespace zaldaNia.Layout.Tree
 				double rotation = 0d;
 				if (node.InDegree > 0)
 				{
-					zaldaNia.Geometry.PointD parentCenter = node.GX3D.Layout.Center;
+					zaldaNia.Geometry.PointD parentCenter = node.FirstPredecessor.Layout.Center;
 					// Each subtree was laid out with its parent direction along the -x axis.
 					// Rotating by pi plus the angle toward the parent turns that frame so the
 					// children point away from the parent in world coordinates.
 					rotation = 3.141592653589793 + System.Math.Atan2(parentCenter.Y - center.Y, parentCenter.X - center.X);
 				}
-				foreach (zaldaNia.Layout.Graph.Node child in node.nX3k)
+				foreach (zaldaNia.Layout.Graph.Node child in node.Successors)
 				{
 					RadialTreeLayout.NodeInfo info = GetNodeInfo(child);
 					// The root has rotation 0 and skips this step, so its children's offsets are

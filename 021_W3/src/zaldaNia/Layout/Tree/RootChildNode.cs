@@ -45,7 +45,7 @@ namespace zaldaNia.Layout.Tree
     public Edge EdgeToParent( Node node )
     {
       // In a tree a node has at most one in-edge, so the first one is the parent edge.
-      return node.YX3r;
+      return node.FirstInEdge;
     }
 
     /// <summary>
@@ -101,7 +101,7 @@ namespace zaldaNia.Layout.Tree
         if( level > maxLevel ){
           maxLevel = level;
         }
-        foreach( Node child in current.nX3k ){
+        foreach( Node child in current.Successors ){
           // Each node is reached only from its parent in a tree, so every level is set once.
           levels[child] = level + 1;
           stack.Push( child );

@@ -267,7 +267,7 @@ namespace zaldaNia.Layout.Tree
                         // alignment point. That way every child node's alignment point can land on
                         // the same line.
                         double maxOffsetFromCenter = 0;
-                        foreach (Node node in localRoot.nX3k)
+                        foreach (Node node in localRoot.Successors)
                         {
                             TreeLayout.SubtreeShape subtreeShape = GetSubtreeShape(node);
                             TreeLayout.SubtreeShape.CoreBox nodeShape = subtreeShape.GetCoreBox();
@@ -302,7 +302,7 @@ namespace zaldaNia.Layout.Tree
                         // Children are visited in reverse when routing is flipped.
                         // hubForkCoordinates, the Median hub and the routing loop further down
                         // must all use this same order, because their indexes line up.
-                        Edge outEdge = flipRoutingDirection ? localRoot.lX39 : localRoot.aX3P;
+                        Edge outEdge = flipRoutingDirection ? localRoot.LastOutEdge : localRoot.FirstOutEdge;
                         while (outEdge != null)
                         {
                             TreeLayout.SubtreeShape subtreeShape = GetSubtreeShape(outEdge.Target);
@@ -417,7 +417,7 @@ namespace zaldaNia.Layout.Tree
                         double childrenHorizontalMax = double.MinValue;
 
                         bool hasNonRootEdge = false;
-                        foreach (Node n in resultSubtreeShape.GetRoot().nX3k)
+                        foreach (Node n in resultSubtreeShape.GetRoot().Successors)
                         {
                             TreeLayout.SubtreeShape shape = GetSubtreeShape(n);
 
@@ -546,7 +546,7 @@ namespace zaldaNia.Layout.Tree
                             currentChild = 0;
                             double maxPortOffsetFromCenter = 0;
                             {
-                                outEdge = flipRoutingDirection ? resultSubtreeShape.GetRoot().lX39 : resultSubtreeShape.GetRoot().aX3P;
+                                outEdge = flipRoutingDirection ? resultSubtreeShape.GetRoot().LastOutEdge : resultSubtreeShape.GetRoot().FirstOutEdge;
                                 while (outEdge != null)
                                 {
                                     // This is a horizontal coordinate: the centre of the root
@@ -658,7 +658,7 @@ namespace zaldaNia.Layout.Tree
                         // uses verticalAlignment as the relative position within each node's
                         // width.
                         double maxDistanceFromCenter = 0;
-                        foreach (Node node in localRoot.nX3k)
+                        foreach (Node node in localRoot.Successors)
                         {
                             TreeLayout.SubtreeShape subtreeShape = GetSubtreeShape(node);
                             TreeLayout.SubtreeShape.CoreBox nodeShape = subtreeShape.GetCoreBox();
@@ -690,7 +690,7 @@ namespace zaldaNia.Layout.Tree
 
                     // for each child
                     {
-                        Edge outEdge = flipRoutingDirection ? localRoot.lX39 : localRoot.aX3P;
+                        Edge outEdge = flipRoutingDirection ? localRoot.LastOutEdge : localRoot.FirstOutEdge;
                         while (outEdge != null)
                         {
                             TreeLayout.SubtreeShape subtreeShape = GetSubtreeShape(outEdge.Target);
@@ -794,7 +794,7 @@ namespace zaldaNia.Layout.Tree
                         double childrenVerticalMin = double.MaxValue;
                         double childrenVerticalMax = double.MinValue;
                         bool hasNonRootEdge = false;
-                        foreach (Node n in resultSubtreeShape.GetRoot().nX3k)
+                        foreach (Node n in resultSubtreeShape.GetRoot().Successors)
                         {
                             TreeLayout.SubtreeShape shape = GetSubtreeShape(n);
 
@@ -902,7 +902,7 @@ namespace zaldaNia.Layout.Tree
                             currentChild = 0;
                             double maxPortOffsetFromCenter = 0;
                             {
-                                outEdge = flipRoutingDirection ? resultSubtreeShape.GetRoot().lX39 : resultSubtreeShape.GetRoot().aX3P;
+                                outEdge = flipRoutingDirection ? resultSubtreeShape.GetRoot().LastOutEdge : resultSubtreeShape.GetRoot().FirstOutEdge;
                                 while (outEdge != null)
                                 {
                                     // This is the vertical port coordinate, which is compared with
@@ -972,7 +972,7 @@ namespace zaldaNia.Layout.Tree
                 // still stack away from the root.
                 bool runOrderedListForwards = orientation == LayoutOrientation.BottomToTop ||
                     orientation == LayoutOrientation.RightToLeft;
-                for (Edge inEdge = (flipRoutingDirection ? localRoot.lX39 : localRoot.aX3P); inEdge != null;)
+                for (Edge inEdge = (flipRoutingDirection ? localRoot.LastOutEdge : localRoot.FirstOutEdge); inEdge != null;)
                 {
                     TreeLayout.SubtreeShape subtreeShape = GetSubtreeShape(inEdge.Target);
                     if (calculateEdgeGroupPositions)
@@ -1018,9 +1018,9 @@ namespace zaldaNia.Layout.Tree
 
             // Only a node that has a parent gets parent connector points. A leaf still reaches
             // this step, because the branch above is skipped when the out-degree is zero.
-            if (localRoot.YX3r != null)
+            if (localRoot.FirstInEdge != null)
             {
-                WriteParentEdgeLayout(localRoot, nodeLayout, resultSubtreeShape, localRoot.YX3r, parentConnectorDirection);
+                WriteParentEdgeLayout(localRoot, nodeLayout, resultSubtreeShape, localRoot.FirstInEdge, parentConnectorDirection);
             }
             return resultSubtreeShape;
         }
@@ -1055,10 +1055,10 @@ namespace zaldaNia.Layout.Tree
                     // port. The root moves by that smallest difference, so at least one edge
                     // becomes straight. An offset of zero means no move at all.
                     double maxDeviation = double.MaxValue;
-                    foreach (Node node in subtreeShape.GetRoot().nX3k)
+                    foreach (Node node in subtreeShape.GetRoot().Successors)
                     {
                         TreeLayout.SubtreeShape childSubtreeShape = GetSubtreeShape(node);
-                        double localPortX = node.YX3r.SourcePortLocation.X;
+                        double localPortX = node.FirstInEdge.SourcePortLocation.X;
                         double offsetX = childSubtreeShape.ConnectorX - localPortX;
                         if (Math.Abs(offsetX) < maxDeviation)
                         {
@@ -1078,13 +1078,13 @@ namespace zaldaNia.Layout.Tree
                     // The children are read in successor order, which is not flipped. With flipped
                     // routing, the index here can therefore refer to a different child than the
                     // Median hub above.
-                    YList<Node> children = LinkedItemEnumerableExtensions.ToYList(localRootNode.nX3k);
+                    YList<Node> children = LinkedItemEnumerableExtensions.ToYList(localRootNode.Successors);
                     if (localRootNode.OutDegree % 2 == 1)
                     {
                         int middleIndex = (int)Math.Floor(localRootNode.OutDegree / 2.0);
                         Node target = children[middleIndex];
                         TreeLayout.SubtreeShape childlayout = GetSubtreeShape(target);
-                        double localPortX = target.YX3r.SourcePortLocation.X;
+                        double localPortX = target.FirstInEdge.SourcePortLocation.X;
                         subtreeShape.Move(childlayout.ConnectorX - localPortX, 0);
                         return;
                     }
@@ -1095,9 +1095,9 @@ namespace zaldaNia.Layout.Tree
                         Node target2 = children[middleIndex + 1];
                         TreeLayout.SubtreeShape childlayout1 = GetSubtreeShape(target1);
                         TreeLayout.SubtreeShape childlayout2 = GetSubtreeShape(target2);
-                        double localPortX1 = target1.YX3r.SourcePortLocation.X;
+                        double localPortX1 = target1.FirstInEdge.SourcePortLocation.X;
                         double offsetX1 = childlayout1.ConnectorX - localPortX1;
-                        double localPortX2 = target2.YX3r.SourcePortLocation.X;
+                        double localPortX2 = target2.FirstInEdge.SourcePortLocation.X;
                         double offsetX2 = childlayout2.ConnectorX - localPortX2;
                         // With an even count, the shift is the smaller of the two middle
                         // differences. Ties go to the second child.
@@ -1110,17 +1110,17 @@ namespace zaldaNia.Layout.Tree
                 {
                     // Left and Right line up with the first or last out edge, and both use the
                     // child's incoming edge port as the reference.
-                    Node target = subtreeShape.GetRoot().aX3P.Target;
+                    Node target = subtreeShape.GetRoot().FirstOutEdge.Target;
                     TreeLayout.SubtreeShape childlayout = GetSubtreeShape(target);
-                    double localPortX = target.YX3r.SourcePortLocation.X;
+                    double localPortX = target.FirstInEdge.SourcePortLocation.X;
                     subtreeShape.Move(childlayout.ConnectorX - localPortX, 0);
                     return;
                 }
                 else if (effectiveRootAlignment == SingleLayerSubtreePlacerRootAlignment.Right)
                 {
-                    Node target = subtreeShape.GetRoot().lX39.Target;
+                    Node target = subtreeShape.GetRoot().LastOutEdge.Target;
                     TreeLayout.SubtreeShape childlayout = GetSubtreeShape(target);
-                    double localPortX = target.YX3r.SourcePortLocation.X;
+                    double localPortX = target.FirstInEdge.SourcePortLocation.X;
                     subtreeShape.Move(childlayout.ConnectorX - localPortX, 0);
                     return;
                 }
@@ -1131,10 +1131,10 @@ namespace zaldaNia.Layout.Tree
                 {
                     double verticalOffset = 0;
                     double maxDeviation = double.MaxValue;
-                    foreach (Node node in subtreeShape.GetRoot().nX3k)
+                    foreach (Node node in subtreeShape.GetRoot().Successors)
                     {
                         TreeLayout.SubtreeShape childSubtreeShape = GetSubtreeShape(node);
-                        double localPortY = node.YX3r.SourcePortLocation.Y;
+                        double localPortY = node.FirstInEdge.SourcePortLocation.Y;
                         double offsetY = childSubtreeShape.ConnectorY - localPortY;
                         if (Math.Abs(offsetY) < maxDeviation)
                         {
@@ -1151,13 +1151,13 @@ namespace zaldaNia.Layout.Tree
                 else if (effectiveRootAlignment == SingleLayerSubtreePlacerRootAlignment.Median)
                 {
                     Node localRootNode = subtreeShape.GetRoot();
-                    YList<Node> children = LinkedItemEnumerableExtensions.ToYList(localRootNode.nX3k);
+                    YList<Node> children = LinkedItemEnumerableExtensions.ToYList(localRootNode.Successors);
                     if (localRootNode.OutDegree % 2 == 1)
                     {
                         int middleIndex = (int)Math.Floor(localRootNode.OutDegree / 2.0);
                         Node target = children[middleIndex];
                         TreeLayout.SubtreeShape childlayout = GetSubtreeShape(target);
-                        double localPortY = target.YX3r.SourcePortLocation.Y;
+                        double localPortY = target.FirstInEdge.SourcePortLocation.Y;
                         subtreeShape.Move(0, childlayout.ConnectorY - localPortY);
                         return;
                     }
@@ -1168,9 +1168,9 @@ namespace zaldaNia.Layout.Tree
                         Node target2 = children[middleIndex + 1];
                         TreeLayout.SubtreeShape childlayout1 = GetSubtreeShape(target1);
                         TreeLayout.SubtreeShape childlayout2 = GetSubtreeShape(target2);
-                        double localPortY1 = target1.YX3r.SourcePortLocation.Y;
+                        double localPortY1 = target1.FirstInEdge.SourcePortLocation.Y;
                         double offsetY1 = childlayout1.ConnectorY - localPortY1;
-                        double localPortY2 = target2.YX3r.SourcePortLocation.Y;
+                        double localPortY2 = target2.FirstInEdge.SourcePortLocation.Y;
                         double offsetY2 = childlayout2.ConnectorY - localPortY2;
                         double verticalOffset = Math.Abs(offsetY1) < Math.Abs(offsetY2) ? offsetY1 : offsetY2;
                         subtreeShape.Move(0, verticalOffset);
@@ -1179,17 +1179,17 @@ namespace zaldaNia.Layout.Tree
                 }
                 else if (effectiveRootAlignment == SingleLayerSubtreePlacerRootAlignment.Left)
                 {
-                    Node target = subtreeShape.GetRoot().aX3P.Target;
+                    Node target = subtreeShape.GetRoot().FirstOutEdge.Target;
                     TreeLayout.SubtreeShape childlayout = GetSubtreeShape(target);
-                    double localPortY = target.YX3r.SourcePortLocation.Y;
+                    double localPortY = target.FirstInEdge.SourcePortLocation.Y;
                     subtreeShape.Move(0, childlayout.ConnectorY - localPortY);
                     return;
                 }
                 else if (effectiveRootAlignment == SingleLayerSubtreePlacerRootAlignment.Right)
                 {
-                    Node target = subtreeShape.GetRoot().lX39.Target;
+                    Node target = subtreeShape.GetRoot().LastOutEdge.Target;
                     TreeLayout.SubtreeShape childlayout = GetSubtreeShape(target);
-                    double localPortY = target.YX3r.SourcePortLocation.Y;
+                    double localPortY = target.FirstInEdge.SourcePortLocation.Y;
                     subtreeShape.Move(0, childlayout.ConnectorY - localPortY);
                     return;
                 }
@@ -1855,7 +1855,7 @@ namespace zaldaNia.Layout.Tree
         /// </summary>
         public void DetermineChildConnectors([NotNull] Node localRoot, [NotNull] IMapper<Node, ParentConnectorDirection> connectorMap)
         {
-            for (Edge e = localRoot.aX3P; e != null; e = e.Next)
+            for (Edge e = localRoot.FirstOutEdge; e != null; e = e.Next)
             {
                 Node child = e.Target;
                 // The cast maps the orientation to a connector direction by its numeric value.

@@ -914,7 +914,7 @@ namespace zaldaNia.Layout.Tree
                 }
                 if (placer is LevelAlignedSubtreePlacer)
                 {
-                    FramedSubtreePlacerBase.PlacerMatrix labelingPlacement = FramedSubtreePlacerBase.PlacerMatrix.r5lf(((LevelAlignedSubtreePlacer)placer).Transformation);
+                    FramedSubtreePlacerBase.PlacerMatrix labelingPlacement = FramedSubtreePlacerBase.PlacerMatrix.FromTransform(((LevelAlignedSubtreePlacer)placer).Transformation);
                     topsAndBottoms.z51m(node, this, labelingPlacement, topEdgeOffsetMapper[node], bottomEdgeOffsetMapper[node]);
                 }
             }
@@ -964,16 +964,16 @@ namespace zaldaNia.Layout.Tree
 			var node2 = n2;
 			while (orderer[node] < orderer[node2])
 			{
-			    node2 = node2.YX3r.Source;
+			    node2 = node2.FirstInEdge.Source;
 			}
 			while (orderer[node] > orderer[node2])
 			{
-			    node = node.YX3r.Source;
+			    node = node.FirstInEdge.Source;
 			}
 			while (node != node2)
 			{
-			    node = node.YX3r.Source;
-				node2 = node2.YX3r.Source;
+			    node = node.FirstInEdge.Source;
+				node2 = node2.FirstInEdge.Source;
 			}
 			return node;
 		}
@@ -1052,7 +1052,7 @@ namespace zaldaNia.Layout.Tree
 				var cur = allNodes[i];
 				if (cur != root)
 				{
-					var par = cur.YX3r.Source;
+					var par = cur.FirstInEdge.Source;
 					var s = GetSubtreeShape(par);
 					dx = s.DX;
 					dy = s.DY;
@@ -1128,7 +1128,7 @@ namespace zaldaNia.Layout.Tree
 		        Node node = postOrderTraversalPass.PopLast();
 		        // Pop-last with push order makes this a depth-first walk. Children get their
 		        // processors after their parent.
-		        postOrderTraversalPass.AddAll(node.nX3k);
+		        postOrderTraversalPass.AddAll(node.Successors);
 		        coreLayouters[node] = CreateHierarchyLayouter(node, graph, coreLayouters);
 		    }
 		}
@@ -1149,7 +1149,7 @@ namespace zaldaNia.Layout.Tree
 	            {
 	                layouterData.Reset();
 	            }
-	            nodesToVisit.AddAll(n.nX3k);
+	            nodesToVisit.AddAll(n.Successors);
 	        }
 	    }
 
@@ -1195,7 +1195,7 @@ namespace zaldaNia.Layout.Tree
 					// their ancestors.
 					breadthFirstSearchIter.AddFirst(layouter);
 				}
-				for (Edge outEdge = node.aX3P; outEdge != null; outEdge = outEdge.Next)
+				for (Edge outEdge = node.FirstOutEdge; outEdge != null; outEdge = outEdge.Next)
 				{
 					// push target
 					nodesToVisit.Add(outEdge.Target);
@@ -1285,7 +1285,7 @@ namespace zaldaNia.Layout.Tree
 		/// <param name="par">the node whose children are handled</param>
 		private void StoreChildOrigins([NotNull] Node par)
 		{
-			for (Edge outEdge = par.aX3P; outEdge != null; outEdge = outEdge.Next)
+			for (Edge outEdge = par.FirstOutEdge; outEdge != null; outEdge = outEdge.Next)
 			{
 				Node child = outEdge.Target;
 				SubtreeShape childContext = GetSubtreeShape(child);
@@ -1303,7 +1303,7 @@ namespace zaldaNia.Layout.Tree
 		/// <param name="par">the root of a subtree</param>
 		private void ComputeChildOffsets([NotNull] Node par)
 		{
-			for (Edge outEdge = par.aX3P; outEdge != null; outEdge = outEdge.Next)
+			for (Edge outEdge = par.FirstOutEdge; outEdge != null; outEdge = outEdge.Next)
 			{
 				Node child = outEdge.Target;
 				SubtreeShape childContext = GetSubtreeShape(child);
@@ -1335,7 +1335,7 @@ namespace zaldaNia.Layout.Tree
 		{
 			SubtreeShape rootShape = GetSubtreeShape(localRoot);
 			rootShape.Move(dx, dy);
-			for (Edge ie = localRoot.aX3P; ie != null; ie = ie.Next)
+			for (Edge ie = localRoot.FirstOutEdge; ie != null; ie = ie.Next)
 			{
 				foreach (Bend pos in ie.Bends)
 				{
@@ -1370,7 +1370,7 @@ namespace zaldaNia.Layout.Tree
 			// fixed in the first pass of LayoutTree.
 			var subtreeShape = spAlgorithm.PlaceSubtree(m_nodeTreeInfoMapper, m_subtreeShapeMapper, graph, localRoot, m_parentDirectionMapper[localRoot]);
 
-			foreach (Node child in localRoot.nX3k)
+			foreach (Node child in localRoot.Successors)
 			{
 				SubtreeShape childShape = GetSubtreeShape(child);
 				// The core box grows by the children's core boxes, which hold node bounds only and
@@ -1586,7 +1586,7 @@ namespace zaldaNia.Layout.Tree
 				leafs.RemoveAt(leafs.Count - 1);
 				if (leaf != root)
 				{
-					var parent = leaf.YX3r.Source;
+					var parent = leaf.FirstInEdge.Source;
 					if (--outDeg[parent.Index] == 0)
 					{
 						leafs.Add(parent);
@@ -2107,7 +2107,7 @@ namespace zaldaNia.Layout.Tree
 				// the size. A port offset of (5,0) on a 40x20 node gives (25,10).
 				if (rootNode.InDegree > 0)
 				{
-					PointD portOffset = rootNode.YX3r.TargetPortOffset;
+					PointD portOffset = rootNode.FirstInEdge.TargetPortOffset;
 					m_connectorX = portOffset.X + width * 0.5;
 					m_connectorY = portOffset.Y + height * 0.5;
 				}

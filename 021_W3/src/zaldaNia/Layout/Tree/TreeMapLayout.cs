@@ -273,7 +273,7 @@ namespace zaldaNia.Layout.Tree
 				if (parent.OutDegree > 0)
 				{
 					PointD location = parent.Layout.TopLeft;
-					foreach (Node child in parent.nX3k)
+					foreach (Node child in parent.Successors)
 					{
 						PointD childLocation = locationMapper[child];
 						child.Layout.SetLocation(location.X + childLocation.X, location.Y + childLocation.Y);
@@ -536,7 +536,7 @@ namespace zaldaNia.Layout.Tree
 				{
 					if (parent.OutDegree > 0)
 					{
-						YList<Node> children = new YList<Node>(parent.nX3k);
+						YList<Node> children = new YList<Node>(parent.Successors);
 						SortNodesOrDoNothing(children);
 
 						RectD rectangle = GetInnerRectangle(parent, isTree);
@@ -598,7 +598,7 @@ namespace zaldaNia.Layout.Tree
 			child.Layout.SetSize(childWidth, childHeight);
 			// Positions are stored relative to the parent, the source of the single in-edge,
 			// because the parent may still be moved by a later pass.
-			PointD delta = child.YX3r.Source.Layout.TopLeft;
+			PointD delta = child.FirstInEdge.Source.Layout.TopLeft;
 			locationMapper[child] = new PointD(childAbsoluteX - delta.X, childAbsoluteY - delta.Y);
 		}
 
@@ -647,7 +647,7 @@ namespace zaldaNia.Layout.Tree
 				{
 					if (parent.OutDegree > 0)
 					{
-						YList<Node> children = new YList<Node>(parent.nX3k);
+						YList<Node> children = new YList<Node>(parent.Successors);
 						RectD rectangle = GetInnerRectangle(parent, isTree);
 						Squarify(parent, children, rectangle, AspectRatio);
 					}
