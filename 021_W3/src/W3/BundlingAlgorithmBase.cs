@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
-using ArrayOps = W3.vq;
-using CollectionOps = W3.Vd;
-using LayoutGeometry = W3.pcs;
-using RectangleOps = W3.ksa;
+using Sh = W3.vq;
+using vu = W3.Vd;
+using MDz = W3.pcs;
+using SSU = W3.ksa;
 using zaldaNia.Geometry;
 using zaldaNia.Layout;
 using zaldaNia.Layout.Graph;
