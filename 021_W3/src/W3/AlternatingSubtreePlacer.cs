@@ -454,7 +454,7 @@ namespace W3
 
 			/// <summary>
 			/// True when the parent lies to the right of the child after applying the parent
-			/// placer's transform; false when the parent's placer is not an FramedSubtreePlacerBase. The setter always
+			/// placer's transform; false when the parent's placer is not a FramedSubtreePlacerBase. The setter always
 			/// throws.
 			/// </summary>
 			public bool this[Node key]

@@ -162,7 +162,7 @@ namespace W3
         internal static readonly NodeDataKey<bool> RadialGroupCollapsedSubtreeRootsDataKey = new NodeDataKey<bool>("zaldaNia.Layout.Grouping.RadialGroupLayout.CollapsedSubtreeRootsDataKey", false);
         internal static readonly NodeDataKey<double> RadialGroupParentOverlapRatioDataKey = new NodeDataKey<double>("zaldaNia.Layout.Grouping.RadialGroupLayout.ParentOverlapRatioDataKey", 0d);
         /// <summary>
-        /// Graph-wide helper holding an DefaultingHashMap of Node and LayoutGrid. The key has no default.
+        /// Graph-wide helper holding a DefaultingHashMap of Node and LayoutGrid. The key has no default.
         /// </summary>
         internal static readonly ValueDataKey<DefaultingHashMap<Node, LayoutGrid>> RecursiveGroupGridHelperKey = new ValueDataKey<DefaultingHashMap<Node, LayoutGrid>>("zaldaNia.Layout.Grouping.RecursiveGroupLayout.GroupGridHelperKey");
         internal static readonly NodeDataKey<ILayoutAlgorithm> RecursiveGroupNodeLayoutDataKey = new NodeDataKey<ILayoutAlgorithm>("zaldaNia.Layout.Grouping.RecursiveGroupLayout.GroupNodeLayoutDataKey", null);

@@ -8,7 +8,7 @@ namespace W3
   using zaldaNia.Utils;
 
   /// <summary>
-  /// A min-priority queue of items on an PriorityHeap heap; each item's heap entry is kept in the mapper
+  /// A min-priority queue of items on a PriorityHeap; each item's heap entry is kept in the mapper
   /// that the caller hands in, so an item can be found, re-prioritized or removed.
   /// </summary>
   internal partial class MappedMinQueue<T>

@@ -1114,7 +1114,7 @@ namespace W3
             node3 = s2.graphNode;
           }
         }
-        // When neither argument is a Node or an GroupTreeNode, null reaches the comparison, which then has
+        // When neither argument is a Node or a GroupTreeNode, null reaches the comparison, which then has
         // to accept null.
         return this.comparison(node, node3);
       }
