@@ -7,6 +7,7 @@ using Xunit;
 
 namespace Program.Tests.ZalroraTests;
 
+[Collection("AutoCAD documents")] // the current project settings are one per process
 public class CircuitLimitsSummaryTests
 {
     [Fact]

@@ -5,6 +5,7 @@ using Xunit;
 
 namespace Program.Tests.ZalroraTests;
 
+[Collection("AutoCAD documents")] // the current project settings are one per process
 public class SettingsRoundTripTests
 {
     [Fact]
