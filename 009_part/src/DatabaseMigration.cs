@@ -75,8 +75,8 @@ public static class DatabaseMigration
         // reports that at least one upgrade step ran.
         try
         {
-            // An unknown version, an unreadable version value or a failed repair throws out of
-            // UpgradeSchema and is swallowed here. The original stays unchanged and the migration
+            // An unknown or unraised version, an unreadable version value or a failed repair
+            // throws out of UpgradeSchema and is swallowed here. The original stays unchanged and the migration
             // goes on with the temp copy as it is.
             if (UpgradeSchema(temp))
                 File.Copy(temp, filePath, true);
@@ -263,16 +263,17 @@ public static class DatabaseMigration
 
     /// <summary>
     /// Brings the database file at databasePath up to the version handled by case 126, one version
-    /// step per pass. Returns true if any step ran. Throws for an unreadable version value or a
-    /// version with no case.
+    /// step per pass. Returns true if any step ran. Throws for an unreadable version value, a
+    /// version with no case, or a version that a pass left unchanged.
     /// </summary>
     internal static bool UpgradeSchema(string databasePath)
     {
         bool upgraded = false;
         bool repeat;
+        int? previous = null;
         // Each pass checks the file, reads the stored version, applies one step and loops. Every
-        // case relies on its steps changing the value read at 222; otherwise the same case would
-        // run forever.
+        // case relies on its steps changing the stored version; a pass that leaves it unchanged
+        // makes the next pass throw instead of running the same case again.
         do
         {
             // repeat is cleared at the start of each pass, so the loop ends unless a case sets it
@@ -306,6 +307,9 @@ public static class DatabaseMigration
                     cnt = cmd.ExecuteScalar() as int?;
                 if (cnt.HasValue)
                 {
+                    if (cnt == previous)
+                        throw new Exception("The database version was not raised by the upgrade from version " + cnt.Value + ".");
+                    previous = cnt;
                     switch (cnt.Value)
                     {
                         // 126 is the final version. continue goes to the loop condition with
@@ -698,8 +702,9 @@ public static class DatabaseMigration
                             upgraded = true;
                             continue;
                         // From 117 on, each step has its own try, so one failing step does not
-                        // stop the rest of the case or the loop. A failed step is silently
-                        // skipped, and the version is read again on the next pass.
+                        // stop the rest of the case. A failed step is silently skipped, and the
+                        // version is read again on the next pass, which throws if the version
+                        // was not raised.
                         case 117:
                             try
                             {

@@ -441,8 +441,9 @@ namespace jalnenex.master
                         });
                     }
 
-                    // Template rows are copied only inside this branch, so they are copied only
-                    // when at least one device GUID is known after the template lookups.
+                    // Device rows are copied only inside this branch, when at least one device
+                    // GUID is known after the template lookups. Template rows are copied after it
+                    // either way.
                     if (deviceGuids.Any())
                     {
                         // Child devices are looked up once, one level down. For devices A and B
@@ -591,18 +592,18 @@ namespace jalnenex.master
                             BulkCopyCommonTables(targetSchema, strategy, sourceSchema, targetConnection, transaction, sourceConnection);
                             progressDialog.Value += 1;
                         }
-                        progressDialog.Value = 0;
-                        progressDialog.Maximum = templateCopyStrategy.Count;
-                        foreach (var strategy in templateCopyStrategy)
+                    }
+                    progressDialog.Value = 0;
+                    progressDialog.Maximum = templateCopyStrategy.Count;
+                    foreach (var strategy in templateCopyStrategy)
+                    {
+                        if (progressDialog.HasUserCancelled)
                         {
-                            if (progressDialog.HasUserCancelled)
-                            {
-                                throw new OperationCanceledException("User cancelled the operation.");
-                            }
-                            progressDialog.Line2 = $"{strategy.TableName}";
-                            BulkCopyCommonTables(targetSchema, strategy, sourceSchema, targetConnection, transaction, sourceConnection);
-                            progressDialog.Value += 1;
+                            throw new OperationCanceledException("User cancelled the operation.");
                         }
+                        progressDialog.Line2 = $"{strategy.TableName}";
+                        BulkCopyCommonTables(targetSchema, strategy, sourceSchema, targetConnection, transaction, sourceConnection);
+                        progressDialog.Value += 1;
                     }
 
                     transaction.Commit();
