@@ -231,28 +231,26 @@ namespace zalrora.UI
                             allDirectSiblings.Add(node);
                     }
                 }
+            }
 
-                // This inner pass runs once per dragged item, so with several dragged items each
-                // row may be reparented and reordered more than once.
-                foreach (var gridDevice in e.Items)
+            foreach (var gridDevice in e.Items)
+            {
+                var item = gridDevice as CircuitDeviceNode;
+                if (item == null || allDirectSiblings.Contains(item))
+                    continue;
+
+                var targetParent = RadGridViewConnectedDevices.GetParentNodeInTree(e.DropTargetItem);
+                // Moving the node in the tree happens only when the drop target has a
+                // different parent; same-parent drops keep the node and just update its order.
+                if (targetParent != item.Parent)
                 {
-                    var item = gridDevice as CircuitDeviceNode;
-                    if (item == null || allDirectSiblings.Contains(item))
-                        continue;
-
-                    var targetParent = RadGridViewConnectedDevices.GetParentNodeInTree(e.DropTargetItem);
-                    // Moving the node in the tree happens only when the drop target has a
-                    // different parent; same-parent drops keep the node and just update its order.
-                    if (targetParent != item.Parent)
-                    {
-                        RadGridViewConnectedDevices.RemoveFromTree(item);
-                        RadGridViewConnectedDevices.InsertNodeInTree(targetParent, item, e.DropPosition);
-                    }
-
-                    // Each reorder is awaited in turn so persisted sequences are written one at a
-                    // time in drag order.
-                    await UpdateCircuitDeviceOrder(item);
+                    RadGridViewConnectedDevices.RemoveFromTree(item);
+                    RadGridViewConnectedDevices.InsertNodeInTree(targetParent, item, e.DropPosition);
                 }
+
+                // Each reorder is awaited in turn so persisted sequences are written one at a
+                // time in drag order.
+                await UpdateCircuitDeviceOrder(item);
             }
 
             // The tree is redrawn once after all moves, not after each item.

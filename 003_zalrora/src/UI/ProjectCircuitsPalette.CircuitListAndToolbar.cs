@@ -155,24 +155,24 @@ public partial class ProjectCircuitsPalette : UserControl
                     _circuitsContext.Entry(sd).Collection(ab => ab.SegmentDeviceLimits).Load();
                 }
             }
+        }
 
-            foreach (var loop in _circuitsContext.Circuits.Local.Where(l => l.CircuitId == StaticRuntimeVars.CurrentCircuitId))
-            {
-                // The device-count limit type is looked up, or created if missing, once for each
-                // matching circuit.
-                var limitType = _circuitsContext.LimitTypes.FindOrCreate(limitTypeId: LimitType.CircuitDeviceCountLimitTypeId);
-                if (limitType == null!) { continue; }
+        foreach (var loop in _circuitsContext.Circuits.Local.Where(l => l.CircuitId == StaticRuntimeVars.CurrentCircuitId))
+        {
+            // The device-count limit type is looked up, or created if missing, once for each
+            // matching circuit.
+            var limitType = _circuitsContext.LimitTypes.FindOrCreate(limitTypeId: LimitType.CircuitDeviceCountLimitTypeId);
+            if (limitType == null!) { continue; }
 
-                var circuitLimit = loop.CircuitLimits.FirstOrDefault(l => l.LimitTypeId == limitType.LimitTypeId);
-                // A circuit that already has a device-count limit keeps it; the count is only
-                // loaded when none exists.
-                if (circuitLimit != null) { continue; }
+            var circuitLimit = loop.CircuitLimits.FirstOrDefault(l => l.LimitTypeId == limitType.LimitTypeId);
+            // A circuit that already has a device-count limit keeps it; the count is only
+            // loaded when none exists.
+            if (circuitLimit != null) { continue; }
 
-                // A device on several segments counts once. Example: devices A and B on segment 1
-                // and B on segment 2 give a count of 2.
-                var devicesCount = loop.CircuitSegments.SelectMany(x => x.SegmentDevices).Select(s => s.Device).Distinct().Count();
-                loop.LoadDeviceCountLimit(limitType, devicesCount);
-            }
+            // A device on several segments counts once. Example: devices A and B on segment 1
+            // and B on segment 2 give a count of 2.
+            var devicesCount = loop.CircuitSegments.SelectMany(x => x.SegmentDevices).Select(s => s.Device).Distinct().Count();
+            loop.LoadDeviceCountLimit(limitType, devicesCount);
         }
 
         #endregion Update Dataset
