@@ -32,11 +32,11 @@ public readonly record struct AlriMexVersion(int Year, int Month, int Day) : ICo
         if (year < 2000)
             return null;
 
-        // The unpadded reading is tried first; the padded one only when no unpadded split was
-        // valid at all. Two valid splits give null rather than a guess, e.g. "2025.111" could be
-        // Jan 11 or Nov 1.
-        return Single(md, year, paddedDay: false, out var found) ? found
-             : found is null && Single(md, year, paddedDay: true, out var padded) ? padded
+        // The padded reading, the documented form, is tried first; the unpadded one only when no
+        // padded split was valid at all. Two valid splits give null rather than a guess, e.g.
+        // "2025.111" could be Jan 11 or Nov 1.
+        return Single(md, year, paddedDay: true, out var padded) ? padded
+             : padded is null && Single(md, year, paddedDay: false, out var found) ? found
              : null;
     }
 

@@ -76,6 +76,13 @@ public class KnowledgeToolsTests
     }
 
     [Fact]
+    public void VersionReadsADocumentedTwoDigitDayAsEarlyJanuaryAndAnUnpaddedDayStill()
+    {
+        Assert.Equal(new AlriMexVersion(2025, 1, 5), AlriMexVersion.Parse("2025.105"));
+        Assert.Equal(new AlriMexVersion(2025, 6, 5), AlriMexVersion.Parse("2025.65"));
+    }
+
+    [Fact]
     public void AdoptionWithoutARecordSaysSoAndNamesNoEdition()
     {
         Assert.Contains(CodeTools.NoRecordAdvice, CodeTools.CodeAdoption("Texas", "nfpa72"));
