@@ -31,10 +31,8 @@ namespace AlriMex.EntityCache.LabelGenerators
                     EntityHandle = entityHandle
                 };
 
-                // Unlike the per-drawing path, this filter ignores drawingId, so device types
-                // carrying the same handle in other drawings are also counted.
                 var deviceTypes = _cache.DeviceTypes.GetAll()
-                    .Where((CachedEntity<DeviceType> dt) => dt.Entity.EntityHandle == entityHandle)
+                    .Where((CachedEntity<DeviceType> dt) => dt.Entity.DrawingId == drawingId && dt.Entity.EntityHandle == entityHandle)
                     .ToList();
 
                 // When nothing is assigned, the unconnected flag is set to false rather than left
@@ -49,7 +47,7 @@ namespace AlriMex.EntityCache.LabelGenerators
                 // Connected ids are matched by DeviceTypeId only, so a circuit device counts
                 // toward every group whose DeviceTypeId matches, whatever its DeviceId.
                 var connectedDeviceTypeIds = _cache.CircuitDevices.GetAll()
-                    .Where((CachedEntity<CircuitDevice> cd) => cd.Entity.EntityHandle == entityHandle)
+                    .Where((CachedEntity<CircuitDevice> cd) => cd.Entity.DrawingId == drawingId && cd.Entity.EntityHandle == entityHandle)
                     .Select((CachedEntity<CircuitDevice> cd) => cd.Entity.DeviceTypeId)
                     .ToHashSet();
 

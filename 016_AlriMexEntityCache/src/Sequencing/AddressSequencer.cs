@@ -22,7 +22,7 @@ public class AddressSequencer
     private Dictionary<Guid, List<CachedEntity<CircuitDevice>>>? _cachedCircuitDevices;
     /// <summary>Dictionary mapping circuit ID to list of circuit limits.</summary>
     private Dictionary<Guid, List<CachedEntity<CircuitLimit>>>? _cachedCircuitLimits;
-    /// <summary>Dictionary mapping locked address's NEW_CIRCUIT_ID to the locked address.</summary>
+    /// <summary>Dictionary mapping locked address's circuit device ID to the locked address.</summary>
     private Dictionary<Guid, CachedEntity<LockedAddress>>? _cachedLockedAddresses;
     /// <summary>Dictionary for O(1) lookup by (DrawingId, EntityHandle).</summary>
     private Dictionary<(Guid DrawingId, string EntityHandle), CachedEntity<CircuitDevice>>? _cachedCircuitDevicesByHandle;
@@ -113,7 +113,7 @@ public class AddressSequencer
     }
 
     /// <summary>
-    /// Gets locked address for a circuit - from cache or filters directly.
+    /// Gets locked address for a circuit device - from cache or filters directly.
     /// </summary>
     private LockedAddress? GetLockedAddress(Guid circuitId)
     {
