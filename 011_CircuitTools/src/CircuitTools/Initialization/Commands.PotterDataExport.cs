@@ -594,11 +594,10 @@ namespace CircuitTools.Initialization
                         .OrderBy(t => t.MasterSequence)
                         .FirstOrDefault(t => t.TypeId == null || allowedLimitTypes.Contains(t.TypeId.Value))?.CircuitId)
                     {
-                        // This throws if no non-circuit device has that order. Such an exception
-                        // is not caught by the try block below and stops the command.
-                        var firstSlcOrderMatched = devicesAsInstruction.First(nsd => nsd.MasterSequence == circuitDevices.Select(td => td.MasterSequence).OrderBy(t => t).First());
+                        // When no non-circuit device has that order, the circuit is skipped.
+                        var firstSlcOrderMatched = devicesAsInstruction.FirstOrDefault(nsd => nsd.MasterSequence == circuitDevices.Select(td => td.MasterSequence).OrderBy(t => t).First());
 
-                        var instructionDeviceTable = firstSlcOrderMatched.DeviceTable;
+                        var instructionDeviceTable = firstSlcOrderMatched?.DeviceTable;
 
                         if (instructionDeviceTable == null)
                             return null;
