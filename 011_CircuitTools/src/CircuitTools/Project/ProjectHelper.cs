@@ -137,8 +137,8 @@ namespace CircuitTools.Project
                     : string.Empty;
 
                 zalrora.Helpers.WindowHelper.ShowMessageBox(backedUp
-                    ? "Saved to file '" + ProjectHelper.LocalProjectFilePath + "'." + rotationNote
-                    : "Saved to file '" + ProjectHelper.LocalProjectFilePath + "' but unable to create backup." + rotationNote,
+                    ? "Unable to save to file '" + ProjectHelper.LocalProjectFilePath + "'; a backup was embedded in the drawing." + rotationNote
+                    : "Unable to save to file '" + ProjectHelper.LocalProjectFilePath + "' and unable to create backup." + rotationNote,
                     "Error", MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.OK);
 
                 return false;
