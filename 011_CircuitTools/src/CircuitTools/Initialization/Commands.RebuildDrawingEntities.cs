@@ -262,7 +262,9 @@ namespace CircuitTools.Initialization
                                             }
 
                                             br.Rotation = (double)item.BlockRotation.GetValueOrDefault();
-                                            br.ScaleFactors = new Scale3d((double)item.BlockScale.GetValueOrDefault(1));
+                                            // A stored block scale replaces the scale set above.
+                                            if (item.BlockScale.HasValue)
+                                                br.ScaleFactors = new Scale3d((double)item.BlockScale.Value);
 
                                             LayerTable lt = trans.GetObject(db.LayerTableId, OpenMode.ForRead) as LayerTable;
                                             ObjectId layerId = ObjectId.Null;
