@@ -83,20 +83,20 @@ internal sealed class DataTableMapper<T>
     {
         foreach (var field in sourceType.GetFields())
         {
-            // A name already cached is skipped without checking this table. Ordinals therefore
-            // reflect the first table this mapper filled.
-            if (ordinals.ContainsKey(field.Name))
+            // A name already cached is skipped only while this table holds it at that ordinal, so
+            // a new or different table gets its own columns and ordinals.
+            if (ordinals.TryGetValue(field.Name, out var ordinal) && table.Columns.IndexOf(field.Name) == ordinal)
                 continue;
 
             var column = table.Columns.Contains(field.Name)
                 ? table.Columns[field.Name]
                 : table.Columns.Add(field.Name, Nullable.GetUnderlyingType(field.FieldType) ?? field.FieldType);
-            ordinals.Add(field.Name, column.Ordinal);
+            ordinals[field.Name] = column.Ordinal;
         }
 
         foreach (var property in sourceType.GetProperties())
         {
-            if (ordinals.ContainsKey(property.Name))
+            if (ordinals.TryGetValue(property.Name, out var ordinal) && table.Columns.IndexOf(property.Name) == ordinal)
                 continue;
 
             // DataColumn cannot hold Nullable<T>, so int? becomes an int column; a null value
@@ -105,7 +105,7 @@ internal sealed class DataTableMapper<T>
             var column = table.Columns.Contains(property.Name)
                 ? table.Columns[property.Name]
                 : table.Columns.Add(property.Name, columnType);
-            ordinals.Add(property.Name, column.Ordinal);
+            ordinals[property.Name] = column.Ordinal;
         }
 
         return table;
