@@ -1,3 +1,4 @@
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using System;
 using System.Collections.Generic;
@@ -51,15 +52,13 @@ namespace CircuitTools
             try
             {
                 // 创建数据库上下文（或使用 ArchModel）                
-                var archModel  = new WorkingDbModel(WorkingDataHelper.CreateWorkingConnectionOptions(PathHelper.DefaultWorkingDatabaseName));
+                var archModel  = new WorkingDbModel(new DbContextOptionsBuilder<WorkingDbModel>().UseSqlServer(connectionString).Options);
 
                 // 获取缓存提供者
                 _cacheProvider = _serviceProvider.GetRequiredService<ICacheProvider>();
 
                 // 异步初始化缓存（首次加载所有数据到缓存）
                 Console.WriteLine("\n正在初始化缓存...");
-                // The context is built from the default working database name, so the
-                // connectionString parameter has no effect on what gets loaded.
                 await _cacheProvider.InitializeAsync(archModel);
 
                 // 显示初始化结果
@@ -264,8 +263,7 @@ namespace CircuitTools
 
                 // 2. 打开工程，初始化缓存
                 Console.WriteLine("\n===== 步骤 2: 打开工程 =====");
-                // This string is passed but ignored by OpenProjectAsync, which opens the default
-                // working database.
+                // OpenProjectAsync loads the cache from the database this string names.
                 await OpenProjectAsync("Server=localhost;Database=FireCAD;Trusted_Connection=true;");
 
                 // 3. 显示缓存统计
