@@ -89,8 +89,11 @@ public static class ExecuteTools
                  + "record could restore it. If the schema genuinely has to change, that is a job for FireCAD Support.";
 
         // The model interpolates rather than parameterising, so a second statement can ride
-        // in behind the first. One at a time keeps the undo record meaningful.
-        if (Regex.IsMatch(bare, @";\s*\S"))
+        // in behind the first, with or without a semicolon: SQL Server needs none between
+        // statements, so a second INSERT/UPDATE/DELETE outside string literals and [names] is one
+        // too. One at a time keeps the undo record meaningful.
+        if (Regex.IsMatch(bare, @";\s*\S")
+            || Regex.Matches(Regex.Replace(bare, @"'(?:[^']|'')*'|\[[^\]]*\]", "x"), @"\b(insert|update|delete)\b", RegexOptions.IgnoreCase).Count > 1)
             return "One statement at a time. Several statements in one call cannot be reported or undone honestly.";
 
         // A statement or backup select that touches a catalog table is held to a row limit.

@@ -62,6 +62,24 @@ public class BridgeGuardTests
     }
 
     [Fact]
+    public void ExecuteRefusesASecondWriteWithoutASemicolonAndPassesOneWrite()
+    {
+        // An open session whose server refuses at once, so a statement the guard passes ends at the connection.
+        using var session = new ProjectSession();
+        typeof(ProjectSession).GetProperty(nameof(ProjectSession.Mode))!.SetValue(session, SourceMode.Live);
+        typeof(ProjectSession).GetProperty(nameof(ProjectSession.ConnectionString))!.SetValue(session, "Data Source=127.0.0.1,1;Connect Timeout=1;Encrypt=false");
+        string Run(string sql) => AlriMex.Bridge.Tools.ExecuteTools.Execute(session, LicenseGate.VerifiedByHost("test", null, null), new CatalogGuard(), sql);
+
+        Assert.StartsWith("One statement at a time", Run("update Circuits set Name = 'a' delete from Circuits"));
+        foreach (var sql in new[]
+                 {
+                     "update Circuits set Name = 'update later' where CircuitId in (select CircuitId from CircuitDevices)",
+                     "insert into LockedAddresses (Address) select Address from LockedAddresses",
+                 })
+            Assert.Contains("nothing written", Run(sql));
+    }
+
+    [Fact]
     public void CatalogGuardCapsEachReadAndTheHour()
     {
         var guard = new CatalogGuard();
