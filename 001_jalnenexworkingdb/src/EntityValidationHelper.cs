@@ -413,8 +413,8 @@ namespace jalnenex.workingdb
         private static int InsertedEntities(WorkingDbModel dc)
         {
             Stopwatch stepSw = Stopwatch.StartNew();
-            // For a segment the new handle is its OriginalEntityHandle, so each segment keeps a
-            // single row. A row is skipped when another SEGMENT row already uses that handle with
+            // For a segment the new handle is its OriginalEntityHandle, or its own handle when it
+            // has no original, so each segment keeps a single row. A row is skipped when another SEGMENT row already uses that handle with
             // a different original handle. The entity index falls back to the index of the
             // original entity when the row has none.
             int idValSw = dc.Database.ExecuteSqlRaw(@"
@@ -424,9 +424,9 @@ INSERT INTO jalnenex.EntityValidationTable (
     OriginalMinX, OriginalMinY, OriginalMaxX, OriginalMaxY, BlockRotation, BlockScale, DrawingID, EntityType
 )
 SELECT 
-    -- For segments, always use OriginalEntityHandle (EntitiesTable ID) for EntityHandle since we only have one row per segment
+    -- For segments, use OriginalEntityHandle (EntitiesTable ID) for EntityHandle since we only have one row per segment, or the segment's own handle when it has no original
     -- For other entity types, use the original EntityHandle
-    CASE WHEN to1.EntityType = 'SEGMENT' THEN to1.OriginalEntityHandle ELSE to1.EntityHandle END, 
+    CASE WHEN to1.EntityType = 'SEGMENT' THEN COALESCE(to1.OriginalEntityHandle, to1.EntityHandle) ELSE to1.EntityHandle END, 
     '', -- Empty string for EntityValidationTableRecID
     'Add', -- Action
     to1.DeviceID,
@@ -456,7 +456,7 @@ WHERE (to1.OriginalEntityHandle IS NULL OR to1.OriginalDrawingID IS NULL)
     AND to1.EntityType != 'PART'
     AND NOT EXISTS (
         SELECT 1 FROM jalnenex.EntityValidationTable to2 
-        WHERE to2.EntityHandle = CASE WHEN to1.EntityType = 'SEGMENT' THEN to1.OriginalEntityHandle ELSE to1.EntityHandle END
+        WHERE to2.EntityHandle = CASE WHEN to1.EntityType = 'SEGMENT' THEN COALESCE(to1.OriginalEntityHandle, to1.EntityHandle) ELSE to1.EntityHandle END
         AND to2.EntityType = 'SEGMENT'
         AND to2.OriginalEntityHandle IS NOT NULL
         AND to2.OriginalEntityHandle != to1.OriginalEntityHandle
