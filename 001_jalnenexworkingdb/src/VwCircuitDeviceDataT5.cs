@@ -102,12 +102,11 @@ namespace jalnenex.workingdb
                                         : 20.0 * Math.Log10((double)(DynVoltageAtDevice.GetValueOrDefault() / (DynVoltageAtDevice.GetValueOrDefault() + DynVoltageDropFromPrevious.GetValueOrDefault())));
 
         /// <summary>
-        /// Despite the name this is the ratio of device voltage to upstream voltage, not the drop
-        /// and not scaled to 100: 21.6 over 24 gives 0.9. Null under the same zero-sum rule as the
-        /// loss above.
+        /// The ratio of the drop from previous to upstream voltage, a fraction not scaled to 100:
+        /// 2.4 V dropped from 24 V gives 0.1. Null under the same zero-sum rule as the loss above.
         /// </summary>
         public double? DynVoltageDropFromPreviousPercent => (DynVoltageAtDevice.GetValueOrDefault() + DynVoltageDropFromPrevious.GetValueOrDefault()) == 0 ? (double?)null
-                                        : (double)(DynVoltageAtDevice.GetValueOrDefault() / (DynVoltageAtDevice.GetValueOrDefault() + DynVoltageDropFromPrevious.GetValueOrDefault()));
+                                        : (double)(DynVoltageDropFromPrevious.GetValueOrDefault() / (DynVoltageAtDevice.GetValueOrDefault() + DynVoltageDropFromPrevious.GetValueOrDefault()));
 
     }
 }

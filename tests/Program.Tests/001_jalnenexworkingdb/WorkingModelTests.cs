@@ -51,6 +51,14 @@ public class WorkingModelTests
     }
 
     [Fact]
+    public void Device_drop_percent_is_the_share_of_upstream_voltage_dropped()
+    {
+        var device = new VwCircuitDeviceDataT5 { DynVoltageAtDevice = 21.6m, DynVoltageDropFromPrevious = 2.4m };
+
+        Assert.Equal(0.1, device.DynVoltageDropFromPreviousPercent!.Value, 6);
+    }
+
+    [Fact]
     public void Duplicate_drawing_refuses_missing_empty_or_equal_drawing_ids_before_any_database_work()
     {
         using var db = new WorkingDbModel();
