@@ -3,6 +3,8 @@ using BelveTix.DesignAssistant.Rules.Precheck;
 using BelveTix.DesignAssistant.Topology;
 using BelveTix.DesignAssistant.Validation.Models;
 using jalnenex.workingdb;
+using Microsoft.EntityFrameworkCore;
+using Program.Tests.CircuitToolsTests;
 using Xunit;
 
 namespace Program.Tests.BelveTix;
@@ -41,5 +43,34 @@ public class IsolatorSpacingRuleTests
         Assert.False(failed.IsSuccess);
         Assert.Equal("DA-P7-013:FACP/SLC1", Assert.Single(failed.Results).Id);
         Assert.True(passed.IsSuccess);
+    }
+
+    /// <summary>
+    /// A circuit's channel takes its limits from the limit types its circuit limits name: here a
+    /// plain type and one with isolator spacing.
+    /// </summary>
+    [Fact]
+    public void A_circuit_takes_the_isolator_spacing_of_its_own_limit_type()
+    {
+        Guid circuit = Guid.NewGuid(), plain = Guid.NewGuid(), spaced = Guid.NewGuid();
+        using var connection = WorkingModelParts.Open(o => new TopologyModel(o), out var db);
+        db.LimitTypes.AddRange(new LimitType { TypeId = plain, TypeName = "Smoke" }, new LimitType { TypeId = spaced, TypeName = "Loop", MaxDevicesBetweenIsolators = 32 });
+        db.Circuits.Add(new Circuit { CircuitId = circuit, CircuitName = "SLC1" });
+        db.CircuitLimits.AddRange(new CircuitLimit { LimitId = Guid.NewGuid(), CircuitId = circuit, TypeId = plain },
+            new CircuitLimit { LimitId = Guid.NewGuid(), CircuitId = circuit, TypeId = spaced });
+        db.CircuitDevices.Add(new CircuitDevice { CircuitDeviceId = Guid.NewGuid(), CircuitId = circuit, DrawingId = Guid.NewGuid(), EntityHandle = "2A", Sequence = 1, InPowerLoop = true });
+        db.SaveChanges();
+
+        var channels = new ChannelTopologyRepository().GetChannels(db);
+
+        Assert.Equal(32, channels[circuit].MaxDevicesBetweenIsolators);
+    }
+
+    /// <summary>The working database with the tables the channel topology reads.</summary>
+    private sealed class TopologyModel(DbContextOptions<WorkingDbModel> options) : WorkingDbModel(options)
+    {
+        protected override void OnModelCreating(ModelBuilder modelBuilder) =>
+            WorkingModelParts.KeepStandalone(modelBuilder, typeof(LimitType), typeof(CircuitTemplate), typeof(Circuit), typeof(CircuitDevice),
+                typeof(CircuitLimit), typeof(DeviceTable), typeof(Cable), typeof(DeviceType), typeof(Option));
     }
 }

@@ -114,7 +114,9 @@ public sealed class ChannelTopologyRepository : IChannelTopologyRepository
             // between circuits.
             cancellationToken.ThrowIfCancellationRequested();
 
-            var limits = typeById.GetValueOrDefault(circuit.CircuitId);
+            // The channel limits are those of the first of the circuit's limit types that sets one.
+            var limits = limitsByCircuit.GetValueOrDefault(circuit.CircuitId)?.Select(id => typeById.GetValueOrDefault(id))
+                .FirstOrDefault(t => t is { MaxDevicesBetweenIsolators: > 0 } or { MaxRepeatersInSeries: > 0 } or { CommsUnitLoadAmps: > 0 });
             Guid? templateId = circuit.CircuitTemplateId;
             var circuitCaps = templateId is { } tid ? caps.GetValueOrDefault(tid) : (ChannelCaps: null, MaxBranchLength: null);
 
