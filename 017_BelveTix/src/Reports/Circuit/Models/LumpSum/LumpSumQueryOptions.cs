@@ -22,11 +22,11 @@ public class LumpSumQueryOptions
     public static List<ReportColumn> DefaultReportColumns
         => new()
         {
-            new ReportColumn { QueryColumnName = "FireCAD_DrawingCircuitDevice_EntityHandle", ColumnName = "Part No", SortAscending = true },
-            new ReportColumn { QueryColumnName = "FireCAD_AssemblyConfiguration_PartNo", ColumnName = "Description", SortAscending = false },
-            new ReportColumn { QueryColumnName = "FireCAD_AssemblyConfiguration_Category", ColumnName = "Category", SortAscending = false },
-            new ReportColumn { QueryColumnName = "FireCAD_DrawingCircuitDevice_CircuitHandle", ColumnName = "Product Line", SortAscending = false },
-            new ReportColumn { QueryColumnName = "FireCAD_DrawingCircuit_CircuitName", ColumnName = "Quantity", SortAscending = false },
+            new ReportColumn { QueryColumnName = "circuit.partno", ColumnName = "Part No", SortAscending = true },
+            new ReportColumn { QueryColumnName = "circuit.description", ColumnName = "Description", SortAscending = false },
+            new ReportColumn { QueryColumnName = "circuit.category", ColumnName = "Category", SortAscending = false },
+            new ReportColumn { QueryColumnName = "circuit.productline", ColumnName = "Product Line", SortAscending = false },
+            new ReportColumn { QueryColumnName = "COUNT(*) AS Quantity", ColumnName = "Quantity", SortAscending = false },
         };
 
     /// <summary>

@@ -37,13 +37,13 @@ public class PointToPointQueryOptions
     public static List<ReportColumn> DefaultReportColumns
         => new()
         {
-            new ReportColumn { QueryColumnName = "FireCAD_DrawingCircuitDevice_EntityHandle", ColumnName = "Part No", ColumnWidth = 15, SortAscending = false },
-            new ReportColumn { QueryColumnName = "FireCAD_AssemblyConfiguration_PartNo", ColumnName = "Description", ColumnWidth = 30, SortAscending = false },
-            new ReportColumn { QueryColumnName = "FireCAD_AssemblyConfiguration_Category", ColumnName = "Category", ColumnWidth = 12, SortAscending = false },
+            new ReportColumn { QueryColumnName = "circuit.partno", ColumnName = "Part No", ColumnWidth = 15, SortAscending = false },
+            new ReportColumn { QueryColumnName = "circuit.description", ColumnName = "Description", ColumnWidth = 30, SortAscending = false },
+            new ReportColumn { QueryColumnName = "circuit.category", ColumnName = "Category", ColumnWidth = 12, SortAscending = false },
             new ReportColumn { QueryColumnName = "FireCAD_DrawingCircuitDevice_Cord", ColumnName = "Cord", ColumnWidth = 12, SortAscending = false },
             new ReportColumn { QueryColumnName = "FireCAD_DrawingCircuitDevice_Speaker", ColumnName = "Speaker", ColumnWidth = 12, SortAscending = false },
             new ReportColumn { QueryColumnName = "FireCAD_DrawingCircuitDevice_Adapter", ColumnName = "Adapter", ColumnWidth = 12, SortAscending = false },
             new ReportColumn { QueryColumnName = "FireCAD_DrawingCircuitDevice_Tail", ColumnName = "Tail", ColumnWidth = 12, SortAscending = false },
-            new ReportColumn { QueryColumnName = "FireCAD_DrawingCircuit_CircuitName", ColumnName = "Required Current", ColumnWidth = 12, SortAscending = false },
+            new ReportColumn { QueryColumnName = "circuit.reqcurrent", ColumnName = "Required Current", ColumnWidth = 12, SortAscending = false },
         };
 }
