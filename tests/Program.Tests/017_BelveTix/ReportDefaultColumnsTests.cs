@@ -33,7 +33,7 @@ public class ReportDefaultColumnsTests
             Assert.Equal(new[] { ("FACP", "Panel", 0.0), ("SPK-1", "Speaker", 0.25), ("SPK-1", "Speaker", 0.25) },
                 pointToPoint.Select(d => ((string)d.PartNo, (string)d.Description, (double)d.RequiredCurrent)));
             var part = Assert.Single(lumpSum);
-            Assert.Equal(("SPK-1", "Speaker"), ((string)part.PartNo, (string)part.Description));
+            Assert.Equal(("SPK-1", "Speaker", 2), ((string)part.PartNo, (string)part.Description, (int)part.Quantity));
         }
         finally
         {

@@ -161,15 +161,18 @@ namespace BelveTix.Data.Repositories
             }
             cancellationToken.ThrowIfCancellationRequested();
             var groupByKey = nonSelectColumns.Select(c => ReportColumnResolver.GetColumnAlias(c.QueryColumnName)).ToList();
+            var countAliases = reportColumns.Where(c => c.QueryColumnName?.Contains("COUNT(*)", StringComparison.OrdinalIgnoreCase) == true)
+                .Select(c => ReportColumnResolver.GetColumnAlias(c.QueryColumnName)).ToList();
 
             // Rows are grouped on the joined values of the plain columns only, and the first row
-            // of each group is kept. Rows differing only in SELECT-query columns therefore merge
+            // of each group is kept, each COUNT(*) column set to the number of devices in the group,
+            // as in the device reports. Rows differing only in SELECT-query columns therefore merge
             // into one. The NUL separator keeps "a"+"bc" and "ab"+"c" as distinct keys, and
             // missing or null values both become the text NULL.
             var deviceGroups = deviceColumnData
                 .GroupBy(d => string.Join("\0", groupByKey.Select(alias =>
                     d.TryGetValue(alias, out var v) ? v?.ToString() ?? "NULL" : "NULL")))
-                .Select(g => g.First())
+                .Select(g => { var row = g.First(); countAliases.ForEach(alias => row[alias] = g.Count()); return row; })
                 .ToList();
 
             cancellationToken.ThrowIfCancellationRequested();
