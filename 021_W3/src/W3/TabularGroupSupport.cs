@@ -298,6 +298,7 @@ namespace W3
       this.originalTargets = this.graph.CreateEdgeDataMap<Node>();
       this.hider = new LayoutGraphHider(this.graph);
       this.graph.Context.AddData<TabularGroupSupport>(TabularGroupSupport.DataKey, this);
+      this.groupSupport.UnhideGroups();
       return result;
     }
 
