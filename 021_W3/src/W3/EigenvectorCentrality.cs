@@ -103,17 +103,19 @@ namespace W3
       Normalize(eigenvector);
 
       float[] tmp = new float[size];
-      // Each round applies the matrix twice and compares the single-step vector with the
-      // double-step vector. On a bipartite graph a single step can flip between two states
+      float[] previous = new float[size];
+      // Each round applies the matrix twice and compares the double-step vector with the vector
+      // the round started from. On a bipartite graph a single step can flip between two states
       // forever, while the double step still settles.
       for (int i = 0; i < 500; ++i)
       {
+        Array.Copy(eigenvector, previous, size);
         MatrixMult(matrix, eigenvector, tmp);
         MatrixMult(matrix, tmp, eigenvector);
         Normalize(tmp);
         Normalize(eigenvector);
 
-        if (IsFinished(tmp, eigenvector, nodeDataTolerance))
+        if (IsFinished(previous, eigenvector, nodeDataTolerance))
         {
           return eigenvector;
         }
