@@ -349,8 +349,9 @@ namespace W3
                 {
                     var group = groups[i];
                     // The lambda captures the loop variable i; it is only called inside Optimize
-                    // during this same iteration, so it sees the current step.
-                    var subProcessIsAllowed = new Func<bool>(() => IsStepAllowed(i, groups.Count, abortController));
+                    // during this same iteration, so it sees the current step. The optimizer stops
+                    // once the function returns true, so it gets the negated step check.
+                    var subProcessIsAllowed = new Func<bool>(() => !IsStepAllowed(i, groups.Count, abortController));
                     HideUnrelatedNodes(graph, hider, group);
                     // The full group list is passed on each pass, while the hider decides which
                     // nodes stay visible for this group.
