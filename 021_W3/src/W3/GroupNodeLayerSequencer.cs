@@ -105,7 +105,7 @@ namespace W3
                         }
 
                         // In the first layer there is no preceding layer whose edges need
-                        // rerouting, and the inserted layer is not queued for removal.
+                        // rerouting; the inserted layer is queued for removal either way.
                         if (layerIndex > 0)
                         {
                             foreach (ItemFactory.SplitEdgeInfo replacement in itemFactory.SplitEdgesIntoLayer(layer, false, targetLayer,
@@ -113,9 +113,9 @@ namespace W3
                             {
                                 undoList.Add(new ReplacedEdge(replacement));
                             }
-
-                            undoList.Add(new InsertedLayer(targetLayer));
                         }
+
+                        undoList.Add(new InsertedLayer(targetLayer));
 
                         UpdateGroupInformation(targetLayer, layoutContext, false, groupingData);
                         // The current layer moved one position down because of the inserted target
