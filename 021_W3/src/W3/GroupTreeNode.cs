@@ -450,7 +450,7 @@ internal class GroupTreeNode
 				GroupTreeNode predecessor = nodeClusters[edge2.Source];
 				cluster2.f71C.Cg2(predecessor.c7l7);
 				cluster2.g71z.hYP(predecessor);
-				edge2 = edge2.Next;
+				edge2 = edge2.NextLinked;
 			}
 			cluster2.x711();
 		}
