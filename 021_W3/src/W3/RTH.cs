@@ -126,7 +126,7 @@ namespace W3 {
         }
 
         /// <summary>
-        /// Calls groupLayoutHelper.HasChildren, so this is only valid when a grouping exists.
+        /// Without a grouping every node is childless.
         /// </summary>
         ArrayList<LaneAssigner.Item> GetChildlessNodes(ArrayList<LaneAssigner.Item> nodeInfos) {
             // collect all nodes with no children
@@ -134,7 +134,7 @@ namespace W3 {
             for (int i = 0; i < nodeInfos.Size(); i++) {
                 LaneAssigner.Item nodeInfo = nodeInfos.Get(i);
                 NodeConstraint node = (NodeConstraint)nodeInfo.GetOwner();
-                if (!groupLayoutHelper.HasChildren(node.lXlZ())) {
+                if (groupLayoutHelper == null || !groupLayoutHelper.HasChildren(node.lXlZ())) {
                     childless.Append(nodeInfo);
                 }
             }
