@@ -148,6 +148,9 @@ namespace W3
             // middle shape; e.g. middle edge at 100, distance 30, upper edge at 50 gives a shift
             // of 100 - 30 - 50 = 20.
             upperShape.BWXq(0.0, shape.GetMinY() - upperDistance - upperShape.GetMaxY());
+            // The merge makes the upper node's edges inner edges of the shape, so the connectors
+            // the upper router needs are kept first; the same holds for the lower merge below.
+            IList<SeriesParallelShape.ShapeBorderCrossing> upperConnectors = new List<SeriesParallelShape.ShapeBorderCrossing>(shape.pW5X());
             shape.PWXa(upperNode, layoutGraph);
             shape.aWXv(upperShape, false);
             SeriesParallelShape lowerShape;
@@ -168,12 +171,13 @@ namespace W3
             // Mirrors the upper placement: the lower shape's top is moved to lowerDistance below
             // the middle shape's lower edge.
             lowerShape.BWXq(0.0, shape.GetMaxY() + lowerDistance - lowerShape.GetMinY());
+            IList<SeriesParallelShape.ShapeBorderCrossing> lowerConnectors = new List<SeriesParallelShape.ShapeBorderCrossing>(shape.VW5y());
             shape.PWXa(lowerNode, layoutGraph);
             shape.aWXv(lowerShape, false);
             // Routing runs last, after both child shapes are merged and positioned, so the routed
             // segments use final coordinates.
-            RouteUpperEdges(upperShape, shape, shape, context);
-            RouteLowerEdges(lowerShape, shape, shape, context);
+            RouteUpperEdges(upperShape, upperConnectors, shape, shape, context);
+            RouteLowerEdges(lowerShape, lowerConnectors, shape, shape, context);
         }
 
         /// <summary>
@@ -308,9 +312,9 @@ namespace W3
         /// Routes the edges from the middle shape's lower connectors to the child below; any style
         /// other than octilinear or polyline is routed orthogonally.
         /// </summary>
-        public static void RouteLowerEdges(SeriesParallelShape childShape, SeriesParallelShape shape, SeriesParallelShape targetShape, SeriesParallelLayoutContext context)
+        public static void RouteLowerEdges(SeriesParallelShape childShape, IList<SeriesParallelShape.ShapeBorderCrossing> connectors, SeriesParallelShape shape, SeriesParallelShape targetShape, SeriesParallelLayoutContext context)
         {
-            TargetBendRouter router = new TargetBendRouter(shape.VW5y(), childShape, context);
+            TargetBendRouter router = new TargetBendRouter(connectors, childShape, context);
             switch (context.GetRoutingStyle())
             {
                 case RoutingStyle.Octilinear:
@@ -329,9 +333,9 @@ namespace W3
         /// Routes the edges from the upper child to the middle shape's upper connectors, with the
         /// same choice of style as RouteLowerEdges.
         /// </summary>
-        public static void RouteUpperEdges(SeriesParallelShape childShape, SeriesParallelShape shape, SeriesParallelShape targetShape, SeriesParallelLayoutContext context)
+        public static void RouteUpperEdges(SeriesParallelShape childShape, IList<SeriesParallelShape.ShapeBorderCrossing> connectors, SeriesParallelShape shape, SeriesParallelShape targetShape, SeriesParallelLayoutContext context)
         {
-            SourceBendRouter router = new SourceBendRouter(shape.pW5X(), childShape, context);
+            SourceBendRouter router = new SourceBendRouter(connectors, childShape, context);
             switch (context.GetRoutingStyle())
             {
                 case RoutingStyle.Octilinear:
