@@ -1307,6 +1307,8 @@ namespace W3
 				// A right side (2) and a left side (4) use mirrored orders. neg flips the result
 				// so the order runs the same way along the node outline.
 				int neg = (side == 4)?1:- 1;
+				// A vertical direction runs along the side; one towards where the side's order
+				// starts (up on the right, down on the left) comes first, as in the slope order.
 				
 				if (dx1 == 0.0 && dx2 == 0.0)
 				{
@@ -1314,16 +1316,16 @@ namespace W3
 					{
 						return 0;
 					}
-					return ((dy1 < 0.0)?- 1:1) * neg;
+					return ((dy1 < 0.0)?1:- 1) * neg;
 				}
 				
 				if (dx1 == 0.0)
 				{
 					if (dy1 < 0.0)
 					{
-						return - neg;
+						return neg;
 					}
-					return neg;
+					return - neg;
 				}
 				
 				if (dx2 == 0.0)
