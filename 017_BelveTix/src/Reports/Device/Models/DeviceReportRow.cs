@@ -167,11 +167,10 @@ public class DeviceReportRow
             // sequence 0.
             case "reportsequence":                             ReportSequence = value != null ? Convert.ToInt32(value) : (int?)null; break;
             case "blockname":                                 BlockName = value?.ToString(); break;
-            // Convert.ToBoolean accepts bools, numbers (non-zero is true), and the strings
-            // "True"/"False" in any case. Strings such as "Yes" or "No", which GetColumnValue
-            // returns for this column, throw FormatException, so a get/set round trip through
-            // these methods does not work for isexisting.
-            case "isexisting":                                IsExisting = value != null ? Convert.ToBoolean(value) : (bool?)null; break;
+            // The "Yes"/"No" text that GetColumnValue returns for this column is read back as
+            // true/false. Otherwise Convert.ToBoolean accepts bools, numbers (non-zero is true),
+            // and the strings "True"/"False" in any case; other text throws FormatException.
+            case "isexisting":                                IsExisting = value switch { null => (bool?)null, "Yes" => true, "No" => false, _ => Convert.ToBoolean(value) }; break;
             case "excludefromlegend":                         ExcludeFromLegend = value != null ? Convert.ToBoolean(value) : (bool?)null; break;
             // The same parsing rules as deviceid apply, but null clears the value instead of
             // storing Guid.Empty.

@@ -168,9 +168,10 @@ namespace BelveTix.Reports.Device.Models
                     BlockName = value?.ToString(); break;
                 case "Is Existing":
                 case "IsExisting":
-                    // Convert.ToBoolean accepts bool, numbers (nonzero is true) and the strings
-                    // "True"/"False"; other text throws.
-                    IsExisting = value != null ? Convert.ToBoolean(value) : null; break;
+                    // The "Yes"/"No" text that GetColumnValue returns is read back as true/false;
+                    // otherwise Convert.ToBoolean accepts bool, numbers (nonzero is true) and the
+                    // strings "True"/"False"; other text throws.
+                    IsExisting = value switch { null => null, "Yes" => true, "No" => false, _ => Convert.ToBoolean(value) }; break;
                 case "ExcludeFromLegend":
                     ExcludeFromLegend = value != null ? Convert.ToBoolean(value) : null; break;
                 case "DrawingId":
