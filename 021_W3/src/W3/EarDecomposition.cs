@@ -241,8 +241,8 @@ namespace W3
 				current = firstEdge.Source;
 			}
 			order.Add(current);
-			// Walking every cycle edge returns to the start, so the start node appears twice in
-			// the order.
+			// The longest tree path is open, so walking its edges from the start end adds each of
+			// its nodes once; InsertRemainingNodes places the nodes off the path.
 			foreach (Edge cycleEdge in cycle)
 			{
 				current = cycleEdge.Opposite(current);

@@ -52,8 +52,9 @@ namespace W3
 				edgeList.Add(edge);
 			}
 			// Edges are sorted so that reverse edges are created and paired in a fixed order. Each
-			// sweep edge gets a twin running the other way, and the twin pointing along the
-			// original segment direction is passed to MarkAsTemporary.
+			// sweep edge, which runs from the later event point to the earlier one, gets a twin
+			// running the other way; the one of the pair that runs against the original segment
+			// direction is passed to MarkAsTemporary, so the kept edge follows the segment.
 			ListHelpers.StableSort<Edge>(edgeList, new EdgeComparator(this, this.segmentStructMap));
 			for (int i = 0; i < edgeList.Count; i++)
 			{
