@@ -549,20 +549,25 @@ namespace W3
                 }
 
                 // This maps the level range [0.5, 1) onto a fraction in [0, 1). A level of 0.5
-                // gives 0, which keeps every overlapping candidate. A level of 0.75 gives 0.5,
+                // gives 0, which removes every overlapping candidate. A level of 0.75 gives 0.5,
                 // which removes about half of them. A level of 1 never reaches this code, because
                 // the caller only runs the reduction for values below 1.
                 double overlapCandidateReduction = (VgIY() - 0.5) / 0.5;
-                // With a fraction of 0, SelectCandidates returns the whole list, so the list order
-                // does not matter and the shuffle is skipped.
+                // With a fraction of 0, SelectCandidates returns the whole list and the shuffle is
+                // skipped, so the cells are removed in list order, as below 0.5.
                 if (overlapCandidateReduction > 0)
                 {
                     Shuffle(fullyOverlappingCandidates);
                 }
                 // SelectCandidates returns the cells to remove, not the cells to keep. Each
-                // returned cell is unlinked from the item's candidate list.
+                // returned cell is unlinked from the item's candidate list while more than 10
+                // candidates remain, as below 0.5.
                 foreach (ListCell<LabelCandidate> cell in SelectCandidates(fullyOverlappingCandidates, overlapCandidateReduction))
                 {
+                    if (item.GetCandidates().Count <= 10)
+                    {
+                        return;
+                    }
                     item.GetCandidates().RemoveCell(cell);
                 }
             }
