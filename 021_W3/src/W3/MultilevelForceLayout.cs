@@ -202,6 +202,7 @@ namespace W3
 			allNodes = layoutGraph.Collect_All_Nodes();
 			// if node sizes are taken into account, enlarge the preferred edge
 			// length by the average node width+height while the layout runs
+			int configuredEdgeLength = preferredEdgeLength;
 			if (considerNodeSizes)
 			{
 				averageNodeSize = 0f;
@@ -281,7 +282,7 @@ namespace W3
 			// between calls.
 			if (considerNodeSizes)
 			{
-				preferredEdgeLength = (int) (preferredEdgeLength - 2f * averageNodeSize);
+				preferredEdgeLength = configuredEdgeLength;
 			}
 			// Positions are written back only at the end; all steps before work on the arrays
 			// indexed by node index.
