@@ -182,7 +182,7 @@ namespace W3
 			}
 			else if (placement.AllowsSourcePort() || placement.AllowsTargetPort()) 
 			{
-				if (placement.AllowsSourcePort() && placement.AllowsTarget()) 
+				if (placement.AllowsSourcePort() && placement.AllowsTargetPort()) 
 				{
 					endDistance = System.Math.Max(values[1], values[3]);
 				}

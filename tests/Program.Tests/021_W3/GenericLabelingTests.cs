@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Linq;
 using Xunit;
 using zaldaNia.Geometry;
 using zaldaNia.Layout;
@@ -17,6 +19,38 @@ public class GenericLabelingTests
         node.Layout.Width = 30;
         node.Layout.Height = 30;
         return node;
+    }
+
+    [Fact]
+    public void LabelAtBothPortsScoresByTheBusierTargetEnd()
+    {
+        var graph = new LayoutGraph();
+        var source = NodeAt(graph, 0, 0);
+        var target = NodeAt(graph, 300, 0);
+        var edge = graph.CreateEdge(source, target);
+        // Three more edges end at the target, so a label near it keeps a longer distance there.
+        for (int i = 0; i < 3; i++)
+            graph.CreateEdge(NodeAt(graph, 400 + 60 * i, 300), target);
+        graph.AddLabel(edge, 20, 10);
+        graph.Context.AddItemData(GenericLabeling.EdgeLabelCandidatesDataKey,
+            l => new EdgeLabelCandidates().AddSliderCandidates(EdgeLabelSliderMode.Side));
+        graph.Context.AddItemData(EdgeLabelPreferredPlacement.EdgeLabelPreferredPlacementDataKey,
+            l => new EdgeLabelPreferredPlacement
+            {
+                PlacementAlongEdge = LabelAlongEdgePlacements.AtSourcePort | LabelAlongEdgePlacements.AtTargetPort
+            });
+        var weights = new Dictionary<double, double>();
+        graph.Context.AddItemData(GenericLabeling.EdgeLabelCandidateProcessorDataKey,
+            l => (candidates, _) =>
+            {
+                foreach (var candidate in candidates)
+                    weights[System.Math.Round(candidate.Layout.AnchorX)] = candidate.Weight;
+            });
+
+        new GenericLabeling().ApplyLayout(graph);
+
+        // The candidate ending 65 before the target scores above the one in the middle of the edge.
+        Assert.True(weights[215] > weights[155], $"{weights[215]} <= {weights[155]}");
     }
 
     [Fact]
