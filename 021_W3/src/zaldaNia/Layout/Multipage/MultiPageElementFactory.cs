@@ -128,7 +128,7 @@ namespace zaldaNia.Layout.Multipage
         public virtual Edge CreateConnectorEdge(MultiPageLayoutContext context, Node connector, Node opposite,
             Object origEdgeId, bool atTarget)
         {
-            // atTarget puts the connector at the target end (connector to opposite); otherwise
+            // atTarget puts the opposite node at the target end (connector to opposite); otherwise
             // opposite points to the connector.
             Edge result = atTarget ?
                 context.CreateEdge(connector, opposite, origEdgeId) :
