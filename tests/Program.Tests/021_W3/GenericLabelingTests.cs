@@ -1,0 +1,76 @@
+using System.Collections.Generic;
+using System.Linq;
+using Xunit;
+using zaldaNia.Geometry;
+using zaldaNia.Layout;
+using zaldaNia.Layout.Graph;
+using zaldaNia.Layout.Labeling;
+
+namespace Program.Tests.W3Layout;
+
+[Collection("Layout graphs")]
+public class GenericLabelingTests
+{
+    private static Node NodeAt(LayoutGraph graph, double x, double y)
+    {
+        var node = graph.CreateNode();
+        node.Layout.X = x;
+        node.Layout.Y = y;
+        node.Layout.Width = 30;
+        node.Layout.Height = 30;
+        return node;
+    }
+
+    [Fact]
+    public void LabelAtBothPortsScoresByTheBusierTargetEnd()
+    {
+        var graph = new LayoutGraph();
+        var source = NodeAt(graph, 0, 0);
+        var target = NodeAt(graph, 300, 0);
+        var edge = graph.CreateEdge(source, target);
+        // Three more edges end at the target, so a label near it keeps a longer distance there.
+        for (int i = 0; i < 3; i++)
+            graph.CreateEdge(NodeAt(graph, 400 + 60 * i, 300), target);
+        graph.AddLabel(edge, 20, 10);
+        graph.Context.AddItemData(GenericLabeling.EdgeLabelCandidatesDataKey,
+            l => new EdgeLabelCandidates().AddSliderCandidates(EdgeLabelSliderMode.Side));
+        graph.Context.AddItemData(EdgeLabelPreferredPlacement.EdgeLabelPreferredPlacementDataKey,
+            l => new EdgeLabelPreferredPlacement
+            {
+                PlacementAlongEdge = LabelAlongEdgePlacements.AtSourcePort | LabelAlongEdgePlacements.AtTargetPort
+            });
+        var weights = new Dictionary<double, double>();
+        graph.Context.AddItemData(GenericLabeling.EdgeLabelCandidateProcessorDataKey,
+            l => (candidates, _) =>
+            {
+                foreach (var candidate in candidates)
+                    weights[System.Math.Round(candidate.Layout.AnchorX)] = candidate.Weight;
+            });
+
+        new GenericLabeling().ApplyLayout(graph);
+
+        // The candidate ending 65 before the target scores above the one in the middle of the edge.
+        Assert.True(weights[215] > weights[155], $"{weights[215]} <= {weights[155]}");
+    }
+
+    [Fact]
+    public void ReducedCandidatesLeaveALabelOnlyOverlappingCandidatesItsOwnPlace()
+    {
+        var graph = new LayoutGraph();
+        var node = NodeAt(graph, 100, 100);
+        // A large node around the labeled one: every outside position overlaps it.
+        var cover = NodeAt(graph, 0, 0);
+        cover.Layout.Width = 230;
+        cover.Layout.Height = 230;
+        var label = graph.AddLabel(node, 20, 10);
+        graph.Context.AddItemData(GenericLabeling.NodeLabelCandidatesDataKey,
+            l => new NodeLabelCandidates().AddDiscreteCandidates(DiscreteNodeLabelPositions.Outside, 5));
+
+        new GenericLabeling { QualityTimeRatio = 0.5 }.ApplyLayout(graph);
+
+        // The label takes one of its outside positions, not the fallback on the node's centre.
+        var box = label.Layout.GetBounds();
+        Assert.False(box.X < 130 && box.X + box.Width > 100 && box.Y < 130 && box.Y + box.Height > 100,
+            $"label at {box.X}, {box.Y} overlaps its node");
+    }
+}
