@@ -84,8 +84,8 @@ namespace W3
       {
         newEdges = routingGrid.GetEdgeList(originalEdge);
         // When the edge maps back to an original, the grid's excluded edges are dropped from the
-        // chain.
-        newEdges.RemoveAll(IsExcludedEdge);
+        // chain, if the grid recorded one.
+        newEdges?.RemoveAll(IsExcludedEdge);
       }
       else
       {

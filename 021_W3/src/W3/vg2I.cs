@@ -87,9 +87,13 @@ namespace W3 {
 
     /// <summary>
     /// Edges before the first edge leaving s, and from the first edge leaving t onward, are passed
-    /// to MarkDeleted. The edges between them are kept. If s never occurs, every edge is passed.
+    /// to MarkDeleted. The edges between them are kept. If s never occurs, every edge is passed;
+    /// with no list recorded, none is.
     /// </summary>
     private static void kg2B(PlanarEmbeddingData g, YList<Edge> l, Node s, Node t) {
+      if (l == null) {
+        return;
+      }
       ICursor<Edge> cur = l.GetCursor();
       while (cur.Ok && cur.Current.Source != s) {
         g.MarkDeleted(cur.Current);
