@@ -103,9 +103,10 @@ namespace W3
                         sourceRequest.SetSource(sourceObstacle);
                         sourceRequestData.SetSource(sourceObstacle);
                         List<LayoutPortCandidate> fixedSourceCandidates = new List<LayoutPortCandidate>(1);
-                        // CreatePortObstacle returns non-null only when at least one candidate
-                        // exists, so index 0 is valid. It keeps that candidate's side and cost.
-                        LayoutPortCandidate firstSourceCandidate = sourceCandidates[0];
+                        // CreatePortObstacle returns non-null only when exactly one candidate is
+                        // a fixed port outside the node; the replacement keeps that candidate's
+                        // side and cost.
+                        LayoutPortCandidate firstSourceCandidate = sourceCandidates.Find(candidate => candidate.IsConcrete && SWGV(graph, source, candidate));
                         fixedSourceCandidates.Add(LayoutPortCandidate.CreateFixed(firstSourceCandidate.Side, PointD.Origin, firstSourceCandidate.Cost, 1));
                         sourceRequestData.SetSourcePortCandidates(fixedSourceCandidates);
                     }
@@ -120,7 +121,7 @@ namespace W3
                         targetRequest.SetTarget(targetObstacle);
                         targetRequestData.SetTarget(targetObstacle);
                         List<LayoutPortCandidate> fixedTargetCandidates = new List<LayoutPortCandidate>(1);
-                        LayoutPortCandidate firstTargetCandidate = targetCandidates[0];
+                        LayoutPortCandidate firstTargetCandidate = targetCandidates.Find(candidate => candidate.IsConcrete && SWGV(graph, target, candidate));
                         fixedTargetCandidates.Add(LayoutPortCandidate.CreateFixed(firstTargetCandidate.Side, PointD.Origin, firstTargetCandidate.Cost, 1));
                         targetRequestData.SetTargetPortCandidates(fixedTargetCandidates);
                     }
