@@ -81,7 +81,7 @@ sealed class EdgeCrossingCostExtension : PathSearchExtension, CWS4
         HashSet<object> ignoreItems = [];
         // The new lane's own crossed items are put in ignoreItems, so lanes found by this path
         // search are not counted again.
-        CountCrossings(dstEntrance, removed, previousExitInterval, previousExitInterval, isNewLane: true, ignoreItems, final: false);
+        CountCrossings(dstEntrance, removed, previousEnterInterval, previousExitInterval, isNewLane: true, ignoreItems, final: false);
         bool foundCyclus = true;
         EdgeCellInfo lane = dstEntrance.PreviousEdgeCellInfo;
         CellEntrance ended = dstEntrance.PreviousEntrance;
