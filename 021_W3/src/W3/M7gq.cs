@@ -3276,14 +3276,14 @@ namespace W3
                             double upperY = channel.x7i3(startX, endX, 0.0);
                             if (double.IsNaN(upperY))
                             {
-                                upperY = sourceBottom;
+                                upperY = targetTop;
                             }
 
                             upperY = Math.Min(bundleMaxY, upperY);
                             double lowerY = channel.W7iE(startX, endX, 0.0);
                             if (double.IsNaN(lowerY))
                             {
-                                lowerY = targetTop;
+                                lowerY = sourceBottom;
                             }
 
                             lowerY = Math.Max(bundleMinY, lowerY);
