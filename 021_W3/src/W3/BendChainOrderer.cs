@@ -39,8 +39,8 @@ namespace W3
           int inValue = values[inCounterpart.FirstOutEdge];
           int outValue = values[outCounterpart.FirstOutEdge];
           int maxValue = System.Math.Max(inValue, outValue);
-          // Positive balance means the chain's source side is the tighter one; negative means its
-          // target side is; zero leaves both sides as they are unless their values tie.
+          // Positive balance means the chain's target side is the tighter one; negative means its
+          // source side is; zero leaves both sides as they are unless their values tie.
           int balance = 0;
           if (cell.Previous != null)
           {
