@@ -147,7 +147,7 @@ namespace W3 {
         return;
       }
 
-      foreach (Edge edge in dummyNode.OutEdges) {
+      foreach (Edge edge in dummyNode.OutEdges.ToArray()) {
         context.GetLayoutGraph().ChangeEdge(edge, localRoot, edge.Target, null, RelativePosition.After, null, RelativePosition.After);
       }
 
