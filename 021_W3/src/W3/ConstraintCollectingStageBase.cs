@@ -574,7 +574,7 @@ namespace W3
 				minx = Math.Min(rec.X - n.qNwG(), minx);
 				maxx = Math.Max(rec.X + rec.Width + n.HNwo(), maxx);
 				miny = Math.Min(rec.Y - n.FNwi(), miny);
-				maxy = Math.Max(rec.Y + rec.Height + n.HNwo(), maxy);
+				maxy = Math.Max(rec.Y + rec.Height + n.ENwQ(), maxy);
 			}
 
 			double width = maxx - minx;
