@@ -555,7 +555,7 @@ namespace W3
                     int t = edge.Target.Index;
                     int h;
                     // A forward residual edge exists while flow is below the upper bound; a
-                    // backward one exists while flow is positive and costs the negated cost.
+                    // backward one exists while flow is above the lower bound and costs the negated cost.
                     if (flow[id] < upperCapacities[id] && distances[s] != int.MaxValue)
                     {
                         h = distances[s] + costs[id];
@@ -565,7 +565,7 @@ namespace W3
                             states[t] = 1;
                         }
                     }
-                    if (flow[id] > 0 && distances[t] != int.MaxValue)
+                    if (flow[id] > lowerCapacities[id] && distances[t] != int.MaxValue)
                     {
                         h = distances[t] - costs[id];
                         if (distances[s] > h)
@@ -590,7 +590,7 @@ namespace W3
                 }
                 if (distances[t] != int.MaxValue)
                 {
-                    if (flow[id] > 0 && distances[s] > (distances[t] - costs[id]))
+                    if (flow[id] > lowerCapacities[id] && distances[s] > (distances[t] - costs[id]))
                     {
                         return false;
                     }
