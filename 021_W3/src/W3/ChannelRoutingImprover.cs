@@ -446,7 +446,9 @@ namespace W3
             }
             if (segment.GetAdjustmentInfo() == null)
             {
-                return true;
+                // An ungrouped segment still needs a neighbour in its own path on that side.
+                int ownNeighborIndex = towardsPredecessor ? segment.GetSegmentIndex() - 1 : segment.GetSegmentIndex() + 1;
+                return ownNeighborIndex >= 0 && ownNeighborIndex < GetEdgeRouterEdge(segment, channels).gW85();
             }
             Direction? direction = null;
             // For a group, every member must have a neighbour at the same index pointing the same
