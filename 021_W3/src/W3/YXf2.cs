@@ -248,8 +248,8 @@ namespace W3
                         {
                             // A child qualifies only if it is an aggregation node, is not over the
                             // maximum, and the node being handled is not top-level. The group is
-                            // merged only when at least two children qualify. However, all
-                            // children are passed on to the merge, not just the ones that qualify.
+                            // merged only when at least two children qualify, and only those
+                            // children are passed on to the merge.
                             if (child.OutDegree <= GetMaximumSize() && structure.IsAggregationNode(child) && !IsTopLevel(node, structure, topLevelNodes))
                             {
                                 mergeable.Add(child);
@@ -257,7 +257,7 @@ namespace W3
                         }
                         if (mergeable.Count >= 2)
                         {
-                            MergeClusters(structureGraph, children, structure, sharedEdgeInfos, handled);
+                            MergeClusters(structureGraph, mergeable, structure, sharedEdgeInfos, handled);
                         }
                     }
                     else if (node.OutDegree > GetMaximumSize())
