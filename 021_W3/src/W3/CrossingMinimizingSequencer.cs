@@ -1209,7 +1209,7 @@ namespace W3
             {
                 foreach (Node member in layoutData.GroupInfo.GetSplit(node).Nodes)
                 {
-                    float weight = GetMemberBarycenter(node, member, layerSize, fromAbove, referenceSize, layoutData.SequenceIndices);
+                    float weight = GetMemberBarycenter(node, member, layerSize, !fromAbove, referenceSize, layoutData.SequenceIndices);
                     layoutData.GroupNodeWeights[member.Index] = weight;
                 }
             }
