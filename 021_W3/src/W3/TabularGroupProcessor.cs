@@ -150,15 +150,16 @@ namespace W3
         private void RestoreLabel(MovedLabel group)
         {
             // A zero offset marks a label that was never shifted or has already been restored.
-            // This keeps repeated calls from moving a label twice.
+            // This keeps repeated calls from moving a label twice; either way the label counts as
+            // restored.
             if (group.Dx != 0 || group.Dy != 0)
             {
                 EQJ edgeLabel = group.Label;
                 edgeLabel.mQv(edgeLabel.VQt() - group.Dx, edgeLabel.iQk() - group.Dy);
                 group.Dx = 0;
                 group.Dy = 0;
-                group.Restored = true;
             }
+            group.Restored = true;
         }
 
         /// <summary>Helper method that actually moves the labels.</summary>
