@@ -571,10 +571,13 @@ internal class OrthogonalConstraintNetworkBuilder
 						zaldaNia.Layout.Graph.Edge central = W29u(node, direction, before, after, counts);
 						zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> ordered = new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge>();
 						ordered.AddAll(before.GetCursor());
-						ordered.Add(central);
+						if (central != null)
+						{
+							ordered.Add(central);
+						}
 						ordered.AddAll(after.GetCursor());
 						// Orders port nodes one unit apart along the side's axis: before, then
-						// central, then after.
+						// central (if any), then after.
 						char orientation = direction.IsVertical() ? '>' : '_';
 						zaldaNia.Layout.Graph.Edge current = null;
 						foreach (zaldaNia.Layout.Graph.Edge edge in ordered)
