@@ -130,7 +130,7 @@ namespace CircuitTools.Initialization
                             // Loading these sets fills each DbSet's Local view. All later lookups
                             // in this block query Local, so they see only rows loaded here or
                             // tracked since.
-                            var dbContext = new WorkingDbModel(WorkingDataHelper.CreateWorkingConnectionOptions(PathHelper.DefaultWorkingDatabaseName));
+                            using var dbContext = new WorkingDbModel(WorkingDataHelper.CreateWorkingConnectionOptions(PathHelper.DefaultWorkingDatabaseName));
                             dbContext.SetContextTimeout(TimeoutType.DDL);
                             dbContext.DeviceTables.Load();
                             dbContext.CircuitDevices.Load();
@@ -150,6 +150,7 @@ namespace CircuitTools.Initialization
                             // Null check
                             if (deviceTable == null)
                             {
+                                tr2.Abort();
                                 return;
                             }
 
