@@ -35,4 +35,24 @@ public class LayoutStageTests
         Assert.Equal(edge.SourcePortLocation.X, edge.TargetPortLocation.X, 6);
         Assert.Equal(80, Math.Abs(edge.SourcePortLocation.Y - edge.TargetPortLocation.Y), 6);
     }
+
+    private sealed class FailingLayout : ILayoutAlgorithm
+    {
+        public void ApplyLayout(LayoutGraph graph) => throw new InvalidOperationException("core failed");
+    }
+
+    [Fact]
+    public void ContextModificationIsUndoneWhenTheCoreLayoutThrows()
+    {
+        var graph = new LayoutGraph();
+        Box(graph, 0, 0);
+        var key = new NodeDataKey<int>();
+        graph.Context.AddItemData(key, n => 7);
+        var stage = new ContextModificationStage(new FailingLayout());
+        stage.AddHiddenKey(key);
+
+        Assert.Throws<InvalidOperationException>(() => stage.ApplyLayout(graph));
+
+        Assert.NotNull(graph.Context.GetItemData(key));
+    }
 }

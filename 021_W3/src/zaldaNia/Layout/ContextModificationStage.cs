@@ -32,7 +32,7 @@ namespace zaldaNia.Layout
 
     /// <summary>
     /// Every modification is recorded with the restorer before the core runs, and restore happens
-    /// afterwards; if ApplyCore throws, Restore is not reached.
+    /// afterwards, also when the core layout throws.
     /// </summary>
     protected override void ApplyLayoutImpl([NotNull] LayoutGraph graph)
     {
@@ -42,8 +42,14 @@ namespace zaldaNia.Layout
         // data present at that moment, including changes made by earlier entries.
         contextModification(graph.Context);
       }
-      ApplyCoreLayout(graph);
-      restorer.Restore();
+      try
+      {
+        ApplyCoreLayout(graph);
+      }
+      finally
+      {
+        restorer.Restore();
+      }
     }
 
     public void AddHiddenKey<T>([NotNull] NodeDataKey<T> key)
