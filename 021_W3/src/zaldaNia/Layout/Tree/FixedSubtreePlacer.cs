@@ -66,8 +66,8 @@ namespace W3
     public Dko ( ) : base(PlacerMatrix.Identity) { }
 
     [zaldaNia.Annotations.NotNull] protected override D0e PlaceSubtreeCore ( [zaldaNia.Annotations.NotNull] Graph.Node localRoot , Tree.ParentConnectorDirection parentConnectorDirection ) {
-      // The shape starts from the root node alone; each child's shape is merged in and its
-      // connector is attached at that point.
+      // The shape starts from the root node alone; each child's connector is attached first and
+      // the child's shape, connector included, is then merged in.
       D0e shape = L0g(localRoot);
       // A leaf has no children to merge, but its parent connector must still be adjusted.
       if (localRoot.OutDegree == 0)
@@ -79,12 +79,12 @@ namespace W3
       {
         Graph.Node child = edge.Target;
         D0e childShape = D07(child);
-        shape.G09(childShape);
         OrthogonalBoundedRoute.ChildEdgeRoute connector = P0W(edge, childShape);
-        // The child keeps its position; only its connector is fitted to the merged shape.
+        // The child keeps its position; only its connector is fitted.
         connector.N90(0);
         childShape.n0n();
         connector.R53D();
+        shape.G09(childShape);
       }
       AdjustParentConnector(localRoot, parentConnectorDirection, shape);
       return shape;
