@@ -491,9 +491,9 @@ namespace zaldaNia.Layout.Tree.Recursive.Generated
     internal void PlaceRepresentativesBus(SubtreeShape localRoot, ParentConnectorDirection busPosition, double busDistance, LabelHandler labelHandler, IMapper<Edge, LabelLayoutItem[]> edgeLabelMapper, IMapper<Edge, bool> labelPlacements)
     {
       Node multiParentRep = localRoot.GetRootNode();
-      // The first parent is mapped through GetRepOrThis. When it is the virtual root, this yields
-      // the virtual root's first child instead.
-      Node representative = GetRepOrThis(multiParentRep.FirstInEdge.Source, false);
+      // The first parent, if there is one, is mapped through GetRepOrThis. When it is the virtual
+      // root, this yields the virtual root's first child instead.
+      Node representative = multiParentRep.InDegree > 0 ? GetRepOrThis(multiParentRep.FirstInEdge.Source, false) : null;
       // A bus is drawn only for a plain child whose representative parent heads a multi-parent
       // group, never for a member of that group.
       if (multiParentRep.InDegree > 0 && IsMultiParentNode(representative) && !IsMultiParentNode(multiParentRep))
