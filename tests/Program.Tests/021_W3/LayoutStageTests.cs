@@ -3,6 +3,7 @@ using Xunit;
 using zaldaNia.Geometry;
 using zaldaNia.Layout;
 using zaldaNia.Layout.Graph;
+using zaldaNia.Layout.Grid;
 
 namespace Program.Tests.W3Layout;
 
@@ -34,5 +35,41 @@ public class LayoutStageTests
         // The straight horizontal edge turns into a straight vertical one.
         Assert.Equal(edge.SourcePortLocation.X, edge.TargetPortLocation.X, 6);
         Assert.Equal(80, Math.Abs(edge.SourcePortLocation.Y - edge.TargetPortLocation.Y), 6);
+    }
+
+    private sealed class SwitchableCore : ILayoutAlgorithm
+    {
+        public bool Fail = true;
+
+        public void ApplyLayout(LayoutGraph graph)
+        {
+            if (Fail) throw new InvalidOperationException("core failed");
+        }
+    }
+
+    private static LayoutGraph TwoCellGraph(bool grouped)
+    {
+        var graph = new LayoutGraph();
+        var grid = new LayoutGrid(1, 2);
+        var group = grouped ? graph.CreateNode() : null;
+        var left = graph.CreateNode(group, new RectD(0, 0, 20, 20));
+        var right = graph.CreateNode(group, new RectD(100, 0, 20, 20));
+        graph.CreateEdge(left, right);
+        graph.Context.AddItemData(LayoutGrid.LayoutGridCellDescriptorDataKey,
+            n => n == left ? grid.CreateCellDescriptor(0, 0) : n == right ? grid.CreateCellDescriptor(0, 1) : null);
+        return graph;
+    }
+
+    [Fact]
+    public void GridRunAbortedOnAGroupedGraphLeavesLaterRunsAlone()
+    {
+        var aborted = new SwitchableCore();
+        var stage = new GenericLayoutGridStage(aborted);
+        Assert.Throws<InvalidOperationException>(() => stage.ApplyLayout(TwoCellGraph(true)));
+
+        // Neither another stage nor the same one restores the aborted graph's grouping here.
+        new GenericLayoutGridStage(new SwitchableCore { Fail = false }).ApplyLayout(TwoCellGraph(false));
+        aborted.Fail = false;
+        stage.ApplyLayout(TwoCellGraph(false));
     }
 }

@@ -119,6 +119,9 @@ namespace zaldaNia.Layout.Grid
           }
         }
       }
+      // Tokens left by an aborted run belong to that run's graph, so this run starts without them.
+      groupingRestore = null;
+      structureRestore = null;
       // group nodes of spanning cells are placed by the grid instead of the core layout
       YList<Node> groupNodes = CollectSpanningCells(graph, cellDescriptors);
       var dynamicNodes = new HashSet<Node>(groupNodes);
@@ -284,8 +287,8 @@ namespace zaldaNia.Layout.Grid
       
     }
 
-    private static LayoutGraphGrouping groupingRestore;
-    private static LayoutGraphGrouping structureRestore;
+    private LayoutGraphGrouping groupingRestore;
+    private LayoutGraphGrouping structureRestore;
 
     private YList<Node> CollectMultiCellGroups(LayoutGraph graph, IMapper<Node, LayoutGrid.CellDescriptor> cellDescriptors)
     {
