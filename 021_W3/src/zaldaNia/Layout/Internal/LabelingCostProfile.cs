@@ -72,9 +72,7 @@ namespace zaldaNia.Layout.Internal
 				costs.NodeOverlap = labelingPenalties.NodeOverlapCost == 0 ? 0 : Combine(labelingPenalties, (int) CostIndex.NodeOverlap) / totalCosts;
 				costs.EdgeOverlap = labelingPenalties.EdgeOverlapCost == 0 ? 0 : Combine(labelingPenalties, (int) CostIndex.EdgeOverlap) / totalCosts;
 				costs.LabelOverlap = labelingPenalties.LabelOverlapCost == 0 ? 0 : Combine(labelingPenalties, (int) CostIndex.LabelOverlap) / totalCosts;
-				// This value is computed from the LabelOverlap column, not the LabelProportion
-				// column.
-				costs.LabelProportion = Combine(labelingPenalties, (int) CostIndex.LabelOverlap) / totalCosts;
+				costs.LabelProportion = Combine(labelingPenalties, (int) CostIndex.LabelProportion) / totalCosts;
 				costs.LabelGravity = Combine(labelingPenalties, (int) CostIndex.LabelGravity) / totalCosts;
 				costs.PreferredPlacement = labelingPenalties.PreferredPlacementViolationCost == 0 ? 0 : Combine(labelingPenalties, (int) CostIndex.PreferredPlacement) / totalCosts;
 				costs.ShapeCover = Combine(labelingPenalties, (int) CostIndex.ShapeCover) / totalCosts;
