@@ -286,10 +286,10 @@ namespace zaldaNia.Layout
       }
       else
       {
-        // Here min is shifted first so that the stored Min values compared below are in the same
-        // frame.
-        min -= _positionOffset;
+        // CellAt shifts min itself, so min is shifted only after the lookup, into the frame of the
+        // stored Min values compared below.
         cfst = CellAt(min);
+        min -= _positionOffset;
         if (max >= MaxPosition)
         {
           clst = mSegments.LastCell;
