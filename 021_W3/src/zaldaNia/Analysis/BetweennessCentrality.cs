@@ -235,12 +235,19 @@ namespace zaldaNia.Analysis
                     Node target = e.Target;
                     double edgeW = getWeight(edgeWeight, e);
                     checkFinitenessOrThrow(edgeW, target);
-                    // This overwrites rather than keeps the minimum, so with parallel edges the
-                    // last edge listed sets the distance, while s is added once more as a
-                    // predecessor for each edge.
-                    distances[target] = edgeW;
-                    updateHeap(heap, target, edgeW);
-                    preds[target].Add(s);
+                    // With parallel edges the lightest one sets the distance, and s is added once
+                    // more as a predecessor for each edge of that weight.
+                    if (Math.Abs(edgeW - distances[target]) < EPS)
+                    {
+                        preds[target].Add(s);
+                    }
+                    else if (edgeW < distances[target])
+                    {
+                        distances[target] = edgeW;
+                        updateHeap(heap, target, edgeW);
+                        preds[target].Clear();
+                        preds[target].Add(s);
+                    }
                 }
                 if (!directedMode)
                 {
@@ -250,9 +257,17 @@ namespace zaldaNia.Analysis
                         Node source = e.Source;
                         double edgeW = getWeight(edgeWeight, e);
                         checkFinitenessOrThrow(edgeW, source);
-                        distances[source] = edgeW;
-                        updateHeap(heap, source, edgeW);
-                        preds[source].Add(s);
+                        if (Math.Abs(edgeW - distances[source]) < EPS)
+                        {
+                            preds[source].Add(s);
+                        }
+                        else if (edgeW < distances[source])
+                        {
+                            distances[source] = edgeW;
+                            updateHeap(heap, source, edgeW);
+                            preds[source].Clear();
+                            preds[source].Add(s);
+                        }
                     }
                 }
                 // S starts with s, so in the accumulation s is handled last, after all its
@@ -564,35 +579,52 @@ namespace zaldaNia.Analysis
                         throw new System.ArithmeticException(
                             "Edge weight between " + s + " and " + target + " overflows double");
                     }
-                    // As in the weighted node version, each seeding edge overwrites the tentative
-                    // distance and adds one more predecessor edge, so parallel edges all count as
-                    // shortest.
-                    nodeWeights[target] = getWeight(edgeWeight, e);
-                    if (!heap.Contains(target))
+                    // As in the weighted node version, the lightest seeding edge sets the tentative
+                    // distance, and each edge of that weight adds one more predecessor edge.
+                    double edgeW = getWeight(edgeWeight, e);
+                    if (Math.Abs(edgeW - nodeWeights[target]) < EPSILON)
                     {
-                        heap.Add(target, nodeWeights[target]);
+                        preds[target].Add(e);
                     }
-                    else
+                    else if (edgeW < nodeWeights[target])
                     {
-                        heap.DecreasePriority(target, nodeWeights[target]);
+                        nodeWeights[target] = edgeW;
+                        if (!heap.Contains(target))
+                        {
+                            heap.Add(target, nodeWeights[target]);
+                        }
+                        else
+                        {
+                            heap.DecreasePriority(target, nodeWeights[target]);
+                        }
+                        preds[target].Clear();
+                        preds[target].Add(e);
                     }
-                    preds[target].Add(e);
                 }
                 if (!directedMode)
                 {
                     for (Edge e = s.FirstInEdge; e != null; e = e.NextLinked)
                     {
                         Node source = e.Source;
-                        nodeWeights[source] = getWeight(edgeWeight, e);
-                        if (!heap.Contains(source))
+                        double edgeW = getWeight(edgeWeight, e);
+                        if (Math.Abs(edgeW - nodeWeights[source]) < EPSILON)
                         {
-                            heap.Add(source, nodeWeights[source]);
+                            preds[source].Add(e);
                         }
-                        else
+                        else if (edgeW < nodeWeights[source])
                         {
-                            heap.DecreasePriority(source, nodeWeights[source]);
+                            nodeWeights[source] = edgeW;
+                            if (!heap.Contains(source))
+                            {
+                                heap.Add(source, nodeWeights[source]);
+                            }
+                            else
+                            {
+                                heap.DecreasePriority(source, nodeWeights[source]);
+                            }
+                            preds[source].Clear();
+                            preds[source].Add(e);
                         }
-                        preds[source].Add(e);
                     }
                 }
                 S.Add(s);
@@ -944,32 +976,50 @@ namespace zaldaNia.Analysis
                         throw new System.ArithmeticException(
                             "Edge weight between " + s + " and " + target + " overflows double");
                     }
-                    nodeWeights[target] = getWeight(edgeWeight, e);
-                    if (!heap.Contains(target))
+                    double edgeW = getWeight(edgeWeight, e);
+                    if (Math.Abs(edgeW - nodeWeights[target]) < EPSILON)
                     {
-                        heap.Add(target, nodeWeights[target]);
+                        preds[target].Add(e);
                     }
-                    else
+                    else if (edgeW < nodeWeights[target])
                     {
-                        heap.DecreasePriority(target, nodeWeights[target]);
+                        nodeWeights[target] = edgeW;
+                        if (!heap.Contains(target))
+                        {
+                            heap.Add(target, nodeWeights[target]);
+                        }
+                        else
+                        {
+                            heap.DecreasePriority(target, nodeWeights[target]);
+                        }
+                        preds[target].Clear();
+                        preds[target].Add(e);
                     }
-                    preds[target].Add(e);
                 }
                 if (!directedMode)
                 {
                     for (Edge e = s.FirstInEdge; e != null; e = e.NextLinked)
                     {
                         Node source = e.Source;
-                        nodeWeights[source] = getWeight(edgeWeight, e);
-                        if (!heap.Contains(source))
+                        double edgeW = getWeight(edgeWeight, e);
+                        if (Math.Abs(edgeW - nodeWeights[source]) < EPSILON)
                         {
-                            heap.Add(source, nodeWeights[source]);
+                            preds[source].Add(e);
                         }
-                        else
+                        else if (edgeW < nodeWeights[source])
                         {
-                            heap.DecreasePriority(source, nodeWeights[source]);
+                            nodeWeights[source] = edgeW;
+                            if (!heap.Contains(source))
+                            {
+                                heap.Add(source, nodeWeights[source]);
+                            }
+                            else
+                            {
+                                heap.DecreasePriority(source, nodeWeights[source]);
+                            }
+                            preds[source].Clear();
+                            preds[source].Add(e);
                         }
-                        preds[source].Add(e);
                     }
                 }
                 S.Add(s);
