@@ -108,12 +108,16 @@ namespace W3
 		}
 		
 		/// <summary>
-		/// Rebuilds the dual from scratch: clears the dual graph and the face map, creates one node
+		/// Rebuilds the dual from scratch: clears the dual graph, the dual edge map and the face map, creates one node
 		/// per face, then one dual edge per face edge pointing to the face on the reverse side.
 		/// </summary>
 		public void ComputeDualGraph()
 		{
 			zaldaNia.Layout.Graph.LayoutGraph graph = GetGraph();
+			foreach (zaldaNia.Layout.Graph.Edge dualEdge in graph.Edges)
+			{
+				dualEdges[originalEdges[dualEdge]] = null;
+			}
 			graph.Clear();
 			faceNodes.Clear();
 			foreach (Face face in embedding.GetFaces())
