@@ -37,6 +37,28 @@ public class EdgeRoutingTests
         Assert.True(bend.X > port.X, $"bend {bend}");
     }
 
+    [Fact]
+    public void ACancelledCoreLayoutLeavesTheParallelEdgesInTheGraph()
+    {
+        var graph = new LayoutGraph();
+        var a = Box(graph, 0, 0);
+        var b = Box(graph, 200, 0);
+        graph.CreateEdge(a, b);
+        graph.CreateEdge(a, b);
+        graph.CreateEdge(a, b);
+        graph.Context.LayoutAbortController = new zaldaNia.Layout.Graph.LayoutAbortController();
+        var router = new zaldaNia.Layout.Router.ParallelEdgeRouter(new CancellingLayout());
+
+        Assert.Throws<zaldaNia.Layout.Graph.AlgorithmAbortedException>(() => router.ApplyLayout(graph));
+
+        Assert.Equal(3, graph.Edges.Count);
+    }
+
+    private sealed class CancellingLayout : ILayoutAlgorithm
+    {
+        public void ApplyLayout(LayoutGraph graph) => graph.Context.LayoutAbortController.Cancel();
+    }
+
     private static Node Box(LayoutGraph graph, double x, double y)
     {
         var node = graph.CreateNode();

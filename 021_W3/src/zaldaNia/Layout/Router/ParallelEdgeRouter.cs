@@ -125,14 +125,17 @@ namespace zaldaNia.Layout.Router
             // step 1: hide multi edges; collect representatives
             var edgeSets = FindAndHideMultiEdges(graph);
 
-            // step 2: perform layout using core layout algorithm
-            ApplyCoreLayout(graph);
-            // Aborting here leaves the hidden edges out of the graph, because they are only
-            // reinserted afterwards.
-            graph.Context.LayoutAbortController.Check();
-
-            // step 3: reinsert all previously hidden multiple edges
-            ReinsertMultiEdges(graph, graph.Context.GetItemData(RoutedMultiEdgesResultDataKey));
+            try
+            {
+                // step 2: perform layout using core layout algorithm
+                ApplyCoreLayout(graph);
+                graph.Context.LayoutAbortController.Check();
+            }
+            finally
+            {
+                // step 3: reinsert all previously hidden multiple edges, also when the layout was aborted
+                ReinsertMultiEdges(graph, graph.Context.GetItemData(RoutedMultiEdgesResultDataKey));
+            }
 
             // step 4: perform routing of bundled edges
             RouteEdges(graph, edgeSets);
