@@ -1128,7 +1128,7 @@ namespace zaldaNia.Layout.SeriesParallel
                                     if (x2 != x1)
                                     {
                                         double slope = (y2 - y1) / (x2 - x1);
-                                        position = x1 - (min - y1) / slope;
+                                        position = x1 + (min - y1) / slope;
                                         break;
                                     }
                                     position = x1;
