@@ -328,9 +328,10 @@ namespace zaldaNia.Layout.Router
 		internal void SetEnterChannel(SegmentBundle value)
 		{
 			this.enterChannel = value;
-			// Replaces only the range; location and orientation are kept. channelPair is cleared
-			// so GetChannelPair builds it again.
+			// Replaces only the range; location and orientation are kept. The side occupation is
+			// rebuilt for the new range, and channelPair is cleared so GetChannelPair builds it again.
 			this.EnterInterval = new OrthogonalInterval(value.GetInterval(), this.EnterInterval.Location, this.EnterInterval.Vertical);
+			this.sideOccupation = new CellSideOccupation(this);
 			this.channelPair = null;
 		}
 
@@ -343,6 +344,7 @@ namespace zaldaNia.Layout.Router
 		{
 			this.exitChannel = value;
 			this.ExitInterval = new OrthogonalInterval(value.GetInterval(), this.ExitInterval.Location, this.ExitInterval.Vertical);
+			this.sideOccupation = new CellSideOccupation(this);
 			this.channelPair = null;
 		}
 
