@@ -227,11 +227,10 @@ namespace zaldaNia.Layout
                         t = default(TObject);
                     }
 
-                    @out.CreateOrder(p, quint.Item2, t, false);
                     relevantOrders.Add(quint);
                 }
             }
-            // Each kept order is created in the target a second time, so it appears there twice.
+            // Each kept order is created once in the target, from the objects mapped above.
             foreach (var quint in relevantOrders)
             {
                 var source = accurateObjects[quint.Item1];
