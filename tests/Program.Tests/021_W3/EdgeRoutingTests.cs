@@ -16,8 +16,8 @@ public class EdgeRoutingTests
     public void AFixedPortOutsideTheNodeKeepsItsOwnSide(bool atSource)
     {
         var graph = new LayoutGraph();
-        var near = Box(graph, 0, 0);
-        var far = Box(graph, 200, 100);
+        var near = graph.CreateNode(new RectD(0, 0, 30, 30));
+        var far = graph.CreateNode(new RectD(200, 100, 30, 30));
         var edge = atSource ? graph.CreateEdge(near, far) : graph.CreateEdge(far, near);
         // A free candidate on the top comes first; the only fixed port lies 10 right of the node.
         var candidates = graph.CreateEdgeDataMap<EdgePortCandidates>();
@@ -41,8 +41,8 @@ public class EdgeRoutingTests
     public void ACancelledCoreLayoutLeavesTheParallelEdgesInTheGraph()
     {
         var graph = new LayoutGraph();
-        var a = Box(graph, 0, 0);
-        var b = Box(graph, 200, 0);
+        var a = graph.CreateNode(new RectD(0, 0, 30, 30));
+        var b = graph.CreateNode(new RectD(200, 0, 30, 30));
         graph.CreateEdge(a, b);
         graph.CreateEdge(a, b);
         graph.CreateEdge(a, b);
@@ -57,15 +57,5 @@ public class EdgeRoutingTests
     private sealed class CancellingLayout : ILayoutAlgorithm
     {
         public void ApplyLayout(LayoutGraph graph) => graph.Context.LayoutAbortController.Cancel();
-    }
-
-    private static Node Box(LayoutGraph graph, double x, double y)
-    {
-        var node = graph.CreateNode();
-        node.Layout.X = x;
-        node.Layout.Y = y;
-        node.Layout.Width = 30;
-        node.Layout.Height = 30;
-        return node;
     }
 }

@@ -11,26 +11,16 @@ namespace Program.Tests.W3Layout;
 [Collection("Layout graphs")]
 public class GenericLabelingTests
 {
-    private static Node NodeAt(LayoutGraph graph, double x, double y)
-    {
-        var node = graph.CreateNode();
-        node.Layout.X = x;
-        node.Layout.Y = y;
-        node.Layout.Width = 30;
-        node.Layout.Height = 30;
-        return node;
-    }
-
     [Fact]
     public void LabelAtBothPortsScoresByTheBusierTargetEnd()
     {
         var graph = new LayoutGraph();
-        var source = NodeAt(graph, 0, 0);
-        var target = NodeAt(graph, 300, 0);
+        var source = graph.CreateNode(new RectD(0, 0, 30, 30));
+        var target = graph.CreateNode(new RectD(300, 0, 30, 30));
         var edge = graph.CreateEdge(source, target);
         // Three more edges end at the target, so a label near it keeps a longer distance there.
         for (int i = 0; i < 3; i++)
-            graph.CreateEdge(NodeAt(graph, 400 + 60 * i, 300), target);
+            graph.CreateEdge(graph.CreateNode(new RectD(400 + 60 * i, 300, 30, 30)), target);
         graph.AddLabel(edge, 20, 10);
         graph.Context.AddItemData(GenericLabeling.EdgeLabelCandidatesDataKey,
             l => new EdgeLabelCandidates().AddSliderCandidates(EdgeLabelSliderMode.Side));
@@ -57,11 +47,9 @@ public class GenericLabelingTests
     public void ReducedCandidatesLeaveALabelOnlyOverlappingCandidatesItsOwnPlace()
     {
         var graph = new LayoutGraph();
-        var node = NodeAt(graph, 100, 100);
+        var node = graph.CreateNode(new RectD(100, 100, 30, 30));
         // A large node around the labeled one: every outside position overlaps it.
-        var cover = NodeAt(graph, 0, 0);
-        cover.Layout.Width = 230;
-        cover.Layout.Height = 230;
+        graph.CreateNode(new RectD(0, 0, 230, 230));
         var label = graph.AddLabel(node, 20, 10);
         graph.Context.AddItemData(GenericLabeling.NodeLabelCandidatesDataKey,
             l => new NodeLabelCandidates().AddDiscreteCandidates(DiscreteNodeLabelPositions.Outside, 5));
