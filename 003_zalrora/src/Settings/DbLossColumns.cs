@@ -145,7 +145,7 @@ public class DbLossColumns : INotifyPropertyChanged
         AvailableColumns.Add(new()
         {
             ColumnName = "Degree",
-            QueryColumnName = "Frequency",
+            QueryColumnName = "Degree",
             DefaultListDisplayColumnOrder = 140,
             ColumnWidth = 20
         });
@@ -154,7 +154,7 @@ public class DbLossColumns : INotifyPropertyChanged
         {
             ColumnName = "Freq.",
             IsDefault = true,
-            QueryColumnName = "Degree",
+            QueryColumnName = "Frequency",
             DefaultListDisplayColumnOrder = 150,
             ColumnWidth = 20
         });

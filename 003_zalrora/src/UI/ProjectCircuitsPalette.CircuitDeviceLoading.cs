@@ -65,11 +65,11 @@ public partial class ProjectCircuitsPalette : UserControl
                 }
                 catch (Exception e)
                 {
-
+                    ErrorLogger.LogException(e, nameof(ProjectCircuitsPalette));
                 }
                 // The context is replaced after every refresh so the device query reads fresh rows
-                // rather than entities tracked from the previous circuit; a failed save is dropped
-                // here and its edits are lost with the old context.
+                // rather than entities tracked from the previous circuit; a failed save is logged
+                // above and its edits are lost with the old context.
                 _formContext.Dispose();
                 _formContext = new WorkingDbModel(WorkingDataHelper.CreateWorkingConnectionOptions(AlriMex.Infrastructure.Database.PathHelper.DefaultWorkingDatabaseName));
 
@@ -110,7 +110,9 @@ public partial class ProjectCircuitsPalette : UserControl
         }
         catch (Exception ex)
         {
-            // 7. On error, clear grid and tree
+            // 7. On error, clear grid and tree; a superseded refresh leaves them to the newer one
+            if (cancellationToken.IsCancellationRequested)
+                return;
             await Dispatcher.InvokeAsync(() =>
             {
                 CircuitDevices = new List<CircuitDevice>();

@@ -65,7 +65,7 @@ public partial class ProjectCircuitsPalette : UserControl
                 });
                 // Cancellation is checked only here and after the context closes; the awaited
                 // loads also receive the token. Any OperationCanceledException lands in the catch
-                // below, which resets the panel.
+                // below, which leaves the panel to the newer refresh that superseded this one.
                 token.ThrowIfCancellationRequested();
                 updateEveryThing = false;
                 updateConnectivity = false;
@@ -223,7 +223,9 @@ public partial class ProjectCircuitsPalette : UserControl
             catch (Exception ex)
             {
                 // Any failure, including cancellation, is swallowed here; the panel shows empty
-                // results rather than partial ones.
+                // results rather than partial ones, unless a newer refresh now owns it.
+                if (token.IsCancellationRequested)
+                    return;
                 await this.Dispatcher.InvokeAsync(() =>
                 {
                     this.DynCircuitDeviceDatas = new List<VwCircuitDeviceDataT5>();
