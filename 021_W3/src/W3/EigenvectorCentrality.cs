@@ -126,8 +126,8 @@ namespace W3
 
     /// <summary>
     /// Scales the vector so that its entry of largest magnitude becomes exactly 1, keeping its
-    /// sign. For example, {2, -4} becomes {-0.5, 1}. An all-zero vector leaves max at 0 and fills
-    /// the vector with NaN.
+    /// sign. For example, {2, -4} becomes {-0.5, 1}. An all-zero vector, as on a graph without
+    /// edges, stays all zero.
     /// </summary>
     private static void Normalize(float[] vec)
     {
@@ -139,6 +139,11 @@ namespace W3
         {
           max = vec[i];
         }
+      }
+
+      if (max == 0)
+      {
+        return;
       }
 
       // scale
