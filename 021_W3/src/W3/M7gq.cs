@@ -3160,10 +3160,10 @@ namespace W3
                 {
                     if (first != HierarchicalLayoutLayerType.UpperGroupConnectorNodes)
                     {
-                        return second == HierarchicalLayoutLayerType.LowerGroupConnectorNodes;
+                        return false;
                     }
 
-                    return true;
+                    return second == HierarchicalLayoutLayerType.LowerGroupConnectorNodes;
                 }
 
                 return true;
