@@ -353,9 +353,9 @@ namespace W3
                     // once the function returns true, so it gets the negated step check.
                     var subProcessIsAllowed = new Func<bool>(() => !IsStepAllowed(i, groups.Count, abortController));
                     HideUnrelatedNodes(graph, hider, group);
-                    // The full group list is passed on each pass, while the hider decides which
-                    // nodes stay visible for this group.
-                    optimizer.Optimize(groups, 5, 5, 5, subProcessIsAllowed);
+                    // Only the current group is passed on each pass, and the hider keeps just its
+                    // members and their neighbors visible.
+                    optimizer.Optimize(new List<List<zaldaNia.Layout.Graph.Node>> { group }, 5, 5, 5, subProcessIsAllowed);
                     // Unhide before the next group so that hiding always starts from the complete
                     // graph.
                     hider.UnhideAll();
