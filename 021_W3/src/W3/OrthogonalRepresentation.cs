@@ -1195,8 +1195,8 @@ namespace W3
 
         /// <summary>
         /// Each side of a node may hold at most one edge not marked as Kandinsky, and each bend may
-        /// be assigned at most one zero-degree angle. A node with no positive angle leaves the
-        /// start edge null.
+        /// be assigned at most one zero-degree angle. A node with no positive angle, such as an
+        /// isolated node, has no sides to check and is skipped.
         /// </summary>
         public void CheckKandinskyProperty()
         {
@@ -1223,6 +1223,10 @@ namespace W3
                     }
                     edge = outEdge;
                     break;
+                }
+                if (edge == null)
+                {
+                    continue;
                 }
                 Edge edge2 = edge;
                 do
