@@ -217,7 +217,7 @@ namespace W3
       LayoutPortCandidate selectedTargetPortCandidate = edgeContext.SelectedTargetPortCandidate;
       if (selectedSourcePortCandidate == null)
       {
-        b.ItemFactory.SetSelectedPortCandidate(a, true, LayoutPortCandidate.CreateFree(PortSides.Top, 0.0, 1, null));
+        b.ItemFactory.SetSelectedPortCandidate(a, true, LayoutPortCandidate.CreateFree(PortSides.Bottom, 0.0, 1, null));
       }
       if (selectedTargetPortCandidate == null)
       {
