@@ -231,12 +231,11 @@ FROM           device";
 
                             if (device == null)
                             {
-                                // This compares the stored PartNo to the lowercased cell text, so
-                                // a stored "ABC-1" is matched by neither "ABC-1" nor "abc-1". Only
-                                // a stored "abc-1" matches.
-                                if (deviceTable.Any(z => z.PartNo == Id))
+                                // The stored PartNo is trimmed and lowercased like the cell text,
+                                // so a stored "ABC-1" is matched by "ABC-1" and "abc-1" alike.
+                                if (deviceTable.Any(z => z.PartNo?.Trim().ToLower() == Id))
                                 {
-                                    device = deviceTable.First(z => z.PartNo == Id);
+                                    device = deviceTable.First(z => z.PartNo?.Trim().ToLower() == Id);
                                 }
                             }
 

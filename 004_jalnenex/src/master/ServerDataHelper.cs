@@ -565,18 +565,18 @@ namespace jalnenex.master
                         {
                             TableName = "block_definition_snapshot",
                             AssociatedGuidString = "block_definition_snapshot_guid",
-                            SourceQuery = "SELECT block_definition_snapshot.* FROM [block_definition_snapshot] inner join device_block_definition on device_block_definition.block_definition_guid = block_definition_snapshot.block_definition_guid" + deviceInClause
+                            SourceQuery = "SELECT block_definition_snapshot.* FROM [block_definition_snapshot] where block_definition_snapshot.block_definition_guid in (select block_definition_guid from device_block_definition" + deviceInClause + ")"
                         });
-                        // The_summary is joined on block_id rather than a GUID, so a summary
-                        // shared by several snapshots can be returned more than once. Duplicate
-                        // keys in the temp table can make the MERGE fail.
+                        // The_summary is matched on block_id rather than a GUID. The IN subquery
+                        // returns a summary shared by several snapshots once, so the temp table
+                        // holds no duplicate keys for the MERGE.
                         deviceCopyStrategy.Add(new TableCopyStrategy
                         {
                             TableName = "The_summary",
                             AssociatedGuidString = "summary_guid",
                             SourceQuery = "SELECT The_summary.* " +
-                            "from The_summary inner join block_snapshot on block_snapshot.block_id = The_summary.block_id inner join device_default on device_default.device_default_guid = block_snapshot.device_default_guid " +
-                            $"where device_default.device_guid in ({string.Join(",", deviceGuids.Select(a => $"'{a}'"))})"
+                            "from The_summary where The_summary.block_id in (select block_snapshot.block_id from block_snapshot inner join device_default on device_default.device_default_guid = block_snapshot.device_default_guid " +
+                            $"where device_default.device_guid in ({string.Join(",", deviceGuids.Select(a => $"'{a}'"))}))"
                         });
                         // Device-related tables are merged before the template tables, and the
                         // progress bar restarts for each phase.

@@ -97,4 +97,24 @@ public class ExcelImportTests : IDisposable
         Assert.Equal(2, added.PartTypeId);
         Assert.Equal("Acme", added.Manufacturer.ManufacturerName);
     }
+
+    [Fact]
+    public void A_row_without_id_updates_the_device_with_the_same_uppercase_part_number()
+    {
+        using (var db = NewContext())
+        {
+            db.DeviceTables.Add(new DeviceTable { DeviceId = Guid.NewGuid(), PartNo = "SD-1", Model = "M100" });
+            db.SaveChanges();
+        }
+        WriteDeviceSheet(new Dictionary<string, string> { ["partNo"] = "SD-1", ["model"] = "M200" });
+
+        var context = NewContext();
+        context.DeviceTables.Load();
+        ExcelHelper.ImportProjectDevices(_file, ref context);
+        context.SaveChanges();
+        context.Dispose();
+
+        using var read = NewContext();
+        Assert.Equal("M200", read.DeviceTables.Single().Model);
+    }
 }
