@@ -530,6 +530,7 @@ namespace CircuitTools.Initialization
                             dbContext.EntitiesTables.Load();
                             dbContext.DefaultBlockDefinitions.Load();
                             dbContext.Options.Load();
+                            dbContext.EntityPropertiesTables.Load();
                             // Each old-to-new pair is handled in its own try, so a failure on one
                             // device does not stop the others.
                             foreach (var entry in deviceHandle)
