@@ -2438,7 +2438,7 @@ namespace AlriMex.EntityCache.Core
 
             // Clear all caches
             CircuitDevices.Clear();
-            // The dependency tracker is not cleared here and keeps its contents across a reset.
+            Dependencies.Clear();
             Circuits.Clear();
             Devices.Clear();
             Entities.Clear();
