@@ -44,25 +44,23 @@ namespace AlriMex.EntityCache.LabelGenerators
                     return item;
                 }
 
-                // Connected ids are matched by DeviceTypeId only, so a circuit device counts
-                // toward every group whose DeviceTypeId matches, whatever its DeviceId.
+                // Each device type row has its own DeviceTypeId, so a circuit device counts only
+                // toward the row it is connected to.
                 var connectedDeviceTypeIds = _cache.CircuitDevices.GetAll()
                     .Where((CachedEntity<CircuitDevice> cd) => cd.Entity.DrawingId == drawingId && cd.Entity.EntityHandle == entityHandle)
                     .Select((CachedEntity<CircuitDevice> cd) => cd.Entity.DeviceTypeId)
                     .ToHashSet();
 
                 var deviceTypeGroups = deviceTypes
-                    .GroupBy((CachedEntity<DeviceType> dt) => (dt.Entity.DeviceId, dt.Entity.DeviceTypeId))
+                    .GroupBy((CachedEntity<DeviceType> dt) => (dt.Entity.DeviceId, dt.Entity.AssemblyConfigurationId))
                     .ToList();
 
                 bool yesResult = false;
                 foreach (var group in deviceTypeGroups)
                 {
-                    // The Devices cache is looked up by the group's DeviceTypeId, not its
-                    // DeviceId; a miss yields a null device, which is still passed on to the table
-                    // resolver.
-                    DeviceTable device = _cache.Devices.Get(group.Key.DeviceTypeId)?.Entity;
-                    DeviceTable config = _cache.ResolveEffectiveDeviceTableForAssemblyConfig(group.Key.DeviceId, device);
+                    // A miss yields a null device, which is still passed on to the table resolver.
+                    DeviceTable device = _cache.Devices.Get(group.Key.DeviceId)?.Entity;
+                    DeviceTable config = _cache.ResolveEffectiveDeviceTableForAssemblyConfig(group.Key.AssemblyConfigurationId, device);
 
                     // Groups with no resolvable device table are skipped and cannot make the
                     // symbol count as unconnected.
@@ -159,10 +157,10 @@ namespace AlriMex.EntityCache.LabelGenerators
                     HashSet<Guid?> connectedDeviceTypeIds = circuitDevicesByEntity.TryGetValue(entity.Entity.EntityHandle, out var ids) ? ids : new HashSet<Guid?>();
 
                     bool yesResult = false;
-                    foreach (var group in deviceTypes.GroupBy(dt => (dt.Entity.DeviceId, dt.Entity.DeviceTypeId)))
+                    foreach (var group in deviceTypes.GroupBy(dt => (dt.Entity.DeviceId, dt.Entity.AssemblyConfigurationId)))
                     {
-                        DeviceTable deviceType = _cache.Devices.Get(group.Key.DeviceTypeId)?.Entity;
-                        DeviceTable config = _cache.ResolveEffectiveDeviceTableForAssemblyConfig(group.Key.DeviceId, deviceType);
+                        DeviceTable deviceType = _cache.Devices.Get(group.Key.DeviceId)?.Entity;
+                        DeviceTable config = _cache.ResolveEffectiveDeviceTableForAssemblyConfig(group.Key.AssemblyConfigurationId, deviceType);
 
                         if (config == null) continue;
 
