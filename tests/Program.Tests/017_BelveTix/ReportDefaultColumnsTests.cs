@@ -41,6 +41,28 @@ public class ReportDefaultColumnsTests
         }
     }
 
+    [Fact]
+    public async Task Lump_sum_rows_are_sorted_by_their_column_values()
+    {
+        using var connection = new SqliteConnection("Data Source=:memory:");
+        connection.Open();
+        using var db = await InDrawingReportsTests.OpenAsync(connection);
+        try
+        {
+            LumpSumReport.LoadEntities(db);
+
+            var rows = new VoltageDropReportRepository().GetAggregatedDeviceData(db, new() { InDrawingReportsTests.CircuitId },
+                new() { ReportColumns = { new() { ColumnName = "Watts", QueryColumnName = "circuit.maxdevicewatts" }, new() { ColumnName = "Handle", QueryColumnName = "circuit.entityhandle" } } });
+
+            // A1 carries the 2 W of A2 beyond it, A2 none.
+            Assert.Equal(new object[] { "A2", "A1" }, rows.Select(r => r.GetColumnValue("Handle")));
+        }
+        finally
+        {
+            SytaRa.DependencyInjection.ServiceLocator.RegisterInstance<ICacheProvider>(null!);
+        }
+    }
+
     /// <summary>
     /// The device rows of the report's data for SLC1 with new (empty) query options. The circuit,
     /// option and row types stand in both the report writer and the plug-in, so a test reaches them

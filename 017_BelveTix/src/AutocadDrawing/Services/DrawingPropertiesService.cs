@@ -226,11 +226,11 @@ namespace BelveTix.AutocadDrawing.Services
             foreach (string propertyName in propertiesToFind)
             {
                 // The code searched for is the field start marker followed by the identifier and
-                // the property name. A property name that is a prefix of another, such as "A" and
-                // "AB", also matches the longer name's field.
+                // the whole property name, which ends at the field's close (">") or at its format
+                // switch (" \f"), so "A" does not match the field of "AB".
                 string fieldCode = FireCADConstants.LogKeys.FieldIdentifier + propertyName;
 
-                if (fieldCodeText.Contains(FireCADConstants.LogKeys.FieldStart + fieldCode))
+                if (fieldCodeText.Contains(FireCADConstants.LogKeys.FieldStart + fieldCode + ">") || fieldCodeText.Contains(FireCADConstants.LogKeys.FieldStart + fieldCode + " \\"))
                 {
                     // The first match wins, so later entities never overwrite a value already
                     // found.

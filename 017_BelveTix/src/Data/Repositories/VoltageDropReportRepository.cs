@@ -442,9 +442,9 @@ namespace BelveTix.Data.Repositories
             foreach (var column in sortColumns)
             {
                 if (ordered == null)
-                    ordered = devices.OrderBy(d => column.ColumnName, new ColumnValueComparer());
+                    ordered = devices.OrderBy(d => d.GetColumnValue(column.ColumnName), new ColumnValueComparer());
                 else
-                    ordered = ordered.ThenBy(d => column.ColumnName, new ColumnValueComparer());
+                    ordered = ordered.ThenBy(d => d.GetColumnValue(column.ColumnName), new ColumnValueComparer());
             }
 
             return ordered?.ToList() ?? devices;
