@@ -946,15 +946,17 @@ WHERE (to1.OriginalEntityHandle IS NULL OR to1.OriginalDrawingID IS NULL)
             var validationEntities = dc.EntityValidationTables
                 .Where(v => v.EntityType == "PART")
                 .ToList()
-                .ToDictionary(v => (v.DrawingId, v.EntityHandle), v => v);
+                .Select(v => (v.DrawingId, v.EntityHandle))
+                .ToHashSet();
 
             var newCircuitDevices = dc.Circuits
                 .Where(c => c.DrawingId != null && c.EntityHandle != null)
                 .ToList()
                 .Where(c => !circuitsWithOrigin.Contains(c.CircuitId)
-                    && validationEntities.ContainsKey((c.DrawingId.Value, c.EntityHandle)))
+                    && validationEntities.Contains((c.DrawingId.Value, c.EntityHandle)))
                 .Select(c => new CircuitDevice
                 {
+                    CircuitDeviceId = Guid.NewGuid(),
                     CircuitId = c.CircuitId,
                     DrawingId = c.DrawingId.Value,
                     EntityHandle = c.EntityHandle,

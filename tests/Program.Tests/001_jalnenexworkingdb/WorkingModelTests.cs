@@ -1,11 +1,15 @@
+using System.Reflection;
 using jalnenex.workingdb;
+using Microsoft.EntityFrameworkCore;
+using Program.Tests.CircuitToolsTests;
 using Xunit;
 
 namespace Program.Tests.WorkingDb;
 
 // WorkingDbModel's own model cannot be built here: its configuration names keys through
 // StringCache, whose placeholders name no property. These tests take the jobs' paths that run
-// before the model is needed, and the phantom analysis that works on plain rows.
+// before the model is needed, the phantom analysis that works on plain rows, and a sync step on a
+// model cut down to its tables.
 public class WorkingModelTests
 {
     [Fact]
@@ -68,5 +72,40 @@ public class WorkingModelTests
         Assert.Equal("Source drawing ID is not set", db.DuplicateDrawing(Guid.Empty, id).ErrorMessage);
         Assert.Equal("Destination DB ID is not set", db.DuplicateDrawing(id, Guid.Empty).ErrorMessage);
         Assert.Equal("Source and destination DB IDs are the same", db.DuplicateDrawing(id, id).ErrorMessage);
+    }
+
+    [Fact]
+    public void Sync_gives_each_circuit_on_a_part_copy_listed_twice_its_own_origin_device()
+    {
+        Guid drawing = Guid.NewGuid(), first = Guid.NewGuid(), second = Guid.NewGuid();
+        using var connection = WorkingModelParts.Open(o => new ValidationRowsModel(o), out var db);
+        using (db)
+        {
+            db.EntityValidationTables.Add(new EntityValidationTable { DrawingId = drawing, EntityHandle = "2A", EntityType = "PART" });
+            db.Circuits.AddRange(new Circuit { CircuitId = first, DrawingId = drawing, EntityHandle = "2A" },
+                new Circuit { CircuitId = second, DrawingId = drawing, EntityHandle = "2A" });
+            db.SaveChanges();
+            db.ChangeTracker.Clear();
+            // The copy's PART row stands twice in the validation rows.
+            var table = db.Model.FindEntityType(typeof(EntityValidationTable))!.GetTableName();
+            db.Database.ExecuteSqlRaw($"ALTER TABLE \"{table}\" RENAME TO rows; CREATE VIEW \"{table}\" AS SELECT * FROM rows UNION ALL SELECT * FROM rows;");
+
+            typeof(EntityValidationHelper).GetMethod("InsertedCircuitDevices", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, new object[] { db });
+
+            var origins = db.CircuitDevices.AsNoTracking().Where(cd => cd.IsOrigin).ToList();
+            Assert.Equal(new[] { first, second }.OrderBy(g => g), origins.Select(cd => cd.CircuitId).OrderBy(g => g));
+            Assert.Equal(2, origins.Select(cd => cd.CircuitDeviceId).Distinct().Count());
+        }
+    }
+
+    /// <summary>The working database with validation rows, circuits and circuit devices alone.</summary>
+    private sealed class ValidationRowsModel(DbContextOptions<WorkingDbModel> options) : WorkingDbModel(options)
+    {
+        protected override void OnModelCreating(ModelBuilder modelBuilder)
+        {
+            WorkingModelParts.KeepStandalone(modelBuilder, typeof(EntityValidationTable), typeof(Circuit), typeof(CircuitDevice));
+            // As in the working model: the caller gives each circuit device its id.
+            modelBuilder.Entity<CircuitDevice>().Property(d => d.CircuitDeviceId).ValueGeneratedNever();
+        }
     }
 }
