@@ -119,7 +119,7 @@ namespace jalnenex.workingdb
                 using DbCommand sqlCommand = sqlConnection.CreateCommand();
                 sqlCommand.CommandTimeout = (int)(this.Database.GetCommandTimeout() ?? sqlCommand.CommandTimeout);
                 sqlCommand.CommandType = CommandType.Text;
-                sqlCommand.CommandText = "\r\nSELECT \r\n    e.[Drawing_Id],\r\n    e.[EntityHandle]\r\nFROM \r\n    jalnenex.Entities e\r\nWHERE \r\n    e.Drawing_Id != @EntityId\r\n\r\n";
+                sqlCommand.CommandText = "\r\nSELECT \r\n    e.[Drawing_Id],\r\n    e.[EntityHandle]\r\nFROM \r\n    jalnenex.Entities e\r\nWHERE \r\n    e.Drawing_Id != @Drawing_Id\r\n\r\n";
                 DbParameter dbParameter = sqlCommand.CreateParameter();
                 dbParameter.ParameterName = "EntityId";
                 dbParameter.Direction = ParameterDirection.Input;
